@@ -1,0 +1,1009 @@
+using System;
+
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Storage;
+
+using Spine;
+
+
+namespace AmazingPrincessSarah
+{
+	/// <summary>
+	/// This is the main type for your game
+	/// </summary>
+	public partial class MainPRG : Microsoft.Xna.Framework.Game
+	{
+
+		public static readonly int[] DrawNumLarge_coord = new int[] { 11, 6, 11, 11, 11, 11, 11, 11, 11, 11, 6 };
+		public static readonly int[] DrawNumMedium_coord = new int[] { 8, 4, 8, 8, 8, 8, 8, 8, 8, 8, 8 };
+
+
+		static int menu_item_selected = 0;
+		static int menu_n_item = 0;
+
+
+		void DrawMenuBackground()
+		{
+			DrawMenuBackground_DrawZoomingLayer(id_menu_bk, 1.05f);
+
+			float x;
+			float y;
+			int counter;
+			// Outside the introduction the counter is fixed past INTRO_DELAY_MAX_FRAMES, so every
+			// blend below sits at its end value.
+			int ctemp = menu_phase == MenuPhase.INTRODUCTION ? menu_phase_counter : INTRO_DELAY_MAX_FRAMES + 10;
+
+			counter = ctemp;
+			// The fog moves faster during the first 380 frames, then falls to the GRAVITY speed.
+			float fog_speed = counter < 380 ? 1.5f : GRAVITY;
+			y = -26.0f;
+			DrawMenuBackground_background_counter++;
+			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 0.5f * fog_speed, y, 1186319263);
+
+			y += 10.0f;
+			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 0.6f * fog_speed, y, 1505612191);
+
+			y += 16.0f;
+			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 0.8f * fog_speed, y, 2432696223);
+
+			y += 24.0f;
+			DrawMenuBackground_DrawZoomingLayer(id_sarah_jump_sound, 1.1f);
+			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 1.2f * fog_speed, y, 2969567135);
+
+			y += 36.0f;
+			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 2 * fog_speed, y, 3506438047);
+
+			int lighten_alpha;
+			int darken_alpha;
+
+			// Before the threshold the screen goes from white to black at 8 per frame; after it,
+			// the black overlay fades by 1 per frame.
+			if (counter < id_object_background)
+			{
+				lighten_alpha = Math.Max(0, 0 + 255 - counter * 8);
+				darken_alpha = 255;
+			}
+			else
+			{
+				lighten_alpha = 0;
+				darken_alpha = Math.Max(0, 0 + 255 - (counter - id_object_background));
+			}
+			if (darken_alpha > 0)
+			{
+				// The colour is packed as RGBA, with the same value in R, G and B and darken_alpha
+				// in the low byte.
+				Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
+					(uint)(lighten_alpha << 24 | lighten_alpha << 16 | lighten_alpha << 8 | darken_alpha));
+			}
+
+			// Nothing below is drawn until SHOW_TROPHY_DELAY_FRAMES have gone by in the counter.
+			counter -= SHOW_TROPHY_DELAY_FRAMES;
+			if (counter < 0)
+			{
+				return;
+			}
+			// Goes from 0 to 100 during the 10 frames after INTRO_DELAY_MAX_FRAMES; blend() takes
+			// a percentage from 0 to 100.
+			float phase1_blend = 100.0f *
+				Cx.Clamp((ctemp - INTRO_DELAY_MAX_FRAMES) / 10.0f, 0, 1.0f);
+
+			float sarah_image_multiple = blend(1.4f, 1.0f, phase1_blend);
+			float sarah_image_width, sarah_image_height;
+
+			sarah_image_width = Canv.CANVAS_W * sarah_image_multiple;
+			sarah_image_height = Canv.CANVAS_H * sarah_image_multiple;
+			float canv_blend;
+			if (menu_phase == MenuPhase.INTRODUCTION)
+			{
+				canv_blend = Cx.Clamp(counter * 10, 0, 100);
+			}
+			else
+			{
+				if (menu_exit_code == 0)
+				{
+					canv_blend = 100;
+				}
+				else
+				{
+					// Scaled by 500 so the slide ends at 20% of MAX_MENU_BLEND; Min keeps it at
+					// 100 or below.
+					canv_blend = Math.Min(100, menu_blend * 500 / MAX_MENU_BLEND);
+				}
+				if (menu_phase == MenuPhase.TITLE_SCREEN)
+				{
+					canv_blend = 100;
+				}
+				else if (menu_phase == MenuPhase.FIRST_MENU)
+				{
+				}
+				else
+				{
+					// On leaving these phases the picture slides back out.
+					canv_blend = 100 - canv_blend;
+				}
+				if (menu_phase == MenuPhase.MEDIA_VERIFIED
+					|| menu_phase == MenuPhase.NEW_GAME_PLUS
+					|| menu_phase == MenuPhase.SHOW_CREDITS)
+				{
+					if (menu_exit_code == 1)
+					{
+						canv_blend = 0;
+					}
+				}
+				if (menu_phase == MenuPhase.SHOW_CONTROLS && !MenuShowControls_Update_isGameStartAllowed)
+				{
+					canv_blend = 0;
+				}
+			}
+			if (menu_phase == MenuPhase.INTRODUCTION)
+			{
+				x = blend(blend(-sarah_image_width, 74, canv_blend),
+						140, phase1_blend);
+			}
+			else
+			{
+				x = blend(-sarah_image_width, 140, canv_blend);
+			}
+			y = blend(-20, 90, phase1_blend);
+			float sarah_image_angle = blend(20.0f * (float)Math.PI / 180.0f, 0, phase1_blend);
+			Cx.DrawSpriteCropped(21,
+							x, y, sarah_image_width, sarah_image_height,
+							0, 0, 1920, 1080,
+							0xffffffff,
+							sarah_image_angle,
+							0,
+							ref DrawMenuBackground_sarah_center);
+
+			DrawTitle(canv_blend);
+
+			// The white flash starts 10 frames after the picture and fades at 3 per frame, so it
+			// is gone after 85 frames.
+			counter -= 10;
+			if (counter < 0)
+			{
+				return;
+			}
+
+			int darken_alpha_flash = Math.Max(0, 0 + 255 - counter * 3);
+			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
+					(uint)(0xffffff00 | darken_alpha_flash));
+		}
+
+
+		void DrawIntro()
+		{
+
+			DrawMenuBackground();
+
+			if (Cx.isWithinRange(menu_phase_counter, 520, 1720))
+			{
+
+				float x = 490f;
+				float y = 244f;
+				// The intro text blinks, visible in every other period of id_zombie_teleport_sound
+				// frames, between frames 520 and 1720.
+				if ((menu_phase_counter / id_zombie_teleport_sound) % 2 == 0)
+				{
+					for (int j = 0; j < 2; j++)
+					{
+						DrawTextWithBlackBorder(3,
+							language.Item(24 + j), x, y + 32 * j,
+							0xffffffff, 0);
+					}
+				}
+			}
+		}
+
+
+		void DrawMenu(float y_base, float y_offset, float blend)
+		{
+			for (int i = 0; i < menu_n_item; i++)
+			{
+				// Items appear one after another as menu_blend rises: with 4 items, factor runs
+				// 0..8 and item i fades in while factor goes from i to i + 1, so the last item is
+				// fully shown at half of MAX_MENU_BLEND.
+				float factor = blend / MAX_MENU_BLEND * (menu_n_item * 2);
+				DrawMenuItem(2, menu_item[i], y_base + i * y_offset,
+					(int)(Cx.Clamp(factor - i, 0, 1.0f) * 100.0f),
+					1 | (i != menu_item_selected ? 4 : 8),
+					0);
+			}
+		}
+
+		void DrawMenuMain()
+		{
+			float y_offset = 32;
+			// Centres the list on y = 204; with 4 items 32 apart, y_base is 204 - 64 = 140.
+			float y_base = 204 - menu_n_item * y_offset / 2.0f;
+			DrawMenu(y_base, y_offset, menu_blend);
+		}
+
+		void DrawMenuTitle(string text)
+		{
+			float text_w;
+			float y = 16;
+			text_w = Cx.TextWidth(3, text, 0);
+			DrawTextWithBlackBorder(3,
+				text, 576 - text_w, y, 0xffe40000 | GetMenuAlphaFade(), 0);
+		}
+
+
+		void DrawControlList_DrawArrow(float x, float y, int n, uint color)
+		{
+			Cx.DrawSpriteCropped(17, x, y, 32, 32,
+				n * 96, 0, 96, 96, color, 0, 0);
+		}
+
+		void DrawControlList(float x_base, float y_base, float alpha)
+		{
+			const float icon_size = 32;
+			uint color = 0xffffff00 | (uint)(alpha * 255);
+			int i;
+			float x, y, y_next = 40;
+			x = x_base;
+			y = y_base;
+
+
+			DrawControlList_DrawArrow(x - 16, y, 2, color);
+			DrawControlList_DrawArrow(x + 16, y, 3, color);
+
+			y += y_next;
+			Cx.DrawSprite(11, x, y, icon_size, icon_size, color, 0);
+
+			y += y_next;
+			Cx.DrawSprite(13, x, y, icon_size, icon_size, color, 0);
+
+			y += y_next;
+			Cx.DrawSprite(id_sarah_wound_sound, x, y, icon_size, icon_size, color, 0);
+
+			y += y_next;
+			x += 2;
+			DrawControlList_DrawArrow(x - 24, y, 1, color);
+			DrawTextWithBlackBorder(3, "+",
+					x + 7,
+					y - 20,
+					color, 0);
+			Cx.DrawSprite(13, x + 26, y, icon_size, icon_size, color, 0);
+
+			// The labels sit 11 above the icons so the text lines up with the icon centres.
+			y = y_base - 11;
+			x = x_base + icon_size * 3;
+			for (i = 0; i < 5; i++)
+			{
+				// Rows 3 and 4 both use the text id_object_background + 3.
+				DrawTextWithBlackBorder(2,
+					language.Item(id_object_background + Math.Min(3, i)),
+					x, y, color, 0);
+
+				y += y_next;
+			}
+		}
+
+
+
+		void DrawMenuShowControls()
+		{
+			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
+							  GetMenuAlphaFade() / 2);
+			float x, y;
+
+			y = 36;
+			DrawMenuTitle(language.Item(5));
+
+			x = 64;
+			y += 48;
+			DrawControlList(x, y,
+				(float)GetMenuAlphaFade() / 255.0f);
+		}
+
+		void DrawMenuOptions()
+		{
+			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
+							  GetMenuAlphaFade() / 2);
+			float y_next = 40;
+			int i;
+			float x, y;
+
+			y = 36;
+			DrawMenuTitle(language.Item(34));
+
+			x = 64;
+			y += y_next * 2;
+			string x_str;
+			float x_offset, xx;
+			x_offset = 40;
+			xx = x + 32 * 5;
+			for (i = 0; i < menu_n_item; i++)
+			{
+				// The low byte carries the fade alpha, so the base colours keep it at zero.
+				uint color = (uint)(i == menu_item_selected ? 0xffe40000 : 0xa0a0a000) | GetMenuAlphaFade();
+				DrawTextWithBlackBorder(2,
+				menu_item[i], x + x_offset, y - 8, color,
+					0);
+				x_str = "";
+				if (i == 0)
+				{
+					x_str = language.Item(sound.isPlayMusicAllowed ? 37 : 38);
+				}
+				else if (i == 1)
+				{
+					x_str = language.Item(sound.isPlaySoundFXAllowed ? 37 : 38);
+				}
+				DrawTextWithBlackBorder(2,
+					x_str,
+					xx, y - 8, color,
+					0);
+
+				y += y_next;
+			}
+
+		}
+
+
+
+		uint GetMenuAlphaFade()
+		{
+			// Text alpha stays 0 until menu_blend reaches 40% of MAX_MENU_BLEND, then climbs to
+			// 255 by about 73% (slope 3), so screens fade their text in after the slide has begun.
+			float tmp = menu_blend / MAX_MENU_BLEND;
+			return (uint)(Cx.Clamp((tmp - 0.4f) * 3.0f, 0.0f, 1.0f) * 255);
+		}
+
+
+		void DrawMenuShowCredits()
+		{
+			int l = 2;
+			float x, y;
+			float y_next = 40;
+			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
+							  GetMenuAlphaFade() / 2);
+
+			y = 36;
+			DrawMenuTitle(language.Item(4));
+
+			x = 64;
+			y += y_next;
+			uint color = 0xffffff00 | GetMenuAlphaFade();
+			DrawTextWithBlackBorder(
+				l,
+				language.Item(id_throwable),
+				x, y, color,
+				0);
+			y += y_next;
+			DrawTextWithBlackBorder(
+				l,
+				language.Item(91),
+				x, y, color,
+				0);
+
+			y += y_next * 1.5f;
+			DrawTextWithBlackBorder(
+				l - 1,
+				language.Item(92),
+				 x, y, color, 0);
+
+			y += y_next * 1.5f;
+			DrawTextWithBlackBorder(
+				l - 1,
+				language.Item(93),
+				 x, y, color, 0);
+			y += y_next / 2;
+			DrawTextWithBlackBorder(
+				l - 1,
+				language.Item(94),
+				 x, y, color, 0);
+
+			y += y_next;
+		}
+
+		void DrawMenuDeleteSaveConfirm()
+		{
+			int i;
+			int size = 1;
+			float x, y;
+			float y_next = 40;
+
+			y = 36;
+			DrawMenuTitle(language.Item(19));
+
+			x = 64;
+			y += y_next * 2;
+			for (i = 0; i < 3; i++)
+			{
+				DrawTextWithBlackBorder(
+					size,
+					language.Item(20 + i),
+							 x, y,
+							 0xffffff00 | GetMenuAlphaFade(), 0);
+				y += y_next;
+				if (i == 1)
+				{
+					// The last line switches to font size 4.
+					size = 4;
+				}
+			}
+		}
+		void DrawMenuBegin(bool isOverMovingPlate)
+		{
+			float x;
+			if (!isOverMovingPlate)
+			{
+				Cx.SpriteDrawBegin(ref Cx.spriteBatch_scalingmatrix, 1, false);
+			}
+			else
+			{
+				// Slides the whole batch in from 1920 to the left as menu_blend rises.
+				x = blend(-1920, 0, menu_blend * 100.0f / MAX_MENU_BLEND);
+				Matrix.CreateTranslation(x, 0, 0f,
+					out DrawMenuBegin_a);
+				Matrix.Multiply(ref Cx.spriteBatch_scalingmatrix, ref DrawMenuBegin_a, out DrawMenuBegin_b);
+				Cx.SpriteDrawBegin(ref DrawMenuBegin_b, 1, false);
+			}
+
+		}
+
+		void DrawMenuEnd()
+		{
+			Cx.SpriteDrawEnd();
+		}
+
+		void DrawMenuTips()
+		{
+			const int sprite_w = 32;
+			int sprite_x;
+			float y = 324 - sprite_w;
+			uint alpha;
+			sprite_x = 480;
+			int name;
+			// Hints appear only in the last 20% of the blend: at 0.9 of MAX_MENU_BLEND the alpha
+			// is 127.5; the result is not clamped to 255.
+			alpha = (uint)Math.Max(0, (menu_blend / MAX_MENU_BLEND - 0.8f) * 1275);
+
+			/// Up and down arrow
+			if (menu_phase != MenuPhase.SHOW_TROPHIES)
+			{
+				if (menu_phase != MenuPhase.SHOW_CONTROLS
+					|| MenuShowControls_Update_isGameStartAllowed)
+				{
+					if (menu_phase != MenuPhase.ABOUT_MOBILE)
+					{
+						// The trial promo shows its own hint text and the alternate arrow sprite
+						// at x = 64.
+						name = menu_phase == MenuPhase.TRIAL_PROMO ?
+							id_mitavan_logo : 11;
+						sprite_x = menu_phase == MenuPhase.TRIAL_PROMO ?
+							64 : sprite_x;
+						int arrow_id = 11 + (menu_phase == MenuPhase.TRIAL_PROMO
+							|| menu_phase == MenuPhase.MEDIA_VERIFIED ? 2 : 0);
+						Cx.DrawSprite(arrow_id, sprite_x, y, sprite_w, sprite_w,
+							0xffffff00 | alpha, 0);
+						DrawTextWithBlackBorder(1,
+							language.Item(name), sprite_x + sprite_w + 8, y - 4, 0xffe40000 | alpha,
+							0);
+						// The next hint is placed 128 to the left of this one.
+						sprite_x -= 128;
+					}
+				}
+			}
+
+			if (menu_phase != MenuPhase.FIRST_MENU)
+			{
+				name = menu_phase == MenuPhase.TRIAL_PROMO ?
+					(menu_phase_counter > LEVEL_COMPLETED_DELAY_FRAMES) ? 7 : -1 : 12;
+				if (name >= 0)
+				{
+					Cx.DrawSprite(12, sprite_x, y, sprite_w, sprite_w,
+						0xffffff00 | alpha, 0);
+					DrawTextWithBlackBorder(1,
+						language.Item(name), sprite_x + 40, y - 4,
+						0xffe40000 | alpha, 0);
+				}
+			}
+		}
+
+		void DrawWhiteFadeForMenuExit()
+		{
+
+			float fade = 0;
+
+			if (menu_exit_counter != 0 && menu_exit_code == 1)
+			{
+				if (menu_phase == MenuPhase.MEDIA_VERIFIED
+					|| (menu_phase == MenuPhase.NEW_GAME_PLUS && !isContinueGameAllowed())
+					|| menu_phase == MenuPhase.SHOW_CONTROLS
+				)
+				{
+					fade = blend(1.0f, 0.0f, menu_blend * 100.0f / MAX_MENU_BLEND);
+				}
+				if (menu_phase == MenuPhase.FIRST_MENU
+					&& menu_item_selected == 0
+					&& isContinueGameAllowed())
+				{
+					float fade_blend = menu_blend * 100.0f / MAX_MENU_BLEND;
+					// In the first menu, the fade finishes within the first 10% of the blend:
+					// (fade_blend - 5) * 20 reaches 100 at fade_blend = 10.
+					fade = blend(1.0f, 0.0f,
+						Cx.Clamp((fade_blend - 5.0f) * 20.0f,
+									0.0f, 100.0f));
+				}
+			}
+			if (fade != 0)
+			{
+				DrawWhiteFade(fade);
+			}
+		}
+
+
+		void DrawTrophyBadge(int i, float x, float y, uint alpha)
+		{
+			Cx.DrawSprite(6, x, y, DrawTrophyIcon_SIZE, DrawTrophyIcon_SIZE, 
+					(uint)(isTrophyWon(i) ? 0xff800000 : 0x90909000) | alpha, 0);
+		}
+
+
+		void DrawMenuShowTrophies()
+		{
+			float s = 24;
+			float x, y;
+			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
+							  GetMenuAlphaFade() / 2);
+
+			y = 36;
+			DrawMenuTitle(language.Item(8).ToUpper());
+
+			x = 64;
+			for (int i = 0; i < menu_n_item; i++) {
+				DrawTrophyBadge(i, x, y, 0xff);
+
+				DrawTextWithBlackBorder(0,
+					menu_item[i], x + s, y - s / 4,
+					(uint)(i == menu_item_selected ? 0xffe400ff : 0xa0a0a0ff),
+					0);
+				y += s;
+			}
+		}
+
+		void DrawMenuNewGamePlus()
+		{
+			float x, y, y_next;
+			int w, h_sprite, c;
+			int i;
+			uint alpha = GetMenuAlphaFade();
+			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
+							  alpha / 2);
+
+			y = 36;
+			DrawMenuTitle(language.Item(4));
+
+			y += 44;
+			h_sprite = 200;
+			w = 256;
+			x = 576 - w + 4;
+			// The front_side picture is dimmed, and sprite 58 is drawn on top of it.
+			bool front_side = language.Item(23) == menu_item[menu_item_selected];
+			Cx.DrawSprite(11 + 40 + menu_item_selected, x, y, w, h_sprite, 
+				 (uint)(front_side ? 0x50505000 : 0xffffff00) | alpha, 0);
+			if (front_side) {
+				Cx.DrawSprite(11 + 47, x, y, w, h_sprite, 0xffffff00 | alpha,
+					0);
+			}
+
+
+			x = 64;
+			y = 36;
+			y_next = 24;
+			for (i = 0; i < menu_n_item; i++)
+			{
+				DrawTextWithBlackBorder(1,
+				menu_item[i], x, y - 6,
+					(uint)(i == menu_item_selected ? 0xffe40000 : 0xd0d0d000) | alpha,
+					0);
+				y += y_next;
+			}
+
+			y += 16;
+			float y_term = 16;
+			int size_desc = 0;
+			w = 464 / 2;
+			y = DrawDescMultiLine(
+						language.Item(110 + menu_item_selected),
+						x, y, y_term, 0xb0b0b000 | alpha,
+						w
+					);
+			c = menu_item_selected + 1;
+			// c is the 1-based selection; each extra line is chosen by its value.
+			if (c >= 4)
+			{
+				DrawTextWithBlackBorder(size_desc,
+					language.Item(120),
+							 x, y, 0x60ff6000 | alpha, 0);
+			}
+			x += w / 2;
+			if (c > 2)
+			{
+				DrawTextWithBlackBorder(size_desc,
+									language.Item(c == 7 ? 122 : 121),
+					x, y, 0xff606000 | alpha, 0);
+				y += y_term;
+			}
+
+			if (c == 6)
+			{
+				for (i = 0; i < 2; i++)
+				{
+					DrawTextWithBlackBorder(size_desc,
+						language.Item(123 + i),
+						x, y, 0xff606000 | alpha, 0);
+					y += y_term;
+				}
+			}
+
+			if (c == 7)
+			{
+				DrawTextWithBlackBorder(size_desc,
+					language.Item(125),
+					x, y, 0xff606000 | alpha, 0);
+			}
+		}
+
+		float DrawDescMultiLine(string desc, float x, float y,
+			float y_spacing, uint color, int max_width)
+		{
+			string part;
+			int n = 0;
+			string line = "";
+			bool hit = false;
+			do
+			{
+				// Adds words while the prefix stays narrower than max_width. A first word that is
+				// too wide is still taken whole, so every call moves forward.
+				int end_pos = desc.IndexOf(" ", n);
+				if (end_pos < 0)
+				{
+					end_pos = desc.Length;
+					hit = true;
+				}
+				// part always runs from the start of desc, so line holds the longest prefix that
+				// fits.
+				part = desc.Substring(0, end_pos);
+				if (Cx.TextWidth(0, part, 0) < max_width)
+				{
+					line = part;
+					n = end_pos + 1;
+				}
+				else
+				{
+					if (n == 0)
+					{
+						line = part;
+						n = end_pos + 1;
+					}
+					hit = true;
+				}
+			} while (!hit);
+
+			DrawTextWithBlackBorder(
+				0,
+				line, x, y, color,
+				0);
+
+			// The rest of the text is drawn one y_spacing lower by recursion; the return is the y
+			// just below the last line.
+			if (n < desc.Length)
+			{
+				return DrawDescMultiLine(desc.Substring(n), x, y + y_spacing, y_spacing, color,
+						max_width);
+			}
+
+			return y + y_spacing;
+		}
+
+		void DrawTrophy()
+		{
+			int s, w;
+			int did = -1;
+			DrawTrophy_counter += 1;
+			int n = DrawTrophy_counter;
+			// n was copied from the counter just above, so this test is never true.
+			if (n > DrawTrophy_counter)
+			{
+				DrawTrophy_n = -1;
+			}
+			if (DrawTrophy_n < 0)
+			{
+				return;
+			}
+
+			// Each trophy has two text rows in a row: the title at did and the message at did + 1.
+			did = 66 + DrawTrophy_n * 2; // row of message
+			string title = language.Item(did).ToUpper();
+			string message = language.Item(did + 1);
+
+			s = DrawTrophyIcon_SIZE / 2;
+			w = Cx.TextWidth(0, title, 0) + s * 5;
+			int x = 576 - w;
+			int y = 110;
+			const int h = 90;
+			const int t = 3;
+			// Fades in at 3 per step over the first frames, then fades out as n nears
+			// SHOW_TROPHY_DELAY_FRAMES; the cast keeps it to a single byte.
+			byte alpha = (byte)Math.Min(255, (n < 180 ? n * 3 :
+				Math.Max(0, (SHOW_TROPHY_DELAY_FRAMES - n) * 3)));
+			uint color = (uint)0xffffff00 + alpha; // White with alpha
+			// Four strips of thickness t draw the frame, and the inside gets half the alpha.
+			Cx.DrawFlatSquare(x, y, w, t, alpha);
+			Cx.DrawFlatSquare(x, y + h - t, w, t, alpha);
+			Cx.DrawFlatSquare(x, y + t, t, h - t * 2, alpha);
+			Cx.DrawFlatSquare(x + w - t, y + t, t, h - t * 2, alpha);
+			Cx.DrawFlatSquare(x + t, y + t, w - t * 2, h - t * 2, (uint)(alpha / 2));
+
+			x += s;
+			y += s;
+			DrawTrophyBadge(DrawTrophy_n, x, y, alpha);
+
+			y -= 6; // Adjust Y for text align to the top
+			DrawTextWithBlackBorder(0,
+				title, x + s * 3, y, 0xffe40000 | alpha, 0);
+
+			float message_y = y + s * 3;
+			DrawDescMultiLine(message, x, message_y, 16, color, (int)(w - s * 2));
+		}
+
+		int GetEntityCount(uint type_mask)
+		{
+			int i;
+			int count = 0;
+			for (i = 0; i < MAX_ENTITIES; i++)
+			{
+				int type = entity[i].type;
+				// Type 0 marks an empty slot; a mask of uint.MaxValue counts every used entity.
+				if (type != 0
+					&& (type & type_mask) != 0)
+				{
+					count++;
+				}
+			}
+			return count;
+		}
+
+		void DrawDebugMessages_DrawSingleMessage(string text, int i)
+		{
+			// Messages go in two columns; two messages share each 14 pixel row.
+			float x = (i % 2 == 0 ? 64 : (Canv.CANVAS_W * 0.5f));
+			float y = 14 * (i / 2);
+			Cx.Text(0,
+				text,
+					x,
+					y, 0, Color.White
+			);
+		}
+
+		string TimeCounter2String(int counter)
+		{
+			// Counter is in 60 Hz frames: 7260 gives 2:1 (minutes:seconds, seconds not
+			// zero-padded).
+			return (counter / 3600) + ":" + (counter / 60 % 60);
+		}
+
+		void DrawDebugMessages()
+		{
+			int i = 0;
+
+			DrawDebugMessages_DrawSingleMessage("FPS: " + fps_per_frame, i); i++;
+
+			DrawDebugMessages_DrawSingleMessage("entity count: " + GetEntityCount(uint.MaxValue), i); i++;
+
+			DrawDebugMessages_DrawSingleMessage("killed_enemies_counter: " + killed_enemies_counter, i); i++;
+			DrawDebugMessages_DrawSingleMessage("combo_counter: " + combo_counter, i); i++;
+			DrawDebugMessages_DrawSingleMessage("combo_counter_hiscore: " + combo_counter_hiscore, i); i++;
+			DrawDebugMessages_DrawSingleMessage(DrawDebugMessages_extra_message, i); i++;
+
+		}
+
+
+		void DrawMenuTrialPromo_DrawLineOfText(float x_base, float y, float text_w,
+			string text, uint color)
+		{
+			float x;
+			x = x_base;
+			// Steps back in text_w steps until x is below zero; this value is overwritten by the
+			// next line.
+			do
+			{
+				x -= text_w;
+			} while (x >= 0);
+			x = x_base - text_w;
+			while (x < Canv.CANVAS_W)
+			{
+				DrawTextWithBlackBorder(1,
+					text, x, y,
+						color,
+						0);
+
+				x += text_w;
+			}
+		}
+
+		void DrawMenuTrialPromo()
+		{
+			int w, h;
+			float y = 0;
+			int ctr = menu_phase_counter;
+			// A new banner every 240 frames, cycling through four; each fades in and out over its
+			// 240 frames at 20 per frame.
+			int br_id = (ctr / 240) % 4;
+			ctr %= 240;
+			uint color = 0xffffff00 | (uint)(ctr < 120 ? Cx.Clamp(ctr * 20, 0, 255) : Cx.Clamp((240 - ctr) * 20, 0, 255));
+
+			// logo
+			DrawMenuTitle(language.Item(id_mitavan_logo));
+
+			w = Canv.CANVAS_W;
+			h = 240;
+			y = Canv.CANVAS_H / 2 - h / 2;
+
+			Cx.DrawSprite(23 + br_id, 0, y, w, h, color, 0);
+
+			string text = 
+				language.Item(58 + br_id);
+			float text_w =
+				Cx.TextWidth(1, text, 0) + 16;
+
+			y = Canv.CANVAS_H / 2 - h / 2 + 14;
+
+			// The top and bottom lines scroll in opposite directions.
+			DrawMenuTrialPromo_DrawLineOfText(
+					-ctr * 0.5f,
+					y,
+					text_w,
+					text,
+					color
+					);
+
+
+			y = Canv.CANVAS_H / 2 + h / 2 - 58;
+
+			DrawMenuTrialPromo_DrawLineOfText(
+					ctr * 0.5f,
+					y,
+					text_w,
+					text, color
+					);
+
+
+
+			 Cx.DrawSprite(id_trial_overlay, 0, Canv.CANVAS_H / 2 - h / 2, w, h, color, 0);
+		}
+
+		private void SpineDrawTestModel() {
+			if (bossAnimState == null) {
+				return;
+			}
+
+			// Update animation
+			bossAnimState.Update(1.0f / 60.0f);
+			bossAnimState.Apply(bossSkeleton);
+
+			// Update skeleton (positioning)
+			bossSkeleton.RootBone.X = entity[0].x;
+			// The root is placed at entity 0, 200 pixels lower.
+			bossSkeleton.RootBone.Y = entity[0].y + 200;
+			bossSkeleton.UpdateWorldTransform();
+
+			spineRenderer.Begin(ref DrawScreen_camera_matrix);
+			spineRenderer.Draw(bossSkeleton);
+			spineRenderer.End();
+		}
+
+		/// <summary>
+		/// This is called when the game should draw itself.
+		/// </summary>
+		/// <param name="gameTime">Provides a snapshot of timing values.</param>
+		protected override void Draw (GameTime gameTime)
+		{
+			frame_counter ++;
+
+			Cx.Clear3d(0xffffffff);
+
+			// Phases after MENU are gameplay; all others draw the menu.
+			if (game_phase > GamePhase.MENU)
+			{	// inside the game
+				DrawScreen();
+			}
+			else
+			{
+				// The background, the screen content and the hints with the fade are each drawn in
+				// their own sprite batch, in that order, so later layers are drawn on top.
+				DrawMenuBegin(false);
+				if (menu_phase == MenuPhase.LOGO_ANIMATION)
+				{
+					DrawLogoIntro();
+				}
+				else if (menu_phase == MenuPhase.INTRODUCTION)
+				{
+					DrawIntro();
+				}
+				else
+				{
+					DrawMenuBackground();
+				}
+				DrawMenuEnd();
+
+				if (menu_phase != MenuPhase.INTRODUCTION
+					&& menu_phase != MenuPhase.LOGO_ANIMATION)
+				{
+					DrawMenuBegin(false);
+
+
+					if (menu_phase == MenuPhase.FIRST_MENU)
+					{
+						DrawMenuMain();
+					}
+					else if (menu_phase == MenuPhase.SHOW_TROPHIES)
+					{
+						DrawMenuShowTrophies();
+					}
+					else if (menu_phase == MenuPhase.TRIAL_PROMO)
+					{
+						DrawMenuTrialPromo();
+					}
+					else if (menu_phase == MenuPhase.SHOW_CONTROLS)
+					{
+						DrawMenuShowControls();
+					}
+					else if (menu_phase == MenuPhase.SHOW_CREDITS)
+					{
+						DrawMenuOptions();
+					}
+					else if (menu_phase == MenuPhase.ABOUT_MOBILE)
+					{
+						DrawMenuShowCredits();
+					}
+					else if (menu_phase == MenuPhase.MEDIA_VERIFIED)
+					{
+						DrawMenuDeleteSaveConfirm();
+					}
+					else if (menu_phase == MenuPhase.NEW_GAME_PLUS)
+					{
+						DrawMenuNewGamePlus();
+					}
+					DrawMenuEnd();
+
+
+					DrawMenuBegin(false);
+
+
+					DrawMenuTips();
+
+					DrawWhiteFadeForMenuExit();
+
+					DrawMenuEnd();
+				}
+				
+			}
+			// Trophy pop-ups, info text and pause are drawn last, on top of both the game and the
+			// menu.
+			Cx.SpriteDrawBegin(ref Cx.spriteBatch_scalingmatrix, 1, true);
+			DrawTrophy();
+			if (DrawInfoText_text.CompareTo("") != 0)
+			{
+				DrawInfoText();
+				UpdateOverlayText();
+			}
+			
+			if (Cx.Pause)
+			{
+				DrawPause();
+			}
+			Cx.SpriteDrawEnd();
+
+			base.Draw(gameTime);
+		}
+
+	}
+}
