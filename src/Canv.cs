@@ -508,12 +508,12 @@ namespace AmazingPrincessSarah
 	
 	public void DrawSpriteCropped(int texture_id, float target_x, float target_y, float target_w, float target_h, 
 			int source_x, int source_y, int source_w, 
-			int source_h, uint color_rgba, float angle, int flag) {
+			int source_h, uint color_rgba = uint.MaxValue, float angle = 0, int flag = 0) {
 		DrawSpriteCropped(texture_id, target_x, target_y, target_w, target_h, source_x, source_y, source_w, 
 			source_h, color_rgba, angle, flag, ref VectOrigin);
 	}
 	
-	public void DrawSprite(int texture_id, float x, float y, float width, float height, uint color_rgba, int flag) {
+	public void DrawSprite(int texture_id, float x, float y, float width, float height, uint color_rgba = uint.MaxValue, int flag = 0) {
 		DrawSpriteCropped(texture_id, x, y, width, height, -1, -1, -1, -1, color_rgba, 0, flag, ref VectOrigin);
 	}
 	
@@ -593,7 +593,7 @@ namespace AmazingPrincessSarah
 	/// The width is the sum of xadvance over all bytes, newline bytes included. It does not reset
 	/// at line breaks.
 	/// </summary>
-	public int TextWidth(int id_font, string text, int extra_spacing) {
+	public int TextWidth(int id_font, string text, int extra_spacing = 0) {
 		byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
 		int w = 0;
 		for (int k = 0; k < bytes.Length; k++) {

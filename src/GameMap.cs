@@ -433,7 +433,7 @@ namespace AmazingPrincessSarah
             this.SetTileRegion( tile_x, tile_y, 1, 1, layer, value );
         }
 
-        public int GetTileAtPosition(int tile_x, int tile_y, int layer)
+        public int GetTileAtPosition(int tile_x, int tile_y, int layer = 0)
         {
             int offset;
 

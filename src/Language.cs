@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Input;
 
 using System.IO;
 
-using Microsoft.Xna.Framework.GamerServices;
 
 namespace AmazingPrincessSarah
 {

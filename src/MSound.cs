@@ -169,7 +169,7 @@ namespace AmazingPrincessSarah
         /// is used and nothing plays. With 3 instances all busy, i is 3 and the sound is dropped.
         /// Instance 0 is only stolen when all 50 exist and are playing.
         /// </summary>
-        public void PlaySoundFX(int id, bool isLooping)
+        public void PlaySoundFX(int id, bool isLooping = false)
         {
             if (!isPlaySoundFXAllowed)
             {

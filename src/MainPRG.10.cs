@@ -975,7 +975,7 @@ namespace AmazingPrincessSarah
                 MenuMain_ProcessCommand();
             }
         }
-        void DrawTextWithBlackBorder(int nfont, string text, float x, float y, uint color_rgba, int angle)
+        void DrawTextWithBlackBorder(int nfont, string text, float x, float y, uint color_rgba, int angle = 0)
         {
             // Fonts above 2 get a 2 px border, and the others get 1.
             float border = nfont > 2 ? 2 : 1;

@@ -11,11 +11,8 @@ using Microsoft.Xna.Framework.Storage;
 using Nuclex.Input;
 
 // Cx framework
-using ChronosFramework;
 
 // Chronos framework
-using com.lanlebex.chronos.content;
-using com.lanlebex.chronos.system;
 
 // Spine API
 using Spine;

@@ -19,12 +19,8 @@ namespace AmazingPrincessSarah
 	public partial class MainPRG : Microsoft.Xna.Framework.Game
 	{
 
-		public static readonly int[] DrawNumLarge_coord = new int[] { 11, 6, 11, 11, 11, 11, 11, 11, 11, 11, 6 };
-		public static readonly int[] DrawNumMedium_coord = new int[] { 8, 4, 8, 8, 8, 8, 8, 8, 8, 8, 8 };
 
 
-		static int menu_item_selected = 0;
-		static int menu_n_item = 0;
 
 
 		void DrawMenuBackground()
@@ -703,73 +699,7 @@ namespace AmazingPrincessSarah
 			return y + y_spacing;
 		}
 
-		void DrawTrophy()
-		{
-			int s, w;
-			int did = -1;
-			DrawTrophy_counter += 1;
-			int n = DrawTrophy_counter;
-			// n was copied from the counter just above, so this test is never true.
-			if (n > DrawTrophy_counter)
-			{
-				DrawTrophy_n = -1;
-			}
-			if (DrawTrophy_n < 0)
-			{
-				return;
-			}
 
-			// Each trophy has two text rows in a row: the title at did and the message at did + 1.
-			did = 66 + DrawTrophy_n * 2; // row of message
-			string title = language.Item(did).ToUpper();
-			string message = language.Item(did + 1);
-
-			s = DrawTrophyIcon_SIZE / 2;
-			w = Cx.TextWidth(0, title, 0) + s * 5;
-			int x = 576 - w;
-			int y = 110;
-			const int h = 90;
-			const int t = 3;
-			// Fades in at 3 per step over the first frames, then fades out as n nears
-			// SHOW_TROPHY_DELAY_FRAMES; the cast keeps it to a single byte.
-			byte alpha = (byte)Math.Min(255, (n < 180 ? n * 3 :
-				Math.Max(0, (SHOW_TROPHY_DELAY_FRAMES - n) * 3)));
-			uint color = (uint)0xffffff00 + alpha; // White with alpha
-			// Four strips of thickness t draw the frame, and the inside gets half the alpha.
-			Cx.DrawFlatSquare(x, y, w, t, alpha);
-			Cx.DrawFlatSquare(x, y + h - t, w, t, alpha);
-			Cx.DrawFlatSquare(x, y + t, t, h - t * 2, alpha);
-			Cx.DrawFlatSquare(x + w - t, y + t, t, h - t * 2, alpha);
-			Cx.DrawFlatSquare(x + t, y + t, w - t * 2, h - t * 2, (uint)(alpha / 2));
-
-			x += s;
-			y += s;
-			DrawTrophyBadge(DrawTrophy_n, x, y, alpha);
-
-			y -= 6; // Adjust Y for text align to the top
-			DrawTextWithBlackBorder(0,
-				title, x + s * 3, y, 0xffe40000 | alpha, 0);
-
-			float message_y = y + s * 3;
-			DrawDescMultiLine(message, x, message_y, 16, color, (int)(w - s * 2));
-		}
-
-		int GetEntityCount(uint type_mask)
-		{
-			int i;
-			int count = 0;
-			for (i = 0; i < MAX_ENTITIES; i++)
-			{
-				int type = entity[i].type;
-				// Type 0 marks an empty slot; a mask of uint.MaxValue counts every used entity.
-				if (type != 0
-					&& (type & type_mask) != 0)
-				{
-					count++;
-				}
-			}
-			return count;
-		}
 
 		void DrawDebugMessages_DrawSingleMessage(string text, int i)
 		{
@@ -806,79 +736,7 @@ namespace AmazingPrincessSarah
 		}
 
 
-		void DrawMenuTrialPromo_DrawLineOfText(float x_base, float y, float text_w,
-			string text, uint color)
-		{
-			float x;
-			x = x_base;
-			// Steps back in text_w steps until x is below zero; this value is overwritten by the
-			// next line.
-			do
-			{
-				x -= text_w;
-			} while (x >= 0);
-			x = x_base - text_w;
-			while (x < Canv.CANVAS_W)
-			{
-				DrawTextWithBlackBorder(1,
-					text, x, y,
-						color,
-						0);
 
-				x += text_w;
-			}
-		}
-
-		void DrawMenuTrialPromo()
-		{
-			int w, h;
-			float y = 0;
-			int ctr = menu_phase_counter;
-			// A new banner every 240 frames, cycling through four; each fades in and out over its
-			// 240 frames at 20 per frame.
-			int br_id = (ctr / 240) % 4;
-			ctr %= 240;
-			uint color = 0xffffff00 | (uint)(ctr < 120 ? Cx.Clamp(ctr * 20, 0, 255) : Cx.Clamp((240 - ctr) * 20, 0, 255));
-
-			// logo
-			DrawMenuTitle(language.Item(id_mitavan_logo));
-
-			w = Canv.CANVAS_W;
-			h = 240;
-			y = Canv.CANVAS_H / 2 - h / 2;
-
-			Cx.DrawSprite(23 + br_id, 0, y, w, h, color, 0);
-
-			string text = 
-				language.Item(58 + br_id);
-			float text_w =
-				Cx.TextWidth(1, text, 0) + 16;
-
-			y = Canv.CANVAS_H / 2 - h / 2 + 14;
-
-			// The top and bottom lines scroll in opposite directions.
-			DrawMenuTrialPromo_DrawLineOfText(
-					-ctr * 0.5f,
-					y,
-					text_w,
-					text,
-					color
-					);
-
-
-			y = Canv.CANVAS_H / 2 + h / 2 - 58;
-
-			DrawMenuTrialPromo_DrawLineOfText(
-					ctr * 0.5f,
-					y,
-					text_w,
-					text, color
-					);
-
-
-
-			 Cx.DrawSprite(id_trial_overlay, 0, Canv.CANVAS_H / 2 - h / 2, w, h, color, 0);
-		}
 
 		private void SpineDrawTestModel() {
 			if (bossAnimState == null) {
@@ -900,110 +758,6 @@ namespace AmazingPrincessSarah
 			spineRenderer.End();
 		}
 
-		/// <summary>
-		/// This is called when the game should draw itself.
-		/// </summary>
-		/// <param name="gameTime">Provides a snapshot of timing values.</param>
-		protected override void Draw (GameTime gameTime)
-		{
-			frame_counter ++;
-
-			Cx.Clear3d(0xffffffff);
-
-			// Phases after MENU are gameplay; all others draw the menu.
-			if (game_phase > GamePhase.MENU)
-			{	// inside the game
-				DrawScreen();
-			}
-			else
-			{
-				// The background, the screen content and the hints with the fade are each drawn in
-				// their own sprite batch, in that order, so later layers are drawn on top.
-				DrawMenuBegin(false);
-				if (menu_phase == MenuPhase.LOGO_ANIMATION)
-				{
-					DrawLogoIntro();
-				}
-				else if (menu_phase == MenuPhase.INTRODUCTION)
-				{
-					DrawIntro();
-				}
-				else
-				{
-					DrawMenuBackground();
-				}
-				DrawMenuEnd();
-
-				if (menu_phase != MenuPhase.INTRODUCTION
-					&& menu_phase != MenuPhase.LOGO_ANIMATION)
-				{
-					DrawMenuBegin(false);
-
-
-					if (menu_phase == MenuPhase.FIRST_MENU)
-					{
-						DrawMenuMain();
-					}
-					else if (menu_phase == MenuPhase.SHOW_TROPHIES)
-					{
-						DrawMenuShowTrophies();
-					}
-					else if (menu_phase == MenuPhase.TRIAL_PROMO)
-					{
-						DrawMenuTrialPromo();
-					}
-					else if (menu_phase == MenuPhase.SHOW_CONTROLS)
-					{
-						DrawMenuShowControls();
-					}
-					else if (menu_phase == MenuPhase.SHOW_CREDITS)
-					{
-						DrawMenuOptions();
-					}
-					else if (menu_phase == MenuPhase.ABOUT_MOBILE)
-					{
-						DrawMenuShowCredits();
-					}
-					else if (menu_phase == MenuPhase.MEDIA_VERIFIED)
-					{
-						DrawMenuDeleteSaveConfirm();
-					}
-					else if (menu_phase == MenuPhase.NEW_GAME_PLUS)
-					{
-						DrawMenuNewGamePlus();
-					}
-					DrawMenuEnd();
-
-
-					DrawMenuBegin(false);
-
-
-					DrawMenuTips();
-
-					DrawWhiteFadeForMenuExit();
-
-					DrawMenuEnd();
-				}
-				
-			}
-			// Trophy pop-ups, info text and pause are drawn last, on top of both the game and the
-			// menu.
-			Cx.SpriteDrawBegin(ref Cx.spriteBatch_scalingmatrix, 1, true);
-			DrawTrophy();
-			if (DrawInfoText_text.CompareTo("") != 0)
-			{
-				DrawInfoText();
-				UpdateOverlayText();
-			}
-			
-			if (Cx.Pause)
-			{
-				DrawPause();
-			}
-			Cx.SpriteDrawEnd();
-
-			base.Draw(gameTime);
-		}
 
 	}
 }

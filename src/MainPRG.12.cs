@@ -395,6 +395,9 @@ namespace AmazingPrincessSarah
             Matrix.Multiply(ref isOnscreen_matrix, ref Cx.spriteBatch_matrix, out DrawScreen_camera_matrix);
         }
 
+		public static readonly int[] DrawNumLarge_coord = new int[] { 11, 6, 11, 11, 11, 11, 11, 11, 11, 11, 6 };
+		public static readonly int[] DrawNumMedium_coord = new int[] { 8, 4, 8, 8, 8, 8, 8, 8, 8, 8, 8 };
+
         float DrawNumLarge_SingleDigit(int num, float x, float y, uint color)
         {
             // An out-of-range digit draws nothing and keeps x where it was. A negative number's

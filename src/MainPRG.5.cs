@@ -1059,7 +1059,7 @@ namespace AmazingPrincessSarah {
             }
         }
 
-        void UpdateBoss_5_ResetCollisionBox(ref Entity boss, int offset_x) {
+        void UpdateBoss_5_ResetCollisionBox(ref Entity boss, int offset_x = 0) {
             int map_ts = map.tile_size;
             UpdateBoss_5_SetHorizCollisionBox(ref boss, -2.5f*map_ts + offset_x, 3*map_ts + offset_x);
         }

@@ -317,6 +317,23 @@ namespace AmazingPrincessSarah
             }
         }
 
+		int GetEntityCount(uint type_mask)
+		{
+			int i;
+			int count = 0;
+			for (i = 0; i < MAX_ENTITIES; i++)
+			{
+				int type = entity[i].type;
+				// Type 0 marks an empty slot; a mask of uint.MaxValue counts every used entity.
+				if (type != 0
+					&& (type & type_mask) != 0)
+				{
+					count++;
+				}
+			}
+			return count;
+		}
+
         private int GetUniqueEntityIdFromIndex(int type, int starting_index)
         {
             // This returns the first slot at or after starting_index with this exact type, or -1.

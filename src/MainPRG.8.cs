@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 #if ZUNE
-using Microsoft.Xna.Framework.GamerServices_DISABLED;
 #endif
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;

@@ -424,6 +424,8 @@ namespace AmazingPrincessSarah
         string player_gamertag = "DUMMY";
         string RMS_StoreName = "AmazingPrincessSarah";
         public string[] menu_item = new string[13];
+		static int menu_item_selected = 0;
+		static int menu_n_item = 0;
         /// <summary>
         /// -1 is NO_GAME and -16 is NO_MENU, so the game starts with neither a game phase nor a
         /// menu active.

@@ -825,7 +825,7 @@ namespace AmazingPrincessSarah
             sound.PlaySoundFX((int)SOUND_FX_IDS.SFX_ENEMY_GENERATED, false);
         }
 
-        private void ActivateTrigger_DestroyWall(int x_tile, int y_tile, int w_tile, int h_tile, bool isRecalcShadowsNeeded)
+        private void ActivateTrigger_DestroyWall(int x_tile, int y_tile, int w_tile, int h_tile, bool isRecalcShadowsNeeded = true)
         {
             int i, j, k, new_cookie, mask;
 

@@ -1,0 +1,11 @@
+namespace AmazingPrincessSarah
+{
+    static class Program
+    {
+        static void Main()
+        {
+            using (MainPRG game = new MainPRG())
+                game.Run();
+        }
+    }
+}
