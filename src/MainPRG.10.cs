@@ -11,7 +11,7 @@ namespace AmazingPrincessSarah
     public partial class MainPRG : Game
     {
         /// <summary>
-        /// Returns true only for Apply, which is what lets MenuGraphics_Update leave with MC_OK and
+        /// Returns true only for Apply, which is what lets MenuGraphics_Update leave with MENU_EXIT_OK and
         /// open the confirmation screen.
         /// </summary>
         bool MenuGraphics_ProcessCommand()
@@ -54,24 +54,24 @@ namespace AmazingPrincessSarah
         {
             UpdateMenuBlend();
             if (menu_blend == MAX_MENU_BLEND) {
-                if (isActActivated(ACT_B, true)) {
+                if (isActActivated(ACT_OK, true)) {
                     SaveScreenSettings(MenuGraphics_ResAvailableWidth[MenuGraphics_ResSelected],
                                        MenuGraphics_ResAvailableHeight[MenuGraphics_ResSelected],
                                        MenuGraphics_isFullscreen, MenuGraphics_isFiltered);
-                    sound.PlaySoundFX(SND_BACK, false);
-                    SetMenuExitCode(MC_OK);
+                    sound.PlaySoundFX(id_menu_OK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_OK);
                 }
                 // A, or 600 frames (ten seconds at 60 updates per second) without an answer,
                 // reverts to the saved settings. Only B keeps the new mode, by saving it.
-                if (isActActivated(ACT_A, true) || menu_phase_counter > 10 * 60) {
+                if (isActActivated(ACT_BACK, true) || menu_phase_counter > 10 * 60) {
                     ApplyScreenSettingsFromSave();
-                    sound.PlaySoundFX(SND_ADRIAN, false);
-                    SetMenuExitCode(MC_ABORT);
+                    sound.PlaySoundFX(id_menu_BACK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_BACK);
                 }
             }
             // Abort goes back to the graphics menu to try again; confirm goes to options.
             if (menu_exit_counter > 0 && menu_blend == 0) {
-                if (menu_exit_code == MC_ABORT) {
+                if (menu_exit_code == MENU_EXIT_BACK) {
                     SetMenuPhase(MENU_GRAPHICS);
                     MenuGraphics_SetItem();
                 } else {
@@ -88,17 +88,17 @@ namespace AmazingPrincessSarah
             if (menu_blend == MAX_MENU_BLEND) {
                 MenuMain_ProcessInput();
                 // The && means the command runs only on a B press.
-                if (isActActivated(ACT_B, true) && MenuGraphics_ProcessCommand()) {
-                    sound.PlaySoundFX(SND_BACK, false);
-                    SetMenuExitCode(MC_OK);
+                if (isActActivated(ACT_OK, true) && MenuGraphics_ProcessCommand()) {
+                    sound.PlaySoundFX(id_menu_OK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_OK);
                 }
-                if (isActActivated(ACT_A, true)) {
-                    sound.PlaySoundFX(SND_ADRIAN, false);
-                    SetMenuExitCode(MC_ABORT);
+                if (isActActivated(ACT_BACK, true)) {
+                    sound.PlaySoundFX(id_menu_BACK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_BACK);
                 }
             }
             if (menu_exit_counter > 0 && menu_blend == 0) {
-                if (menu_exit_code == MC_OK) {
+                if (menu_exit_code == MENU_EXIT_OK) {
                     SetMenuPhase(MENU_APPLY_CONFIRM);
                 } else {
                     SetMenuPhase(MENU_OPTIONS);
@@ -131,7 +131,7 @@ namespace AmazingPrincessSarah
             UpdateMenuBlend();
             if (menu_blend == MAX_MENU_BLEND) {
                 MenuMain_ProcessInput();
-                if (isActActivated(ACT_B, true))
+                if (isActActivated(ACT_OK, true))
                 {
                     // Music and sound toggles act in place without leaving the menu; any other
                     // item exits and is handled by MenuOptions_ProcessCommand.
@@ -139,7 +139,7 @@ namespace AmazingPrincessSarah
                     {
                         SetMusicStatus(!sound.isPlayMusicAllowed);
                         if (sound.isPlayMusicAllowed) {
-                            sound.PlayMusic(id_epilogue, true);
+                            sound.PlayMusic(id_start_music, true);
                         } else {
                             sound.StopMusic();
                         }
@@ -150,24 +150,24 @@ namespace AmazingPrincessSarah
                     }
                     else
                     {
-                        sound.PlaySoundFX(SND_BACK, false);
-                        SetMenuExitCode(MC_OK);
+                        sound.PlaySoundFX(id_menu_OK_sound, false);
+                        SetMenuExitCode(MENU_EXIT_OK);
                     }
                 }
-                if (isActActivated(ACT_A, true))
+                if (isActActivated(ACT_BACK, true))
                 {
-                    sound.PlaySoundFX(SND_ADRIAN, false);
-                    SetMenuExitCode(MC_ABORT);
+                    sound.PlaySoundFX(id_menu_BACK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_BACK);
                     // Settings changed here are written to the save only when the menu is left
                     // with A.
                     RMS_UpdateSavedData();
                 }
             }
             if (menu_exit_counter > 0 && menu_blend == 0) {
-                if (menu_exit_code == MC_OK) {
+                if (menu_exit_code == MENU_EXIT_OK) {
                     MenuOptions_ProcessCommand();
                 } else {
-                    SetMenuPhase(MENU_TITLE);
+                    SetMenuPhase(MENU_MAIN);
                     MenuMain_SetItem();
                 }
             }
@@ -180,7 +180,7 @@ namespace AmazingPrincessSarah
         {
             actual_castle = 0;
             SetSavedIntAtPos(0, SAVE_OFFSET_INSTANT_SAVE_STATUS);
-            SetSavedIntAtPos(0, SAVE_OFFSET_ACTUAL_CASTLE);
+            SetSavedIntAtPos(0, SAVE_OFFSET_LAST_CASTLE_COMPLETED);
             BeginGame();
         }
         void MenuDeleteSaveConfirm_Update()
@@ -189,27 +189,27 @@ namespace AmazingPrincessSarah
             if (menu_blend == MAX_MENU_BLEND)
             {
                 MenuMain_ProcessInput();
-                if (isActActivated(ACT_A, true))
+                if (isActActivated(ACT_BACK, true))
                 {
-                    sound.PlaySoundFX(SND_ADRIAN, false);
-                    SetMenuExitCode(MC_ABORT);
+                    sound.PlaySoundFX(id_menu_BACK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_BACK);
                 }
                 // Overwriting the save needs X, not the usual B.
-                if (isActActivated(ACT_X, true))
+                if (isActActivated(ACT_FIRE, true))
                 {
-                    sound.PlaySoundFX(SND_BACK, false);
-                    SetMenuExitCode(MC_OK);
+                    sound.PlaySoundFX(id_menu_OK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_OK);
                 }
             }
             if (menu_exit_counter > 0 && menu_blend == 0)
             {
-                if (menu_exit_code == MC_OK)
+                if (menu_exit_code == MENU_EXIT_OK)
                 {
                     StartNewGame();
                 }
                 else
                 {
-                    SetMenuPhase(MENU_TITLE);
+                    SetMenuPhase(MENU_MAIN);
                     MenuMain_SetItem();
                 }
             }
@@ -280,7 +280,7 @@ namespace AmazingPrincessSarah
                     // Leaving the game: the phase goes to -1 first so the next Update runs the
                     // menu branch. Music volume is restored to full before the title track starts.
                     SetGamePhase(-1);
-                    SetMenuPhase(demo_quit_counter > 0 ? MENU_TRIALPROMO : MENU_TITLE);
+                    SetMenuPhase(demo_quit_counter > 0 ? MENU_TRIAL_PROMO : MENU_MAIN);
                     DrawMapBackground_x = 0;
                     try {
                         RMS_UpdateSavedData();
@@ -288,9 +288,9 @@ namespace AmazingPrincessSarah
                         // Do nothing, allocating too much RAM may trigger an exception
                     }
                     sound.StopMusic();
-                    sound.StopSoundFX(id_sarah_weapon_sound);
+                    sound.StopSoundFX(id_levelend_sound);
                     sound.SetVolumeMusic(1.0f);
-                    sound.PlayMusic(id_epilogue, true);
+                    sound.PlayMusic(id_start_music, true);
                     DrawCurtain_value = 0;
                     DrawCurtain_target = 0;
                     /** WARNING: LoadTitle should be located at this exact point, because it refreshes some png files
@@ -305,13 +305,13 @@ namespace AmazingPrincessSarah
                 if (menu_exit_counter >= 0) {
                     menu_exit_counter++;
                 }
-                if (menu_phase == MENU_LOGO) {
+                if (menu_phase == MENU_SHOW_LOGO) {
                     UpdateLogoIntro();
-                } else if (menu_phase == MENU_SHOW_INTRO) {
+                } else if (menu_phase == MENU_INTRO) {
                     UpdateIntro();
                 } else if (menu_phase == MENU_MAIN) {
                     MenuMain_Update();
-                } else if (menu_phase == MENU_TRIALPROMO) {
+                } else if (menu_phase == MENU_TRIAL_PROMO) {
                     MenuTrialPromo_Update();
                 } else if (menu_phase == MENU_SHOW_TROPHIES) {
                     MenuShowTrophies_Update();
@@ -327,7 +327,7 @@ namespace AmazingPrincessSarah
                     MenuOptions_Update();
                 } else if (menu_phase == MENU_DELETE_SAVE_CONFIRM) {
                     MenuDeleteSaveConfirm_Update();
-                } else if (menu_phase == MENU_NEW_GAME_PLUS) {
+                } else if (menu_phase == MENU_NEWGAME_PLUS) {
                     MenuNewGamePlus_Update();
                 }
             }
@@ -347,7 +347,7 @@ namespace AmazingPrincessSarah
             if (Cx.storage_device == null) {
                 SetInfoText(language.Item(MENU_SHOW_CREDITS), id_enemy_skeleton, true);
             }
-            SetMenuPhase(MENU_LOGO);
+            SetMenuPhase(MENU_SHOW_LOGO);
         }
         bool isPlayerAllowedToPurchaseContent()
         {
@@ -397,8 +397,8 @@ namespace AmazingPrincessSarah
         {
             // Default delay (not skippable)
             if (menu_phase_counter > SHOW_LOGO_DELAY_FRAMES) {
-                sound.PlayMusic(id_epilogue, true);
-                SetMenuPhase(MENU_SHOW_INTRO);
+                sound.PlayMusic(id_start_music, true);
+                SetMenuPhase(MENU_INTRO);
                 // Full blend at once, so the intro shows with no fade-in.
                 menu_blend = MAX_MENU_BLEND;
                 return;
@@ -422,16 +422,16 @@ namespace AmazingPrincessSarah
             Entity logo, sarah = UpdateLogoIntro_sarah;
             logo = UpdateLogoIntro_logo;
             if (k == 0) {
-                sarah.init(ENTITY_TYPE_PLAYER, -30, 307, 4, 0, 30, 0, 0, - 1);
-                sarah.set_status(ENTITY_STATUS_WALK);
+                sarah.init(ENTITY_TYPE_SARAH, -30, 307, 4, 0, 30, 0, 0, - 1);
+                sarah.set_status(Entity.WALKING);
             }
             sarah.x += sarah.vx;
-            if (sarah.status == ENTITY_STATUS_WALK &&
+            if (sarah.status == Entity.WALKING &&
                 menu_phase_counter % (36 / Math.Abs(sarah.vx)) == 0) {
-                sound.PlaySoundFX(id_sarah_walk_sound, false);
+                sound.PlaySoundFX(id_sarah_step_sound, false);
             }
             if (k == id_particle_save_statue_spark) {
-                sarah.set_status(ENTITY_STATUS_MIDAIR);
+                sarah.set_status(Entity.IDLING);
                 sarah.vx = 0;
             }
             if (k == 3 * 60) {
@@ -439,14 +439,14 @@ namespace AmazingPrincessSarah
             }
             if (k == id_castle_large_rtt_base) {
                 sarah.son = 1;
-                sarah.set_status(ENTITY_STATUS_MIDAIR);
+                sarah.set_status(Entity.IDLING);
                 sound.PlaySoundFX(id_sarah_jump_sound, false);
                 sound.PlaySoundFX(21, false);
             }
             if (k == 4 * 60) {
                 sarah.vx = -1;
                 sarah.isLeftFacing = true;
-                sarah.set_status(ENTITY_STATUS_WALK);
+                sarah.set_status(Entity.WALKING);
             }
             k -= 300;
             if (k == 0) {
@@ -470,7 +470,7 @@ namespace AmazingPrincessSarah
             if (k == 37) {
                 sarah.isLeftFacing = false;
                 sarah.vx = 6;
-                sarah.set_status(ENTITY_STATUS_WALK);
+                sarah.set_status(Entity.WALKING);
             }
             if (k == 110) {
                 sarah.vx = 0;
@@ -501,7 +501,7 @@ namespace AmazingPrincessSarah
                 menu_phase_counter = INTRO_DELAY_MAX_FRAMES;
             }
             if (menu_phase_counter == INTRO_WRAP_UP_FRAMES) {
-                SetMenuPhase(MENU_TITLE);
+                SetMenuPhase(MENU_MAIN);
                 SyncAchievementsWithSteam();
                 MenuMain_SetItem();
             }
@@ -530,12 +530,12 @@ namespace AmazingPrincessSarah
         {
             if (isActActivated(ACT_DOWN, true) || isActActivated(ACT_RIGHT, true)) {
                 menu_item_selected = (menu_item_selected + 1) % menu_n_item;
-                sound.PlaySoundFX(id_menu_change, false);
+                sound.PlaySoundFX(id_menu_move_sound, false);
                 return true;
             } else if (isActActivated(ACT_UP, true) || isActActivated(ACT_LEFT, true)) {
                 menu_item_selected =
                     (menu_item_selected > 0 ? menu_item_selected : menu_n_item) - 1;
-                sound.PlaySoundFX(id_menu_change, false);
+                sound.PlaySoundFX(id_menu_move_sound, false);
                 return true;
             }
             return false;
@@ -633,9 +633,9 @@ namespace AmazingPrincessSarah
         void InitSarah()
         {
             Entity sarah = entity[0];
-            sarah.init(ENTITY_TYPE_PLAYER, 0, 0, 0, 0, sarah_hp_max, 1, 0, - 1);
+            sarah.init(ENTITY_TYPE_SARAH, 0, 0, 0, 0, sarah_hp_max, 1, 0, - 1);
             sarah.set_cbox(-6, -32, 6, 0);
-            sarah.set_status(ENTITY_STATUS_MIDAIR);
+            sarah.set_status(Entity.IDLING);
         }
 
         void GenerateEntitySaveStatueSparksParticles(int id_statue)
@@ -693,7 +693,7 @@ namespace AmazingPrincessSarah
                 if (i == p1.son) {
                     continue;
                 }
-                entity[i].type = ENTITY_TYPE_NO_ENTITY;
+                entity[i].type = ENTITY_TYPE_NULL;
             }
             w = map.Width();
             h = map.Height();
@@ -841,13 +841,13 @@ namespace AmazingPrincessSarah
                 partial_exp_gained = 0;
             }
             Cx.LoadTexture(id_sarah, "image/sarah_" + actual_newgame);
-            if (actual_newgame == NEWGAME_GHOSTGAME) {
+            if (actual_newgame == NEWGAMEPLUS_ANGRY) {
                 GenerateGhost(sarah.x, sarah.y - map.tile_size * 5, 5);
             }
-            if (actual_newgame == NEWGAME_PRINCESSCURSE) {
+            if (actual_newgame == NEWGAMEPLUS_CURSED) {
                 princess_curse_counter = MAX_PRINCESS_CURSE_COUNTER;
             }
-            if (actual_newgame == NEWGAME_MAGRIDGED) {
+            if (actual_newgame == NEWGAMEPLUS_BAT) {
                 int gn = GenerateSeedingBlock(sarah.x, sarah.y - map.tile_size * 2, 256, 4);
                 // Slot 0 is the player, so 0 is treated the same as no block generated.
                 if (gn > 0) {
@@ -871,9 +871,9 @@ namespace AmazingPrincessSarah
             combo_counter_hiscore = 0;
             demo_quit_counter = -1;
             BeginGame_InitSavedData(true);
-            Cx.LoadTexture(id_title_base, "image/title_" + actual_newgame);
+            Cx.LoadTexture(id_title, "image/title_" + actual_newgame);
             sound.StopMusic();
-            sound.PlayMusic(actual_castle == 0 ? id_prologue : id_ingame_1,
+            sound.PlayMusic(actual_castle == 0 ? id_intro_music : id_ingame_music,
                             true);
             sound.SetVolumeMusicTarget(ingame_music_volume_max);
             SetGamePhase(0);
@@ -910,7 +910,7 @@ namespace AmazingPrincessSarah
         int GetSarahMaxHp(int level)
         {
             // Integer halving, so level 5 counts as 2.
-            if (actual_newgame == NEWGAME_CHRISTMAS2013) {
+            if (actual_newgame == NEWGAMEPLUS_NATURIST) {
                 level /= 2;
             }
             return id_sarah_jump_sound + 2 * level;
@@ -925,7 +925,7 @@ namespace AmazingPrincessSarah
             string what = menu_item[menu_item_selected];
             code_string = language.Index(what);
             if (code_string == 2) {
-                actual_castle = GetSavedIntAtPos(SAVE_OFFSET_ACTUAL_CASTLE);
+                actual_castle = GetSavedIntAtPos(SAVE_OFFSET_LAST_CASTLE_COMPLETED);
                 actual_castle++;
                 actual_newgame = (int)GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_NEWGAME_N);
                 BeginGame();
@@ -942,7 +942,7 @@ namespace AmazingPrincessSarah
                     SetMenuPhase(MENU_CONTROLS);
                 }
             } else if (code_string == 4) {
-                SetMenuPhase(MENU_NEW_GAME_PLUS);
+                SetMenuPhase(MENU_NEWGAME_PLUS);
                 MenuNewGamePlus_SetItem();
             } else if (code_string == 6) {
                 SetMenuPhase(MENU_SHOW_CREDITS);
@@ -954,7 +954,7 @@ namespace AmazingPrincessSarah
                 SetMenuPhase(MENU_SHOW_TROPHIES);
             } else if (code_string == 7) {
                 if (isDemoMode && isPlayerAllowedToPurchaseContent()) {
-                    SetMenuPhase(MENU_TRIALPROMO);
+                    SetMenuPhase(MENU_TRIAL_PROMO);
                 } else {
                     Exit();
                 }
@@ -966,9 +966,9 @@ namespace AmazingPrincessSarah
             UpdateMenuBlend();
             if (menu_blend == MAX_MENU_BLEND) {
                 MenuMain_ProcessInput();
-                if (isActActivated(ACT_B, true)) {
-                    sound.PlaySoundFX(SND_BACK, false);
-                    SetMenuExitCode(MC_OK);
+                if (isActActivated(ACT_OK, true)) {
+                    sound.PlaySoundFX(id_menu_OK_sound, false);
+                    SetMenuExitCode(MENU_EXIT_OK);
                 }
             }
             if (menu_exit_counter > 0 && menu_blend == 0) {
@@ -1064,7 +1064,7 @@ namespace AmazingPrincessSarah
                 if (isNewGamePlusAllowed()) {
                     w = 170;
                     h = 42;
-                    Cx.DrawSprite(id_title_base, 576 - w, 324 - h, w, h, 0xFFFFFFFF, 0);
+                    Cx.DrawSprite(id_title, 576 - w, 324 - h, w, h, 0xFFFFFFFF, 0);
                 }
                 w = 192;
                 h = 48;

@@ -152,8 +152,8 @@ if(DrawCurtain_value == 0) return;
 
 value = DrawCurtain_value*max_value;
 
-DrawBar(0, 0, WIDTH, value, 0xFF);
-DrawBar(0, HEIGHT-value, WIDTH, value, 0xFF);
+DrawBar(0, 0, Canv.MaxX, value, 0xFF);
+DrawBar(0, Canv.MaxY-value, Canv.MaxX, value, 0xFF);
 }
 
 private void DrawDebugMaps() {
@@ -170,7 +170,7 @@ int scaling = 64;
 // source, drawn at 64 px.
 for(int i=0; i<4; i++) {
 Cx.DrawSpriteCropped(33,
-(i%2)*(WIDTH-scaling),
+(i%2)*(Canv.MaxX-scaling),
 (i/2)*(SHOW_TROPHY_DELAY_FRAMES-scaling),
 scaling, scaling,
 (i%2)*128,
@@ -184,8 +184,8 @@ private void DrawDebugLights() {
 float x, y, r;
 uint color;
 
-x = WIDTH/2;
-y = HEIGHT/2;
+x = Canv.MaxX/2;
+y = Canv.MaxY/2;
 
 r = 256;
 
@@ -348,10 +348,10 @@ int height = 36;
 
 x = 0;
 y = 0;
-w = WIDTH;
+w = Canv.MaxX;
 h = height;
 Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
-y = HEIGHT-height;
+y = Canv.MaxY-height;
 Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
 
 x = 0;
@@ -359,7 +359,7 @@ y = height;
 w = width;
 h = SHOW_TROPHY_DELAY_FRAMES-height*2;
 Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
-x = WIDTH-width;
+x = Canv.MaxX-width;
 Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
 }
 
@@ -388,7 +388,7 @@ Cx.DrawSpriteCropped(id_mitavan_logo, e.x, e.y, padx, w,
 }
 
 private void DrawLogoIntro() {
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, 0xFFFFFFFF);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, 0xFFFFFFFF);
 
 if(UpdateLogoIntro_logo != null) {
 DrawLogoIntro_DrawMitavanLogo(ref UpdateLogoIntro_logo);
@@ -402,13 +402,13 @@ float x;
 const float w = 341;
 const float h = 85;
 
-x = blend(WIDTH, 16, blend_perc);
+x = blend(Canv.MaxX, 16, blend_perc);
 Cx.DrawSprite(8, x, 16, w, h, 0xFFFFFFFF, 0);
 }
 
 private void DrawIntro_DrawFog(float x_offset, float y, uint color) {
 float x;
-float width = WIDTH*2;
+float width = Canv.MaxX*2;
 
 // Two copies WIDTH*2 wide placed side by side cover the wrap. Adding y gives each fog band a
 // different phase, and the +1 width closes the seam.
@@ -419,9 +419,9 @@ Cx.DrawSprite(19, x-width, y, width+1, 360, color, 0);
 }
 
 private void DrawMenuBackground_DrawZoomingLayer_DrawSingleLayer(int image_id, float scale, float alpha) {
-float w = WIDTH*scale;
-float h = HEIGHT*scale;
-Cx.DrawSprite(image_id, WIDTH/2-w/2, HEIGHT/2-h/2, w, h, 0xFFFFFF00 | (uint)(alpha*0xFF), 0);
+float w = Canv.MaxX*scale;
+float h = Canv.MaxY*scale;
+Cx.DrawSprite(image_id, Canv.MaxX/2-w/2, Canv.MaxY/2-h/2, w, h, 0xFFFFFF00 | (uint)(alpha*0xFF), 0);
 }
 
 /// <summary>
@@ -489,7 +489,7 @@ fadeout_color = System.Math.Max(0, 255-(counter-id_object_background));
 if(fadeout_color > 0) {
 // Packed as RRGGBBAA: the fade goes from white toward transparent while counter*8 rises, then only
 // the alpha drops.
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, (uint)((fadeout_alpha<<24)|(fadeout_alpha<<16)|(fadeout_alpha<<8)|fadeout_color));
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, (uint)((fadeout_alpha<<24)|(fadeout_alpha<<16)|(fadeout_alpha<<8)|fadeout_color));
 }
 
 counter -= SHOW_TROPHY_DELAY_FRAMES;
@@ -498,8 +498,8 @@ if(counter<0) return;
 // Percentage 0..100 that reaches 100 ten frames after INTRO_DELAY_MAX_FRAMES.
 sarah_title_blend = 100*Cx.Clamp((first_menu_frame_count-INTRO_DELAY_MAX_FRAMES)/10f, 0, 1);
 scaling = blend(1.4f, 1, sarah_title_blend);
-w = WIDTH*scaling;
-h = HEIGHT*scaling;
+w = Canv.MaxX*scaling;
+h = Canv.MaxY*scaling;
 
 if(menu_phase == 1) {
 alpha = Cx.Clamp(counter*10, 0, 100);
@@ -550,15 +550,15 @@ if(counter<0) return;
 
 fadeout_color = System.Math.Max(0, 255-counter*3);
 
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, 0xFFFFFF00 | (uint)fadeout_color);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, 0xFFFFFF00 | (uint)fadeout_color);
 }
 
 private void DrawIntro() {
 DrawMenuBackground();
 
 if(Cx.isWithinRange(menu_phase_counter, 520, 1720)) {
-float x = WIDTH-150;
-float y = HEIGHT-110;
+float x = Canv.MaxX-150;
+float y = Canv.MaxY-110;
 
 if(menu_phase_counter/id_zombie_teleport_sound%2 == 0) {
 for(int i=0; i<3; i++) {
@@ -604,7 +604,7 @@ uint text_color, color_standard;
 
 uint overlay_color = GetMenuAlphaFade();
 
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, overlay_color/2);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, overlay_color/2);
 
 const float control_text_spacing = 20;
 const float control_base_x = 64;
@@ -661,7 +661,7 @@ y += control_text_spacing*(i==menu_n_item-3 ? 1.5f : 1);
 }
 
 private void DrawMenuOptions() {
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, GetMenuAlphaFade()/2);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, GetMenuAlphaFade()/2);
 
 int y_i;
 float x, y;
@@ -712,7 +712,7 @@ int font_id = id_font_menu;
 float x, y;
 float y_offset = 40;
 
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, GetMenuAlphaFade()/2);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, GetMenuAlphaFade()/2);
 
 float title_left_padding = 36;
 
@@ -739,7 +739,7 @@ y += y_offset;
 }
 
 private void DrawMenuApplyConfirm() {
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, GetMenuAlphaFade()/2);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, GetMenuAlphaFade()/2);
 
 float title_left_padding = 36;
 
@@ -763,7 +763,7 @@ uint menu_i_alpha;
 
 uint overlay_color = GetMenuAlphaFade();
 
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, overlay_color/2);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, overlay_color/2);
 
 const float control_text_spacing = 36;
 
@@ -851,7 +851,7 @@ Cx.SpriteDrawEnd();
 private void DrawMenuTips() {
 int text_y, text_x;
 int padding = 32;
-int text_x_anchor = WIDTH-64;
+int text_x_anchor = Canv.MaxX-64;
 int text_y_anchor = 324-padding;
 int text_id, key_id;
 string tip;
@@ -918,7 +918,7 @@ float x, y;
 float y_offset = 24;
 int i;
 
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, GetMenuAlphaFade()/2);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, GetMenuAlphaFade()/2);
 
 float title_left_padding = 36;
 float text_y_shift = -6;
@@ -945,7 +945,7 @@ int i, i2, level;
 
 uint overlay_color = GetMenuAlphaFade();
 
-Cx.DrawFlatSquare(0, 0, WIDTH, HEIGHT, overlay_color/2);
+Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, overlay_color/2);
 
 const float control_text_spacing = 24;
 const float item_w = 256;
@@ -1112,7 +1112,7 @@ return y+y_spacing;
 				x -= text_w;
 			} while (x >= 0);
 			x = x_base - text_w;
-			while (x < Canv.CANVAS_W)
+			while (x < Canv.MaxX)
 			{
 				DrawTextWithBlackBorder(1,
 					text, x, y,
@@ -1137,9 +1137,9 @@ return y+y_spacing;
 			// logo
 			DrawMenuTitle(language.Item(id_mitavan_logo));
 
-			w = Canv.CANVAS_W;
+			w = Canv.MaxX;
 			h = 240;
-			y = Canv.CANVAS_H / 2 - h / 2;
+			y = Canv.MaxY / 2 - h / 2;
 
 			Cx.DrawSprite(23 + br_id, 0, y, w, h, color, 0);
 
@@ -1148,7 +1148,7 @@ return y+y_spacing;
 			float text_w =
 				Cx.TextWidth(1, text, 0) + 16;
 
-			y = Canv.CANVAS_H / 2 - h / 2 + 14;
+			y = Canv.MaxY / 2 - h / 2 + 14;
 
 			// The top and bottom lines scroll in opposite directions.
 			DrawMenuTrialPromo_DrawLineOfText(
@@ -1160,7 +1160,7 @@ return y+y_spacing;
 					);
 
 
-			y = Canv.CANVAS_H / 2 + h / 2 - 58;
+			y = Canv.MaxY / 2 + h / 2 - 58;
 
 			DrawMenuTrialPromo_DrawLineOfText(
 					ctr * 0.5f,
@@ -1171,7 +1171,7 @@ return y+y_spacing;
 
 
 
-			 Cx.DrawSprite(id_trial_overlay, 0, Canv.CANVAS_H / 2 - h / 2, w, h, color, 0);
+			 Cx.DrawSprite(id_trial_overlay, 0, Canv.MaxY / 2 - h / 2, w, h, color, 0);
 		}
 
 		/// <summary>
@@ -1270,7 +1270,7 @@ return y+y_spacing;
 			}
 			// Trophy pop-ups, info text and pause are drawn last, on top of both the game and the
 			// menu.
-			Cx.SpriteDrawBegin(ref Cx.spriteBatch_scalingmatrix, 1, true);
+			Cx.SpriteDrawBegin(ref Cx.spriteBatch_matrix, 1, true);
 			DrawTrophy();
 			if (DrawInfoText_text.CompareTo("") != 0)
 			{

@@ -80,7 +80,7 @@ namespace AmazingPrincessSarah {
                     be.y = blend(be.y, head.WorldY, 10);
                     if (be.status_counter == id_object_background)
                     {
-                        be.type = ENTITY_TYPE_NONE;
+                        be.type = ENTITY_TYPE_NULL;
                     }
                 }
                 // Falling physics apply to any status in the 41984 mask, independent of the
@@ -269,7 +269,7 @@ namespace AmazingPrincessSarah {
                 // new-game-plus.
                 if (be.status_counter == SHOW_TROPHY_DELAY_FRAMES)
                 {
-                    be.type = ENTITY_TYPE_NONE;
+                    be.type = ENTITY_TYPE_NULL;
                     if (!isLastNewGamePlus())
                     {
                         SetCutScene(2);
@@ -590,7 +590,7 @@ namespace AmazingPrincessSarah {
             // selects the type, and other kinds give ENTITY_TYPE_NONE.
             if (!Cx.isWithinRange(k, 128, 192))
             {
-                return ENTITY_TYPE_NONE;
+                return ENTITY_TYPE_NULL;
             }
             k = k & id_mitavan_logo;
             if (k == 0)
@@ -638,13 +638,13 @@ namespace AmazingPrincessSarah {
                 return ENTITY_TYPE_STALACTITE;
             }
 
-            return ENTITY_TYPE_NONE;
+            return ENTITY_TYPE_NULL;
         }
 
         private int GetEnemyLevelFromTile(int k)
         {
             int enemy_level;
-            if (GetEntityTypeFromTile(k) == ENTITY_TYPE_NONE)
+            if (GetEntityTypeFromTile(k) == ENTITY_TYPE_NULL)
             {
                 return 1;
             }
@@ -672,7 +672,7 @@ namespace AmazingPrincessSarah {
                         // The spawn point is the bottom edge of the tile.
                         yp = (y + 1) * map.tile_size;
                         enemy_type = GetEntityTypeFromTile(i);
-                        if (enemy_type != ENTITY_TYPE_NONE)
+                        if (enemy_type != ENTITY_TYPE_NULL)
                         {
                             GenerateSeedingBlock(xp, yp, enemy_type, GetEnemyLevelFromTile(i));
                         }
@@ -716,7 +716,7 @@ namespace AmazingPrincessSarah {
 
             if (!isOnscreen(e.x, e.y, 128))
             {
-                e.type = ENTITY_TYPE_NONE;
+                e.type = ENTITY_TYPE_NULL;
             }
         }
 
@@ -733,7 +733,7 @@ namespace AmazingPrincessSarah {
                 // Non-floating bonuses expire after 180 frames of age.
                 if (e.age_counter > 180)
                 {
-                    e.type = ENTITY_TYPE_NONE;
+                    e.type = ENTITY_TYPE_NULL;
                 }
             }
         }
@@ -757,7 +757,7 @@ namespace AmazingPrincessSarah {
             e.vy += GRAVITY;
             if (e.status_counter > 180)
             {
-                e.type = ENTITY_TYPE_NONE;
+                e.type = ENTITY_TYPE_NULL;
             }
         }
 
@@ -773,7 +773,7 @@ namespace AmazingPrincessSarah {
                 e.y = sh.y - (48 * 2) + (e.vy * e.status_counter);
                 if (e.status_counter > id_throwable)
                 {
-                    e.type = ENTITY_TYPE_NONE;
+                    e.type = ENTITY_TYPE_NULL;
                 }
                 return;
             }
@@ -792,7 +792,7 @@ namespace AmazingPrincessSarah {
             }
             if (e.status_counter > id_zombie_teleport_sound)
             {
-                e.type = ENTITY_TYPE_NONE;
+                e.type = ENTITY_TYPE_NULL;
             }
         }
 
@@ -807,7 +807,7 @@ namespace AmazingPrincessSarah {
             // single frame.
             if (e.age_counter == 1 + 1)
             {
-                e.type = ENTITY_TYPE_NONE;
+                e.type = ENTITY_TYPE_NULL;
             }
         }
 
@@ -970,7 +970,7 @@ namespace AmazingPrincessSarah {
 
         private bool isWeaponOfSarah(ref Entity weapon)
         {
-            if (weapon.type == ENTITY_TYPE_NONE)
+            if (weapon.type == ENTITY_TYPE_NULL)
             {
                 return false;
             }
@@ -1003,7 +1003,7 @@ namespace AmazingPrincessSarah {
             }
             // Triggers count unless hidden, and objects only with subtype 0. Any status in the
             // 45056 mask and a teleporting zombie make the entity unkillable.
-            return (e.type & (650096 | (isHiddenTrigger(e.subtype) ? 0 : ENTITY_TYPE_TRIGGER) | (e.subtype != 0 ? 0 : ENTITY_TYPE_OBJECT))) != ENTITY_TYPE_NONE && (e.status & 45056) == 0 && !isZombieTeleporting(ref e);
+            return (e.type & (650096 | (isHiddenTrigger(e.subtype) ? 0 : ENTITY_TYPE_TRIGGER) | (e.subtype != 0 ? 0 : ENTITY_TYPE_OBJECT))) != ENTITY_TYPE_NULL && (e.status & 45056) == 0 && !isZombieTeleporting(ref e);
         }
 
         private void GenerateComboNum()
@@ -1012,7 +1012,7 @@ namespace AmazingPrincessSarah {
             // Removes every existing combo number first, so only one is shown.
             while ((i = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_POINTS, 6)) >= 0)
             { // prevents multiple generation in the same frame
-                entity[i].type = ENTITY_TYPE_NONE;
+                entity[i].type = ENTITY_TYPE_NULL;
             }
             GenerateEntityGeneric(ENTITY_TYPE_POINTS, 6, 0, 0, 0, -0.2f, 12 * 3, 0, combo_counter);
         }

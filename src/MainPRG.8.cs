@@ -755,7 +755,7 @@ namespace AmazingPrincessSarah
         {
             DrawCurtain_target = 0;
 
-            SetGamePhase(GAME_PHASE_NEW_CASTLE);
+            SetGamePhase(GAME_LEVEL_COMPLETED);
 
             SetSavedIntAtPos(0, MainPRG.SAVE_OFFSET_INSTANT_SAVE_STATUS);
             SetSavedIntAtPos(exp_level, MainPRG.SAVE_OFFSET_EXP_LEVEL);
@@ -854,12 +854,12 @@ namespace AmazingPrincessSarah
             game_phase_counter++;
             elapsed_time_counter++;
 
-            if (game_phase == GAME_PHASE_TITLE && game_phase_counter > 60 * 4)
+            if (game_phase == GAME_LEVEL_INTRO && game_phase_counter > 60 * 4)
             {
-                SetGamePhase(GAME_PHASE_PLAY);
+                SetGamePhase(GAME_LEVEL_MIDDLE);
             }
 
-            if (game_phase == GAME_PHASE_CASTLE_TITLE)
+            if (game_phase == GAME_EXP_LEVEL_UP)
             {
                 if (game_phase_counter == 1)
                 {
@@ -870,11 +870,11 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter > 60 * 3)
                 {
-                    SetGamePhase(GAME_PHASE_PLAY);
+                    SetGamePhase(GAME_LEVEL_MIDDLE);
                     sound.SetVolumeMusicTarget(ingame_music_volume_max);
                 }
             }
-            if (game_phase == GAME_PHASE_CUT_SCENE)
+            if (game_phase == GAME_CUTSCENE)
             {
                 if (!UpdateCutScene(false))
                 {
@@ -884,10 +884,10 @@ namespace AmazingPrincessSarah
                         BeginGame();
                         return true;
                     }
-                    SetGamePhase(GAME_PHASE_PLAY);
+                    SetGamePhase(GAME_LEVEL_MIDDLE);
                 }
             }
-            if (game_phase == GAME_PHASE_END_CASTLE)
+            if (game_phase == GAME_LEVEL_EXITING)
             {
                 e_sarah.vx = 5.0f;
                 e_sarah.x += e_sarah.vx;
@@ -899,7 +899,7 @@ namespace AmazingPrincessSarah
                 }
             }
 
-            if (game_phase == GAME_PHASE_NEW_CASTLE)
+            if (game_phase == GAME_LEVEL_COMPLETED)
             {
                 int FrameOfs = actual_castle == 5 ? GAME_COMPLETED_DELAY_FRAMES : LEVEL_COMPLETED_DELAY_FRAMES;
 
@@ -915,7 +915,7 @@ namespace AmazingPrincessSarah
                 }
             }
 
-            if (game_phase == GAME_PHASE_LEVEL_FAILED)
+            if (game_phase == GAME_LEVEL_FAILED)
             {
                 UpdateGamePhases_UpdateBloodParticlesForLevelFailed();
                
@@ -945,19 +945,19 @@ namespace AmazingPrincessSarah
                 flash_request = Math.Min(1.0f, demo_quit_counter / 100.0f);
             }
 
-            if (game_phase == GAME_PHASE_DEMO_ENDED)
+            if (game_phase == GAME_OVER)
             {
                 return false;
             }
 
             // common phase tasks
-            if (game_phase == GAME_PHASE_PLAY)
+            if (game_phase == GAME_LEVEL_MIDDLE)
             {
                 UpdateEntities();
                 UpdateParticles(false);
                 UpdateEnemyCollisions();
             }
-            else if (game_phase < GAME_PHASE_LEVEL_FAILED)
+            else if (game_phase < GAME_LEVEL_FAILED)
             {
                 UpdateParticles(true);
             }
@@ -1016,7 +1016,7 @@ namespace AmazingPrincessSarah
                 }
             }
 
-            Cx.LoadTexture(id_object_title, "image/title_" + new_game_offset + "");
+            Cx.LoadTexture(id_title, "image/title_" + new_game_offset + "");
         }
 
         private void LoadMapBackground()

@@ -34,148 +34,148 @@ namespace AmazingPrincessSarah {
 		/// boss_4 texture like castle 4. Any value above 4 falls into the last branches.
 		/// </summary>
 		void LoadGameData() {
-			Cx.LoadTexture(ID_BOB_NUMBER_SMALLEST_NORMAL, "image/health");
-			Cx.LoadTexture(ID_BOB_NUMBER_LVL, "image/chara_level");
-			Cx.LoadTexture(ID_BOB_NUMBER_LARGE, "image/num_large");
-			Cx.LoadTexture(ID_BOB_NUMBER_NORMAL, "image/num_medium");
-			Cx.LoadTexture(ID_BOB_NUMBER_SMALLEST, "image/num_small");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_SKELETON, "image/enemy_skeleton");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_PHANTOM_ARMOUR, "image/enemy_phantom_armour");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_FATTY, "image/enemy_fatty");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_FIRE_ELEMENTAL, "image/enemy_fire_elemental");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_FLAME, "image/enemy_flame");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_BOMBERBEAST, "image/enemy_bomberbeast");
-			LoadGameData_LoadEnemy(ID_BOB_BOMB, "image/enemy_bomb");
-			Cx.LoadTexture(ID_BOB_ARROW, "image/enemy_arrow");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_ARCHER, "image/enemy_archer");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_ZOMBIE, "image/enemy_zombie");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_BAT, "image/enemy_bat");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_DEMONETTE, "image/enemy_demonette");
-			LoadGameData_LoadEnemy(ID_BOB_ENEMY_GHOST, "image/enemy_ghost");
-			Cx.LoadTexture(ID_BOB_ENEMY_STALACTITE, "image/enemy_stalactite");
-			Cx.LoadTexture(ID_BOB_ENEMY_SPIKES, "image/enemy_spikes");
-			Cx.LoadTexture(ID_BOB_SAVE_STATUE, "image/save_statue");
-			Cx.LoadTexture(ID_BOB_LEVEL_UP, "image/level_up");
-			Cx.LoadTexture(ID_BOB_TRIGGER, "image/trigger");
-			Cx.LoadTexture(ID_BOB_PARTICLE_HIT, "image/particle_hit");
-			Cx.LoadTexture(ID_BOB_PARTICLE_SMOKE, "image/particle_smoke");
-			Cx.LoadTexture(ID_BOB_PARTICLE_SNOW, "image/particle_snow");
-			Cx.LoadTexture(ID_BOB_PARTICLE_WATER, "image/particle_water");
-			Cx.LoadTexture(ID_BOB_PARTICLE_FIRE, "image/particle_fire");
-			Cx.LoadTexture(ID_BOB_PARTICLE_SAVE_STATUE_SPARK, "image/particle_save_statue_sparkle");
-			Cx.LoadTexture(ID_BOB_ENEMY_LILITH, "image/enemy_lilith");
-			Cx.LoadTexture(ID_BOB_KING, "image/king");
+			Cx.LoadTexture(id_health, "image/health");
+			Cx.LoadTexture(id_chara_level, "image/chara_level");
+			Cx.LoadTexture(id_num_large, "image/num_large");
+			Cx.LoadTexture(id_num_medium, "image/num_medium");
+			Cx.LoadTexture(id_num_small, "image/num_small");
+			LoadGameData_LoadEnemy(id_enemy_skeleton, "image/enemy_skeleton");
+			LoadGameData_LoadEnemy(id_enemy_phantom_armour, "image/enemy_phantom_armour");
+			LoadGameData_LoadEnemy(id_enemy_fatty, "image/enemy_fatty");
+			LoadGameData_LoadEnemy(id_enemy_fire_elemental, "image/enemy_fire_elemental");
+			LoadGameData_LoadEnemy(id_enemy_flame, "image/enemy_flame");
+			LoadGameData_LoadEnemy(id_enemy_bomberbeast, "image/enemy_bomberbeast");
+			LoadGameData_LoadEnemy(id_enemy_bomb, "image/enemy_bomb");
+			Cx.LoadTexture(id_arrow, "image/enemy_arrow");
+			LoadGameData_LoadEnemy(id_enemy_archer, "image/enemy_archer");
+			LoadGameData_LoadEnemy(id_enemy_zombie, "image/enemy_zombie");
+			LoadGameData_LoadEnemy(id_enemy_bat, "image/enemy_bat");
+			LoadGameData_LoadEnemy(id_enemy_demonette, "image/enemy_demonette");
+			LoadGameData_LoadEnemy(id_enemy_ghost, "image/enemy_ghost");
+			Cx.LoadTexture(id_enemy_stalactite, "image/enemy_stalactite");
+			Cx.LoadTexture(id_enemy_spikes, "image/enemy_spikes");
+			Cx.LoadTexture(id_save_statue, "image/save_statue");
+			Cx.LoadTexture(id_level_up, "image/level_up");
+			Cx.LoadTexture(id_trigger, "image/trigger");
+			Cx.LoadTexture(id_particle_hit, "image/particle_hit");
+			Cx.LoadTexture(id_particle_smoke, "image/particle_smoke");
+			Cx.LoadTexture(id_particle_snow, "image/particle_snow");
+			Cx.LoadTexture(id_particle_water, "image/particle_water");
+			Cx.LoadTexture(id_particle_fire, "image/particle_fire");
+			Cx.LoadTexture(id_particle_save_statue_spark, "image/particle_save_statue_sparkle");
+			Cx.LoadTexture(id_enemy_lilith, "image/enemy_lilith");
+			Cx.LoadTexture(id_king, "image/king");
 			//
 			if (actual_castle <= 1) {
-				Cx.LoadTexture(ID_BOB_THROWABLE, "image/throwable_chair_left");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 1, "image/throwable_chair_right");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 2, "image/throwable_clock");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 3, "image/throwable_table");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 4, "image/throwable_wardrobe");
+				Cx.LoadTexture(id_throwable, "image/throwable_chair_left");
+				Cx.LoadTexture(id_throwable + 1, "image/throwable_chair_right");
+				Cx.LoadTexture(id_throwable + 2, "image/throwable_clock");
+				Cx.LoadTexture(id_throwable + 3, "image/throwable_table");
+				Cx.LoadTexture(id_throwable + 4, "image/throwable_wardrobe");
 			}
       else if (actual_castle == 2) {
-				Cx.LoadTexture(ID_BOB_THROWABLE, "image/throwable_crystal_small_1");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 1, "image/throwable_crystal_small_2");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 2, "image/throwable_crystal_medium");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 3, "image/throwable_crystal_large");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 4, "image/throwable_crystal_huge");
+				Cx.LoadTexture(id_throwable, "image/throwable_crystal_small_1");
+				Cx.LoadTexture(id_throwable + 1, "image/throwable_crystal_small_2");
+				Cx.LoadTexture(id_throwable + 2, "image/throwable_crystal_medium");
+				Cx.LoadTexture(id_throwable + 3, "image/throwable_crystal_large");
+				Cx.LoadTexture(id_throwable + 4, "image/throwable_crystal_huge");
 			}
       else if (actual_castle == 3) {
-				Cx.LoadTexture(ID_BOB_THROWABLE, "image/throwable_stone_small_1");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 1, "image/throwable_stone_small_2");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 2, "image/throwable_stone_medium");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 3, "image/throwable_stone_large");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 4, "image/throwable_stone_huge");
+				Cx.LoadTexture(id_throwable, "image/throwable_stone_small_1");
+				Cx.LoadTexture(id_throwable + 1, "image/throwable_stone_small_2");
+				Cx.LoadTexture(id_throwable + 2, "image/throwable_stone_medium");
+				Cx.LoadTexture(id_throwable + 3, "image/throwable_stone_large");
+				Cx.LoadTexture(id_throwable + 4, "image/throwable_stone_huge");
 			}
       else if (actual_castle == 4) {
-				Cx.LoadTexture(ID_BOB_THROWABLE, "image/throwable_statue_small_1");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 1, "image/throwable_statue_small_2");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 2, "image/throwable_statue_medium");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 3, "image/throwable_statue_large");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 4, "image/throwable_statue_huge");
+				Cx.LoadTexture(id_throwable, "image/throwable_statue_small_1");
+				Cx.LoadTexture(id_throwable + 1, "image/throwable_statue_small_2");
+				Cx.LoadTexture(id_throwable + 2, "image/throwable_statue_medium");
+				Cx.LoadTexture(id_throwable + 3, "image/throwable_statue_large");
+				Cx.LoadTexture(id_throwable + 4, "image/throwable_statue_huge");
 			}
       else {
-				Cx.LoadTexture(ID_BOB_THROWABLE, "image/throwable_skull_small_1");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 1, "image/throwable_skull_small_2");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 2, "image/throwable_skull_medium");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 3, "image/throwable_skull_large");
-				Cx.LoadTexture(ID_BOB_THROWABLE + 4, "image/throwable_skull_huge");
+				Cx.LoadTexture(id_throwable, "image/throwable_skull_small_1");
+				Cx.LoadTexture(id_throwable + 1, "image/throwable_skull_small_2");
+				Cx.LoadTexture(id_throwable + 2, "image/throwable_skull_medium");
+				Cx.LoadTexture(id_throwable + 3, "image/throwable_skull_large");
+				Cx.LoadTexture(id_throwable + 4, "image/throwable_skull_huge");
 			}
 			//
-			Cx.LoadTexture(ID_BOB_WATER_1, "image/water_1");
+			Cx.LoadTexture(id_water, "image/water_1");
 			Cx.LoadTexture(ID_BOB_WATER_2, "image/water_2");
-			Cx.LoadTexture(ID_BOB_LAVA, "image/lava");
+			Cx.LoadTexture(id_lava, "image/lava");
 			//
 			if (actual_castle < 5) {
-				Cx.LoadTexture(ID_BOB_LEVEL_COMPLETED, "image/level_completed");
+				Cx.LoadTexture(id_level_completed, "image/level_completed");
 			}
       else {
 				// Castle 5 or above shows the game completed image. It is "good" only for the
 				// seventh game mode.
-				Cx.LoadTexture(ID_BOB_LEVEL_COMPLETED, "image/game_completed_" + ((actual_newgame == 7) ? "good" : "bad"));
+				Cx.LoadTexture(id_level_completed, "image/game_completed_" + ((actual_newgame == 7) ? "good" : "bad"));
 			}
-			Cx.LoadTexture(ID_BOB_GAME_OVER, "image/game_over");
+			Cx.LoadTexture(id_game_over, "image/game_over");
 			//
-			Cx.LoadTexture(ID_BOB_SCREEN_CORNER, "image/screen_corners");
-			Cx.LoadTexture(ID_BOB_PICK_SIGN, "image/pick_sign");
+			Cx.LoadTexture(id_screen_corners, "image/screen_corners");
+			Cx.LoadTexture(id_pick_sign, "image/pick_sign");
 			//
-			Cx.LoadTexture(ID_BOB_HEART, "image/heart");
-			Cx.LoadTexture(ID_BOB_CASTLE_MAP_CURSOR, "image/castle_map_cursor");
+			Cx.LoadTexture(id_heart, "image/heart");
+			Cx.LoadTexture(id_castle_map_cursor, "image/castle_map_cursor");
 			//
 			map = Content.Load<GameMap>("map/map_0" + actual_castle);
 			map.tile_size = 16;
 			map.Cx = Cx;
 			map.main_prg = this;
-			map.id_tile = ID_BOB_MAP_TILE;
+			map.id_tile = id_map_tile;
 			//
-			Cx.CreateTexture(ID_RTT_CASTLE_SMALL, 256, 256);
+			Cx.CreateTexture(id_castle_small_rtt, 256, 256);
 			map.RestoreShadowValues();
 			InitMapMask();
 			//
-			Cx.LoadTexture(ID_BOB_MAP_TILE, "map/tile" + Math.Max(1, actual_castle));
-			map.CreateRTTImages(ID_RTT_CASTLE_LARGE_BASE);
+			Cx.LoadTexture(id_map_tile, "map/tile" + Math.Max(1, actual_castle));
+			map.CreateRTTImages(id_castle_large_rtt_base);
 			map.UpdateRTTImages(true);
 			//
 			if (actual_castle > 0) {
-				// Castle n uses slot ID_BOB_LEVEL_INTRO + n - 1, the same slot LoadContent fills.
+				// Castle n uses slot id_level_intro + n - 1, the same slot LoadContent fills.
 				// The guard keeps castle 0 from indexing slot -1.
-				Cx.LoadTexture(ID_BOB_LEVEL_INTRO + actual_castle - 1, "image/level_intro_" + actual_castle);
+				Cx.LoadTexture(id_level_intro + actual_castle - 1, "image/level_intro_" + actual_castle);
 			}
 			//
-			Cx.LoadTexture(ID_BOB_OBJECT_BACKGROUND, "image/lantern");
+			Cx.LoadTexture(id_object_background, "image/lantern");
 			//
 			if (actual_castle <= 1) {
-				Cx.LoadTexture(ID_BOB_KNIGHT_PARRIES_SOUND, "image/door_inside");
+				Cx.LoadTexture(id_knight_parries_sound, "image/door_inside");
 			}
       else if (actual_castle == 2) {
-				Cx.LoadTexture(ID_BOB_KNIGHT_PARRIES_SOUND, "image/glowing_crystals");
+				Cx.LoadTexture(id_knight_parries_sound, "image/glowing_crystals");
 			}
       else if (actual_castle == 3) {
-				Cx.LoadTexture(ID_BOB_KNIGHT_PARRIES_SOUND, "image/wall_grass");
+				Cx.LoadTexture(id_knight_parries_sound, "image/wall_grass");
 			}
       else if (actual_castle == 4) {
-				Cx.LoadTexture(ID_BOB_KNIGHT_PARRIES_SOUND, "image/wall_lava");
+				Cx.LoadTexture(id_knight_parries_sound, "image/wall_lava");
 			}
       else {
-				Cx.LoadTexture(ID_BOB_KNIGHT_PARRIES_SOUND, "image/wall_skull");
+				Cx.LoadTexture(id_knight_parries_sound, "image/wall_skull");
 			}
 			//
 			if (actual_castle <= 1) {
-				Cx.LoadTexture(ID_BOB_COMBO_SOUND, "image/pictures");
+				Cx.LoadTexture(id_combo_sound, "image/pictures");
 			}
       else if (actual_castle == 2) {
-				Cx.LoadTexture(ID_BOB_COMBO_SOUND, "image/crab_walls");
+				Cx.LoadTexture(id_combo_sound, "image/crab_walls");
 			}
 			//
 			LoadMapBackground();
 			//
 			if (actual_castle > 0) {
-				sound.LoadMusic(MUS_INGAME, "sound/music/ingame_" + actual_castle);
+				sound.LoadMusic(id_ingame_music, "sound/music/ingame_" + actual_castle);
 			}
-			sound.LoadMusic(MUS_DUNGEON, "sound/music/boss");
+			sound.LoadMusic(id_boss_music, "sound/music/boss");
 			//
 			if (actual_castle == 4 || actual_castle == 0) {
-				Cx.LoadTexture(ID_BOB_ENEMY_BOSS, "boss/enemy_boss_4");
+				Cx.LoadTexture(id_enemy_boss, "boss/enemy_boss_4");
 				DrawMapBackground_4_ForcedAlpha = 1.0f;
 				DrawMapBackground_4_ForcedYOffset = 0;
 			}
@@ -189,64 +189,64 @@ namespace AmazingPrincessSarah {
 		}
 		
 		void LoadSounds() {
-			sound.LoadSoundFX(SFX_HALLELUJA, "sound/mitavan", 1);
+			sound.LoadSoundFX(id_mitavan_sound, "sound/mitavan", 1);
 			//
-			sound.LoadMusic(MUS_START, "sound/music/start");
-			sound.LoadMusic(MUS_INTRO, "sound/music/intro");
+			sound.LoadMusic(id_start_music, "sound/music/start");
+			sound.LoadMusic(id_intro_music, "sound/music/intro");
 			//
-			sound.LoadSoundFX(SFX_MENU_MOVE, "sound/fx/menu_move", 3);
-			sound.LoadSoundFX(SFX_MENU_OK, "sound/fx/menu_OK", 1);
-			sound.LoadSoundFX(SFX_MENU_LOCKED, "sound/fx/menu_LOCKED", 3);
-			sound.LoadSoundFX(SFX_MENU_BACK, "sound/fx/menu_BACK", 1);
-			sound.LoadSoundFX(SFX_LEVEL_UP, "sound/fx/level_up", 1);
-			sound.LoadSoundFX(SFX_ENEMY_BOUNCE_A, "sound/fx/enemy_bounce_A", 8);
-			sound.LoadSoundFX(SFX_ENEMY_BOUNCE_B, "sound/fx/enemy_bounce_B", 8);
-			sound.LoadSoundFX(SFX_SARAH_DIE, "sound/fx/sarah_die", 1);
+			sound.LoadSoundFX(id_menu_move_sound, "sound/fx/menu_move", 3);
+			sound.LoadSoundFX(id_menu_OK_sound, "sound/fx/menu_OK", 1);
+			sound.LoadSoundFX(id_menu_LOCKED_sound, "sound/fx/menu_LOCKED", 3);
+			sound.LoadSoundFX(id_menu_BACK_sound, "sound/fx/menu_BACK", 1);
+			sound.LoadSoundFX(id_level_up_sound, "sound/fx/level_up", 1);
+			sound.LoadSoundFX(id_enemy_bounce_A_sound, "sound/fx/enemy_bounce_A", 8);
+			sound.LoadSoundFX(id_enemy_bounce_B_sound, "sound/fx/enemy_bounce_B", 8);
+			sound.LoadSoundFX(id_sarah_die_sound, "sound/fx/sarah_die", 1);
 			int k;
 			for (k = 0; k < 3; k++) {
-				sound.LoadSoundFX(SFX_SARAH_WOUND_1 + k, "sound/fx/sarah_wound_" + (k + 1), 3);
+				sound.LoadSoundFX(id_sarah_wound_sound + k, "sound/fx/sarah_wound_" + (k + 1), 3);
 			}
 			for (k = 0; k < 3; k++) {
-				sound.LoadSoundFX(SFX_SARAH_THROW_1 + k, "sound/fx/sarah_throw_" + (k + 1), 3);
+				sound.LoadSoundFX(id_sarah_throw_sound + k, "sound/fx/sarah_throw_" + (k + 1), 3);
 			}
 			for (k = 0; k < 3; k++) {
-				sound.LoadSoundFX(SFX_SARAH_JUMP_1 + k, "sound/fx/sarah_jump_" + (k + 1), 3);
+				sound.LoadSoundFX(id_sarah_jump_sound + k, "sound/fx/sarah_jump_" + (k + 1), 3);
 			}
-			sound.LoadSoundFX(SFX_SARAH_STEP, "sound/fx/sarah_step", 5);
-			sound.LoadSoundFX(SFX_AMBUSH, "sound/fx/ambush", 1);
+			sound.LoadSoundFX(id_sarah_step_sound, "sound/fx/sarah_step", 5);
+			sound.LoadSoundFX(id_ambush_sound, "sound/fx/ambush", 1);
 			for (k = 0; k < 2; k++) {
-				sound.LoadSoundFX(SFX_HEART_GENERATED + k, "sound/fx/heart_generated_" + (k + 1), 3);
+				sound.LoadSoundFX(id_heart_generated_sound + k, "sound/fx/heart_generated_" + (k + 1), 3);
 			}
 			for (k = 0; k < 3; k++) {
-				sound.LoadSoundFX(SFX_SWORD_HITTING_1 + k, "sound/fx/sword_hitting_" + (k + 1), 8);
+				sound.LoadSoundFX(id_sword_hitting_sound + k, "sound/fx/sword_hitting_" + (k + 1), 8);
 			}
-			sound.LoadSoundFX(SFX_LEVEL_RESULT_STONK, "sound/fx/level_result_stonk", 1);
-			sound.LoadSoundFX(SFX_LEVEL_RESULT_TICK, "sound/fx/level_result_tick", 10);
-			sound.LoadSoundFX(SFX_GAME_SAVED, "sound/fx/game_saved", 1);
-			sound.LoadSoundFX(SFX_CRYSTAL_BROKEN, "sound/fx/crystal_broken", 2);
-			sound.LoadSoundFX(SFX_ZOMBIE_IMPACT, "sound/fx/zombie_impact", 5);
-			sound.LoadSoundFX(SFX_BOMB_EXPLOSION, "sound/fx/bomb_explosion", 10);
-			sound.LoadSoundFX(SFX_ENEMY_IMPACT_WHEN_THROWN, "sound/fx/enemy_impact_when_thrown", 4);
-			sound.LoadSoundFX(SFX_KNIGHT_PARRIES, "sound/fx/knight_parries", 2);
-			sound.LoadSoundFX(SFX_HEART_TAKEN, "sound/fx/heart_taken", 2);
+			sound.LoadSoundFX(id_level_result_stonk_sound, "sound/fx/level_result_stonk", 1);
+			sound.LoadSoundFX(id_level_result_tick_sound, "sound/fx/level_result_tick", 10);
+			sound.LoadSoundFX(id_game_saved_sound, "sound/fx/game_saved", 1);
+			sound.LoadSoundFX(id_crystal_broken_sound, "sound/fx/crystal_broken", 2);
+			sound.LoadSoundFX(id_zombie_impact_sound, "sound/fx/zombie_impact", 5);
+			sound.LoadSoundFX(id_bomb_explosion_sound, "sound/fx/bomb_explosion", 10);
+			sound.LoadSoundFX(id_enemy_impact_when_thrown_sound, "sound/fx/enemy_impact_when_thrown", 4);
+			sound.LoadSoundFX(id_knight_parries_sound, "sound/fx/knight_parries", 2);
+			sound.LoadSoundFX(id_heart_taken_sound, "sound/fx/heart_taken", 2);
 			for (k = 0; k < 5; k++) {
-				sound.LoadSoundFX(SFX_COMBO_5 + k, "sound/fx/combo_" + (k + 1), 2);
+				sound.LoadSoundFX(id_combo_sound + k, "sound/fx/combo_" + (k + 1), 2);
 			}
-			sound.LoadSoundFX(SFX_ARROW_THROWN, "sound/fx/arrow_thrown", 8);
-			sound.LoadSoundFX(SFX_TRIGGER_ACTIVATED, "sound/fx/trigger_activated", 1);
-			sound.LoadSoundFX(SFX_STALACTITE_BREAKS, "sound/fx/stalactite_breaks", 2);
-			sound.LoadSoundFX(SFX_ENEMY_CHARGING, "sound/fx/enemy_charging", 4);
+			sound.LoadSoundFX(id_arrow_thrown_sound, "sound/fx/arrow_thrown", 8);
+			sound.LoadSoundFX(id_trigger_activated_sound, "sound/fx/trigger_activated", 1);
+			sound.LoadSoundFX(id_stalactite_breaks_sound, "sound/fx/stalactite_breaks", 2);
+			sound.LoadSoundFX(id_enemy_charging_sound, "sound/fx/enemy_charging", 4);
 			for (k = 0; k < 3; k++) {
-				sound.LoadSoundFX(SFX_DEMONETTE_HELP_1 + k, "sound/fx/demonette_help_" + (k + 1), 1);
+				sound.LoadSoundFX(id_demonette_help_sound + k, "sound/fx/demonette_help_" + (k + 1), 1);
 			}
-			sound.LoadSoundFX(SFX_BOSS_STEP_LIGHT, "sound/fx/boss_step_1", 5);
-			sound.LoadSoundFX(SFX_BOSS_STEP_HEAVY, "sound/fx/boss_step_2", 3);
-			sound.LoadSoundFX(SFX_TILE_EXPLOSION, "sound/fx/tile_explosion", 3);
-			sound.LoadSoundFX(SFX_FLAMES, "sound/fx/flames", 3);
-			sound.LoadSoundFX(SFX_BOSS_LAVA_ATTACK, "sound/fx/boss_lava_attack", 1);
-			sound.LoadSoundFX(SFX_KING_VOICE, "sound/fx/king_voice", 1);
+			sound.LoadSoundFX(id_boss_step_light_sound, "sound/fx/boss_step_1", 5);
+			sound.LoadSoundFX(id_boss_step_heavy_sound, "sound/fx/boss_step_2", 3);
+			sound.LoadSoundFX(id_tile_explosion_sound, "sound/fx/tile_explosion", 3);
+			sound.LoadSoundFX(id_flames_sound, "sound/fx/flames", 3);
+			sound.LoadSoundFX(id_boss_lava_attack_sound, "sound/fx/boss_lava_attack", 1);
+			sound.LoadSoundFX(id_king_voice_sound, "sound/fx/king_voice", 1);
 			for (k = 0; k < 2; k++) {
-				sound.LoadSoundFX(SFX_ZOMBIE_TELEPORT + k, "sound/fx/zombie_teleport_" + (k + 1), 1);
+				sound.LoadSoundFX(id_zombie_teleport_sound + k, "sound/fx/zombie_teleport_" + (k + 1), 1);
 			}
 		}
 
@@ -288,7 +288,7 @@ namespace AmazingPrincessSarah {
 			// Castle 5 builds its second skeleton from the enemy_boss_6 files. Other castles leave
 			// bossSkeleton2 as it was.
 			if (actual_castle == 5) {
-				Cx.LoadTexture(ID_BOB_ENEMY_KNIGHT_BOSS_HEAD, "image/enemy_knight_boss_head");
+				Cx.LoadTexture(id_enemy_knight_boss_head, "image/enemy_knight_boss_head");
 
 				Spine.Atlas atlas2 = new Spine.Atlas("Content\\boss\\enemy_boss_6" + ".atlas", new Spine.XnaTextureLoader(GraphicsDevice));
 				Spine.SkeletonJson json2 = new Spine.SkeletonJson(atlas2);
@@ -307,40 +307,40 @@ namespace AmazingPrincessSarah {
     /// all of your content.
     /// </summary>
     protected override void LoadContent() {
-      Cx.LoadTexture(ID_BOB_MITAVAN_LOGO, "image/mitavan");
-      Cx.LoadTexture(ID_BOB_SARAH_PORTRAIT, "image/sarah_1");
+      Cx.LoadTexture(id_mitavan_logo, "image/mitavan");
+      Cx.LoadTexture(id_sarah, "image/sarah_1");
       LoadTitle();
       for (int k = 0; k < 4; k++) {
-        Cx.LoadTexture(ID_BOB_MENU_BK + k, "image/menu_bk_" + (k + 1));
+        Cx.LoadTexture(id_menu_bk + k, "image/menu_bk_" + (k + 1));
       }
-      Cx.LoadTexture(ID_BOB_MENU_CONTROLS, "image/controls");
-      Cx.LoadTexture(ID_BOB_BASE_TILE, "image/base_tile");
+      Cx.LoadTexture(id_controls, "image/controls");
+      Cx.LoadTexture(id_base_tile, "image/base_tile");
 			//
 			for (int k = 1; k <= 5; k++) {
-				Cx.LoadTexture(ID_BOB_LEVEL_INTRO + k - 1, "image/level_intro_" + k);
+				Cx.LoadTexture(id_level_intro + k - 1, "image/level_intro_" + k);
 			}
 			//
 			for (int k = 1; k <= 7; k++) {
-				Cx.LoadTexture(ID_BOB_NEWGAMEPLUS + k - 1, "image/newgameplus_" + k);
+				Cx.LoadTexture(id_newgameplus_image + k - 1, "image/newgameplus_" + k);
 			}
-			Cx.LoadTexture(ID_BOB_NEWGAMEPLUS_LOCKED, "image/newgameplus_locked");
+			Cx.LoadTexture(id_newgameplus_locked, "image/newgameplus_locked");
       //
-      Cx.LoadTexture(ID_BOB_BUTTON_A, "image/button_A");
+      Cx.LoadTexture(id_button, "image/button_A");
       Cx.LoadTexture(ID_BOB_BUTTON_B, "image/button_B");
       Cx.LoadTexture(ID_BOB_BUTTON_X, "image/button_X");
-      Cx.LoadTexture(ID_BOB_BUTTON_Y, "image/button_Y");
+      Cx.LoadTexture(id_sarah_wound_sound, "image/button_Y");
       //
-      Cx.LoadTexture(ID_BOB_TRIAL_OVERLAY, "image/trial_promo_overlay");
+      Cx.LoadTexture(id_trial_overlay, "image/trial_promo_overlay");
       for (int k = 0; k < 4; k++) {
-        Cx.LoadTexture(ID_BOB_TRIAL_PROMO + k, "image/trial_promo_" + (k + 1));
+        Cx.LoadTexture(id_trial_promo + k, "image/trial_promo_" + (k + 1));
       }      
-      Cx.LoadTexture(ID_BOB_TROPHY_INFO_PLATE, "image/trophy_info_plate");
-			Cx.LoadTexture(ID_BOB_EMPTY_DOT, "image/empty_dot");
+      Cx.LoadTexture(id_trophy_info_plate, "image/trophy_info_plate");
+			Cx.LoadTexture(id_empty_dot, "image/empty_dot");
 			//
 			LoadSounds();			
 			// The storage selector runs asynchronously. Cx.storage_device stays null until
 			// GetDeviceCallback runs, so nothing here may rely on it.
-			SetMenuPhase(MENUPHASE_TITLE_CONFIRM);
+			SetMenuPhase(MENU_SHOW_LOGO);
 
 			Cx.storage_device = null;
 			Cx.storage_state_obj = "GetDevice for any player";
@@ -367,14 +367,14 @@ namespace AmazingPrincessSarah {
 		bool MenuPause_Update() {
 			MenuMain_ProcessInput();
 			//
-			if (isActActivated(ACTION_A, true)) {
-				sound.PlaySoundFX(SFX_MENU_OK);
+			if (isActActivated(ACT_OK, true)) {
+				sound.PlaySoundFX(id_menu_OK_sound);
 				if (DrawPause_ShowHelp) {
 					DrawPause_ShowHelp = false;
 				}
         else {
 					int indexItem = language.Index(menu_item[menu_item_selected]);
-					if (indexItem == ID_BOB_TRIGGER) {
+					if (indexItem == id_trigger) {
 						Cx.DeActivatePause();
 						sound.ResumeMusic();
 					}
@@ -386,12 +386,12 @@ namespace AmazingPrincessSarah {
 					}
 				}
 			}
-      if (isActActivated(ACTION_B, true)) {
+      if (isActActivated(ACT_BACK, true)) {
 				if (DrawPause_ShowHelp) {
 					DrawPause_ShowHelp = false;
 				}
         else {
-					sound.PlaySoundFX(SFX_MENU_OK);
+					sound.PlaySoundFX(id_menu_OK_sound);
 					Cx.DeActivatePause();
 					sound.ResumeMusic();
 				}
@@ -407,13 +407,13 @@ namespace AmazingPrincessSarah {
 		/// </summary>
 		bool CheckPause() {
 			if (Cx.Pause) {
-				if (isActActivated(ACTION_PAUSE, true)) {
+				if (isActActivated(ACT_PAUSE, true)) {
 					Cx.DeActivatePause();
 					sound.ResumeMusic();
 				}
 			}
       else {
-				if (isActActivated(ACTION_PAUSE, true) || !IsActive) {
+				if (isActActivated(ACT_PAUSE, true) || !IsActive) {
 					UpdateCastleMap();
 					Cx.ActivatePause();
 					sound.PauseMusic();
@@ -432,12 +432,12 @@ namespace AmazingPrincessSarah {
     void MenuTrialPromo_Update() {
 	    if (!isDemoMode || !isPlayerAllowedToPurchaseContent()) {
 		    MenuMain_SetItem();
-		    SetMenuPhase(MENUPHASE_MAIN);
+		    SetMenuPhase(MENU_MAIN);
 	    }
 			UpdateMenuBlend();
 			//
 			if (menu_blend == MAX_MENU_BLEND) {
-				if (isActActivated(ACTION_B, true) && menu_phase_counter > LEVEL_COMPLETED_DELAY_FRAMES) {
+				if (isActActivated(ACT_BACK, true) && menu_phase_counter > LEVEL_COMPLETED_DELAY_FRAMES) {
 					Exit();
 				}
 			}
@@ -494,9 +494,9 @@ namespace AmazingPrincessSarah {
 			UpdateMenuBlend();
 			if (menu_blend == MAX_MENU_BLEND) {
 				MenuMain_ProcessInput();
-        if (isActActivated(ACTION_B, true)) {
-					sound.PlaySoundFX(SFX_MENU_BACK);
-					SetMenuExitCode(MENU_CODE_EXIT);
+        if (isActActivated(ACT_BACK, true)) {
+					sound.PlaySoundFX(id_menu_BACK_sound);
+					SetMenuExitCode(MENU_EXIT_OK);
 				}
 			}
       // These are refreshed every frame so the highlighted trophy stays drawn. They are reset to
@@ -506,7 +506,7 @@ namespace AmazingPrincessSarah {
 			// Exiting takes two steps: SetMenuExitCode starts the fade, and the phase switches
 			// only once the blend is back to 0.
 			if (menu_exit_counter > 0 && menu_blend == 0.0f) {
-				SetMenuPhase(MENUPHASE_MAIN);
+				SetMenuPhase(MENU_MAIN);
         DrawTrophy_n = -1;
 			  MenuMain_SetItem();
 			}
@@ -516,24 +516,24 @@ namespace AmazingPrincessSarah {
 			UpdateMenuBlend();
 			if (menu_blend == MAX_MENU_BLEND) {
 				MenuMain_ProcessInput();
-        if (isActActivated(ACTION_B, true)) {
-					sound.PlaySoundFX(SFX_MENU_BACK);
-					SetMenuExitCode(MENU_CODE_EXIT_TO_MAIN);
+        if (isActActivated(ACT_BACK, true)) {
+					sound.PlaySoundFX(id_menu_BACK_sound);
+					SetMenuExitCode(MENU_EXIT_BACK);
 				}
-				if (isActActivated(ACTION_A, true)) {
+				if (isActActivated(ACT_OK, true)) {
 					if (language.Index(menu_item[menu_item_selected]) == 23) {
-						sound.PlaySoundFX(SFX_MENU_LOCKED);
+						sound.PlaySoundFX(id_menu_LOCKED_sound);
 					}
           else {
-						sound.PlaySoundFX(SFX_MENU_OK);
-						SetMenuExitCode(MENU_CODE_EXIT);
+						sound.PlaySoundFX(id_menu_OK_sound);
+						SetMenuExitCode(MENU_EXIT_OK);
 					}
 				}
 			}
       
       if (menu_exit_counter > 0 && menu_blend == 0.0f) {
-        if (menu_exit_code == MENU_CODE_EXIT_TO_MAIN) {
-		      SetMenuPhase(MENUPHASE_MAIN);
+        if (menu_exit_code == MENU_EXIT_BACK) {
+		      SetMenuPhase(MENU_MAIN);
 		      MenuMain_SetItem();
         }
         else {
@@ -541,7 +541,7 @@ namespace AmazingPrincessSarah {
 					// only for 7.
 					actual_newgame = menu_item_selected + 1;  // aggiornamento in base all'item selezionato: 1 normal game, 2 hard game, ecc;;..
 					if (isContinueGameAllowed()) {
-						SetMenuPhase(MENUPHASE_CONFIRM_CONTINUE);
+						SetMenuPhase(MENU_DELETE_SAVE_CONFIRM);
 					}
           else {
 						StartNewGame();
@@ -554,14 +554,14 @@ namespace AmazingPrincessSarah {
 			UpdateMenuBlend();
 			if (menu_blend == MAX_MENU_BLEND) {
 				MenuMain_ProcessInput();
-        if (isActActivated(ACTION_B, true)) {
-					sound.PlaySoundFX(SFX_MENU_BACK);
-					SetMenuExitCode(MENU_CODE_EXIT);
+        if (isActActivated(ACT_BACK, true)) {
+					sound.PlaySoundFX(id_menu_BACK_sound);
+					SetMenuExitCode(MENU_EXIT_OK);
 				}
 			}
       
       if (menu_exit_counter > 0 && menu_blend == 0.0f) {
-		    SetMenuPhase(MENUPHASE_MAIN);
+		    SetMenuPhase(MENU_MAIN);
 		    MenuMain_SetItem();
 			}
 		}
@@ -580,18 +580,18 @@ namespace AmazingPrincessSarah {
 		}
     
 		void MenuControls_ProcessInput() {
-      if (isActActivated(ACTION_DOWN, true)) {
+      if (isActActivated(ACT_DOWN, true)) {
 				// The cursor wraps both ways. With 11 items, down from item 10 goes to 0 and up
 				// from 0 goes to 10. Left and right switch between the keyboard and joystick
 				// columns.
 				menu_item_selected = (menu_item_selected + 1) % menu_n_item;
-        sound.PlaySoundFX(SFX_MENU_MOVE);
+        sound.PlaySoundFX(id_menu_move_sound);
 			}
-      else if (isActActivated(ACTION_UP, true)) {
+      else if (isActActivated(ACT_UP, true)) {
 				menu_item_selected = ((menu_item_selected > 0) ? menu_item_selected : menu_n_item) - 1;
-				sound.PlaySoundFX(SFX_MENU_MOVE);
+				sound.PlaySoundFX(id_menu_move_sound);
 			}
-      else if (isActActivated(ACTION_LEFT, true) || isActActivated(ACTION_RIGHT, true)) {
+      else if (isActActivated(ACT_LEFT, true) || isActActivated(ACT_RIGHT, true)) {
 				MenuControls_Update_isSelectingKeyboard = !MenuControls_Update_isSelectingKeyboard;
 			}
 		}
@@ -642,11 +642,11 @@ namespace AmazingPrincessSarah {
 		}
     
 		/// <summary>
-		/// Valid only when every action from ACTION_LEFT to ACTION_PAUSE has both a non-zero key
+		/// Valid only when every action from ACT_LEFT to ACT_PAUSE has both a non-zero key
 		/// and a non-zero button. A slot cleared by a duplicate assignment makes this return false.
 		/// </summary>
 		bool MenuControls_Update_AreControlsValid() {
-			for (int k = ACTION_LEFT; k <= ACTION_PAUSE; k++) {
+			for (int k = ACT_LEFT; k <= ACT_PAUSE; k++) {
 				if ((int) temp_control_map_joystick[k] == 0 || (int) temp_control_map_keyboard[k] == 0) {
 					return false;
 				}
@@ -666,13 +666,13 @@ namespace AmazingPrincessSarah {
 			UpdateMenuBlend();
 			if (menu_blend == MAX_MENU_BLEND) {
 				if (MenuControls_Update_isGameStartAllowed) {
-          if (isActActivated(ACTION_A, true)) {
-						sound.PlaySoundFX(SFX_MENU_OK);
-						SetMenuExitCode(MENU_CODE_EXIT);
+          if (isActActivated(ACT_OK, true)) {
+						sound.PlaySoundFX(id_menu_OK_sound);
+						SetMenuExitCode(MENU_EXIT_OK);
 					}
-          if (isActActivated(ACTION_B, true)) {
-						sound.PlaySoundFX(SFX_MENU_BACK);
-						SetMenuExitCode(MENU_CODE_EXIT_TO_MAIN);
+          if (isActActivated(ACT_BACK, true)) {
+						sound.PlaySoundFX(id_menu_BACK_sound);
+						SetMenuExitCode(MENU_EXIT_BACK);
 					}
           
 				}
@@ -686,7 +686,7 @@ namespace AmazingPrincessSarah {
           else {
             MenuControls_ProcessInput();
             
-            if (isActActivated(ACTION_A, true)) {
+            if (isActActivated(ACT_OK, true)) {
 							// The last two items are RESET and APPLY. Every item before them is an
 							// action to rebind.
 							if (menu_item_selected == menu_n_item - 2) {
@@ -698,10 +698,10 @@ namespace AmazingPrincessSarah {
 								if (MenuControls_Update_AreControlsValid()) {
 									CopyControlsFromTo(ref temp_control_map_joystick, ref temp_control_map_keyboard, ref control_map_joystick, ref control_map_keyboard);
 									SaveControls(true);
-                  SetInfoText(language.Item(MENU_HINT_DATA_SAVED), ID_BOB_ENEMY_SKELETON, false);
+                  SetInfoText(language.Item(MENU_HINT_DATA_SAVED), id_enemy_skeleton, false);
 								}
                 else {
-                  SetInfoText(language.Item(MENU_HINT_SOME_CONTROLS_NOT_VALID), ID_BOB_ENEMY_SKELETON, false);
+                  SetInfoText(language.Item(MENU_HINT_SOME_CONTROLS_NOT_VALID), id_enemy_skeleton, false);
                 }
 							}
               else {
@@ -710,9 +710,9 @@ namespace AmazingPrincessSarah {
 							}
 						}
             
-            if (isActActivated(ACTION_B, true)) {
-							sound.PlaySoundFX(SFX_MENU_BACK);
-							SetMenuExitCode(MENU_CODE_EXIT_TO_MAIN);
+            if (isActActivated(ACT_BACK, true)) {
+							sound.PlaySoundFX(id_menu_BACK_sound);
+							SetMenuExitCode(MENU_EXIT_BACK);
 						}
 					}
           
@@ -756,16 +756,16 @@ namespace AmazingPrincessSarah {
       // Otherwise leaving always goes back to the options menu.
       if (menu_exit_counter > 0 && menu_blend == 0.0f) {
 				if (MenuControls_Update_isGameStartAllowed) {
-		      if (menu_exit_code == MENU_CODE_EXIT) {
+		      if (menu_exit_code == MENU_EXIT_OK) {
 			      StartNewGame();
 		      }
-		      if (menu_exit_code == MENU_CODE_EXIT_TO_MAIN) {
-						SetMenuPhase(MENUPHASE_MAIN);
+		      if (menu_exit_code == MENU_EXIT_BACK) {
+						SetMenuPhase(MENU_MAIN);
 			      MenuMain_SetItem();
 		      }
 				}
         else {
-					SetMenuPhase(MENUPHASE_OPTIONS);
+					SetMenuPhase(MENU_OPTIONS);
 	    	  MenuOptions_SetItem();
 				}
 			}

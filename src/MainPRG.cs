@@ -8,6 +8,8 @@ namespace AmazingPrincessSarah
     public partial class MainPRG : Game
     {
         const float MAX_MENU_BLEND = 10000.0f;
+        const float min_per_frame_blend = 150.0f;
+        const float min_per_frame_unblend = 200.0f;
         /// <summary>
         /// Item flags are distinct bits and can be combined.
         /// </summary>
@@ -20,6 +22,7 @@ namespace AmazingPrincessSarah
         /// Flags take one byte each (32, 33, 56, 57), while integer fields are 4 bytes apart (48,
         /// 52, 176, 180...).
         /// </summary>
+        const int SAVE_TROPHY_START = 1;
         const int SAVE_OFFSET_IS_MUSIC_ON = 32;
         const int SAVE_OFFSET_IS_SFX_ON = 33;
         const int SAVE_OFFSET_SCREEN_RES_WIDTH = 48;
@@ -48,6 +51,7 @@ namespace AmazingPrincessSarah
         /// The gap from 216 to 236 leaves 20 bytes, room for five 4-byte values.
         /// </summary>
         const int SAVE_OFFSET_INSTANT_SAVE_MAP_TILES_DISCOVERED = 236;
+        const int SAVE_LENGTH = 65696;
         const int MENU_SPACING = 32;
         const int TROPHY_THANK_YOU_FOR_WATCHING = 0;
         const int TROPHY_PRINCESS_SAVE_THE_KING = 1;
@@ -92,8 +96,14 @@ namespace AmazingPrincessSarah
         const int MENU_EXIT_NULL = 0;
         const int MENU_EXIT_OK = 1;
         const int MENU_EXIT_BACK = 2;
+        const int MENU_HINT_NOT_AVAILABLE_IN_DEMO = 16;
+        const int MENU_GRAPHICS_FULLSCREEN = 130;
+        const int MENU_HINT_DATA_SAVED = 136;
+        const int MENU_HINT_SOME_CONTROLS_NOT_VALID = 137;
+        const int MENU_CONTROLS_LEFT = 142;
         const int INTRO_DELAY_MIN_FRAMES = 520;
         const int INTRO_DELAY_MAX_FRAMES = 1720;
+        const int INTRO_WRAP_UP_FRAMES = 1730;
         const int SHOW_LOGO_DELAY_FRAMES = 660;
         const int SHOW_TROPHY_DELAY_FRAMES = 360;
         const int EXP_LEVEL_UP_DELAY_FRAMES = 180;
@@ -122,6 +132,8 @@ namespace AmazingPrincessSarah
         /// </summary>
         const float GRAVITY = 0.3f;
         const float MAX_GRAVITY = 12.0f;
+        const int sarah_hp_max = 30;
+        const float DEFAULT_TIME_POSITION_APPEARING = 40.0f;
         const int MAX_ENTITIES = 1300;
         const int MAX_STATIC_ENTITIES = 2500;
         const int ENTITY_TYPE_NULL = 0;
@@ -187,11 +199,38 @@ namespace AmazingPrincessSarah
         const int PARTICLE_SUBTYPE_EARTH = 32;
         const int PARTICLE_SUBTYPE_FIRE = 64;
         const int PARTICLE_SUBTYPE_SAVE_STATUE_SPARK = 128;
+        const int SAVE_STATUE_MAX_NSPARKS = 30;
         const int PARTICLE_SUBTYPE_WALL_FRAGMENT = 256;
         const int MOVING_PLATFORM_SUBTYPE_X = 1;
         const int MOVING_PLATFORM_SUBTYPE_Y = 2;
         const int MOVING_PLATFORM_SUBTYPE_DISAPPEARING = 4;
         const int MOVING_PLATFORM_SUBTYPE_TRIGGERED = 8;
+        const int TRIGGER_HIDDEN_CUTSCENE_FIRST = 10;
+        const int DUN4_LEVER_SUBTYPE_1 = 1;
+        const int DUN4_LEVER_SUBTYPE_2 = 2;
+        const int DUN4_LEVER_SUBTYPE_3 = 3;
+        const int DUN4_LEVER_SUBTYPE_4 = 4;
+        const int CS_SHOW_LEVERS_EFFECT = 0;
+        const int DEFAULT_TRIGGER_SHADOW_CORRUPT_EXTRA_RTT_X = 3;
+        const int DEFAULT_TRIGGER_SHADOW_CORRUPT_EXTRA_RTT_Y = 3;
+        const int DEFAULT_TRIGGER_SHADOW_CORRUPT_EXTRA_RTT_Y2 = 4;
+        const int MET_LEFT = 0;
+        const int AM_UPDATE_TYPE_TILES_BUILDTIME = 1;
+        const int MAP_EXIT_LEFT_X = 94;
+        const int MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT = 96;
+        const int MOVING_PLATFORM_VERTICAL_GOINGDOWN = 98;
+        const int MOVING_PLATFORM_TRIGGERED_GENERIC = 100;
+        const int MOVING_PLATFORM_DISAPPEARING_GENERIC = 101;
+        const int MOVING_PLATFORM_HORIZONTAL_GOINGLEFT = 104;
+        const int MAP_SAVE_STATUE_X = 108;
+        const int MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X = 109;
+        const int MAP_OBJECT_FOREGROUNDBIG_BEGINNING_X = 112;
+        const int MAP_WATER_FIXED_BY_GRAVITY_GRID_BEGINNING_X = 112;
+        const int WATER_INCLUSIVE_LAST_SUBTYPE_NO_GRAVITY_GRID = 4;
+        const int MAP_THROWABLE_OBJECTS_BEGINNING_X = 122;
+        const int MAP_THROWABLE_OBJECTS_END_X = 127;
+        const int MAP_SPIKES_BEGINNING_X = 141;
+        const int MAP_SPIKES_END_X = 143;
         const int id_start_music = 1;
         const int id_ingame_music = 2;
         const int id_boss_music = 3;
@@ -246,6 +285,8 @@ namespace AmazingPrincessSarah
         const int id_empty_dot = 6;
         const int id_title = 8;
         const int id_button = 11;
+        const int ID_BOB_BUTTON_B = 12;
+        const int ID_BOB_BUTTON_X = 13;
         const int id_mitavan_logo = 15;
         public const int id_base_tile = 16;
         const int id_controls = 17;
@@ -278,6 +319,7 @@ namespace AmazingPrincessSarah
         const int id_particle_smoke = 82;
         const int id_particle_water = 83;
         const int id_water = 84;
+        const int ID_BOB_WATER_2 = 85;
         const int id_particle_snow = 86;
         const int id_particle_fire = 87;
         const int id_particle_save_statue_spark = 88;
@@ -296,6 +338,8 @@ namespace AmazingPrincessSarah
         const int id_enemy_demonette = 160;
         const int id_enemy_phantom_armour = 164;
         const int id_enemy_ghost = 168;
+        const int ENEMY_N_ANIM_FRAMES = 4;
+        const int ENEMY_GHOST_N_ANIM_FRAMES = 5;
         const int id_enemy_stalactite = 191;
         const int id_enemy_spikes = 195;
         const int id_enemy_boss = 198;
@@ -303,6 +347,9 @@ namespace AmazingPrincessSarah
         const int id_king = 200;
         const int id_enemy_lilith = 201;
         const int id_castle_large_rtt_base = 210;
+        const int id_font_menu_small = 1;
+        const int id_font_menu = 2;
+        const int id_font_menu_text = 3;
         const int ACT_LEFT = 1;
         const int ACT_RIGHT = 2;
         const int ACT_UP = 3;

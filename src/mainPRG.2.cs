@@ -61,7 +61,7 @@ namespace AmazingPrincessSarah
                     // the chosen pad too.
                     isUsing360Pad = (int)UpdateActs_main_pad < 4;
 
-                    for (int j = 0; j < ACT_SIZE; j++)
+                    for (int j = 0; j < MAX_ACT; j++)
                         acts_state[j] = false;
                 }
 
@@ -94,7 +94,7 @@ namespace AmazingPrincessSarah
                     this.joy_y = -1.0f;
 
                 // update acts according to gamepad/keyboard buttons
-                for (int act = 0; act < ACT_SIZE; act++)
+                for (int act = 0; act < MAX_ACT; act++)
                 {
                     // Edge detection: an act goes false when not held, turns true only on the
                     // frame it goes from released to pressed, and otherwise keeps its value. So an
@@ -140,7 +140,7 @@ namespace AmazingPrincessSarah
             menu_phase = phase;
             menu_phase_counter = 0;
             menu_exit_counter = -1;
-            menu_exit_code = MENU_CODE_NONE;
+            menu_exit_code = MENU_EXIT_NULL;
             menu_item_selected = 0;
             UpdateMenuBlend();
         }
@@ -154,13 +154,13 @@ namespace AmazingPrincessSarah
         private void SetMusicStatus(bool isMusicOn)
         {
             // Changes the buffer only; it reaches disk with RMS_UpdateSavedData.
-            saved_data_bytes[SAVE_IS_PLAYING_MUSIC] = (byte)(isMusicOn ? 1 : 0);
+            saved_data_bytes[SAVE_OFFSET_IS_MUSIC_ON] = (byte)(isMusicOn ? 1 : 0);
             sound.isPlayMusicAllowed = isMusicOn;
         }
 
         private void SetSfxStatus(bool isSfxOn)
         {
-            saved_data_bytes[SAVE_IS_PLAYING_SFX] = (byte)(isSfxOn ? 1 : 0);
+            saved_data_bytes[SAVE_OFFSET_IS_SFX_ON] = (byte)(isSfxOn ? 1 : 0);
             sound.isPlaySoundFXAllowed = isSfxOn;
         }
 
@@ -172,7 +172,7 @@ namespace AmazingPrincessSarah
         private void SyncAchievementsWithSteam()
         {
             // Pushes every trophy marked in the save; trophies not won are not sent.
-            for (int a = 0; a < TROPHIES_TOTAL; a++)
+            for (int a = 0; a < MAX_TROPHIES; a++)
                 if (isTrophyWon(a))
                     steamwrapper.SetAchievementByID(a);
         }
@@ -239,8 +239,8 @@ namespace AmazingPrincessSarah
 
             // Re-derived from the loaded bytes, since the file may differ from the defaults set
             // above. Any nonzero byte means on.
-            sound.isPlayMusicAllowed = saved_data_bytes[SAVE_IS_PLAYING_MUSIC] == 0 ? false : true;
-            sound.isPlaySoundFXAllowed = saved_data_bytes[SAVE_IS_PLAYING_SFX] == 0 ? false : true;
+            sound.isPlayMusicAllowed = saved_data_bytes[SAVE_OFFSET_IS_MUSIC_ON] == 0 ? false : true;
+            sound.isPlaySoundFXAllowed = saved_data_bytes[SAVE_OFFSET_IS_SFX_ON] == 0 ? false : true;
             if (!sound.isPlayMusicAllowed)
                 sound.StopMusic();
 
@@ -469,7 +469,7 @@ namespace AmazingPrincessSarah
 
             // Lowest free slot, or -1 when all MAX_ENTITIES are in use.
             for (i = 0; i < MAX_ENTITIES && idx < 0; i++)
-                if (entity[i].type == ENTITY_TYPE_UNOCCUPIED)
+                if (entity[i].type == ENTITY_TYPE_NULL)
                     idx = i;
 
             return idx;
@@ -483,7 +483,7 @@ namespace AmazingPrincessSarah
             e.subtype = subtype;
             // A square box centred on the position; a radius of 0 gives a point box.
             e.set_cbox(-cbox_radius, -cbox_radius, cbox_radius, cbox_radius);
-            e.set_status((int)ENTITY_STATUS_FLAGS.ENTITY_STATUS_APPEARING);
+            e.set_status(Entity.WALKING);
         }
 
         private int GenerateEntityGeneric(int type, int subtype, float x, float y, float vx, float vy, int bob_id, int cbox_radius, int damage)
@@ -508,10 +508,10 @@ namespace AmazingPrincessSarah
 
         private int GenerateFloatingHearts(float x, float y)
         {
-            int new_idx = GenerateEntityGeneric(ENTITY_TYPE_BONUS, 1, x, y, 0, -0.5f, ID_BONUS_HEARTS, 0, 0);
+            int new_idx = GenerateEntityGeneric(ENTITY_TYPE_BONUS, 1, x, y, 0, -0.5f, id_heart, 0, 0);
 
             // No sound during cutscenes, but the entity is still generated.
-            if (game_phase != PHASE_CUTSCENE)
+            if (game_phase != GAME_CUTSCENE)
                 sound.PlaySoundFX(id_heart_generated_sound + Cx.Rand(2), false);
 
             return new_idx;
@@ -519,7 +519,7 @@ namespace AmazingPrincessSarah
 
         private int GenerateBonusEnergy(float x, float y, float vx, float vy, int bonus_hp)
         {
-            int generated = GenerateEntityGeneric(ENTITY_TYPE_BONUS, 2, x, y, vx, vy, ID_BONUS_HEARTS, 0, 0);
+            int generated = GenerateEntityGeneric(ENTITY_TYPE_BONUS, 2, x, y, vx, vy, id_heart, 0, 0);
 
             if (generated >= 0)
             {
@@ -527,7 +527,7 @@ namespace AmazingPrincessSarah
                 bonus = entity[generated];
 
                 bonus.max_hp = bonus_hp;
-                bonus.status = (int)ENTITY_STATUS_FLAGS.ENTITY_STATUS_FROZEN;
+                bonus.status = Entity.IDLING;
                 bonus.set_cbox(-8, NO_MENU, 8, 0);
             }
 
@@ -574,7 +574,7 @@ namespace AmazingPrincessSarah
             // Before NG+3 the level is unchanged. NG+3 to NG+6 add 1 and NG+7 on add 2, capped at
             // 4: level 3 in NG+7 gives 4, and a level above 4 is lowered to 4. This relies on the
             // NEWGAMEPLUS constants rising in order.
-            return actual_newgame < NEWGAMEPLUS_3 ? level : (actual_newgame < NEWGAMEPLUS_7 ? Math.Min(4, level + 1) : Math.Min(4, level + 2));
+            return actual_newgame < NEWGAMEPLUS_DRUNK ? level : (actual_newgame < NEWGAMEPLUS_VAMPIRE ? Math.Min(4, level + 1) : Math.Min(4, level + 2));
         }
 
         /// <summary>
@@ -585,10 +585,10 @@ namespace AmazingPrincessSarah
         {
             int aux;
 
-            if (actual_newgame == NEWGAMEPLUS_1)	// do not modify in NEWGAMEPLUS_1 (normal)
+            if (actual_newgame == NEWGAMEPLUS_NORMAL)	// do not modify in NEWGAMEPLUS_1 (normal)
                 return;
 
-            if (actual_newgame == NEWGAMEPLUS_2)
+            if (actual_newgame == NEWGAMEPLUS_ANGRY)
             {
                 boss.damage *= 2;
                 aux = 0;
@@ -605,7 +605,7 @@ namespace AmazingPrincessSarah
                     aux = 8000;
                 boss.hp = boss.max_hp = aux;
             }
-            else if (actual_newgame == NEWGAMEPLUS_3)
+            else if (actual_newgame == NEWGAMEPLUS_DRUNK)
             {
                 boss.damage *= 3;
                 aux = 0;
@@ -621,7 +621,7 @@ namespace AmazingPrincessSarah
                     aux = 16000;
                 boss.hp = boss.max_hp = aux;
             }
-            else if (actual_newgame == NEWGAMEPLUS_4)
+            else if (actual_newgame == NEWGAMEPLUS_CURSED)
             {
                 // Truncated after the float multiply: damage 7 becomes 24.
                 boss.damage = (int)(boss.damage * 3.5f);
@@ -638,7 +638,7 @@ namespace AmazingPrincessSarah
                     aux = 8000;
                 boss.hp = boss.max_hp = aux;
             }
-            else if (actual_newgame == NEWGAMEPLUS_5)
+            else if (actual_newgame == NEWGAMEPLUS_BAT)
             {
                 boss.damage *= 4;
                 aux = 0;
@@ -654,7 +654,7 @@ namespace AmazingPrincessSarah
                     aux = 4000;
                 boss.hp = boss.max_hp = aux;
             }
-            else if (actual_newgame == NEWGAMEPLUS_6)
+            else if (actual_newgame == NEWGAMEPLUS_NATURIST)
             {
                 boss.damage *= 5;
                 aux = 0;
@@ -670,7 +670,7 @@ namespace AmazingPrincessSarah
                     aux = 4000;
                 boss.hp = boss.max_hp = aux;
             }
-            else if (actual_newgame == NEWGAMEPLUS_7)
+            else if (actual_newgame == NEWGAMEPLUS_VAMPIRE)
             {
                 boss.damage *= 5;
                 aux = 0;
@@ -725,7 +725,7 @@ namespace AmazingPrincessSarah
             e.level = level;
             e.subtype = 0;
             e.set_cbox(-10, -40, 10, 0);
-            e.set_status((int)ENTITY_STATUS_FLAGS.ENTITY_STATUS_APPEARING);
+            e.set_status(Entity.WALKING);
 
             return idx;
         }
@@ -760,13 +760,13 @@ namespace AmazingPrincessSarah
             platform.init(ENTITY_TYPE_MOVING_PLATFORM, start_x_tile * tam_tile, start_y_tile * tam_tile, Math.Sign(end_x_tile - start_x_tile), Math.Sign(end_y_tile - start_y_tile), final_bob_id, 0, 0, -1);
             // Any horizontal difference gives the X subtype even when y also differs. No
             // difference at all gives Y with zero velocity.
-            platform.subtype = end_x_tile != start_x_tile ? PLATFORM_SUBTYPE_INTERMITENTX : PLATFORM_SUBTYPE_INTERMITENTY;
+            platform.subtype = end_x_tile != start_x_tile ? MOVING_PLATFORM_SUBTYPE_X : MOVING_PLATFORM_SUBTYPE_Y;
 
             platform.end_x = end_x_tile * tam_tile;
             platform.end_y = end_y_tile * tam_tile;
             // Two tiles wide centred on x, one tile tall below y.
             platform.set_cbox(-map.tile_size, 0, 0 + map.tile_size, map.tile_size);
-            platform.set_status((int)ENTITY_STATUS_FLAGS.ENTITY_STATUS_APPEARING);
+            platform.set_status(Entity.WALKING);
         }
 
         private int GenerateMovingPlatformDisappearingOrTriggered(bool isDisappearingPlatform, float x_tile, float y_tile)
@@ -785,19 +785,19 @@ namespace AmazingPrincessSarah
             int_temp = id_map_tile;
 
             platform.init(ENTITY_TYPE_MOVING_PLATFORM, x_tile * tam_tile, y_tile * tam_tile, 0, 0, int_temp, 0, 0, -1);
-            platform.subtype = isDisappearingPlatform ? PLATFORM_SUBTYPE_DISAPPEARING : PLATFORM_SUBTYPE_TRIGGERED;
+            platform.subtype = isDisappearingPlatform ? MOVING_PLATFORM_SUBTYPE_DISAPPEARING : MOVING_PLATFORM_SUBTYPE_TRIGGERED;
 
             platform.end_y = map.HeightPixel();
             platform.set_cbox(-map.tile_size, 0, 0 + map.tile_size, map.tile_size);
             // Frozen until triggered; end_y is the map's pixel height.
-            platform.set_status((int)ENTITY_STATUS_FLAGS.ENTITY_STATUS_FROZEN);
+            platform.set_status(Entity.IDLING);
 
             return generated;
         }
 
         private void SetCutScene(int cut_scene)
         {
-            SetGamePhase(PHASE_CUTSCENE);
+            SetGamePhase(GAME_CUTSCENE);
             game_cut_scene = cut_scene;
             sound.SetVolumeMusicTarget(0);
 
@@ -806,7 +806,7 @@ namespace AmazingPrincessSarah
             if (son >= 0)
             {
                 UpdateSarah_DropSon();
-                entity[son].type = ENTITY_TYPE_UNOCCUPIED;
+                entity[son].type = ENTITY_TYPE_NULL;
             }
         }
 
@@ -817,12 +817,12 @@ namespace AmazingPrincessSarah
             // Rejects both -1 (no free slot) and slot 0.
             if (idx > 0)	// if not PHANTOM_RESPITE!
             {
-                entity[idx].set_status((int)ENTITY_STATUS_FLAGS.ENTITY_STATUS_POSITION_APPEARING);
+                entity[idx].set_status(Entity.APPEARING);
                 GenerateSmokeParticles(x, y, DEFAULT_TIME_POSITION_APPEARING);
             }
 
             // Played even when nothing was spawned.
-            sound.PlaySoundFX((int)SOUND_FX_IDS.SFX_ENEMY_GENERATED, false);
+            sound.PlaySoundFX(id_ambush_sound, false);
         }
 
         private void ActivateTrigger_DestroyWall(int x_tile, int y_tile, int w_tile, int h_tile, bool isRecalcShadowsNeeded = true)
@@ -842,7 +842,7 @@ namespace AmazingPrincessSarah
                             // Even k sit on the top half and also get the stronger upward push.
                             x = xpos + (k > 1 ? map.tile_size / 2 : 0);
                             y = ypos + (k % 2 > 0 ? map.tile_size / 2 : 0);
-                            new_cookie = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, ENTITY_SUBTYPE_PARTICLE_DESTRUCTION, x, y,
+                            new_cookie = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, PARTICLE_SUBTYPE_WALL_FRAGMENT, x, y,
                                 Cx.Rand(5) - 2, (k % 2 == 0 ? -3.5f : -1.5f) - Cx.Rand(10) * 0.1f, map.id_tile, map.tile_size / 2, 0);
 
                             if (new_cookie >= 0)
@@ -869,7 +869,7 @@ namespace AmazingPrincessSarah
             map.UpdateRTTImages(false);
 
             Cx.CurrentTime();
-            sound.PlaySoundFX((int)SOUND_FX_IDS.SFX_TRIGGER_DESTROY_WALL, false);
+            sound.PlaySoundFX(id_tile_explosion_sound, false);
         }
 
         private bool isHiddenTrigger(int trigger_subtype)
@@ -932,8 +932,8 @@ namespace AmazingPrincessSarah
                     return ProcessLeverTrigger_ReturnZoomToTrigger(ref tr);
                 else
                 {
-                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKULL, tr.x - 64, tr.y - 96, 1);
-                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKULL, tr.x + 64, tr.y - 96, 1);
+                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - 64, tr.y - 96, 1);
+                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x + 64, tr.y - 96, 1);
                 }
             }
             else if (tr.subtype == 4)	// alternate route from thousands of steps
@@ -980,10 +980,10 @@ namespace AmazingPrincessSarah
                 else
                 {
                     ActivateTrigger_DestroyWall(153, 24, 2, 8, true);
-                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKULL, tr.x - tam_tile * 7, tr.y, 1);
+                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - tam_tile * 7, tr.y, 1);
                     ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_FIRE_ELEMENTAL, tr.x - tam_tile * 11, tr.y, 1);
                     ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_BOMBERBEAST, tr.x - tam_tile * id_mitavan_logo, tr.y, 1);
-                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKULL, tr.x - tam_tile * id_heart_generated_sound, tr.y, 1);
+                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - tam_tile * id_heart_generated_sound, tr.y, 1);
                 }
             }
             else if (tr.subtype == 3)		// 3th lever to trap mages while in the beginning of race
