@@ -8,11 +8,22 @@ public class StartTests
     public void TheFirstFrameInitializesTheScreenAndShowsTheLogo()
     {
         Harness.NewSaveFolder();
-        using (MainPRG game = Harness.Start())
-        {
-            Assert.NotNull(game.Cx.device);
-            Assert.Equal(0, game.Get<int>("menu_phase"));   // MENU_SHOW_LOGO
-            Assert.Equal(-1, game.Get<int>("game_phase"));  // NO_GAME
-        }
+        MainPRG game = Harness.Start();
+        Assert.NotNull(game.Cx.device);
+        Assert.Equal(0, game.Get<int>("menu_phase"));   // MENU_SHOW_LOGO
+        Assert.Equal(-1, game.Get<int>("game_phase"));  // NO_GAME
+    }
+
+    [Fact]
+    public void TheLogoAndTheIntroLeadToTheMainMenu()
+    {
+        Harness.NewSaveFolder();
+        MainPRG game = Harness.Start();
+        game.Until(() => game.Get<int>("menu_phase") == 1);   // MENU_INTRO after the logo
+        game.Frames(600);                                   // the intro can't be skipped yet
+        game.Tap(Keys.J);
+        game.Until(() => game.Get<int>("menu_phase") == 3);   // MENU_MAIN
+        Assert.Equal(new[] { "New Game", "Trophies", "Credits", "Options", "Exit" },
+            game.menu_item[..game.Get<int>("menu_n_item")]);
     }
 }
