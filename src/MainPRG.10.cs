@@ -194,8 +194,8 @@ namespace AmazingPrincessSarah
                     sound.PlaySoundFX(id_menu_BACK_sound, false);
                     SetMenuExitCode(MENU_EXIT_BACK);
                 }
-                // Overwriting the save needs X, not the usual B.
-                if (isActActivated(ACT_FIRE, true))
+                // Overwriting the save needs the pick key that the tip shows, not OK.
+                if (isActActivated(ACT_PICK, true))
                 {
                     sound.PlaySoundFX(id_menu_OK_sound, false);
                     SetMenuExitCode(MENU_EXIT_OK);

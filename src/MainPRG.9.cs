@@ -832,9 +832,9 @@ namespace AmazingPrincessSarah {
 					firstGoodResAlreadyAdded = true;
 				}
 				if (MenuGraphics_isFullscreen) {
-					// In fullscreen, only modes with an aspect ratio below 16:9 are listed, at
+					// In fullscreen, only modes with an aspect ratio up to 16:9 are listed, at
 					// their real size.
-					if (ar < 16.0f / 9) {
+					if (ar <= 16.0f / 9) {
 						FillAvailableResolutions_InsertResInArray(dm.Width, dm.Height);	
 					}
 				}

@@ -14,6 +14,10 @@ using Xunit;
 /// </summary>
 static class Harness
 {
+    // Every game stays referenced: a game finalized by the garbage collector takes the window
+    // system's drawable of the running one with it (X error BadDrawable).
+    static readonly List<MainPRG> games = new List<MainPRG>();
+
     public static string NewSaveFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString());
@@ -27,9 +31,30 @@ static class Harness
             NewSaveFolder();
         Hold();
         MainPRG game = new MainPRG();
+        games.Add(game);
         game.IsFixedTimeStep = false;
         game.RunOneFrame();
         return game;
+    }
+
+    /// <summary>Starts a game and brings it to the main menu, moving the logo's and intro's waits on.</summary>
+    public static MainPRG StartAtMainMenu()
+    {
+        MainPRG game = Start();
+        game.Set("menu_phase_counter", 660);                // SHOW_LOGO_DELAY_FRAMES
+        game.Until(() => game.Get<int>("menu_phase") == 1); // MENU_INTRO
+        game.Set("menu_phase_counter", 520);                // INTRO_DELAY_MIN_FRAMES
+        game.Tap(Keys.J);
+        game.Open(3);                                       // MENU_MAIN
+        return game;
+    }
+
+    /// <summary>Runs frames until the menu phase is reached and, its fade-in moved on, reads input.</summary>
+    public static void Open(this MainPRG game, int phase)
+    {
+        game.Until(() => game.Get<int>("menu_phase") == phase);
+        game.Set("menu_phase_counter", Math.Max(66, game.Get<int>("menu_phase_counter")));
+        game.Until(() => game.Get<float>("menu_blend") == 10000f);
     }
 
     public static void Frames(this MainPRG game, int n)
@@ -53,6 +78,13 @@ static class Harness
         game.Frames(3);
         Hold();
         game.Frames(3);
+    }
+
+    /// <summary>Taps the keys one after another.</summary>
+    public static void Type(this MainPRG game, params Keys[] keys)
+    {
+        foreach (Keys key in keys)
+            game.Tap(key);
     }
 
     public static void Hold(params Keys[] keys)
