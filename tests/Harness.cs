@@ -14,6 +14,10 @@ using Xunit;
 /// </summary>
 static class Harness
 {
+    // Every game stays referenced: a collected game's finalizer would close its window under the
+    // game that runs next.
+    static readonly List<MainPRG> games = new List<MainPRG>();
+
     public static string NewSaveFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString());
@@ -27,6 +31,7 @@ static class Harness
             NewSaveFolder();
         Hold();
         MainPRG game = new MainPRG();
+        games.Add(game);
         game.IsFixedTimeStep = false;
         game.RunOneFrame();
         return game;

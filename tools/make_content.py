@@ -5,7 +5,8 @@ usage: python3 tools/make_content.py OUT_DIR
 
 Every texture, sound effect and song the PC files load becomes an .xnb file: a one-pixel white
 texture, a short silent sound, a song that points at the one silent .ogg. The five font sheets
-font_wendy_1..5 are drawn from the pixel font below, with their .fnt text layouts.
+font_wendy_1..5 are drawn from the pixel font below, with their .fnt text layouts. The castle maps
+map/map_00..05 are made from their plain sources, Content/map/map_0N.txt.
 Standard library only.
 """
 
@@ -16,6 +17,7 @@ import sys
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 SILENCE_OGG = os.path.join(HERE, "..", "Content", "sound", "music", "silence.ogg")
+MAP_SOURCE = os.path.join(HERE, "..", "Content", "map", "map_0%d.txt")
 
 # ---------------------------------------------------------------------------------------------
 # Names, as the PC files build them. Castles 0..5, new game modes 1..7.
@@ -314,6 +316,7 @@ TEXTURE2D_READER = "Microsoft.Xna.Framework.Content.Texture2DReader" + XNA_GRAPH
 SOUNDEFFECT_READER = "Microsoft.Xna.Framework.Content.SoundEffectReader" + XNA_FRAMEWORK
 SONG_READER = "Microsoft.Xna.Framework.Content.SongReader" + XNA_FRAMEWORK
 INT32_READER = "Microsoft.Xna.Framework.Content.Int32Reader"
+GAMEMAP_READER = "AmazingPrincessSarah.GameMapReader, Game"      # src/GameMapReader.cs
 
 
 def u7(n):
@@ -383,6 +386,51 @@ def song_xnb(ogg_rel, duration_ms):
     return xnb([SONG_READER, INT32_READER], body)
 
 
+# Maps. MainPRG.9.cs LoadGameData: Content.Load<GameMap>("map/map_0" + actual_castle), tile_size
+# 16. Layer 0 holds the tiles drawn and collided with, layer 1 the entity codes InitEntities and
+# GenerateIncomingEnemies read. GameMap.UpdateRTTImages reads tile_size / 4 shadow cells a tile
+# side, shadow_values[i + j * 4 * width]; isSolidTile indexes the solid table by tile value.
+
+MAP_LAYERS = 2
+MAP_SHADOW_CELLS = 4 * 4
+MAP_SOLID_TABLE = 256
+
+
+def map_xnb(path):
+    """A source holds 'size W H', 'shadow V' (every shadow cell; 255 is unshadowed), 'solid T ...'
+    (the solid tile values), then rectangles 'layer x y w h tile' of one tile value, later ones
+    over earlier ones; '#' starts a comment."""
+    w = h = shadow = 0
+    solid = []
+    rects = []
+    for line in open(path):
+        f = line.split("#")[0].split()
+        if not f:
+            continue
+        if f[0] == "size":
+            w, h = int(f[1]), int(f[2])
+        elif f[0] == "shadow":
+            shadow = int(f[1])
+        elif f[0] == "solid":
+            solid = [int(v) for v in f[1:]]
+        else:
+            rects.append([int(v) for v in f])
+    layers = [[0] * (w * h) for _ in range(MAP_LAYERS)]
+    for layer, x, y, rw, rh, tile in rects:
+        assert 0 <= x and x + rw <= w and 0 <= y and y + rh <= h, (path, x, y, rw, rh)
+        for j in range(y, y + rh):
+            layers[layer][j * w + x:j * w + x + rw] = [tile] * rw
+    # GameMapReader: width, height, layers, each layer's tiles, then the shadow values and the
+    # solid table, each led by its length.
+    body = u7(1) + struct.pack("<iii", w, h, MAP_LAYERS)
+    for tiles in layers:
+        body += struct.pack("<%di" % len(tiles), *tiles)
+    shadows = bytes([shadow]) * (w * h * MAP_SHADOW_CELLS)
+    table = bytes(1 if t in solid else 0 for t in range(MAP_SOLID_TABLE))
+    body += struct.pack("<i", len(shadows)) + shadows + struct.pack("<i", len(table)) + table
+    return xnb([GAMEMAP_READER], body)
+
+
 # ---------------------------------------------------------------------------------------------
 
 def write(path, data):
@@ -411,6 +459,8 @@ def main(out):
     for n in song_names():
         rel = os.path.relpath(ogg_out, os.path.dirname(os.path.join(out, n))).replace(os.sep, "/")
         write(os.path.join(out, n + ".xnb"), song_xnb(rel, ms))
+    for c in CASTLES:
+        write(os.path.join(out, "map", "map_0%d.xnb" % c), map_xnb(MAP_SOURCE % c))
 
 
 if __name__ == "__main__":
