@@ -6,7 +6,7 @@ using Xunit;
 public class PlayTests
 {
     /// <summary>Starts the game and begins castle c through BeginGame, as the menus do.</summary>
-    static MainPRG StartCastle(int c)
+    internal static MainPRG StartCastle(int c)
     {
         MainPRG game = Harness.Start();
         game.Tap(Keys.J);                           // the first key picks the keyboard
