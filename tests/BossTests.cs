@@ -15,8 +15,7 @@ public class BossTests
     /// trigger, then runs its cut-scene to the fight.</summary>
     static MainPRG StartBossFight(int c, int x, int row)
     {
-        MainPRG game = Harness.Start();
-        game.Tap(Keys.J);                           // the first key picks the keyboard
+        MainPRG game = Harness.StartAtMainMenu();
         game.Set("actual_newgame", 1);
         game.Set("actual_castle", c);
         game.Call("BeginGame");
@@ -102,7 +101,8 @@ public class BossTests
         game.Until(() => game.Get<int>("game_cut_scene") == 2, 800);   // after its fall, the ending
         game.Until(() => game.Get<int>("game_phase") == 6, 1500);      // the game completed screen
         Assert.Equal(1, game.Call("GetSavedIntAtPos", 176));           // best New Game+ completed
-        game.Open(3);                                                  // back to the main menu
+        game.Until(() => game.Get<int>("game_phase") == -1, 1500);     // NO_GAME: the menus again
+        game.Open(3);                                                  // the main menu
         Assert.Equal("New Game+", game.menu_item[0]);
     }
 }
