@@ -410,7 +410,7 @@ private void DrawIntro_DrawFog(float x_offset, float y, uint color) {
 float x;
 float width = Canv.MaxX*2;
 
-// Two copies WIDTH*2 wide placed side by side cover the wrap. Adding y gives each fog band a
+// Two copies Canv.MaxX*2 wide placed side by side cover the wrap. Adding y gives each fog band a
 // different phase, and the +1 width closes the seam.
 x = (x_offset+y)%width;
 

@@ -587,7 +587,7 @@ namespace AmazingPrincessSarah {
         private int GetEntityTypeFromTile(int k)
         {
             // Only tile codes in the 128 to 192 range carry an enemy. The masked kind 0 to 10
-            // selects the type, and other kinds give ENTITY_TYPE_NONE.
+            // selects the type, and other kinds give ENTITY_TYPE_NULL.
             if (!Cx.isWithinRange(k, 128, 192))
             {
                 return ENTITY_TYPE_NULL;

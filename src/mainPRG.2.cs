@@ -585,7 +585,7 @@ namespace AmazingPrincessSarah
         {
             int aux;
 
-            if (actual_newgame == NEWGAMEPLUS_NORMAL)	// do not modify in NEWGAMEPLUS_1 (normal)
+            if (actual_newgame == NEWGAMEPLUS_NORMAL)	// do not modify in NEWGAMEPLUS_NORMAL
                 return;
 
             if (actual_newgame == NEWGAMEPLUS_ANGRY)
