@@ -109,6 +109,7 @@ namespace AmazingPrincessSarah
                     this.data[i][j] = 0;
                 }
             }
+            this.default_shadow_values = new byte[0];
 
             CreateAccessoryArrays(); /* mask,isTileDrawn */
 
