@@ -149,7 +149,7 @@ namespace AmazingPrincessSarah
         /// </summary>
         private bool UpdateRTTImages_isZoneCorrupted(int x1, int y1, int x2, int y2)
         {
-            if (x1 >= this.corrupt_rtt_x2 || y1 >= this.corrupt_rtt_y2 ||
+            if (x1 > this.corrupt_rtt_x2 || y1 > this.corrupt_rtt_y2 ||
                x2 < this.corrupt_rtt_x1 || y2 < this.corrupt_rtt_y1) return false;
             return true;
         }

@@ -110,4 +110,15 @@ public class PlayTests
         Assert.Equal(54 * 16 + 8, sarah.x);
         Assert.Equal(31 * 16, sarah.y);
     }
+
+    [Fact]
+    public void AnEmptyMapIsBuiltAndATileChangeMarksTheTextureItStandsInForRedrawing()
+    {
+        GameMap map = new GameMap(96, 64, 2);       // the width, height and layers constructor
+        Assert.Equal(0, map.GetTileAtPosition(95, 63, 1));
+        map.areRTTImagesValid = true;
+        map.SetTileAtPosition(32, 40, 0, 7);        // the first column of the second texture column
+        Assert.True((bool)map.Call("UpdateRTTImages_isZoneCorrupted", 32, 32, 64, 64));
+        Assert.False((bool)map.Call("UpdateRTTImages_isZoneCorrupted", 64, 32, 96, 64));
+    }
 }
