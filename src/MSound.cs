@@ -51,6 +51,9 @@ namespace AmazingPrincessSarah
         /// </summary>
         public void LoadSoundFX(int id, string filename, int num_instances)
         {
+            // An effect freed by FreeSoundFX stays disposed in the content manager's cache until
+            // it is unloaded there, so the file is read again.
+            if (main_prg.Content.Load<SoundEffect>(filename).IsDisposed) main_prg.Content.UnloadAsset(filename);
             buffer[id] = main_prg.Content.Load<SoundEffect>(filename);
 
             for (int i = 0; i < MAX_INSTANCES_PER_SOUND_FX; i++)

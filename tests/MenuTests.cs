@@ -1,4 +1,5 @@
 using System.IO;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
 using AmazingPrincessSarah;
 using Xunit;
@@ -177,5 +178,16 @@ public class MenuTests
         game.Open(5);
         game.Tap(Keys.L);
         Assert.Equal(1, game.Get<int>("menu_exit_code"));   // MENU_EXIT_OK: a new game follows
+    }
+
+    [Fact]
+    public void FreedSoundsAndSongsLoadAgain()
+    {
+        Harness.NewSaveFolder();
+        MainPRG game = Harness.Start();
+        object sound = game.Get<object>("sound");
+        sound.Call("FreeSoundFX", 1);
+        sound.Call("LoadSoundFX", 1, "sound/fx/menu_OK", 1);
+        Assert.False(sound.Get<SoundEffect[]>("buffer")[1].IsDisposed);
     }
 }
