@@ -64,6 +64,8 @@ namespace AmazingPrincessSarah
 
         public void LoadMusic(int id, string filename)
         {
+            // Likewise for a song freed by FreeMusic.
+            if (main_prg.Content.Load<Song>(filename).IsDisposed) main_prg.Content.UnloadAsset(filename);
             musics[id] = main_prg.Content.Load<Song>(filename);
         }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Input;
 using AmazingPrincessSarah;
 using Xunit;
@@ -189,5 +190,8 @@ public class MenuTests
         sound.Call("FreeSoundFX", 1);
         sound.Call("LoadSoundFX", 1, "sound/fx/menu_OK", 1);
         Assert.False(sound.Get<SoundEffect[]>("buffer")[1].IsDisposed);
+        sound.Call("FreeMusic", 1);
+        sound.Call("LoadMusic", 1, "sound/music/start");
+        Assert.False(sound.Get<Song[]>("musics")[1].IsDisposed);
     }
 }
