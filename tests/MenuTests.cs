@@ -194,4 +194,14 @@ public class MenuTests
         sound.Call("LoadMusic", 1, "sound/music/start");
         Assert.False(sound.Get<Song[]>("musics")[1].IsDisposed);
     }
+
+    [Fact]
+    public void AScreenWiderThan16By9FitsTheGameToItsHeight()
+    {
+        Harness.NewSaveFolder();
+        MainPRG game = Harness.Start();
+        game.Cx.SetScreenResolution(640, 240, false);
+        Assert.Equal(240, game.Cx.device.Viewport.Height);
+        Assert.Equal(240, game.Cx.spriteBatch_matrix.M22 * 360 * 1000, 0.01f);
+    }
 }
