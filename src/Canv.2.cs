@@ -264,9 +264,7 @@ namespace AmazingPrincessSarah
 
         public void Clear3d(uint color_rgba)
         {
-            // Factors 0,0,0,1 keep only the alpha from the argument, so the clear color is always
-            // black with the given alpha.
-            ColorInit(ref Clear3d_color, color_rgba, 0, 0, 0, 1);
+            ColorInit(ref Clear3d_color, color_rgba, 1, 1, 1, 1);
 
             device.Clear(ClearOptions.Target | ClearOptions.DepthBuffer, Clear3d_color, 1.0f, 0);
         }

@@ -387,7 +387,7 @@ namespace AmazingPrincessSarah
 	private float SpriteDraw_factor_a = 1;
 
 	public void Clear3d(uint color_rgba) {
-		ColorInit(ref Clear3d_color, color_rgba, 0, 0, 0, 1);
+		ColorInit(ref Clear3d_color, color_rgba, 1, 1, 1, 1);
 		device.Clear(ClearOptions.Target | ClearOptions.DepthBuffer, Clear3d_color, 1.0f, 0);
 	}
 	

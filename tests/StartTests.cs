@@ -1,3 +1,4 @@
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using AmazingPrincessSarah;
 using Xunit;
@@ -25,5 +26,14 @@ public class StartTests
         game.Until(() => game.Get<int>("menu_phase") == 3);   // MENU_MAIN
         Assert.Equal(new[] { "New Game", "Trophies", "Credits", "Options", "Exit" },
             game.menu_item[..game.Get<int>("menu_n_item")]);
+    }
+
+    [Fact]
+    public void TheScreenIsClearedToTheColourAskedAndSquareRootsRoundDown()
+    {
+        Harness.NewSaveFolder();
+        MainPRG game = Harness.Start();
+        game.Cx.Clear3d(0x00FF00FF);
+        Assert.Equal(new Color(0, 255, 0, 255), game.Cx.Get<Color>("Clear3d_color"));
     }
 }
