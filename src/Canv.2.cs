@@ -387,19 +387,18 @@ namespace AmazingPrincessSarah
             if (i < 0)
                 throw new System.ArithmeticException();
 
-            // Inputs 0 to 2 all give 1, including sqrt(0).
-            if (i < 3)
-                return 1;
+            if (i < 2)
+                return (int)i;
 
-            // Newton iteration in integers, started from i-1. The +1 before the shift rounds the
-            // average up so the loop settles on one value.
-            x0 = --i;
-            x1 = 0;
+            // Newton iteration in integers, started from i. The average rounds down, so it falls
+            // on each step until it reaches the root rounded down.
+            x0 = i;
+            x1 = (x0 + i / x0) >> 1;
 
-            while (x0 != x1)
+            while (x1 < x0)
             {
-                x1 = x0;
-                x0 = (x1 + i / x1 + 1) >> 1;
+                x0 = x1;
+                x1 = (x0 + i / x0) >> 1;
             }
 
             return (int)x0;

@@ -764,7 +764,7 @@ namespace AmazingPrincessSarah
 	}
 	
 	/// <summary>
-	/// Returns 1 for inputs 0, 1 and 2. Larger inputs run a Newton iteration on i-1. Examples: 10
+	/// Returns sqrt(i) rounded toward zero, by a Newton iteration started from i. Examples: 10
 	/// gives 3 and 17 gives 4. A negative input throws.
 	/// </summary>
 	public int Sqrt(long i) {
@@ -775,16 +775,16 @@ namespace AmazingPrincessSarah
 		if (i < 0) {
 			throw new ArithmeticException();
 		}
-		else if (i < 3) {
-			return 1;
+		else if (i < 2) {
+			return (int)i;
 		}
-		i--;
-		n = i;
-		while (n != c) {
+		c = i;
+		n = (c + i / c) >> 1;
+		while (n < c) {
 			c = n;
-			n = (c + i / c + 1) >> 1;
+			n = (c + i / c) >> 1;
 		}
-		return (int)n;
+		return (int)c;
 	}
 	
 	

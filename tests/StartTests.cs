@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using AmazingPrincessSarah;
+using System.Linq;
 using Xunit;
 
 public class StartTests
@@ -35,5 +36,6 @@ public class StartTests
         MainPRG game = Harness.Start();
         game.Cx.Clear3d(0x00FF00FF);
         Assert.Equal(new Color(0, 255, 0, 255), game.Cx.Get<Color>("Clear3d_color"));
+        Assert.Equal(new[] { 0, 1, 1, 1, 2, 3, 4 }, new[] { 0, 1, 2, 3, 4, 15, 16 }.Select(i => game.Cx.Sqrt(i)));
     }
 }
