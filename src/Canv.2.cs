@@ -230,7 +230,7 @@ namespace AmazingPrincessSarah
                 else
                 {
                     BMChar bc = bmfont[id_font].letter[c];
-                    DrawSpriteCropped(texture_id, x + bc.xoffset, y + bc.yoffset, bc.width, bc.height, bc.x, bc.y, bc.width, bc.height, color_rgba, angle_deg, 0);
+                    DrawSpriteCropped(texture_id, x + bc.xoffset, y + bc.yoffset, bc.width, bc.height, bc.x, bc.y, bc.width, bc.height, color_rgba, ToRadiants(angle_deg), 0);
                     x += bc.xadvance;
                 }
             }

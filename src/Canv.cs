@@ -580,7 +580,7 @@ namespace AmazingPrincessSarah
 			} else {
 				chr = bmfont[id_font].letter[ch];
 				DrawSpriteCropped(id_texture, x + chr.xoffset, y + chr.yoffset, chr.width, chr.height,
-					chr.x, chr.y, chr.width, chr.height, color_rgba, angle_deg, 0);
+					chr.x, chr.y, chr.width, chr.height, color_rgba, ToRadiants(angle_deg), 0);
 				x += chr.xadvance;
 			}
 		}
