@@ -13,7 +13,7 @@ namespace AmazingPrincessSarah
 {
     public class Language
     {
-        string[] text_items;
+        string[] text_items = { };
 
         public Language( string filename )
         {
