@@ -33,10 +33,12 @@ namespace AmazingPrincessSarah
         }
 
         /// <summary>
-        /// Only drops the references. It does not dispose the GPU resources.
+        /// Disposes the render target, which this slot made, and drops the references. A loaded
+        /// texture belongs to the content manager and is not disposed.
         /// </summary>
         public void Free()
         {
+            if (rt2d != null) rt2d.Dispose();
             rt2d = null;
             tex2d = null;
         }
