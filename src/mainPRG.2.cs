@@ -734,6 +734,8 @@ namespace AmazingPrincessSarah
         {
             int idx = GenerateEnemyGeneric(ENTITY_TYPE_ACTOR, bob_id, x, y, 1, 0, 1, 1);
             Entity actor;
+            if (idx < 0)
+                return idx;
             actor = entity[idx];
             actor.subtype = actor_subtype;
 
