@@ -609,7 +609,8 @@ namespace AmazingPrincessSarah
                 {
                     // father 0 ties the spawned entity to her.
                     int k = GenerateEntityGeneric(2, 0, 0, 0, 0, 0, -1, 0, 2);
-                    entity[k].father = 0;
+                    if (k >= 0)
+                        entity[k].father = 0;
                 }
                 if (e.status_counter == id_heart_generated_sound)
                 {
