@@ -831,7 +831,8 @@ public partial class MainPRG : Game
         {
             if (isOnscreen(e.x, e.y, 0) && this.game_phase_counter > 180) {
                 e.son = GenerateBat(e.x, entity[0].y, e.level);
-                entity[e.son].seeder = entity_id;
+                if (e.son >= 0)
+                    entity[e.son].seeder = entity_id;
             }
             return;
         }

@@ -34,7 +34,8 @@ namespace AmazingPrincessSarah {
             if (entity.subtype == 256 && game_phase != 3) {
                 if (isOnscreen(entity.x, entity.y, 0) && game_phase_counter > 180) { // drop a bat once the seeder is on screen
                     entity.son = GenerateBat(entity.x, this.entity[0].y, entity.level);
-                    this.entity[entity.son].seeder = entity_id;
+                    if (entity.son >= 0)
+                        this.entity[entity.son].seeder = entity_id;
                 }
                 return;
             }

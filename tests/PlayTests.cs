@@ -121,4 +121,27 @@ public class PlayTests
         Assert.True((bool)map.Call("UpdateRTTImages_isZoneCorrupted", 32, 32, 64, 64));
         Assert.False((bool)map.Call("UpdateRTTImages_isZoneCorrupted", 64, 32, 96, 64));
     }
+
+    [Fact]
+    public void WithEveryEntitySlotTakenSpawnsAreDroppedWithoutACrash()
+    {
+        Harness.NewSaveFolder();
+        MainPRG game = StartCastle(1);
+        Entity sarah = game.entity[0];
+        foreach (Entity e in game.entity)
+            if (e.type == 0)
+                e.type = 2;                         // every slot taken, as after an explosion
+        Assert.Equal(-1, game.Call("GenerateActor", 16, 200, sarah.x, sarah.y));
+        Entity seeder = game.entity[1];
+        seeder.subtype = 256;                       // drops a bat once on screen
+        seeder.son = -1;
+        seeder.x = sarah.x;
+        seeder.y = sarah.y;
+        game.Set("game_phase_counter", 200);
+        game.Call("UpdateSeederBlock", 1, false);
+        Assert.Equal(-1, seeder.son);
+        sarah.set_status(256);                      // her helper comes at the status' 4th update
+        sarah.status_counter = 4;
+        game.Call("UpdateSarah");
+    }
 }
