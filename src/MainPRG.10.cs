@@ -773,9 +773,9 @@ namespace AmazingPrincessSarah
                                                   collision_line -
                                                   MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X, ts*2, 0);
                         // Only in castles 0 and 1, objects of this kind are numbered in map scan
-                        // order (columns, then rows). GetHighestExtraForStaticEntity returns -1
-                        // when none match, so the first gets 0. They are also shifted half a tile
-                        // right.
+                        // order (columns, then rows). The scan counts the new object, whose extra
+                        // is 0, so the first gets 1: DrawObjectsInFrontOfTheMap reads extra as
+                        // 1-based. They are also shifted half a tile right.
                         if (collision_line == MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X + 2 && actual_castle <= 1) {
                             e = static_entity[id];
                             e.extra = GetHighestExtraForStaticEntity(e.type, e.subtype) + 1;
