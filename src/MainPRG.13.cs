@@ -1268,8 +1268,8 @@ return y+y_spacing;
 				}
 				
 			}
-			// Trophy pop-ups, info text and pause are drawn last, on top of both the game and the
-			// menu.
+			// Trophy pop-ups, info text, pause and the black bars beside the virtual screen are drawn
+			// last, on top of both the game and the menu.
 			Cx.SpriteDrawBegin(ref Cx.spriteBatch_matrix, 1, true);
 			DrawTrophy();
 			if (DrawInfoText_text.CompareTo("") != 0)
@@ -1282,6 +1282,7 @@ return y+y_spacing;
 			{
 				DrawPause();
 			}
+			DrawFullscreenMask();
 			Cx.SpriteDrawEnd();
 
 			base.Draw(gameTime);
