@@ -27,8 +27,8 @@ NEWGAMES = range(1, 8)
 
 
 def enemy_frames(prefix):
-    # MainPRG.9.cs LoadGameData_LoadEnemy: frames prefix_1..prefix_n; ghosts have 5, others 4
-    # (ENEMY_GHOST_N_ANIM_FRAMES, ENEMY_N_ANIM_FRAMES; values from the twin, MainPRG.8.2.cs).
+    # MainPRG.ContentAndMenus.cs LoadGameData_LoadEnemy: frames prefix_1..prefix_n; ghosts have 5, others 4
+    # (ENEMY_GHOST_N_ANIM_FRAMES, ENEMY_N_ANIM_FRAMES).
     n = 5 if prefix.endswith("ghost") else 4
     return [prefix + "_" + str(f + 1) for f in range(n)]
 
@@ -37,80 +37,80 @@ def texture_names():
     t = []
     # Canv.cs InitScreen: texture[f].Load("font_wendy_" + (f+1)), f < MAX_FONT (5).
     # Drawn from the pixel font, not blank (see FONT_NAMES).
-    # MainPRG.9.cs LoadContent: logo, portrait, menu backgrounds, controls, base tile.
+    # MainPRG.ContentAndMenus.cs LoadContent: logo, portrait, menu backgrounds, controls, base tile.
     t += ["image/mitavan", "image/sarah_1"]
     t += ["image/menu_bk_" + str(k + 1) for k in range(4)]
     t += ["image/controls", "image/base_tile"]
-    # MainPRG.9.cs LoadContent: "image/level_intro_" + k, k = 1..5; LoadGameData reloads the
+    # MainPRG.ContentAndMenus.cs LoadContent: "image/level_intro_" + k, k = 1..5; LoadGameData reloads the
     # same names for actual_castle > 0.
     t += ["image/level_intro_" + str(k) for k in range(1, 6)]
-    # MainPRG.9.cs LoadContent: "image/newgameplus_" + k, k = 1..7, and the locked picture.
+    # MainPRG.ContentAndMenus.cs LoadContent: "image/newgameplus_" + k, k = 1..7, and the locked picture.
     t += ["image/newgameplus_" + str(k) for k in NEWGAMES]
     t += ["image/newgameplus_locked"]
-    # MainPRG.9.cs LoadContent: pad buttons, trial promo (trial_promo_1..4), trophy plate, dot.
+    # MainPRG.ContentAndMenus.cs LoadContent: pad buttons, trial promo (trial_promo_1..4), trophy plate, dot.
     t += ["image/button_A", "image/button_B", "image/button_X", "image/button_Y"]
     t += ["image/trial_promo_overlay"]
     t += ["image/trial_promo_" + str(k + 1) for k in range(4)]
     t += ["image/trophy_info_plate", "image/empty_dot"]
-    # MainPRG.8.cs LoadTitle: "image/title_" + new_game_offset: 0, the best mode completed + 1
-    # (2..7) or the instant save's mode (1..7); MainPRG.10.cs BeginGame: "image/title_" +
+    # MainPRG.GamePhases.cs LoadTitle: "image/title_" + new_game_offset: 0, the best mode completed + 1
+    # (2..7) or the instant save's mode (1..7); MainPRG.Update.cs BeginGame: "image/title_" +
     # actual_newgame (1..7).
     t += ["image/title_" + str(k) for k in range(0, 8)]
-    # MainPRG.10.cs BeginGame_InitSavedData: "image/sarah_" + actual_newgame. 1..7 from the
-    # menus; Continue reads the instant save's mode (MainPRG.10.cs MenuMain_ProcessCommand),
+    # MainPRG.Update.cs BeginGame_InitSavedData: "image/sarah_" + actual_newgame. 1..7 from the
+    # menus; Continue reads the instant save's mode (MainPRG.Update.cs MenuMain_ProcessCommand),
     # which stays 0 until a save statue writes it, so sarah_0 as well.
     t += ["image/sarah_" + str(k) for k in range(0, 8)]
-    # MainPRG.9.cs LoadGameData: numbers and level.
+    # MainPRG.ContentAndMenus.cs LoadGameData: numbers and level.
     t += ["image/health", "image/chara_level", "image/num_large", "image/num_medium",
           "image/num_small"]
-    # MainPRG.9.cs LoadGameData: enemies through LoadGameData_LoadEnemy, and the arrow.
+    # MainPRG.ContentAndMenus.cs LoadGameData: enemies through LoadGameData_LoadEnemy, and the arrow.
     for p in ["skeleton", "phantom_armour", "fatty", "fire_elemental", "flame", "bomberbeast",
               "bomb"]:
         t += enemy_frames("image/enemy_" + p)
     t += ["image/enemy_arrow"]
     for p in ["archer", "zombie", "bat", "demonette", "ghost"]:
         t += enemy_frames("image/enemy_" + p)
-    # MainPRG.9.cs LoadGameData: single pictures.
+    # MainPRG.ContentAndMenus.cs LoadGameData: single pictures.
     t += ["image/enemy_stalactite", "image/enemy_spikes", "image/save_statue", "image/level_up",
           "image/trigger", "image/particle_hit", "image/particle_smoke", "image/particle_snow",
           "image/particle_water", "image/particle_fire", "image/particle_save_statue_sparkle",
           "image/enemy_lilith", "image/king"]
-    # MainPRG.9.cs LoadGameData: throwables by castle (<= 1, 2, 3, 4, else).
+    # MainPRG.ContentAndMenus.cs LoadGameData: throwables by castle (<= 1, 2, 3, 4, else).
     t += ["image/throwable_chair_left", "image/throwable_chair_right", "image/throwable_clock",
           "image/throwable_table", "image/throwable_wardrobe"]
     for m in ["crystal", "stone", "statue", "skull"]:
         t += ["image/throwable_" + m + "_" + s
               for s in ["small_1", "small_2", "medium", "large", "huge"]]
-    # MainPRG.9.cs LoadGameData: water and lava.
+    # MainPRG.ContentAndMenus.cs LoadGameData: water and lava.
     t += ["image/water_1", "image/water_2", "image/lava"]
-    # MainPRG.9.cs LoadGameData: castle < 5 level_completed, else "image/game_completed_" +
+    # MainPRG.ContentAndMenus.cs LoadGameData: castle < 5 level_completed, else "image/game_completed_" +
     # (actual_newgame == 7 ? "good" : "bad"); then game over, corners, pick sign, heart, cursor.
     t += ["image/level_completed", "image/game_completed_good", "image/game_completed_bad"]
     t += ["image/game_over", "image/screen_corners", "image/pick_sign", "image/heart",
           "image/castle_map_cursor"]
-    # MainPRG.9.cs LoadGameData: "map/tile" + Math.Max(1, actual_castle).
+    # MainPRG.ContentAndMenus.cs LoadGameData: "map/tile" + Math.Max(1, actual_castle).
     t += sorted(set("map/tile" + str(max(1, c)) for c in CASTLES))
-    # MainPRG.9.cs LoadGameData: lantern; walls by castle (<= 1, 2, 3, 4, else); castle <= 1
+    # MainPRG.ContentAndMenus.cs LoadGameData: lantern; walls by castle (<= 1, 2, 3, 4, else); castle <= 1
     # pictures, castle 2 crab walls.
     t += ["image/lantern"]
     t += ["image/door_inside", "image/glowing_crystals", "image/wall_grass", "image/wall_lava",
           "image/wall_skull"]
     t += ["image/pictures", "image/crab_walls"]
-    # MainPRG.8.cs LoadMapBackground: cn = Math.Max(1, actual_castle); 1 picture for cn 1 and 3,
+    # MainPRG.GamePhases.cs LoadMapBackground: cn = Math.Max(1, actual_castle); 1 picture for cn 1 and 3,
     # else 3: "image/bk_" + cn + "_" + (i + 1).
     for cn in sorted(set(max(1, c) for c in CASTLES)):
         n = 1 if cn in (1, 3) else 3
         t += ["image/bk_" + str(cn) + "_" + str(i + 1) for i in range(n)]
-    # MainPRG.9.cs LoadGameData: castles 4 and 0 draw the flat boss picture.
+    # MainPRG.ContentAndMenus.cs LoadGameData: castles 4 and 0 draw the flat boss picture.
     t += ["boss/enemy_boss_4"]
-    # MainPRG.9.cs LoadBossModel: castle 5 loads the knight boss head.
+    # MainPRG.ContentAndMenus.cs LoadBossModel: castle 5 loads the knight boss head.
     t += ["image/enemy_knight_boss_head"]
     return list(dict.fromkeys(t))      # sarah_1 comes twice
 
 
 def sound_names():
     s = []
-    # MainPRG.9.cs LoadSounds (every sound.LoadSoundFX, loops expanded).
+    # MainPRG.ContentAndMenus.cs LoadSounds (every sound.LoadSoundFX, loops expanded).
     s += ["sound/mitavan"]
     s += ["sound/fx/" + n for n in ["menu_move", "menu_OK", "menu_LOCKED", "menu_BACK",
                                     "level_up", "enemy_bounce_A", "enemy_bounce_B",
@@ -137,9 +137,9 @@ def sound_names():
 
 def song_names():
     m = []
-    # MainPRG.9.cs LoadSounds: start and intro.
+    # MainPRG.ContentAndMenus.cs LoadSounds: start and intro.
     m += ["sound/music/start", "sound/music/intro"]
-    # MainPRG.9.cs LoadGameData: "sound/music/ingame_" + actual_castle for castle > 0; boss.
+    # MainPRG.ContentAndMenus.cs LoadGameData: "sound/music/ingame_" + actual_castle for castle > 0; boss.
     m += ["sound/music/ingame_" + str(c) for c in CASTLES if c > 0]
     m += ["sound/music/boss"]
     return m
@@ -386,7 +386,7 @@ def song_xnb(ogg_rel, duration_ms):
     return xnb([SONG_READER, INT32_READER], body)
 
 
-# Maps. MainPRG.9.cs LoadGameData: Content.Load<GameMap>("map/map_0" + actual_castle), tile_size
+# Maps. MainPRG.ContentAndMenus.cs LoadGameData: Content.Load<GameMap>("map/map_0" + actual_castle), tile_size
 # 16. Layer 0 holds the tiles drawn and collided with, layer 1 the entity codes InitEntities and
 # GenerateIncomingEnemies read. GameMap.UpdateRTTImages reads tile_size / 4 shadow cells a tile
 # side, shadow_values[i + j * 4 * width]; isSolidTile indexes the solid table by tile value.
