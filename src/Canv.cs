@@ -7,11 +7,9 @@ using Microsoft.Xna.Framework.Graphics;
 
 using System.IO;
 using Microsoft.Xna.Framework.Storage;
-using System.Text;
 
 
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 
