@@ -742,13 +742,13 @@ namespace AmazingPrincessSarah
         }
 
         /// <summary>
-        /// Reads a text .fnt file in a fixed line order. Line 2 holds the spacing value used to
+        /// Reads a text .fnt file in a fixed line order. Line 2 holds the line height used to
         /// build the font, line 4 holds the char count, and each following line is one char. A
         /// missing file leaves the font slot null.
         /// </summary>
         void LoadBMFont(int bmfont_id, String filename)
         {
-            int i, n, id, spacing;
+            int i, num_chars, charId, lineHeight;
 
             Stream stream;
             try
@@ -769,27 +769,27 @@ namespace AmazingPrincessSarah
             String[] subs;
             subs = s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-            spacing = LoadBMFont_ReadSingleInt(subs[1]);
-            bmfont[bmfont_id] = new BMFont(bmfont_id, spacing);
+            lineHeight = LoadBMFont_ReadSingleInt(subs[1]);
+            bmfont[bmfont_id] = new BMFont(bmfont_id, lineHeight);
 
             s = file.ReadLine();
             s = file.ReadLine();
 
             subs = s.Split('=');
-            n = Convert.ToInt32(subs[1]);
+            num_chars = Convert.ToInt32(subs[1]);
 
             BMChar c;
-            for (i = 0; i < n; i++)
+            for (i = 0; i < num_chars; i++)
             {
                 s = file.ReadLine();
 
                 subs = s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-                id = LoadBMFont_ReadSingleInt(subs[1]);
+                charId = LoadBMFont_ReadSingleInt(subs[1]);
 
                 // Changes the stored glyph through the array reference, so the array must already
                 // hold instances.
-                c = bmfont[bmfont_id].letter[id];
+                c = bmfont[bmfont_id].letter[charId];
 
                 c.isValid = true;
 
