@@ -349,7 +349,7 @@ namespace AmazingPrincessSarah
                 if (c > 0)
                     return (0);
                 else
-                    return (MaxYH);
+                    return (180);
             }
 
             // otherwise -> atan2(s, c), with s != 0 and c != 0
@@ -370,11 +370,11 @@ namespace AmazingPrincessSarah
             }
 
             if (c < 0)
-                ret = MaxYH - ret;
+                ret = 180 - ret;
 
             // If ret is 0, the angle is left at 0 and not turned into 360.
             if ((s < 0) && (ret != 0))
-                ret = (MaxY) - ret;
+                ret = (360) - ret;
 
             return ret;
         }
