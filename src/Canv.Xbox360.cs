@@ -67,7 +67,7 @@ namespace AmazingPrincessSarah
         public Vector3 no_light = new Vector3(0, 0, 0);
 
         private Model[] model = new Model[50];
-        public GenericTexture[] texture = new GenericTexture[512];
+        public GenericTexture[] texture = new GenericTexture[MAX_TEXTURES];
         public VertexBuffer[] vtx_buff = new VertexBuffer[50];
 
         public bool ActivateKeyRelease;
