@@ -31,7 +31,7 @@ namespace AmazingPrincessSarah
 	public Vector3 default_light = new Vector3(0.0f, 0.0f, -1.0f);
 	public Vector3 no_light = new Vector3(0.0f, 0.0f, 0.0f);
 		
-	public const float PI = (float)3.14159265;
+	public const float PI = 3.14159265f;
 
 	
 	public GraphicsDeviceManager graphics;
@@ -732,7 +732,7 @@ namespace AmazingPrincessSarah
 	/// truncates toward zero. Examples: with threshold 10, k=5 gives 0 and k=-12 gives -1.
 	/// </summary>
 	public int Threshold(float k, float threshold) {
-		float e = (float)k/threshold;
+		float e = k/threshold;
 		int sign = Math.Sign((int)e);
 		return sign;
 	}	
