@@ -133,13 +133,13 @@ namespace AmazingPrincessSarah
 
 		SetScreenResolution_UpdateBlackMask();
 
-		Viewport v1 = device.Viewport;
+		Viewport vp = device.Viewport;
 		// DrawSpriteCropped multiplies every coordinate by 1000, so this scale divides by 1000
 		// again before mapping 640 virtual units to the viewport width, or 360 to its height when
-		// the side bars are used. Example: at width 1280, F = 0.002, and 640 * 1000 * 0.002 = 1280
+		// the side bars are used. Example: at width 1280, scale = 0.002, and 640 * 1000 * 0.002 = 1280
 		// pixels.
-		float F = Math.Min(v1.Width/(1000.0F*640.0F), v1.Height/(1000.0F*360.0F));
-		Matrix scaling_matrix = Matrix.CreateScale(F, F, 1.0F);
+		float scale = Math.Min(vp.Width/(1000.0F*640.0F), vp.Height/(1000.0F*360.0F));
+		Matrix scaling_matrix = Matrix.CreateScale(scale, scale, 1.0F);
 		Matrix translation_matrix = Matrix.CreateTranslation(vp_offset_x, vp_offset_y, 0);
 		Matrix.Multiply(ref scaling_matrix, ref translation_matrix, out spriteBatch_matrix);
 			
