@@ -401,8 +401,8 @@ namespace AmazingPrincessSarah
 	public const int SPRITE_DRAW_MODE_LIGHT = 2;
 	public const int SPRITE_DRAW_MODE_USE_ALPHA_TARGET = 3;
 	public void SpriteDrawBegin(ref Matrix m, int sprite_draw_mode, bool isUsingPointSampling) {
-		BlendState bStateCopy;
-		bStateCopy = new BlendState	{
+		BlendState bs;
+		bs = new BlendState	{
 				AlphaSourceBlend = Blend.SourceAlpha,
 				AlphaDestinationBlend = Blend.One,
 				AlphaBlendFunction = BlendFunction.Add,
@@ -416,17 +416,17 @@ namespace AmazingPrincessSarah
 		// the source alpha.
 		if (sprite_draw_mode != SPRITE_DRAW_MODE_NORMAL) {
 			if (sprite_draw_mode == SPRITE_DRAW_MODE_LIGHT) {
-				bStateCopy.ColorSourceBlend = Blend.SourceAlpha;
-				bStateCopy.ColorDestinationBlend = Blend.One;
+				bs.ColorSourceBlend = Blend.SourceAlpha;
+				bs.ColorDestinationBlend = Blend.One;
 			}
 			else if (sprite_draw_mode == SPRITE_DRAW_MODE_USE_ALPHA_TARGET) {
-				bStateCopy.AlphaSourceBlend = Blend.Zero;
-				bStateCopy.AlphaDestinationBlend = Blend.DestinationAlpha;
+				bs.AlphaSourceBlend = Blend.Zero;
+				bs.AlphaDestinationBlend = Blend.DestinationAlpha;
 			}
 		}
 		
 		// Point sampling is used only when the caller asks for it and bilinear filtering is off.
-		spriteBatch.Begin(SpriteSortMode.Deferred, bStateCopy, isUsingPointSampling && !isUsingBilinearFiltering ? SamplerState.PointClamp : SamplerState.LinearClamp, DepthStencilState.None, RasterizerState.CullCounterClockwise, null, m);
+		spriteBatch.Begin(SpriteSortMode.Deferred, bs, isUsingPointSampling && !isUsingBilinearFiltering ? SamplerState.PointClamp : SamplerState.LinearClamp, DepthStencilState.None, RasterizerState.CullCounterClockwise, null, m);
 
 		// Every Begin resets the draw factors, so tints never carry over from an earlier batch.
 		SetSpriteDrawFactor(1, 1, 1, 1);
