@@ -74,9 +74,9 @@ namespace AmazingPrincessSarah
         /// Leaves status, status_counter, drift_vx, level, duration and the collision box as they
         /// were, so reused entities keep those until set again.
         /// </summary>
-        public void init(int _name, float _x, float _y, float _vx, float _vy, int _bob_id, int _max_hp, int _damage, int _father)
+        public void init(int _type, float _x, float _y, float _vx, float _vy, int _bob_id, int _max_hp, int _damage, int _father)
         {
-            type = _name;
+            type = _type;
             subtype = 0;
             extra = 0;
             extra2 = 0;
