@@ -170,9 +170,9 @@ namespace AmazingPrincessSarah
             float aspect_ratio, inv_aspect_ratio;
 
             // With a ratio of 1, inv_aspect_ratio is 1 and the y scaling below changes nothing.
-            aspect_ratio = (float)1.0;
+            aspect_ratio = 1.0f;
 
-            inv_aspect_ratio = (float)1 / aspect_ratio;
+            inv_aspect_ratio = 1.0f / aspect_ratio;
 
             for (i = 0; i < 4; i++)
             {
