@@ -199,7 +199,7 @@ namespace AmazingPrincessSarah
 
             if (Cx.storage_device == null || !Cx.storage_device.IsConnected)   // not connected
             {
-                SetInfoText(language.Item(MENU_SHOW_CREDITS), id_enemy_skeleton, true);
+                SetInfoText(language.Item(13), 120, true);
 
                 return;
             }
@@ -256,7 +256,7 @@ namespace AmazingPrincessSarah
         {
             if (Cx.storage_device == null || !Cx.storage_device.IsConnected)   // not connected
             {
-                SetInfoText(language.Item(MENU_SHOW_CREDITS), id_enemy_skeleton, true);
+                SetInfoText(language.Item(13), 120, true);
 
                 return;
             }
@@ -286,7 +286,7 @@ namespace AmazingPrincessSarah
         {
             if (Cx.storage_device == null || !Cx.storage_device.IsConnected)   // not connected
             {
-                SetInfoText(language.Item(MENU_SHOW_CREDITS), id_enemy_skeleton, true);
+                SetInfoText(language.Item(13), 120, true);
 
                 return;
             }
