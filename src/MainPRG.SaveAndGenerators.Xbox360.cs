@@ -758,9 +758,9 @@ namespace AmazingPrincessSarah
             {
                 if (getZoom)
                 {
-                    return this.ProcessLeverTrigger_ReturnZoomToTile(id_save_statue, 0x76);
+                    return this.ProcessLeverTrigger_ReturnZoomToTile(29, 0x76);
                 }
-                this.ActivateTrigger_DestroyWall(0x1c, SAVE_OFFSET_BEST_NEWGAME_COMPLETED, 2, 4, true);
+                this.ActivateTrigger_DestroyWall(0x1c, 116, 2, 4, true);
                 return -1;
             }
             if (tr.subtype == 2)
@@ -788,8 +788,8 @@ namespace AmazingPrincessSarah
                 {
                     return -1;
                 }
-                this.ActivateTrigger_DestroyWall(12, 0x25, id_object_background, 2, true);
-                this.ActivateTrigger_DestroyWall(id_sarah_wound_sound, id_level_intro, 0x23, 3, true);
+                this.ActivateTrigger_DestroyWall(12, 0x25, 40, 2, true);
+                this.ActivateTrigger_DestroyWall(14, 45, 0x23, 3, true);
                 return -1;
             }
             if (tr.subtype != 5)
@@ -798,10 +798,10 @@ namespace AmazingPrincessSarah
             }
             if (getZoom)
             {
-                return this.ProcessLeverTrigger_ReturnZoomToTile(0x8d, id_sarah_jump_sound);
+                return this.ProcessLeverTrigger_ReturnZoomToTile(0x8d, 20);
             }
             this.ActivateScreenShake(30);
-            this.ActivateTrigger_DestroyWall(0x80, 0x10, id_sarah_die_sound, 5, true);
+            this.ActivateTrigger_DestroyWall(0x80, 0x10, 25, 5, true);
             this.ActivateTrigger_DestroyWall(0x80, 0x15, 0x11, 3, true);
             this.ActivateTrigger_DestroyWall(0x95, 0x15, 4, 4, true);
             return -1;
@@ -816,7 +816,7 @@ namespace AmazingPrincessSarah
                 {
                     return this.ProcessLeverTrigger_ReturnZoomToTile(0x6c, 0x3d);
                 }
-                this.ActivateTrigger_DestroyWall(0x6b, id_king_voice_sound, 3, 4, true);
+                this.ActivateTrigger_DestroyWall(0x6b, 59, 3, 4, true);
                 return -1;
             }
             if (tr.subtype == 2)
@@ -828,8 +828,8 @@ namespace AmazingPrincessSarah
                 this.ActivateTrigger_DestroyWall(0x99, 0x18, 2, 8, true);
                 this.ActivateTrigger_GenerateAppearingEntity(0x10, tr.x - (tile_size * 7), tr.y, 1);
                 this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_FIRE_ELEMENTAL, tr.x - (tile_size * 11), tr.y, 1);
-                this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_BOMBERBEAST, tr.x - (tile_size * id_mitavan_logo), tr.y, 1);
-                this.ActivateTrigger_GenerateAppearingEntity(0x10, tr.x - (tile_size * id_heart_generated_sound), tr.y, 1);
+                this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_BOMBERBEAST, tr.x - (tile_size * 15), tr.y, 1);
+                this.ActivateTrigger_GenerateAppearingEntity(0x10, tr.x - (tile_size * 26), tr.y, 1);
                 return -1;
             }
             if (tr.subtype == 3)
@@ -855,9 +855,9 @@ namespace AmazingPrincessSarah
             {
                 if (getZoom)
                 {
-                    return this.ProcessLeverTrigger_ReturnZoomToTile(id_save_statue, 0x5f);
+                    return this.ProcessLeverTrigger_ReturnZoomToTile(29, 0x5f);
                 }
-                this.ActivateTrigger_DestroyWall(id_trigger, 0x5f, 5, 1, true);
+                this.ActivateTrigger_DestroyWall(27, 0x5f, 5, 1, true);
                 this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_DEMONETTE, tile_size * 0x23, tile_size * 0x66, 1);
                 return -1;
             }
@@ -867,9 +867,9 @@ namespace AmazingPrincessSarah
             }
             if (getZoom)
             {
-                return this.ProcessLeverTrigger_ReturnZoomToTile(0x24, id_castle_small_rtt);
+                return this.ProcessLeverTrigger_ReturnZoomToTile(0x24, 68);
             }
-            this.ActivateTrigger_DestroyWall(id_sarah_jump_sound, 0x42, id_knight_parries_sound, 1, true);
+            this.ActivateTrigger_DestroyWall(20, 0x42, 41, 1, true);
             return -1;
         }
 
@@ -954,7 +954,7 @@ namespace AmazingPrincessSarah
             {
                 if (getZoom)
                 {
-                    return this.ProcessLeverTrigger_ReturnZoomToTile(id_trigger, 0x6b);
+                    return this.ProcessLeverTrigger_ReturnZoomToTile(27, 0x6b);
                 }
                 this.ActivateTrigger_DestroyWall(0x11, 0x69, 1, 5, true);
                 this.ActivateTrigger_DestroyWall(0x26, 0x69, 1, 5, true);
@@ -966,9 +966,9 @@ namespace AmazingPrincessSarah
             }
             if (getZoom)
             {
-                return this.ProcessLeverTrigger_ReturnZoomToTile(0x80, id_mitavan_logo);
+                return this.ProcessLeverTrigger_ReturnZoomToTile(0x80, 15);
             }
-            this.ActivateTrigger_DestroyWall(0x7b, id_mitavan_logo, 12, 1, true);
+            this.ActivateTrigger_DestroyWall(0x7b, 15, 12, 1, true);
             return -1;
         }
 
@@ -989,9 +989,9 @@ namespace AmazingPrincessSarah
                 {
                     return this.ProcessLeverTrigger_ReturnZoomToTile(12, 0x48);
                 }
-                this.ActivateTrigger_DestroyWall(id_sarah_wound_sound, id_map_tile, 1, 4, true);
-                this.ActivateTrigger_DestroyWall(id_trial_overlay, id_map_tile, 1, 4, true);
-                this.ActivateTrigger_DestroyWall(0x24, id_map_tile, 1, 4, true);
+                this.ActivateTrigger_DestroyWall(14, 70, 1, 4, true);
+                this.ActivateTrigger_DestroyWall(22, 70, 1, 4, true);
+                this.ActivateTrigger_DestroyWall(0x24, 70, 1, 4, true);
                 return -1;
             }
             if (tr.subtype == 3)

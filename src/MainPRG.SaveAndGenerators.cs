@@ -916,7 +916,7 @@ namespace AmazingPrincessSarah
             if (tr.subtype == 1)   // 1st lever of slime beast
             {
                 if (getZoom)
-                    return ProcessLeverTrigger_ReturnZoomToTile(id_save_statue, 118);
+                    return ProcessLeverTrigger_ReturnZoomToTile(29, 118);
                 else
                     ActivateTrigger_DestroyWall(28, 116, 2, 4, true);  // x_tile, y_tile, w_tile, h_tile
             }
@@ -944,18 +944,18 @@ namespace AmazingPrincessSarah
                     return -1;
                 else
                 {
-                    ActivateTrigger_DestroyWall(12, 37, id_object_background, 2, true);
-                    ActivateTrigger_DestroyWall(id_sarah_wound_sound, id_level_intro, 35, 3, true);
+                    ActivateTrigger_DestroyWall(12, 37, 40, 2, true);
+                    ActivateTrigger_DestroyWall(14, 45, 35, 3, true);
                 }
             }
             else if (tr.subtype == 5)	// final trigger: first generate big tubers, then alternate route wall opens bellow
             {
                 if (getZoom)
-                    return ProcessLeverTrigger_ReturnZoomToTile(141, id_sarah_jump_sound);
+                    return ProcessLeverTrigger_ReturnZoomToTile(141, 20);
                 else
                 {
                     ActivateScreenShake(30);
-                    ActivateTrigger_DestroyWall(128, 16, id_sarah_die_sound, 5, true);
+                    ActivateTrigger_DestroyWall(128, 16, 25, 5, true);
                     ActivateTrigger_DestroyWall(128, 21, 17, 3, true);	// small square to release first left skulls
                     ActivateTrigger_DestroyWall(149, 21, 4, 4, true);
                 }
@@ -973,7 +973,7 @@ namespace AmazingPrincessSarah
                 if (getZoom)
                     return ProcessLeverTrigger_ReturnZoomToTile(108, 61);
                 else
-                    ActivateTrigger_DestroyWall(107, id_king_voice_sound, 3, 4, true);
+                    ActivateTrigger_DestroyWall(107, 59, 3, 4, true);
             }
             else if (tr.subtype == 2)	// 2nd lever that not only open walls, but also generate entities
             {
@@ -984,8 +984,8 @@ namespace AmazingPrincessSarah
                     ActivateTrigger_DestroyWall(153, 24, 2, 8, true);
                     ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - tam_tile * 7, tr.y, 1);
                     ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_FIRE_ELEMENTAL, tr.x - tam_tile * 11, tr.y, 1);
-                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_BOMBERBEAST, tr.x - tam_tile * id_mitavan_logo, tr.y, 1);
-                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - tam_tile * id_heart_generated_sound, tr.y, 1);
+                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_BOMBERBEAST, tr.x - tam_tile * 15, tr.y, 1);
+                    ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - tam_tile * 26, tr.y, 1);
                 }
             }
             else if (tr.subtype == 3)		// 3th lever to trap mages while in the beginning of race
@@ -1001,26 +1001,26 @@ namespace AmazingPrincessSarah
             else if (tr.subtype == 4)	// 4th lever to unlock final route
             {
                 if (getZoom)
-                    return ProcessLeverTrigger_ReturnZoomToTile(id_enemy_bomberbeast, 142);
+                    return ProcessLeverTrigger_ReturnZoomToTile(140, 142);
                 else
                     ActivateTrigger_DestroyWall(139, 141, 3, 3, true);
             }
             else if (tr.subtype == 5)		// 5th lever: opens a wall and generates a demonette
             {
                 if (getZoom)
-                    return ProcessLeverTrigger_ReturnZoomToTile(id_save_statue, 95);
+                    return ProcessLeverTrigger_ReturnZoomToTile(29, 95);
                 else
                 {
-                    ActivateTrigger_DestroyWall(id_trigger, 95, 5, 1, true);
+                    ActivateTrigger_DestroyWall(27, 95, 5, 1, true);
                     ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_DEMONETTE, tam_tile * 35, tam_tile * 102, 1);
                 }
             }
             else if (tr.subtype == 6)		// hidden lever: clears snow and opens route
             {
                 if (getZoom)
-                    return ProcessLeverTrigger_ReturnZoomToTile(36, id_castle_small_rtt);
+                    return ProcessLeverTrigger_ReturnZoomToTile(36, 68);
                 else
-                    ActivateTrigger_DestroyWall(id_sarah_jump_sound, 66, id_knight_parries_sound, 1, true);
+                    ActivateTrigger_DestroyWall(20, 66, 41, 1, true);
             }
 
             return -1;
@@ -1055,8 +1055,8 @@ namespace AmazingPrincessSarah
                 else
                 {
                     ActivateTrigger_DestroyWall(117, 139, 1, 3, true);
-                    ActivateTrigger_DestroyWall(94, 126, 3, MENU_SHOW_CREDITS, true);
-                    ActivateTrigger_DestroyWall(112, 126, 3, MENU_SHOW_CREDITS, true);
+                    ActivateTrigger_DestroyWall(94, 126, 3, 13, true);
+                    ActivateTrigger_DestroyWall(112, 126, 3, 13, true);
                 }
             }
             else if (tr.subtype == 4)	// 4th lever: opens final room and generates big fatty to be killed!
@@ -1105,7 +1105,7 @@ namespace AmazingPrincessSarah
             else if (tr.subtype == DUN4_LEVER_SUBTYPE_3)		// 3rd lever
             {
                 if (getZoom)
-                    return ProcessLeverTrigger_ReturnZoomToTile(id_trigger, 107);
+                    return ProcessLeverTrigger_ReturnZoomToTile(27, 107);
                 else
                 {
                     ActivateTrigger_DestroyWall(17, 105, 1, 5, true);
@@ -1115,9 +1115,9 @@ namespace AmazingPrincessSarah
             else if (tr.subtype == DUN4_LEVER_SUBTYPE_4)		// 4th lever
             {
                 if (getZoom)
-                    return ProcessLeverTrigger_ReturnZoomToTile(128, id_mitavan_logo);
+                    return ProcessLeverTrigger_ReturnZoomToTile(128, 15);
                 else
-                    ActivateTrigger_DestroyWall(123, id_mitavan_logo, 12, 1, true);
+                    ActivateTrigger_DestroyWall(123, 15, 12, 1, true);
             }
 
             return -1;
