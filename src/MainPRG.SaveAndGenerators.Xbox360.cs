@@ -314,7 +314,7 @@ namespace AmazingPrincessSarah
                 Entity entity = this.entity[newEntityIndex];
                 entity.max_hp = bonus_hp;
                 entity.status = 0x10;
-                entity.set_cbox(-8, NO_MENU, 8, 0);
+                entity.set_cbox(-8, -16, 8, 0);
             }
             this.sound.PlaySoundFX(id_heart_generated_sound + Cx.Rand(2), false);
             return newEntityIndex;

@@ -528,7 +528,7 @@ namespace AmazingPrincessSarah
 
                 bonus.max_hp = bonus_hp;
                 bonus.status = Entity.IDLING;
-                bonus.set_cbox(-8, NO_MENU, 8, 0);
+                bonus.set_cbox(-8, -16, 8, 0);
             }
 
             // Unlike GenerateFloatingHearts, this plays in every phase and even when no slot was
