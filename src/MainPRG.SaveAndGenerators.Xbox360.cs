@@ -538,8 +538,8 @@ namespace AmazingPrincessSarah
         {
             // A free slot is found before ghosts are removed, so a full table returns -1 and
             // leaves ghosts in place.
-            int knights = this.FindFirstFreeEntity();
-            if (knights < 0)
+            int idx = this.FindFirstFreeEntity();
+            if (idx < 0)
             {
                 return -1;
             }
@@ -559,11 +559,11 @@ namespace AmazingPrincessSarah
             max_hp = (int)(max_hp * Math.Pow(1.7000000476837158, (double) (level - 1)));
             damage = (int)(damage * Math.Pow(1.5, (double) (level - 1)));
             vx = (float)(vx * Math.Pow((double) ((type == 0x100) ? 1.1f : 1.3f), (double) (level - 1)));
-            Entity parent = this.entity[0];
-            Entity new_entity = this.entity[knights];
+            Entity sarah = this.entity[0];
+            Entity new_entity = this.entity[idx];
             // The enemy faces left when entity 0 is to its left, and its speed sign follows that
             // facing.
-            new_entity.isLeftFacing = parent.x < x;
+            new_entity.isLeftFacing = sarah.x < x;
             if ((type & 0x400e0000) == 0)
             {
                 // The sprite advances one frame per level above 1, capped at +3, except for types
@@ -576,7 +576,7 @@ namespace AmazingPrincessSarah
             // A box 20 pixels wide and 40 tall with its origin at the bottom centre.
             new_entity.set_cbox(-10, -40, 10, 0);
             new_entity.set_status(0x40);
-            return knights;
+            return idx;
         }
         
         private int GenerateActor(int actor_subtype, int bob_id, float x, float y)

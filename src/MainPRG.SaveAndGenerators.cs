@@ -709,12 +709,12 @@ namespace AmazingPrincessSarah
             damage = (int)(damage * Math.Pow(1.5, level - 1));
             vx = (float)(vx * Math.Pow(type == 256 ? 1.1f : 1.3f, level - 1));
 
-            Entity e, PHANTOM_RESPITE;
+            Entity e, sarah;
             e = entity[idx];
-            PHANTOM_RESPITE = entity[0];
+            sarah = entity[0];
             // Spawns facing entity[0]: left when entity[0] is to the left of x, and the sign of vx
             // follows.
-            e.isLeftFacing = PHANTOM_RESPITE.x < x;
+            e.isLeftFacing = sarah.x < x;
 
             // Types sharing any bit with this mask use offset 0, one sprite for every level. The
             // others add level - 1, capped at 3.
