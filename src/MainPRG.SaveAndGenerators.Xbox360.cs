@@ -662,8 +662,8 @@ namespace AmazingPrincessSarah
             {
                 for (int y = 0; y < h_tile; y++)
                 {
-                    float a = (x + x_tile) * tile_size;
-                    float b = (y + y_tile) * tile_size;
+                    float xpos = (x + x_tile) * tile_size;
+                    float ypos = (y + y_tile) * tile_size;
                     // The tile must be read here, before SetMaskRegion clears the region below;
                     // otherwise no solid tile would be found and no debris would spawn.
                     int tile = this.map.GetTileAtPosition(x + x_tile, y + y_tile, 0);
@@ -675,22 +675,22 @@ namespace AmazingPrincessSarah
                         // minus up to 0.9. Horizontal speed is -2..2.
                         for (int k = 0; k < 4; k++)
                         {
-                            int last_bob_id = GenerateEntityGeneric(
+                            int particle_idx = GenerateEntityGeneric(
                                 ENTITY_TYPE_PARTICLE,
                                 256,
-                                a + ((k > 1) ? tile_size / 2 : 0),
-                                b + (((k % 2) > 0) ? tile_size / 2 : 0),
+                                xpos + ((k > 1) ? tile_size / 2 : 0),
+                                ypos + (((k % 2) > 0) ? tile_size / 2 : 0),
                                 Cx.Rand(5) - 2,
                                 (((k % 2) == 0) ? (-3.5f) : (-1.5f)) - (Cx.Rand(10) * 0.1f),
                                 this.map.id_tile,
                                 tile_size / 2,
                                 0);
-                            if (last_bob_id >= 0)
+                            if (particle_idx >= 0)
                             {
                                 // The quadrant index goes in the top byte and the tile id in the
                                 // low 24 bits, so the particle can draw its own quarter of the
                                 // tile.
-                                this.entity[last_bob_id].extra = ((k << 24) | (0xffffff & tile));
+                                this.entity[particle_idx].extra = ((k << 24) | (0xffffff & tile));
                             }
                         }
                     }

@@ -829,7 +829,7 @@ namespace AmazingPrincessSarah
 
         private void ActivateTrigger_DestroyWall(int x_tile, int y_tile, int w_tile, int h_tile, bool isRecalcShadowsNeeded = true)
         {
-            int i, j, k, new_cookie, mask;
+            int i, j, k, particle_idx, mask;
 
             for (i = 0; i < w_tile; i++)
                 for (j = 0; j < h_tile; j++)
@@ -844,11 +844,11 @@ namespace AmazingPrincessSarah
                             // Even k sit on the top half and also get the stronger upward push.
                             x = xpos + (k > 1 ? map.tile_size / 2 : 0);
                             y = ypos + (k % 2 > 0 ? map.tile_size / 2 : 0);
-                            new_cookie = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, PARTICLE_SUBTYPE_WALL_FRAGMENT, x, y,
+                            particle_idx = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, PARTICLE_SUBTYPE_WALL_FRAGMENT, x, y,
                                 Cx.Rand(5) - 2, (k % 2 == 0 ? -3.5f : -1.5f) - Cx.Rand(10) * 0.1f, map.id_tile, map.tile_size / 2, 0);
 
-                            if (new_cookie >= 0)
-                                entity[new_cookie].extra = k << 24 | (16777215 & mask);
+                            if (particle_idx >= 0)
+                                entity[particle_idx].extra = k << 24 | (16777215 & mask);
                         }
                 }
 
