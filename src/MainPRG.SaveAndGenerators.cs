@@ -773,7 +773,7 @@ namespace AmazingPrincessSarah
 
         private int GenerateMovingPlatformDisappearingOrTriggered(bool isDisappearingPlatform, float x_tile, float y_tile)
         {
-            int generated, int_temp;
+            int generated, bob_id;
             int tam_tile = map.tile_size;
 
             generated = FindFirstFreeEntity();
@@ -784,9 +784,9 @@ namespace AmazingPrincessSarah
             platform = entity[generated];
             platform.isLeftFacing = true;
 
-            int_temp = id_map_tile;
+            bob_id = id_map_tile;
 
-            platform.init(ENTITY_TYPE_MOVING_PLATFORM, x_tile * tam_tile, y_tile * tam_tile, 0, 0, int_temp, 0, 0, -1);
+            platform.init(ENTITY_TYPE_MOVING_PLATFORM, x_tile * tam_tile, y_tile * tam_tile, 0, 0, bob_id, 0, 0, -1);
             platform.subtype = isDisappearingPlatform ? MOVING_PLATFORM_SUBTYPE_DISAPPEARING : MOVING_PLATFORM_SUBTYPE_TRIGGERED;
 
             platform.end_y = map.HeightPixel();
