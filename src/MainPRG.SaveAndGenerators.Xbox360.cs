@@ -140,16 +140,16 @@ namespace AmazingPrincessSarah
         /// </summary>
         private bool isEntityFalling(ref Entity e)
         {
-            bool flag = true;
+            bool isFalling = true;
             int cbox_y = e.cbox_y2;
-            int num2 = e.cbox_x1 / 2;
-            int num3 = e.cbox_x2 / 2;
-            for (int i = num2; i < num3; i += this.map.tile_size / 2)
+            int minx2 = e.cbox_x1 / 2;
+            int maxx2 = e.cbox_x2 / 2;
+            for (int i = minx2; i < maxx2; i += this.map.tile_size / 2)
             {
-                flag &= this.isTileNotWalkable(i + e.x, cbox_y + e.y, e.type == ENTITY_TYPE_BOSS);
+                isFalling &= this.isTileNotWalkable(i + e.x, cbox_y + e.y, e.type == ENTITY_TYPE_BOSS);
             }
-            flag &= this.isTileNotWalkable(num3 + e.x, cbox_y + e.y, e.type == ENTITY_TYPE_BOSS);
-            return flag;
+            isFalling &= this.isTileNotWalkable(maxx2 + e.x, cbox_y + e.y, e.type == ENTITY_TYPE_BOSS);
+            return isFalling;
         }
 
         /// <summary>
@@ -165,8 +165,8 @@ namespace AmazingPrincessSarah
             }
             float x = e.x + (e.isLeftFacing ? (e.cbox_x1 / 2) : (e.cbox_x2 / 2));
             float y = e.y + e.cbox_y2;
-            bool flag3 = !this.isTileNotWalkable(x, y, ignore_manekineko);
-            return (flag3 & this.isTileNotWalkable(x + e.vx, y, ignore_manekineko));
+            bool isFootOnGround = !this.isTileNotWalkable(x, y, ignore_manekineko);
+            return (isFootOnGround & this.isTileNotWalkable(x + e.vx, y, ignore_manekineko));
         }
         
         /// <summary>
@@ -175,22 +175,22 @@ namespace AmazingPrincessSarah
         /// </summary>
         private bool isEntityAgainstRoof(ref Entity e)
         {
-            bool flag = false;
+            bool isRoof = false;
             int cbox_y = e.cbox_y1;
-            int num2 = e.cbox_x1 / 2;
-            int num3 = e.cbox_x2 / 2;
-            for (int i = num2; i < num3; i += this.map.tile_size / 2)
+            int minx2 = e.cbox_x1 / 2;
+            int maxx2 = e.cbox_x2 / 2;
+            for (int i = minx2; i < maxx2; i += this.map.tile_size / 2)
             {
-                flag |= this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (i + e.x), (int) (cbox_y + e.y)));
+                isRoof |= this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (i + e.x), (int) (cbox_y + e.y)));
             }
-            return (flag | this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (num3 + e.x), (int) (cbox_y + e.y))));
+            return (isRoof | this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (maxx2 + e.x), (int) (cbox_y + e.y))));
         }
 
         private bool isEntityAgainstWall(ref Entity e, bool isCheckingLeftSide)
         {
-            int num = 0;
-            int num2 = 0;
-            return this.isEntityAgainstWall(ref e, isCheckingLeftSide, ref num, ref num2);
+            int tile_x = 0;
+            int tile_y = 0;
+            return this.isEntityAgainstWall(ref e, isCheckingLeftSide, ref tile_x, ref tile_y);
         }
 
         /// <summary>
@@ -201,31 +201,31 @@ namespace AmazingPrincessSarah
         /// </summary>
         private bool isEntityAgainstWall(ref Entity e, bool isCheckingLeftSide, ref int tile_x, ref int tile_y)
         {
-            int num = ((e.cbox_y1 * 3) + e.cbox_y2) / 4;
-            int num2 = ((e.cbox_y2 * 3) + e.cbox_y1) / 4;
-            int num3 = (int) (((isCheckingLeftSide ? e.cbox_x1 : e.cbox_x2) * 2) + e.x);
-            num3 /= this.map.tile_size;
-            if ((num3 < 0) || (num3 >= this.map.Width()))
+            int ymin = ((e.cbox_y1 * 3) + e.cbox_y2) / 4;
+            int ymax = ((e.cbox_y2 * 3) + e.cbox_y1) / 4;
+            int x = (int) (((isCheckingLeftSide ? e.cbox_x1 : e.cbox_x2) * 2) + e.x);
+            x /= this.map.tile_size;
+            if ((x < 0) || (x >= this.map.Width()))
             {
                 return false;
             }
-            for (int i = num; i < num2; i += this.map.tile_size / 2)
+            for (int i = ymin; i < ymax; i += this.map.tile_size / 2)
             {
-                int num5 = (int) (i + e.y);
-                num5 /= this.map.tile_size;
-                if (this.map.isSolidTile(this.map.GetTileAtPosition(num3, num5, 0)))
+                int j = (int) (i + e.y);
+                j /= this.map.tile_size;
+                if (this.map.isSolidTile(this.map.GetTileAtPosition(x, j, 0)))
                 {
-                    tile_x = num3;
-                    tile_y = num5;
+                    tile_x = x;
+                    tile_y = j;
                     return true;
                 }
             }
-            int num6 = (int) (num2 + e.y);
-            num6 /= this.map.tile_size;
-            if (this.map.isSolidTile(this.map.GetTileAtPosition(num3, num6, 0)))
+            int last_j = (int) (ymax + e.y);
+            last_j /= this.map.tile_size;
+            if (this.map.isSolidTile(this.map.GetTileAtPosition(x, last_j, 0)))
             {
-                tile_x = num3;
-                tile_y = num6;
+                tile_x = x;
+                tile_y = last_j;
                 return true;
             }
             return false;
@@ -237,16 +237,16 @@ namespace AmazingPrincessSarah
         /// </summary>
         private bool isEntityClimbing(ref Entity e)
         {
-            bool flag = true;
-            int num = (e.isLeftFacing ? e.cbox_x1 : e.cbox_x2) * 3;
-            num /= 2;
-            int num2 = ((e.cbox_y1 * 3) + e.cbox_y2) / 4;
-            int num3 = (e.cbox_y1 + (e.cbox_y2 * 3)) / 4;
-            for (int i = num2; i < num3; i += this.map.tile_size / 2)
+            bool res = true;
+            int x = (e.isLeftFacing ? e.cbox_x1 : e.cbox_x2) * 3;
+            x /= 2;
+            int ymin = ((e.cbox_y1 * 3) + e.cbox_y2) / 4;
+            int ymax = (e.cbox_y1 + (e.cbox_y2 * 3)) / 4;
+            for (int i = ymin; i < ymax; i += this.map.tile_size / 2)
             {
-                flag &= this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (num + e.x), (int) (i + e.y)));
+                res &= this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (x + e.x), (int) (i + e.y)));
             }
-            return (flag & this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (num + e.x), (int) (num3 + e.y))));
+            return (res & this.map.isSolidTile(this.map.GetTileAtPositionPixel((int) (x + e.x), (int) (ymax + e.y))));
         }
 
         ////////////////////
