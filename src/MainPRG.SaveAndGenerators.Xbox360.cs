@@ -297,13 +297,13 @@ namespace AmazingPrincessSarah
 
         private int GenerateFloatingHearts(float x, float y)
         {
-            int n = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, 1, x, y, 0f, -0.5f, 50, 0, 0);
+            int new_idx = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, 1, x, y, 0f, -0.5f, 50, 0, 0);
             // Silent during cut scenes, which SetCutScene marks as phase 3.
             if (this.game_phase != 3)
             {
                 this.sound.PlaySoundFX(id_heart_generated_sound + Cx.Rand(2), false);
             }
-            return n;
+            return new_idx;
         }
 
         private int GenerateBonusEnergy(float x, float y, float vx, float vy, int bonus_hp)
@@ -311,10 +311,10 @@ namespace AmazingPrincessSarah
             int newEntityIndex = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, 2, x, y, vx, vy, 50, 0, 0);
             if (newEntityIndex >= 0)
             {
-                Entity entity = this.entity[newEntityIndex];
-                entity.max_hp = bonus_hp;
-                entity.status = 0x10;
-                entity.set_cbox(-8, -16, 8, 0);
+                Entity bonus = this.entity[newEntityIndex];
+                bonus.max_hp = bonus_hp;
+                bonus.status = 0x10;
+                bonus.set_cbox(-8, -16, 8, 0);
             }
             this.sound.PlaySoundFX(id_heart_generated_sound + Cx.Rand(2), false);
             return newEntityIndex;
@@ -584,8 +584,8 @@ namespace AmazingPrincessSarah
             int idx = this.GenerateEnemyGeneric(ENTITY_TYPE_ACTOR, bob_id, x, y, 1, 0, 1f, 1);
             if (idx >= 0)
             {
-                Entity entity = this.entity[idx];
-                entity.subtype = actor_subtype;
+                Entity actor = this.entity[idx];
+                actor.subtype = actor_subtype;
             }
             return idx;
         }
