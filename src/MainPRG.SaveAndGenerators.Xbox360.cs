@@ -1058,30 +1058,30 @@ namespace AmazingPrincessSarah
                 e.drift_vx = 0f;
                 if ((e.status & 0x23000) == 0)
                 {
-                    Entity entity;
+                    Entity e2;
                     for (int i = 0; i < this.static_entity_len; i++)
                     {
-                        entity = this.static_entity[i];
-                        if (entity.type == ENTITY_TYPE_WATER)
+                        e2 = this.static_entity[i];
+                        if (e2.type == ENTITY_TYPE_WATER)
                         {
-                            float num3;
+                            float vx;
                             // Water subtypes 4–5 push left and 6–7 push right; the last colliding
                             // current wins.
-                            if ((entity.subtype == 4) || (entity.subtype == 5))
+                            if ((e2.subtype == 4) || (e2.subtype == 5))
                             {
-                                num3 = -1f;
+                                vx = -1f;
                             }
-                            else if ((entity.subtype == 6) || (entity.subtype == 7))
+                            else if ((e2.subtype == 6) || (e2.subtype == 7))
                             {
-                                num3 = 1f;
+                                vx = 1f;
                             }
                             else
                             {
-                                num3 = 0f;
+                                vx = 0f;
                             }
-                            if ((num3 != 0f) && Entity.areColliding(ref e, ref entity))
+                            if ((vx != 0f) && Entity.areColliding(ref e, ref e2))
                             {
-                                e.drift_vx = num3;
+                                e.drift_vx = vx;
                             }
                         }
                     }
@@ -1098,8 +1098,8 @@ namespace AmazingPrincessSarah
             e.set_cbox(e.cbox_x1, e.cbox_y1, e.cbox_x2, e.cbox_y1 + 2);
             for (int i = 0; i < this.static_entity_len; i++)
             {
-                Entity entity = this.static_entity[i];
-                if (((entity.type == ENTITY_TYPE_WATER) && (entity.subtype == 0)) && Entity.areColliding(ref e, ref entity))
+                Entity e2 = this.static_entity[i];
+                if (((e2.type == ENTITY_TYPE_WATER) && (e2.subtype == 0)) && Entity.areColliding(ref e, ref e2))
                 {
                     this.GenerateLiquidParticles(4, e.x, (e.y + e.cbox_y1) + 4f, 1, 1);
                 }
