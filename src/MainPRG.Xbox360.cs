@@ -632,12 +632,12 @@ namespace AmazingPrincessSarah
 
 			CheatSkipToNextSaveStatue_LastStatueId = entity_id;
 
-			Entity s, p;
-			p = entity[entity_id];
+			Entity sarah, statue;
+			statue = entity[entity_id];
 			// Slot 0 is taken to be the player.
-			s = entity[0];
-			s.x = p.x;
-			s.y = p.y + map.tile_size * 2;
+			sarah = entity[0];
+			sarah.x = statue.x;
+			sarah.y = statue.y + map.tile_size * 2;
 
 			//camera follow sarah again
 			ResetCamera();
