@@ -667,12 +667,12 @@ namespace AmazingPrincessSarah
         bool UpdateActs_Single(int act, ref GamePadState g, ref KeyboardState keyState)
         {
             float lx, ly;
-            Keys[] m = control_map_keyboard;
-            JoystickButtons[] n = control_map_joystick;
+            Keys[] keyboard_map = control_map_keyboard;
+            JoystickButtons[] joystick_map = control_map_joystick;
             if (g.IsConnected)
             {
-                Microsoft.Xna.Framework.Input.GamePadThumbSticks l = g.ThumbSticks;
-                lx = l.Left.X;
+                Microsoft.Xna.Framework.Input.GamePadThumbSticks sticks = g.ThumbSticks;
+                lx = sticks.Left.X;
                 ly = g.ThumbSticks.Left.Y;
                 // Only the four directional acts read the left stick, and only past the dead zone
                 // set by joy_threshold (0.4 by default). XNA reports stick Y as positive when
@@ -685,23 +685,23 @@ namespace AmazingPrincessSarah
             }
             // Bound buttons and keys are checked even when no pad is connected, so the keyboard
             // keeps working on its own.
-            if (Cx.isJoystickButtonPressed(n[act], ref g) || keyState.IsKeyDown(m[act]))
+            if (Cx.isJoystickButtonPressed(joystick_map[act], ref g) || keyState.IsKeyDown(keyboard_map[act]))
                 return true;
             return false;
         }
         bool isAnyGamePadButtonPressed(Nuclex.Input.ExtendedPlayerIndex index)
         {
-            Microsoft.Xna.Framework.Input.GamePadState m;
-            m = nuclex_input.GetGamePad(index).GetState();
+            Microsoft.Xna.Framework.Input.GamePadState pad_state;
+            pad_state = nuclex_input.GetGamePad(index).GetState();
             // Non-short-circuit | reads all seven buttons. The D-pad, sticks and triggers never
             // count here.
-            return m.IsButtonDown(Buttons.A) |
-                    m.IsButtonDown(Buttons.B) |
-                    m.IsButtonDown(Buttons.X) |
-                    m.IsButtonDown(Buttons.Y) |
-                    m.IsButtonDown(Buttons.Start) |
-                    m.IsButtonDown(Buttons.LeftShoulder) |
-                    m.IsButtonDown(Buttons.RightShoulder);
+            return pad_state.IsButtonDown(Buttons.A) |
+                    pad_state.IsButtonDown(Buttons.B) |
+                    pad_state.IsButtonDown(Buttons.X) |
+                    pad_state.IsButtonDown(Buttons.Y) |
+                    pad_state.IsButtonDown(Buttons.Start) |
+                    pad_state.IsButtonDown(Buttons.LeftShoulder) |
+                    pad_state.IsButtonDown(Buttons.RightShoulder);
         }
         bool isAnyInputEntered()
         {
