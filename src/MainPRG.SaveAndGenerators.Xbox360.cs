@@ -40,9 +40,9 @@ namespace AmazingPrincessSarah
             }
             else
             {
-                Stream stream2 = container.CreateFile(key);
-                stream2.Write(this.saved_data_bytes, 0, this.saved_data_bytes.Length);
-                stream2.Close();
+                Stream stream = container.CreateFile(key);
+                stream.Write(this.saved_data_bytes, 0, this.saved_data_bytes.Length);
+                stream.Close();
             }
             container.Dispose();
             // The music and sound switches are taken from bytes 0x20 and 0x21 only after the file
