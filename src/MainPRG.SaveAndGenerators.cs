@@ -190,10 +190,10 @@ namespace AmazingPrincessSarah
             SetMusicStatus(true);
             SetSfxStatus(true);
 
-            DisplayMode r = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
+            DisplayMode display_mode = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
             // The last argument is true when the width is not a multiple of 640: 1920 gives false,
             // 1366 gives true.
-            SaveScreenSettings(r.Width, r.Height, true, r.Width % 640 != 0);
+            SaveScreenSettings(display_mode.Width, display_mode.Height, true, display_mode.Width % 640 != 0);
 
             SetSavedIntAtPos(1, SAVE_OFFSET_EXP_LEVEL);	// level == 1
 
