@@ -1051,9 +1051,9 @@ namespace AmazingPrincessSarah
 
         private void UpdateWaterDriftXToSarah(ref Entity e)
         {
-            // When the ENTITY_TYPE_BOMB status bit is set, drift_vx keeps its previous value.
+            // When the JUMPING status bit is set, drift_vx keeps its previous value.
             // Otherwise it resets to 0 and is pushed only when no 0x23000 bit is set.
-            if ((e.status & ENTITY_TYPE_BOMB) == 0)
+            if ((e.status & Entity.JUMPING) == 0)
             {
                 e.drift_vx = 0f;
                 if ((e.status & 0x23000) == 0)
@@ -1120,7 +1120,7 @@ namespace AmazingPrincessSarah
                 {
                     if (Math.Abs(e.vx) > 0.8f)
                     {
-                        this.GenerateSnowParticles(e.x + (e.isLeftFacing ? MAX_GRAVITY : -12f), e.y, e.vx, 2);
+                        this.GenerateSnowParticles(e.x + (e.isLeftFacing ? 12f : -12f), e.y, e.vx, 2);
                     }
                     return 0.03f;
                 }
@@ -1154,15 +1154,15 @@ namespace AmazingPrincessSarah
         {
             // The knight boss head is pickable in that status even though its type and subtype
             // fail the general rule below.
-            if (this.isKnightBossHead(ref coll) && (coll.status == ENTITY_TYPE_FATTY))
+            if (this.isKnightBossHead(ref coll) && (coll.status == Entity.DYING))
             {
                 return true;
             }
             return (((coll.type != 0)
                 && ((coll.type & 0xa0003) == 0))
-                && (coll.status == ENTITY_TYPE_FATTY))
+                && (coll.status == Entity.DYING))
                 && (((coll.subtype == 0) 
-                    || ((coll.type == ENTITY_TYPE_THROWABLE) && (coll.subtype > id_mitavan_logo)))
+                    || ((coll.type == ENTITY_TYPE_THROWABLE) && (coll.subtype > 15)))
                 &&((coll.type != ENTITY_TYPE_PARTICLE) && ((coll.vx == 0f) && (coll.vy == 0f))));
         }
         ////////////////////
