@@ -297,7 +297,7 @@ namespace AmazingPrincessSarah
 
         private int GenerateFloatingHearts(float x, float y)
         {
-            int new_idx = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, 1, x, y, 0f, -0.5f, 50, 0, 0);
+            int new_idx = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, BONUS_SUBTYPE_FLOATING_HEART, x, y, 0f, -0.5f, id_heart, 0, 0);
             // Silent during cut scenes, which SetCutScene marks as phase 3.
             if (this.game_phase != 3)
             {
@@ -308,7 +308,7 @@ namespace AmazingPrincessSarah
 
         private int GenerateBonusEnergy(float x, float y, float vx, float vy, int bonus_hp)
         {
-            int newEntityIndex = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, 2, x, y, vx, vy, 50, 0, 0);
+            int newEntityIndex = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, BONUS_SUBTYPE_ENERGY, x, y, vx, vy, id_heart, 0, 0);
             if (newEntityIndex >= 0)
             {
                 Entity bonus = this.entity[newEntityIndex];
@@ -325,7 +325,7 @@ namespace AmazingPrincessSarah
             int newEntityIndex = -1;
             // Arrow damage is 2 × 1.5^(level - 1), truncated: 2, 3, 4 and 6 for levels 1–4.
             int damage = (int)(2.0 * Math.Pow(1.5, level - 1));
-            newEntityIndex = this.GenerateEntityGeneric(0x80, 0, x, y, vx, vy, 0x84, 8, damage);
+            newEntityIndex = this.GenerateEntityGeneric(ENTITY_TYPE_ARROW, 0, x, y, vx, vy, id_arrow, 8, damage);
             if (newEntityIndex >= 0)
             {
                 this.entity[newEntityIndex].level = level;
@@ -338,7 +338,7 @@ namespace AmazingPrincessSarah
             // Flame damage is 3, 4, 6 and 10 for levels 1–4. The sprite stops advancing after 0x98
             // + 3.
             int damage = (int)(3.0 * Math.Pow(1.5, level - 1));
-            int bob_id = 0x98 + Math.Min(3, level - 1);
+            int bob_id = id_enemy_flame + Math.Min(3, level - 1);
             int index = this.GenerateEntityGeneric(ENTITY_TYPE_FLAME, 0, x, y, vx, vy, bob_id, 8, damage);
             if (index >= 0)
             {
@@ -558,7 +558,7 @@ namespace AmazingPrincessSarah
             // per level, all others by 1.3, so a speed of 1 at level 3 becomes about 1.69.
             max_hp = (int)(max_hp * Math.Pow(1.7000000476837158, (double) (level - 1)));
             damage = (int)(damage * Math.Pow(1.5, (double) (level - 1)));
-            vx = (float)(vx * Math.Pow((double) ((type == 0x100) ? 1.1f : 1.3f), (double) (level - 1)));
+            vx = (float)(vx * Math.Pow((double) ((type == ENTITY_TYPE_BAT) ? 1.1f : 1.3f), (double) (level - 1)));
             Entity sarah = this.entity[0];
             Entity new_entity = this.entity[idx];
             // The enemy faces left when entity 0 is to its left, and its speed sign follows that

@@ -508,7 +508,7 @@ namespace AmazingPrincessSarah
 
         private int GenerateFloatingHearts(float x, float y)
         {
-            int new_idx = GenerateEntityGeneric(ENTITY_TYPE_BONUS, 1, x, y, 0, -0.5f, id_heart, 0, 0);
+            int new_idx = GenerateEntityGeneric(ENTITY_TYPE_BONUS, BONUS_SUBTYPE_FLOATING_HEART, x, y, 0, -0.5f, id_heart, 0, 0);
 
             // No sound during cutscenes, but the entity is still generated.
             if (game_phase != GAME_CUTSCENE)
@@ -519,7 +519,7 @@ namespace AmazingPrincessSarah
 
         private int GenerateBonusEnergy(float x, float y, float vx, float vy, int bonus_hp)
         {
-            int generated = GenerateEntityGeneric(ENTITY_TYPE_BONUS, 2, x, y, vx, vy, id_heart, 0, 0);
+            int generated = GenerateEntityGeneric(ENTITY_TYPE_BONUS, BONUS_SUBTYPE_ENERGY, x, y, vx, vy, id_heart, 0, 0);
 
             if (generated >= 0)
             {
@@ -707,7 +707,7 @@ namespace AmazingPrincessSarah
             // truncated. At level 3, max_hp 100 gives 289 and damage 10 gives 22.
             max_hp = (int)(max_hp * Math.Pow(1.7f, level - 1));
             damage = (int)(damage * Math.Pow(1.5, level - 1));
-            vx = (float)(vx * Math.Pow(type == 256 ? 1.1f : 1.3f, level - 1));
+            vx = (float)(vx * Math.Pow(type == ENTITY_TYPE_BAT ? 1.1f : 1.3f, level - 1));
 
             Entity e, sarah;
             e = entity[idx];
