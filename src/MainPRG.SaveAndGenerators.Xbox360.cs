@@ -354,11 +354,11 @@ namespace AmazingPrincessSarah
         /// </summary>
         private int GetEnemyBaseLevelAccordingToNewGamePlus(int level)
         {
-            if (this.actual_newgame < 3)
+            if (this.actual_newgame < NEWGAMEPLUS_DRUNK)
             {
                 return level;
             }
-            if (this.actual_newgame < 7)
+            if (this.actual_newgame < NEWGAMEPLUS_VAMPIRE)
             {
                 return Math.Min(4, level + 1);
             }
@@ -371,10 +371,10 @@ namespace AmazingPrincessSarah
         /// </summary>
         private void ModifyBossStatsAccordingToNewGamePlus(ref Entity boss)
         {
-            if (this.actual_newgame != 1)
+            if (this.actual_newgame != NEWGAMEPLUS_NORMAL)
             {
                 int num;
-                if (this.actual_newgame == 2)
+                if (this.actual_newgame == NEWGAMEPLUS_ANGRY)
                 {
                     boss.damage *= 2;
                     num = 0;
@@ -400,7 +400,7 @@ namespace AmazingPrincessSarah
                     }
                     boss.hp = boss.max_hp = num;
                 }
-                else if (this.actual_newgame == 3)
+                else if (this.actual_newgame == NEWGAMEPLUS_DRUNK)
                 {
                     boss.damage *= 3;
                     num = 0;
@@ -426,7 +426,7 @@ namespace AmazingPrincessSarah
                     }
                     boss.hp = boss.max_hp = num;
                 }
-                else if (this.actual_newgame == 4)
+                else if (this.actual_newgame == NEWGAMEPLUS_CURSED)
                 {
                     // Truncated after scaling, so a damage of 3 becomes 10 (10.5).
                     boss.damage = (int) (((float) boss.damage) * 3.5f);
@@ -453,7 +453,7 @@ namespace AmazingPrincessSarah
                     }
                     boss.hp = boss.max_hp = num;
                 }
-                else if (this.actual_newgame == 5)
+                else if (this.actual_newgame == NEWGAMEPLUS_BAT)
                 {
                     boss.damage *= 4;
                     num = 0;
@@ -479,7 +479,7 @@ namespace AmazingPrincessSarah
                     }
                     boss.hp = boss.max_hp = num;
                 }
-                else if (this.actual_newgame == 6)
+                else if (this.actual_newgame == NEWGAMEPLUS_NATURIST)
                 {
                     boss.damage *= 5;
                     num = 0;
@@ -505,7 +505,7 @@ namespace AmazingPrincessSarah
                     }
                     boss.hp = boss.max_hp = num;
                 }
-                else if (this.actual_newgame == 7)
+                else if (this.actual_newgame == NEWGAMEPLUS_VAMPIRE)
                 {
                     boss.damage *= 5;
                     num = 0;
