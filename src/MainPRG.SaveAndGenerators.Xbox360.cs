@@ -275,7 +275,7 @@ namespace AmazingPrincessSarah
             e.init(type, x, y, vx, vy, bob_id, 0, damage, -1);
             e.subtype = subtype;
             e.set_cbox(-cbox_radius, -cbox_radius, cbox_radius, cbox_radius);
-            e.set_status(0x40);
+            e.set_status(Entity.WALKING);
         }
 
         private int GenerateEntityGeneric(int type, int subtype, float x, float y, float vx, float vy, int bob_id, int cbox_radius, int damage)
@@ -313,7 +313,7 @@ namespace AmazingPrincessSarah
             {
                 Entity bonus = this.entity[newEntityIndex];
                 bonus.max_hp = bonus_hp;
-                bonus.status = 0x10;
+                bonus.status = Entity.IDLING;
                 bonus.set_cbox(-8, -16, 8, 0);
             }
             this.sound.PlaySoundFX(id_heart_generated_sound + Cx.Rand(2), false);
@@ -575,7 +575,7 @@ namespace AmazingPrincessSarah
             new_entity.subtype = 0;
             // A box 20 pixels wide and 40 tall with its origin at the bottom centre.
             new_entity.set_cbox(-10, -40, 10, 0);
-            new_entity.set_status(0x40);
+            new_entity.set_status(Entity.WALKING);
             return idx;
         }
         
@@ -606,7 +606,7 @@ namespace AmazingPrincessSarah
                 e.end_y = end_y_tile * tile_size;
                 // Two tiles wide and one tall, with the origin at top centre.
                 e.set_cbox(-this.map.tile_size, 0, this.map.tile_size, this.map.tile_size);
-                e.set_status(0x40);
+                e.set_status(Entity.WALKING);
             }
         }
 
@@ -623,7 +623,7 @@ namespace AmazingPrincessSarah
                 e.subtype = isDisappearingPlatform ? 4 : 8;
                 e.end_y = this.map.HeightPixel();
                 e.set_cbox(-this.map.tile_size, 0, this.map.tile_size, this.map.tile_size);
-                e.set_status(0x10);
+                e.set_status(Entity.IDLING);
             }
             return idx;
         }
@@ -649,7 +649,7 @@ namespace AmazingPrincessSarah
             // Slot 0 is never treated as a spawn, but the sound plays even when nothing spawns.
             if (idx > 0)
             {
-                this.entity[idx].set_status(0x20);
+                this.entity[idx].set_status(Entity.APPEARING);
                 this.GenerateSmokeParticles(x, y, 40f);
             }
             this.sound.PlaySoundFX(30, false);
