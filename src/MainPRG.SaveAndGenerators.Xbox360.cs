@@ -21,7 +21,7 @@ namespace AmazingPrincessSarah
             }
             this.SetMusicStatus(true);
             this.SetSfxStatus(true);
-            this.SetSavedIntAtPos(1, 0x7c);
+            this.SetSavedIntAtPos(1, SAVE_OFFSET_EXP_LEVEL);
             if ((Cx.storage_device == null) || !Cx.storage_device.IsConnected)
             {
                 this.SetInfoText(this.language[13], 120, true);
@@ -47,8 +47,8 @@ namespace AmazingPrincessSarah
             container.Dispose();
             // The music and sound switches are taken from bytes 0x20 and 0x21 only after the file
             // has been read.
-            this.sound.isPlayMusicAllowed = this.saved_data_bytes[0x20] != 0;
-            this.sound.isPlaySoundFXAllowed = this.saved_data_bytes[0x21] != 0;
+            this.sound.isPlayMusicAllowed = this.saved_data_bytes[SAVE_OFFSET_IS_MUSIC_ON] != 0;
+            this.sound.isPlaySoundFXAllowed = this.saved_data_bytes[SAVE_OFFSET_IS_SFX_ON] != 0;
             if (!this.sound.isPlayMusicAllowed)
             {
                 this.sound.StopMusic();
