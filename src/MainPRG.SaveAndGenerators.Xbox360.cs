@@ -259,7 +259,7 @@ namespace AmazingPrincessSarah
             int index = -1;
             for (int i = 0; (i < MAX_ENTITIES) && (index < 0); i++)
             {
-                if (this.entity[i].type == 0)
+                if (this.entity[i].type == ENTITY_TYPE_NULL)
                 {
                     index = i;
                 }
@@ -299,7 +299,7 @@ namespace AmazingPrincessSarah
         {
             int new_idx = this.GenerateEntityGeneric(ENTITY_TYPE_BONUS, BONUS_SUBTYPE_FLOATING_HEART, x, y, 0f, -0.5f, id_heart, 0, 0);
             // Silent during cut scenes, which SetCutScene marks as phase 3.
-            if (this.game_phase != 3)
+            if (this.game_phase != GAME_CUTSCENE)
             {
                 this.sound.PlaySoundFX(id_heart_generated_sound + Cx.Rand(2), false);
             }
@@ -601,7 +601,7 @@ namespace AmazingPrincessSarah
                 // Velocity is the sign of each axis displacement, so the speed is one unit.
                 // Subtype 1 moves horizontally whenever x differs; otherwise subtype 2 is used.
                 e.init(ENTITY_TYPE_MOVING_PLATFORM, start_x_tile * tile_size, start_y_tile * tile_size, Math.Sign((float) (end_x_tile - start_x_tile)), Math.Sign((float) (end_y_tile - start_y_tile)), this.id_map_tile, 0, 0, -1);
-                e.subtype = (end_x_tile != start_x_tile) ? 1 : 2;
+                e.subtype = (end_x_tile != start_x_tile) ? MOVING_PLATFORM_SUBTYPE_X : MOVING_PLATFORM_SUBTYPE_Y;
                 e.end_x = end_x_tile * tile_size;
                 e.end_y = end_y_tile * tile_size;
                 // Two tiles wide and one tall, with the origin at top centre.
@@ -620,7 +620,7 @@ namespace AmazingPrincessSarah
                 e.isLeftFacing = true;
                 e.init(ENTITY_TYPE_MOVING_PLATFORM, x_tile * tile_size, y_tile * tile_size, 0f, 0f, this.id_map_tile, 0, 0, -1);
                 // No velocity at spawn; end_y is the map bottom in pixels.
-                e.subtype = isDisappearingPlatform ? 4 : 8;
+                e.subtype = isDisappearingPlatform ? MOVING_PLATFORM_SUBTYPE_DISAPPEARING : MOVING_PLATFORM_SUBTYPE_TRIGGERED;
                 e.end_y = this.map.HeightPixel();
                 e.set_cbox(-this.map.tile_size, 0, this.map.tile_size, this.map.tile_size);
                 e.set_status(Entity.IDLING);
@@ -632,14 +632,14 @@ namespace AmazingPrincessSarah
 
         private void SetCutScene(int cut_scene)
         {
-            this.SetGamePhase(3);
+            this.SetGamePhase(GAME_CUTSCENE);
             this.game_cut_scene = cut_scene;
             this.sound.SetVolumeMusicTarget(0f);
             int son_idx = this.entity[0].son;
             if (son_idx >= 0)
             {
                 this.UpdateSarah_DropSon();
-                this.entity[son_idx].type = 0;
+                this.entity[son_idx].type = ENTITY_TYPE_NULL;
             }
         }
 
@@ -652,7 +652,7 @@ namespace AmazingPrincessSarah
                 this.entity[idx].set_status(Entity.APPEARING);
                 this.GenerateSmokeParticles(x, y, 40f);
             }
-            this.sound.PlaySoundFX(30, false);
+            this.sound.PlaySoundFX(id_ambush_sound, false);
         }
 
         private void ActivateTrigger_DestroyWall(int x_tile, int y_tile, int w_tile, int h_tile, bool isRecalcShadowsNeeded)
@@ -677,7 +677,7 @@ namespace AmazingPrincessSarah
                         {
                             int particle_idx = GenerateEntityGeneric(
                                 ENTITY_TYPE_PARTICLE,
-                                256,
+                                PARTICLE_SUBTYPE_WALL_FRAGMENT,
                                 xpos + ((k > 1) ? tile_size / 2 : 0),
                                 ypos + (((k % 2) > 0) ? tile_size / 2 : 0),
                                 Cx.Rand(5) - 2,
@@ -778,8 +778,8 @@ namespace AmazingPrincessSarah
                 {
                     return this.ProcessLeverTrigger_ReturnZoomToTrigger(ref tr);
                 }
-                this.ActivateTrigger_GenerateAppearingEntity(0x10, tr.x - 64f, tr.y - 96f, 1);
-                this.ActivateTrigger_GenerateAppearingEntity(0x10, tr.x + 64f, tr.y - 96f, 1);
+                this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - 64f, tr.y - 96f, 1);
+                this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x + 64f, tr.y - 96f, 1);
                 return -1;
             }
             if (tr.subtype == 4)
@@ -826,10 +826,10 @@ namespace AmazingPrincessSarah
                     return this.ProcessLeverTrigger_ReturnZoomToTile(0x99, 0x20);
                 }
                 this.ActivateTrigger_DestroyWall(0x99, 0x18, 2, 8, true);
-                this.ActivateTrigger_GenerateAppearingEntity(0x10, tr.x - (tile_size * 7), tr.y, 1);
+                this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - (tile_size * 7), tr.y, 1);
                 this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_FIRE_ELEMENTAL, tr.x - (tile_size * 11), tr.y, 1);
                 this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_BOMBERBEAST, tr.x - (tile_size * 15), tr.y, 1);
-                this.ActivateTrigger_GenerateAppearingEntity(0x10, tr.x - (tile_size * 26), tr.y, 1);
+                this.ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_SKELETON, tr.x - (tile_size * 26), tr.y, 1);
                 return -1;
             }
             if (tr.subtype == 3)
