@@ -429,7 +429,7 @@ namespace AmazingPrincessSarah
                 else if (this.actual_newgame == NEWGAMEPLUS_CURSED)
                 {
                     // Truncated after scaling, so a damage of 3 becomes 10 (10.5).
-                    boss.damage = (int) (((float) boss.damage) * 3.5f);
+                    boss.damage = (int) (boss.damage * 3.5f);
                     num = 0;
                     if (this.actual_castle == 1)
                     {
@@ -556,9 +556,9 @@ namespace AmazingPrincessSarah
             // Scaling is exponential in level - 1, so level 1 keeps the inputs. At level 3, 100 hp
             // becomes 289 and 10 damage becomes 22 (22.5 truncated). Type 0x100 speeds up by 1.1
             // per level, all others by 1.3, so a speed of 1 at level 3 becomes about 1.69.
-            max_hp = (int)(max_hp * Math.Pow(1.7000000476837158, (double) (level - 1)));
-            damage = (int)(damage * Math.Pow(1.5, (double) (level - 1)));
-            vx = (float)(vx * Math.Pow((double) ((type == ENTITY_TYPE_BAT) ? 1.1f : 1.3f), (double) (level - 1)));
+            max_hp = (int)(max_hp * Math.Pow(1.7f, level - 1));
+            damage = (int)(damage * Math.Pow(1.5, level - 1));
+            vx = (float)(vx * Math.Pow((type == ENTITY_TYPE_BAT) ? 1.1f : 1.3f, level - 1));
             Entity sarah = this.entity[0];
             Entity new_entity = this.entity[idx];
             // The enemy faces left when entity 0 is to its left, and its speed sign follows that
@@ -600,7 +600,7 @@ namespace AmazingPrincessSarah
                 e.isLeftFacing = true;
                 // Velocity is the sign of each axis displacement, so the speed is one unit.
                 // Subtype 1 moves horizontally whenever x differs; otherwise subtype 2 is used.
-                e.init(ENTITY_TYPE_MOVING_PLATFORM, start_x_tile * tile_size, start_y_tile * tile_size, Math.Sign((float) (end_x_tile - start_x_tile)), Math.Sign((float) (end_y_tile - start_y_tile)), this.id_map_tile, 0, 0, -1);
+                e.init(ENTITY_TYPE_MOVING_PLATFORM, start_x_tile * tile_size, start_y_tile * tile_size, Math.Sign(end_x_tile - start_x_tile), Math.Sign(end_y_tile - start_y_tile), this.id_map_tile, 0, 0, -1);
                 e.subtype = (end_x_tile != start_x_tile) ? MOVING_PLATFORM_SUBTYPE_X : MOVING_PLATFORM_SUBTYPE_Y;
                 e.end_x = end_x_tile * tile_size;
                 e.end_y = end_y_tile * tile_size;
