@@ -378,8 +378,8 @@ namespace AmazingPrincessSarah
         /// </summary>
         public float blend(float from, float to, float blend_factor_percent)
         {
-            float f = (from * ((float)(100) - blend_factor_percent)) + (to * blend_factor_percent);
-            return f / ((float)(100));
+            float f = (from * (100.0f - blend_factor_percent)) + (to * blend_factor_percent);
+            return f / 100.0f;
         }
         MSound sound;
         public Spine.SkeletonRenderer spineRenderer;
