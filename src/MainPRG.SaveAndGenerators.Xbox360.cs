@@ -31,16 +31,16 @@ namespace AmazingPrincessSarah
             // Blocks the calling thread until the container opens.
             result.AsyncWaitHandle.WaitOne();
             StorageContainer container = Cx.storage_device.EndOpenContainer(result);
-            string key = "data.sav";
-            if (container.FileExists(key))
+            string filename = "data.sav";
+            if (container.FileExists(filename))
             {
-                Stream stream = container.OpenFile(key, FileMode.Open);
+                Stream stream = container.OpenFile(filename, FileMode.Open);
                 stream.Read(this.saved_data_bytes, 0, this.saved_data_bytes.Length);
                 stream.Close();
             }
             else
             {
-                Stream stream = container.CreateFile(key);
+                Stream stream = container.CreateFile(filename);
                 stream.Write(this.saved_data_bytes, 0, this.saved_data_bytes.Length);
                 stream.Close();
             }
@@ -66,12 +66,12 @@ namespace AmazingPrincessSarah
             IAsyncResult result = Cx.storage_device.BeginOpenContainer(RMS_StoreName, null, null);
             result.AsyncWaitHandle.WaitOne();
             StorageContainer container = Cx.storage_device.EndOpenContainer(result);
-            string key = "data.sav";
+            string filename = "data.sav";
             // Writes only when the file already exists, so nothing is saved until a load has
             // created it. FileMode.Open does not truncate; the full buffer overwrites from byte 0.
-            if (container.FileExists(key))
+            if (container.FileExists(filename))
             {
-                Stream stream = container.OpenFile(key, FileMode.Open);
+                Stream stream = container.OpenFile(filename, FileMode.Open);
                 stream.Write(this.saved_data_bytes, 0, this.saved_data_bytes.Length);
                 stream.Close();
             }
