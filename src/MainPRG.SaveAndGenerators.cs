@@ -817,7 +817,7 @@ namespace AmazingPrincessSarah
             int idx = GenerateEnemyOfType(type_of_enemy, x, y, level);
 
             // Rejects both -1 (no free slot) and slot 0.
-            if (idx > 0)	// if not PHANTOM_RESPITE!
+            if (idx > 0)	// if not Sarah!
             {
                 entity[idx].set_status(Entity.APPEARING);
                 GenerateSmokeParticles(x, y, DEFAULT_TIME_POSITION_APPEARING);
