@@ -646,24 +646,24 @@ namespace AmazingPrincessSarah
 		private bool UpdateActs_Single(int act, ref GamePadState g)
 		{
 			bool act_state = false;
-			// These locals shadow the public joy_x and joy_y fields, so reading a pad state here,
-			// the old one included, never overwrites the values UpdateActs publishes.
-			float joy_x, joy_y;
-			joy_x = g.ThumbSticks.Left.X;
-			joy_y = g.ThumbSticks.Left.Y;
+			// Kept in locals apart from the public joy_x and joy_y fields, so reading a pad state
+			// here, the old one included, never overwrites the values UpdateActs publishes.
+			float lx, ly;
+			lx = g.ThumbSticks.Left.X;
+			ly = g.ThumbSticks.Left.Y;
 			switch (act)
 			{
 				case ACT_LEFT:
-					act_state = g.DPad.Left == ButtonState.Pressed || joy_x < -joy_threshold;
+					act_state = g.DPad.Left == ButtonState.Pressed || lx < -joy_threshold;
 					break;
 				case ACT_RIGHT:
-					act_state = g.DPad.Right == ButtonState.Pressed || joy_x > +joy_threshold;
+					act_state = g.DPad.Right == ButtonState.Pressed || lx > +joy_threshold;
 					break;
 				case ACT_UP:
-					act_state = g.DPad.Up == ButtonState.Pressed || joy_y > +joy_threshold;
+					act_state = g.DPad.Up == ButtonState.Pressed || ly > +joy_threshold;
 					break;
 				case ACT_DOWN:
-					act_state = g.DPad.Down == ButtonState.Pressed || joy_y < -joy_threshold;
+					act_state = g.DPad.Down == ButtonState.Pressed || ly < -joy_threshold;
 					break;
 				case ACT_FIRE:
 					act_state = (g.Buttons.X == ButtonState.Pressed);
