@@ -544,9 +544,9 @@ namespace AmazingPrincessSarah
         /// the same length and order.
         /// </summary>
         int[] UpdateCutScene_0_1_extra_actors_type = {
-                                                        THROWABLE_SUBTYPE_CHAIR_LEFT,
-                                                        THROWABLE_SUBTYPE_CHAIR_RIGHT,
-                                                        THROWABLE_SUBTYPE_CLOCK,
+                                                        ENTITY_TYPE_SKELETON,
+                                                        ENTITY_TYPE_ZOMBIE,
+                                                        ENTITY_TYPE_ARCHER,
                                                         ENTITY_TYPE_FIRE_ELEMENTAL,
                                                         ENTITY_TYPE_FATTY
                                                     };
