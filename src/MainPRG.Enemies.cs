@@ -62,7 +62,7 @@ namespace AmazingPrincessSarah
         private void UpdateEntityFalling_UpdateSmoke(ref Entity e)
         {
             //If falls from a large height produces smoke upon landing
-            float smoke_vx = e.vy * (float)Math.Max(1, (e.cbox_x2 - e.cbox_x1) / 8f);
+            float intensity = e.vy * (float)Math.Max(1, (e.cbox_x2 - e.cbox_x1) / 8f);
             if (e.status != 64 && e.vy > 0.5f)
             {
                 // Sound 11 is for landings faster than 4 pixels per frame, and sound 12 is for
@@ -74,7 +74,7 @@ namespace AmazingPrincessSarah
                 }
                 else
                 {
-                    GenerateSmokeParticles(e.x, e.y, smoke_vx);
+                    GenerateSmokeParticles(e.x, e.y, intensity);
                 }
                 // The screen shakes for 4 frames on every landing that passes the checks above.
                 ActivateScreenShake(4);
