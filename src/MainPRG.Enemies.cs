@@ -31,7 +31,7 @@ namespace AmazingPrincessSarah
                 //Choose the angle
                 float angle = MathHelper.ToRadians(Cx.Rand(id_throwable) + base_angle);
                 //Get the speed components related to the angle
-                float vx_mult = (float)Math.Cos((double)angle), vy_mult = (float)Math.Sin((double)angle);
+                float vx_mult = (float)Math.Cos(angle), vy_mult = (float)Math.Sin(angle);
                 //Add a little randomization to speed
                 float vel = (Cx.Rand(10) / 5f + 1) * speed;
 
@@ -62,7 +62,7 @@ namespace AmazingPrincessSarah
         private void UpdateEntityFalling_UpdateSmoke(ref Entity e)
         {
             //If falls from a large height produces smoke upon landing
-            float intensity = e.vy * (float)Math.Max(1, (e.cbox_x2 - e.cbox_x1) / 8f);
+            float intensity = e.vy * Math.Max(1, (e.cbox_x2 - e.cbox_x1) / 8f);
             if (e.status != 64 && e.vy > 0.5f)
             {
                 // Sound 11 is for landings faster than 4 pixels per frame, and sound 12 is for
@@ -852,18 +852,18 @@ namespace AmazingPrincessSarah
             float tile_size = map.tile_size;
             // This centres a 3-tile strip on the bomb. For example, x = 100 with 16-pixel tiles
             // gives 6.25 - 1.5 = 4.75, so tx is 4 and tiles 4 to 6 are destroyed.
-            float bomb_left_corner = (e.x / tile_size) - (float)( width * 0.50f);
+            float bomb_left_corner = (e.x / tile_size) - (width * 0.50f);
 
             //Keep within the X range allowed
             if (bomb_left_corner < min_tile_x)
             {
                 // When clamped, the left corner is set width/2 + 1 = 2 tiles inside the bound, not
                 // onto the bound itself.
-                bomb_left_corner = min_tile_x + (int)(width / 2) + 1;
+                bomb_left_corner = min_tile_x + (width / 2) + 1;
             }
             if (bomb_left_corner > max_tile_x)
             {
-                bomb_left_corner = max_tile_x - (int)(width / 2) - 1;
+                bomb_left_corner = max_tile_x - (width / 2) - 1;
             }
 
             tx = (int)bomb_left_corner;
@@ -1293,7 +1293,7 @@ namespace AmazingPrincessSarah
                 if (e.status_counter == 64 && isTeleportTargetAllowed(ref e, e.status == ENTITY_TYPE_MAP_EXIT, out teleport_top_or_bottom))
                 {
                     //Teleport
-                    e.y = (float)teleport_top_or_bottom;
+                    e.y = teleport_top_or_bottom;
 
                     //Check if Sarah can listen to the sounds, so if this zombie is not faraway
                     if (isOnscreen(e.x, e.y, 128))

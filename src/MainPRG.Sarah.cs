@@ -735,9 +735,9 @@ namespace AmazingPrincessSarah
             float gang = (entity_id % 4 + 4) * 0.003f;
             // The angle swings ±20° around 270°, so the sparks hover over an ellipse 32 px wide
             // and 16 px tall above the start point. At 270° that is start_y - 16.
-            float angle = MathHelper.ToRadians((float)Math.Cos((double)(gang * sparkle.age_counter + entity_id * MENU_SHOW_CREDITS)) * 20.0f + 270.0f);
-            sparkle.x = sparkle.start_x + (float)Math.Cos((double)(angle)) * 32;
-            sparkle.y = sparkle.start_y + (float)Math.Sin((double)(angle)) * 16;
+            float angle = MathHelper.ToRadians((float)Math.Cos(gang * sparkle.age_counter + entity_id * MENU_SHOW_CREDITS) * 20.0f + 270.0f);
+            sparkle.x = sparkle.start_x + (float)Math.Cos(angle) * 32;
+            sparkle.y = sparkle.start_y + (float)Math.Sin(angle) * 16;
             Entity owner = entity[sparkle.father];
             if (owner.status == ENTITY_TYPE_MAP_EXIT)
             {
