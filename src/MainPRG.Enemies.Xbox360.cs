@@ -410,7 +410,7 @@ public partial class MainPRG : Game
         int map_tile_size = map.tile_size;
         // The left column of a 3-tile-wide hole is centred on the bomb. Both clamps shift it
         // inside the bounds with a margin of one tile.
-        x = e.x / map_tile_size - ((float)destroyed_tiles_width) * 0.5f;
+        x = e.x / map_tile_size - destroyed_tiles_width * 0.5f;
         if (x < min_tile_x) {
             x = min_tile_x + destroyed_tiles_width/2 + 1;
         }
@@ -475,7 +475,7 @@ public partial class MainPRG : Game
             if (e.type == 0x100)
             {
                 e.x += e.vx;
-                e.y = e.start_y + (float) Math.Sin((double)(e.status_counter / 10.0f)) * map_tile_size;
+                e.y = e.start_y + (float) Math.Sin(e.status_counter / 10.0f) * map_tile_size;
                 if (!isOnscreen(e.x, e.y, map_tile_size * 8))
                 {
                     RemoveEntityAndResetSeeder(ref e);
@@ -606,7 +606,7 @@ public partial class MainPRG : Game
                 }
                 if (isEntityOnTheEdge(ref e))
                 {
-                    int r = (int) Cx.Rand(6 - 1) + 1;
+                    int r = Cx.Rand(6 - 1) + 1;
                     if (hasNoHorizontalMovement) {
                         r = 0;
                     }
@@ -674,7 +674,7 @@ public partial class MainPRG : Game
                 e.y += e.vy;
                 // The dive decelerates until frame 45 - 5*level, then reverses at double speed,
                 // then accelerates with a cap of ±10. At level 1 it turns back at frame 40.
-                int target_status_counter = (int)(45 - e.level * 5);
+                int target_status_counter = 45 - e.level * 5;
                 if (e.status_counter < target_status_counter) {
                     e.vx *= 0.9f;
                     e.vy *= 0.9f;
@@ -870,7 +870,7 @@ public partial class MainPRG : Game
                 if (Entity.areColliding(ref player0, ref e)) {
                     e.set_status(ENTITY_TYPE_BOMB);
                 }
-            } while (e.y < (float) map.HeightPixel() && isEntityFalling(ref e));
+            } while (e.y < map.HeightPixel() && isEntityFalling(ref e));
             e.y = old_y;
         }
         if ((e.status & ENTITY_TYPE_BOMB) != 0) {

@@ -955,7 +955,7 @@ namespace AmazingPrincessSarah
                 angle = MathHelper.ToRadians(Cx.Rand(id_throwable) + 225);
                 cos = (float)System.Math.Cos(angle);
                 sin = (float)System.Math.Sin(angle);
-                v = (Cx.Rand(10) / (float)(10) + 1);
+                v = (Cx.Rand(10) / 10f + 1);
 
                 fx_id = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 2, x + cos * 3, y + sin * 3, cos * v, sin * v, id_particle_smoke, 12, 0);
                 if (fx_id >= 0)
@@ -990,7 +990,7 @@ namespace AmazingPrincessSarah
                 angle = MathHelper.ToRadians(Cx.Rand(id_throwable) + base_angle);
                 cos = (float)System.Math.Cos(angle);
                 sin = (float)System.Math.Sin(angle);
-                v = (Cx.Rand(10) / (float)(5) + 1) * speed;
+                v = (Cx.Rand(10) / 5f + 1) * speed;
 
                 fx_id = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 32, x, y - 2, cos * v, sin * v, id_particle_snow, 8, 0);
 
