@@ -428,13 +428,8 @@ public partial class MainPRG : Game
         }
         {
             destroyed_tiles_height = y2 - ty;
-            float tx = x;
-            int ty2 = ty;
-            int destroyed_tiles_width2 = destroyed_tiles_width;
-            int destroyed_tiles_height2 = destroyed_tiles_height;
-            bool flag = true;
 
-            ActivateTrigger_DestroyWall((int) tx, ty2, destroyed_tiles_width2, destroyed_tiles_height2, flag);
+            ActivateTrigger_DestroyWall((int) x, ty, destroyed_tiles_width, destroyed_tiles_height, true);
         }
     }
 
