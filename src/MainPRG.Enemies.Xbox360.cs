@@ -82,33 +82,33 @@ public partial class MainPRG : Game
     }
     private void UpdateThrownEnemyOnImpact_GenerateZombieBloodParticles(ref Entity e)
     {
-        int spread = 3;
+        int particle_count = 3;
         // Three rows at y+4, y+8 and y+12, each running from x-20 to x+20 in 4 px steps. The outer
         // ends use different third arguments from the inner points.
         for (float y = 4; y <= 12; y += 4) {
             float particleY = e.y + y;
-            GenerateLiquidParticles(8, e.x - 20, particleY, 2, spread);
+            GenerateLiquidParticles(8, e.x - 20, particleY, 2, particle_count);
             float x;
             // The loop variable is declared outside the loop so that its final value (20) can be
             // used for the right-hand end particle after the loop.
             for (x = -16; x < 20; x += 4) {
-                GenerateLiquidParticles(8, e.x + x, particleY, 1, spread);
+                GenerateLiquidParticles(8, e.x + x, particleY, 1, particle_count);
             }
-            GenerateLiquidParticles(8, e.x + x, particleY, 3, spread);
+            GenerateLiquidParticles(8, e.x + x, particleY, 3, particle_count);
         }
     }
     private void UpdateThrownEnemyOnImpact_GenerateBatBloodParticles(ref Entity e)
     {
-        int spread = 3;
+        int particle_count = 3;
         for (float y = 8; y < 20; y += 4) {
             float particleY = e.y + y;
             // Rising bats use the same third argument as the right end of the zombie spray, and
             // falling bats use the inner value.
             if (e.vy < 0){
-                GenerateLiquidParticles(8, e.x, particleY, 3, spread);
+                GenerateLiquidParticles(8, e.x, particleY, 3, particle_count);
             }
             else {
-                GenerateLiquidParticles(8, e.x, particleY, 1, spread);
+                GenerateLiquidParticles(8, e.x, particleY, 1, particle_count);
             }
         }
     }
@@ -119,16 +119,16 @@ public partial class MainPRG : Game
     }
     void UpdateThrownEnemyOnImpact_GenerateArcherSmokeAndArrows(ref Entity e)
     {
-        int spread = 3;
+        int particle_count = 3;
         // Two rows of smoke at y-16 and y-12, each spanning x-20 to x+20.
         for (float y = -16; y <= -8; y += 4) {
             float particleY = e.y + y;
-            GenerateSmokeParticles(e.x - 20, particleY, spread);
+            GenerateSmokeParticles(e.x - 20, particleY, particle_count);
             float x;
             for (x = -16; x < 20; x += 4) {
-                GenerateSmokeParticles(e.x + x, particleY, spread);
+                GenerateSmokeParticles(e.x + x, particleY, particle_count);
             }
-            GenerateSmokeParticles(e.x + x, particleY, spread);
+            GenerateSmokeParticles(e.x + x, particleY, particle_count);
         }
         float arrowVelocityY = -4;
         for (int i = 0; i < 4; i++) {

@@ -400,7 +400,7 @@ namespace AmazingPrincessSarah
 
         private void UpdateThrownEnemyOnImpact_GenerateZombieBloodParticles(ref Entity e)
         {
-            const int angle = 3;
+            const int particle_count = 3;
 
             //Get the basic parameters of size and rotation
             for (float oy = 4; oy <= MAX_GRAVITY; oy+=4)
@@ -408,18 +408,18 @@ namespace AmazingPrincessSarah
                 float y = e.y + oy;
                 float ox;
 
-                GenerateLiquidParticles(8, e.x - 20, y, 2, angle);
+                GenerateLiquidParticles(8, e.x - 20, y, 2, particle_count);
                 for (ox = -16; ox < 20; ox+=4)
                 {
-                    GenerateLiquidParticles(8, e.x + ox, y, 1, angle);
+                    GenerateLiquidParticles(8, e.x + ox, y, 1, particle_count);
                 }
-                GenerateLiquidParticles(8, e.x + ox, y, 3, angle);
+                GenerateLiquidParticles(8, e.x + ox, y, 3, particle_count);
             }
         }
 
         private void UpdateThrownEnemyOnImpact_GenerateBatBloodParticles(ref Entity e)
         {
-            const int angle = 3;
+            const int particle_count = 3;
 
             //Get the basic parameters of size and rotation
             for (float oy = 8; oy < 20; oy += 4)
@@ -428,11 +428,11 @@ namespace AmazingPrincessSarah
 
                 if (e.vy < 0)
                 {
-                    GenerateLiquidParticles(8, e.x, y, 3, angle);
+                    GenerateLiquidParticles(8, e.x, y, 3, particle_count);
                 }
                 else
                 {
-                    GenerateLiquidParticles(8, e.x, y, 1, angle);
+                    GenerateLiquidParticles(8, e.x, y, 1, particle_count);
                 }
             }
         }
@@ -447,7 +447,7 @@ namespace AmazingPrincessSarah
 
         private void UpdateThrownEnemyOnImpact_GenerateArcherSmokeAndArrows(ref Entity e)
         {
-            const int angle = 3;
+            const int particle_count = 3;
 
             //Check height above skull
             for (float oy = -16; oy <= -8; oy += 4)
@@ -456,12 +456,12 @@ namespace AmazingPrincessSarah
                 float ox;
 
                 //Check all the horizontal positions around the archer
-                GenerateSmokeParticles(e.x - 20, y, angle);
+                GenerateSmokeParticles(e.x - 20, y, particle_count);
                 for (ox = -16; ox < 20; ox += 4)
                 {
-                    GenerateSmokeParticles(e.x + ox, y, angle);
+                    GenerateSmokeParticles(e.x + ox, y, particle_count);
                 }
-                GenerateSmokeParticles(e.x + ox, y, angle);
+                GenerateSmokeParticles(e.x + ox, y, particle_count);
             }
 
             //Generate the crazy crossbow
