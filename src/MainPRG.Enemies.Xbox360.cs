@@ -726,7 +726,7 @@ public partial class MainPRG : Game
         if ((e.status & 0x4110) == 0 && !isZombieTeleporting(ref e) && !isEnemyFlying(ref e) 
                 && !isBombExploding(ref e) && !isGhostThrown(ref e))
         {
-            bool isFreeFalling = false;
+            bool resume_walking = false;
             if (isFragmentOfThrowableObject(ref e)) {
                 UpdateFreeFallingEntity(entity_id);
                 return;
@@ -736,18 +736,18 @@ public partial class MainPRG : Game
                 e.vy += GRAVITY;
                 e.y += e.vy;
                 if (e.status_counter > 30) {
-                    isFreeFalling = true;
+                    resume_walking = true;
                 }
             }
             else {
                 UpdateEntityFalling(ref e);
                 if (e.vy == 0) {
-                    isFreeFalling = true;
+                    resume_walking = true;
                 }
             }
             // After landing the enemy walks again, unless it is stunned, lifted, thrown or
             // teleporting.
-            if (isFreeFalling && (e.status & (ENTITY_TYPE_FATTY|ENTITY_TYPE_PHANTOM_ARMOUR|ENTITY_TYPE_GHOST|ENTITY_TYPE_MAP_EXIT|ENTITY_TYPE_TRIGGER)) == 0) {
+            if (resume_walking && (e.status & (ENTITY_TYPE_FATTY|ENTITY_TYPE_PHANTOM_ARMOUR|ENTITY_TYPE_GHOST|ENTITY_TYPE_MAP_EXIT|ENTITY_TYPE_TRIGGER)) == 0) {
                 if (e.status != 0x40) {
                     e.set_status(0x40);
                     e.start_y = e.y;

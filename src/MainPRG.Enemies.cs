@@ -1343,7 +1343,7 @@ namespace AmazingPrincessSarah
             //Check if the enemy is following its normal logic
             if ((e.status & (ENTITY_TYPE_DEMONETTE | 256 | 16)) == 0 && !isZombieTeleporting(ref e) && !isEnemyFlying(ref e) && !isBombExploding(ref e) && !isGhostThrown(ref e))
             {
-                bool start_falling = false;
+                bool resume_walking = false;
 
                 //Throwable objects
                 if (isFragmentOfThrowableObject(ref e))
@@ -1365,7 +1365,7 @@ namespace AmazingPrincessSarah
 
                     if (e.status_counter > 30)
                     {
-                        start_falling = true;
+                        resume_walking = true;
                     }
                 }
                 else //Normal downwards moving
@@ -1376,12 +1376,12 @@ namespace AmazingPrincessSarah
                     //If not moving vertically, go back to walking
                     if (e.vy == 0)
                     {
-                        start_falling = true;
+                        resume_walking = true;
                     }
                 }
 
                 //Teleporting, thrown and lifted statuses keep their own movement
-                if (start_falling && (e.status & (ENTITY_TYPE_MAP_EXIT | ENTITY_TYPE_TRIGGER | ENTITY_TYPE_GHOST | ENTITY_TYPE_PHANTOM_ARMOUR | ENTITY_TYPE_FATTY)) == 0)
+                if (resume_walking && (e.status & (ENTITY_TYPE_MAP_EXIT | ENTITY_TYPE_TRIGGER | ENTITY_TYPE_GHOST | ENTITY_TYPE_PHANTOM_ARMOUR | ENTITY_TYPE_FATTY)) == 0)
                 {
                     if (e.status != 64)
                     {
