@@ -458,7 +458,7 @@ public partial class MainPRG : Game
         Entity e = this.entity[entity_id];
         Entity player0 = this.entity[0];
         bool toggleDirection;
-        bool hasNoHorizontalMovement;
+        bool must_turn;
         int teleport_target_y;
         int map_tile_size = this.map.tile_size;
         if (e.status == 0x20 && e.status_counter == id_zombie_teleport_sound) {
@@ -513,7 +513,7 @@ public partial class MainPRG : Game
             {
                 float limit;
                 toggleDirection = false;
-                hasNoHorizontalMovement = (e.type & 0x10) == 0;
+                must_turn = (e.type & 0x10) == 0;
                 // Archers wait less before shooting at higher levels, and they only shoot if the
                 // simulated arrow would actually hit the player.
                 if (e.type == 0x40 && e.status_counter > (30 - 2 * Math.Pow(2, (e.level - 1))) && isOnscreen(e.x, e.y, 0)
@@ -558,13 +558,13 @@ public partial class MainPRG : Game
                 }
                 if (e.type == 0x10)
                 {
-                    // A skeleton stops moving horizontally once it is more than 16 tiles from its
-                    // spawner or once it has passed the player.
+                    // A skeleton must turn at the next wall or edge once it is more than 16 tiles
+                    // from its spawner or once it walks away from the player.
                     limit = (e.seeder >= 0) ? e.x - entity[e.seeder].x : 0;
                     int max_map_distance = 16 * map_tile_size;
                     if ((limit > max_map_distance && e.vx > 0) || (limit < -max_map_distance && e.vx < 0))
                     {
-                        hasNoHorizontalMovement = true;
+                        must_turn = true;
                     }
                     else
                     {
@@ -572,7 +572,7 @@ public partial class MainPRG : Game
                         max_map_distance = 0;
                         if ((limit > max_map_distance && e.vx > 0) || (limit < -max_map_distance && e.vx < 0))
                         {
-                            hasNoHorizontalMovement = true;
+                            must_turn = true;
                         }
                     }
                 }
@@ -583,10 +583,10 @@ public partial class MainPRG : Game
                     }
                 }
                 if (isEntityAgainstWall(ref e, e.isLeftFacing) && !isEntityFalling(ref e)) {
-                    // The result is 1 or 2, so an enemy that can move horizontally stops at a wall
-                    // instead of turning. Only enemies with no horizontal movement turn around.
+                    // The result is 1 or 2, so an enemy that may jump stops at a wall to prepare the
+                    // jump instead of turning. Only enemies with must_turn set turn around.
                     int r = Cx.Rand(3 - 1) + 1;
-                    if (hasNoHorizontalMovement) {
+                    if (must_turn) {
                         r = 0;
                     }
                     if (r == 0)
@@ -602,7 +602,7 @@ public partial class MainPRG : Game
                 if (isEntityOnTheEdge(ref e))
                 {
                     int r = Cx.Rand(6 - 1) + 1;
-                    if (hasNoHorizontalMovement) {
+                    if (must_turn) {
                         r = 0;
                     }
                     // Near the map edges, within 3 tiles, the enemy always turns around. Otherwise

@@ -1003,7 +1003,7 @@ namespace AmazingPrincessSarah
             {
                 // Only types with bit 16 may jump at walls or edges. Any other type always turns,
                 // which matches the jump start check further down.
-                bool end_jump = (e.type & 16) == 0;
+                bool must_turn = (e.type & 16) == 0;
 
                 //Check if the archer is ready to shoot
                 if (e.type == 64 && e.status_counter > (30 - (2 * (Math.Pow(2, e.level - 1)))) && isOnscreen(e.x, e.y, 0))
@@ -1092,7 +1092,7 @@ namespace AmazingPrincessSarah
                     if (dy > dtmax && e.vx > 0 || dy < -dtmax && e.vx < 0)
                     {
                         //Forces the enemy to walk back to its seeder!
-                        end_jump = true;
+                        must_turn = true;
                     }
                     else //Skeleton goes back if close to Sarah
                     {
@@ -1103,7 +1103,7 @@ namespace AmazingPrincessSarah
                         if (dy > dtmax && e.vx > 0 || dy < -dtmax && e.vx < 0)
                         {
                             //Forces the enemy to walk back
-                            end_jump = true;
+                            must_turn = true;
                         }
                     }
                 }
@@ -1123,9 +1123,9 @@ namespace AmazingPrincessSarah
                 if (isEntityAgainstWall(ref e, e.isLeftFacing) && !isEntityFalling(ref e))
                 {
                     int jump = Cx.Rand(2) + 1;
-                    // With end_jump set, the roll is ignored and the enemy turns. Otherwise it
+                    // With must_turn set, the roll is ignored and the enemy turns. Otherwise it
                     // stops and prepares a jump with status 16.
-                    if (end_jump)
+                    if (must_turn)
                     {
                         jump = 0;
                     }
@@ -1144,7 +1144,7 @@ namespace AmazingPrincessSarah
                 if (isEntityOnTheEdge(ref e))
                 {
                     int jump = Cx.Rand(5) + 1;
-                    if (end_jump)
+                    if (must_turn)
                     {
                         jump = 0;
                     }
