@@ -511,7 +511,7 @@ public partial class MainPRG : Game
             }
             else
             {
-                float limit;
+                float distance;
                 toggleDirection = false;
                 must_turn = (e.type & 0x10) == 0;
                 // Archers wait less before shooting at higher levels, and they only shoot if the
@@ -534,20 +534,20 @@ public partial class MainPRG : Game
                 {
                     int j = Cx.Rand(4);
                     if (j < 2 && e.seeder >= 0) {
-                        limit = e.y - entity[e.seeder].y;
+                        distance = e.y - entity[e.seeder].y;
                         int new_target_y;
                         int range = 288;
                         // A zombie teleports only if the new height stays within 288 px of both
                         // its current y and its spawner's y, so it cannot drift far from its
                         // spawn.
-                        if (j == 0 && limit > -range && isTeleportTargetAllowed(ref e, true, out new_target_y) && Math.Abs(new_target_y - e.y) < range){
+                        if (j == 0 && distance > -range && isTeleportTargetAllowed(ref e, true, out new_target_y) && Math.Abs(new_target_y - e.y) < range){
                             e.set_status(ENTITY_TYPE_MAP_EXIT);
                             e.vx = 0;
                             if (isOnscreen(e.x, e.y, 128)) {
                                 this.sound.PlaySoundFX(id_zombie_teleport_sound);
                             }
                         }
-                        if (j == 1 && limit < range && isTeleportTargetAllowed(ref e, false, out new_target_y) && Math.Abs(new_target_y - e.y) < range) {
+                        if (j == 1 && distance < range && isTeleportTargetAllowed(ref e, false, out new_target_y) && Math.Abs(new_target_y - e.y) < range) {
                             e.set_status(ENTITY_TYPE_TRIGGER);
                             e.vx = 0;
                             if (isOnscreen(e.x, e.y, 128)) {
@@ -560,17 +560,17 @@ public partial class MainPRG : Game
                 {
                     // A skeleton must turn at the next wall or edge once it is more than 16 tiles
                     // from its spawner or once it walks away from the player.
-                    limit = (e.seeder >= 0) ? e.x - entity[e.seeder].x : 0;
+                    distance = (e.seeder >= 0) ? e.x - entity[e.seeder].x : 0;
                     int max_map_distance = 16 * map_tile_size;
-                    if ((limit > max_map_distance && e.vx > 0) || (limit < -max_map_distance && e.vx < 0))
+                    if ((distance > max_map_distance && e.vx > 0) || (distance < -max_map_distance && e.vx < 0))
                     {
                         must_turn = true;
                     }
                     else
                     {
-                        limit = e.x - player0.x;
+                        distance = e.x - player0.x;
                         max_map_distance = 0;
-                        if ((limit > max_map_distance && e.vx > 0) || (limit < -max_map_distance && e.vx < 0))
+                        if ((distance > max_map_distance && e.vx > 0) || (distance < -max_map_distance && e.vx < 0))
                         {
                             must_turn = true;
                         }

@@ -1083,24 +1083,24 @@ namespace AmazingPrincessSarah
                 if (e.type == 16)
                 {
                     //Get the seeder horizontal distance and maximum distance away
-                    float dy = (e.seeder >= 0) ? e.x - entity[e.seeder].x : 0.0f;
+                    float dx = (e.seeder >= 0) ? e.x - entity[e.seeder].x : 0.0f;
                     // Crossing this leash does not turn the skeleton at once. It only makes the
                     // next wall or edge turn it instead of letting it jump.
                     float dtmax = 16 * tile_size;
 
                     //Check if going too far away from seeder block
-                    if (dy > dtmax && e.vx > 0 || dy < -dtmax && e.vx < 0)
+                    if (dx > dtmax && e.vx > 0 || dx < -dtmax && e.vx < 0)
                     {
                         //Forces the enemy to walk back to its seeder!
                         must_turn = true;
                     }
                     else //Skeleton goes back if close to Sarah
                     {
-                        dy = e.x - s.x;
+                        dx = e.x - s.x;
                         dtmax = 0;
 
                         //Check if walking away from Sarah
-                        if (dy > dtmax && e.vx > 0 || dy < -dtmax && e.vx < 0)
+                        if (dx > dtmax && e.vx > 0 || dx < -dtmax && e.vx < 0)
                         {
                             //Forces the enemy to walk back
                             must_turn = true;
