@@ -1287,13 +1287,13 @@ namespace AmazingPrincessSarah
                 // Three dust particles per frame appear within half a tile of the zombie and are
                 // stopped by solid blocks.
                 GenerateEarthParticles(e.x + Cx.Rand(tile_size) - tile_size / 2, e.y, 225, 3, 1f, true);
-                int teleport_top_or_bottom;
+                int teleport_target_y;
 
                 //Teleport in the middle of the time
-                if (e.status_counter == 64 && isTeleportTargetAllowed(ref e, e.status == ENTITY_TYPE_MAP_EXIT, out teleport_top_or_bottom))
+                if (e.status_counter == 64 && isTeleportTargetAllowed(ref e, e.status == ENTITY_TYPE_MAP_EXIT, out teleport_target_y))
                 {
                     //Teleport
-                    e.y = teleport_top_or_bottom;
+                    e.y = teleport_target_y;
 
                     //Check if Sarah can listen to the sounds, so if this zombie is not faraway
                     if (isOnscreen(e.x, e.y, 128))
