@@ -532,22 +532,22 @@ public partial class MainPRG : Game
 
                 if (e.type == 0x20 && e.status_counter % id_zombie_teleport_sound == id_king_voice_sound)
                 {
-                    int j = Cx.Rand(4);
-                    if (j < 2 && e.seeder >= 0) {
+                    int r = Cx.Rand(4);
+                    if (r < 2 && e.seeder >= 0) {
                         distance = e.y - entity[e.seeder].y;
                         int new_target_y;
                         int range = 288;
                         // A zombie teleports only if the new height stays within 288 px of both
                         // its current y and its spawner's y, so it cannot drift far from its
                         // spawn.
-                        if (j == 0 && distance > -range && isTeleportTargetAllowed(ref e, true, out new_target_y) && Math.Abs(new_target_y - e.y) < range){
+                        if (r == 0 && distance > -range && isTeleportTargetAllowed(ref e, true, out new_target_y) && Math.Abs(new_target_y - e.y) < range){
                             e.set_status(ENTITY_TYPE_MAP_EXIT);
                             e.vx = 0;
                             if (isOnscreen(e.x, e.y, 128)) {
                                 this.sound.PlaySoundFX(id_zombie_teleport_sound);
                             }
                         }
-                        if (j == 1 && distance < range && isTeleportTargetAllowed(ref e, false, out new_target_y) && Math.Abs(new_target_y - e.y) < range) {
+                        if (r == 1 && distance < range && isTeleportTargetAllowed(ref e, false, out new_target_y) && Math.Abs(new_target_y - e.y) < range) {
                             e.set_status(ENTITY_TYPE_TRIGGER);
                             e.vx = 0;
                             if (isOnscreen(e.x, e.y, 128)) {
