@@ -25,17 +25,17 @@ public partial class MainPRG : Game
         {
             int entityIndex = GenerateEntityGeneric(e.type, i, e.x - 32 + 16 * i, e.y - e.vy, e.vx * GRAVITY * i, -i, e.bob_id, 0, 0);
             if (entityIndex >= 0) {
-                int cboxDim;
-                Entity entity = this.entity[entityIndex];
-                entity.set_status(ENTITY_TYPE_FATTY);
+                int half_width;
+                Entity bone = this.entity[entityIndex];
+                bone.set_status(ENTITY_TYPE_FATTY);
                 // The collision box widens with impact speed: vx = 3 gives a half-width of 7, and
                 // vx = 0 still leaves a width of 1 on each side.
-                cboxDim = (int)Math.Abs(e.vx * 2) + 1;
-                entity.set_cbox(-cboxDim, -4, cboxDim, 0);
+                half_width = (int)Math.Abs(e.vx * 2) + 1;
+                bone.set_cbox(-half_width, -4, half_width, 0);
                 // Pushes the new piece away from the wall it would be spawned into, one pixel per
                 // step against its horizontal direction, until it no longer overlaps.
-                while (isEntityAgainstWall(ref entity, entity.vx < 0)) {
-                    entity.x += (entity.vx < 0) ? 1 : -1;
+                while (isEntityAgainstWall(ref bone, bone.vx < 0)) {
+                    bone.x += (bone.vx < 0) ? 1 : -1;
                 }
             }
         }

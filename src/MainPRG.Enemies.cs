@@ -334,19 +334,19 @@ namespace AmazingPrincessSarah
                 if (n >= 0)
                 {
                     //Get easier name
-                    Entity new_b = entity[n];
+                    Entity bone = entity[n];
 
-                    new_b.set_status(ENTITY_TYPE_FATTY); //activate it
-                    int temp_len = (int)((Math.Abs(e.vx * 2) + 1));
-                    // The box width follows the impact speed. For example, vx = 3 gives temp_len 7
+                    bone.set_status(ENTITY_TYPE_FATTY); //activate it
+                    int half_width = (int)((Math.Abs(e.vx * 2) + 1));
+                    // The box width follows the impact speed. For example, vx = 3 gives half_width 7
                     // and a box from -7 to 7.
-                    new_b.set_cbox(-temp_len, -4, temp_len, 0); //reduce box length
+                    bone.set_cbox(-half_width, -4, half_width, 0); //reduce box length
 
                     // The bone is pushed one pixel at a time away from its direction of travel
                     // until it is clear of the wall.
-                    while (isEntityAgainstWall(ref new_b, new_b.vx < 0))
+                    while (isEntityAgainstWall(ref bone, bone.vx < 0))
                     {
-                        new_b.x += (new_b.vx < 0 ? 1 : -1);
+                        bone.x += (bone.vx < 0 ? 1 : -1);
                     }
                 }
             }
