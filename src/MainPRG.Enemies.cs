@@ -385,9 +385,9 @@ namespace AmazingPrincessSarah
                 if (n >= 0)
                 {
                     //Get easier name
-                    Entity new_a = entity[n];
+                    Entity fragment = entity[n];
 
-                    new_a.set_status(ENTITY_TYPE_FATTY); //Activate it
+                    fragment.set_status(ENTITY_TYPE_FATTY); //Activate it
                 }
             }
 
