@@ -726,18 +726,18 @@ namespace AmazingPrincessSarah
 
         private void RemoveFlyingEnemyFromWall(ref Entity bat)
         {
-            Entity d = entity[0];
+            Entity player = entity[0];
 
             // Each pass halves the distance to Sarah. For example, 64 pixels becomes 32, then 16.
             // The search ends once there is no wall or the entity is within 1 pixel.
             while (isEntityAgainstWall(ref bat, false) || isEntityAgainstWall(ref bat, true))
             {
                 //Go in the direct path to Sarah until there are no walls around
-                bat.x = (bat.x + d.x) / 2;
-                bat.y = (bat.y + d.y) / 2;
+                bat.x = (bat.x + player.x) / 2;
+                bat.y = (bat.y + player.y) / 2;
 
                 //When already reached close to the target, stop the search, that is impossible
-                if ((Math.Abs(bat.x - d.x) + Math.Abs(bat.y - d.y)) < 1)
+                if ((Math.Abs(bat.x - player.x) + Math.Abs(bat.y - player.y)) < 1)
                 {
                     return;
                 }
