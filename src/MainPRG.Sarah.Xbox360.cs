@@ -1108,11 +1108,11 @@ namespace AmazingPrincessSarah
             {
                 // The idle bob cycles every 40 frames through 0, 1, 2, 1, lifting the carried
                 // entity by 2, 1, 0 and 0 pixels.
-                int a = (e.status_counter / 10) % 4;
-                if (a > 2) a = 4 - a;
-                if (a == 0)
+                int lift_frame = (e.status_counter / 10) % 4;
+                if (lift_frame > 2) lift_frame = 4 - lift_frame;
+                if (lift_frame == 0)
                     offset_y -= 2;
-                else if (a == 1)
+                else if (lift_frame == 1)
                     offset_y--;
             }
             else if ((e.status & ENTITY_TYPE_BOMB) != 0)
