@@ -739,9 +739,9 @@ namespace AmazingPrincessSarah
             float angle;
             // Each spark gets one of four sway speeds from its slot index, so sparks do not move
             // in step.
-            float scale = (entity_id % 4 + 4) * 0.003f;
+            float sway_speed = (entity_id % 4 + 4) * 0.003f;
 
-            angle = MathHelper.ToRadians((float)System.Math.Cos(scale * p.age_counter + entity_id * 13) * 20 + 270);
+            angle = MathHelper.ToRadians((float)System.Math.Cos(sway_speed * p.age_counter + entity_id * 13) * 20 + 270);
 
             p.x = p.start_x + (float)System.Math.Cos(angle) * 32;
             p.y = p.start_y + (float)System.Math.Sin(angle) * 16;
@@ -751,9 +751,9 @@ namespace AmazingPrincessSarah
             {
                 // When the statue activates, sparks are pulled toward the player over 20 frames, 5
                 // more per frame up to 100.
-                float scale2 = System.Math.Min(100, save.status_counter * 5);
-                p.x = blend(p.x, player.x, scale2);
-                p.y = blend(p.y, player.y - 32, scale2);
+                float pull = System.Math.Min(100, save.status_counter * 5);
+                p.x = blend(p.x, player.x, pull);
+                p.y = blend(p.y, player.y - 32, pull);
             }
 
         }

@@ -732,19 +732,19 @@ namespace AmazingPrincessSarah
             Entity sarah   = entity[0];
             // id % 4 gives four sway speeds, 0.012, 0.015, 0.018 and 0.021, so neighbouring sparks
             // stay out of step.
-            float gang = (entity_id % 4 + 4) * 0.003f;
+            float sway_speed = (entity_id % 4 + 4) * 0.003f;
             // The angle swings ±20° around 270°, so the sparks hover over an ellipse 32 px wide
             // and 16 px tall above the start point. At 270° that is start_y - 16.
-            float angle = MathHelper.ToRadians((float)Math.Cos(gang * sparkle.age_counter + entity_id * MENU_SHOW_CREDITS) * 20.0f + 270.0f);
+            float angle = MathHelper.ToRadians((float)Math.Cos(sway_speed * sparkle.age_counter + entity_id * MENU_SHOW_CREDITS) * 20.0f + 270.0f);
             sparkle.x = sparkle.start_x + (float)Math.Cos(angle) * 32;
             sparkle.y = sparkle.start_y + (float)Math.Sin(angle) * 16;
             Entity owner = entity[sparkle.father];
             if (owner.status == ENTITY_TYPE_MAP_EXIT)
             {
                 // The pull toward Sarah grows by 5 per frame and reaches 100 after 20 frames.
-                float interpq = Math.Min(100, owner.status_counter * 5);
-                sparkle.x = blend(sparkle.x, sarah.x, interpq);
-                sparkle.y = blend(sparkle.y, sarah.y - 32, interpq);
+                float pull = Math.Min(100, owner.status_counter * 5);
+                sparkle.x = blend(sparkle.x, sarah.x, pull);
+                sparkle.y = blend(sparkle.y, sarah.y - 32, pull);
             }
         }
 
