@@ -207,11 +207,11 @@ namespace AmazingPrincessSarah
             if (Math.Abs(joy_x) > 0.1f && ((e.status & 407808) == 0))
             {
                 if ((e.status & 525824) == 0) e.set_status(64);
-                float _throwable_max_speed = isCarryingFatty(ref e) ? 1f : 3f;
+                float speedFactor = isCarryingFatty(ref e) ? 1f : 3f;
                 // Adds 1 while |vx| < 1 and 0.5 after that, stopping once vx reaches joy_x times
                 // the cap (3, or 1 when carrying). With joy_x=1: 0, 1, 1.5, 2, 2.5, 3, with
                 // friction taken off later in the same frame.
-                if (e.vx >= 0 && e.vx < joy_x * _throwable_max_speed || e.vx <= 0 && e.vx > joy_x * _throwable_max_speed) e.vx += Math.Sign(joy_x) * (Math.Abs(e.vx) < 1 ? 1 : 0.5f);
+                if (e.vx >= 0 && e.vx < joy_x * speedFactor || e.vx <= 0 && e.vx > joy_x * speedFactor) e.vx += Math.Sign(joy_x) * (Math.Abs(e.vx) < 1 ? 1 : 0.5f);
                 e.isLeftFacing = joy_x < 0;
             }
 
