@@ -195,7 +195,7 @@ namespace AmazingPrincessSarah
         /// </summary>
         void UpdateSarah()
         {
-            int base_status, i;
+            int jump_blocking_status, i;
             Boolean restartRequired = false;
             if (game_phase == 3)
             {
@@ -405,10 +405,10 @@ namespace AmazingPrincessSarah
             }
 
             // Salto
-            base_status = ((isDoubleJumpAllowed()) ? 0 : 525824) | ENTITY_TYPE_FLAME | ENTITY_TYPE_FATTY | ENTITY_TYPE_STALACTITE | 256 | ENTITY_TYPE_BOMBERBEAST | ENTITY_TYPE_SPIKES;
+            jump_blocking_status = ((isDoubleJumpAllowed()) ? 0 : 525824) | ENTITY_TYPE_FLAME | ENTITY_TYPE_FATTY | ENTITY_TYPE_STALACTITE | 256 | ENTITY_TYPE_BOMBERBEAST | ENTITY_TYPE_SPIKES;
             // When double jump is allowed, the airborne statuses no longer block jumping, and
             // jump_counter sets the limit.
-            if ((e.status & base_status) == 0 && isActActivated(5, true))
+            if ((e.status & jump_blocking_status) == 0 && isActActivated(5, true))
             {
                 if (e.status == ENTITY_TYPE_FIRE_ELEMENTAL) {
                     // Wall jump from the climbing status: pushing away from the facing wall
