@@ -398,9 +398,9 @@ namespace AmazingPrincessSarah
                 e.set_status(16); // base
                 if (e.son >= 0)
                 {
-                    Entity coll = entity[e.son];
-                    coll.father = 0;
-                    coll.set_status(ENTITY_TYPE_DEMONETTE);
+                    Entity son = entity[e.son];
+                    son.father = 0;
+                    son.set_status(ENTITY_TYPE_DEMONETTE);
                 }
             }
 
