@@ -614,13 +614,13 @@ namespace AmazingPrincessSarah
             int base_bonus_y0 = 0;
             int base_bonus_type;
             Entity entity = MainPRG.entity[id];
-            Entity son = MainPRG.entity[entity.father];
+            Entity owner = MainPRG.entity[entity.father];
 
             // The sword follows its owner each frame, offset ahead of the way it faces; its box
             // reaches 32 pixels that way.
-            entity.x = son.x + (son.isLeftFacing ? NO_MENU : 16);
-            entity.y = son.y - MAX_GRAVITY;
-            entity.isLeftFacing = son.isLeftFacing;
+            entity.x = owner.x + (owner.isLeftFacing ? NO_MENU : 16);
+            entity.y = owner.y - MAX_GRAVITY;
+            entity.isLeftFacing = owner.isLeftFacing;
             entity.set_cbox(entity.isLeftFacing ? -32 : 0, NO_MENU, entity.isLeftFacing ? 0 : 32, 0);
 
             // check if hitted map
