@@ -701,7 +701,7 @@ namespace AmazingPrincessSarah
 
         private void GenerateBombExplosionParticles(ref Entity e)
         {
-            int j, fx_id;
+            int distance, fx_id;
             for (int i = 0; i < 100; i++)
             {
                 float cos, sin, v, angle;
@@ -713,9 +713,9 @@ namespace AmazingPrincessSarah
 
                 // Particles start within 32 pixels of the bomb centre; the Min keeps the radius no
                 // larger than 32.
-                j = System.Math.Min(32, Cx.Rand(32));
+                distance = System.Math.Min(32, Cx.Rand(32));
 
-                fx_id = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 64, e.x + cos * j, e.y + sin * j, cos * v, sin * v, id_particle_fire, 0, 0);
+                fx_id = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 64, e.x + cos * distance, e.y + sin * distance, cos * v, sin * v, id_particle_fire, 0, 0);
                 if (fx_id >= 0)
                     entity[fx_id].duration = 30;
             }
