@@ -664,8 +664,8 @@ namespace AmazingPrincessSarah
 
         private void UpdateFlame(int entity_id)
         {
-            int i;
-            Entity e = entity[entity_id], temp;
+            int next_flame_id;
+            Entity e = entity[entity_id], next_flame;
 
 
             e.x += e.vx;
@@ -686,11 +686,11 @@ namespace AmazingPrincessSarah
             // flames.
             if (e.age_counter == 8) // every X frames
             {
-                i = GenerateFlame(e.x + System.Math.Sign(e.vx) * 8, e.y + e.vy * 2, e.vx, 0, e.level);
-                if (i >= 0)
+                next_flame_id = GenerateFlame(e.x + System.Math.Sign(e.vx) * 8, e.y + e.vy * 2, e.vx, 0, e.level);
+                if (next_flame_id >= 0)
                 {
-                    temp = MainPRG.entity[i];
-                    temp.set_status(e.status);
+                    next_flame = MainPRG.entity[next_flame_id];
+                    next_flame.set_status(e.status);
                 }
             }
 

@@ -678,8 +678,8 @@ namespace AmazingPrincessSarah
             // At age 8 each flame spawns the next one ahead with the same status. This builds a
             // chain until a link hits a wall, leaves the screen or ages out.
             if (e.age_counter == 8) {
-                int p = GenerateFlame(e.x + Math.Sign(e.vx) * 8, e.y + e.vy * 2, e.vx, 0, e.level);
-                if (p >= 0) entity[p].set_status( e.status );
+                int next_flame_id = GenerateFlame(e.x + Math.Sign(e.vx) * 8, e.y + e.vy * 2, e.vx, 0, e.level);
+                if (next_flame_id >= 0) entity[next_flame_id].set_status( e.status );
             }
             if (!isOnscreen(e.x, e.y, 320) || isEntityAgainstWall(ref e, e.isLeftFacing) || e.age_counter > id_sarah_jump_sound)
             {
