@@ -358,15 +358,15 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < 50; i++)
             {
                 //Check random x and y speed
-                float rand_y = e.vy * 0.7f + (Cx.Rand(40) / 20f - 1);
+                float vy = e.vy * 0.7f + (Cx.Rand(40) / 20f - 1);
                 // The vertical speed is negated when passed on, so a fall ending downwards sends
                 // the ice upwards.
-                float rand_x = e.vx * (Cx.Rand(200) / 100f - 0.5f);
+                float vx = e.vx * (Cx.Rand(200) / 100f - 0.5f);
 
                 float x = e.x, y = e.y;
 
                 //Reserve a new entity to be rain particle
-                int n = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 16, x, y - 4, rand_x, -rand_y, id_particle_snow, 0, 0);
+                int n = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 16, x, y - 4, vx, -vy, id_particle_snow, 0, 0);
                 if (n >= 0)
                 {
                     //Assing the duration to this particle
