@@ -52,9 +52,7 @@ public partial class MainPRG : Game
             // The horizontal factor ranges around zero, so fragments scatter both ways relative to
             // the impact direction instead of only following it.
             float vx = e.vx * (Cx.Rand(id_king) / 100f - 0.5f);
-            float x = e.x;
-            float y = e.y;
-            int indexOfIcicle = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 0x10, x, y - 4, vx, -vy, id_particle_snow, 0, 0);
+            int indexOfIcicle = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 0x10, e.x, e.y - 4, vx, -vy, id_particle_snow, 0, 0);
             if (indexOfIcicle >= 0){
                 // The lifetime is randomised between one and two times the same base value, so the
                 // 50 particles do not all vanish on the same frame.

@@ -363,10 +363,8 @@ namespace AmazingPrincessSarah
                 // the ice upwards.
                 float vx = e.vx * (Cx.Rand(200) / 100f - 0.5f);
 
-                float x = e.x, y = e.y;
-
                 //Reserve a new entity to be rain particle
-                int n = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 16, x, y - 4, vx, -vy, id_particle_snow, 0, 0);
+                int n = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 16, e.x, e.y - 4, vx, -vy, id_particle_snow, 0, 0);
                 if (n >= 0)
                 {
                     //Assing the duration to this particle
