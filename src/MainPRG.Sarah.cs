@@ -882,10 +882,10 @@ namespace AmazingPrincessSarah
 
         bool isEntityVisible(ref Entity source, ref Entity target)
         {
-            float hy = 1.0f;
-            // hy is 1, so the target is tested at the top and the bottom of its box, from the
+            float divisor = 1.0f;
+            // divisor is 1, so the target is tested at the top and the bottom of its box, from the
             // middle height of the source's box.
-            return isLineOfSightAvailable(source.x, source.y + source.cbox_y1 / 2f, target.x, target.y + target.cbox_y1 / hy) || isLineOfSightAvailable(source.x, source.y + source.cbox_y1 / 2f, target.x, target.y + target.cbox_y2 / hy);
+            return isLineOfSightAvailable(source.x, source.y + source.cbox_y1 / 2f, target.x, target.y + target.cbox_y1 / divisor) || isLineOfSightAvailable(source.x, source.y + source.cbox_y1 / 2f, target.x, target.y + target.cbox_y2 / divisor);
         }
 
         void UnsetEntitySon(int entity_id)
