@@ -602,7 +602,7 @@ namespace AmazingPrincessSarah
 
         #endregion
 
-        private bool isManekinekoTile(int k)
+        private bool isManekinekoTile(int tile)
         {
             return false;
         }

@@ -622,7 +622,7 @@ namespace AmazingPrincessSarah
             UpdateSarah_GenerateSplashes(ref e);
         }
 
-        bool isManekinekoTile(int k)
+        bool isManekinekoTile(int tile)
         {
             return false;
         }
