@@ -610,9 +610,9 @@ namespace AmazingPrincessSarah
         private void UpdateSarahSword(int id)
         {
             int bonus_id, base_bonus_x, base_bonus_y;
-            int base_bonus_x0 = 0;
-            int base_bonus_y0 = 0;
-            int base_bonus_type;
+            int tx = 0;
+            int ty = 0;
+            int tile;
             Entity entity = MainPRG.entity[id];
             Entity owner = MainPRG.entity[entity.father];
 
@@ -624,23 +624,23 @@ namespace AmazingPrincessSarah
             entity.set_cbox(entity.isLeftFacing ? -32 : 0, NO_MENU, entity.isLeftFacing ? 0 : 32, 0);
 
             // check if hitted map
-            if (isEntityAgainstWall(ref entity, entity.isLeftFacing, ref base_bonus_x0, ref base_bonus_y0))
+            if (isEntityAgainstWall(ref entity, entity.isLeftFacing, ref tx, ref ty))
             {
-                base_bonus_type = map.GetTileAtPosition(base_bonus_x0, base_bonus_y0, 0);
+                tile = map.GetTileAtPosition(tx, ty, 0);
 
-                if (isManekinekoTile(base_bonus_type))
+                if (isManekinekoTile(tile))
                 {
                     GenerateHitParticles(entity.x, entity.y);
                     entity.type = 0;
 
                     // Tiles above 62 hold bonuses; the bonus subtype is the tile index minus 63,
                     // spawned at the tile centre.
-                    if (base_bonus_type > 62)
+                    if (tile > 62)
                     {
-                        base_bonus_x = base_bonus_x0 * map.tile_size;
-                        base_bonus_y = base_bonus_y0 * map.tile_size;
+                        base_bonus_x = tx * map.tile_size;
+                        base_bonus_y = ty * map.tile_size;
 
-                        bonus_id = GenerateEntityGeneric(ENTITY_TYPE_BONUS, base_bonus_type - 63, base_bonus_x + 16, base_bonus_y + 16, 0, 0, 16, map.tile_size / 2, 0);
+                        bonus_id = GenerateEntityGeneric(ENTITY_TYPE_BONUS, tile - 63, base_bonus_x + 16, base_bonus_y + 16, 0, 0, 16, map.tile_size / 2, 0);
                     }
                 }
             }
