@@ -180,7 +180,7 @@ namespace AmazingPrincessSarah
                 sarah.jump_counter = 0;
                 // Calling isActActivated(5, true) on landing appears to consume the jump action,
                 // so a press held in the air does not fire a jump on touchdown.
-                isActActivated(5, true);
+                isActActivated(ACT_JUMP, true);
                 if ((sarah.status & ENTITY_TYPE_FATTY) == 0)
                     sarah.set_status(16);
             }
@@ -262,7 +262,7 @@ namespace AmazingPrincessSarah
                     {
                         // A pick-up needs either down held together with action 7 or action 8 on
                         // its own; and binds tighter than or here.
-                        if ((joy_y < -0.4f) && isActActivated(7, true) || isActActivated(8, true))
+                        if ((joy_y < -0.4f) && isActActivated(ACT_FIRE, true) || isActActivated(ACT_PICK, true))
                         {
                             // The carried entity is tracked by its slot index in son; -1 means she
                             // carries nothing.
@@ -342,7 +342,7 @@ namespace AmazingPrincessSarah
 
             // A jump is blocked in the listed statuses; while double jump is allowed the 525824
             // bits are left out of the mask, so a second jump is possible in the air.
-            if ((sarah.status & ((isDoubleJumpAllowed() ? 0 : 525824) | ENTITY_TYPE_FLAME | ENTITY_TYPE_FATTY | ENTITY_TYPE_STALACTITE | 256 | ENTITY_TYPE_BOMBERBEAST | ENTITY_TYPE_SPIKES)) == 0 && isActActivated(5, true))
+            if ((sarah.status & ((isDoubleJumpAllowed() ? 0 : 525824) | ENTITY_TYPE_FLAME | ENTITY_TYPE_FATTY | ENTITY_TYPE_STALACTITE | 256 | ENTITY_TYPE_BOMBERBEAST | ENTITY_TYPE_SPIKES)) == 0 && isActActivated(ACT_JUMP, true))
             {
                 if (sarah.status == ENTITY_TYPE_FIRE_ELEMENTAL)
                 {
@@ -367,7 +367,7 @@ namespace AmazingPrincessSarah
                         sarah.set_status(ENTITY_TYPE_BOMB);
                     }
                     else
-                        isActActivated(5, true);
+                        isActActivated(ACT_JUMP, true);
                 }
                 else
                 {
@@ -446,7 +446,7 @@ namespace AmazingPrincessSarah
 
             // Attack action 7: in the air she gets an airborne variant, and on the ground a
             // standing one that stops her; each depends on whether she carries something.
-            if ((sarah.status & 930560) == 0 && isActActivated(7, true))
+            if ((sarah.status & 930560) == 0 && isActActivated(ACT_FIRE, true))
                 if (sarah.status == ENTITY_TYPE_BOMB)
                 {
                     sarah.set_status(sarah.son >= 0 ? ENTITY_TYPE_BOSS : ENTITY_TYPE_BOMBERBEAST);

@@ -279,7 +279,7 @@ namespace AmazingPrincessSarah
                 if ((e.status & 525824) != 0 && e.vy == MAX_GRAVITY) GenerateSmokeParticles(e.x, e.y, 100);
                 e.vy = 0;
                 e.jump_counter = 0;
-                isActActivated(5, true);
+                isActActivated(ACT_JUMP, true);
                 if ((e.status & ENTITY_TYPE_FATTY) == 0) e.set_status(16);
             }
 
@@ -332,7 +332,7 @@ namespace AmazingPrincessSarah
                 {
                     // Grabbing needs either up plus action 7 or action 8, and only works when she
                     // holds nothing.
-                    if ((joy_y < -0.4f && isActActivated(7, true)) || isActActivated(8, true))
+                    if ((joy_y < -0.4f && isActActivated(ACT_FIRE, true)) || isActActivated(ACT_PICK, true))
                     {
                         e.son = i;
                         e.vx = 0;
@@ -408,7 +408,7 @@ namespace AmazingPrincessSarah
             jump_blocking_status = ((isDoubleJumpAllowed()) ? 0 : 525824) | ENTITY_TYPE_FLAME | ENTITY_TYPE_FATTY | ENTITY_TYPE_STALACTITE | 256 | ENTITY_TYPE_BOMBERBEAST | ENTITY_TYPE_SPIKES;
             // When double jump is allowed, the airborne statuses no longer block jumping, and
             // jump_counter sets the limit.
-            if ((e.status & jump_blocking_status) == 0 && isActActivated(5, true))
+            if ((e.status & jump_blocking_status) == 0 && isActActivated(ACT_JUMP, true))
             {
                 if (e.status == ENTITY_TYPE_FIRE_ELEMENTAL) {
                     // Wall jump from the climbing status: pushing away from the facing wall
@@ -427,7 +427,7 @@ namespace AmazingPrincessSarah
                         e.y += e.vy;
                         e.set_status(ENTITY_TYPE_BOMB);
                     }
-                    else isActActivated(5, true);
+                    else isActActivated(ACT_JUMP, true);
                 } else {
                     // A mid-air jump counts twice. Ground jump plus air jump gives 1 then 3;
                     // walking off a ledge then jumping gives 2. Either way only one air jump
@@ -510,7 +510,7 @@ namespace AmazingPrincessSarah
             }
 
             // Recoger o depositar hijo
-            if ((e.status & 930560) == 0 && isActActivated(7, true))
+            if ((e.status & 930560) == 0 && isActActivated(ACT_FIRE, true))
             {
 
                 if (e.status == ENTITY_TYPE_BOMB)
