@@ -180,16 +180,16 @@ public partial class MainPRG : Game
     /// </summary>
     void UpdateThrownEnemyOnImpact(ref Entity e)
     {
-        if (e.type == 0x10) {
+        if (e.type == ENTITY_TYPE_SKELETON) {
             UpdateThrownEnemyOnImpact_GenerateSkeletonBones(ref e);
         }
-        if (e.type == 0x20) {
+        if (e.type == ENTITY_TYPE_ZOMBIE) {
             UpdateThrownEnemyOnImpact_GenerateZombieBloodParticles(ref e);
         }
-        if (e.type == 0x40) {
+        if (e.type == ENTITY_TYPE_ARCHER) {
             UpdateThrownEnemyOnImpact_GenerateArcherSmokeAndArrows(ref e);
         }
-        if (e.type == 0x100) {
+        if (e.type == ENTITY_TYPE_BAT) {
             UpdateThrownEnemyOnImpact_GenerateBatBloodParticles(ref e);
         }
         if (e.type == ENTITY_TYPE_DEMONETTE) {
@@ -227,7 +227,7 @@ public partial class MainPRG : Game
         if ((e.type & 0x602) == 0) {
             if (e.type == ENTITY_TYPE_THROWABLE && this.actual_castle == 2) {
                 this.sound.PlaySoundFX(34);
-            } else if ((e.type & (0x20 | 0x100 | ENTITY_TYPE_FATTY)) != 0) {
+            } else if ((e.type & (ENTITY_TYPE_ZOMBIE | ENTITY_TYPE_BAT | ENTITY_TYPE_FATTY)) != 0) {
                 // Fatty plays the same sound three times, and the other fleshy types play it once.
                 for (int i = 0; i < ((e.type == ENTITY_TYPE_FATTY) ? 3 : 1); i++) {
                     this.sound.PlaySoundFX(35);
@@ -240,7 +240,7 @@ public partial class MainPRG : Game
     }
 
     bool isZombieTeleporting(ref Entity e){
-        return (e.type == 0x20) && (e.status & 0x03000000) != 0;
+        return (e.type == ENTITY_TYPE_ZOMBIE) && (e.status & 0x03000000) != 0;
     }
 
     bool isBombExploding(ref Entity e){

@@ -522,25 +522,25 @@ namespace AmazingPrincessSarah
         private void UpdateThrownEnemyOnImpact(ref Entity e)
         {
             //Skeleton
-            if (e.type == 16)
+            if (e.type == ENTITY_TYPE_SKELETON)
             {
                 UpdateThrownEnemyOnImpact_GenerateSkeletonBones(ref e);
             }
 
             //Zombie
-            if (e.type == 32)
+            if (e.type == ENTITY_TYPE_ZOMBIE)
             {
                 UpdateThrownEnemyOnImpact_GenerateZombieBloodParticles(ref e);
             }
 
             //Skeleton Archer
-            if (e.type == 64)
+            if (e.type == ENTITY_TYPE_ARCHER)
             {
                 UpdateThrownEnemyOnImpact_GenerateArcherSmokeAndArrows(ref e);
             }
 
             //Bat
-            if (e.type == 256)
+            if (e.type == ENTITY_TYPE_BAT)
             {
                 UpdateThrownEnemyOnImpact_GenerateBatBloodParticles(ref e);
             }
@@ -613,7 +613,7 @@ namespace AmazingPrincessSarah
                     sound.PlaySoundFX(34, false);
                 }
                 //Fatty makes bolder sounds when falling
-                else if ((e.type & (32 | 256 | ENTITY_TYPE_FATTY)) != 0)
+                else if ((e.type & (ENTITY_TYPE_ZOMBIE | ENTITY_TYPE_BAT | ENTITY_TYPE_FATTY)) != 0)
                 {
                     //Doubling sound
                     for (int i = 0; i < (e.type == ENTITY_TYPE_FATTY ? 3 : 1); ++i)
@@ -635,7 +635,7 @@ namespace AmazingPrincessSarah
         {
             // 50331648 is 16777216 + 33554432, the two teleport statuses set when a zombie goes up
             // or down.
-            return (e.type == 32 && (e.status & 50331648) != 0);
+            return (e.type == ENTITY_TYPE_ZOMBIE && (e.status & 50331648) != 0);
         }
 
         private bool isBombExploding(ref Entity e)
