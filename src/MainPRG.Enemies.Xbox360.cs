@@ -465,7 +465,7 @@ public partial class MainPRG : Game
 
         if (e.status == 0x40)
         {
-            if (e.type == 0x100)
+            if (e.type == ENTITY_TYPE_BAT)
             {
                 e.x += e.vx;
                 e.y = e.start_y + (float) Math.Sin(e.status_counter / 10.0f) * map_tile_size;
@@ -511,10 +511,10 @@ public partial class MainPRG : Game
             {
                 float distance;
                 toggleDirection = false;
-                must_turn = (e.type & 0x10) == 0;
+                must_turn = (e.type & ENTITY_TYPE_SKELETON) == 0;
                 // Archers wait less before shooting at higher levels, and they only shoot if the
                 // simulated arrow would actually hit the player.
-                if (e.type == 0x40 && e.status_counter > (30 - 2 * Math.Pow(2, (e.level - 1))) && isOnscreen(e.x, e.y, 0)
+                if (e.type == ENTITY_TYPE_ARCHER && e.status_counter > (30 - 2 * Math.Pow(2, (e.level - 1))) && isOnscreen(e.x, e.y, 0)
                     && Math.Abs(e.y - player0.y) < 10 * map_tile_size)
                 {
                     if (willArrowHitEntity(e.x + (e.isLeftFacing ? NO_MENU : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, ref player0)) {
@@ -528,7 +528,7 @@ public partial class MainPRG : Game
                     e.set_status(0x100);
                 }
 
-                if (e.type == 0x20 && e.status_counter % id_zombie_teleport_sound == id_king_voice_sound)
+                if (e.type == ENTITY_TYPE_ZOMBIE && e.status_counter % id_zombie_teleport_sound == id_king_voice_sound)
                 {
                     int r = Cx.Rand(4);
                     if (r < 2 && e.seeder >= 0) {
@@ -554,7 +554,7 @@ public partial class MainPRG : Game
                         }
                     }
                 }
-                if (e.type == 0x10)
+                if (e.type == ENTITY_TYPE_SKELETON)
                 {
                     // A skeleton must turn at the next wall or edge once it is more than 16 tiles
                     // from its spawner or once it walks away from the player.
@@ -636,7 +636,7 @@ public partial class MainPRG : Game
             }
         }
         if (e.status == 0x100) {
-            if (e.type == 0x40) {
+            if (e.type == ENTITY_TYPE_ARCHER) {
                 if (e.status_counter == id_object_background) {
                     GenerateArrow(e.x + (e.isLeftFacing ? NO_MENU : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
                     this.sound.PlaySoundFX(id_arrow_thrown_sound);
@@ -710,7 +710,7 @@ public partial class MainPRG : Game
             }
         }
 
-        if (e.status == 0x10 && (e.type & 0x10) != 0 && this.game_phase != 3 && e.status_counter == id_sarah_jump_sound) {            
+        if (e.status == 0x10 && (e.type & ENTITY_TYPE_SKELETON) != 0 && this.game_phase != 3 && e.status_counter == id_sarah_jump_sound) {            
             e.vy = -4;
             e.vx = 1.6f * (e.isLeftFacing ? -1 : 1);
             e.set_status(0x40);
@@ -766,7 +766,7 @@ public partial class MainPRG : Game
         }
         if (e.status == ENTITY_TYPE_FATTY)
         {
-            if (e.type == 0x20) {
+            if (e.type == ENTITY_TYPE_ZOMBIE) {
                 if (e.status_counter == 1) {
                     // A stunned zombie's counter is advanced on the first frame by an amount that
                     // doubles per level, so higher-level zombies reach the 300-frame recovery

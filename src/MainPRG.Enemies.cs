@@ -933,7 +933,7 @@ namespace AmazingPrincessSarah
             }
 
             //Baby bat
-            if (e.status == 64 && e.type == 256)
+            if (e.status == 64 && e.type == ENTITY_TYPE_BAT)
             {
                 //Move straight away
                 e.x += e.vx;
@@ -1001,10 +1001,10 @@ namespace AmazingPrincessSarah
             {
                 // Only types with bit 16 may jump at walls or edges. Any other type always turns,
                 // which matches the jump start check further down.
-                bool must_turn = (e.type & 16) == 0;
+                bool must_turn = (e.type & ENTITY_TYPE_SKELETON) == 0;
 
                 //Check if the archer is ready to shoot
-                if (e.type == 64 && e.status_counter > (30 - (2 * (Math.Pow(2, e.level - 1)))) && isOnscreen(e.x, e.y, 0))
+                if (e.type == ENTITY_TYPE_ARCHER && e.status_counter > (30 - (2 * (Math.Pow(2, e.level - 1)))) && isOnscreen(e.x, e.y, 0))
                 {
                     //Check if Sarah is in the targeting position and very close
                     if (Math.Abs(e.y - s.y) < (tile_size * 10))
@@ -1033,7 +1033,7 @@ namespace AmazingPrincessSarah
                 }
 
                 //Check if zombies must teleport a little
-                if (e.type == 32 && (e.status_counter % 60) == 59)
+                if (e.type == ENTITY_TYPE_ZOMBIE && (e.status_counter % 60) == 59)
                 {
                     //Some factors define this decision
                     int r = Cx.Rand(4);
@@ -1078,7 +1078,7 @@ namespace AmazingPrincessSarah
                 }
 
                 //Skeleton in AI
-                if (e.type == 16)
+                if (e.type == ENTITY_TYPE_SKELETON)
                 {
                     //Get the seeder horizontal distance and maximum distance away
                     float dx = (e.seeder >= 0) ? e.x - entity[e.seeder].x : 0.0f;
@@ -1194,7 +1194,7 @@ namespace AmazingPrincessSarah
             if (e.status == 256)
             {
                 //Archer
-                if (e.type == 64)
+                if (e.type == ENTITY_TYPE_ARCHER)
                 {
                     //The arrow is thrown at a fixed frame of the animation
                     if (e.status_counter == 40)
@@ -1324,7 +1324,7 @@ namespace AmazingPrincessSarah
             }
 
             //Start the jump after the preparation period
-            if (e.status == 16 && (e.type & 16) != 0 && game_phase != 3 && e.status_counter == 20)
+            if (e.status == 16 && (e.type & ENTITY_TYPE_SKELETON) != 0 && game_phase != 3 && e.status_counter == 20)
             {
                 // The jump starts after 20 frames of preparation. It is skipped in game_phase 3.
                 e.vy = -4;
@@ -1419,7 +1419,7 @@ namespace AmazingPrincessSarah
             if (e.status == ENTITY_TYPE_FATTY)
             {
                 //Zombie fatty enters the next phase of the wake up
-                if (e.type == 32)
+                if (e.type == ENTITY_TYPE_ZOMBIE)
                 {
                     if (e.status_counter == 1)
                     {
@@ -1438,7 +1438,7 @@ namespace AmazingPrincessSarah
                 }
 
                 //The bomb enemy exploded!
-                if (e.type == 1024 && e.status_counter > 300)
+                if (e.type == ENTITY_TYPE_BOMB && e.status_counter > 300)
                 {
                     //Big explosion
                     GenerateBombExplosion(ref e);
@@ -1446,7 +1446,7 @@ namespace AmazingPrincessSarah
                 }
 
                 //Throwable objects are handled elsewhere
-                if (e.type != 134217728)
+                if (e.type != ENTITY_TYPE_THROWABLE)
                 {
                     if (e.subtype != 0 && e.status_counter > 180)
                     {
