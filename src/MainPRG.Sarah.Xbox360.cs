@@ -278,7 +278,7 @@ namespace AmazingPrincessSarah
                             sarah.hp = Math.Min(sarah.hp + other.max_hp, sarah.max_hp);
 
                         GenerateEntityGeneric(ENTITY_TYPE_POINTS, 2, sarah.x, sarah.y - 32, 0, -4, 36, 0, other.max_hp);
-                        sound.PlaySoundFX(28, false);
+                        sound.PlaySoundFX(id_heart_taken_sound, false);
                         other.type = 0;
                     }
 
@@ -565,7 +565,7 @@ namespace AmazingPrincessSarah
                     son.father = -1;
                     sarah.son = -1;
 
-                    sound.PlaySoundFX(17 + Cx.Rand(3), false);
+                    sound.PlaySoundFX(id_sarah_throw_sound + Cx.Rand(3), false);
 
                 }
 
@@ -730,7 +730,7 @@ namespace AmazingPrincessSarah
                 DestroyTilesOnBombExplosion(ref e, 140, id_enemy_lilith, 187, 203);
 
             if (isOnscreen(e.x, e.y, 128))
-                sound.PlaySoundFX(36, false);
+                sound.PlaySoundFX(id_bomb_explosion_sound, false);
         }
 
         private void UpdateParticle_UpdateSaveStatueSpark(int entity_id)
@@ -1015,7 +1015,7 @@ namespace AmazingPrincessSarah
 
             if (e.status != 64 && e.vy > 0.5f)
             {
-                sound.PlaySoundFX(e.vy > 4f ? 11 : 12, false);
+                sound.PlaySoundFX(e.vy > 4f ? id_enemy_bounce_A_sound : id_enemy_bounce_B_sound, false);
                 if (e.status == ENTITY_TYPE_FATTY && e.type == ENTITY_TYPE_FATTY)
                 {
                     GenerateBloodParticles(e.x, e.y, (e.vx > 0) ? id_zombie_teleport_sound : 120, 50);

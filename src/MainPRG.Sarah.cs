@@ -347,7 +347,7 @@ namespace AmazingPrincessSarah
                     // removal still happen either way.
                     if (coll.subtype == 2 && e.status != ENTITY_TYPE_FATTY) e.hp = Math.Min(e.hp + coll.max_hp, e.max_hp);
                     GenerateEntityGeneric(ENTITY_TYPE_POINTS, 2, e.x, e.y - 32, 0, -4, 36, 0, coll.max_hp);
-                    sound.PlaySoundFX(28);
+                    sound.PlaySoundFX(id_heart_taken_sound);
                     coll.type = 0;
                 }
 
@@ -593,7 +593,7 @@ namespace AmazingPrincessSarah
                     if (son.type != ENTITY_TYPE_GHOST) SetSafeThrownPosition(ref son, ref e);
                     son.father = -1;
                     e.son = -1;
-                    sound.PlaySoundFX(17 + Cx.Rand(3));
+                    sound.PlaySoundFX(id_sarah_throw_sound + Cx.Rand(3));
                 }
 
                 if (e.status_counter == 37)
@@ -721,7 +721,7 @@ namespace AmazingPrincessSarah
             // Sonido de la bomba, pero solo si está en pantalla
             if (isOnscreen(e.x, e.y, 128))
             {
-                sound.PlaySoundFX(36);
+                sound.PlaySoundFX(id_bomb_explosion_sound);
             }
 
         }
