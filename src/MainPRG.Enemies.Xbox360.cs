@@ -226,14 +226,14 @@ public partial class MainPRG : Game
         // Types with any of the 0x602 bits set play no impact sound at all.
         if ((e.type & 0x602) == 0) {
             if (e.type == ENTITY_TYPE_THROWABLE && this.actual_castle == 2) {
-                this.sound.PlaySoundFX(34);
+                this.sound.PlaySoundFX(id_crystal_broken_sound);
             } else if ((e.type & (ENTITY_TYPE_ZOMBIE | ENTITY_TYPE_BAT | ENTITY_TYPE_FATTY)) != 0) {
                 // Fatty plays the same sound three times, and the other fleshy types play it once.
                 for (int i = 0; i < ((e.type == ENTITY_TYPE_FATTY) ? 3 : 1); i++) {
-                    this.sound.PlaySoundFX(35);
+                    this.sound.PlaySoundFX(id_zombie_impact_sound);
                 }
             } else {
-                this.sound.PlaySoundFX(37);
+                this.sound.PlaySoundFX(id_enemy_impact_when_thrown_sound);
             }
         }
         RemoveEntityAndResetSeeder(ref e);
@@ -492,7 +492,7 @@ public partial class MainPRG : Game
                             // reversed later, at the target counter.
                             e.vx = e.isLeftFacing ? 5 : -5;
                             e.vy = -Math.Abs(e.vx);
-                            this.sound.PlaySoundFX(50);
+                            this.sound.PlaySoundFX(id_enemy_charging_sound);
                         }
                     }
                 }
@@ -703,7 +703,7 @@ public partial class MainPRG : Game
         }
         if (isDemonetteLifted(ref e)) {
             if (e.age_counter % id_zombie_teleport_sound == 0) {
-                this.sound.PlaySoundFX(51 + Cx.Rand(3));
+                this.sound.PlaySoundFX(id_demonette_help_sound + Cx.Rand(3));
             }
             if (e.status_counter % 180 == 1) {
                 GenerateBat(player0.x, player0.y, e.level);

@@ -67,7 +67,7 @@ namespace AmazingPrincessSarah
             {
                 // Sound 11 is for landings faster than 4 pixels per frame, and sound 12 is for
                 // softer ones.
-                sound.PlaySoundFX(e.vy > 4 ? 11 : 12, false);
+                sound.PlaySoundFX(e.vy > 4 ? id_enemy_bounce_A_sound : id_enemy_bounce_B_sound, false);
                 if (e.status == ENTITY_TYPE_FATTY && e.type == ENTITY_TYPE_FATTY)
                 {
                     GenerateBloodParticles(e.x, e.y, e.vx > 0 ? 60 : 120, 50);
@@ -503,7 +503,7 @@ namespace AmazingPrincessSarah
             }
 
             //Play sound effect
-            sound.PlaySoundFX(57, false);
+            sound.PlaySoundFX(id_flames_sound, false);
         }
 
         private void RemoveEntityAndResetSeeder(ref Entity e)
@@ -610,7 +610,7 @@ namespace AmazingPrincessSarah
                 //Fragged snowmen make a different sound effect
                 if (e.type == ENTITY_TYPE_THROWABLE && actual_castle == 2)
                 {
-                    sound.PlaySoundFX(34, false);
+                    sound.PlaySoundFX(id_crystal_broken_sound, false);
                 }
                 //Fatty makes bolder sounds when falling
                 else if ((e.type & (ENTITY_TYPE_ZOMBIE | ENTITY_TYPE_BAT | ENTITY_TYPE_FATTY)) != 0)
@@ -618,13 +618,13 @@ namespace AmazingPrincessSarah
                     //Doubling sound
                     for (int i = 0; i < (e.type == ENTITY_TYPE_FATTY ? 3 : 1); ++i)
                     {
-                        sound.PlaySoundFX(35, false);
+                        sound.PlaySoundFX(id_zombie_impact_sound, false);
                     }
                 }
                 //General impacts
                 else
                 {
-                    sound.PlaySoundFX(37, false);
+                    sound.PlaySoundFX(id_enemy_impact_when_thrown_sound, false);
                 }
             }
 
@@ -972,7 +972,7 @@ namespace AmazingPrincessSarah
                             //Negative vertical speed
 
                             e.vy = -(float)Math.Abs((double)e.vx);
-                            sound.PlaySoundFX(50, false);
+                            sound.PlaySoundFX(id_enemy_charging_sound, false);
                         }
                     }
                 }
@@ -1058,7 +1058,7 @@ namespace AmazingPrincessSarah
                             //Check if Sarah can listen to the sounds, so if this zombie is not faraway
                             if (isOnscreen(e.x, e.y, 128))
                             {
-                                sound.PlaySoundFX(60, false);
+                                sound.PlaySoundFX(id_zombie_teleport_sound, false);
                             }
                         }
                         //Check if going down
@@ -1071,7 +1071,7 @@ namespace AmazingPrincessSarah
                             //Check if Sarah can listen to the sounds, so if this zombie is not faraway
                             if (isOnscreen(e.x, e.y, 128))
                             {
-                                sound.PlaySoundFX(60, false);
+                                sound.PlaySoundFX(id_zombie_teleport_sound, false);
                             }
                         }
                     }
@@ -1201,7 +1201,7 @@ namespace AmazingPrincessSarah
                     {
                         //Fire one arrow
                         GenerateArrow(e.x + (e.isLeftFacing ? NO_MENU : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
-                        sound.PlaySoundFX(47, false);
+                        sound.PlaySoundFX(id_arrow_thrown_sound, false);
                     }
 
                     //When animation reaches the 60th frame counter, the enemy goes walking again
@@ -1223,7 +1223,7 @@ namespace AmazingPrincessSarah
                         // screen.
                         if (isOnscreen(e.x, e.y, 128))
                         {
-                            sound.PlaySoundFX(57, false);
+                            sound.PlaySoundFX(id_flames_sound, false);
                         }
                     }
 
@@ -1296,7 +1296,7 @@ namespace AmazingPrincessSarah
                     //Check if Sarah can listen to the sounds, so if this zombie is not faraway
                     if (isOnscreen(e.x, e.y, 128))
                     {
-                        sound.PlaySoundFX(61, false);
+                        sound.PlaySoundFX(id_zombie_teleport_sound + 1, false);
                     }
                 }
 
@@ -1313,7 +1313,7 @@ namespace AmazingPrincessSarah
                 //Scary roar at first
                 if (e.age_counter % 60 == 0)
                 {
-                    sound.PlaySoundFX(51 + Cx.Rand(3), false);
+                    sound.PlaySoundFX(id_demonette_help_sound + Cx.Rand(3), false);
                 }
 
                 //Good example of batch seeding
