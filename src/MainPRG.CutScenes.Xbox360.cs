@@ -725,49 +725,49 @@ namespace AmazingPrincessSarah
 		/// </summary>
 		bool UpdateCutScene_0_1(bool isUpdatingCamera)
 		{
-			Entity k = null;
-			Entity x = null;
-			Entity l = null;
-			Entity js = entity[0];
-			Entity demon_1 = null;
+			Entity boss = null;
+			Entity actor1 = null;
+			Entity actor2 = null;
+			Entity player = entity[0];
+			Entity demonette = null;
 			
-			Entity h;
+			Entity e;
 			
-			int i,j,m;
+			int i,j,sub_counter;
 			
 			
 			int map_tile_size = map.tile_size;
-			float a,b;
+			float xx,yy;
 			
-			int[] n = UpdateCutScene_0_1_extra_actors_type;
-			int[] zs = UpdateCutScene_0_1_extra_actors_images;
-			int v = n.Length;
+			int[] type = UpdateCutScene_0_1_extra_actors_type;
+			int[] images = UpdateCutScene_0_1_extra_actors_images;
+			int type_len = type.Length;
 			
 			i = GetUniqueEntityId(ENTITY_TYPE_BOSS);
 			
 			if(i >= 0)
 			{
-				k = entity[i];
+				boss = entity[i];
 			}
 			
 			i = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
 			
 			if(i >= 0)
 			{
-				x = entity[i];
+				actor1 = entity[i];
 			}
 			
 			i = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 32);
 			
 			if(i >= 0)
 			{
-				l = entity[i];
+				actor2 = entity[i];
 			}
 			
 			i = GetUniqueEntityId(ENTITY_TYPE_DEMONETTE);
 			if(i >= 0)
 			{
-				demon_1 = entity[i];
+				demonette = entity[i];
 			}
 			
 			if(isUpdatingCamera)
@@ -783,11 +783,11 @@ namespace AmazingPrincessSarah
 				}
 				else if(game_phase_counter < 300)
 				{
-					SetCutSceneCameraTarget(x.x, x.y - 2, 2);
+					SetCutSceneCameraTarget(actor1.x, actor1.y - 2, 2);
 				}
 				else if(game_phase_counter < 540)
 				{
-					SetCutSceneCameraTarget(x.x, x.y, 1);
+					SetCutSceneCameraTarget(actor1.x, actor1.y, 1);
 				}
 				else if(game_phase_counter < 710)
 				{
@@ -795,58 +795,58 @@ namespace AmazingPrincessSarah
 				}
 				else if(game_phase_counter < 1040)
 				{
-					SetCutSceneCameraTarget(x.x, x.y - map_tile_size*2, 2);
+					SetCutSceneCameraTarget(actor1.x, actor1.y - map_tile_size*2, 2);
 				}
 				else if(game_phase_counter < 1130)
 				{
-					SetCutSceneCameraTarget(x.x, x.y, 1);
+					SetCutSceneCameraTarget(actor1.x, actor1.y, 1);
 				}
 				else if(game_phase_counter < 1380)
 				{
-					SetCutSceneCameraTarget(l.x + map_tile_size*4,l.y - 2*map_tile_size,2);
+					SetCutSceneCameraTarget(actor2.x + map_tile_size*4,actor2.y - 2*map_tile_size,2);
 				}
 				else if(game_phase_counter < 1640)
 				{
-					SetCutSceneCameraTarget(x.x, x.y - map_tile_size*2, 2 );
+					SetCutSceneCameraTarget(actor1.x, actor1.y - map_tile_size*2, 2 );
 				}
 				else if(game_phase_counter < 2000)
 				{
-					SetCutSceneCameraTarget(x.x, demon_1.y - map_tile_size, 2 );
+					SetCutSceneCameraTarget(actor1.x, demonette.y - map_tile_size, 2 );
 				}
 				else if(game_phase_counter < 2240)
 				{
-					SetCutSceneCameraTarget(x.x, x.y - map_tile_size*2, 2 );
+					SetCutSceneCameraTarget(actor1.x, actor1.y - map_tile_size*2, 2 );
 				}
 				else if(game_phase_counter < 2300)
 				{
-					SetCutSceneCameraTarget(x.x, x.y, 1 );
+					SetCutSceneCameraTarget(actor1.x, actor1.y, 1 );
 				}
 				else if(game_phase_counter < 2450)
 				{
-					SetCutSceneCameraTarget(js.x, js.y - map_tile_size*2, 2 );
+					SetCutSceneCameraTarget(player.x, player.y - map_tile_size*2, 2 );
 				}
 				else if(game_phase_counter < 2730)
 				{
 					// Zoom eases from 2 to 1 over 200 frames; the clamp value reaches 100 at frame
 					// 2650.
-					SetCutSceneCameraTarget(js.x + 10 * map_tile_size, js.y - map_tile_size*2, blend(2, 1, Cx.Clamp( (game_phase_counter - 2450) / 2, 0, 100 ) )  );
+					SetCutSceneCameraTarget(player.x + 10 * map_tile_size, player.y - map_tile_size*2, blend(2, 1, Cx.Clamp( (game_phase_counter - 2450) / 2, 0, 100 ) )  );
 				}
 				else if(game_phase_counter < 2960)
 				{
-					SetCutSceneCameraTarget((js.x + x.x)/2, js.y - map_tile_size*2,1);
+					SetCutSceneCameraTarget((player.x + actor1.x)/2, player.y - map_tile_size*2,1);
 				}
 				else if(game_phase_counter < 3060)
 				{
-					SetCutSceneCameraTarget(k.x, k.y - map_tile_size*4, 2 );
+					SetCutSceneCameraTarget(boss.x, boss.y - map_tile_size*4, 2 );
 				}
 				else if(game_phase_counter < 3500)
 				{
-					SetCutSceneCameraTarget((js.x + k.x)/2, (js.y + k.y)/2 - map_tile_size*2, 2 );
+					SetCutSceneCameraTarget((player.x + boss.x)/2, (player.y + boss.y)/2 - map_tile_size*2, 2 );
 				}
 				else
 				{
 					// Set to spline point
-					SetCutSceneCameraTarget(k.x + k.vx*16, k.y + k.vy*16 - map_tile_size*2 , 2 );
+					SetCutSceneCameraTarget(boss.x + boss.vx*16, boss.y + boss.vy*16 - map_tile_size*2 , 2 );
 				}
 				
 				return true;
@@ -860,39 +860,39 @@ namespace AmazingPrincessSarah
 				UpdateCutScene_0_1_start_quitting_counter = -1;
 				
 				i = GenerateActor( 16, id_king,  139 * map_tile_size, 30 * map_tile_size );
-				x = entity[i];
-				x.set_status(16); // crouch
-				x.isLeftFacing = true;
-				x.default_vx = 1;
-				x.vx = 0;
+				actor1 = entity[i];
+				actor1.set_status(16); // crouch
+				actor1.isLeftFacing = true;
+				actor1.default_vx = 1;
+				actor1.vx = 0;
 				
-				js.set_status( 16 );
-				js.y = 0;
+				player.set_status( 16 );
+				player.y = 0;
 			}
 			
 			if(game_phase_counter == 240)
 			{
-				a = 100 * map_tile_size;
-				b = 35 * map_tile_size;
+				xx = 100 * map_tile_size;
+				yy = 35 * map_tile_size;
 				
-				for(j = 0 ; j < v ; j++)
+				for(j = 0 ; j < type_len ; j++)
 				{
-					i = GenerateEnemyGeneric( n[j] , zs[j ] , a,b,1,1,1,  1 );
-					h = entity[i];
-					h.isLeftFacing = false;
-					h.default_vx = 1 + j * .05f ;
-					h.vx = h.default_vx;
+					i = GenerateEnemyGeneric( type[j] , images[j ] , xx,yy,1,1,1,  1 );
+					e = entity[i];
+					e.isLeftFacing = false;
+					e.default_vx = 1 + j * .05f ;
+					e.vx = e.default_vx;
 					
 					// Actors are spaced 2.5 tiles apart, except 3.2 tiles before the last one.
-					a-=map_tile_size*(j==v-2?3.2f : 2.5f);
+					xx-=map_tile_size*(j==type_len-2?3.2f : 2.5f);
 				}
 			}
 			
 			if(game_phase_counter == 600)
 			{
-				for(j = 0 ; j < v ; j++)
+				for(j = 0 ; j < type_len ; j++)
 				{
-					i = GetUniqueEntityId( n[j] );
+					i = GetUniqueEntityId( type[j] );
 					
 					entity[i].set_status( 16 );
 				}
@@ -900,43 +900,43 @@ namespace AmazingPrincessSarah
 			
 			if(game_phase_counter == 800)
 			{
-				x.set_status( ENTITY_TYPE_MAP_EXIT ); // saving
+				actor1.set_status( ENTITY_TYPE_MAP_EXIT ); // saving
 			}
 			
 			if(game_phase_counter == 940)
 			{
-				x.set_status( 64 ); // walk
+				actor1.set_status( 64 ); // walk
 			}
 			
 			if(game_phase_counter == 1070)
 			{
 				i = GenerateActor( 32, id_enemy_lilith,  110 * map_tile_size, 35 * map_tile_size );
-				l = entity[i];
-				l.set_status(64); //walk
-				l.vx = l.default_vx = 1.5f;
-				l.isLeftFacing = false;
+				actor2 = entity[i];
+				actor2.set_status(64); //walk
+				actor2.vx = actor2.default_vx = 1.5f;
+				actor2.isLeftFacing = false;
 			}
 			
 			if(game_phase_counter == 1310)
 			{
-				l.set_status(16); // idle
-				l.vx = 0;
+				actor2.set_status(16); // idle
+				actor2.vx = 0;
 			}
 			
 			if(game_phase_counter == 1420)
 			{
-				x.set_status( ENTITY_TYPE_TRIGGER ); // push lever
-				x.isLeftFacing = true;
+				actor1.set_status( ENTITY_TYPE_TRIGGER ); // push lever
+				actor1.isLeftFacing = true;
 			}
 			
 			if(game_phase_counter == 1640)
 			{
-				x.set_status( 16 );
+				actor1.set_status( 16 );
 				
 				// Prepare demonette
 				for(j = 0 ; j < 2 ; j++)
 				{
-					i = GenerateEnemyGeneric( ENTITY_TYPE_DEMONETTE , 160 + j, x.x + map_tile_size *( j == 0 ? -5 : 5)  , x.y - map_tile_size *8,1,1,1,  1 );
+					i = GenerateEnemyGeneric( ENTITY_TYPE_DEMONETTE , 160 + j, actor1.x + map_tile_size *( j == 0 ? -5 : 5)  , actor1.y - map_tile_size *8,1,1,1,  1 );
 				}
 			}
 			
@@ -949,12 +949,12 @@ namespace AmazingPrincessSarah
 				{
 					i = GetUniqueEntityIdFromIndex( ENTITY_TYPE_DEMONETTE, i + 1);
 					
-					h = entity[i];
-					UpdateDemonetteMovementTo( ref h, x.x + map_tile_size*(j==0 ? -2: 2), x.y - map_tile_size/2);
+					e = entity[i];
+					UpdateDemonetteMovementTo( ref e, actor1.x + map_tile_size*(j==0 ? -2: 2), actor1.y - map_tile_size/2);
 					
 					if((j==0 && game_phase_counter == 1900) || (j==1 && game_phase_counter == 2020))
 					{
-						GenerateFloatingHearts(h.x, h.y - map_tile_size*2);
+						GenerateFloatingHearts(e.x, e.y - map_tile_size*2);
 					}
 				}
 			}
@@ -962,63 +962,63 @@ namespace AmazingPrincessSarah
 			
 			if(game_phase_counter == 1990)
 			{
-				x.isLeftFacing = false;
+				actor1.isLeftFacing = false;
 			}
 			
 			if(game_phase_counter == 2080)
 			{
-				x.isLeftFacing = true;
+				actor1.isLeftFacing = true;
 			}
 			
 			if(game_phase_counter >= 2140)
 			{
 				// Turns the actor every 20 frames over a 40-frame cycle, with hearts at each turn.
-				m = (game_phase_counter - 2140) % 40;
-				x.isLeftFacing = m < 20;
-				if(m%20==0)
+				sub_counter = (game_phase_counter - 2140) % 40;
+				actor1.isLeftFacing = sub_counter < 20;
+				if(sub_counter%20==0)
 				{
-					GenerateFloatingHearts(x.x, x.y - map_tile_size*2.5f);
+					GenerateFloatingHearts(actor1.x, actor1.y - map_tile_size*2.5f);
 				}
 			}
 			
 			if(game_phase_counter == 2300)
 			{
-				js.x = 80 * map_tile_size;
-				js.y = 35 * map_tile_size;
-				js.set_status( 16 );
+				player.x = 80 * map_tile_size;
+				player.y = 35 * map_tile_size;
+				player.set_status( 16 );
 				
-				js.isLeftFacing = false;
+				player.isLeftFacing = false;
 			}
 			
 			if(game_phase_counter > 2300)
 			{
-				js.status_counter++;
-				if(js.status == 64)
+				player.status_counter++;
+				if(player.status == 64)
 				{
-					js.x += js.vx;
+					player.x += player.vx;
 				}
 			}
 			
 			
 			if(game_phase_counter == 2420)
 			{
-				js.vx = 2;
-				js.set_status( 64 );
+				player.vx = 2;
+				player.set_status( 64 );
 			}
 			
 			if(game_phase_counter == 2670)
 			{
-				js.vx = 0;
-				js.set_status( 16 );
+				player.vx = 0;
+				player.set_status( 16 );
 			}
 			
 			if(game_phase_counter == 2730)
 			{
-				l.isLeftFacing = true;
+				actor2.isLeftFacing = true;
 				
-				for(j = 0 ; j < v ; j++)
+				for(j = 0 ; j < type_len ; j++)
 				{
-					i = GetUniqueEntityId( n[j] );
+					i = GetUniqueEntityId( type[j] );
 					
 					entity[i].isLeftFacing = true;
 				}
@@ -1026,81 +1026,81 @@ namespace AmazingPrincessSarah
 			
 			if(game_phase_counter == 2960)
 			{
-				a = js.x - 4 * map_tile_size;
-				b = js.y - 8 * map_tile_size;
+				xx = player.x - 4 * map_tile_size;
+				yy = player.y - 8 * map_tile_size;
 				
-				i = GenerateEnemyGeneric( ENTITY_TYPE_BOSS , id_enemy_boss, a, b, 300 , id_mitavan_logo, 0, 1);
+				i = GenerateEnemyGeneric( ENTITY_TYPE_BOSS , id_enemy_boss, xx, yy, 300 , id_mitavan_logo, 0, 1);
 				
-				k = entity[i];
-				k.vx = 0;
-				k.vy = 0;
-				k.set_status( 16 );
+				boss = entity[i];
+				boss.vx = 0;
+				boss.vy = 0;
+				boss.set_status( 16 );
 			}
 			
 			if(game_phase_counter > 2960)
 			{
-				k.status_counter++;
-				k.age_counter++;
-				k.x += k.vx;
-				k.y += k.vy;
+				boss.status_counter++;
+				boss.age_counter++;
+				boss.x += boss.vx;
+				boss.y += boss.vy;
 			}
 			
 			if(game_phase_counter == 3020)
 			{
-				k.vy = 1;
+				boss.vy = 1;
 			}
 			
 			if(game_phase_counter == 3120)
 			{
-				k.vy = 0;
+				boss.vy = 0;
 			}
 			
 			if(Cx.isWithinRange(game_phase_counter, 3180, 3220))
 			{
-				k.vx += .2f;
-				k.vy += .2f;
+				boss.vx += .2f;
+				boss.vy += .2f;
 			}
 			
 			if(game_phase_counter == 3200)
 			{
-				js.set_status(ENTITY_TYPE_FLAME);
+				player.set_status(ENTITY_TYPE_FLAME);
 			}
 			
 			// Entity 0 is held at the boss position from here on.
 			if(game_phase_counter > 3200)
 			{
-				js.x = k.x;
-				js.y = k.y;
+				player.x = boss.x;
+				player.y = boss.y;
 			}
 			
 			if(game_phase_counter == 3220)
 			{
-				k.vx = 0;
-				k.vy = 0;
+				boss.vx = 0;
+				boss.vy = 0;
 			}
 			
 			if(game_phase_counter == 3360)
 			{
-				k.x = 112 * map_tile_size;
-				k.y = 50 * map_tile_size;
+				boss.x = 112 * map_tile_size;
+				boss.y = 50 * map_tile_size;
 			}
 			
 			if(Cx.isWithinRange(game_phase_counter, 3360, 3500) )
 			{
 				// Eases the boss up toward row 29 over these frames.
-				k.y = blend(k.y, 29 * map_tile_size, 5);
+				boss.y = blend(boss.y, 29 * map_tile_size, 5);
 			}
 			
 			if(game_phase_counter == 3500)
 			{
-				k.isLeftFacing = true;
-				js.isLeftFacing = true;
+				boss.isLeftFacing = true;
+				player.isLeftFacing = true;
 			}
 			
 			if(game_phase_counter > 3500)
 			{
-				k.vx -= .05f;
-				k.vy -= .05f;
+				boss.vx -= .05f;
+				boss.vy -= .05f;
 			}
 			
 			if(game_phase_counter == 3560)
