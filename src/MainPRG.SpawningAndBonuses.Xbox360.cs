@@ -68,34 +68,34 @@ namespace AmazingPrincessSarah
                     this.UpdateEntityFalling(ref entity);
                 return false;
             }
-            bool flag = false;
+            bool end_animation = false;
             this.bossAnimState.Update(dt);
             // A new attack is picked only once the idle animation has finished, and never in game
             // phase 3.
             if (((int)entity.status & 16) != 0 && this.isBossAnimEndReached(ref this.bossAnimState) && this.game_phase != 3)
             {
                 // Results 0, 1 and 2 pick an attack. Any other result makes the boss return to
-                // idle through flag.
-                float num = this.Cx.Rand(4);
-                if ((double)num == 0.0)
+                // idle through end_animation.
+                float roll = this.Cx.Rand(4);
+                if ((double)roll == 0.0)
                 {
                     entity.set_status(16777216);
                     this.bossAnimState.SetAnimation("sword", false);
                 }
-                else if ((double)num == 1.0)
+                else if ((double)roll == 1.0)
                 {
                     entity.set_status(64);
                     this.bossAnimState.SetAnimation("walk", false);
                     entity.extra = 0;
                 }
-                else if ((double)num == 2.0)
+                else if ((double)roll == 2.0)
                 {
                     entity.set_status(33554432);
                     this.bossAnimState.SetAnimation("headthrow", false);
                     entity.extra = 0;
                 }
                 else
-                    flag = true;
+                    end_animation = true;
                 // The cap on spawned armours is 1 + hp*2/max_hp in integer math. At full hp that
                 // is 3, from half hp down it is 2, and near death it is 1. The spawn point is 12
                 // tiles from the player on the side facing tile column 163, so it lands toward
@@ -120,7 +120,7 @@ namespace AmazingPrincessSarah
                 if (entity.status_counter == 120)
                     this.UpdateBoss_5_ResetCollisionBox(ref entity, 0);
                 if (this.isBossAnimEndReached(ref this.bossAnimState))
-                    flag = true;
+                    end_animation = true;
             }
             if (((int)entity.status & 33554432) != 0)
             {
@@ -129,12 +129,12 @@ namespace AmazingPrincessSarah
                     // The thrown head is spawned only on the first frame of this state. It reuses
                     // the state id 16777216, so the subtype-2 branch above first pins it to the
                     // "head picker" bone.
-                    int UniqueEntityId = this.GenerateEnemyGeneric(524288, 199, 0.0f, 0.0f, 200, 20, 0.0f, 1);
-                    Entity entity1 = this.entity[UniqueEntityId];
-                    entity1.set_status(16777216);
-                    entity1.subtype = 2;
-                    entity1.status_counter = entity.status_counter;
-                    entity1.isLeftFacing = entity.isLeftFacing;
+                    int head_id = this.GenerateEnemyGeneric(524288, 199, 0.0f, 0.0f, 200, 20, 0.0f, 1);
+                    Entity thrown_head = this.entity[head_id];
+                    thrown_head.set_status(16777216);
+                    thrown_head.subtype = 2;
+                    thrown_head.status_counter = entity.status_counter;
+                    thrown_head.isLeftFacing = entity.isLeftFacing;
                 }
                 if (entity.extra == 0)
                 {
@@ -151,13 +151,13 @@ namespace AmazingPrincessSarah
                     }
                 }
                 if (this.isBossAnimEndReached(ref this.bossAnimState))
-                    flag = true;
+                    end_animation = true;
             }
             if (((int)entity.status & 64) != 0)
             {
                 // The waist bone offset, scaled by the root's horizontal scale, is how far the
                 // drawn body has moved in one walk cycle.
-                float num = this.bossSkeleton.FindBone("waist").X * this.bossSkeleton.RootBone.ScaleX;
+                float dw = this.bossSkeleton.FindBone("waist").X * this.bossSkeleton.RootBone.ScaleX;
                 if (this.Cx.isWithinRange(this.bossAnimState.Time, 20f * dt * 2f, 21f * dt * 2f))
                     this.sound.PlaySoundFX(55, false);
                 if (this.isBossAnimEndReached(ref this.bossAnimState))
@@ -166,12 +166,12 @@ namespace AmazingPrincessSarah
                     // At the end of each walk cycle the entity position is moved to where the body
                     // was drawn, so the next cycle starts from there. After 4 cycles the boss
                     // turns and returns to idle.
-                    entity.start_x = entity.x + num * (entity.isLeftFacing ? 1f : -1f);
+                    entity.start_x = entity.x + dw * (entity.isLeftFacing ? 1f : -1f);
                     entity.x = entity.start_x;
                     if (entity.extra == 4)
                     {
                         entity.isLeftFacing = !entity.isLeftFacing;
-                        flag = true;
+                        end_animation = true;
                     }
                     else
                     {
@@ -189,7 +189,7 @@ namespace AmazingPrincessSarah
                 if (this.Cx.isWithinRange((float)entity.status_counter, 36f, 56f) && entity.status_counter % 2 == 0)
                     this.UpdateBoss_5_SetHorizCollisionBox(ref entity, -9 * tileSize, -6 * tileSize);
                 if (entity.status_counter > 69)
-                    this.UpdateBoss_5_ResetCollisionBox(ref entity, (int)num);
+                    this.UpdateBoss_5_ResetCollisionBox(ref entity, (int)dw);
             }
             if (((int)entity.status & 8192) != 0)
             {
@@ -204,12 +204,12 @@ namespace AmazingPrincessSarah
                 }
                 // RGB stays 1 until frame 190, then fades to 0 at frame 220. Alpha does the same
                 // from 280 to 310. The boss is removed at frame 360.
-                float num = this.Cx.Clamp((float)((220.0 - (double)entity.status_counter) / 30.0), 0.0f, 1f);
-                this.bossSkeleton.R = num;
-                this.bossSkeleton.G = num;
-                this.bossSkeleton.B = num;
-                float num2 = this.Cx.Clamp((float)((310.0 - (double)entity.status_counter) / 30.0), 0.0f, 1f);
-                this.bossSkeleton.A = num2;
+                float fade = this.Cx.Clamp((float)((220.0 - (double)entity.status_counter) / 30.0), 0.0f, 1f);
+                this.bossSkeleton.R = fade;
+                this.bossSkeleton.G = fade;
+                this.bossSkeleton.B = fade;
+                float alpha = this.Cx.Clamp((float)((310.0 - (double)entity.status_counter) / 30.0), 0.0f, 1f);
+                this.bossSkeleton.A = alpha;
                 if (entity.status_counter == 96)
                 {
                     this.ActivateScreenShake(20);
@@ -230,7 +230,7 @@ namespace AmazingPrincessSarah
                         this.SetCutScene(2);
                 }
             }
-            if (flag)
+            if (end_animation)
             {
                 // Every attack that ends snaps x back to start_x and the collision box back to
                 // default, so a walk that sets start_x leaves the boss where it stopped.

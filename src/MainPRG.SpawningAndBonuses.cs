@@ -22,14 +22,14 @@ namespace AmazingPrincessSarah {
         {
             int i;
             int ts = map.tile_size;
-            int entity_type;
+            int head_id;
             Entity be = entity[boss_id];
             Entity sh = entity[0];
-            Entity new_be;
+            Entity thrown_head;
             // Fixed 1/60 step, so frame counts convert to animation seconds. 54*2*2*dt = 216/60 =
             // 3.6 s.
             float dt = 1.0f / 60.0f;
-            float dx, dw, hue;
+            float roll, dw, fade;
             bool end_animation;
             end_animation = false;
             if (be.subtype == 3)
@@ -98,19 +98,19 @@ namespace AmazingPrincessSarah {
             // other roll goes straight back to idle.
             if ((be.status & 16) != 0 && isBossAnimEndReached(ref bossAnimState) && game_phase != 3)
             {
-                dx = Cx.Rand(4);
-                if (dx == 0)
+                roll = Cx.Rand(4);
+                if (roll == 0)
                 {
                     be.set_status(ENTITY_TYPE_MAP_EXIT);
                     bossAnimState.SetAnimation("sword", false);
                 }
-                else if (dx == 1)
+                else if (roll == 1)
                 {
                     be.set_status(64);
                     bossAnimState.SetAnimation("walk", false);
                     be.extra = 0;
                 }
-                else if (dx == 2)
+                else if (roll == 2)
                 {
                     be.set_status(ENTITY_TYPE_TRIGGER);
                     bossAnimState.SetAnimation("headthrow", false);
@@ -157,14 +157,14 @@ namespace AmazingPrincessSarah {
             { // start shooting head
                 if (be.status_counter == 0)
                 {
-                    entity_type = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_knight_boss_head, 0, 0, 200, id_sarah_jump_sound, 0, 1);
-                    new_be = entity[entity_type];
-                    new_be.set_status(ENTITY_TYPE_MAP_EXIT);
-                    new_be.subtype = 2;
+                    head_id = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_knight_boss_head, 0, 0, 200, id_sarah_jump_sound, 0, 1);
+                    thrown_head = entity[head_id];
+                    thrown_head.set_status(ENTITY_TYPE_MAP_EXIT);
+                    thrown_head.subtype = 2;
                     // This copies 0, because it only runs on counter 0. The head's 61 and 135
                     // frame thresholds therefore count from the start of the throw.
-                    new_be.status_counter = be.status_counter;
-                    new_be.isLeftFacing = be.isLeftFacing;
+                    thrown_head.status_counter = be.status_counter;
+                    thrown_head.isLeftFacing = be.isLeftFacing;
                 }
                 // While the thrown head exists, the animation loops between frame 136 and frame
                 // 216 (2.27 s to 3.6 s at dt 1/60). Once no subtype-2 boss entity remains, it
@@ -245,12 +245,12 @@ namespace AmazingPrincessSarah {
                 }
                 // Colour is full up to counter 190 and black from 220 on; alpha goes from 280 to
                 // 310. Counter 205 gives (220-205)/30 = 0.5 grey.
-                hue = Cx.Clamp((220 - be.status_counter) / 30.0f, 0, 1);
-                bossSkeleton.R = hue;
-                bossSkeleton.G = hue;
-                bossSkeleton.B = hue;
-                hue = Cx.Clamp((310 - be.status_counter) / 30.0f, 0, 1);
-                bossSkeleton.A = hue;
+                fade = Cx.Clamp((220 - be.status_counter) / 30.0f, 0, 1);
+                bossSkeleton.R = fade;
+                bossSkeleton.G = fade;
+                bossSkeleton.B = fade;
+                fade = Cx.Clamp((310 - be.status_counter) / 30.0f, 0, 1);
+                bossSkeleton.A = fade;
 
                 if (be.status_counter == 48 * 2)
                 { // rip in pieces
