@@ -30,7 +30,7 @@ namespace AmazingPrincessSarah
 			int damage;
 			
 			int map_tile_size = map.tile_size;
-			int halfh = map_tile_size;
+			int cbox_stretch = map_tile_size;
 			
 			
 			for(i=0; i<MAX_ENTITIES; i++)
@@ -47,7 +47,7 @@ namespace AmazingPrincessSarah
 					
 					
 					// Expand area to kill enemies that roll on the floor
-					t.set_cbox(t.cbox_x1, t.cbox_y1, t.cbox_x2, t.cbox_y2 + halfh);
+					t.set_cbox(t.cbox_x1, t.cbox_y1, t.cbox_x2, t.cbox_y2 + cbox_stretch);
 					
 					for(j=0; j<MAX_ENTITIES; j++)
 					{
@@ -196,20 +196,20 @@ namespace AmazingPrincessSarah
 									updated_thrown_entity = e.type != ENTITY_TYPE_OBJECT;
 									
 									// effect replacement
-									float a = t.x + (t.cbox_x1 + t.cbox_x2)/2f;
-									float b = t.y + (t.cbox_y1 + t.cbox_y2)/2f;
+									float xx = t.x + (t.cbox_x1 + t.cbox_x2)/2f;
+									float yy = t.y + (t.cbox_y1 + t.cbox_y2)/2f;
 									
 									// Type bit 32 picks blood particles; all other enemies spark
 									// as metal.
 									if( (e.type & 32 )!= 0 )
 									{
 										// blood
-										GenerateBloodParticles( (a + e.x) / 2, (b + e.y + (e.cbox_y1 + e.cbox_y2)/2f)/2, t.isLeftFacing ? 120 : 60 , id_sarah_jump_sound );
+										GenerateBloodParticles( (xx + e.x) / 2, (yy + e.y + (e.cbox_y1 + e.cbox_y2)/2f)/2, t.isLeftFacing ? 120 : 60 , id_sarah_jump_sound );
 									}
 									else
 									{
 										// metal
-										GenerateHitParticles( a, b );
+										GenerateHitParticles( xx, yy );
 									}
 									
 									
@@ -233,7 +233,7 @@ namespace AmazingPrincessSarah
 					}
 					
 					// Reset
-					t.set_cbox(t.cbox_x1, t.cbox_y1, t.cbox_x2, t.cbox_y2 - halfh);
+					t.set_cbox(t.cbox_x1, t.cbox_y1, t.cbox_x2, t.cbox_y2 - cbox_stretch);
 					
 				}
 				

@@ -17,23 +17,23 @@ namespace AmazingPrincessSarah
             Entity e, h;
             Entity player = entity[0];
             int i, j;
-            bool points_red, isBossKilled;
+            bool points_red, updated_thrown_entity;
             int weapon_damage;
-            int TILE_SIZE = map.tile_size, half_tile_size = TILE_SIZE;
+            int TILE_SIZE = map.tile_size, cbox_stretch = TILE_SIZE;
             for (i = 0; i < MAX_ENTITIES; i++)//for each weapon
             {
                 // Entity is a reference type (slots and locals can hold null), so h, e and player
                 // point at the live slots, and every field written below changes the entity in
                 // place.
                 h = entity[i];
-                isBossKilled = false;
+                updated_thrown_entity = false;
                 if (isWeaponOfSarah(ref h))
                 {
-                    // This stretches the weapon box down by half_tile_size only while enemies are
+                    // This stretches the weapon box down by cbox_stretch only while enemies are
                     // scanned. The matching shrink after the enemy loop takes the same amount
                     // back, so the two must stay paired inside this branch or the box drifts each
                     // frame.
-                    h.set_cbox(h.cbox_x1, h.cbox_y1, h.cbox_x2, h.cbox_y2 + half_tile_size);
+                    h.set_cbox(h.cbox_x1, h.cbox_y1, h.cbox_x2, h.cbox_y2 + cbox_stretch);
                     for (j = 0; j < MAX_ENTITIES; j++)//for each enemy
                     {
                         e = entity[j];
@@ -121,9 +121,9 @@ namespace AmazingPrincessSarah
                                 // this weapon touched this frame decides whether
                                 // UpdateThrownEnemyOnImpact runs. Parried hits reach this line
                                 // too.
-                                isBossKilled = e.type != ENTITY_TYPE_OBJECT;
+                                updated_thrown_entity = e.type != ENTITY_TYPE_OBJECT;
                                 // The centre is taken while the box is still stretched, so yy sits
-                                // half_tile_size / 2 below the centre of the normal box.
+                                // cbox_stretch / 2 below the centre of the normal box.
                                 float xx = h.x + (h.cbox_x2 + h.cbox_x1) / 2f,
                                       yy = h.y + (h.cbox_y2 + h.cbox_y1) / 2f;
                                 // Blood spawns midway between the hit point and the enemy's body
@@ -138,11 +138,11 @@ namespace AmazingPrincessSarah
                             }
                         }
                     }
-                    h.set_cbox(h.cbox_x1, h.cbox_y1, h.cbox_x2, h.cbox_y2 - half_tile_size);
+                    h.set_cbox(h.cbox_x1, h.cbox_y1, h.cbox_x2, h.cbox_y2 - cbox_stretch);
                 }
-                // This runs outside the weapon test, but isBossKilled can only be true for slots
+                // This runs outside the weapon test, but updated_thrown_entity can only be true for slots
                 // that passed it.
-                if (isBossKilled)
+                if (updated_thrown_entity)
                     UpdateThrownEnemyOnImpact(ref h);
             }
         }
