@@ -667,7 +667,7 @@ namespace AmazingPrincessSarah {
             int i, j;
             Entity boss = this.entity[boss_id];
             Entity sarah = this.entity[0];
-            float dist, dist1, vx0;
+            float battery_y, battery_dx, old_x;
             float map_ts = map.tile_size;
             float x, ddx;
             bool is_entity_delete_required = false;
@@ -676,13 +676,13 @@ namespace AmazingPrincessSarah {
                 boss.isLeftFacing = sarah.x < boss.x;
                 float BOSS4_BLEND_SPEED = 1.2f;
                 int BOSS4_DIST_MAX = 4;
-                vx0 = boss.x;
+                old_x = boss.x;
                 // The boss moves only when more than 4 tiles away, toward a point 4 tiles on
                 // Sarah's far side. vx then records the actual shift this update.
                 if (Math.Abs(sarah.x-boss.x) > BOSS4_DIST_MAX*map_ts) { // move horizontally
                     boss.x = blend(boss.x, sarah.x + map_ts*(boss.isLeftFacing ? -BOSS4_DIST_MAX : BOSS4_DIST_MAX), BOSS4_BLEND_SPEED);
                 }
-                boss.vx = boss.x - vx0;
+                boss.vx = boss.x - old_x;
                 boss.y = blend(boss.y, sarah.y - 3*map_ts, BOSS4_BLEND_SPEED); // vertical at all times
                 if (boss.status_counter == 1) { // imp is generated just as the boss enters the screen
 
@@ -718,30 +718,29 @@ namespace AmazingPrincessSarah {
                     boss.y = blend(boss.y, map_ts*10, 2);
                 }
                 // The local counter is shifted so the first battery starts id_map_tile updates in.
-                // After each pass it is shifted again by id_zombie_teleport_sound and dist1 is
-                // mirrored, so the second side runs one period later. dist is used as the y
-                // coordinate.
+                // After each pass it is shifted again by id_zombie_teleport_sound and battery_dx is
+                // mirrored, so the second side runs one period later.
                 status_counter -= id_map_tile; // account for initial approach delay
-                dist = 32*map_ts;
-                dist1 = map_ts*8;
+                battery_y = 32*map_ts;
+                battery_dx = map_ts*8;
 
                 for (i = 0; i < 2; i++) { // one battery on each side
                         if (status_counter == 0) {
                             ActivateScreenShake(10);
                         }
                         if (status_counter >= 0 && status_counter < id_zombie_teleport_sound) {
-                            GenerateEarthParticles(boss.x + dist1 + Cx.Rand(8) - 3, dist, 225, 4, 2f, true);
+                            GenerateEarthParticles(boss.x + battery_dx + Cx.Rand(8) - 3, battery_y, 225, 4, 2f, true);
                             if (status_counter%5 == 0) {
                                 sound.PlaySoundFX(id_sarah_jump_sound + i);
                             }
                         }
                         if (status_counter == id_throwable) {
-                            // The flame heads inward: the right battery (dist1 > 0) fires left.
-                            GenerateFlame(boss.x + dist1, dist, dist1 > 0 ? -2 : 2, 0, 4);
+                            // The flame heads inward: the right battery (battery_dx > 0) fires left.
+                            GenerateFlame(boss.x + battery_dx, battery_y, battery_dx > 0 ? -2 : 2, 0, 4);
                             sound.PlaySoundFX(57);
                         }
                         status_counter -= id_zombie_teleport_sound; // account for mirror battery cycle
-                        dist1 = -dist1; // mirror
+                        battery_dx = -battery_dx; // mirror
                 } // for
                 if (boss.status_counter == 280) { // return to wait transition
                     boss.set_status(64);
