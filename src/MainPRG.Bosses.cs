@@ -849,16 +849,16 @@ namespace AmazingPrincessSarah {
         //////////    Boss 6 is the Greater Lilith
         void UpdateBoss_6_GreaterLilith_ProcessLeftRightWalk(ref Entity e) {
             int map_ts = map.tile_size;
-            float dur;
+            float bend;
             if (e.status_counter == 0) {
                 e.start_x = e.x;
                 e.start_y = e.y;
             }
             // up
             if (e.status_counter < id_object_background) {
-                dur = e.status_counter*100f/40f;
-                e.x = blend(e.start_x, 186*map_ts, dur);
-                e.y = blend(e.start_y, SAVE_OFFSET_INSTANT_SAVE_STATUS*map_ts, dur);
+                bend = e.status_counter*100f/40f;
+                e.x = blend(e.start_x, 186*map_ts, bend);
+                e.y = blend(e.start_y, SAVE_OFFSET_INSTANT_SAVE_STATUS*map_ts, bend);
             }
             else {
                 if (e.status_counter < 440 && e.status != 64) { // hover up and down
@@ -872,9 +872,9 @@ namespace AmazingPrincessSarah {
                 else {
                 // left
                     if (e.status_counter < 240) {
-                        // dur grows by 0.5 per update. Example: 100 updates in gives 50.
-                        dur = (e.status_counter-id_object_background)*100f/200f;
-                        e.x = blend(e.start_x, 141*map_ts, dur);
+                        // bend grows by 0.5 per update. Example: 100 updates in gives 50.
+                        bend = (e.status_counter-id_object_background)*100f/200f;
+                        e.x = blend(e.start_x, 141*map_ts, bend);
                         e.isLeftFacing = true;
                         GenerateGreaterLilith_ResetCollisionBox(ref e);
                     }
@@ -885,8 +885,8 @@ namespace AmazingPrincessSarah {
                         else {
                         // right
                             if (e.status_counter < 440) {
-                                dur = (e.status_counter-240)*100f/200f;
-                                e.x = blend(e.start_x, 186*map_ts, dur);
+                                bend = (e.status_counter-240)*100f/200f;
+                                e.x = blend(e.start_x, 186*map_ts, bend);
                                 e.isLeftFacing = false;
                                 GenerateGreaterLilith_ResetCollisionBox(ref e);
                             }
