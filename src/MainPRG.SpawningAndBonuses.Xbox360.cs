@@ -674,9 +674,9 @@ namespace AmazingPrincessSarah
                     angle -= 0.5f;
                 if (liquid_type == 7)
                     angle += 0.5f;
-                double num1 = Math.Cos((double)angle);
-                float num2 = (float)Math.Sin((double)angle);
-                float num3 = this.Cx.Rand(10) / 20f + 1f;
+                double dx = Math.Cos((double)angle);
+                float dy = (float)Math.Sin((double)angle);
+                float max_vel = this.Cx.Rand(10) / 20f + 1f;
                 float px = x_base;
                 if (liquid_type == 2)
                     px -= 6f;
@@ -688,9 +688,9 @@ namespace AmazingPrincessSarah
                     --px;
                 // Types below 4 start 6 px above y_base. The others start 1 px below it.
                 float py = y_base + (liquid_type < 4 ? -6f : 1f);
-                int num4 = this.GenerateEntityGeneric(536870912, entity_subtype, px + (float)num1 * 3f, py + num2 * 3f, (float)num1 * num3, num2 * num3, 83, 3, 0);
-                if (num4 >= 0)
-                    this.entity[num4].duration = 24 + this.Cx.Rand(24);
+                int entity_id = this.GenerateEntityGeneric(536870912, entity_subtype, px + (float)dx * 3f, py + dy * 3f, (float)dx * max_vel, dy * max_vel, 83, 3, 0);
+                if (entity_id >= 0)
+                    this.entity[entity_id].duration = 24 + this.Cx.Rand(24);
             }
         }
 
@@ -700,12 +700,12 @@ namespace AmazingPrincessSarah
             {
                 // Drops spread ±20 degrees around -angle_deg, with speed 3 to 4.
                 float angle = MathHelper.ToRadians((float)(this.Cx.Rand(40) - 20 - (double)angle_deg));
-                double num1 = (double)(float)Math.Cos((double)angle);
-                float num2 = (float)Math.Sin((double)angle);
-                float num3 = this.Cx.Rand(50) / 50f + 3f;
-                int num4 = this.GenerateEntityGeneric(536870912, 8, x_base, y_base, (float)num1 * num3, num2 * num3, 83, 12, 0);
-                if (num4 >= 0)
-                    this.entity[num4].duration = 100;
+                double dx = (double)(float)Math.Cos((double)angle);
+                float dy = (float)Math.Sin((double)angle);
+                float max_vel = this.Cx.Rand(50) / 50f + 3f;
+                int entity_id = this.GenerateEntityGeneric(536870912, 8, x_base, y_base, (float)dx * max_vel, dy * max_vel, 83, 12, 0);
+                if (entity_id >= 0)
+                    this.entity[entity_id].duration = 100;
             }
         }
 
