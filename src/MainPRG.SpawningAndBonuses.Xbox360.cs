@@ -723,34 +723,34 @@ namespace AmazingPrincessSarah
         private void UpdateSaveStatue(int entity_id)
         {
             int tileSize = this.map.tile_size;
-            Entity entity1 = this.entity[entity_id];
-            Entity obj = this.entity[0];
-            if (entity1.status == 16777216)
+            Entity e = this.entity[entity_id];
+            Entity sh = this.entity[0];
+            if (e.status == 16777216)
             {
                 // Everything in this branch runs once, on frame 20 of activation. The state switch
                 // below stops it from firing again.
-                if (entity1.status_counter != 20)
+                if (e.status_counter != 20)
                     return;
                 // The trophy needs full hp at a statue that is not the first one passed.
-                if (obj.hp == obj.max_hp && this.isFirstSaveStatueAlreadyPassed)
+                if (sh.hp == sh.max_hp && this.isFirstSaveStatueAlreadyPassed)
                     this.SetTrophyWin(3);
-                if (obj.hp == 1)
+                if (sh.hp == 1)
                     this.SetTrophyWin(5);
                 if (this.isFirstSaveStatueAlreadyPassed)
                     this.sound.PlaySoundFX(33, false);
                 this.isFirstSaveStatueAlreadyPassed = true;
-                obj.hp = obj.max_hp;
+                sh.hp = sh.max_hp;
                 if (this.actual_newgame == 4)
                     this.princess_curse_counter = 9000;
-                entity1.set_status(33554432);
+                e.set_status(33554432);
                 // The saved record uses fixed byte offsets from 124 to 156, followed by tile-drawn
                 // status from offset 160. The offsets must stay in step with the loading code.
                 this.SetSavedIntAtPos(this.exp_level, 124);
                 this.SetSavedIntAtPos(this.exp_points, 128);
                 this.SetSavedIntAtPos(1, 132);
-                this.SetSavedIntAtPos((int)entity1.x, 140);
+                this.SetSavedIntAtPos((int)e.x, 140);
                 // The respawn y is stored two tiles lower than the statue's y.
-                this.SetSavedIntAtPos((int)entity1.y + tileSize * 2, 144);
+                this.SetSavedIntAtPos((int)e.y + tileSize * 2, 144);
                 this.SetSavedIntAtPos(this.elapsed_time_counter, 148);
                 this.SetSavedIntAtPos(this.killed_enemies_counter, 152);
                 this.SetSavedIntAtPos(this.partial_exp_gained, 156);
@@ -761,9 +761,9 @@ namespace AmazingPrincessSarah
             else
             {
                 // An already-used statue ignores further contact.
-                if (entity1.status == 33554432 || !Entity.areColliding(ref entity1, ref obj))
+                if (e.status == 33554432 || !Entity.areColliding(ref e, ref sh))
                     return;
-                entity1.set_status(16777216);
+                e.set_status(16777216);
             }
         }
 
