@@ -804,16 +804,16 @@ namespace AmazingPrincessSarah
 
         private void AddExpPointsToSarah(ref Entity e)
         {
-            int number1;
-            Entity entity = this.entity[0];
+            int enemy_xp;
+            Entity sh = this.entity[0];
             // Castle-3 boss parts with subtype 2 or more give nothing: no exp, kill count or
             // combo.
             if (this.actual_castle == 3 && e.type == 524288 && e.subtype >= 2)
                 return;
-            if ((number1 = this.GetEnemyExpPoints(ref e)) > 0)
-                this.GenerateEntityGeneric(4194304, 5, e.x, e.y - 32f, 0.0f, -1f, 36, 0, number1);
-            this.exp_points += number1;
-            this.partial_exp_gained += number1;
+            if ((enemy_xp = this.GetEnemyExpPoints(ref e)) > 0)
+                this.GenerateEntityGeneric(4194304, 5, e.x, e.y - 32f, 0.0f, -1f, 36, 0, enemy_xp);
+            this.exp_points += enemy_xp;
+            this.partial_exp_gained += enemy_xp;
             // Type 33554432 grants exp but never counts as a kill or extends the combo.
             if (e.type != 33554432)
             {
@@ -842,7 +842,7 @@ namespace AmazingPrincessSarah
                 if (this.exp_level == 69)
                     this.SetTrophyWin(8);
                 this.exp_points_to_next_level = this.GetExp2NextLevel(this.exp_level);
-                entity.max_hp = this.GetSarahMaxHp(this.exp_level);
+                sh.max_hp = this.GetSarahMaxHp(this.exp_level);
                 // Phase 3 is never overridden by the level-up phase.
                 if (this.game_phase != 3)
                     this.SetGamePhase(2);
