@@ -534,19 +534,19 @@ namespace AmazingPrincessSarah
 
         private void GenerateIncomingEnemies()
         {
-            int tileAtPositionFromLayer1Fast;
+            int tile;
             for (int y = this.map.first_row_onscreen; y < this.map.last_row_onscreen; ++y)
             {
                 for (int x = this.map.first_column_onscreen; x < this.map.last_column_onscreen; ++x)
                 {
-                    if ((tileAtPositionFromLayer1Fast = this.map.GetTileAtPositionFromLayer1Fast(x, y)) > 0)
+                    if ((tile = this.map.GetTileAtPositionFromLayer1Fast(x, y)) > 0)
                     {
-                        int typeOfEnemy;
+                        int enemy_type;
                         // The spawn y is the bottom edge of the tile, one row below its top.
-                        float x1 = (float)(x * this.map.tile_size);
-                        float x2 = (float)((y + 1) * this.map.tile_size);
-                        if ((typeOfEnemy = this.GetEntityTypeFromTile(tileAtPositionFromLayer1Fast)) != 0)
-                            this.GenerateSeedingBlock(x1, x2, typeOfEnemy, this.GetEnemyLevelFromTile(tileAtPositionFromLayer1Fast));
+                        float xp = (float)(x * this.map.tile_size);
+                        float yp = (float)((y + 1) * this.map.tile_size);
+                        if ((enemy_type = this.GetEntityTypeFromTile(tile)) != 0)
+                            this.GenerateSeedingBlock(xp, yp, enemy_type, this.GetEnemyLevelFromTile(tile));
                         this.map.SetMaskAtPosition(x, y, 1, false);
                     }
                 }

@@ -657,7 +657,7 @@ namespace AmazingPrincessSarah {
         private void GenerateIncomingEnemies()
         {
             int x, y;
-            int i;
+            int tile;
             int enemy_type;
             float xp;
             float yp;
@@ -665,16 +665,16 @@ namespace AmazingPrincessSarah {
             {
                 for (x = map.first_column_onscreen; x < map.last_column_onscreen; x++)
                 {
-                    i = map.GetTileAtPositionFromLayer1Fast(x, y);
-                    if (i > 0)
+                    tile = map.GetTileAtPositionFromLayer1Fast(x, y);
+                    if (tile > 0)
                     {
                         xp = x * map.tile_size;
                         // The spawn point is the bottom edge of the tile.
                         yp = (y + 1) * map.tile_size;
-                        enemy_type = GetEntityTypeFromTile(i);
+                        enemy_type = GetEntityTypeFromTile(tile);
                         if (enemy_type != ENTITY_TYPE_NULL)
                         {
-                            GenerateSeedingBlock(xp, yp, enemy_type, GetEnemyLevelFromTile(i));
+                            GenerateSeedingBlock(xp, yp, enemy_type, GetEnemyLevelFromTile(tile));
                         }
                         // Every nonzero tile is marked here, whether or not it produced an enemy.
                         map.SetMaskAtPosition(x, y, 1, false);
