@@ -556,24 +556,24 @@ namespace AmazingPrincessSarah
         private void DebugPrintLevelExpForCurrentCastle()
         {
             Entity tempEntity = new Entity();
-            int number = 0;
+            int total_xp = 0;
             for (int y = 0; y < this.map.Height(); ++y)
             {
                 for (int x = 0; x < this.map.Width(); ++x)
                 {
-                    int tileAtPositionFromLayer1Fast;
-                    if ((tileAtPositionFromLayer1Fast = this.map.GetTileAtPositionFromLayer1Fast(x, y)) > 0)
+                    int tile;
+                    if ((tile = this.map.GetTileAtPositionFromLayer1Fast(x, y)) > 0)
                     {
-                        tempEntity.type = this.GetEntityTypeFromTile(tileAtPositionFromLayer1Fast);
-                        tempEntity.level = this.GetEnemyLevelFromTile(tileAtPositionFromLayer1Fast);
-                        number += this.GetEnemyExpPoints(ref tempEntity);
+                        tempEntity.type = this.GetEntityTypeFromTile(tile);
+                        tempEntity.level = this.GetEnemyLevelFromTile(tile);
+                        total_xp += this.GetEnemyExpPoints(ref tempEntity);
                     }
                 }
             }
             // The boss of type 524288 at level 1 is added once on top of the tile-placed enemies.
             tempEntity.type = 524288;
             tempEntity.level = 1;
-            number += this.GetEnemyExpPoints(ref tempEntity);
+            total_xp += this.GetEnemyExpPoints(ref tempEntity);
         }
 
         private void UpdateBonus_UpdateEntityFloatingHearts(ref Entity e)

@@ -685,7 +685,7 @@ namespace AmazingPrincessSarah {
 
         private void DebugPrintLevelExpForCurrentCastle()
         {
-            int i, k, xp;
+            int i, k, tile;
             int total_xp = 0;
             Entity e = new Entity();
 
@@ -693,11 +693,11 @@ namespace AmazingPrincessSarah {
             {
                 for (i = 0; i < map.Width(); i++)
                 {
-                    xp = map.GetTileAtPositionFromLayer1Fast(i, k);
-                    if (xp > 0)
+                    tile = map.GetTileAtPositionFromLayer1Fast(i, k);
+                    if (tile > 0)
                     {
-                        e.type = GetEntityTypeFromTile(xp);
-                        e.level = GetEnemyLevelFromTile(xp);
+                        e.type = GetEntityTypeFromTile(tile);
+                        e.level = GetEnemyLevelFromTile(tile);
                         total_xp += GetEnemyExpPoints(ref e);
                     }
                 }
