@@ -396,13 +396,13 @@ namespace AmazingPrincessSarah
             {
                 if (game_phase_counter > id_enemy_skeleton)
                 {
-                    int zz = ProcessLeverTrigger(true);
-                    if (zz != -1)
+                    int lever_coords = ProcessLeverTrigger(true);
+                    if (lever_coords != -1)
                     {
                         // ProcessLeverTrigger packs the target as (x << 16) | y. For example, 300
                         // and 120 come back as X = 300, Y = 120, and -1 means no target.
-                        UpdateCamera_CutScene_vector.X = zz >> 16;
-                        UpdateCamera_CutScene_vector.Y = zz & 0xffff;
+                        UpdateCamera_CutScene_vector.X = lever_coords >> 16;
+                        UpdateCamera_CutScene_vector.Y = lever_coords & 0xffff;
                     }
                 }
                 return true;
