@@ -999,14 +999,14 @@ namespace AmazingPrincessSarah
         private void GenerateGreaterLilith_ResetCollisionBox(ref Entity e)
         {
             int TILE_SIZE = map.tile_size;
-            int yy1 = -TILE_SIZE * 6;
-            int half_hd_h = TILE_SIZE * 4;
+            int rising_height = -TILE_SIZE * 6;
+            int height = TILE_SIZE * 4;
             // The box spans 3 tiles, with 2 tiles behind the facing side and 1 ahead, from 6 tiles
             // up to 4 down. It must be reset whenever isLeftFacing changes.
             if (e.isLeftFacing)
-                e.set_cbox(-TILE_SIZE * 1, yy1, TILE_SIZE * 2, half_hd_h);
+                e.set_cbox(-TILE_SIZE * 1, rising_height, TILE_SIZE * 2, height);
             else
-                e.set_cbox(-TILE_SIZE * 2, yy1, TILE_SIZE * 1, half_hd_h);
+                e.set_cbox(-TILE_SIZE * 2, rising_height, TILE_SIZE * 1, height);
         }
 
         private int GenerateGreaterLilith(float x, float y, bool isLeftFacing, int max_hp, int damage)
