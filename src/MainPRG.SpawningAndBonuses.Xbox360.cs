@@ -450,34 +450,34 @@ namespace AmazingPrincessSarah
 
         private int GenerateThrowableObject(float x, float y, int kind_of_throwable_object)
         {
-            int col4 = 0;
+            int cbox_x = 0;
             int subtype = -1;
             // Kinds 0 to 4 map to a subtype and a hit box width. Any other kind yields subtype -1
             // and a zero-width box, while the sprite still uses 90 + kind.
             if (kind_of_throwable_object == 0)
             {
                 subtype = 16;
-                col4 = 16;
+                cbox_x = 16;
             }
             else if (kind_of_throwable_object == 1)
             {
                 subtype = 32;
-                col4 = 16;
+                cbox_x = 16;
             }
             else if (kind_of_throwable_object == 2)
             {
                 subtype = 64;
-                col4 = 16;
+                cbox_x = 16;
             }
             else if (kind_of_throwable_object == 3)
             {
                 subtype = 128;
-                col4 = 56;
+                cbox_x = 56;
             }
             else if (kind_of_throwable_object == 4)
             {
                 subtype = 256;
-                col4 = 32;
+                cbox_x = 32;
             }
             int index = this.GenerateEnemyGeneric(134217728, 90 + kind_of_throwable_object, x, y, 1, 1, 0.0f, 1);
             if (index >= 0)
@@ -485,7 +485,7 @@ namespace AmazingPrincessSarah
                 Entity entity = this.entity[index];
                 entity.set_status(8192);
                 // The box is centred on x, e.g. width 56 gives -28..28.
-                entity.set_cbox(-col4 / 2, -14, col4 / 2, 0);
+                entity.set_cbox(-cbox_x / 2, -14, cbox_x / 2, 0);
                 entity.subtype = subtype;
             }
             return index;
