@@ -168,7 +168,7 @@ namespace AmazingPrincessSarah {
             Entity sarah = this.entity[0];
             float spit_angle;
             float spit_x;
-            int i, j, j1, ctr;
+            int i, gap1, gap2, ctr;
             float dur = 1f/60;
 
             boss.y += boss.vy;
@@ -262,15 +262,15 @@ namespace AmazingPrincessSarah {
                         RemoveEntitiesOfType(128);
                         // Both gap starts lie in 2..17 and are kept at least 7 apart, so the two
                         // holes never merge.
-                        j = Cx.Rand(16)+2;
+                        gap1 = Cx.Rand(16)+2;
                         do {
-                            j1 = Cx.Rand(16)+2;
-                        } while (Math.Abs(j-j1) < 7);
+                            gap2 = Cx.Rand(16)+2;
+                        } while (Math.Abs(gap1-gap2) < 7);
 
-                        // Two gaps are cut into a 24-bit row of stones. 14u<<j clears bits
-                        // j+1..j+3 and 15u<<j1 clears bits j1..j1+3. Example: j=3, j1=12 leaves
-                        // holes at columns 4-6 and 12-15.
-                        mask = 0xFFFFFFu & ~(14u << j | 15u << j1);
+                        // Two gaps are cut into a 24-bit row of stones. 14u<<gap1 clears bits
+                        // gap1+1..gap1+3 and 15u<<gap2 clears bits gap2..gap2+3. Example: gap1=3,
+                        // gap2=12 leaves holes at columns 4-6 and 12-15.
+                        mask = 0xFFFFFFu & ~(14u << gap1 | 15u << gap2);
                         for (i = 0; i < 24; i++) { // walk from right to left to create a wall of sharp stones
                             // Bit 0 is the rightmost stone. Each bit moves MENU_SHOW_CREDITS
                             // pixels further left, starting 6 tiles left of the boss.
