@@ -227,14 +227,14 @@ namespace AmazingPrincessSarah
             Spine.Bone right_wall = bossSkeleton.FindBone("top_arm_right_wall_point");
             // Fragment bursts are keyed to every other frame of the counter. The values 35, 65 and
             // 80 match moments in the pincer animation.
-            int s = e.status_counter / 2;
-            if (s == 35 || s == 80)
+            int anim_sampler_counter = e.status_counter / 2;
+            if (anim_sampler_counter == 35 || anim_sampler_counter == 80)
                 UpdateBoss_2_GeneratePincerWallFragments_SingleWall(left_wall.WorldX, left_wall.WorldY, 50, 315);
-            if (s == 65)
+            if (anim_sampler_counter == 65)
                 UpdateBoss_2_GeneratePincerWallFragments_SingleWall(right_wall.WorldX, right_wall.WorldY, 50, 135);
-            if (s == 1 || s == 66)
+            if (anim_sampler_counter == 1 || anim_sampler_counter == 66)
                 UpdateBoss_2_GeneratePincerWallFragments_SingleWall(left_wall.WorldX, left_wall.WorldY, 10, 315);
-            if (s == 36)
+            if (anim_sampler_counter == 36)
                 UpdateBoss_2_GeneratePincerWallFragments_SingleWall(right_wall.WorldX, right_wall.WorldY, 10, 135);
         }
 
