@@ -301,15 +301,15 @@ namespace AmazingPrincessSarah
 
         private int GenerateBat(float x, float y, int level)
         {
-            float x1 = 0.0f;
+            float step = 0.0f;
             // The offset grows by one tile until either side leaves the screen. The bat then
             // spawns on the side that is off-screen, preferring the left. If the start point is
             // already off-screen, the offset stays 0.
-            while (this.isOnscreen(x + x1, y, 0.0f) && this.isOnscreen(x - x1, y, 0.0f))
-                x1 += (float)this.map.tile_size;
-            if (!this.isOnscreen(x - x1, y, 0.0f))
-                x1 = x1 * -1f;
-            int index = this.GenerateEnemyGeneric(256, 136, x + x1, y, 3, 2, 1.6f, level);
+            while (this.isOnscreen(x + step, y, 0.0f) && this.isOnscreen(x - step, y, 0.0f))
+                step += (float)this.map.tile_size;
+            if (!this.isOnscreen(x - step, y, 0.0f))
+                step = step * -1f;
+            int index = this.GenerateEnemyGeneric(256, 136, x + step, y, 3, 2, 1.6f, level);
             if (index >= 0)
             {
                 Entity entity = this.entity[index];
