@@ -943,7 +943,7 @@ namespace AmazingPrincessSarah {
                     SetSavedIntAtPos(exp_points, SAVE_OFFSET_EXP_POINTS); // permanent save
                     // instant save
                     SetSavedIntAtPos(1, SAVE_OFFSET_INSTANT_SAVE_STATUS);
-                    SetSavedIntAtPos((int)e.x, 200);
+                    SetSavedIntAtPos((int)e.x, SAVE_OFFSET_INSTANT_SAVE_POS_X);
                     // The restore point is 2 tiles below the statue's y.
                     SetSavedIntAtPos((int)e.y + ts * 2, SAVE_OFFSET_INSTANT_SAVE_POS_Y);
                     SetSavedIntAtPos(elapsed_time_counter, SAVE_OFFSET_INSTANT_SAVE_ELAPSED_TIME);
