@@ -661,7 +661,7 @@ namespace AmazingPrincessSarah
                     // and hearts appear at 0 and 20. Frame 2160 gives 20: facing right, hearts.
                     int sub_counter = (game_phase_counter - 2140) % RYTHM;
                     actor1.isLeftFacing = sub_counter < RYTHM / 2;
-                    if ((int)(sub_counter) % (RYTHM >> 1) == 0)
+                    if (sub_counter % (RYTHM >> 1) == 0)
                         GenerateFloatingHearts(actor1.x, actor1.y - TILE_SIZE * 2.5f);
                 }
                 if (game_phase_counter == 2300)
