@@ -528,8 +528,8 @@ namespace AmazingPrincessSarah
         {
             if (this.GetEntityTypeFromTile(k) == 0)
                 return 1;
-            int num = (k >> 4 & 7) + 1;
-            return num;
+            int enemy_level = (k >> 4 & 7) + 1;
+            return enemy_level;
         }
 
         private void GenerateIncomingEnemies()
