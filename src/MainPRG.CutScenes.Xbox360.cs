@@ -544,31 +544,31 @@ namespace AmazingPrincessSarah
 		//*****************************************************************************************
 		void UpdateCutScene_SarahFallAndWalking()
 		{
-			Entity k = entity[0];
+			Entity player = entity[0];
 			
-			k.x += k.vx;
-			if(isEntityFalling( ref k ))
+			player.x += player.vx;
+			if(isEntityFalling( ref player ))
 			{
-				k.set_status( ENTITY_TYPE_BOMB );
-				k.vy += GRAVITY;
+				player.set_status( ENTITY_TYPE_BOMB );
+				player.vy += GRAVITY;
 				
-				if (k.vy > MAX_GRAVITY) k.vy = MAX_GRAVITY;
+				if (player.vy > MAX_GRAVITY) player.vy = MAX_GRAVITY;
 			}
 			else
 			{
-				k.set_status( 64 );
-				k.vy = 0;
+				player.set_status( 64 );
+				player.vy = 0;
 				
 				// Raises the entity until it is no longer on the ground and then drops it one
 				// pixel, so it rests exactly on the surface.
-				while(!isEntityFalling( ref k ))
+				while(!isEntityFalling( ref player ))
 				{
-					k.y-=1;
+					player.y-=1;
 				}
-				k.y+=1;
+				player.y+=1;
 			}
 			
-			k.y += k.vy;
+			player.y += player.vy;
 		}
 		
 		/// <summary>
