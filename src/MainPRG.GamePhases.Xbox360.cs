@@ -21,7 +21,7 @@ namespace AmazingPrincessSarah
 		bool UpdateCutScene_5_1(bool isUpdatingCamera)
 		{
 			Entity boss = null,
-				king = entity[0],
+				e_sarah = entity[0],
 				actor_king_swing = null,
 				actor_lilith = null,
 				after_lilith_escapes_boss = null;
@@ -73,8 +73,8 @@ namespace AmazingPrincessSarah
 							UpdateCamera_CutScene_vector.Y = boss.y;
 						}
 						else {
-							UpdateCamera_CutScene_vector.X = (king.x + after_lilith_escapes_boss.x) * 0.5f;
-							UpdateCamera_CutScene_vector.Y = (king.y + after_lilith_escapes_boss.y) * 0.5f;
+							UpdateCamera_CutScene_vector.X = (e_sarah.x + after_lilith_escapes_boss.x) * 0.5f;
+							UpdateCamera_CutScene_vector.Y = (e_sarah.y + after_lilith_escapes_boss.y) * 0.5f;
 						}
 					}
 				}
@@ -82,9 +82,9 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 1) {
-				king.set_status(64);
-				king.vx = 3;
-				king.vy = 0;
+				e_sarah.set_status(64);
+				e_sarah.vx = 3;
+				e_sarah.vy = 0;
 
 				GenerateActor(16, id_king,
 					194 * tile_size,
@@ -108,8 +108,8 @@ namespace AmazingPrincessSarah
 				UpdateCutScene_SarahFallAndWalking();
 
 			if (game_phase_counter == 190) {
-				king.set_status(16);
-				king.vx = 0;
+				e_sarah.set_status(16);
+				e_sarah.vx = 0;
 			}
 			if (game_phase_counter == 300)
 				actor_king_swing.set_status(ENTITY_TYPE_MAP_EXIT);
@@ -125,7 +125,7 @@ namespace AmazingPrincessSarah
 				RemoveEntitiesOfType(ENTITY_TYPE_PHANTOM_ARMOUR);
 				// The boss appears 10 tiles ahead of the player. Its index is looked up again
 				// below on every later frame.
-				boss_index = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, king.x + tile_size * 10, king.y, 4000, 10, 0, 1);
+				boss_index = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, e_sarah.x + tile_size * 10, e_sarah.y, 4000, 10, 0, 1);
 				boss = entity[boss_index];
 				ModifyBossStatsAccordingToNewGamePlus(ref boss);
 				boss.isLeftFacing = true;
@@ -192,8 +192,8 @@ namespace AmazingPrincessSarah
 					bossAnimState2.SetAnimation("charge", true);
 				}
 				if (game_phase_counter > 1200 && after_lilith_escapes_boss.status == 16) {
-					after_lilith_escapes_boss.x = blend(after_lilith_escapes_boss.x, king.x + tile_size * 4, 4);
-					after_lilith_escapes_boss.y = blend(after_lilith_escapes_boss.y, king.y - tile_size * 8, 4);
+					after_lilith_escapes_boss.x = blend(after_lilith_escapes_boss.x, e_sarah.x + tile_size * 4, 4);
+					after_lilith_escapes_boss.y = blend(after_lilith_escapes_boss.y, e_sarah.y - tile_size * 8, 4);
 				}
 
 				if (game_phase_counter == 1280)
