@@ -242,33 +242,33 @@ namespace AmazingPrincessSarah
 
 		bool UpdateCutScene_5_2(bool isUpdatingCamera)
 		{
-			Entity eternia = entity[0],
+			Entity e_sarah = entity[0],
 				boss = null,
 				king = null,
 				actor_lilith = null,
-				max_eternia = null;
+				e_boss3 = null;
 
 			int boss_id,
 				king_id,
-				boss_finish_arrest_id,
-				max_eternia_id;
+				id_lilith,
+				id_boss3;
 			float tile_size = map.tile_size;
 
 			boss_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 1);
 			if (boss_id >= 0) {
 				boss = entity[boss_id];
 			}
-			max_eternia_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 3);
-			if (max_eternia_id >= 0) {
-				max_eternia = entity[max_eternia_id];
+			id_boss3 = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 3);
+			if (id_boss3 >= 0) {
+				e_boss3 = entity[id_boss3];
 			}
 			king_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
 			if (king_id >= 0) {
 				king = entity[king_id];
 			}
-			boss_finish_arrest_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 32);
-			if (boss_finish_arrest_id >= 0) {
-				actor_lilith = entity[boss_finish_arrest_id];
+			id_lilith = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 32);
+			if (id_lilith >= 0) {
+				actor_lilith = entity[id_lilith];
 			}
 
 			if (isUpdatingCamera) {
@@ -295,10 +295,10 @@ namespace AmazingPrincessSarah
 				ActivateTrigger_DestroyWall(188, 197, 1, 4, true);
 			}
 			if (game_phase_counter == 160) {
-				eternia.set_status(64);
-				eternia.vx = 4;
-				eternia.vy = 0;
-				eternia.isLeftFacing = false;
+				e_sarah.set_status(64);
+				e_sarah.vx = 4;
+				e_sarah.vy = 0;
+				e_sarah.isLeftFacing = false;
 			}
 			if (game_phase_counter < 160 && Math.Abs(king.x - 196 * tile_size) < tile_size / 4) {
 				king.vx = 0;
@@ -309,9 +309,9 @@ namespace AmazingPrincessSarah
 			if (game_phase_counter > 160 && game_phase_counter < 500) {
 				UpdateCutScene_SarahFallAndWalking();
 
-				if (Math.Abs(eternia.x - 194 * tile_size) < tile_size / 4) {
-					eternia.vx = 0;
-					eternia.set_status(16);
+				if (Math.Abs(e_sarah.x - 194 * tile_size) < tile_size / 4) {
+					e_sarah.vx = 0;
+					e_sarah.set_status(16);
 					// Jumping the counter skips the rest of the walk as soon as the player reaches
 					// the target column.
 					game_phase_counter = 500;
@@ -325,52 +325,52 @@ namespace AmazingPrincessSarah
 				actor_lilith.isLeftFacing = false;
 			}
 			if (game_phase_counter == 550) {
-				eternia.isLeftFacing = true;
+				e_sarah.isLeftFacing = true;
 			}
 			if (game_phase_counter == 600) {
 				// Same mirrored spawn and 4-frame swap as in the first castle 5 scene, here for
 				// frames 600 to 720.
-				max_eternia_id = GenerateGreaterLilith(-actor_lilith.x,
+				id_boss3 = GenerateGreaterLilith(-actor_lilith.x,
 					actor_lilith.y - tile_size * 4,
 					false, 5, 0);
-				max_eternia = entity[max_eternia_id];
+				e_boss3 = entity[id_boss3];
 			}
 			if (game_phase_counter >= 600) {
-				max_eternia_id = GetUniqueEntityId(ENTITY_TYPE_BOSS);
-				entity[max_eternia_id].status_counter++;
-				UpdateBoss_5(max_eternia_id);
+				id_boss3 = GetUniqueEntityId(ENTITY_TYPE_BOSS);
+				entity[id_boss3].status_counter++;
+				UpdateBoss_5(id_boss3);
 			}
 
 			if (game_phase_counter >= 600 && game_phase_counter <= 720 && (game_phase_counter % 4) == 0) {
-				max_eternia.x *= -1;
+				e_boss3.x *= -1;
 				actor_lilith.x *= -1;
 			}
 			if (game_phase_counter == 630)
 				sound.PlaySoundFX(58, false);
 
 			if (game_phase_counter == 910) {
-				eternia.set_status(64);
-				eternia.vx = 1;
-				eternia.vy = 0;
-				eternia.isLeftFacing = false;
+				e_sarah.set_status(64);
+				e_sarah.vx = 1;
+				e_sarah.vy = 0;
+				e_sarah.isLeftFacing = false;
 			}
 			if (game_phase_counter > 910 && game_phase_counter < 920) {
 				UpdateCutScene_SarahFallAndWalking();
 			}
 
 			if (game_phase_counter == 920) {
-				eternia.set_status(16);
-				eternia.vx = 0;
+				e_sarah.set_status(16);
+				e_sarah.vx = 0;
 			}
 
 			if (game_phase_counter == 950) {
-				eternia.set_status(ENTITY_TYPE_STALACTITE);
+				e_sarah.set_status(ENTITY_TYPE_STALACTITE);
 			}
 
 			if (game_phase_counter == 1000) {
-				eternia.set_status(16);
-				eternia.vx = 0;
-				eternia.son = king_id;
+				e_sarah.set_status(16);
+				e_sarah.vx = 0;
+				e_sarah.son = king_id;
 				king.father = 0;
 				king.set_status(ENTITY_TYPE_DEMONETTE);
 
@@ -379,20 +379,20 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 1030) {
-				eternia.set_status(64);
-				eternia.vx = 4;
-				max_eternia.vx = 0;
+				e_sarah.set_status(64);
+				e_sarah.vx = 4;
+				e_boss3.vx = 0;
 			}
 
 			if (game_phase_counter > 1030) {
 				// From this point both positions are moved here directly by their own velocities.
-				eternia.x += eternia.vx;
+				e_sarah.x += e_sarah.vx;
 			}
 
 			if (game_phase_counter > 1060) {
 				// Accelerates by 0.1 per frame after frame 1060.
-				max_eternia.vx += 0.1f;
-				max_eternia.x += max_eternia.vx;
+				e_boss3.vx += 0.1f;
+				e_boss3.x += e_boss3.vx;
 			}
 
 			if (game_phase_counter == 1120) {
@@ -404,7 +404,7 @@ namespace AmazingPrincessSarah
 				UpdateEnemyGeneric(king_id);
 
 				actor_lilith.status_counter++;
-				UpdateEnemyGeneric(boss_finish_arrest_id);
+				UpdateEnemyGeneric(id_lilith);
 			}
 
 			if (game_phase_counter == 1300) {
