@@ -419,34 +419,34 @@ namespace AmazingPrincessSarah
 
 		bool UpdateCutScene_5_3(bool isUpdatingCamera)
 		{
-			Entity boss = entity[0],
-				eternia_clone = null,
-				eternia = null;
-			int king_index,
-				max_eternia_index;
+			Entity e_sarah = entity[0],
+				e_boss3 = null,
+				e_adam = null;
+			int id_adam,
+				id_boss3;
 			float tile_size = map.tile_size;
 
-			max_eternia_index = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 3);
-			if (max_eternia_index >= 0) {
-				eternia_clone = entity[max_eternia_index];
+			id_boss3 = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 3);
+			if (id_boss3 >= 0) {
+				e_boss3 = entity[id_boss3];
 			}
-			king_index = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
-			if (king_index >= 0) {
-				eternia = entity[king_index];
+			id_adam = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
+			if (id_adam >= 0) {
+				e_adam = entity[id_adam];
 			}
 
 			if (isUpdatingCamera) {
 				if (game_phase_counter < 400) {
-					UpdateCamera_CutScene_vector.X = eternia_clone.x;
-					UpdateCamera_CutScene_vector.Y = eternia_clone.y;
+					UpdateCamera_CutScene_vector.X = e_boss3.x;
+					UpdateCamera_CutScene_vector.Y = e_boss3.y;
 					UpdateCamera_CutScene_vector.Z = 1.5f;
 				} else if (game_phase_counter < 600) {
-					UpdateCamera_CutScene_vector.X = eternia.x;
-					UpdateCamera_CutScene_vector.Y = eternia.y;
+					UpdateCamera_CutScene_vector.X = e_adam.x;
+					UpdateCamera_CutScene_vector.Y = e_adam.y;
 					UpdateCamera_CutScene_vector.Z = 3;
 				} else {
-					UpdateCamera_CutScene_vector.X = (eternia.x + boss.x) * 0.5f;
-					UpdateCamera_CutScene_vector.Y = (eternia.y + boss.y) * 0.5f;
+					UpdateCamera_CutScene_vector.X = (e_adam.x + e_sarah.x) * 0.5f;
+					UpdateCamera_CutScene_vector.Y = (e_adam.y + e_sarah.y) * 0.5f;
 					UpdateCamera_CutScene_vector.Z = 2;
 				}
 
@@ -455,17 +455,17 @@ namespace AmazingPrincessSarah
 
 			if (game_phase_counter == 1) {
 				RemoveEntitiesOfType(ENTITY_TYPE_POINTS);
-				boss.flickering_counter = 2;
+				e_sarah.flickering_counter = 2;
 			}
 
 			if (Cx.isWithinRange(game_phase_counter, 60, 400))
 			{
-				UpdateBoss_5(max_eternia_index);
-				eternia_clone.status_counter++;
+				UpdateBoss_5(id_boss3);
+				e_boss3.status_counter++;
 
-				// A type of 0 means the clone is gone. The counter jumps to 400 and skips the rest
+				// A type of 0 means e_boss3 is gone. The counter jumps to 400 and skips the rest
 				// of that fight.
-				if (eternia_clone.type == 0) {
+				if (e_boss3.type == 0) {
 					game_phase_counter = 400;
 					SetTrophyWin(11);
 				}
@@ -475,12 +475,12 @@ namespace AmazingPrincessSarah
 				sound.PlaySoundFX(50, false);
 
 			if (game_phase_counter == 500) {
-				boss.x = 189 * tile_size;
-				boss.y = 201 * tile_size;
-				boss.vx = 0;
-				boss.vy = 0;
-				boss.isLeftFacing = false;
-				boss.flickering_counter = 0;
+				e_sarah.x = 189 * tile_size;
+				e_sarah.y = 201 * tile_size;
+				e_sarah.vx = 0;
+				e_sarah.vy = 0;
+				e_sarah.isLeftFacing = false;
+				e_sarah.flickering_counter = 0;
 			}
 
 			if (game_phase_counter == 500) {
@@ -488,21 +488,21 @@ namespace AmazingPrincessSarah
 				ActivateTrigger_DestroyWall(188, 192, 10, 5, true);
 			}
 			if (game_phase_counter == 500) {
-				eternia.vx = -(.5f);
-				eternia.default_vx = eternia.vx;
-				eternia.isLeftFacing = true;
+				e_adam.vx = -(.5f);
+				e_adam.default_vx = e_adam.vx;
+				e_adam.isLeftFacing = true;
 			}
 			if (Cx.isWithinRange(game_phase_counter, 500, 800)) {
-				if (boss.vy == 0 && game_phase_counter > 510) {
-					boss.set_status(16);
+				if (e_sarah.vy == 0 && game_phase_counter > 510) {
+					e_sarah.set_status(16);
 				}
 				else {
 					UpdateCutScene_SarahFallAndWalking();
 				}
 
-				if (Math.Abs(eternia.x - 191 * tile_size) > tile_size / 8) {
-					eternia.status_counter++;
-					UpdateEnemyGeneric(king_index);
+				if (Math.Abs(e_adam.x - 191 * tile_size) > tile_size / 8) {
+					e_adam.status_counter++;
+					UpdateEnemyGeneric(id_adam);
 				}
 				else {
 					// Reaching the target column within 1/8 tile skips the counter to 800 and
@@ -515,7 +515,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 860)
-				boss.set_status(ENTITY_TYPE_STALACTITE);
+				e_sarah.set_status(ENTITY_TYPE_STALACTITE);
 
 			if (game_phase_counter == 1200) {
 				SetCastleCompleted();
