@@ -532,7 +532,7 @@ namespace AmazingPrincessSarah
 		{
 			Entity player_entity = entity[0];
 
-			bool b = true;
+			bool isAnyDialogCurrentlyActive = true;
 
 			if (!isUpdatingCamera) {
 				if (game_phase_counter == 1) {
@@ -541,47 +541,47 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_cut_scene == 0)
-				b = UpdateCutScene_LeverTrigger(isUpdatingCamera);
+				isAnyDialogCurrentlyActive = UpdateCutScene_LeverTrigger(isUpdatingCamera);
 			else if (actual_castle == 0) {
-				b = UpdateCutScene_0_1(isUpdatingCamera);
+				isAnyDialogCurrentlyActive = UpdateCutScene_0_1(isUpdatingCamera);
 			}
 			else if (actual_castle == 1) {
-				b = UpdateCutScene_1_1(isUpdatingCamera);
+				isAnyDialogCurrentlyActive = UpdateCutScene_1_1(isUpdatingCamera);
 			}
 			else if (actual_castle == 2) {
 				if (game_cut_scene == 1) {
-					b = UpdateCutScene_2_1(isUpdatingCamera);
+					isAnyDialogCurrentlyActive = UpdateCutScene_2_1(isUpdatingCamera);
 				}
 				else if (game_cut_scene == 2) {
-					b = UpdateCutScene_2_2(isUpdatingCamera);
+					isAnyDialogCurrentlyActive = UpdateCutScene_2_2(isUpdatingCamera);
 				}
 			}
 			else if (actual_castle == 3) {
-				b = UpdateCutScene_3_1(isUpdatingCamera);
+				isAnyDialogCurrentlyActive = UpdateCutScene_3_1(isUpdatingCamera);
 			}
 			else if (actual_castle == 4) {
 				if (game_cut_scene == 1) {
-					b = UpdateCutScene_4_1(isUpdatingCamera);
+					isAnyDialogCurrentlyActive = UpdateCutScene_4_1(isUpdatingCamera);
 				}
 				else if (game_cut_scene == 2) {
-					b = UpdateCutScene_4_2(isUpdatingCamera);
+					isAnyDialogCurrentlyActive = UpdateCutScene_4_2(isUpdatingCamera);
 				}
 			}
 			else if (actual_castle == 5) {
 				if (game_cut_scene == 1) {
-					b = UpdateCutScene_5_1(isUpdatingCamera);
+					isAnyDialogCurrentlyActive = UpdateCutScene_5_1(isUpdatingCamera);
 				}
 				else if (game_cut_scene == 2) {
-					b = UpdateCutScene_5_2(isUpdatingCamera);
+					isAnyDialogCurrentlyActive = UpdateCutScene_5_2(isUpdatingCamera);
 				}
 				else if (game_cut_scene == 3) {
-					b = UpdateCutScene_5_3(isUpdatingCamera);
+					isAnyDialogCurrentlyActive = UpdateCutScene_5_3(isUpdatingCamera);
 				}
 			}
 
 			// When a scene ends, the curtain lifts. The first scene of a castle after castle 0
 			// restarts music track 3. Every other scene restores the in-game volume.
-			if (!b) {
+			if (!isAnyDialogCurrentlyActive) {
 				DrawCurtain_target = 0;
 				if (game_cut_scene == 1 && actual_castle > 0) {
 					sound.PlayMusic(3, true);
@@ -591,7 +591,7 @@ namespace AmazingPrincessSarah
 					sound.SetVolumeMusicTarget(ingame_music_volume_max);
 				}
 			}
-			return b;
+			return isAnyDialogCurrentlyActive;
 		}
 
 		void ResetEnemyShots()
