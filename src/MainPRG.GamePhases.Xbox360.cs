@@ -938,13 +938,13 @@ namespace AmazingPrincessSarah
 			float distance_mul;
 			float START_ANGLE = 0.0f, ANGLE_ADD = 45.0f,
 				radius = 8, base_distance_mul = 0.15f, loop_amt = 6;
-			bool isDoorTextFiller = false;
+			bool isHighQuality = false;
 
-			ANGLE_ADD = isDoorTextFiller ? 45 : 30;
-			loop_amt = isDoorTextFiller ? 3 : 6;
-			radius = isDoorTextFiller ? 16 : 8;
+			ANGLE_ADD = isHighQuality ? 45 : 30;
+			loop_amt = isHighQuality ? 3 : 6;
+			radius = isHighQuality ? 16 : 8;
 
-			bool flag = false;
+			bool isCloseHit = false;
 			a = START_ANGLE;
 			while (a < 360) {
 				x = x_base;
@@ -958,8 +958,8 @@ namespace AmazingPrincessSarah
 						ao -= distance_mul;
 						if (ao < GRAVITY)
 							return GRAVITY;
-						if (j < 2 && !flag)
-							flag = true;
+						if (j < 2 && !isCloseHit)
+							isCloseHit = true;
 						// Forcing j to the limit ends this ray after its first hit.
 						j = (int)loop_amt;
 					}
