@@ -688,8 +688,8 @@ namespace AmazingPrincessSarah
 				for (int i = 0; i < n; i++) {
 					float x = ((Cx.Rand(2000) / 1000.0f) - 1) * 170;
 					float y = Cx.Rand(50);
-					float vx = ((Cx.Rand(id_king) / 100.0f) - 1) * 40;
-					GenerateBloodParticles(320 + x, 140 + y, 90 + vx, 1);
+					float angle = ((Cx.Rand(id_king) / 100.0f) - 1) * 40;
+					GenerateBloodParticles(320 + x, 140 + y, 90 + angle, 1);
 				}
 
 				for (int i = 0; i < 4; i++)

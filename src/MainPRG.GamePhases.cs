@@ -782,7 +782,7 @@ namespace AmazingPrincessSarah
         private void UpdateGamePhases_UpdateBloodParticlesForLevelFailed()
         {
             int i, n;
-            float aux, aux2, aux3;
+            float x, y, angle;
             Entity e;
             Entity e_sarah = entity[0];
 
@@ -802,11 +802,11 @@ namespace AmazingPrincessSarah
                 n = 200;
                 for (i = 0; i < n; i++)
                 {
-                    aux = (Cx.Rand(2000) / 1000.0f - 1.0f) * 170.0f;
-                    aux2 = Cx.Rand(50);
-                    aux3 = (Cx.Rand(200) * 0.01f - 1.0f) * 40.0f;
+                    x = (Cx.Rand(2000) / 1000.0f - 1.0f) * 170.0f;
+                    y = Cx.Rand(50);
+                    angle = (Cx.Rand(200) * 0.01f - 1.0f) * 40.0f;
 
-                    GenerateBloodParticles(320 + aux, 140 + aux2, 90 + aux3, 1);
+                    GenerateBloodParticles(320 + x, 140 + y, 90 + angle, 1);
                 }
 
                 for (i = 0; i < 4; i++)
