@@ -147,15 +147,15 @@ namespace AmazingPrincessSarah
 					if (entity[boss_index].status != ENTITY_TYPE_FATTY) {
 						// Two fades. Brightness rises from frame 700 over 60 frames, so frame 730
 						// gives 0.5. Opacity rises over 30 frames from the boss's appearance.
-						float v = Cx.Clamp((game_phase_counter - 700) / 60.0f, 0.0f, 1.0f);
+						float fade = Cx.Clamp((game_phase_counter - 700) / 60.0f, 0.0f, 1.0f);
 
-						bossSkeleton.R = v;
-						bossSkeleton.G = v;
-						bossSkeleton.B = v;
+						bossSkeleton.R = fade;
+						bossSkeleton.G = fade;
+						bossSkeleton.B = fade;
 
-						v = Cx.Clamp((game_phase_counter - SHOW_LOGO_DELAY_FRAMES) / 30.0f, 0.0f, 1.0f);
+						fade = Cx.Clamp((game_phase_counter - SHOW_LOGO_DELAY_FRAMES) / 30.0f, 0.0f, 1.0f);
 
-						bossSkeleton.A = v;
+						bossSkeleton.A = fade;
 					}
 				}
 			}

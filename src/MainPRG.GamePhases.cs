@@ -160,13 +160,13 @@ namespace AmazingPrincessSarah
                         UpdateBoss_5(id);
                         if (entity[id].status != MainPRG.ENTITY_TYPE_FATTY)
                         {
-                            float tmp;
-                            tmp = Cx.Clamp((game_phase_counter - 700) / 60.0f, 0.0f, 1.0f);
-                            bossSkeleton.R = tmp;
-                            bossSkeleton.G = tmp;
-                            bossSkeleton.B = tmp;
-                            tmp = Cx.Clamp((game_phase_counter - MainPRG.SHOW_LOGO_DELAY_FRAMES) / 30.0f, 0.0f, 1.0f);
-                            bossSkeleton.A = tmp;
+                            float fade;
+                            fade = Cx.Clamp((game_phase_counter - 700) / 60.0f, 0.0f, 1.0f);
+                            bossSkeleton.R = fade;
+                            bossSkeleton.G = fade;
+                            bossSkeleton.B = fade;
+                            fade = Cx.Clamp((game_phase_counter - MainPRG.SHOW_LOGO_DELAY_FRAMES) / 30.0f, 0.0f, 1.0f);
+                            bossSkeleton.A = fade;
                         }
                     }
                 }
