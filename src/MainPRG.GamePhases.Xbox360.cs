@@ -1003,19 +1003,19 @@ namespace AmazingPrincessSarah
 					tile = map.GetTileAtPosition(x, y, 0);
 
 					if (map.isSolidTile(tile)) {
-						float v = 0.1f;
+						float from = 0.1f;
 						tile_below = map.GetTileAtPosition(x, y + 1, 0);
 						// Second pass: below each solid tile, shade deepens by GRAVITY per tile,
 						// starting at 0.1. It stops at a fully lit value, a solid tile, or tile 0.
-						while (tile_below != 0 && !map.isSolidTile(tile_below) && v < 1.0f) {
+						while (tile_below != 0 && !map.isSolidTile(tile_below) && from < 1.0f) {
 							// Advancing y skips the tiles just shaded, so the next solid tile
 							// above them does not restart the gradient.
 							y++;
 
-							float w = v + GRAVITY;
-							CalcCastleShadows_SetGradientForTile(shadow_values, x, y, v, w);
+							float to = from + GRAVITY;
+							CalcCastleShadows_SetGradientForTile(shadow_values, x, y, from, to);
 
-							v = w;
+							from = to;
 							tile_below = map.GetTileAtPosition(x, y + 1, 0);
 						}
 					}
@@ -1033,11 +1033,11 @@ namespace AmazingPrincessSarah
 						int pos_xy = x * tile_size / 4 + y * width / 4 * tile_size / 4;
 						for (int j = 2; j < tile_size; j += tile_size / 4) {
 							for (i = 2; i < tile_size; i += tile_size / 4) {
-								byte v = (byte)(CalcCastleShadows_GetAOForPixel(x * tile_size + i, y * tile_size + j) * 255);
+								byte ao = (byte)(CalcCastleShadows_GetAOForPixel(x * tile_size + i, y * tile_size + j) * 255);
 								// The darker value wins, so occlusion never lightens the hanging
 								// shadows.
-								if (shadow_values[pos_xy] > v) {
-									shadow_values[pos_xy] = v;
+								if (shadow_values[pos_xy] > ao) {
+									shadow_values[pos_xy] = ao;
 								}
 								pos_xy++;
 							}

@@ -1047,11 +1047,11 @@ namespace AmazingPrincessSarah
 
             for (i = 0; i < tiletiles / 4; i++)
             {
-                float aux = blend(from_light_y, to_light_y, i * 100.0f / (tiletiles / 4));
+                float light_y = blend(from_light_y, to_light_y, i * 100.0f / (tiletiles / 4));
 
                 for (j = 0; j < tiletiles / 4; j++)
                 {
-                    shadow_values[ofs] = (byte)(aux * 255.0f);
+                    shadow_values[ofs] = (byte)(light_y * 255.0f);
                     ofs++;
                 }
 
@@ -1173,10 +1173,10 @@ namespace AmazingPrincessSarah
                             {
                                 for (px = 2; px < tiletiles; px += tiletiles / 4)
                                 {
-                                     byte aux =(byte)( CalcCastleShadows_GetAOForPixel(x * tiletiles + px, y * tiletiles + py) * 255.0f);
+                                     byte ao =(byte)( CalcCastleShadows_GetAOForPixel(x * tiletiles + px, y * tiletiles + py) * 255.0f);
 
-                                     if(shadow_values[ofs]>aux)
-                                        shadow_values[ofs] = aux;
+                                     if(shadow_values[ofs]>ao)
+                                        shadow_values[ofs] = ao;
                                     ofs++;
                                 }
 
