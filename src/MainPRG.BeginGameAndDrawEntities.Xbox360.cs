@@ -426,13 +426,13 @@ namespace AmazingPrincessSarah
 
         private void MenuMain_ProcessCommand()
         {
-            int f;
-            String i;
+            int code_string;
+            String what;
 
-            i = menu_item[(int)menu_item_selected];
+            what = menu_item[(int)menu_item_selected];
 
-            f = language.Index(i);
-            if (f == 2)
+            code_string = language.Index(what);
+            if (code_string == 2)
             {
                 // Continue starts at the castle after the saved one.
                 actual_castle = GetSavedIntAtPos(120);
@@ -440,7 +440,7 @@ namespace AmazingPrincessSarah
                 actual_newgame = GetSavedIntAtPos(136);
                 BeginGame();
             }
-            if (f == 3)
+            if (code_string == 3)
             {
                 actual_newgame = 1;
                 // When a save exists, menu phase 5 is shown first. Otherwise the controls screen
@@ -452,26 +452,26 @@ namespace AmazingPrincessSarah
                     SetMenuPhase(11);
                 }
             }
-            if (f == 4)
+            if (code_string == 4)
             {
                 SetMenuPhase(4);
                 MenuNewGamePlus_SetItem();
             }
-            if (f == 6)
+            if (code_string == 6)
             {
                 SetMenuPhase(13);
             }
-            if (f == 34)
+            if (code_string == 34)
             {
                 MenuOptions_SetItem();
                 SetMenuPhase(12);
             }
-            if (f == 8)
+            if (code_string == 8)
             {
                 MenuShowTrophies_SetItem();
                 SetMenuPhase(9);
             }
-            if (f == 7)
+            if (code_string == 7)
             {
                 if (isDemoMode && isPlayerAllowedToPurchaseContent())
                 {
