@@ -404,16 +404,16 @@ namespace AmazingPrincessSarah
         {
             if (old_level > 100) old_level = 100;
 
-            uint i, level;
-            float f, m;
-            f = 1000.0f * 2.0f;
-            m = 1.0f;
+            uint i, exp;
+            float base_exp, f;
+            base_exp = 1000.0f * 2.0f;
+            f = 1.0f;
             for (i = 0; i < old_level; i++)
             {
-                m *= 1.06f;
+                f *= 1.06f;
             }
-            level = (uint)(f * m);
-            return (int)level;
+            exp = (uint)(base_exp * f);
+            return (int)exp;
         }
 
         private int GetSarahMaxHp(int level)
