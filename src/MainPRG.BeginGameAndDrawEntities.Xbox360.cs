@@ -588,7 +588,7 @@ namespace AmazingPrincessSarah
         {
             uint alpha;
             int count, y;
-            float w, h, x;
+            float map_width, h, w;
 
             // The dim layer fades in from the moment of pausing, at one alpha step per 2 ms,
             // capped at 200.
@@ -627,18 +627,18 @@ namespace AmazingPrincessSarah
 
             if (actual_castle > 0)
             {
-                w = map.Width();
-                DrawCastleMap(320.0f - w / 2,
+                map_width = map.Width();
+                DrawCastleMap(320.0f - map_width / 2,
                               84,
                               256,
                               256);
-                x = 170.0f;
+                w = 170.0f;
                 h = 42.0f;
-                Cx.DrawSprite(8, 576.0f - x, 324.0f - h, x, h, 0xFFFFFFFF, 0);
+                Cx.DrawSprite(8, 576.0f - w, 324.0f - h, w, h, 0xFFFFFFFF, 0);
 
-                x = 192.0f;
+                w = 192.0f;
                 h = 48.0f;
-                Cx.DrawSprite(id_level_intro + actual_castle - 1, 320 - x / 2, 36.0f, x, h, 0xFFFFFFFF, 0);
+                Cx.DrawSprite(id_level_intro + actual_castle - 1, 320 - w / 2, 36.0f, w, h, 0xFFFFFFFF, 0);
             }
         }
 
