@@ -696,7 +696,7 @@ namespace AmazingPrincessSarah
             int k;
             float cos_wind;
             uint color = uint.MaxValue;
-            bool isWideScreen = false;
+            bool isWideFrame = false;
             bool sonstatus = e.son >= 0;
 
             // Sarah is hidden on every other pair of frames while flickering, except in game phase
@@ -724,7 +724,7 @@ namespace AmazingPrincessSarah
             {
                 k = Math.Min(e.status_counter / 4, 4) * 2 + 8;
                 // These frames are 128 wide, so they use the wide sprite center and the wide crop.
-                isWideScreen = true;
+                isWideFrame = true;
             }
             else if ((e.status & 786432) != 0)
             {
@@ -749,14 +749,14 @@ namespace AmazingPrincessSarah
             }
             // The sprite leans only once |vx| goes past 2; slower movement stays upright.
             cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / MAX_GRAVITY);
-            Vector2 center = isWideScreen ? DrawSarah_widecenter : DrawSarah_center;
+            Vector2 center = isWideFrame ? DrawSarah_widecenter : DrawSarah_center;
             // The sheet is 8 frames wide at 64 px, so frame k is at column k%8 and row k/8. The +1
             // row offset and the 63-pixel height skip one line of each cell.
             Cx.DrawSpriteCropped(e.bob_id,
                                  e.x, e.y + 1,
-                                 isWideScreen ? 128 : 64, 63.0f,
+                                 isWideFrame ? 128 : 64, 63.0f,
                                  k % 8 * 64, k / 8 * 64 + 1,
-                                 isWideScreen ? 128 : 64, 63,
+                                 isWideFrame ? 128 : 64, 63,
                                  color,
                                  cos_wind,
                                  e.isLeftFacing ? 0 : 1,
