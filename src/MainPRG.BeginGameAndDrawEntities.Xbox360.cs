@@ -523,12 +523,12 @@ namespace AmazingPrincessSarah
             // Fonts above 2 get a 2-pixel outline and the others a 1-pixel one. The four diagonal
             // copies are drawn black, with the RGB multipliers at 0, before the coloured text goes
             // on top.
-            float o = nfont > 2 ? 2 : 1;
+            float border = nfont > 2 ? 2 : 1;
             Cx.ColorInit(ref DrawTextWithBlackBorder_color, color_rgba, 0.0f, 0.0f, 0.0f, 1.0f);
-            Cx.Text(nfont, text, x + o, y - o, 0, DrawTextWithBlackBorder_color, angle);
-            Cx.Text(nfont, text, x + o, y + o, 0, DrawTextWithBlackBorder_color, angle);
-            Cx.Text(nfont, text, x - o, y - o, 0, DrawTextWithBlackBorder_color, angle);
-            Cx.Text(nfont, text, x - o, y + o, 0, DrawTextWithBlackBorder_color, angle);
+            Cx.Text(nfont, text, x + border, y - border, 0, DrawTextWithBlackBorder_color, angle);
+            Cx.Text(nfont, text, x + border, y + border, 0, DrawTextWithBlackBorder_color, angle);
+            Cx.Text(nfont, text, x - border, y - border, 0, DrawTextWithBlackBorder_color, angle);
+            Cx.Text(nfont, text, x - border, y + border, 0, DrawTextWithBlackBorder_color, angle);
             Cx.ColorInit(ref DrawTextWithBlackBorder_color, color_rgba, 1.0f, 1.0f, 1.0f, 1.0f);
             Cx.Text(nfont, text, x, y, 0, DrawTextWithBlackBorder_color, angle);
         }
