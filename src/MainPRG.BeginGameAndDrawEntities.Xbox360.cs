@@ -645,19 +645,19 @@ namespace AmazingPrincessSarah
 
         private void CalculateFPS()
         {
-            int t1, t2;
-            // t1 is the time since the last FPS sample. The FPS is recomputed every t2 frames as
+            int elapsed, n_frames;
+            // elapsed is the time since the last FPS sample. The FPS is recomputed every n_frames frames as
             // frames×1000/ms, with 0 when no time has passed.
-            t1 = (int)(Cx.CurrentTime() - fps_last_frame_time);
-            t2 = id_zombie_teleport_sound;
+            elapsed = (int)(Cx.CurrentTime() - fps_last_frame_time);
+            n_frames = id_zombie_teleport_sound;
 
             n_frame_processed++;
-            if (n_frame_processed == t2)
+            if (n_frame_processed == n_frames)
             {
                 n_frame_processed = 0;
-                if (t1 != 0)
+                if (elapsed != 0)
                 {
-                    fps_per_frame = (int)(1000 * t2 / t1);
+                    fps_per_frame = (int)(1000 * n_frames / elapsed);
                 }
                 else
                 {
