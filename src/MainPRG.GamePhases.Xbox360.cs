@@ -719,7 +719,7 @@ namespace AmazingPrincessSarah
 
 		bool UpdateGamePhases()
 		{
-			int m;
+			int FrameOfs;
 
 			Entity player_entity = entity[0];
 
@@ -787,12 +787,12 @@ namespace AmazingPrincessSarah
 			case 6:
 				// The final castle uses the longer game-completed delay. The music fade starts 120
 				// frames before that delay runs out.
-				m = (actual_castle == 5) ? GAME_COMPLETED_DELAY_FRAMES : LEVEL_COMPLETED_DELAY_FRAMES;
+				FrameOfs = (actual_castle == 5) ? GAME_COMPLETED_DELAY_FRAMES : LEVEL_COMPLETED_DELAY_FRAMES;
 
-				if (game_phase_counter == (m - 120))
+				if (game_phase_counter == (FrameOfs - 120))
 					sound.SetVolumeMusicTarget(0);
 
-				if (game_phase_counter > m) {
+				if (game_phase_counter > FrameOfs) {
 					// The castle advances only here, once the delay has fully elapsed.
 					actual_castle++;
 					return false;
