@@ -861,24 +861,24 @@ namespace AmazingPrincessSarah
 
 		void LoadTitle()
 		{
-			int n = 0;
+			int new_game_offset = 0;
 
 			if (saved_data_bytes != null) {
-				// The number is capped at 7. With no save, or nothing above the first level, n
+				// The number is capped at 7. With no save, or nothing above the first level, new_game_offset
 				// stays 0. With a continue available, the value at offset 136 picks the image.
-				int m = GetSavedIntAtPos(SAVE_OFFSET_BEST_NEWGAME_COMPLETED) + 1;
-				if (m > 7)
-					m = 7;
+				int new_game_count = GetSavedIntAtPos(SAVE_OFFSET_BEST_NEWGAME_COMPLETED) + 1;
+				if (new_game_count > 7)
+					new_game_count = 7;
 
-				if (m > 1) {
+				if (new_game_count > 1) {
 					if (isContinueGameAllowed())
-						n = GetSavedIntAtPos(136);
+						new_game_offset = GetSavedIntAtPos(136);
 					else
-						n = m;
+						new_game_offset = new_game_count;
 				}
 			}
 
-			Cx.LoadTexture(8, "image/title_" + n);
+			Cx.LoadTexture(8, "image/title_" + new_game_offset);
 		}
 
 		void LoadMapBackground()
