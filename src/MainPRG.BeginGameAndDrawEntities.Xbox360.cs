@@ -348,13 +348,13 @@ namespace AmazingPrincessSarah
             if (actual_newgame == 4) princess_curse_counter = MAX_PRINCESS_CURSE_COUNTER;
             if (actual_newgame == 5)
             {
-                int son = GenerateSeedingBlock(sarah.x,
+                int block_id = GenerateSeedingBlock(sarah.x,
                                                sarah.y - map.tile_size * 2,
                                                256,
                                                4);
                 // The extra2 flag is set only when a block was actually created; a result of 0 or
                 // below is treated as failure.
-                if (son > 0) entity[son].extra2 = 1;
+                if (block_id > 0) entity[block_id].extra2 = 1;
             }
         }
 

@@ -848,10 +848,10 @@ namespace AmazingPrincessSarah
                 princess_curse_counter = MAX_PRINCESS_CURSE_COUNTER;
             }
             if (actual_newgame == NEWGAMEPLUS_BAT) {
-                int gn = GenerateSeedingBlock(sarah.x, sarah.y - map.tile_size * 2, 256, 4);
+                int block_id = GenerateSeedingBlock(sarah.x, sarah.y - map.tile_size * 2, 256, 4);
                 // Slot 0 is the player, so 0 is treated the same as no block generated.
-                if (gn > 0) {
-                    entity[gn].extra2 = 1;
+                if (block_id > 0) {
+                    entity[block_id].extra2 = 1;
                 }
             }
         }
