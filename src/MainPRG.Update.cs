@@ -827,13 +827,13 @@ namespace AmazingPrincessSarah
             if (isValidInstantSavegame() && isUpdateSarahPositionNeeded) {
                 sarah.x = GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_POS_X);
                 sarah.y = GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_POS_Y);
-                elapsed_time_counter = (int)GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_ELAPSED_TIME);
+                elapsed_time_counter = GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_ELAPSED_TIME);
                 killed_enemies_counter =
-                    (int)GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_KILLED_ENEMIES);
+                    GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_KILLED_ENEMIES);
                 partial_exp_gained =
-                    (int)GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_PARTIAL_EXP_POINTS);
+                    GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_PARTIAL_EXP_POINTS);
                 actual_newgame =
-                    (int)GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_NEWGAME_N);
+                    GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_NEWGAME_N);
                 map.SetTileDrawnStatus(saved_data_bytes, SAVE_OFFSET_INSTANT_SAVE_MAP_TILES_DISCOVERED);
             } else {
                 elapsed_time_counter = 0;
@@ -927,7 +927,7 @@ namespace AmazingPrincessSarah
             if (code_string == 2) {
                 actual_castle = GetSavedIntAtPos(SAVE_OFFSET_LAST_CASTLE_COMPLETED);
                 actual_castle++;
-                actual_newgame = (int)GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_NEWGAME_N);
+                actual_newgame = GetSavedIntAtPos(SAVE_OFFSET_INSTANT_SAVE_NEWGAME_N);
                 BeginGame();
             } else if (code_string == 3) {
                 // A new game from the title always uses newgame number 1.
