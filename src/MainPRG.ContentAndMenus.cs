@@ -842,7 +842,7 @@ namespace AmazingPrincessSarah {
 					// Windowed height comes from the width at 16:9, truncated. For example, 1280
 					// gives 720 and 1366 gives 768 (from 768.375). Modes with the same width
 					// collapse into one entry.
-					FillAvailableResolutions_InsertResInArray(dm.Width, (int) (dm.Width / ((float) 16) * 9));	// si arrotonda approssimandolo;;..
+					FillAvailableResolutions_InsertResInArray(dm.Width, (int) (dm.Width / 16.0f * 9));	// si arrotonda approssimandolo;;..
 				}
 			}
 			// scelta di default risoluzione:;..
