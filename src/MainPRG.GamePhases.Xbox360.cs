@@ -35,11 +35,11 @@ namespace AmazingPrincessSarah
 			if (boss_index >= 0) {
 				boss = entity[boss_index];
 			}
-			actor_king_swing_index = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
+			actor_king_swing_index = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, ACTOR_SUBTYPE_KING);
 			if (actor_king_swing_index >= 0) {
 				actor_king_swing = entity[actor_king_swing_index];
 			}
-			actor_lilith_index = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 32);
+			actor_lilith_index = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, ACTOR_SUBTYPE_LILITH);
 			if (actor_lilith_index >= 0) {
 				actor_lilith = entity[actor_lilith_index];
 			}
@@ -86,10 +86,10 @@ namespace AmazingPrincessSarah
 				e_sarah.vx = 3;
 				e_sarah.vy = 0;
 
-				GenerateActor(16, id_king,
+				GenerateActor(ACTOR_SUBTYPE_KING, id_king,
 					194 * tile_size,
 					192 * tile_size);
-				GenerateActor(32, id_enemy_lilith,
+				GenerateActor(ACTOR_SUBTYPE_LILITH, id_enemy_lilith,
 					id_enemy_stalactite * tile_size,
 					192 * tile_size);
 			}
@@ -262,11 +262,11 @@ namespace AmazingPrincessSarah
 			if (id_boss3 >= 0) {
 				e_boss3 = entity[id_boss3];
 			}
-			king_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
+			king_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, ACTOR_SUBTYPE_KING);
 			if (king_id >= 0) {
 				king = entity[king_id];
 			}
-			id_lilith = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 32);
+			id_lilith = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, ACTOR_SUBTYPE_LILITH);
 			if (id_lilith >= 0) {
 				actor_lilith = entity[id_lilith];
 			}
@@ -430,7 +430,7 @@ namespace AmazingPrincessSarah
 			if (id_boss3 >= 0) {
 				e_boss3 = entity[id_boss3];
 			}
-			id_adam = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
+			id_adam = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, ACTOR_SUBTYPE_KING);
 			if (id_adam >= 0) {
 				e_adam = entity[id_adam];
 			}

@@ -33,10 +33,10 @@ namespace AmazingPrincessSarah
             id = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_BOSS, 1);
             if (id >= 0) e_boss1 = entity[id];
 
-            id_adam = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, 16);
+            id_adam = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, MainPRG.ACTOR_SUBTYPE_KING);
             if (id_adam >= 0) e_adam = entity[id_adam];
 
-            id_lilith = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, 32);
+            id_lilith = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, MainPRG.ACTOR_SUBTYPE_LILITH);
             if (id_lilith >= 0) e_lilith = entity[id_lilith];
 
             id_boss3 = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_BOSS, 3);
@@ -91,8 +91,8 @@ namespace AmazingPrincessSarah
                     e_sarah.vx = 3.0f;
                     e_sarah.vy = 0.0f;
 
-                    GenerateActor(16, 200, 194 * tile, 200 * tile);
-                    GenerateActor(32, id_enemy_lilith, 88 * tile, 200 * tile);
+                    GenerateActor(ACTOR_SUBTYPE_KING, id_king, 194 * tile, 200 * tile);
+                    GenerateActor(ACTOR_SUBTYPE_LILITH, id_enemy_lilith, 88 * tile, 200 * tile);
                 }
 
                 if (game_phase_counter > 1)
@@ -294,10 +294,10 @@ namespace AmazingPrincessSarah
             id_boss3 = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_BOSS, 3);
             if (id_boss3 >= 0) e_boss3 = entity[id_boss3];
 
-            id_adam = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, 16);
+            id_adam = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, MainPRG.ACTOR_SUBTYPE_KING);
             if (id_adam >= 0) e_adam = entity[id_adam];
 
-            id_lilith = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, 32);
+            id_lilith = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_ACTOR, MainPRG.ACTOR_SUBTYPE_LILITH);
             if (id_lilith >= 0) e_lilith = entity[id_lilith];
 
             if (isUpdatingCamera) // update cutscene camera
@@ -480,7 +480,7 @@ namespace AmazingPrincessSarah
             id_boss3 = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 3);
             if (id_boss3 >= 0) e_boss3 = entity[id_boss3];
 
-            id_adam = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, 16);
+            id_adam = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_ACTOR, ACTOR_SUBTYPE_KING);
             if (id_adam >= 0) e_adam = entity[id_adam];
 
             if (isUpdatingCamera) // update cutscene camera
