@@ -1048,7 +1048,7 @@ namespace AmazingPrincessSarah
                 d = e.status_counter < 64 ? e.status_counter : 128 - e.status_counter;
                 if (d < 1) d = 1;
             }
-            if (e.type == ENTITY_TYPE_ACTOR && e.subtype == 32 && e.vx == 0.0f)
+            if (e.type == ENTITY_TYPE_ACTOR && e.subtype == ACTOR_SUBTYPE_LILITH && e.vx == 0.0f)
             {
                 k = e.status_counter / 10 % 4;
                 if (k == 3) k = 1;
@@ -1063,7 +1063,7 @@ namespace AmazingPrincessSarah
                                        e.isLeftFacing);
 
             if (e.type == ENTITY_TYPE_FIRE_ELEMENTAL) DrawEnemyGeneric_DrawFireElementalFlames(ref e, k, color, cos_wind);
-            if (e.type == ENTITY_TYPE_ACTOR && e.subtype == 16) DrawEnemyGeneric_DrawKingQuestionMarks(ref e, color, cos_wind);
+            if (e.type == ENTITY_TYPE_ACTOR && e.subtype == ACTOR_SUBTYPE_KING) DrawEnemyGeneric_DrawKingQuestionMarks(ref e, color, cos_wind);
             // The HP bar shows only on enemies that are damaged and still alive.
             if (e.hp > 0 && e.hp < e.max_hp)
             {
