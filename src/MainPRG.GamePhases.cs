@@ -685,8 +685,8 @@ namespace AmazingPrincessSarah
         {
             SetSavedIntAtPos(w, MainPRG.SAVE_OFFSET_SCREEN_RES_WIDTH); // offset 48
             SetSavedIntAtPos(h, MainPRG.SAVE_OFFSET_SCREEN_RES_HEIGHT);
-            saved_data_bytes[56] = (byte)((isFullscreen) ? 1 : 0);
-            saved_data_bytes[57] = (byte)((isFiltered) ? 1 : 0);
+            saved_data_bytes[MainPRG.SAVE_OFFSET_IS_FULLSCREEN] = (byte)((isFullscreen) ? 1 : 0);
+            saved_data_bytes[MainPRG.SAVE_OFFSET_IS_FILTERED] = (byte)((isFiltered) ? 1 : 0);
         }
 
         private void ApplyScreenSettingsFromSave()
@@ -695,8 +695,8 @@ namespace AmazingPrincessSarah
             w = GetSavedIntAtPos(MainPRG.SAVE_OFFSET_SCREEN_RES_WIDTH);
             h = GetSavedIntAtPos(MainPRG.SAVE_OFFSET_SCREEN_RES_HEIGHT);
 
-            Cx.SetScreenResolution(w, h, saved_data_bytes[56] == 0 ? false : true);
-            Cx.isUsingBilinearFiltering = saved_data_bytes[57] == 0 ? false : true;
+            Cx.SetScreenResolution(w, h, saved_data_bytes[MainPRG.SAVE_OFFSET_IS_FULLSCREEN] == 0 ? false : true);
+            Cx.isUsingBilinearFiltering = saved_data_bytes[MainPRG.SAVE_OFFSET_IS_FILTERED] == 0 ? false : true;
         }
 
         private void CopyControlsFromTo(ref JoystickButtons[] from_jbs, ref Keys[] from_keys, ref JoystickButtons[] to_jbs, ref Keys[] to_keys)
@@ -719,7 +719,7 @@ namespace AmazingPrincessSarah
             {
                 int ofs = (i - 1) * 4;
                 SetSavedIntAtPos((int)control_map_joystick[i], MainPRG.SAVE_OFFSET_JOYSTICK_CONTROLS + ofs);
-                SetSavedIntAtPos((int)control_map_keyboard[i], 128 + ofs);
+                SetSavedIntAtPos((int)control_map_keyboard[i], MainPRG.SAVE_OFFSET_KEYBOARD_CONTROLS + ofs);
             }
 
             if(isWrite2DiskNeeded) RMS_UpdateSavedData();
@@ -731,7 +731,7 @@ namespace AmazingPrincessSarah
             {
                 int ofs = (i - 1) * 4;
                 control_map_joystick[i] = (JoystickButtons)GetSavedIntAtPos(MainPRG.SAVE_OFFSET_JOYSTICK_CONTROLS + ofs);
-                control_map_keyboard[i] = (Keys)GetSavedIntAtPos(128 + ofs);
+                control_map_keyboard[i] = (Keys)GetSavedIntAtPos(MainPRG.SAVE_OFFSET_KEYBOARD_CONTROLS + ofs);
             }
         }
 
@@ -746,7 +746,7 @@ namespace AmazingPrincessSarah
         private bool isContinueGameAllowed()
         {
             if (isValidInstantSavegame()) return true; // already have an instant savegame
-            if (GetSavedIntAtPos(180) > 0) return true; // a castle beyond the first one has been reached
+            if (GetSavedIntAtPos(MainPRG.SAVE_OFFSET_LAST_CASTLE_COMPLETED) > 0) return true; // a castle beyond the first one has been reached
             return false;
         }
 
@@ -761,7 +761,7 @@ namespace AmazingPrincessSarah
             SetSavedIntAtPos(exp_level, MainPRG.SAVE_OFFSET_EXP_LEVEL);
             SetSavedIntAtPos(exp_points, MainPRG.SAVE_OFFSET_EXP_POINTS);
 
-            SetSavedIntAtPos(actual_castle==5?0:actual_castle, 180);
+            SetSavedIntAtPos(actual_castle==5?0:actual_castle, MainPRG.SAVE_OFFSET_LAST_CASTLE_COMPLETED);
             
             if(actual_castle==5)
             {
