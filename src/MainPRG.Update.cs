@@ -684,7 +684,7 @@ namespace AmazingPrincessSarah
         /// </summary>
         void InitEntities()
         {
-            int i, j, subtype, w, h, collision_line, id, p;
+            int i, j, subtype, w, h, tile, id, p;
             uint r;
             Entity p1 = entity[0], e;
             // Slot 0 is the player and keeps its state. The slot whose index equals p1.son is also
@@ -701,90 +701,90 @@ namespace AmazingPrincessSarah
             static_entity_len = 0;
             for (i = 0; i < w; i++) {
                 for (j = 0; j < h; j++) {
-                    collision_line = map.GetTileAtPosition(i, j, AM_UPDATE_TYPE_TILES_BUILDTIME);
+                    tile = map.GetTileAtPosition(i, j, AM_UPDATE_TYPE_TILES_BUILDTIME);
                     // Only even tile values in this range start a platform. Only the going-right
                     // and going-down kinds are searched. A horizontal start searches left and
                     // right, and a vertical start searches up and down.
-                    if (collision_line >= MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT &&
-                        collision_line < MOVING_PLATFORM_HORIZONTAL_GOINGLEFT &&
-                        collision_line % 2 == 0) {
+                    if (tile >= MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT &&
+                        tile < MOVING_PLATFORM_HORIZONTAL_GOINGLEFT &&
+                        tile % 2 == 0) {
                         r = 0xFFFFFFFF;
-                        if (collision_line == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT ||
-                            collision_line == MOVING_PLATFORM_VERTICAL_GOINGDOWN) {
-                            r = InitEntities_FindMovingPlatformEndTile(collision_line,
+                        if (tile == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT ||
+                            tile == MOVING_PLATFORM_VERTICAL_GOINGDOWN) {
+                            r = InitEntities_FindMovingPlatformEndTile(tile,
                                                                        i, j,
-                                                                       collision_line == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT,
-                                                                       collision_line == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT,
-                                                                       collision_line == MOVING_PLATFORM_VERTICAL_GOINGDOWN, collision_line == MOVING_PLATFORM_VERTICAL_GOINGDOWN, 1);
+                                                                       tile == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT,
+                                                                       tile == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT,
+                                                                       tile == MOVING_PLATFORM_VERTICAL_GOINGDOWN, tile == MOVING_PLATFORM_VERTICAL_GOINGDOWN, 1);
                             // When no end tile is found, r stays 0xFFFFFFFF and both coordinates
                             // arrive as 0xFFFF.
                             GenerateMovingPlatformXY(i, j, r&0xFFFF, (r>>16)&0xFFFF);
                         }
                     }
-                    if (collision_line == MOVING_PLATFORM_TRIGGERED_GENERIC) {
+                    if (tile == MOVING_PLATFORM_TRIGGERED_GENERIC) {
                         GenerateMovingPlatformDisappearingOrTriggered(false, i, j);
                     }
-                    if (collision_line == MOVING_PLATFORM_DISAPPEARING_GENERIC) {
+                    if (tile == MOVING_PLATFORM_DISAPPEARING_GENERIC) {
                         GenerateMovingPlatformDisappearingOrTriggered(true, i, j);
                     }
-                    if (collision_line == MAP_EXIT_LEFT_X + 1) {
+                    if (tile == MAP_EXIT_LEFT_X + 1) {
                         GenerateEntityGeneric(ENTITY_TYPE_MAP_EXIT, MET_LEFT,
                                               i * ts, j * ts, 0, 0,
                                               - 1, (int)(ts * 1.5f), 0);
                     }
                         
-                    if (collision_line == MAP_EXIT_LEFT_X) {
+                    if (tile == MAP_EXIT_LEFT_X) {
                         // The player's y is the feet line (cbox runs from -32 to 0), so the spawn
                         // sits on the bottom edge of this tile.
                         p1.x = i * ts;
                         p1.y = (j + 1) * ts;
                     }
-                    if (collision_line >= SAVE_OFFSET_JOYSTICK_CONTROLS &&
-                        collision_line < MAP_EXIT_LEFT_X) {
+                    if (tile >= SAVE_OFFSET_JOYSTICK_CONTROLS &&
+                        tile < MAP_EXIT_LEFT_X) {
                         // The first trigger tile maps to subtype 1, not 0. Hidden triggers get
                         // twice the size.
-                        subtype = collision_line - SAVE_OFFSET_JOYSTICK_CONTROLS + 1;
+                        subtype = tile - SAVE_OFFSET_JOYSTICK_CONTROLS + 1;
                         GenerateEntityGeneric(ENTITY_TYPE_TRIGGER, subtype,
                                               (i + 0.5f) * ts, j * ts, 0, 0,
                                               id_trigger, ts *
                                               (isHiddenTrigger(subtype) ? 2 : 1), 0);
                     }
-                    if (collision_line == MAP_SAVE_STATUE_X) {
+                    if (tile == MAP_SAVE_STATUE_X) {
                         id = GenerateEntityGeneric(ENTITY_TYPE_SAVE_STATUE, 0,
                                                    (i + 0.5f) * ts, (j - 1) *
                                                    ts, 0, 0, id_save_statue, ts * 2, 0);
                         GenerateEntitySaveStatueSparksParticles(id);
                     }
-                    if (collision_line == MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X) {
+                    if (tile == MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X) {
                         GenerateEntityGeneric(ENTITY_TYPE_OBJECT,
-                                              collision_line - MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X,
+                                              tile - MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X,
                                               (i + 0.5f) * ts, (j - 1) *
                                               ts, 0, 0,
                                               id_object_background+
-                                              collision_line - MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X,
+                                              tile - MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X,
                                               ts/2, 0);
                     }
-                    if (collision_line >= MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X + 1 &&
-                        collision_line < MAP_OBJECT_FOREGROUNDBIG_BEGINNING_X) {
+                    if (tile >= MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X + 1 &&
+                        tile < MAP_OBJECT_FOREGROUNDBIG_BEGINNING_X) {
                         id = GenerateEntityStatic(ENTITY_TYPE_OBJECT,
-                                                  collision_line - MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X,
+                                                  tile - MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X,
                                                   (i + 0.5f) * ts, (j - 1) *
                                                   ts, 0, 0, id_object_background+
-                                                  collision_line -
+                                                  tile -
                                                   MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X, ts*2, 0);
                         // Only in castles 0 and 1, objects of this kind are numbered in map scan
                         // order (columns, then rows). The scan counts the new object, whose extra
                         // is 0, so the first gets 1: DrawObjectsInFrontOfTheMap reads extra as
                         // 1-based. They are also shifted half a tile right.
-                        if (collision_line == MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X + 2 && actual_castle <= 1) {
+                        if (tile == MAP_OBJECT_BACKGROUNDBIG_BEGINNING_X + 2 && actual_castle <= 1) {
                             e = static_entity[id];
                             e.extra = GetHighestExtraForStaticEntity(e.type, e.subtype) + 1;
                             e.x += ts/2;
                         }
                     }
-                    if (collision_line >= MAP_WATER_FIXED_BY_GRAVITY_GRID_BEGINNING_X &&
-                        collision_line < id_enemy_skeleton) {
-                        p = collision_line - MAP_WATER_FIXED_BY_GRAVITY_GRID_BEGINNING_X;
+                    if (tile >= MAP_WATER_FIXED_BY_GRAVITY_GRID_BEGINNING_X &&
+                        tile < id_enemy_skeleton) {
+                        p = tile - MAP_WATER_FIXED_BY_GRAVITY_GRID_BEGINNING_X;
                         id = GenerateEntityStatic(ENTITY_TYPE_WATER, p,
                                                   (i + 0.5f) * ts, (j + 0.5f) * ts, 0, 0, id_water +
                                                   (p < WATER_INCLUSIVE_LAST_SUBTYPE_NO_GRAVITY_GRID ? 1 :
@@ -797,15 +797,15 @@ namespace AmazingPrincessSarah
                             static_entity[id].max_hp = 1;
                         }
                     }
-                    if (collision_line >= MAP_SPIKES_BEGINNING_X &&
-                        collision_line <= MAP_SPIKES_END_X) {
+                    if (tile >= MAP_SPIKES_BEGINNING_X &&
+                        tile <= MAP_SPIKES_END_X) {
                         GenerateSpikes((i + 0.5f) * ts, (j + 1) * ts,
-                                       collision_line - MAP_SPIKES_BEGINNING_X + 1);
+                                       tile - MAP_SPIKES_BEGINNING_X + 1);
                     }
-                    if (collision_line >= MAP_THROWABLE_OBJECTS_BEGINNING_X &&
-                        collision_line <= MAP_THROWABLE_OBJECTS_END_X) {
+                    if (tile >= MAP_THROWABLE_OBJECTS_BEGINNING_X &&
+                        tile <= MAP_THROWABLE_OBJECTS_END_X) {
                         GenerateThrowableObject((i + 0.5f) * ts, (j + 1) * ts,
-                                                collision_line - MAP_THROWABLE_OBJECTS_BEGINNING_X);
+                                                tile - MAP_THROWABLE_OBJECTS_BEGINNING_X);
                     }
 
                 }
