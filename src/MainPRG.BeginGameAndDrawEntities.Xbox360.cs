@@ -533,7 +533,7 @@ namespace AmazingPrincessSarah
             Cx.Text(nfont, text, x, y, 0, DrawTextWithBlackBorder_color, angle);
         }
 
-        private void DrawMenuItem(int nfont, String text, float y, float kx, int flag, int angle)
+        private void DrawMenuItem(int nfont, String text, float y, float kx, int flags, int angle)
         {
             float x;
             // A kx of 0 places the item fully off-screen at -640, and 1 places it at its resting x
@@ -543,7 +543,7 @@ namespace AmazingPrincessSarah
             DrawTextWithBlackBorder(nfont,
                                     text,
                                     x, y,
-                                    (flag & 8) != 0 ? 0xFFE400FF : 0xA0A0A0FF,
+                                    (flags & 8) != 0 ? 0xFFE400FF : 0xA0A0A0FF,
                                     angle);
         }
 

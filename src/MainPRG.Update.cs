@@ -988,12 +988,12 @@ namespace AmazingPrincessSarah
             Cx.ColorInit(ref DrawTextWithBlackBorder_color, color_rgba, 1, 1, 1, 1);
             Cx.Text(nfont, text, x, y, 0, DrawTextWithBlackBorder_color, angle);
         }
-        void DrawMenuItem(int nfont, string text, float y, float kx, int flag, int angle)
+        void DrawMenuItem(int nfont, string text, float y, float kx, int flags, int angle)
         {
             float x = blend(-640, 64, kx);
             text = text.ToUpper();
             DrawTextWithBlackBorder(nfont, text, x, y,
-                                    (flag & 8) != 0 ? 0xFFE400FF : 0xA0A0A0FF, angle);
+                                    (flags & 8) != 0 ? 0xFFE400FF : 0xA0A0A0FF, angle);
         }
         void DrawInfoText(string text, float y, int k, bool isLeftSide)
         {
