@@ -150,7 +150,7 @@ namespace AmazingPrincessSarah
             int map_w, map_h;
             int ts;
             float x1, y1;
-            uint f;
+            uint end_tile;
             Entity sarah = entity[0];
 
             // Clears every dynamic entity except Sarah at slot 0 and whatever she holds in
@@ -173,14 +173,14 @@ namespace AmazingPrincessSarah
                     // found by the search.
                     if (tile >= 96 && tile < 104 && tile % 2 == 0)
                     {
-                        f = 0xFFFFFFFF;
+                        end_tile = 0xFFFFFFFF;
                         if (tile == 96 || tile == 98)
                         {
                             // Tile 96 searches only horizontally and tile 98 only vertically. If
-                            // no end tile is found, f is 0xFFFFFFFF and unpacks to x1=y1=65535.
-                            f = InitEntities_FindMovingPlatformEndTile(tile, i, j, tile == 96, tile == 96, tile == 98, tile == 98, 1);
-                            x1 = (float)(f & 0xFFFF);
-                            y1 = (float)((f >> 16) & 0xFFFF);
+                            // no end tile is found, end_tile is 0xFFFFFFFF and unpacks to x1=y1=65535.
+                            end_tile = InitEntities_FindMovingPlatformEndTile(tile, i, j, tile == 96, tile == 96, tile == 98, tile == 98, 1);
+                            x1 = (float)(end_tile & 0xFFFF);
+                            y1 = (float)((end_tile >> 16) & 0xFFFF);
                             GenerateMovingPlatformXY(i, j, x1, y1);
                         }
                     }

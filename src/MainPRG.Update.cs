@@ -685,7 +685,7 @@ namespace AmazingPrincessSarah
         void InitEntities()
         {
             int i, j, subtype, w, h, tile, id, p;
-            uint r;
+            uint end_tile;
             Entity p1 = entity[0], e;
             // Slot 0 is the player and keeps its state. The slot whose index equals p1.son is also
             // kept, and every other slot is emptied.
@@ -708,17 +708,17 @@ namespace AmazingPrincessSarah
                     if (tile >= MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT &&
                         tile < MOVING_PLATFORM_HORIZONTAL_GOINGLEFT &&
                         tile % 2 == 0) {
-                        r = 0xFFFFFFFF;
+                        end_tile = 0xFFFFFFFF;
                         if (tile == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT ||
                             tile == MOVING_PLATFORM_VERTICAL_GOINGDOWN) {
-                            r = InitEntities_FindMovingPlatformEndTile(tile,
+                            end_tile = InitEntities_FindMovingPlatformEndTile(tile,
                                                                        i, j,
                                                                        tile == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT,
                                                                        tile == MOVING_PLATFORM_HORIZONTAL_GOINGRIGHT,
                                                                        tile == MOVING_PLATFORM_VERTICAL_GOINGDOWN, tile == MOVING_PLATFORM_VERTICAL_GOINGDOWN, 1);
-                            // When no end tile is found, r stays 0xFFFFFFFF and both coordinates
+                            // When no end tile is found, end_tile stays 0xFFFFFFFF and both coordinates
                             // arrive as 0xFFFF.
-                            GenerateMovingPlatformXY(i, j, r&0xFFFF, (r>>16)&0xFFFF);
+                            GenerateMovingPlatformXY(i, j, end_tile&0xFFFF, (end_tile>>16)&0xFFFF);
                         }
                     }
                     if (tile == MOVING_PLATFORM_TRIGGERED_GENERIC) {
