@@ -885,9 +885,9 @@ namespace AmazingPrincessSarah
 		{
 			// Castle 0 reuses castle 1's backgrounds. Castles 1 and 3 load one layer, and every
 			// other castle loads three.
-			int n = Math.Max(1, actual_castle);
+			int cn = Math.Max(1, actual_castle);
 			int lim;
-			switch (n) {
+			switch (cn) {
 			case 1:
 			case 3:
 				lim = 1;
@@ -898,7 +898,7 @@ namespace AmazingPrincessSarah
 				break;
 			}
 			for (int i = 0; i < lim; i++)
-				Cx.LoadTexture(id_map_background + i, "image/bk_" + n + "_" + (i + 1));
+				Cx.LoadTexture(id_map_background + i, "image/bk_" + cn + "_" + (i + 1));
 		}
 
 		/// <summary>
