@@ -880,8 +880,8 @@ namespace AmazingPrincessSarah
             DrawBar(cx - w / 2, y, w, 4.0f, 0xFF);
             // The colour fades from red at full loss to green at full health; k is the hp fraction
             // between 0 and 1.
-            uint c = (uint)(0xFF | ((uint)((1.0f - k) * 255) << 24) | ((uint)(k * 255) << 16));
-            DrawBar(cx - w / 2 + 1, y + 1, (w - 2) * k, 2, c);
+            uint color = (uint)(0xFF | ((uint)((1.0f - k) * 255) << 24) | ((uint)(k * 255) << 16));
+            DrawBar(cx - w / 2 + 1, y + 1, (w - 2) * k, 2, color);
         }
 
         private void DrawEnemyGeneric_DrawHpBar(ref Entity e)
