@@ -365,7 +365,7 @@ namespace AmazingPrincessSarah
                 else
                 {
                     // Used to get frame based on distance traveled
-                    int aux1 = (int)Math.Abs(e.start_x - e.x);
+                    int walked_distance = (int)Math.Abs(e.start_x - e.x);
 
                     if ((e.type & 81920) != 0)
                     {
@@ -387,7 +387,7 @@ namespace AmazingPrincessSarah
                     {
                         // Same distance-driven walk as Sarah's, advancing every 6 pixels and
                         // folded to 0..4.
-                        k = (aux1 / 6 + 2) % 8;
+                        k = (walked_distance / 6 + 2) % 8;
 
                         if (k > 4)
                             k = 8 - k;
@@ -418,8 +418,8 @@ namespace AmazingPrincessSarah
 
                 // The byte cast wraps every 16 ticks (counter 17 gives 16), so green and blue ramp
                 // 0 to 240 and restart, pulsing the red frame towards white.
-                byte aux_color = (byte)(e.status_counter * 16);
-                color = 0xFF0000FF | (uint)(aux_color << 16) | (uint)(aux_color << 8);
+                byte white_level = (byte)(e.status_counter * 16);
+                color = 0xFF0000FF | (uint)(white_level << 16) | (uint)(white_level << 8);
             }
 
             if ((e.status & ENTITY_TYPE_GHOST) != 0)
@@ -460,18 +460,18 @@ namespace AmazingPrincessSarah
                 }               
             }
 
-                int boss_death_delay_factor = 1;
+                int y_offset = 1;
                 if (isZombieTeleporting(ref e))
                 {
                     k = 5;
                     // Rises with status_counter up to 64 and falls back after, so the frame sinks
                     // to zero height at 64 and rises again: counter 40 gives 40, counter 100 gives
                     // 28.
-                    boss_death_delay_factor = e.status_counter < 64 ? e.status_counter : 128- e.status_counter;
+                    y_offset = e.status_counter < 64 ? e.status_counter : 128- e.status_counter;
                     // At least 1, so the one-pixel row skip of the normal frame is kept and the
                     // height never exceeds 63.
-                    if (boss_death_delay_factor < 1)
-                        boss_death_delay_factor = 1;
+                    if (y_offset < 1)
+                        y_offset = 1;
                 }
 
             if((e.type == ENTITY_TYPE_ACTOR) && 
@@ -487,7 +487,7 @@ namespace AmazingPrincessSarah
             }
 
             DrawEnemyGeneric_DrawFrame(e.bob_id, e.x, e.y, k,
-                        boss_death_delay_factor,
+                        y_offset,
                         color, DrawAngle, e.isLeftFacing);
 
             if (e.type == ENTITY_TYPE_FIRE_ELEMENTAL)
