@@ -627,8 +627,8 @@ namespace AmazingPrincessSarah
                 
             else
             {
-                uint aux2 = (uint)Math.Min(255, (e.status_counter - 240) * 10);
-                color = 0xFF0000FF | aux2 << 16 | aux2 << 8;
+                uint white_level = (uint)Math.Min(255, (e.status_counter - 240) * 10);
+                color = 0xFF0000FF | white_level << 16 | white_level << 8;
             }
 
             Cx.DrawSpriteCropped(e.bob_id, 
