@@ -151,22 +151,22 @@ namespace AmazingPrincessSarah
         float x;
         float y;
         int k;
-        float R;
+        float wow_width;
         int count;
 
         y = sarah_top - 64f - game_phase_counter * 0.05f;
 
-        R = 128f;
+        wow_width = 128f;
         count = 32;
 
         // Goes from 1 to 0 over 100 ticks, shrinking the 32-pixel sway to nothing.
-        float R_From = 1.0f - Math.Min(game_phase_counter * 0.01f, 1.0f);
+        float sway_factor = 1.0f - Math.Min(game_phase_counter * 0.01f, 1.0f);
 
         for (k = 0; k < count; k++)
         {
             // Each row k is a one-pixel slice of sprite 28; rows are 153 degrees apart in phase
             // and turn 10 degrees per tick.
-            x = sarah_cx - R / 2 + R_From *
+            x = sarah_cx - wow_width / 2 + sway_factor *
                         32 *
                         Cx.CosDeg(game_phase_counter * 10 + k * 153);
 
@@ -175,9 +175,9 @@ namespace AmazingPrincessSarah
                 28,
                 x,
                 y + k * 1,
-                R,
+                wow_width,
                 1,
-                0, k, (int)R, 1,
+                0, k, (int)wow_width, 1,
                 0xFFFFFFFF,
                 0,
                 0);
