@@ -919,11 +919,11 @@ namespace AmazingPrincessSarah
         {
             for(int n = 0; n < MAX_ENTITIES; n++)
             {
-                Entity j = entity[n];
-                if((j.type & 32) != 0)
+                Entity e = entity[n];
+                if((e.type & 32) != 0)
                 {                        
-                    if(isRoughlyOnscreen(ref j))
-                        DrawEnemyGeneric(ref j);
+                    if(isRoughlyOnscreen(ref e))
+                        DrawEnemyGeneric(ref e);
                 }
             }
         }
