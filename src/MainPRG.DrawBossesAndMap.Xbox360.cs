@@ -34,27 +34,27 @@ namespace AmazingPrincessSarah
         void DrawBoss_4_DrawSingleFrame(ref Entity e, int k, uint color)
         {
             const int size = 128;
-            float dx, tx;
+            float DrawAngle, lean_ticks;
             // Tilt grows only with the part of the speed above 2, scaled by MAX_GRAVITY. A speed
             // of 2 or less gives no tilt.
-            dx = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
+            DrawAngle = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
             if (e.status == ENTITY_TYPE_FATTY)
             {
-                dx += e.status_counter * 0.03f * Math.Sign(e.vx);
+                DrawAngle += e.status_counter * 0.03f * Math.Sign(e.vx);
             }
             if (e.status == ENTITY_TYPE_TRIGGER)
             {
                 // Tilt starts 30 ticks into this status and grows linearly toward the facing side.
                 // It stops at 60 more ticks, giving a maximum of 0.6.
-                tx = e.status_counter - 30;
-                if (tx > 0)
+                lean_ticks = e.status_counter - 30;
+                if (lean_ticks > 0)
                 {
-                    dx = 0.01f * Math.Min(tx, 60) * (e.isLeftFacing ? -1 : 1);
+                    DrawAngle = 0.01f * Math.Min(lean_ticks, 60) * (e.isLeftFacing ? -1 : 1);
                 }
             }
             // The frame index k selects a 128-px cell in a strip 4 cells wide. For example, k = 6
             // gives column 2, row 1.
-            Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, size, size, (k % 4) * size, (k / 4) * size + 1, size, size, color, dx, e.isLeftFacing ? 1 : 0, ref DrawBoss_4_center);
+            Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, size, size, (k % 4) * size, (k / 4) * size + 1, size, size, color, DrawAngle, e.isLeftFacing ? 1 : 0, ref DrawBoss_4_center);
         }
         void DrawBoss_4(int boss_id)
         {

@@ -764,9 +764,9 @@ namespace AmazingPrincessSarah
         // 90; counter 60 gives 0.3.
         if (e.status == ENTITY_TYPE_TRIGGER)
         {
-            float n = e.status_counter - 30;
-            if (n > 0)
-                DrawAngle = 0.01f * Math.Min(n, 60f) *
+            float lean_ticks = e.status_counter - 30;
+            if (lean_ticks > 0)
+                DrawAngle = 0.01f * Math.Min(lean_ticks, 60f) *
                             (e.isLeftFacing ? -1 : 1);
         }
 
