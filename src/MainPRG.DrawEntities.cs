@@ -1438,7 +1438,7 @@ namespace AmazingPrincessSarah
     {
 
             float x, y;
-            float ix;
+            float fade;
             float ts = 64f;
             int shift_back;
 
@@ -1462,8 +1462,8 @@ namespace AmazingPrincessSarah
                 }
 
             // Runs from 1 down towards -2 over each 300-tick cycle.
-            ix = 1.0f - (app_counter % 300) / 100.0f;
-            DrawWhiteFade(ix);
+            fade = 1.0f - (app_counter % 300) / 100.0f;
+            DrawWhiteFade(fade);
         }
         #endregion DRAWING
     }
