@@ -138,7 +138,7 @@ namespace AmazingPrincessSarah
         void DrawMapBackground_4(float x_base, float k, uint color, bool isDrawingForeground)
         {
             float x, y, h, factor;
-            Entity e, boss = entity[0];
+            Entity e, player = entity[0];
             if (actual_castle == 4)
             {
                 int id = GetUniqueEntityId(ENTITY_TYPE_BOSS);
@@ -169,9 +169,9 @@ namespace AmazingPrincessSarah
                 return;
             }
             factor = 0.01f;
-            if (boss != null && boss.status == ENTITY_TYPE_FLAME)
+            if (player != null && player.status == ENTITY_TYPE_FLAME)
             {
-                factor = blend(factor, factor * 3, Cx.SinDeg(boss.status_counter * 9) * 100);
+                factor = blend(factor, factor * 3, Cx.SinDeg(player.status_counter * 9) * 100);
             }
             h = 720;
             y = blend(360 - h, 0, k * 100) + DrawMapBackground_4_ForcedYOffset;
