@@ -882,7 +882,7 @@ namespace AmazingPrincessSarah
         {
             int boss_id;
             Matrix m1, m2, m3, m4;
-            float cx, cy, s, k, r;
+            float cx, cy, s, k, shake_y;
             
             int size = map.tile_size;
             Entity player = entity[0];
@@ -980,15 +980,15 @@ namespace AmazingPrincessSarah
                 Matrix.Multiply(ref m4, ref m3, out m4);
             }
             
-            r = 180;
+            shake_y = 180;
             if (UpdateCamera_shake_counter > 0)
             {
                 UpdateCamera_shake_counter--;
                 // The shake offset alternates sign and shrinks as the counter runs down. Counter
-                // values 4, 3, 2 give r = 176, 183, 178.
-                r += UpdateCamera_shake_counter * (UpdateCamera_shake_counter % 2 == 0 ? -1 : 1);
+                // values 4, 3, 2 give shake_y = 176, 183, 178.
+                shake_y += UpdateCamera_shake_counter * (UpdateCamera_shake_counter % 2 == 0 ? -1 : 1);
             }
-            Matrix.CreateTranslation(320*1000, r*1000, 0, out m2);
+            Matrix.CreateTranslation(320*1000, shake_y*1000, 0, out m2);
 
             Matrix.Multiply(ref m4, ref m2, out isOnscreen_matrix);
             Matrix.Multiply(ref isOnscreen_matrix, ref Cx.spriteBatch_scalingmatrix, out DrawScreen_camera_matrix);

@@ -301,13 +301,13 @@ namespace AmazingPrincessSarah
         {
             Matrix t1, t2, s, r;
             float new_cx, new_cy, new_s, s_factor, shake_y;
-            int tmp_id;
+            int boss_id;
             int TS = map.tile_size;
             Entity player = entity[0], pseudoEntity = null;
             new_cx = player.x + player.vx * 32;
             new_cy = player.y - TS * 3;
             new_s = 1;
-            tmp_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 1);
+            boss_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 1);
             if (game_phase == 0)
             {
                 new_s = blend(2, 1, Cx.Clamp((game_phase_counter - id_zombie_teleport_sound) * 100f / 240, 0, 100));
@@ -316,9 +316,9 @@ namespace AmazingPrincessSarah
             {
                 UpdateCamera_CutScene(ref new_cx, ref new_cy, ref new_s);
             }
-            else if (tmp_id >= 0)
+            else if (boss_id >= 0)
             {
-                Entity boss = entity[tmp_id];
+                Entity boss = entity[boss_id];
                 new_cx = (player.x + boss.x) / 2;
                 new_cy -= TS * 3;
                 if (actual_castle == 1)
