@@ -80,7 +80,7 @@ namespace AmazingPrincessSarah
     {
       Entity p, e;
       float x, y, w, h, scale;
-      int serie;
+      int hp_height;
       UInt32 color; uint alpha;
 
       p = this.entity[0]; // Player
@@ -113,8 +113,8 @@ namespace AmazingPrincessSarah
       this.Cx.DrawSpriteCropped(38, x, y, w, h, 0, 0, 32, 32, color, 0.0F, 0);
       if (p.hp > 0)
       {
-        serie = (id_menu_bk * p.hp / p.max_hp);
-        this.Cx.DrawSpriteCropped(38, x, y + 29 - serie, w, (float)serie, 32, id_save_statue - serie, 32, serie, color, 0.0F, 0);
+        hp_height = (id_menu_bk * p.hp / p.max_hp);
+        this.Cx.DrawSpriteCropped(38, x, y + 29 - hp_height, w, (float)hp_height, 32, id_save_statue - hp_height, 32, hp_height, color, 0.0F, 0);
       }
 
       // Life number

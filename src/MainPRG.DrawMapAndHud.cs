@@ -549,7 +549,7 @@ namespace AmazingPrincessSarah
         void DrawHUD()
         {
             float x, y, f, h;
-            int tmp;
+            int hp_height;
             Entity player = entity[0], boss;
             uint color;
             uint alpha;
@@ -577,10 +577,10 @@ namespace AmazingPrincessSarah
             Cx.DrawSpriteCropped(38, x, y, f, f, 0, 0, 32, 32, color);
             if (player.hp > 0)
             {
-                tmp = id_menu_bk * player.hp / player.max_hp;
+                hp_height = id_menu_bk * player.hp / player.max_hp;
                 // The icon fills upward: its bottom edge stays fixed and the height grows with hp
                 // / max_hp.
-                Cx.DrawSpriteCropped(38, x, y + 29 - tmp, f, tmp, 32, id_save_statue - tmp, 32, tmp, color);
+                Cx.DrawSpriteCropped(38, x, y + 29 - hp_height, f, hp_height, 32, id_save_statue - hp_height, 32, hp_height, color);
             }
             y += 26;
             x = DrawNumMedium(player.hp, x + 16, y, color, 0, 1);
