@@ -954,10 +954,10 @@ namespace AmazingPrincessSarah
         void DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(float dx, float w, float y, uint c, bool isClamp2PlatformNeeded)
         {
             float TS = map.tile_size;
-            float size, height = 720, dy, h;
+            float size, height = 720, src_x, src_w;
             // World offset over 67 tiles maps to a fraction of the 720 px source.
-            dy = dx / (67 * TS);
-            h = w / (67 * TS);
+            src_x = dx / (67 * TS);
+            src_w = w / (67 * TS);
             size = 4000;
             float factor = 1;
             // The column stops at tile row 28. The source height shrinks by the same factor so the
@@ -967,7 +967,7 @@ namespace AmazingPrincessSarah
                 size = 28 * TS - y;
                 factor = size / 4000;
             }
-            Cx.DrawSpriteCropped(id_map_background, 173 * TS + dx, y, w, size, (int)(dy * height), 0, (int)(h * height), (int)(factor * height), c);
+            Cx.DrawSpriteCropped(id_map_background, 173 * TS + dx, y, w, size, (int)(src_x * height), 0, (int)(src_w * height), (int)(factor * height), c);
         }
     }
 }
