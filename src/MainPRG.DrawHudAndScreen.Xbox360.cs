@@ -364,7 +364,7 @@ namespace AmazingPrincessSarah
 
     private void DrawScreen_SetLightFactor()
     {
-      Entity p; float tmp_factor;
+      Entity p; float light_factor;
 
       p = this.entity[0]; // Player
 
@@ -372,8 +372,8 @@ namespace AmazingPrincessSarah
       // over 16000 further frames.
       if (p.status == ENTITY_TYPE_FATTY && p.status_counter > 120)
       {
-        tmp_factor = Math.Max(0.0F, 1.0F - ((p.status_counter - 120) / 16000.0F));
-        this.Cx.SetSpriteDrawFactor(tmp_factor, tmp_factor, tmp_factor, 1.0F);
+        light_factor = Math.Max(0.0F, 1.0F - ((p.status_counter - 120) / 16000.0F));
+        this.Cx.SetSpriteDrawFactor(light_factor, light_factor, light_factor, 1.0F);
       }
     }
 

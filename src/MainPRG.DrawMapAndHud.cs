@@ -828,14 +828,14 @@ namespace AmazingPrincessSarah
 
         void DrawScreen_SetLightFactor()
         {
-            float t;
+            float light_factor;
             Entity player = entity[0];
             if (player.status == ENTITY_TYPE_FATTY && player.status_counter > id_enemy_skeleton)
             {
                 // The scene darkens linearly to black over 16000 counter steps past the threshold.
                 // Nothing here resets the factor afterwards.
-                t = Math.Max(0, 1 - (player.status_counter - id_enemy_skeleton) / 16000.0f);
-                Cx.SetSpriteDrawFactor(t, t, t, 1);
+                light_factor = Math.Max(0, 1 - (player.status_counter - id_enemy_skeleton) / 16000.0f);
+                Cx.SetSpriteDrawFactor(light_factor, light_factor, light_factor, 1);
             }
         }
 
