@@ -550,10 +550,10 @@ namespace AmazingPrincessSarah
     private void DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack()
     {
       int tile = this.map.tile_size;
-      int e_boss = this.GetUniqueEntityId(ENTITY_TYPE_BOSS);
-      if (e_boss >= 0)
+      int i_boss = this.GetUniqueEntityId(ENTITY_TYPE_BOSS);
+      if (i_boss >= 0)
       {
-        Entity e = this.entity[e_boss];
+        Entity e = this.entity[i_boss];
         if (e.status == ENTITY_TYPE_OBJECT && this.Cx.isWithinRange(e.status_counter, 200, 360))
         {
           tile = this.map.tile_size;

@@ -23,40 +23,40 @@ if(boss.status == ENTITY_TYPE_OBJECT &&
 Cx.isWithinRange(boss.status_counter, 200, 360)) {
 scale = map.tile_size;
 
-float x, color, w;
+float x, y, w;
 uint fire_color = 0xFFFFFFF0;
 // Maps counter 200..360 onto 0..100.
-color = blend(-4000, id_knight_parries_sound * scale, (boss.status_counter-200)*100/160f);
+y = blend(-4000, id_knight_parries_sound * scale, (boss.status_counter-200)*100/160f);
 
 // Columns are laid edge to edge from x=0. Each x is the sum of the previous widths, so changing
 // one width shifts all later columns.
 x = 0;
 w = 7*scale;
-DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, color, fire_color, false);
+DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, false);
 
 x += w;
 w = 3*scale;
-DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, color, fire_color, true);
+DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, true);
 
 x += w;
 w = id_sarah_jump_sound*scale;
-DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, color, fire_color, false);
+DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, false);
 
 x += w;
 w = 3*scale;
-DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, color, fire_color, true);
+DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, true);
 
 x += w;
 w = id_sarah_jump_sound*scale;
-DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, color, fire_color, false);
+DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, false);
 
 x += w;
 w = 3*scale;
-DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, color, fire_color, true);
+DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, true);
 
 x += w;
 w = 11*scale;
-DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, color, fire_color, false);
+DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, false);
 }
 }
 }
