@@ -936,12 +936,12 @@ namespace AmazingPrincessSarah
     private void DrawLogoIntro_DrawMitavanLogo(ref Entity e)
     {
       int t = this.menu_phase_counter;
-      float w, h, linear_distorsion;
+      float height, width, linear_distorsion;
       // The alpha reaches 255 at t = 64 and the scale reaches 1 at t = 50.
       uint a = (uint)Math.Min(255, t * 4);
-      w = (float)Math.Min(1.0F, 0.75F + 0.005F * t);
+      height = (float)Math.Min(1.0F, 0.75F + 0.005F * t);
 
-      h = 192 * w; w = 256 * w;
+      width = 192 * height; height = 256 * height;
 
       linear_distorsion = 0.0F;
 
@@ -950,7 +950,7 @@ namespace AmazingPrincessSarah
         linear_distorsion = 0.005F * (e.start_x - e.x);
       }
 
-      this.Cx.DrawSpriteCropped(id_mitavan_logo, e.x, e.y, h, w, 0, 0, 384, 512, 0xFFFFFF00 | a, linear_distorsion, 0, ref this.DrawLogoIntro_DrawMitavanLogo_centre);
+      this.Cx.DrawSpriteCropped(id_mitavan_logo, e.x, e.y, width, height, 0, 0, 384, 512, 0xFFFFFF00 | a, linear_distorsion, 0, ref this.DrawLogoIntro_DrawMitavanLogo_centre);
     }
 
     private void DrawLogoIntro()

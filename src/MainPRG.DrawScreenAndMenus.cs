@@ -366,25 +366,25 @@ Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
 private void DrawLogoIntro_DrawMitavanLogo(ref Entity e) {
 int counter = menu_phase_counter;
 float scaling;
-float padx;
-float w, h;
+float width;
+float height, tilt;
 
 // Alpha reaches 255 at counter 64. Scale grows from 0.75 to 1 by counter 50.
 int alpha = System.Math.Min(255, counter*4);
 
 scaling = (float)System.Math.Min(1, 0.75f+0.005f*counter);
-padx = 192*scaling;
-w = 256*scaling;
-h = 0;
+width = 192*scaling;
+height = 256*scaling;
+tilt = 0;
 
 if(e.vx != 0) {
 // Tilt grows with distance from the start position.
-h = 0.005f*(e.start_x-e.x);
+tilt = 0.005f*(e.start_x-e.x);
 }
 
-Cx.DrawSpriteCropped(id_mitavan_logo, e.x, e.y, padx, w,
+Cx.DrawSpriteCropped(id_mitavan_logo, e.x, e.y, width, height,
 0, 0, 384, ENTITY_TYPE_BOMBERBEAST,
-0xFFFFFF00 | (uint)alpha, h, 0, ref DrawLogoIntro_DrawMitavanLogo_centre);
+0xFFFFFF00 | (uint)alpha, tilt, 0, ref DrawLogoIntro_DrawMitavanLogo_centre);
 }
 
 private void DrawLogoIntro() {
