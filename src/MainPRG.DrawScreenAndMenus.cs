@@ -590,11 +590,11 @@ DrawMenu(y_base, y_offset, menu_blend);
 }
 
 private void DrawMenuTitle(string text) {
-float padx;
+float text_w;
 const float pady = 16;
 
-padx = Cx.TextWidth(id_font_menu_text, text, 0);
-DrawTextWithBlackBorder(id_font_menu_text, text, 576-padx, pady, 0xFFE40000 | GetMenuAlphaFade(), 0);
+text_w = Cx.TextWidth(id_font_menu_text, text, 0);
+DrawTextWithBlackBorder(id_font_menu_text, text, 576-text_w, pady, 0xFFE40000 | GetMenuAlphaFade(), 0);
 }
 
 private void DrawMenuControls() {
