@@ -598,8 +598,8 @@ DrawTextWithBlackBorder(id_font_menu_text, text, 576-text_w, pady, 0xFFE40000 | 
 }
 
 private void DrawMenuControls() {
-float x, y, w, h;
-int i, i2, menu_n_item_noblank;
+float x, y, keyboard_x, controller_x;
+int i, binding_i, menu_n_item_noblank;
 uint text_color, color_standard;
 
 uint overlay_color = GetMenuAlphaFade();
@@ -613,13 +613,13 @@ const float control_control_x = control_arrow_x+96;
 
 y = 36-control_text_spacing/2;
 x = control_base_x;
-w = control_arrow_x;
-h = control_control_x;
+keyboard_x = control_arrow_x;
+controller_x = control_control_x;
 text_color = 0xFFE40000 | overlay_color;
 color_standard = 0xA0A0A000 | overlay_color;
 
-DrawTextWithBlackBorder(id_font_menu_small, language.Item(153), w-32, y, text_color, 0); // Keyboard
-DrawTextWithBlackBorder(id_font_menu_small, language.Item(154), h, y, text_color, 0); // Controller
+DrawTextWithBlackBorder(id_font_menu_small, language.Item(153), keyboard_x-32, y, text_color, 0); // Keyboard
+DrawTextWithBlackBorder(id_font_menu_small, language.Item(154), controller_x, y, text_color, 0); // Controller
 
 y += control_text_spacing*2;
 
@@ -639,19 +639,19 @@ DrawTextWithBlackBorder(0, menu_item[i], x, y, color, 0);
 if(i < menu_n_item-2) {
 bool isItemBlinking;
 // Binding maps are read one slot past the menu index.
-i2 = i+1;
+binding_i = i+1;
 isItemBlinking = (MenuControls_Update_isChangingBindingcounter/id_mitavan_logo)%2 == 0 || i!=menu_item_selected;
 // The column being edited blinks. The other column is always drawn.
 if(!MenuControls_Update_isSelectingKeyboard || isItemBlinking) {
-string b = Cx.Key2String(temp_control_map_keyboard[i2]);
+string key_name = Cx.Key2String(temp_control_map_keyboard[binding_i]);
 color = i==menu_item_selected && MenuControls_Update_isSelectingKeyboard ? text_color : color_standard;
-DrawTextWithBlackBorder(0, b, w, y, color, 0);
+DrawTextWithBlackBorder(0, key_name, keyboard_x, y, color, 0);
 }
 
 if(MenuControls_Update_isSelectingKeyboard || isItemBlinking) {
-string b = Cx.JoystickButtons2String(temp_control_map_joystick[i2], isUsing360Pad);
+string button_name = Cx.JoystickButtons2String(temp_control_map_joystick[binding_i], isUsing360Pad);
 color = i==menu_item_selected && !MenuControls_Update_isSelectingKeyboard ? text_color : color_standard;
-DrawTextWithBlackBorder(0, b, h, y, color, 0);
+DrawTextWithBlackBorder(0, button_name, controller_x, y, color, 0);
 }
 }
 
