@@ -757,9 +757,9 @@ DrawTextWithBlackBorder(id_font_menu, language.Item(135)+message_counter, x, y, 
 }
 
 private void DrawMenuGraphics() {
-float x, y, w, h;
+float x, y, label_x, value_x;
 int menu_i;
-uint menu_i_alpha;
+uint item_color;
 
 uint overlay_color = GetMenuAlphaFade();
 
@@ -773,18 +773,18 @@ float text_y_shift = -8;
 DrawMenuTitle(language.Item(9));
 
 x = 64;
-w = x + control_text_spacing;
+label_x = x + control_text_spacing;
 y = title_left_padding + control_text_spacing*2;
 
-h = x+224;
+value_x = x+224;
 
 for(menu_i=0; menu_i<menu_n_item; menu_i++) {
 
-menu_i_alpha = (menu_i == menu_item_selected ? 0xFFE40000 : 0xA0A0A000) | overlay_color;
+item_color = (menu_i == menu_item_selected ? 0xFFE40000 : 0xA0A0A000) | overlay_color;
 DrawTextWithBlackBorder(id_font_menu_small,
 menu_item[menu_i],
-w, y+text_y_shift,
-menu_i_alpha, 0);
+label_x, y+text_y_shift,
+item_color, 0);
 
 string option_value = "";
 if(menu_i == 0) {
@@ -798,8 +798,8 @@ option_value = language.Item(MenuGraphics_isFiltered ? 37 : 38);
 }
 
 DrawTextWithBlackBorder(id_font_menu_small, option_value,
-h, y+text_y_shift,
-menu_i_alpha, 0);
+value_x, y+text_y_shift,
+item_color, 0);
 
 // Extra gap after the third item.
 y += control_text_spacing*(menu_i==2 ? 2 : 1);
