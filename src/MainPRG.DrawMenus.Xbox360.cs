@@ -353,7 +353,7 @@ namespace AmazingPrincessSarah
 
 		void DrawMenuShowCredits()
 		{
-			int l = 2;
+			int font_id = 2;
 			float x, y;
 			float y_next = 40;
 			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
@@ -366,31 +366,31 @@ namespace AmazingPrincessSarah
 			y += y_next;
 			uint color = 0xffffff00 | GetMenuAlphaFade();
 			DrawTextWithBlackBorder(
-				l,
+				font_id,
 				language.Item(id_throwable),
 				x, y, color,
 				0);
 			y += y_next;
 			DrawTextWithBlackBorder(
-				l,
+				font_id,
 				language.Item(91),
 				x, y, color,
 				0);
 
 			y += y_next * 1.5f;
 			DrawTextWithBlackBorder(
-				l - 1,
+				font_id - 1,
 				language.Item(92),
 				 x, y, color, 0);
 
 			y += y_next * 1.5f;
 			DrawTextWithBlackBorder(
-				l - 1,
+				font_id - 1,
 				language.Item(93),
 				 x, y, color, 0);
 			y += y_next / 2;
 			DrawTextWithBlackBorder(
-				l - 1,
+				font_id - 1,
 				language.Item(94),
 				 x, y, color, 0);
 
@@ -400,7 +400,7 @@ namespace AmazingPrincessSarah
 		void DrawMenuDeleteSaveConfirm()
 		{
 			int i;
-			int size = 1;
+			int font_id = 1;
 			float x, y;
 			float y_next = 40;
 
@@ -412,15 +412,15 @@ namespace AmazingPrincessSarah
 			for (i = 0; i < 3; i++)
 			{
 				DrawTextWithBlackBorder(
-					size,
+					font_id,
 					language.Item(20 + i),
 							 x, y,
 							 0xffffff00 | GetMenuAlphaFade(), 0);
 				y += y_next;
 				if (i == 1)
 				{
-					// The last line switches to font size 4.
-					size = 4;
+					// The last line switches to font 4.
+					font_id = 4;
 				}
 			}
 		}

@@ -819,13 +819,13 @@ DrawMenuTitle(language.Item(19));
 x = 64;
 y = title_left_padding+y_offset*2;
 
-int text_i;
-text_i = id_font_menu_small;
+int font_id;
+font_id = id_font_menu_small;
 for(i=0; i<3; i++) {
-DrawTextWithBlackBorder(text_i, language.Item(id_sarah_jump_sound+i), x, y, 0xFFFFFF00 | GetMenuAlphaFade(), 0);
+DrawTextWithBlackBorder(font_id, language.Item(id_sarah_jump_sound+i), x, y, 0xFFFFFF00 | GetMenuAlphaFade(), 0);
 y += y_offset;
 // The third line switches to font 4.
-if(i == 1) text_i = 4;
+if(i == 1) font_id = 4;
 }
 }
 
