@@ -567,7 +567,7 @@ namespace AmazingPrincessSarah
 		void DrawMenuNewGamePlus()
 		{
 			float x, y, y_next;
-			int w, h_sprite, c;
+			int w, h_sprite, item_number;
 			int i;
 			uint alpha = GetMenuAlphaFade();
 			Cx.DrawFlatSquare(0, 0, Canv.CANVAS_W, Canv.CANVAS_H,
@@ -604,44 +604,44 @@ namespace AmazingPrincessSarah
 
 			y += 16;
 			float y_term = 16;
-			int size_desc = 0;
+			int font_id = 0;
 			w = 464 / 2;
 			y = DrawDescMultiLine(
 						language.Item(110 + menu_item_selected),
 						x, y, y_term, 0xb0b0b000 | alpha,
 						w
 					);
-			c = menu_item_selected + 1;
-			// c is the 1-based selection; each extra line is chosen by its value.
-			if (c >= 4)
+			item_number = menu_item_selected + 1;
+			// item_number is the 1-based selection; each extra line is chosen by its value.
+			if (item_number >= 4)
 			{
-				DrawTextWithBlackBorder(size_desc,
+				DrawTextWithBlackBorder(font_id,
 					language.Item(120),
 							 x, y, 0x60ff6000 | alpha, 0);
 			}
 			x += w / 2;
-			if (c > 2)
+			if (item_number > 2)
 			{
-				DrawTextWithBlackBorder(size_desc,
-									language.Item(c == 7 ? 122 : 121),
+				DrawTextWithBlackBorder(font_id,
+									language.Item(item_number == 7 ? 122 : 121),
 					x, y, 0xff606000 | alpha, 0);
 				y += y_term;
 			}
 
-			if (c == 6)
+			if (item_number == 6)
 			{
 				for (i = 0; i < 2; i++)
 				{
-					DrawTextWithBlackBorder(size_desc,
+					DrawTextWithBlackBorder(font_id,
 						language.Item(123 + i),
 						x, y, 0xff606000 | alpha, 0);
 					y += y_term;
 				}
 			}
 
-			if (c == 7)
+			if (item_number == 7)
 			{
-				DrawTextWithBlackBorder(size_desc,
+				DrawTextWithBlackBorder(font_id,
 					language.Item(125),
 					x, y, 0xff606000 | alpha, 0);
 			}

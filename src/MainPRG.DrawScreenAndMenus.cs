@@ -941,7 +941,7 @@ y += y_offset;
 
 private void DrawMenuNewGamePlus() {
 float x, y, w, h;
-int i, i2, level;
+int i, item_number, font_id;
 
 uint overlay_color = GetMenuAlphaFade();
 
@@ -981,32 +981,32 @@ y += control_text_spacing;
 y += 16;
 h = 16;
 
-level = 0;
+font_id = 0;
 
 y = DrawDescMultiLine(language.Item(110+menu_item_selected), x, y, 16, 0xB0B0B000 | overlay_color, description_width);
 // 1-based index of the selected item, used for the extra lines below.
-i2 = menu_item_selected+1;
+item_number = menu_item_selected+1;
 
-if(i2 >= 4) DrawTextWithBlackBorder(level, language.Item(id_enemy_skeleton), x, y, 0x60FF6000 | overlay_color, 0);
+if(item_number >= 4) DrawTextWithBlackBorder(font_id, language.Item(id_enemy_skeleton), x, y, 0x60FF6000 | overlay_color, 0);
 x += description_width/2;
 
-if(i2 > 2) {
+if(item_number > 2) {
 DrawTextWithBlackBorder(
-level, language.Item(i2 == 7 ? 122 : 121),
+font_id, language.Item(item_number == 7 ? 122 : 121),
 x, y,
 0xFF606000 | overlay_color, 0);
 y += h;
 
-if(i2 == 6) for(i=0; i<2; i++) {
+if(item_number == 6) for(i=0; i<2; i++) {
 DrawTextWithBlackBorder(
-level, language.Item(123+i),
+font_id, language.Item(123+i),
 x, y,
 0xFF606000 | overlay_color, 0);
 y += h;
 }
 
-if(i2 == 7) DrawTextWithBlackBorder(
-level, language.Item(125),
+if(item_number == 7) DrawTextWithBlackBorder(
+font_id, language.Item(125),
 x, y,
 0xFF606000 | overlay_color, 0);
 }
