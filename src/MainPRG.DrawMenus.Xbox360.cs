@@ -651,18 +651,18 @@ namespace AmazingPrincessSarah
 			float y_spacing, uint color, int max_width)
 		{
 			string part;
-			int n = 0;
+			int start = 0;
 			string line = "";
-			bool hit = false;
+			bool is_line_complete = false;
 			do
 			{
 				// Adds words while the prefix stays narrower than max_width. A first word that is
 				// too wide is still taken whole, so every call moves forward.
-				int end_pos = desc.IndexOf(" ", n);
+				int end_pos = desc.IndexOf(" ", start);
 				if (end_pos < 0)
 				{
 					end_pos = desc.Length;
-					hit = true;
+					is_line_complete = true;
 				}
 				// part always runs from the start of desc, so line holds the longest prefix that
 				// fits.
@@ -670,18 +670,18 @@ namespace AmazingPrincessSarah
 				if (Cx.TextWidth(0, part, 0) < max_width)
 				{
 					line = part;
-					n = end_pos + 1;
+					start = end_pos + 1;
 				}
 				else
 				{
-					if (n == 0)
+					if (start == 0)
 					{
 						line = part;
-						n = end_pos + 1;
+						start = end_pos + 1;
 					}
-					hit = true;
+					is_line_complete = true;
 				}
-			} while (!hit);
+			} while (!is_line_complete);
 
 			DrawTextWithBlackBorder(
 				0,
@@ -690,9 +690,9 @@ namespace AmazingPrincessSarah
 
 			// The rest of the text is drawn one y_spacing lower by recursion; the return is the y
 			// just below the last line.
-			if (n < desc.Length)
+			if (start < desc.Length)
 			{
-				return DrawDescMultiLine(desc.Substring(n), x, y + y_spacing, y_spacing, color,
+				return DrawDescMultiLine(desc.Substring(start), x, y + y_spacing, y_spacing, color,
 						max_width);
 			}
 

@@ -1019,11 +1019,11 @@ x, y,
 /// and the call repeats on the same string.
 /// </summary>
 private float DrawDescMultiLine(string desc, float x, float y, float y_spacing, uint color, int max_width) {
-string buffer, buffer_2;
+string line, part;
 bool is_line_complete;
 
 int start = 0;
-buffer = "";
+line = "";
 
 is_line_complete = false;
 do {
@@ -1034,9 +1034,9 @@ word_end = desc.Length;
 is_line_complete = true;
 }
 
-buffer_2 = desc.Substring(0, word_end);
-if(Cx.TextWidth(0, buffer_2, 0) < max_width) {
-buffer = buffer_2;
+part = desc.Substring(0, word_end);
+if(Cx.TextWidth(0, part, 0) < max_width) {
+line = part;
 // The +1 skips the separating space, so the next line never starts with a blank.
 start = word_end+1;
 } else {
@@ -1044,7 +1044,7 @@ is_line_complete = true;
 }
 } while(!is_line_complete);
 
-DrawTextWithBlackBorder(0, buffer, x, y, color, 0);
+DrawTextWithBlackBorder(0, line, x, y, color, 0);
 if(start < desc.Length) return DrawDescMultiLine(desc.Substring(start), x, y+y_spacing, y_spacing, color, max_width);
 
 return y+y_spacing;
