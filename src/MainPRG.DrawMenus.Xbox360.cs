@@ -346,8 +346,8 @@ namespace AmazingPrincessSarah
 		{
 			// Text alpha stays 0 until menu_blend reaches 40% of MAX_MENU_BLEND, then climbs to
 			// 255 by about 73% (slope 3), so screens fade their text in after the slide has begun.
-			float tmp = menu_blend / MAX_MENU_BLEND;
-			return (uint)(Cx.Clamp((tmp - 0.4f) * 3.0f, 0.0f, 1.0f) * 255);
+			float blend = menu_blend / MAX_MENU_BLEND;
+			return (uint)(Cx.Clamp((blend - 0.4f) * 3.0f, 0.0f, 1.0f) * 255);
 		}
 
 
