@@ -310,10 +310,10 @@ namespace AmazingPrincessSarah
 
 			x = 64;
 			y += y_next * 2;
-			string x_str;
-			float x_offset, xx;
+			string option_value;
+			float x_offset, value_x;
 			x_offset = 40;
-			xx = x + 32 * 5;
+			value_x = x + 32 * 5;
 			for (i = 0; i < menu_n_item; i++)
 			{
 				// The low byte carries the fade alpha, so the base colours keep it at zero.
@@ -321,18 +321,18 @@ namespace AmazingPrincessSarah
 				DrawTextWithBlackBorder(2,
 				menu_item[i], x + x_offset, y - 8, color,
 					0);
-				x_str = "";
+				option_value = "";
 				if (i == 0)
 				{
-					x_str = language.Item(sound.isPlayMusicAllowed ? 37 : 38);
+					option_value = language.Item(sound.isPlayMusicAllowed ? 37 : 38);
 				}
 				else if (i == 1)
 				{
-					x_str = language.Item(sound.isPlaySoundFXAllowed ? 37 : 38);
+					option_value = language.Item(sound.isPlaySoundFXAllowed ? 37 : 38);
 				}
 				DrawTextWithBlackBorder(2,
-					x_str,
-					xx, y - 8, color,
+					option_value,
+					value_x, y - 8, color,
 					0);
 
 				y += y_next;
