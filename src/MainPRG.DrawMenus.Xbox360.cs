@@ -32,9 +32,9 @@ namespace AmazingPrincessSarah
 			int counter;
 			// Outside the introduction the counter is fixed past INTRO_DELAY_MAX_FRAMES, so every
 			// blend below sits at its end value.
-			int ctemp = menu_phase == MenuPhase.INTRODUCTION ? menu_phase_counter : INTRO_DELAY_MAX_FRAMES + 10;
+			int first_menu_frame_count = menu_phase == MenuPhase.INTRODUCTION ? menu_phase_counter : INTRO_DELAY_MAX_FRAMES + 10;
 
-			counter = ctemp;
+			counter = first_menu_frame_count;
 			// The fog moves faster during the first 380 frames, then falls to the GRAVITY speed.
 			float fog_speed = counter < 380 ? 1.5f : GRAVITY;
 			y = -26.0f;
@@ -86,7 +86,7 @@ namespace AmazingPrincessSarah
 			// Goes from 0 to 100 during the 10 frames after INTRO_DELAY_MAX_FRAMES; blend() takes
 			// a percentage from 0 to 100.
 			float phase1_blend = 100.0f *
-				Cx.Clamp((ctemp - INTRO_DELAY_MAX_FRAMES) / 10.0f, 0, 1.0f);
+				Cx.Clamp((first_menu_frame_count - INTRO_DELAY_MAX_FRAMES) / 10.0f, 0, 1.0f);
 
 			float sarah_image_multiple = blend(1.4f, 1.0f, phase1_blend);
 			float sarah_image_width, sarah_image_height;
