@@ -648,15 +648,15 @@ namespace AmazingPrincessSarah
                 for (y_pos = yBase; y_pos < 360; y_pos += size)
                 {
                     // Tiles fade out with screen height. y = 0 gives full strength, and y = 360
-                    // gives 0 on the A, R and G channels.
-                    float alpha = (360 - y_pos) / 360;
-                    alpha = Cx.Clamp(alpha, 0f, 1f);
-                    float A, R, G, B;
-                    A = (((color >> 24) & 0xFF) * alpha);
-                    R = (((color >> 16) & 0xFF) * alpha);
-                    G = (((color >> 8) & 0xFF) * alpha);
-                    B = (((color >> 0) & 0xFF));
-                    uint tinColor = ((uint)A << 24) | ((uint)R << 16) | ((uint)G << 8) | ((uint)B << 0);
+                    // gives 0 on the R, G and B channels.
+                    float brightness = (360 - y_pos) / 360;
+                    brightness = Cx.Clamp(brightness, 0f, 1f);
+                    float R, G, B, A;
+                    R = (((color >> 24) & 0xFF) * brightness);
+                    G = (((color >> 16) & 0xFF) * brightness);
+                    B = (((color >> 8) & 0xFF) * brightness);
+                    A = (((color >> 0) & 0xFF));
+                    uint tinColor = ((uint)R << 24) | ((uint)G << 16) | ((uint)B << 8) | ((uint)A << 0);
 
                     Cx.DrawSprite(id_map_background, x_pos, y_pos, size, size, tinColor, 0);
                 }
