@@ -1001,21 +1001,21 @@ namespace AmazingPrincessSarah
             {
                 return x;
             }
-            int w, i;
+            int w, source_x;
             w = DrawNumLarge_coord[num];
-            i = 0;
+            source_x = 0;
             // The digit's x offset in the strip is the sum of the widths of all earlier glyphs.
             for (int a = 0; a < num; a++)
             {
-                i += DrawNumLarge_coord[a];
+                source_x += DrawNumLarge_coord[a];
             }
-            Cx.DrawSpriteCropped(37, x, y, w, 16, i, 0, w, 16, color, 0, 0);
+            Cx.DrawSpriteCropped(37, x, y, w, 16, source_x, 0, w, 16, color, 0, 0);
             return x + w;
         }
 
         float DrawNumMedium_SingleDigit(int num, float x, float y, uint color, int type, float scale)
         {
-            int i = 0, w;
+            int source_x = 0, w;
             // Glyph 11 has a different width for each pop-up type. Its strip offset is still
             // summed from the table widths of glyphs 0–10.
             if (type == 4 && num == 11)
@@ -1040,10 +1040,10 @@ namespace AmazingPrincessSarah
             }
             for (int a = 0; a < num; a++)
             {
-                i += DrawNumMedium_coord[a];
+                source_x += DrawNumMedium_coord[a];
             }
             // Each pop-up type uses its own 16-px row of the strip.
-            Cx.DrawSpriteCropped(36, x, y, (w-1) * scale, 15 * scale, i, type * 16, w-1, id_mitavan_logo, color, 0, 0);
+            Cx.DrawSpriteCropped(36, x, y, (w-1) * scale, 15 * scale, source_x, type * 16, w-1, id_mitavan_logo, color, 0, 0);
             return x + w * scale;
         }
 
