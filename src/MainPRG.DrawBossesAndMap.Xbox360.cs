@@ -1056,18 +1056,18 @@ namespace AmazingPrincessSarah
 
         float DrawNumLarge(int num, float x, float y, uint color)
         {
-            // pos counts the digits, so 0 still draws one digit. A negative number yields a
+            // num_digits counts the digits, so 0 still draws one digit. A negative number yields a
             // negative digit, which the single-digit drawer skips.
-            int i, pivot, pos = 1;
+            int i, pivot, num_digits = 1;
             pivot = 10;
             while (num >= pivot)
             {
                 pivot *= 10;
-                pos++;
+                num_digits++;
             }
             // Digits are drawn from the most significant down, and each one advances x by its own
             // width.
-            for (i = pos - 1; i >= 0; i--)
+            for (i = num_digits - 1; i >= 0; i--)
             {
                 x = DrawNumLarge_SingleDigit(GetNthDigit(num, i), x, y, color);
             }
@@ -1076,14 +1076,14 @@ namespace AmazingPrincessSarah
         
         float DrawNumMedium(int num, float x, float y, uint color, int type, float scale)
         {
-            int i, pivot, pos = 1;
+            int i, pivot, num_digits = 1;
             pivot = 10;
             while (num >= pivot)
             {
                 pivot *= 10;
-                pos++;
+                num_digits++;
             }
-            for (i = pos - 1; i >= 0; i--)
+            for (i = num_digits - 1; i >= 0; i--)
             {
                 x = DrawNumMedium_SingleDigit(GetNthDigit(num, i), x, y, color, type, scale);
             }
