@@ -1002,22 +1002,22 @@ namespace AmazingPrincessSarah
 
     private void DrawMenuBackground_DrawZoomingLayer(int image_id, float zoom_fact)
     {
-      float t, a;
+      float t, scale;
 
       // The zoom repeats every 1000 counts, with t running from 0 to 1.
       t = (this.DrawMenuBackground_background_counter % 1000 / 1000.0F);
-      a = 1.0F + t * (zoom_fact - 1.0F);
-      float fustir = 1.0F;
+      scale = 1.0F + t * (zoom_fact - 1.0F);
+      float alpha = 1.0F;
 
       // The layer fades in over the first 10% of the cycle, while a larger copy fades out over the
       // same stretch, so the wrap from t = 1 back to 0 is hidden.
-      DrawMenuBackground_DrawZoomingLayer_DrawSingleLayer(image_id, a, t > 0.10F ? 1.0F : blend(0.0F, 1.0F, t * 10 * 100));
+      DrawMenuBackground_DrawZoomingLayer_DrawSingleLayer(image_id, scale, t > 0.10F ? 1.0F : blend(0.0F, 1.0F, t * 10 * 100));
 
       if (t < 0.1F)
       {
-        fustir = blend(1.0F, 0.0F, t * 10 * 100);
-        a += zoom_fact - 1.0F;
-        DrawMenuBackground_DrawZoomingLayer_DrawSingleLayer(image_id, a, fustir);
+        alpha = blend(1.0F, 0.0F, t * 10 * 100);
+        scale += zoom_fact - 1.0F;
+        DrawMenuBackground_DrawZoomingLayer_DrawSingleLayer(image_id, scale, alpha);
       }
     }
   }
