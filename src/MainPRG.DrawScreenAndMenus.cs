@@ -1052,7 +1052,7 @@ return y+y_spacing;
 		void DrawTrophy()
 		{
 			int s, w;
-			int did = -1;
+			int text_id = -1;
 			DrawTrophy_counter += 1;
 			int n = DrawTrophy_counter;
 			// n was copied from the counter just above, so this test is never true.
@@ -1065,10 +1065,10 @@ return y+y_spacing;
 				return;
 			}
 
-			// Each trophy has two text rows in a row: the title at did and the message at did + 1.
-			did = 66 + DrawTrophy_n * 2; // row of message
-			string title = language.Item(did).ToUpper();
-			string message = language.Item(did + 1);
+			// Each trophy has two text rows in a row: the title at text_id and the message at text_id + 1.
+			text_id = 66 + DrawTrophy_n * 2; // row of message
+			string title = language.Item(text_id).ToUpper();
+			string message = language.Item(text_id + 1);
 
 			s = DrawTrophyIcon_SIZE / 2;
 			w = Cx.TextWidth(0, title, 0) + s * 5;
