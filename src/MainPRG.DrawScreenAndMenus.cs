@@ -940,7 +940,7 @@ y += y_offset;
 }
 
 private void DrawMenuNewGamePlus() {
-float x, y, w, h;
+float x, y, picture_x, h;
 int i, item_number, font_id;
 
 uint overlay_color = GetMenuAlphaFade();
@@ -959,13 +959,13 @@ DrawMenuTitle(language.Item(4));
 
 y = title_left_padding+44;
 
-w = 576-item_w+4;
+picture_x = 576-item_w+4;
 
 // Decided by comparing the selected item's text with item 23's.
 bool isHideAlternative = language.Item(23) == menu_item[menu_item_selected];
 
-Cx.DrawSprite(51+menu_item_selected, w, y, item_w, item_h, (isHideAlternative ? 0x50505000 : 0xFFFFFF00) | overlay_color, 0);
-if(isHideAlternative) Cx.DrawSprite(58, w, y, item_w, item_h, 0xFFFFFF00 | overlay_color, 0);
+Cx.DrawSprite(51+menu_item_selected, picture_x, y, item_w, item_h, (isHideAlternative ? 0x50505000 : 0xFFFFFF00) | overlay_color, 0);
+if(isHideAlternative) Cx.DrawSprite(58, picture_x, y, item_w, item_h, 0xFFFFFF00 | overlay_color, 0);
 
 x = 64;
 y = title_left_padding;
