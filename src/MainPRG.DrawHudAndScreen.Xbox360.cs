@@ -763,7 +763,7 @@ namespace AmazingPrincessSarah
       {
 
         Entity e = this.entity[i];
-        Entity o;
+        Entity father;
         uint alpha; float fire_factor;
 
         if (e.type == ENTITY_TYPE_PARTICLE && (e.subtype & 64) != 0 && this.isRoughlyOnscreen(ref e))
@@ -792,14 +792,14 @@ namespace AmazingPrincessSarah
 
         if (e.type == ENTITY_TYPE_PARTICLE && e.subtype == 128 && this.isRoughlyOnscreen(ref e))
         {
-          o = this.entity[e.father];
+          father = this.entity[e.father];
 
-          if (o.status == 64)
+          if (father.status == 64)
           {
             // The light brightness is capped at 160 in status 64 and hidden in the trigger status.
-            alpha = Math.Min((UInt32)o.status_counter, 160u);
+            alpha = Math.Min((UInt32)father.status_counter, 160u);
           }
-          else if (o.status == ENTITY_TYPE_TRIGGER)
+          else if (father.status == ENTITY_TYPE_TRIGGER)
           {
             alpha = 0;
           }
