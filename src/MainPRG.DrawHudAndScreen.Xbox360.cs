@@ -420,7 +420,7 @@ namespace AmazingPrincessSarah
 
     private void DrawObjectsInFrontOfTheMap()
     {
-      int i, black, side; float distance; Entity p, e;
+      int i, glow_alpha, column; float distance; Entity p, e;
       GameMap m = this.map;
       int tilesize = m.tile_size;
 
@@ -436,9 +436,9 @@ namespace AmazingPrincessSarah
           {
             // The brightness of the overlay pulses with a cosine of time, phase-shifted by height
             // so objects do not pulse in sync.
-            black = (int)((1.0F - Math.Abs(Cx.CosDeg(this.app_counter + e.y / 2))) * 255);
+            glow_alpha = (int)((1.0F - Math.Abs(Cx.CosDeg(this.app_counter + e.y / 2))) * 255);
             this.Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y + 16, 32, 32, 0, 0, 32, 32, UInt32.MaxValue, 0.0F, 0);
-            this.Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y + 16, 32, 32, 32, 0, 32, 32, 0xFFFFFF00 | (UInt32)black, 0.0F, 0);
+            this.Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y + 16, 32, 32, 32, 0, 32, 32, 0xFFFFFF00 | (UInt32)glow_alpha, 0.0F, 0);
           }
 
           if (e.subtype == 1 && this.actual_castle == 3)
@@ -461,17 +461,17 @@ namespace AmazingPrincessSarah
             // Manhattan distance minus a 3-tile radius. With 16-pixel tiles, the glow is full
             // within 48 pixels and gone once the excess reaches 40 pixels, since 40*40/1600 = 1.
             distance = Math.Max(0, Math.Abs(e.x - p.x) + Math.Abs(e.y - p.y) - (tilesize * 3));
-            black = (int)((1.0F - this.Cx.Clamp(distance * distance / (tilesize * 100.0F), 0.0F, 1.0F)) * 255);
+            glow_alpha = (int)((1.0F - this.Cx.Clamp(distance * distance / (tilesize * 100.0F), 0.0F, 1.0F)) * 255);
             this.Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y + 16, 32, 32, 0, 0, 32, 32, UInt32.MaxValue, 0.0F, 0);
-            this.Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y + 16, 32, 32, 32, 0, 32, 32, 0xFFFFFF00 | (UInt32)black, 0.0F, 0);
+            this.Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y + 16, 32, 32, 32, 0, 32, 32, 0xFFFFFF00 | (UInt32)glow_alpha, 0.0F, 0);
           }
 
           if (e.subtype == 2 && this.actual_castle <= 1)
           {
             // extra is 1-based and selects the 128-pixel column of the sprite sheet.
-            side = e.extra - 1;
+            column = e.extra - 1;
             const int R = 128;
-            this.Cx.DrawSpriteCropped(e.bob_id, e.x - (R / 2), e.y - (R / 2) + 32, R, R, side * R, 0, R, R, UInt32.MaxValue, 0.0F, 0);
+            this.Cx.DrawSpriteCropped(e.bob_id, e.x - (R / 2), e.y - (R / 2) + 32, R, R, column * R, 0, R, R, UInt32.MaxValue, 0.0F, 0);
           }
         }
       }
