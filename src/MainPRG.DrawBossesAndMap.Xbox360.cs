@@ -409,7 +409,7 @@ namespace AmazingPrincessSarah
         {
             for (int i = 0; i < MAX_ENTITIES; i++)
             {
-                int w, h, k;
+                int w, h, multiplier;
                 uint color;
                 float angle;
 
@@ -424,8 +424,8 @@ namespace AmazingPrincessSarah
                     }
                     else
                     {
-                        k = game_phase == 4 ? 8 : id_mitavan_logo;
-                        w = (int)(96 - Cx.Clamp(e.status_counter * k, 0f, 480f) / 5f);
+                        multiplier = game_phase == 4 ? 8 : id_mitavan_logo;
+                        w = (int)(96 - Cx.Clamp(e.status_counter * multiplier, 0f, 480f) / 5f);
                     }
                     h = w;
                     color = (uint)(e.subtype == 8 ? 0xA00000FF : 0xF0F0FFFF);
