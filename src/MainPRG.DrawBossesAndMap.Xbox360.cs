@@ -361,7 +361,7 @@ namespace AmazingPrincessSarah
         void DrawMovingPlatform(ref Entity e)
         {
             float x, y;
-            float x_pos, cx;
+            float strip, cx;
             float alpha;
             int size = map.tile_size;
 
@@ -380,12 +380,12 @@ namespace AmazingPrincessSarah
             for (cx = e.cbox_x1; cx < e.cbox_x2; cx += size)
             {
                 DrawSingleTile(x + cx, y, 4, e.bob_id, color);
-                for (x_pos = 0; x_pos < 8; x_pos++)
+                for (strip = 0; strip < 8; strip++)
                 {
                     // A shadow of eight 4-px strips is drawn under each middle tile. Its alpha
                     // starts at 60% of the platform alpha and blends toward 0 with depth.
-                    alpha = (255 & color) * blend(0.6f, 0, x_pos * 100 / 8);
-                    DrawBar(x + cx, y + size + x_pos * 4, size, 4, (uint)alpha);
+                    alpha = (255 & color) * blend(0.6f, 0, strip * 100 / 8);
+                    DrawBar(x + cx, y + size + strip * 4, size, 4, (uint)alpha);
                 }
             }
             DrawSingleTile(x + cx, y, 5, e.bob_id, color);
