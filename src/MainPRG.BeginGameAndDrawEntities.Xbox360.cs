@@ -730,20 +730,20 @@ namespace AmazingPrincessSarah
             {
                 k = Math.Min(e.status_counter / 5, 5) + 34;
             }
-            else if ((e.status & ENTITY_TYPE_BOMB) != 0)
+            else if ((e.status & Entity.JUMPING) != 0)
             {
                 k = e.vy > 0 ? 19 : id_menu_bk;
                 if (sonstatus) k += id_sarah_wound_sound;
             }
-            else if ((e.status & ENTITY_TYPE_STALACTITE) != 0)
+            else if ((e.status & Entity.PICKING) != 0)
             {
                 k = 23;
             }
-            else if ((e.status & ENTITY_TYPE_FLAME) != 0)
+            else if ((e.status & Entity.HURTING) != 0)
             {
                 k = id_sarah_jump_sound;
             }
-            else if ((e.status & ENTITY_TYPE_FATTY) != 0)
+            else if ((e.status & Entity.DYING) != 0)
             {
                 k = e.vy != 0 ? 21 : id_trial_overlay;
             }
@@ -921,13 +921,13 @@ namespace AmazingPrincessSarah
             float y, cos_blink;
             float blink = 0;
             int k = -1;
-            if (e.status == ENTITY_TYPE_MAP_EXIT)
+            if (e.status == Entity.SPECIAL_1)
             {
                 k = 8;
                 blink = e.status_counter * 8;
                 if (e.status_counter % id_level_intro == 0 && actual_castle > 0) sound.PlaySoundFX(id_king_voice_sound, false);
             }
-            if (e.status == ENTITY_TYPE_TRIGGER)
+            if (e.status == Entity.SPECIAL_2)
             {
                 k = 9;
                 blink = e.status_counter * 4;
@@ -998,14 +998,14 @@ namespace AmazingPrincessSarah
                     k = (int)Math.Min(id_sarah_wound_sound, e.status_counter / id_sarah_jump_sound + 12);
                 }
             }
-            if ((e.status & ENTITY_TYPE_FLAME) != 0)
+            if ((e.status & Entity.HURTING) != 0)
             {
                 k = 3;
                 // The byte cast wraps, so the white tint pulses from red to white every 16 ticks.
                 d = (byte)(e.status_counter * 16);
                 color = (uint)(0xFF0000FF | ((uint)d << 16) | ((uint)d << 8));
             }
-            if ((e.status & ENTITY_TYPE_GHOST) != 0)
+            if ((e.status & Entity.PARRYING) != 0)
             {
                 k = 11;
             }
@@ -1019,15 +1019,15 @@ namespace AmazingPrincessSarah
                     k = e.status_counter / 10 % 2 + 8 + (e.isLeftFacing ? 0 : 2);
                 }
             }
-            if (e.type == 32 && e.status == ENTITY_TYPE_FATTY && e.status_counter > 270)
+            if (e.type == 32 && e.status == Entity.DYING && e.status_counter > 270)
             {
                 k = 11;
             }
-            if (e.status == ENTITY_TYPE_PHANTOM_ARMOUR)
+            if (e.status == Entity.THROWN)
             {
                 k = 7;
             }
-            if (e.status == ENTITY_TYPE_FATTY)
+            if (e.status == Entity.DYING)
             {
                 if (e.subtype != 0)
                 {
@@ -1075,7 +1075,7 @@ namespace AmazingPrincessSarah
         {
             int k = 0;
             uint color;
-            if ((e.status & ENTITY_TYPE_FATTY) != 0)
+            if ((e.status & Entity.DYING) != 0)
             {
                 k = e.status_counter / 4 + 1;
                 if (k > 4) return;
@@ -1157,9 +1157,9 @@ namespace AmazingPrincessSarah
                                  0.0f,
                                  e.isLeftFacing ? 0 : 1,
                                  ref DrawEnemyBomb_center);
-            // The overlay flash is drawn only in the ENTITY_TYPE_FATTY status after tick 180. It
+            // The overlay flash is drawn only in the DYING status after tick 180. It
             // first fades in its alpha, then from tick 240 whitens from red.
-            if (e.status != ENTITY_TYPE_FATTY || e.status_counter < 180) return;
+            if (e.status != Entity.DYING || e.status_counter < 180) return;
             uint color;
             if (e.status_counter < 240)
             {

@@ -14,18 +14,18 @@ namespace AmazingPrincessSarah
 
             boss.y += boss.vy;
 
-            if ((boss.status & ENTITY_TYPE_MAP_EXIT) != 0)
+            if ((boss.status & Entity.SPECIAL_1) != 0)
             {
                 bossAnimState.Update(delta_time);
                 if (isBossAnimEndReached(ref bossAnimState))
                 {
                     boss.vy = -60;
                     boss.y -= 1;
-                    boss.set_status(ENTITY_TYPE_TRIGGER);
+                    boss.set_status(Entity.SPECIAL_2);
                 }
             }
 
-            if ((boss.status & ENTITY_TYPE_TRIGGER) != 0)
+            if ((boss.status & Entity.SPECIAL_2) != 0)
             {
                 if (!isEntityFalling(ref boss))
                 {
@@ -38,7 +38,7 @@ namespace AmazingPrincessSarah
                     // extra2 counts idle cycles since the last jump. It is reset here so that a
                     // new jump comes after three more attacks.
                     boss.extra2 = 0;
-                    boss.set_status(ENTITY_TYPE_OBJECT);
+                    boss.set_status(Entity.SPECIAL_3);
                 }
                 else
                 {
@@ -49,7 +49,7 @@ namespace AmazingPrincessSarah
                 }
             }
 
-            if ((boss.status & ENTITY_TYPE_OBJECT) != 0)
+            if ((boss.status & Entity.SPECIAL_3) != 0)
             {
                 if (!isEntityFalling(ref boss))
                 {
@@ -79,7 +79,7 @@ namespace AmazingPrincessSarah
                     // between walking and spitting.
                     if (boss.extra2 == 3)
                     {
-                        boss.set_status(ENTITY_TYPE_MAP_EXIT);
+                        boss.set_status(Entity.SPECIAL_1);
                         bossAnimState.SetAnimation("jump", false);
                     }
                     else
@@ -174,7 +174,7 @@ namespace AmazingPrincessSarah
                 }
             }
 
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0)
+            if ((boss.status & Entity.DYING) != 0)
             {
                 if (boss.status_counter == 1)
                 {
@@ -259,7 +259,7 @@ namespace AmazingPrincessSarah
                 if (isBossAnimEndReached(ref bossAnimState)) anim_end_flag = true;
             }
 
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0)
+            if ((boss.status & Entity.DYING) != 0)
             {
                 if (boss.status_counter == 1)
                 {
@@ -325,7 +325,7 @@ namespace AmazingPrincessSarah
             int id = GenerateZombie(boss.x, boss.y, 2);
             if (id < 0) return;
             Entity new_zombie = entity[id];
-            new_zombie.set_status(ENTITY_TYPE_MAP_EXIT);
+            new_zombie.set_status(Entity.SPECIAL_1);
             new_zombie.status_counter = 65;
         }
 
@@ -376,7 +376,7 @@ namespace AmazingPrincessSarah
                 if (boss.hp <= 0)
                 {
                     animState.SetAnimation("die", false);
-                    boss.set_status(ENTITY_TYPE_FATTY);
+                    boss.set_status(Entity.DYING);
                     AddExpPointsToSarah(ref boss);
                 }
             }
@@ -385,32 +385,32 @@ namespace AmazingPrincessSarah
             {
                 // While the other boss is kicking, a kick is chosen two times in three. Otherwise
                 // the roll is 0..6, with 0 meaning kick, 1 stomp, 2..4 punch and 5..6 idle.
-                if (alt_entity.status == ENTITY_TYPE_MAP_EXIT && Cx.Rand(3) != 0)
+                if (alt_entity.status == Entity.SPECIAL_1 && Cx.Rand(3) != 0)
                 {
                     random = 0;
                 }
                 else random = Cx.Rand(7);
                 // A kick is refused while the other boss is in the early part of its own kick, so
                 // the kicks don't overlap.
-                if (random == 0 && (alt_entity.status != ENTITY_TYPE_MAP_EXIT || alt_entity.status_counter > id_throwable))
+                if (random == 0 && (alt_entity.status != Entity.SPECIAL_1 || alt_entity.status_counter > id_throwable))
                 {
-                    boss.set_status(ENTITY_TYPE_MAP_EXIT);
+                    boss.set_status(Entity.SPECIAL_1);
                     animState.SetAnimation("kick", true);
                 }
                 else if (random < 2)
                 {
-                    boss.set_status(ENTITY_TYPE_TRIGGER);
+                    boss.set_status(Entity.SPECIAL_2);
                     animState.SetAnimation("stomp", true);
                 }
                 else if (random < 5)
                 {
-                    boss.set_status(ENTITY_TYPE_OBJECT);
+                    boss.set_status(Entity.SPECIAL_3);
                     animState.SetAnimation("punch", true);
                 }
                 else anim_end_flag = true;
             }
 
-            if ((boss.status & ENTITY_TYPE_MAP_EXIT) != 0)
+            if ((boss.status & Entity.SPECIAL_1) != 0)
             {
                 if (boss.status_counter == id_throwable)
                 {
@@ -426,7 +426,7 @@ namespace AmazingPrincessSarah
                 if (isBossAnimEndReached(ref animState)) anim_end_flag = true;
             }
 
-            if ((boss.status & ENTITY_TYPE_TRIGGER) != 0)
+            if ((boss.status & Entity.SPECIAL_2) != 0)
             {
                 if (boss.status_counter == id_zombie_teleport_sound)
                 {
@@ -437,7 +437,7 @@ namespace AmazingPrincessSarah
                 if (isBossAnimEndReached(ref animState)) anim_end_flag = true;
             }
 
-            if ((boss.status & ENTITY_TYPE_OBJECT) != 0)
+            if ((boss.status & Entity.SPECIAL_3) != 0)
             {
                 if (boss.status_counter == id_map_tile)
                 {
@@ -458,13 +458,13 @@ namespace AmazingPrincessSarah
                     {
                         Entity s = entity[i];
                         if (s.type == ENTITY_TYPE_STALACTITE && s.subtype == 1 && s.status == 0x10)
-                            s.set_status(ENTITY_TYPE_BOMB);
+                            s.set_status(Entity.JUMPING);
                     }
                 }
                 if (isBossAnimEndReached(ref animState)) anim_end_flag = true;
             }
 
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0)
+            if ((boss.status & Entity.DYING) != 0)
             {
                 if (boss.status_counter == 1)
                 {
@@ -638,7 +638,7 @@ namespace AmazingPrincessSarah
                 if (boss.status_counter == SHOW_TROPHY_DELAY_FRAMES) boss.set_status(0x40);
             }
 
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0)
+            if ((boss.status & Entity.DYING) != 0)
             {
                 if (boss.status_counter == 1)
                 {
@@ -820,7 +820,7 @@ namespace AmazingPrincessSarah
                 }
             }
 
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0)
+            if ((boss.status & Entity.DYING) != 0)
             {
                 if (boss.status_counter == 1)
                 {

@@ -77,21 +77,21 @@ namespace AmazingPrincessSarah {
                 do {
                     entity.y += tile_size;
                     if (Entity.areColliding(ref sarah, ref entity)) {
-                         entity.set_status(ENTITY_TYPE_BOMB);
+                         entity.set_status(Entity.JUMPING);
                     }
                 } while (entity.y < map.HeightPixel() && isEntityFalling(ref entity));
                 entity.y = y_backup;
             }
-            if ((entity.status & ENTITY_TYPE_BOMB) != 0) { // tile breaks when in a free-fall
+            if ((entity.status & Entity.JUMPING) != 0) { // tile breaks when in a free-fall
                  entity.vy += GRAVITY;
                  if (!isEntityFalling(ref entity)) {
-                     entity.set_status(ENTITY_TYPE_FATTY);
+                     entity.set_status(Entity.DYING);
                      entity.vy = 0;
                      sound.PlaySoundFX(id_stalactite_breaks_sound);
                  }
             }
             // The broken tile lingers for more than 30 updates before removal.
-            if ((entity.status & ENTITY_TYPE_FATTY) != 0 && entity.status_counter > 30) { // remove stalactite and reset seeder
+            if ((entity.status & Entity.DYING) != 0 && entity.status_counter > 30) { // remove stalactite and reset seeder
                 RemoveEntityAndResetSeeder(ref entity);
             }
        }
@@ -173,15 +173,15 @@ namespace AmazingPrincessSarah {
 
             boss.y += boss.vy;
 
-            if ((boss.status & ENTITY_TYPE_MAP_EXIT) != 0) { // as we reach dropping frame - attempt to fall
+            if ((boss.status & Entity.SPECIAL_1) != 0) { // as we reach dropping frame - attempt to fall
                 bossAnimState.Update(dur);
                 if (isBossAnimEndReached(ref bossAnimState)) {
                     boss.vy = -60f;
                     boss.y -= 1; // attempt to fall down
-                    boss.set_status(ENTITY_TYPE_TRIGGER);
+                    boss.set_status(Entity.SPECIAL_2);
                 }
             }
-            if ((boss.status & ENTITY_TYPE_TRIGGER) != 0) { // boss is falling, destroy next floor
+            if ((boss.status & Entity.SPECIAL_2) != 0) { // boss is falling, destroy next floor
                 if (!isEntityFalling(ref boss)) {
                     ActivateScreenShake(30);
                     // extra selects the next floor to break, then advances. A death later destroys
@@ -190,7 +190,7 @@ namespace AmazingPrincessSarah {
                     sound.PlaySoundFX(id_boss_step_heavy_sound);
                     boss.extra++;
                     boss.extra2 = 0;
-                    boss.set_status(ENTITY_TYPE_OBJECT);
+                    boss.set_status(Entity.SPECIAL_3);
                 }
                 else {
                     boss.vy += GRAVITY;
@@ -199,7 +199,7 @@ namespace AmazingPrincessSarah {
                     }
                 }
             }
-            if ((boss.status & ENTITY_TYPE_OBJECT) != 0) { // boss landing after fall
+            if ((boss.status & Entity.SPECIAL_3) != 0) { // boss landing after fall
                 if (!isEntityFalling(ref boss)) {
                     if (boss.vy != 0) {
                         boss.vy = 0;
@@ -232,7 +232,7 @@ namespace AmazingPrincessSarah {
                     // extra2 counts actions since the last landing and is reset there. Actions 1-3
                     // raise it to 3, and the next idle end starts the jump.
                     if (boss.extra2 == 3) { // every 3 action - the boss prepares to fall down
-                        boss.set_status(ENTITY_TYPE_MAP_EXIT);
+                        boss.set_status(Entity.SPECIAL_1);
                         bossAnimState.SetAnimation("jump", false);
                     }
                     else {
@@ -320,7 +320,7 @@ namespace AmazingPrincessSarah {
                      sound.PlaySoundFX(id_boss_step_light_sound);
                 }
             }
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0) { // boss died, perform death animation
+            if ((boss.status & Entity.DYING) != 0) { // boss died, perform death animation
                 if (boss.status_counter == 1) {
                     bossAnimState.SetAnimation("die", false);
                     boss.vy = 0;
@@ -413,7 +413,7 @@ namespace AmazingPrincessSarah {
                      is_action_end_reached = true;
                 }
             }
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0) { // boss died, perform death animation
+            if ((boss.status & Entity.DYING) != 0) { // boss died, perform death animation
                 if (boss.status_counter == 1) {
                     // The cutscene starts at counter 1, and the die animation one update later.
                     SetCutScene(2);
@@ -479,8 +479,8 @@ namespace AmazingPrincessSarah {
             }
             entity = this.entity[son];
 
-            // The zombie enters ENTITY_TYPE_MAP_EXIT with status_counter already at 65.
-            entity.set_status(ENTITY_TYPE_MAP_EXIT);
+            // The zombie enters SPECIAL_1 with status_counter already at 65.
+            entity.set_status(Entity.SPECIAL_1);
             entity.status_counter = 65;
         }
 
@@ -527,13 +527,13 @@ namespace AmazingPrincessSarah {
                 boss.hp = Math.Max(0, entity[boss_1_id].hp) + Math.Max(0, entity[boss_2_id].hp);
                 if (boss.hp <= 0) {
                     bossMyAnimState.SetAnimation("die", false);
-                    boss.set_status(ENTITY_TYPE_FATTY);
+                    boss.set_status(Entity.DYING);
                     AddExpPointsToSarah(ref boss);
                 }
             }
             if ((boss.status & 16) != 0 && isBossAnimEndReached(ref bossMyAnimState) && game_phase != 3) {
                 // While the partner is kicking, this side picks a kick 2 times in 3.
-                if (boss_2.status == ENTITY_TYPE_MAP_EXIT && Cx.Rand(3) != 0) { // if other boss kicks - then with higher probability we do a kick too
+                if (boss_2.status == Entity.SPECIAL_1 && Cx.Rand(3) != 0) { // if other boss kicks - then with higher probability we do a kick too
                     rand = 0;
                 }
                 else {
@@ -544,23 +544,23 @@ namespace AmazingPrincessSarah {
                 }
                 // A kick is refused while the partner's kick is still at or before id_throwable,
                 // so the two kicks never start together.
-                if (rand == 0 && (boss_2.status != ENTITY_TYPE_MAP_EXIT || boss_2.status_counter > id_throwable)) { // kick
-                    boss.set_status(ENTITY_TYPE_MAP_EXIT);
+                if (rand == 0 && (boss_2.status != Entity.SPECIAL_1 || boss_2.status_counter > id_throwable)) { // kick
+                    boss.set_status(Entity.SPECIAL_1);
                     bossMyAnimState.SetAnimation("kick", true);
                 }
                 else if (rand < 2) { // stomp
-                    boss.set_status(ENTITY_TYPE_TRIGGER);
+                    boss.set_status(Entity.SPECIAL_2);
                     bossMyAnimState.SetAnimation("stomp", true);
                 }
                 else if (rand < 5) { // punch
-                    boss.set_status(ENTITY_TYPE_OBJECT);
+                    boss.set_status(Entity.SPECIAL_3);
                     bossMyAnimState.SetAnimation("punch", true);
                 }
                 else { // wait
                     is_action_end_reached = true;
                 }
             }
-            if ((boss.status & ENTITY_TYPE_MAP_EXIT) != 0) { // kicked
+            if ((boss.status & Entity.SPECIAL_1) != 0) { // kicked
                 // The kick widens the collision box at id_throwable and restores it at 110.
                 if (boss.status_counter == id_throwable) {
                     if (boss.subtype == 0) {
@@ -581,7 +581,7 @@ namespace AmazingPrincessSarah {
                      is_action_end_reached = true;
                 }
             }
-            if ((boss.status & ENTITY_TYPE_TRIGGER) != 0) { // stomped
+            if ((boss.status & Entity.SPECIAL_2) != 0) { // stomped
                 if (boss.status_counter == id_zombie_teleport_sound) {
                     ActivateScreenShake(id_sarah_jump_sound);
                     sound.PlaySoundFX(id_boss_step_heavy_sound);
@@ -591,13 +591,13 @@ namespace AmazingPrincessSarah {
                      is_action_end_reached = true;
                 }
             }
-            if ((boss.status & ENTITY_TYPE_OBJECT) != 0) { // punched and dropping scythes
+            if ((boss.status & Entity.SPECIAL_3) != 0) { // punched and dropping scythes
                 if (boss.status_counter == id_map_tile) {
                     ActivateScreenShake(id_sarah_jump_sound);
                     sound.PlaySoundFX(id_boss_step_heavy_sound);
                     // The first punch places hidden scythes at columns 169..177, each with a
                     // 1-in-3 chance (about 3 of 9). A later punch releases only those still at
-                    // status 16 by switching them to ENTITY_TYPE_BOMB.
+                    // status 16 by switching them to JUMPING.
                     if (GetUniqueEntityIdWithSubtype(ENTITY_TYPE_STALACTITE, 1) < 0) { // generate battery of scythes in buffer
                         for (i = 169; i <= 177; i++) {
                             if (Cx.Rand(3) == 0) { // sparse scythes
@@ -615,7 +615,7 @@ namespace AmazingPrincessSarah {
                             enemy = entity[i];
                             if (enemy.type == ENTITY_TYPE_STALACTITE && enemy.subtype == 1 &&
                                     enemy.status == 16) { // scythes from boss
-                                enemy.set_status(ENTITY_TYPE_BOMB);
+                                enemy.set_status(Entity.JUMPING);
                             }
                         }
                     }
@@ -624,7 +624,7 @@ namespace AmazingPrincessSarah {
                     is_action_end_reached = true;
                 }
             }
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0) { // death animation
+            if ((boss.status & Entity.DYING) != 0) { // death animation
                 if (boss.status_counter == 1) {
                      flash_request = 1;
                      // This removes every entity whose type shares a bit with 131104.
@@ -698,20 +698,20 @@ namespace AmazingPrincessSarah {
                     // hp below 80%. Otherwise the wait state is set again.
                     j = Cx.Rand(6);
                     if (j < 2) {
-                        boss.set_status(ENTITY_TYPE_MAP_EXIT);
+                        boss.set_status(Entity.SPECIAL_1);
                     }
                     else if (j < 4) {
-                        boss.set_status(ENTITY_TYPE_TRIGGER);
+                        boss.set_status(Entity.SPECIAL_2);
                     }
                     else if (j == 4 && boss.hp < boss.max_hp*0.8f) { // attack allowed only once the boss lost some hp
-                         boss.set_status(ENTITY_TYPE_OBJECT);
+                         boss.set_status(Entity.SPECIAL_3);
                     }
                     else {
                          boss.set_status(64);
                     }
                 }
             }
-            if ((boss.status & ENTITY_TYPE_MAP_EXIT) != 0) { // earth and flame attack
+            if ((boss.status & Entity.SPECIAL_1) != 0) { // earth and flame attack
                 var status_counter = boss.status_counter;
 
                 if (status_counter < 10) { // approach
@@ -747,7 +747,7 @@ namespace AmazingPrincessSarah {
                 }
             }
 
-            if ((boss.status & ENTITY_TYPE_TRIGGER) != 0) { // charge attack
+            if ((boss.status & Entity.SPECIAL_2) != 0) { // charge attack
                 // The boss backs off half a tile per update for 30 updates, 15 tiles against its
                 // facing.
                 if (boss.status_counter < 30) { // move slightly pulling back
@@ -777,7 +777,7 @@ namespace AmazingPrincessSarah {
                     boss.set_status(64);
                 }
             }
-            if ((boss.status & ENTITY_TYPE_OBJECT) != 0) { // area damage attack
+            if ((boss.status & Entity.SPECIAL_3) != 0) { // area damage attack
                 if (boss.status_counter < id_enemy_skeleton) { // pull up to center
                     boss.x = blend(boss.x, map_ts*204, 1);
                     boss.y = blend(boss.y, map_ts*23, 1);
@@ -816,7 +816,7 @@ namespace AmazingPrincessSarah {
                     boss.set_status(64);
                 }
             }
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0) { // dying, fly away from Sarah
+            if ((boss.status & Entity.DYING) != 0) { // dying, fly away from Sarah
                 if (boss.status_counter == 1) {
                     sound.StopMusic();
                     // Math.Sign gives 0 when x is equal, and then the boss falls straight.
@@ -923,7 +923,7 @@ namespace AmazingPrincessSarah {
             if ((boss.status & 16) != 0 && isBossAnimEndReached(ref bossMyAnimState) && game_phase != 3) {
                 rand = Cx.Rand(2);
                 if (rand == 0) { // bomb drop
-                    boss.set_status(ENTITY_TYPE_MAP_EXIT);
+                    boss.set_status(Entity.SPECIAL_1);
                     bossMyAnimState.SetAnimation("bombdrop", false);
                 }
                 else if (rand == 1) { // hover
@@ -935,7 +935,7 @@ namespace AmazingPrincessSarah {
                 }
             }
 
-            if ((boss.status & ENTITY_TYPE_MAP_EXIT) != 0) { // bomb drop
+            if ((boss.status & Entity.SPECIAL_1) != 0) { // bomb drop
                 UpdateBoss_6_GreaterLilith_ProcessLeftRightWalk(ref boss);
                 // There is a 1-in-id_zombie_teleport_sound chance of a bomb per update. The sound
                 // plays even when no bomb is created.
@@ -958,14 +958,14 @@ namespace AmazingPrincessSarah {
             if ((boss.status & 64) != 0) { // hover, attack when Sarah is below
                 UpdateBoss_6_GreaterLilith_ProcessLeftRightWalk(ref boss);
                 if (Cx.isWithinRange(boss.status_counter, 40, 440) && Math.Abs(boss.x-sarah.x) < map_ts*3) {
-                   boss.set_status(ENTITY_TYPE_TRIGGER);
+                   boss.set_status(Entity.SPECIAL_2);
                    bossMyAnimState.SetAnimation("charge", false);
                 }
                 if (boss.status_counter == 480) {
                    is_action_end_reached = true;
                 }
             }
-            if ((boss.status & ENTITY_TYPE_TRIGGER) != 0) { // maw
+            if ((boss.status & Entity.SPECIAL_2) != 0) { // maw
                 if (boss.status_counter == 0) {
                   boss.start_x = boss.x;
                   boss.start_y = boss.y;
@@ -1014,7 +1014,7 @@ namespace AmazingPrincessSarah {
                     }
                 }
             }
-            if ((boss.status & ENTITY_TYPE_FATTY) != 0) { // death
+            if ((boss.status & Entity.DYING) != 0) { // death
                 if (boss.status_counter == 1) {
                     sound.StopMusic();
                     boss.isLeftFacing = boss.x > sarah.x;

@@ -1074,7 +1074,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (frame == 180)
-				sarah.set_status(ENTITY_TYPE_STALACTITE);
+				sarah.set_status(Entity.PICKING);
 
 			if (frame == id_castle_large_rtt_base)
 			{
@@ -1098,7 +1098,7 @@ namespace AmazingPrincessSarah
 			if (frame == 0)
 			{
 				sarah.vx = 0;
-				sarah.set_status(ENTITY_TYPE_SPIKES);
+				sarah.set_status(Entity.THROWING);
 
 				sound.PlaySoundFX(id_menu_bk, false);
 			}

@@ -59,14 +59,14 @@ namespace AmazingPrincessSarah
 							{
 								// Ghost-type enemies can only be hit by a thrown entity in phantom
 								// armour status; any other weapon passes through them.
-								if( t.status == ENTITY_TYPE_PHANTOM_ARMOUR || e.type != ENTITY_TYPE_GHOST)
+								if( t.status == Entity.THROWN || e.type != ENTITY_TYPE_GHOST)
 								{
 									// A parry replaces damage entirely: the enemy recoils half a
 									// unit away from the weapon's facing and takes no hit this
 									// frame.
 									if(canEntityParry(ref e, ref t))
 									{
-										e.set_status(ENTITY_TYPE_GHOST);
+										e.set_status(Entity.PARRYING);
 										// Recoil effect
 										e.vx = .5f;
 										e.vy = -.5f;
@@ -79,7 +79,7 @@ namespace AmazingPrincessSarah
 									{
 										// Roughly one hit in ten is critical (Rand(10) == 0).
 										critical_hit = Cx.Rand(10) == 0;
-										damage = t.status == ENTITY_TYPE_PHANTOM_ARMOUR ? GetThrownEnemyDamage(ref t) : t.damage;
+										damage = t.status == Entity.THROWN ? GetThrownEnemyDamage(ref t) : t.damage;
 										// Damage scales by crit x2, a random 1.00 to 1.39 bonus
 										// and 10% per experience level. Example: 10 base, no crit,
 										// roll 20, level 5 gives (int)(10 * 1.2 * 1.5) = 18.
@@ -88,7 +88,7 @@ namespace AmazingPrincessSarah
 										// Thrown enemies (phantom armour status) that roll zero
 										// damage leave no mark and no points; sword and other
 										// weapons always apply the hit, even at zero.
-										if(damage>0 || t.status != ENTITY_TYPE_PHANTOM_ARMOUR)
+										if(damage>0 || t.status != Entity.THROWN)
 										{
 											// Game mode damage rules apply to sword hits only;
 											// thrown objects keep their full damage.
@@ -116,7 +116,7 @@ namespace AmazingPrincessSarah
 											if(e.hp<=0)
 											{
 												// Death of enemy
-												e.set_status( ENTITY_TYPE_FATTY );
+												e.set_status( Entity.DYING );
 												
 												AddExpPointsToSarah(ref e);
 												
@@ -148,7 +148,7 @@ namespace AmazingPrincessSarah
 												{
 													// Killing the pale clone of Sarah. It's a fake win.
 													k.hp = 0;
-													k.set_status( ENTITY_TYPE_FATTY );
+													k.set_status( Entity.DYING );
 													
 													SetTrophyWin(4);
 												}
@@ -169,7 +169,7 @@ namespace AmazingPrincessSarah
 												if( (e.type & ENTITY_TYPE_BOSS)==0 )
 												{
 													// Flame effect only for the enemies
-													e.set_status(ENTITY_TYPE_FLAME);
+													e.set_status(Entity.HURTING);
 													
 													if(hasWings(ref e))
 													{
@@ -549,7 +549,7 @@ namespace AmazingPrincessSarah
 			player.x += player.vx;
 			if(isEntityFalling( ref player ))
 			{
-				player.set_status( ENTITY_TYPE_BOMB );
+				player.set_status( Entity.JUMPING );
 				player.vy += GRAVITY;
 				
 				if (player.vy > MAX_GRAVITY) player.vy = MAX_GRAVITY;
@@ -673,7 +673,7 @@ namespace AmazingPrincessSarah
 				b.vy = 0;
 				b.subtype = 1;
 				
-				b.set_status( ENTITY_TYPE_OBJECT );
+				b.set_status( Entity.SPECIAL_3 );
 				
 				bossAnimState.SetAnimation("jump", true);
 				// Jumps to the end of the jump animation so the boss appears already landed.
@@ -900,7 +900,7 @@ namespace AmazingPrincessSarah
 			
 			if(game_phase_counter == 800)
 			{
-				actor1.set_status( ENTITY_TYPE_MAP_EXIT ); // saving
+				actor1.set_status( Entity.SPECIAL_1 ); // saving
 			}
 			
 			if(game_phase_counter == 940)
@@ -925,7 +925,7 @@ namespace AmazingPrincessSarah
 			
 			if(game_phase_counter == 1420)
 			{
-				actor1.set_status( ENTITY_TYPE_TRIGGER ); // push lever
+				actor1.set_status( Entity.SPECIAL_2 ); // push lever
 				actor1.isLeftFacing = true;
 			}
 			
@@ -1063,7 +1063,7 @@ namespace AmazingPrincessSarah
 			
 			if(game_phase_counter == 3200)
 			{
-				player.set_status(ENTITY_TYPE_FLAME);
+				player.set_status(Entity.HURTING);
 			}
 			
 			// Entity 0 is held at the boss position from here on.

@@ -41,13 +41,13 @@ namespace AmazingPrincessSarah
                         {
                             // Ghost-type enemies can only be hit by a weapon whose status is
                             // PHANTOM_ARMOUR. Every other target accepts any weapon.
-                            if (h.status == ENTITY_TYPE_PHANTOM_ARMOUR || e.type != ENTITY_TYPE_GHOST)
+                            if (h.status == Entity.THROWN || e.type != ENTITY_TYPE_GHOST)
                             {
                                 // A parry replaces the whole damage branch, so the enemy loses no
                                 // hp. Hit particles and the sword sound below still play.
                                 if (canEntityParry(ref e, ref h))
                                 {
-                                    e.set_status(ENTITY_TYPE_GHOST);
+                                    e.set_status(Entity.PARRYING);
                                     e.vx = .5f; e.vy = -.5f;
                                     sound.PlaySoundFX(id_knight_parries_sound, false);
                                     if (h.isLeftFacing) e.vx *= -1;
@@ -58,11 +58,11 @@ namespace AmazingPrincessSarah
                                     // Worked example: base 10, red hit, Cx.Rand(40) giving 20 and
                                     // exp_level 5 give 10 × 2 × 1.2 × 1.5 = 36. The int cast
                                     // truncates, so small results can end at 0.
-                                    weapon_damage = (int)((h.status == ENTITY_TYPE_PHANTOM_ARMOUR ? GetThrownEnemyDamage(ref h) : h.damage) * (points_red ? 2 : 1) * (1 + Cx.Rand(40) / 100f) * (1 + exp_level / 10f));
+                                    weapon_damage = (int)((h.status == Entity.THROWN ? GetThrownEnemyDamage(ref h) : h.damage) * (points_red ? 2 : 1) * (1 + Cx.Rand(40) / 100f) * (1 + exp_level / 10f));
                                     // A thrown enemy (PHANTOM_ARMOUR status) whose damage
                                     // truncates to 0 deals no hit, points or knockback. Other
                                     // weapons always go through, even for 0 damage.
-                                    if (weapon_damage > 0 || h.status != ENTITY_TYPE_PHANTOM_ARMOUR)
+                                    if (weapon_damage > 0 || h.status != Entity.THROWN)
                                     {
                                         // Type 2 is the sword. In new game 5, sword hits on types
                                         // sharing no bit with the mask deal 0. In new game 6 they
@@ -86,7 +86,7 @@ namespace AmazingPrincessSarah
                                         // follows the weapon's facing.
                                         if (e.hp <= 0)//killed!
                                         {
-                                            e.set_status(ENTITY_TYPE_FATTY);
+                                            e.set_status(Entity.DYING);
                                             AddExpPointsToSarah(ref e);
                                             if (e.type == ENTITY_TYPE_TRIGGER)
                                                 ActivateLeverTrigger(j);//activate lever
@@ -98,7 +98,7 @@ namespace AmazingPrincessSarah
                                             if ((e.type & (0x100 | 0x4000 | 0x10000)) != 0) RemoveFlyingEnemyFromWall(ref e);
                                             // Killing Sarah's own ghost also kills the player and
                                             // awards trophy 4.
-                                            if (isGhostOfSarah(ref e)) { player.hp = 0; player.set_status(ENTITY_TYPE_FATTY); SetTrophyWin(4); }
+                                            if (isGhostOfSarah(ref e)) { player.hp = 0; player.set_status(Entity.DYING); SetTrophyWin(4); }
                                             if (actual_newgame == 6 && e.type == ENTITY_TYPE_FATTY && h.type == 2)
                                                 SetTrophyWin(9);
                                         }
@@ -108,7 +108,7 @@ namespace AmazingPrincessSarah
                                             // knockback. Bosses keep their status and velocity.
                                             // Winged enemies are thrown harder (2, -4) than
                                             // walkers (.5, -2).
-                                            e.set_status(ENTITY_TYPE_FLAME);
+                                            e.set_status(Entity.HURTING);
                                             if (hasWings(ref e))
                                             { e.vx = 2; e.vy = -4f; }
                                             else
@@ -368,7 +368,7 @@ namespace AmazingPrincessSarah
             if (isEntityFalling(ref player))
             {
                 // Airborne: gravity accumulates up to MAX_GRAVITY per frame.
-                player.set_status(ENTITY_TYPE_BOMB);
+                player.set_status(Entity.JUMPING);
                 player.vy += GRAVITY;
                 if (player.vy > MAX_GRAVITY)
                     player.vy = MAX_GRAVITY;
@@ -459,7 +459,7 @@ namespace AmazingPrincessSarah
                 ModifyBossStatsAccordingToNewGamePlus(ref boss);
                 boss.set_cbox(-80, -256, id_enemy_skeleton, 0);
                 boss.vx = 0; boss.vy = 0; boss.subtype = 1;
-                boss.set_status(ENTITY_TYPE_OBJECT);
+                boss.set_status(Entity.SPECIAL_3);
                 bossAnimState.SetAnimation("jump", true);
                 // Setting Time to the animation's Duration starts the loop at the end of its cycle
                 // instead of replaying it from the start.
@@ -610,7 +610,7 @@ namespace AmazingPrincessSarah
                         entity[i].set_status(16);
                     }
                 }
-                if (game_phase_counter == 800) actor1.set_status(ENTITY_TYPE_MAP_EXIT);
+                if (game_phase_counter == 800) actor1.set_status(Entity.SPECIAL_1);
                 if (game_phase_counter == 940) actor1.set_status(64);
 
                 if (game_phase_counter == 1070)
@@ -626,7 +626,7 @@ namespace AmazingPrincessSarah
                 }
                 if (game_phase_counter == 1420)
                 {
-                    actor1.set_status(ENTITY_TYPE_TRIGGER);
+                    actor1.set_status(Entity.SPECIAL_2);
                     actor1.isLeftFacing = true;
                 }
                 if (game_phase_counter == 1640)

@@ -38,11 +38,11 @@ namespace AmazingPrincessSarah
             // Tilt grows only with the part of the speed above 2, scaled by MAX_GRAVITY. A speed
             // of 2 or less gives no tilt.
             DrawAngle = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
-            if (e.status == ENTITY_TYPE_FATTY)
+            if (e.status == Entity.DYING)
             {
                 DrawAngle += e.status_counter * 0.03f * Math.Sign(e.vx);
             }
-            if (e.status == ENTITY_TYPE_TRIGGER)
+            if (e.status == Entity.SPECIAL_2)
             {
                 // Tilt starts 30 ticks into this status and grows linearly toward the facing side.
                 // It stops at 60 more ticks, giving a maximum of 0.6.
@@ -77,7 +77,7 @@ namespace AmazingPrincessSarah
                 k = 1;
             }
             
-            if (e.status == ENTITY_TYPE_MAP_EXIT)
+            if (e.status == Entity.SPECIAL_1)
             {
                 k = 0;
                 // During ticks 90–130 and 150–190 of this status the body uses frame 3. Otherwise
@@ -87,11 +87,11 @@ namespace AmazingPrincessSarah
                     k = 3;
                 }
             }
-            if (e.status == ENTITY_TYPE_TRIGGER)
+            if (e.status == Entity.SPECIAL_2)
             {
                 k = 0;
             }
-            if (e.status == ENTITY_TYPE_OBJECT)
+            if (e.status == Entity.SPECIAL_3)
             {
                 k = 4;
             }
@@ -365,14 +365,14 @@ namespace AmazingPrincessSarah
             float alpha;
             int size = map.tile_size;
 
-            if (e.status == ENTITY_TYPE_FATTY)
+            if (e.status == Entity.DYING)
             {
                 return;
             }
             x = e.x;
             y = e.y + e.cbox_y1;
             // In this status the platform fades by 8 alpha steps per tick.
-            uint color = 0xFFFFFF00 | (uint)(e.status == ENTITY_TYPE_MAP_EXIT ? (255 - e.status_counter * 8) : 255);
+            uint color = 0xFFFFFF00 | (uint)(e.status == Entity.SPECIAL_1 ? (255 - e.status_counter * 8) : 255);
 
             // A platform is a left cap (tile 3), then a middle tile 4 repeated every tile width
             // from cbox_x1 to cbox_x2, then a right cap (tile 5) placed where the loop stopped.
@@ -719,7 +719,7 @@ namespace AmazingPrincessSarah
                 if (boss_id >= 0)
                 {
                     boss = entity[boss_id];
-                    if (boss.status == ENTITY_TYPE_OBJECT && Cx.isWithinRange(boss.status_counter, 30, 130) && !isDrawingForeground)
+                    if (boss.status == Entity.SPECIAL_3 && Cx.isWithinRange(boss.status_counter, 30, 130) && !isDrawingForeground)
                     {
                         // tt is the percentage of progress through ticks 30–130. Opacity rises
                         // over the first 30%, holds, and then falls from 70%, reaching 0 at 90%.
@@ -745,7 +745,7 @@ namespace AmazingPrincessSarah
             }
 
             fact = 0.01f;
-            if (player != null && player.status == ENTITY_TYPE_FLAME)
+            if (player != null && player.status == Entity.HURTING)
             {
                 // While the player is in this status the lava ripple strength pulses between its
                 // normal value and three times that.
@@ -912,7 +912,7 @@ namespace AmazingPrincessSarah
                 cy -= size * 3;
                 if (actual_castle == 1)
                 {
-                    if (boss.status == ENTITY_TYPE_OBJECT)
+                    if (boss.status == Entity.SPECIAL_3)
                     {
                         cy = boss.y - size * 6;
                     }
@@ -931,11 +931,11 @@ namespace AmazingPrincessSarah
 
 
             // These player statuses override any zoom set above.
-            if ((player.status & ENTITY_TYPE_FLAME) != 0)
+            if ((player.status & Entity.HURTING) != 0)
             {
                 s = 1.3f;
             }
-            else if ((player.status & ENTITY_TYPE_FATTY) != 0)
+            else if ((player.status & Entity.DYING) != 0)
             {
                 s = 1.6f;
             }

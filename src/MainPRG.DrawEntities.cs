@@ -78,20 +78,20 @@ namespace AmazingPrincessSarah
         if ((e.status & 786432) != 0)
             k = Math.Min((int)e.status_counter / 5, 5) + 34;
         else
-        if ((e.status & ENTITY_TYPE_BOMB) != 0)
+        if ((e.status & Entity.JUMPING) != 0)
         {
             k = e.vy > 0 ? 19 : id_menu_bk;
             if (e.son >= 0)
                 k += id_sarah_wound_sound;
         }
         else
-        if ((e.status & ENTITY_TYPE_STALACTITE) != 0)
+        if ((e.status & Entity.PICKING) != 0)
             k = 23;
         else
-        if ((e.status & ENTITY_TYPE_FLAME) != 0)
+        if ((e.status & Entity.HURTING) != 0)
             k = id_sarah_jump_sound;
         else
-        if ((e.status & ENTITY_TYPE_FATTY) != 0)
+        if ((e.status & Entity.DYING) != 0)
             k = e.vy != 0 ? 21 : id_trial_overlay;
            
         // No tilt until |vx| passes 2, then (|vx| - 2) / MAX_GRAVITY radians, signed by direction;
@@ -310,7 +310,7 @@ namespace AmazingPrincessSarah
         
         int k = -1;
         float eff_counter = 0;
-        if (e.status == ENTITY_TYPE_MAP_EXIT)
+        if (e.status == Entity.SPECIAL_1)
         {
             k = 8;
             eff_counter = e.status_counter * 8f;
@@ -321,7 +321,7 @@ namespace AmazingPrincessSarah
             
         }
         else
-        if (e.status == ENTITY_TYPE_TRIGGER)
+        if (e.status == Entity.SPECIAL_2)
         {
             k = 9;
             eff_counter = e.status_counter * 4;
@@ -412,7 +412,7 @@ namespace AmazingPrincessSarah
             }
 
             // The checks below override k set above, so their order decides which pose wins.
-            if ((e.status & ENTITY_TYPE_FLAME) != 0)
+            if ((e.status & Entity.HURTING) != 0)
             {
                 k = 3;
 
@@ -422,7 +422,7 @@ namespace AmazingPrincessSarah
                 color = 0xFF0000FF | (uint)(white_level << 16) | (uint)(white_level << 8);
             }
 
-            if ((e.status & ENTITY_TYPE_GHOST) != 0)
+            if ((e.status & Entity.PARRYING) != 0)
                 k = 11;
 
             if ((e.status & 24576) != 0)
@@ -435,17 +435,17 @@ namespace AmazingPrincessSarah
             }
 
             if ((e.type == 32) && 
-                (e.status == ENTITY_TYPE_FATTY) && 
+                (e.status == Entity.DYING) && 
                 (e.status_counter > 270))
             {
                 // Overrides the frame chosen above once counter passes 270.
                 k = 11;
             }
 
-            if (e.status == ENTITY_TYPE_PHANTOM_ARMOUR)            
+            if (e.status == Entity.THROWN)            
                 k = 7;            
 
-            if (e.status == ENTITY_TYPE_FATTY)
+            if (e.status == Entity.DYING)
             {
                 if (e.subtype != 0)
                 {
@@ -507,7 +507,7 @@ namespace AmazingPrincessSarah
         int k = 0;
 
         // Stalactite animation, how it's is shaking based on status
-        if ((e.status & ENTITY_TYPE_FATTY) != 0)
+        if ((e.status & Entity.DYING) != 0)
         {
             // Shakes through frames 1 to 4 every 4 ticks. From counter 16 on k is 5 and nothing is
             // drawn.
@@ -617,7 +617,7 @@ namespace AmazingPrincessSarah
                         ref DrawEnemyBomb_center);
 
         // Flash is on if this is a future dormant explosion
-        if (e.status == ENTITY_TYPE_FATTY && e.status_counter >= 180)
+        if (e.status == Entity.DYING && e.status_counter >= 180)
         {
             // Second cell of the sheet as an overlay. Red alpha grows 30 per tick and is opaque
             // from 189; from 240 green and blue rise 10 per tick towards white.
@@ -757,12 +757,12 @@ namespace AmazingPrincessSarah
                         (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
 
         // Spins further with time, in the direction of vx.
-        if (e.status == ENTITY_TYPE_FATTY)
+        if (e.status == Entity.DYING)
             DrawAngle += e.status_counter * 0.03f * Math.Sign(e.vx);
 
         // Leans 0.01 radian per tick after the first 30 ticks, capped at 0.6 once counter reaches
         // 90; counter 60 gives 0.3.
-        if (e.status == ENTITY_TYPE_TRIGGER)
+        if (e.status == Entity.SPECIAL_2)
         {
             float lean_ticks = e.status_counter - 30;
             if (lean_ticks > 0)
@@ -797,7 +797,7 @@ namespace AmazingPrincessSarah
         if (k == 3)
             k = 1;
 
-        if (e.status == ENTITY_TYPE_MAP_EXIT)
+        if (e.status == Entity.SPECIAL_1)
         {
             k = 0;
 
@@ -806,10 +806,10 @@ namespace AmazingPrincessSarah
                 k = 3;
         }
 
-        if(e.status == ENTITY_TYPE_TRIGGER)
+        if(e.status == Entity.SPECIAL_2)
             k = 0;
 
-        if(e.status == ENTITY_TYPE_OBJECT)
+        if(e.status == Entity.SPECIAL_3)
             k = 4;
 
         DrawBoss_4_DrawSingleFrame(ref e, k, color);
@@ -1116,7 +1116,7 @@ namespace AmazingPrincessSarah
        
         int ts = map.tile_size;
 
-        if (e.status == ENTITY_TYPE_FATTY)
+        if (e.status == Entity.DYING)
             return;
 
         x_base = e.x;
@@ -1124,7 +1124,7 @@ namespace AmazingPrincessSarah
 
         // In MAP_EXIT status the platform loses 8 alpha per tick.
         uint base_color = 0xFFFFFF00 | 
-                        (uint)((e.status == ENTITY_TYPE_MAP_EXIT) ? 
+                        (uint)((e.status == Entity.SPECIAL_1) ? 
                         (255 - e.status_counter * 8) :
                         (255));
 

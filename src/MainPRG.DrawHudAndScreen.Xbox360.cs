@@ -370,7 +370,7 @@ namespace AmazingPrincessSarah
 
       // Only in that player status, after 120 frames, the scene dims; the factor drops from 1 to 0
       // over 16000 further frames.
-      if (p.status == ENTITY_TYPE_FATTY && p.status_counter > 120)
+      if (p.status == Entity.DYING && p.status_counter > 120)
       {
         light_factor = Math.Max(0.0F, 1.0F - ((p.status_counter - 120) / 16000.0F));
         this.Cx.SetSpriteDrawFactor(light_factor, light_factor, light_factor, 1.0F);
@@ -494,7 +494,7 @@ namespace AmazingPrincessSarah
         if (e.type == ENTITY_TYPE_SAVE_STATUE && this.isRoughlyOnscreen(ref e))
         {
           int frame;
-          if (e.status == ENTITY_TYPE_TRIGGER)
+          if (e.status == Entity.SPECIAL_2)
           {
             frame = 1;
           }
@@ -513,7 +513,7 @@ namespace AmazingPrincessSarah
           // The frames run 0,1,2,1 as a ping-pong; frame 3 is reserved for the status that
           // overrides it.
           if (frame == 3) frame = 1;
-          if (e.status == ENTITY_TYPE_FATTY) frame = 3;
+          if (e.status == Entity.DYING) frame = 3;
           this.Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y - 16, 32, 32, frame * 32, 0, 32, 32, UInt32.MaxValue, 0.0F, 0);
         }
       }
@@ -554,7 +554,7 @@ namespace AmazingPrincessSarah
       if (i_boss >= 0)
       {
         Entity e = this.entity[i_boss];
-        if (e.status == ENTITY_TYPE_OBJECT && this.Cx.isWithinRange(e.status_counter, 200, 360))
+        if (e.status == Entity.SPECIAL_3 && this.Cx.isWithinRange(e.status_counter, 200, 360))
         {
           tile = this.map.tile_size;
           float bar_x, bar_y, bar_w;
@@ -799,7 +799,7 @@ namespace AmazingPrincessSarah
             // The light brightness is capped at 160 in status 64 and hidden in the trigger status.
             alpha = Math.Min((UInt32)father.status_counter, 160u);
           }
-          else if (father.status == ENTITY_TYPE_TRIGGER)
+          else if (father.status == Entity.SPECIAL_2)
           {
             alpha = 0;
           }
@@ -818,7 +818,7 @@ namespace AmazingPrincessSarah
         if (e.type == ENTITY_TYPE_GHOST && this.isRoughlyOnscreen(ref e))
         {
 
-          if (e.status == ENTITY_TYPE_PHANTOM_ARMOUR)
+          if (e.status == Entity.THROWN)
           {
             int trail = Math.Min(12, e.status_counter);
             // The trail is drawn oldest first, with alpha falling from 255 for the newest copy

@@ -145,7 +145,7 @@ namespace AmazingPrincessSarah
                 if (id >= 0)
                 {
                     e = entity[id];
-                    if (e.status == ENTITY_TYPE_OBJECT && Cx.isWithinRange(e.status_counter, 30, 130) && !isDrawingForeground)
+                    if (e.status == Entity.SPECIAL_3 && Cx.isWithinRange(e.status_counter, 30, 130) && !isDrawingForeground)
                     {
                         // h runs 0..100 over the status window. factor ramps up over the first 30,
                         // holds, then falls from h = 70 to 0 at h = 90.
@@ -169,7 +169,7 @@ namespace AmazingPrincessSarah
                 return;
             }
             factor = 0.01f;
-            if (player != null && player.status == ENTITY_TYPE_FLAME)
+            if (player != null && player.status == Entity.HURTING)
             {
                 factor = blend(factor, factor * 3, Cx.SinDeg(player.status_counter * 9) * 100);
             }
@@ -323,7 +323,7 @@ namespace AmazingPrincessSarah
                 new_cy -= TS * 3;
                 if (actual_castle == 1)
                 {
-                    if (boss.status == ENTITY_TYPE_OBJECT)
+                    if (boss.status == Entity.SPECIAL_3)
                     {
                         new_cy = boss.y - TS * 6;
                     }
@@ -340,11 +340,11 @@ namespace AmazingPrincessSarah
             }
             // These player states override the zoom chosen above, including the cutscene and intro
             // values.
-            if ((player.status & ENTITY_TYPE_FLAME) != 0)
+            if ((player.status & Entity.HURTING) != 0)
             {
                 new_s = 1.3f;
             }
-            else if ((player.status & (ENTITY_TYPE_FATTY)) != 0)
+            else if ((player.status & (Entity.DYING)) != 0)
             {
                 new_s = 1.6f;
             }
@@ -830,7 +830,7 @@ namespace AmazingPrincessSarah
         {
             float light_factor;
             Entity player = entity[0];
-            if (player.status == ENTITY_TYPE_FATTY && player.status_counter > id_enemy_skeleton)
+            if (player.status == Entity.DYING && player.status_counter > id_enemy_skeleton)
             {
                 // The scene darkens linearly to black over 16000 counter steps past the threshold.
                 // Nothing here resets the factor afterwards.
@@ -931,18 +931,18 @@ namespace AmazingPrincessSarah
                 }
                 if (e.type == ENTITY_TYPE_SAVE_STATUE && isRoughlyOnscreen(ref e))
                 {
-                    j = e.status == ENTITY_TYPE_TRIGGER ? 1 : 0;
+                    j = e.status == Entity.SPECIAL_2 ? 1 : 0;
                     Cx.DrawSpriteCropped(e.bob_id, e.x - 16, e.y - 32, 32, 64, j * 32, 0, 32, 64, uint.MaxValue);
                 }
                 if (e.type == ENTITY_TYPE_TRIGGER && !isHiddenTrigger(e.subtype) && isRoughlyOnscreen(ref e))
                 {
                     j = e.status_counter / 4 % 4;
-                    // The frame cycle is 0,1,2,1, and status ENTITY_TYPE_FATTY pins frame 3.
+                    // The frame cycle is 0,1,2,1, and status DYING pins frame 3.
                     if (j == 3)
                     {
                         j = 1;
                     }
-                    if (e.status == ENTITY_TYPE_FATTY)
+                    if (e.status == Entity.DYING)
                     {
                         j = 3;
                     }

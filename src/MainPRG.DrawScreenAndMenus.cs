@@ -19,7 +19,7 @@ int i_boss = GetUniqueEntityId(ENTITY_TYPE_BOSS);
 if(i_boss >= 0) {
 Entity boss = entity[i_boss];
 
-if(boss.status == ENTITY_TYPE_OBJECT &&
+if(boss.status == Entity.SPECIAL_3 &&
 Cx.isWithinRange(boss.status_counter, 200, 360)) {
 scale = map.tile_size;
 
@@ -240,7 +240,7 @@ father = entity[e.father];
 if(father.status == 64) {
 // Alpha follows the father's counter but is capped at 160.
 color = System.Math.Min((uint)father.status_counter, 160u);
-} else if(father.status == ENTITY_TYPE_TRIGGER) {
+} else if(father.status == Entity.SPECIAL_2) {
 color = 0x00;
 } else {
 color = 0xFF;
@@ -254,7 +254,7 @@ Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, scaling, scaling,
 }
 
 if(e.type == ENTITY_TYPE_GHOST && isRoughlyOnscreen(ref e)) {
-if(e.status == ENTITY_TYPE_PHANTOM_ARMOUR) {
+if(e.status == Entity.THROWN) {
 // At most 12 trail copies, stepping back by vx. A counter of 0 or less draws none, so the division
 // below never sees zero.
 n_whitelighttrail = Math.Min(12, e.status_counter);

@@ -27,7 +27,7 @@ public partial class MainPRG : Game
             if (entityIndex >= 0) {
                 int half_width;
                 Entity bone = this.entity[entityIndex];
-                bone.set_status(ENTITY_TYPE_FATTY);
+                bone.set_status(Entity.DYING);
                 // The collision box widens with impact speed: vx = 3 gives a half-width of 7, and
                 // vx = 0 still leaves a width of 1 on each side.
                 half_width = (int)Math.Abs(e.vx * 2) + 1;
@@ -70,7 +70,7 @@ public partial class MainPRG : Game
             if (entity_index >= 0)
             {
                 Entity fragment = this.entity[entity_index];
-                fragment.set_status(ENTITY_TYPE_FATTY);
+                fragment.set_status(Entity.DYING);
             }
         }
         // The extra ice spray only happens in castle 2.
@@ -135,7 +135,7 @@ public partial class MainPRG : Game
             float arrowVelocityX = 1 * (i - 1.5f);
             int indexOfArrow = GenerateEntityGeneric(0x80, 0, e.x + 16 * (i - 1.5f), e.y - 16, arrowVelocityX, arrowVelocityY, 132, 8, 4);
             if (indexOfArrow >= 0) {
-                entity[indexOfArrow].set_status(ENTITY_TYPE_PHANTOM_ARMOUR);
+                entity[indexOfArrow].set_status(Entity.THROWN);
                 entity[indexOfArrow].level = e.level;
             }
         }
@@ -155,7 +155,7 @@ public partial class MainPRG : Game
             // direction and random vertical speed.
             index = GenerateFlame(e.x - 16 + first_index * 16, e.y, ((left_arm) ? -1 : 1), vy, e.level);
             if (index >= 0) {
-                entity[index].set_status(ENTITY_TYPE_PHANTOM_ARMOUR);
+                entity[index].set_status(Entity.THROWN);
             }
         }
         this.sound.PlaySoundFX(id_flames_sound);
@@ -267,11 +267,11 @@ public partial class MainPRG : Game
 
     bool isDemonetteLifted(ref Entity e) 
     {
-        return (e.status == ENTITY_TYPE_DEMONETTE) && (e.type == ENTITY_TYPE_DEMONETTE);
+        return (e.status == Entity.LIFTED) && (e.type == ENTITY_TYPE_DEMONETTE);
     }
     bool isGhostThrown(ref Entity e) 
     {
-        return (e.status == ENTITY_TYPE_PHANTOM_ARMOUR) && (e.type == ENTITY_TYPE_GHOST);
+        return (e.status == Entity.THROWN) && (e.type == ENTITY_TYPE_GHOST);
     }
     bool isFragmentOfThrowableObject(ref Entity e) 
     {
@@ -388,14 +388,14 @@ public partial class MainPRG : Game
         int index = GenerateEntityGeneric(0x08, 0x0, x, y, 0.1f, 0.1f, 0x10, radius, damage);
         // Non-Sarah AoE gets the thrown status and level, and its collision is disabled.
         if (index >= 0 && !isDamagingSarah) {
-            entity[index].status = ENTITY_TYPE_PHANTOM_ARMOUR;
+            entity[index].status = Entity.THROWN;
             entity[index].disable_collision();
             entity[index].level = level;
         }
     }
     void GenerateBombAoeDamage(ref Entity e) 
     {
-        bool isSmallExplosion = e.status != ENTITY_TYPE_PHANTOM_ARMOUR;
+        bool isSmallExplosion = e.status != Entity.THROWN;
         GenerateAoeDamage(e.x, e.y, isSmallExplosion ? 0x18 : 0x40, isSmallExplosion ? 10 : id_object_background, isSmallExplosion, e.level);
     }
     void DestroyTilesOnBombExplosion(ref Entity e, int min_tile_x, int min_tile_y, int max_tile_x, int max_tile_y) 
@@ -539,14 +539,14 @@ public partial class MainPRG : Game
                         // its current y and its spawner's y, so it cannot drift far from its
                         // spawn.
                         if (r == 0 && distance > -range && isTeleportTargetAllowed(ref e, true, out new_target_y) && Math.Abs(new_target_y - e.y) < range){
-                            e.set_status(ENTITY_TYPE_MAP_EXIT);
+                            e.set_status(Entity.SPECIAL_1);
                             e.vx = 0;
                             if (isOnscreen(e.x, e.y, 128)) {
                                 this.sound.PlaySoundFX(id_zombie_teleport_sound);
                             }
                         }
                         if (r == 1 && distance < range && isTeleportTargetAllowed(ref e, false, out new_target_y) && Math.Abs(new_target_y - e.y) < range) {
-                            e.set_status(ENTITY_TYPE_TRIGGER);
+                            e.set_status(Entity.SPECIAL_2);
                             e.vx = 0;
                             if (isOnscreen(e.x, e.y, 128)) {
                                 this.sound.PlaySoundFX(id_zombie_teleport_sound);
@@ -691,7 +691,7 @@ public partial class MainPRG : Game
         {
             // The teleport lasts 128 frames, and the position jumps at its midpoint, frame 64.
             GenerateEarthParticles(e.x + Cx.Rand(map_tile_size) - map_tile_size / 2, e.y, 225, 3, 1, true);
-            if (e.status_counter == 64 && isTeleportTargetAllowed(ref e, e.status == ENTITY_TYPE_MAP_EXIT, out teleport_target_y)) {
+            if (e.status_counter == 64 && isTeleportTargetAllowed(ref e, e.status == Entity.SPECIAL_1, out teleport_target_y)) {
                 e.y = teleport_target_y;
                 if (isOnscreen(e.x, e.y, 128)) {
                     this.sound.PlaySoundFX(id_zombie_teleport_sound + 1);
@@ -716,7 +716,7 @@ public partial class MainPRG : Game
             e.set_status(0x40);
         }
         
-        if (e.status == ENTITY_TYPE_DEMONETTE) {
+        if (e.status == Entity.LIFTED) {
             UpdateLiftedEntity(ref e);
         }
         // The gravity and landing logic is skipped for any state that moves on its own: walking,
@@ -745,7 +745,7 @@ public partial class MainPRG : Game
             }
             // After landing the enemy walks again, unless it is stunned, lifted, thrown or
             // teleporting.
-            if (resume_walking && (e.status & (ENTITY_TYPE_FATTY|ENTITY_TYPE_PHANTOM_ARMOUR|ENTITY_TYPE_GHOST|ENTITY_TYPE_MAP_EXIT|ENTITY_TYPE_TRIGGER)) == 0) {
+            if (resume_walking && (e.status & (Entity.DYING|Entity.THROWN|Entity.PARRYING|Entity.SPECIAL_1|Entity.SPECIAL_2)) == 0) {
                 if (e.status != 0x40) {
                     e.set_status(0x40);
                     e.start_y = e.y;
@@ -761,10 +761,10 @@ public partial class MainPRG : Game
                 return;
             }
         }
-        if (e.status == ENTITY_TYPE_GHOST && e.status_counter > 30) {
+        if (e.status == Entity.PARRYING && e.status_counter > 30) {
             e.set_status(0x40);
         }
-        if (e.status == ENTITY_TYPE_FATTY)
+        if (e.status == Entity.DYING)
         {
             if (e.type == ENTITY_TYPE_ZOMBIE) {
                 if (e.status_counter == 1) {
@@ -789,7 +789,7 @@ public partial class MainPRG : Game
                 }
                 // A stunned entity is removed after the trophy delay, but not while the player's
                 // status equals the stalactite value.
-                if (e.status_counter > SHOW_TROPHY_DELAY_FRAMES && player0.status != ENTITY_TYPE_STALACTITE)
+                if (e.status_counter > SHOW_TROPHY_DELAY_FRAMES && player0.status != Entity.PICKING)
                 {
                     RemoveEntityAndResetSeeder(ref e);
                 }
@@ -861,16 +861,16 @@ public partial class MainPRG : Game
             do {
                 e.y += map_tile_size;
                 if (Entity.areColliding(ref player0, ref e)) {
-                    e.set_status(ENTITY_TYPE_BOMB);
+                    e.set_status(Entity.JUMPING);
                 }
             } while (e.y < map.HeightPixel() && isEntityFalling(ref e));
             e.y = old_y;
         }
-        if ((e.status & ENTITY_TYPE_BOMB) != 0) {
+        if ((e.status & Entity.JUMPING) != 0) {
             e.vy += GRAVITY;
             if (!isEntityFalling(ref e))
             {
-                e.set_status(ENTITY_TYPE_FATTY);
+                e.set_status(Entity.DYING);
                 e.vy = 0;
                 this.sound.PlaySoundFX(id_stalactite_breaks_sound);
             }

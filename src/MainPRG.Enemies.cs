@@ -68,7 +68,7 @@ namespace AmazingPrincessSarah
                 // Sound 11 is for landings faster than 4 pixels per frame, and sound 12 is for
                 // softer ones.
                 sound.PlaySoundFX(e.vy > 4 ? id_enemy_bounce_A_sound : id_enemy_bounce_B_sound, false);
-                if (e.status == ENTITY_TYPE_FATTY && e.type == ENTITY_TYPE_FATTY)
+                if (e.status == Entity.DYING && e.type == ENTITY_TYPE_FATTY)
                 {
                     GenerateBloodParticles(e.x, e.y, e.vx > 0 ? 60 : 120, 50);
                 }
@@ -93,7 +93,7 @@ namespace AmazingPrincessSarah
                 e.x += 0;
                 // A thrown phantom armour that hits a wall while not rising shatters here. The
                 // method returns because the entity has already been removed.
-                if(e.status == ENTITY_TYPE_PHANTOM_ARMOUR && e.vy >= 0)
+                if(e.status == Entity.THROWN && e.vy >= 0)
                 {
                     UpdateThrownEnemyOnImpact(ref e);
                     return;
@@ -130,7 +130,7 @@ namespace AmazingPrincessSarah
             {
                 // This shatters before the landing smoke and rebound. Nothing after it may touch e
                 // once it has been removed.
-                if (e.status == ENTITY_TYPE_PHANTOM_ARMOUR)
+                if (e.status == Entity.THROWN)
                 {
                     UpdateThrownEnemyOnImpact(ref e);
                     return;
@@ -194,7 +194,7 @@ namespace AmazingPrincessSarah
                     height_object--;
                 }
             }
-            else if((e.status & ENTITY_TYPE_BOMB) != 0)
+            else if((e.status & Entity.JUMPING) != 0)
             {
                 //When the bomb is walking the final height is somewhere between
                 height_object += (e.vy > 0 ? 4 : 6);
@@ -336,7 +336,7 @@ namespace AmazingPrincessSarah
                     //Get easier name
                     Entity bone = entity[n];
 
-                    bone.set_status(ENTITY_TYPE_FATTY); //activate it
+                    bone.set_status(Entity.DYING); //activate it
                     int half_width = (int)((Math.Abs(e.vx * 2) + 1));
                     // The box width follows the impact speed. For example, vx = 3 gives half_width 7
                     // and a box from -7 to 7.
@@ -385,7 +385,7 @@ namespace AmazingPrincessSarah
                     //Get easier name
                     Entity fragment = entity[n];
 
-                    fragment.set_status(ENTITY_TYPE_FATTY); //Activate it
+                    fragment.set_status(Entity.DYING); //Activate it
                 }
             }
 
@@ -470,7 +470,7 @@ namespace AmazingPrincessSarah
                 int n = GenerateEntityGeneric(128, 0, e.x + 16 * (i - 1.5f), e.y - 16, 1f * (i - 1.5f), -4, id_arrow, 8, 4);
                 if (n >= 0)
                 {
-                    entity[n].set_status(ENTITY_TYPE_PHANTOM_ARMOUR);
+                    entity[n].set_status(Entity.THROWN);
                     // The level is copied so the arrow damage scales by 1.3^(level-1) in
                     // GetThrownEnemyDamage.
                     entity[n].level = e.level;
@@ -640,7 +640,7 @@ namespace AmazingPrincessSarah
 
         private bool isBombExploding(ref Entity e)
         {
-            return (e.type == ENTITY_TYPE_BOMB && e.status == ENTITY_TYPE_MAP_EXIT);
+            return (e.type == ENTITY_TYPE_BOMB && e.status == Entity.SPECIAL_1);
         }
 
         private bool hasWings(ref Entity e)
@@ -671,12 +671,12 @@ namespace AmazingPrincessSarah
 
         private bool isDemonetteLifted(ref Entity e)
         {
-            return (e.status == ENTITY_TYPE_DEMONETTE && e.type == ENTITY_TYPE_DEMONETTE);
+            return (e.status == Entity.LIFTED && e.type == ENTITY_TYPE_DEMONETTE);
         }
 
         private bool isGhostThrown(ref Entity e)
         {
-            return (e.status == ENTITY_TYPE_PHANTOM_ARMOUR && e.type == ENTITY_TYPE_GHOST);
+            return (e.status == Entity.THROWN && e.type == ENTITY_TYPE_GHOST);
         }
 
         private bool isFragmentOfThrowableObject(ref Entity e)
@@ -829,7 +829,7 @@ namespace AmazingPrincessSarah
             if (n >= 0 && !isDamagingSarah)
             {
                 //Mark this as enemy's AOE
-                entity[n].status = ENTITY_TYPE_PHANTOM_ARMOUR;
+                entity[n].status = Entity.THROWN;
                 entity[n].disable_collision();
                 entity[n].level = level;
             }
@@ -838,7 +838,7 @@ namespace AmazingPrincessSarah
         private void GenerateBombAoeDamage(ref Entity e)
         {
             //Thrown bombs have a bigger radius and damage than regular bombs
-            bool isRegularBomb = (e.status != ENTITY_TYPE_PHANTOM_ARMOUR);
+            bool isRegularBomb = (e.status != Entity.THROWN);
             GenerateAoeDamage(e.x, e.y, isRegularBomb ? 24 : 64, isRegularBomb ? 10 : 40, isRegularBomb, e.level);
         }
 
@@ -1288,7 +1288,7 @@ namespace AmazingPrincessSarah
                 int teleport_target_y;
 
                 //Teleport in the middle of the time
-                if (e.status_counter == 64 && isTeleportTargetAllowed(ref e, e.status == ENTITY_TYPE_MAP_EXIT, out teleport_target_y))
+                if (e.status_counter == 64 && isTeleportTargetAllowed(ref e, e.status == Entity.SPECIAL_1, out teleport_target_y))
                 {
                     //Teleport
                     e.y = teleport_target_y;
@@ -1333,13 +1333,13 @@ namespace AmazingPrincessSarah
             }
 
             //Check lifted item
-            if (e.status == ENTITY_TYPE_DEMONETTE)
+            if (e.status == Entity.LIFTED)
             {
                 UpdateLiftedEntity(ref e);
             }
 
             //Check if the enemy is following its normal logic
-            if ((e.status & (ENTITY_TYPE_DEMONETTE | 256 | 16)) == 0 && !isZombieTeleporting(ref e) && !isEnemyFlying(ref e) && !isBombExploding(ref e) && !isGhostThrown(ref e))
+            if ((e.status & (Entity.LIFTED | 256 | 16)) == 0 && !isZombieTeleporting(ref e) && !isEnemyFlying(ref e) && !isBombExploding(ref e) && !isGhostThrown(ref e))
             {
                 bool resume_walking = false;
 
@@ -1379,7 +1379,7 @@ namespace AmazingPrincessSarah
                 }
 
                 //Teleporting, thrown and lifted statuses keep their own movement
-                if (resume_walking && (e.status & (ENTITY_TYPE_MAP_EXIT | ENTITY_TYPE_TRIGGER | ENTITY_TYPE_GHOST | ENTITY_TYPE_PHANTOM_ARMOUR | ENTITY_TYPE_FATTY)) == 0)
+                if (resume_walking && (e.status & (Entity.SPECIAL_1 | Entity.SPECIAL_2 | Entity.PARRYING | Entity.THROWN | Entity.DYING)) == 0)
                 {
                     if (e.status != 64)
                     {
@@ -1416,7 +1416,7 @@ namespace AmazingPrincessSarah
             }
 
             //Check if it is a throwable baddie
-            if (e.status == ENTITY_TYPE_FATTY)
+            if (e.status == Entity.DYING)
             {
                 //Zombie fatty enters the next phase of the wake up
                 if (e.type == ENTITY_TYPE_ZOMBIE)
@@ -1454,7 +1454,7 @@ namespace AmazingPrincessSarah
                     }
 
                     //Remove the enemy after some time, unless Sarah is in the stalactite status
-                    if (e.status_counter > SHOW_TROPHY_DELAY_FRAMES && s.status != ENTITY_TYPE_STALACTITE)
+                    if (e.status_counter > SHOW_TROPHY_DELAY_FRAMES && s.status != Entity.PICKING)
                     {
                         RemoveEntityAndResetSeeder(ref e);
                     }

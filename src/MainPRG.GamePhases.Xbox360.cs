@@ -112,7 +112,7 @@ namespace AmazingPrincessSarah
 				e_sarah.vx = 0;
 			}
 			if (game_phase_counter == 300)
-				actor_king_swing.set_status(ENTITY_TYPE_MAP_EXIT);
+				actor_king_swing.set_status(Entity.SPECIAL_1);
 			if (game_phase_counter == 450) {
 				actor_king_swing.set_status(64);
 				actor_king_swing.vx = 1;
@@ -144,7 +144,7 @@ namespace AmazingPrincessSarah
 					entity[boss_index].status_counter++;
 					UpdateBoss_5(boss_index);
 
-					if (entity[boss_index].status != ENTITY_TYPE_FATTY) {
+					if (entity[boss_index].status != Entity.DYING) {
 						// Two fades. Brightness rises from frame 700 over 60 frames, so frame 730
 						// gives 0.5. Opacity rises over 30 frames from the boss's appearance.
 						float fade = Cx.Clamp((game_phase_counter - 700) / 60.0f, 0.0f, 1.0f);
@@ -188,7 +188,7 @@ namespace AmazingPrincessSarah
 					after_lilith_escapes_boss.y = blend(after_lilith_escapes_boss.y, boss.y - tile_size * 20, 10);
 				}
 				if (game_phase_counter == 1200) {
-					after_lilith_escapes_boss.set_status(ENTITY_TYPE_TRIGGER);
+					after_lilith_escapes_boss.set_status(Entity.SPECIAL_2);
 					bossAnimState2.SetAnimation("charge", true);
 				}
 				if (game_phase_counter > 1200 && after_lilith_escapes_boss.status == 16) {
@@ -197,7 +197,7 @@ namespace AmazingPrincessSarah
 				}
 
 				if (game_phase_counter == 1280)
-					boss.set_status(ENTITY_TYPE_FATTY);
+					boss.set_status(Entity.DYING);
 
 				if (game_phase_counter > 900) {
 					UpdateBoss_5(after_lilith_escapes_boss_index);
@@ -364,7 +364,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 950) {
-				e_sarah.set_status(ENTITY_TYPE_STALACTITE);
+				e_sarah.set_status(Entity.PICKING);
 			}
 
 			if (game_phase_counter == 1000) {
@@ -372,7 +372,7 @@ namespace AmazingPrincessSarah
 				e_sarah.vx = 0;
 				e_sarah.son = king_id;
 				king.father = 0;
-				king.set_status(ENTITY_TYPE_DEMONETTE);
+				king.set_status(Entity.LIFTED);
 
 				sound.PlaySoundFX(id_sarah_jump_sound, false);
 				sound.PlaySoundFX(21, false);
@@ -515,7 +515,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 860)
-				e_sarah.set_status(ENTITY_TYPE_STALACTITE);
+				e_sarah.set_status(Entity.PICKING);
 
 			if (game_phase_counter == 1200) {
 				SetCastleCompleted();

@@ -120,7 +120,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 300)
                 {
-                    e_adam.set_status(MainPRG.ENTITY_TYPE_MAP_EXIT);
+                    e_adam.set_status(Entity.SPECIAL_1);
                 }
 
                 if (game_phase_counter == 450)
@@ -158,7 +158,7 @@ namespace AmazingPrincessSarah
                     {
                         entity[id].status_counter++;
                         UpdateBoss_5(id);
-                        if (entity[id].status != MainPRG.ENTITY_TYPE_FATTY)
+                        if (entity[id].status != Entity.DYING)
                         {
                             float fade;
                             fade = Cx.Clamp((game_phase_counter - 700) / 60.0f, 0.0f, 1.0f);
@@ -208,7 +208,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 1200)
                 {
-                    e_boss3.set_status(MainPRG.ENTITY_TYPE_TRIGGER);
+                    e_boss3.set_status(Entity.SPECIAL_2);
                     bossAnimState2.SetAnimation("charge", true);
                 }
 
@@ -220,7 +220,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 1280)
                 {
-                    e_boss1.set_status(MainPRG.ENTITY_TYPE_FATTY);
+                    e_boss1.set_status(Entity.DYING);
                 }
 
 
@@ -409,7 +409,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 950)
                 {
-                    e_sarah.set_status(MainPRG.ENTITY_TYPE_STALACTITE);
+                    e_sarah.set_status(Entity.PICKING);
                 }
 
                 if (game_phase_counter == 1000)
@@ -418,7 +418,7 @@ namespace AmazingPrincessSarah
                     e_sarah.vx = 0;
                     e_sarah.son = id_adam;
                     e_adam.father = 0;
-                    e_adam.set_status(MainPRG.ENTITY_TYPE_DEMONETTE);
+                    e_adam.set_status(Entity.LIFTED);
                     sound.PlaySoundFX(id_sarah_jump_sound, false);
                     sound.PlaySoundFX(21, false);
                    
@@ -566,7 +566,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 860)
                 {
-                    e_sarah.set_status(MainPRG.ENTITY_TYPE_STALACTITE);
+                    e_sarah.set_status(Entity.PICKING);
                 }
 
                 if (game_phase_counter == 1200)

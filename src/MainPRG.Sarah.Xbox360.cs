@@ -30,7 +30,7 @@ namespace AmazingPrincessSarah
             SetSafeThrownPosition(ref son, ref sarah);
 
             son.father = -1;
-            son.set_status(ENTITY_TYPE_FATTY);
+            son.set_status(Entity.DYING);
             sarah.son = -1;
         }
 
@@ -130,7 +130,7 @@ namespace AmazingPrincessSarah
             // carried out by this block until she lands.
             if (isEntityFalling(ref sarah) || sarah.vy < 0)
             {
-                if (sarah.status == ENTITY_TYPE_FIRE_ELEMENTAL && isEntityClimbing(ref sarah))
+                if (sarah.status == Entity.CLIMBING && isEntityClimbing(ref sarah))
                 {
                     if (joy_y < -0.4f)
                     {
@@ -158,11 +158,11 @@ namespace AmazingPrincessSarah
                     sarah.y += sarah.vy;
 
                     // Airborne without a moving platform and outside the 538112 states, she is
-                    // switched to ENTITY_TYPE_BOMB, the airborne status that later jump and
+                    // switched to JUMPING, the airborne status that later jump and
                     // landing checks test.
                     if (!isEntityOnMovingPlatform(ref sarah) && (sarah.status & 538112) == 0)
                     {
-                        sarah.set_status(ENTITY_TYPE_BOMB);
+                        sarah.set_status(Entity.JUMPING);
                     }
                 }
             }
@@ -181,7 +181,7 @@ namespace AmazingPrincessSarah
                 // Calling isActActivated(5, true) on landing appears to consume the jump action,
                 // so a press held in the air does not fire a jump on touchdown.
                 isActActivated(ACT_JUMP, true);
-                if ((sarah.status & ENTITY_TYPE_FATTY) == 0)
+                if ((sarah.status & Entity.DYING) == 0)
                     sarah.set_status(16);
             }
 
@@ -196,7 +196,7 @@ namespace AmazingPrincessSarah
                 sarah.y++;
             }
 
-            if (actual_newgame == 4 && sarah.status != ENTITY_TYPE_FATTY)
+            if (actual_newgame == 4 && sarah.status != Entity.DYING)
             {
                 if (princess_curse_counter > 0)
                     princess_curse_counter -= 1;
@@ -241,7 +241,7 @@ namespace AmazingPrincessSarah
                             if (sarah.son >= 0)
                                 UpdateSarah_DropSon();
 
-                            sarah.set_status(ENTITY_TYPE_FLAME);
+                            sarah.set_status(Entity.HURTING);
                             sarah.vy = -2;
                             sarah.isLeftFacing = sarah.x > other.x;
                             // Knockback is opposite to the attacker: she faces it and moves 1
@@ -268,13 +268,13 @@ namespace AmazingPrincessSarah
                             // carries nothing.
                             sarah.son = i;
                             sarah.vx = 0;
-                            sarah.set_status(ENTITY_TYPE_STALACTITE);
+                            sarah.set_status(Entity.PICKING);
                         }
                     }
 
                     if ((other.type & ENTITY_TYPE_BONUS) != 0)
                     {
-                        if (other.subtype == 2 && sarah.status != ENTITY_TYPE_FATTY)
+                        if (other.subtype == 2 && sarah.status != Entity.DYING)
                             sarah.hp = Math.Min(sarah.hp + other.max_hp, sarah.max_hp);
 
                         GenerateEntityGeneric(ENTITY_TYPE_POINTS, 2, sarah.x, sarah.y - 32, 0, -4, 36, 0, other.max_hp);
@@ -284,10 +284,10 @@ namespace AmazingPrincessSarah
 
                     if ((other.type & ENTITY_TYPE_MOVING_PLATFORM) != 0)
                         if (sarah.y <= (other.y + map.tile_size) && sarah.vy > 0)
-                            if (other.status != ENTITY_TYPE_FATTY)
+                            if (other.status != Entity.DYING)
                             {
-                                if (((other.subtype & 4) != 0) && other.status != ENTITY_TYPE_MAP_EXIT)
-                                    other.set_status(ENTITY_TYPE_MAP_EXIT);
+                                if (((other.subtype & 4) != 0) && other.status != Entity.SPECIAL_1)
+                                    other.set_status(Entity.SPECIAL_1);
 
                                 sarah.x += other.vx;
                                 sarah.y += other.vy;
@@ -297,7 +297,7 @@ namespace AmazingPrincessSarah
                                 // Once the platform has reached or passed end_y she inherits no
                                 // vertical speed.
                                 sarah.vy = other.end_y <= other.y ? 0 : other.vy;
-                                if ((sarah.status & ENTITY_TYPE_BOMB) != 0)
+                                if ((sarah.status & Entity.JUMPING) != 0)
                                 {
                                     sarah.set_status(64);
                                     sarah.jump_counter = 0;
@@ -328,7 +328,7 @@ namespace AmazingPrincessSarah
 
             // After the pick-up animation has run id_haruneko_logo frames, the carried entity is
             // bound to slot 0 with father 0.
-            if (sarah.status == ENTITY_TYPE_STALACTITE && sarah.status_counter == id_haruneko_logo)
+            if (sarah.status == Entity.PICKING && sarah.status_counter == id_haruneko_logo)
             {
                 sarah.set_status(16);
 
@@ -336,15 +336,15 @@ namespace AmazingPrincessSarah
                 {
                     Entity son = entity[sarah.son];
                     son.father = 0;
-                    son.set_status(ENTITY_TYPE_DEMONETTE);
+                    son.set_status(Entity.LIFTED);
                 }
             }
 
             // A jump is blocked in the listed statuses; while double jump is allowed the 525824
             // bits are left out of the mask, so a second jump is possible in the air.
-            if ((sarah.status & ((isDoubleJumpAllowed() ? 0 : 525824) | ENTITY_TYPE_FLAME | ENTITY_TYPE_FATTY | ENTITY_TYPE_STALACTITE | 256 | ENTITY_TYPE_BOMBERBEAST | ENTITY_TYPE_SPIKES)) == 0 && isActActivated(ACT_JUMP, true))
+            if ((sarah.status & ((isDoubleJumpAllowed() ? 0 : 525824) | Entity.HURTING | Entity.DYING | Entity.PICKING | Entity.FIRING | Entity.FIRING_AND_JUMPING | Entity.THROWING)) == 0 && isActActivated(ACT_JUMP, true))
             {
-                if (sarah.status == ENTITY_TYPE_FIRE_ELEMENTAL)
+                if (sarah.status == Entity.CLIMBING)
                 {
                     // test if it's a jump to get out of a wall
                     if (sarah.isLeftFacing && joy_x > GRAVITY || !sarah.isLeftFacing && joy_x < -0.3f)
@@ -354,7 +354,7 @@ namespace AmazingPrincessSarah
                         sarah.vx = 8 * (sarah.isLeftFacing ? 1 : -1);
                         sarah.vy = -8;
                         sarah.isLeftFacing = !sarah.isLeftFacing;
-                        sarah.set_status(ENTITY_TYPE_BOMB);
+                        sarah.set_status(Entity.JUMPING);
                         sound.PlaySoundFX(id_sarah_jump_sound + Cx.Rand(3), false);
                         GenerateSmokeParticles(sarah.x, sarah.y, 100);
                     }
@@ -364,7 +364,7 @@ namespace AmazingPrincessSarah
                         sarah.vx = 2 * (sarah.isLeftFacing ? 1 : -1);
                         sarah.vy = -2;
                         sarah.y += sarah.vy;
-                        sarah.set_status(ENTITY_TYPE_BOMB);
+                        sarah.set_status(Entity.JUMPING);
                     }
                     else
                         isActActivated(ACT_JUMP, true);
@@ -378,7 +378,7 @@ namespace AmazingPrincessSarah
 
                     // Carrying a fatty cuts jump power from -6 to -2.
                     sarah.vy = isCarryingFatty(ref sarah) ? -2 : -6;
-                    sarah.set_status(ENTITY_TYPE_BOMB);
+                    sarah.set_status(Entity.JUMPING);
                     // Moving up at once lifts her off the ground so the falling check sees her
                     // airborne on the next frame.
                     sarah.y += sarah.vy;
@@ -398,19 +398,19 @@ namespace AmazingPrincessSarah
             }
 
             // when sarah die, she dies and falls into the dead end
-            if (sarah.status == ENTITY_TYPE_FLAME && sarah.status_counter == id_sarah_jump_sound)
+            if (sarah.status == Entity.HURTING && sarah.status_counter == id_sarah_jump_sound)
             {
                 // With hp left, the hurt state ends with invulnerability frames instead of death.
                 if (sarah.hp > 0) // she can also "die" colliding with enemy different than a dangerous gap, but she should keep her hp
                 {
                     sarah.flickering_counter = id_zombie_teleport_sound;
-                    sarah.set_status(ENTITY_TYPE_BOMB);
+                    sarah.set_status(Entity.JUMPING);
                 }
                 else
                     hasToDie = true;
             }
 
-            if (sarah.status != ENTITY_TYPE_FATTY)
+            if (sarah.status != Entity.DYING)
             {
                 // she needs to get deep inside the hole
                 if (sarah.y > (map.HeightPixel() + 32 * 4))
@@ -425,13 +425,13 @@ namespace AmazingPrincessSarah
 
             if (hasToDie)
             {
-                sarah.set_status(ENTITY_TYPE_FATTY);
+                sarah.set_status(Entity.DYING);
                 sarah.vy = -4;
                 sound.StopMusic();
                 sound.PlaySoundFX(id_sarah_die_sound, false);
             }
 
-            if (sarah.status == ENTITY_TYPE_FATTY)
+            if (sarah.status == Entity.DYING)
             {
                 // While dying, horizontal speed fades by 0.05 per frame and stops under 0.1.
                 sarah.vx -= System.Math.Sign(sarah.vx) * 0.05f;
@@ -447,13 +447,13 @@ namespace AmazingPrincessSarah
             // Attack action 7: in the air she gets an airborne variant, and on the ground a
             // standing one that stops her; each depends on whether she carries something.
             if ((sarah.status & 930560) == 0 && isActActivated(ACT_FIRE, true))
-                if (sarah.status == ENTITY_TYPE_BOMB)
+                if (sarah.status == Entity.JUMPING)
                 {
-                    sarah.set_status(sarah.son >= 0 ? ENTITY_TYPE_BOSS : ENTITY_TYPE_BOMBERBEAST);
+                    sarah.set_status(sarah.son >= 0 ? Entity.THROWING_AND_JUMPING : Entity.FIRING_AND_JUMPING);
                 }
                 else
                 {
-                    sarah.set_status(sarah.son >= 0 ? ENTITY_TYPE_SPIKES : 256);
+                    sarah.set_status(sarah.son >= 0 ? Entity.THROWING : 256);
                     sarah.vx = 0;
                 }
 
@@ -466,7 +466,7 @@ namespace AmazingPrincessSarah
                     Entity son = entity[sarah.son];
 
                     // setting up new throwable enemy
-                    son.set_status(ENTITY_TYPE_PHANTOM_ARMOUR);
+                    son.set_status(Entity.THROWN);
                     son.vy = -3;
 
                     if ((son.type & 1536) != 0)
@@ -747,7 +747,7 @@ namespace AmazingPrincessSarah
             p.y = p.start_y + (float)System.Math.Sin(angle) * 16;
 
             save = entity[p.father];
-            if (save.status == ENTITY_TYPE_MAP_EXIT)
+            if (save.status == Entity.SPECIAL_1)
             {
                 // When the statue activates, sparks are pulled toward the player over 20 frames, 5
                 // more per frame up to 100.
@@ -815,17 +815,17 @@ namespace AmazingPrincessSarah
             }
 
             // when moving platform have different style...
-            if (entity.status == ENTITY_TYPE_MAP_EXIT)
+            if (entity.status == Entity.SPECIAL_1)
             {
                 // A triggered platform holds for 30 frames, then sticks for 120 before returning
                 // to status 16.
                 if (entity.status_counter > 30)
                 {
-                    entity.set_status(ENTITY_TYPE_FATTY);
+                    entity.set_status(Entity.DYING);
                     return;
                 }
             }
-            else if (entity.status == ENTITY_TYPE_FATTY)
+            else if (entity.status == Entity.DYING)
             {
                 // stucked platform - wait for some frames to bring the platform back to start position
                 if (entity.status_counter > 120)
@@ -1016,7 +1016,7 @@ namespace AmazingPrincessSarah
             if (e.status != 64 && e.vy > 0.5f)
             {
                 sound.PlaySoundFX(e.vy > 4f ? id_enemy_bounce_A_sound : id_enemy_bounce_B_sound, false);
-                if (e.status == ENTITY_TYPE_FATTY && e.type == ENTITY_TYPE_FATTY)
+                if (e.status == Entity.DYING && e.type == ENTITY_TYPE_FATTY)
                 {
                     GenerateBloodParticles(e.x, e.y, (e.vx > 0) ? id_zombie_teleport_sound : 120, 50);
                 }
@@ -1040,7 +1040,7 @@ namespace AmazingPrincessSarah
 
 
                 // thrown ghost will break before falling
-                if (e.status == ENTITY_TYPE_PHANTOM_ARMOUR && e.vy >= 0)
+                if (e.status == Entity.THROWN && e.vy >= 0)
                 {
                     UpdateThrownEnemyOnImpact(ref e);
                     return;
@@ -1070,7 +1070,7 @@ namespace AmazingPrincessSarah
                 if (e.vy >= 0)
                 {
                     // thrown ghost will break before falling
-                    if (e.status == ENTITY_TYPE_PHANTOM_ARMOUR)
+                    if (e.status == Entity.THROWN)
                     {
                         UpdateThrownEnemyOnImpact(ref e);
                         return;
@@ -1115,7 +1115,7 @@ namespace AmazingPrincessSarah
                 else if (lift_frame == 1)
                     offset_y--;
             }
-            else if ((e.status & ENTITY_TYPE_BOMB) != 0)
+            else if ((e.status & Entity.JUMPING) != 0)
                 offset_y += (e.vy > 0 ? 4 : 6);
 
             return ((e.y) - offset_y);

@@ -73,7 +73,7 @@ namespace AmazingPrincessSarah
             // This return comes before drift_vx is cleared, so these statuses keep the drift they
             // already had. The mask check below comes after the clear, so those statuses end with
             // no drift.
-            if ((e.status & ENTITY_TYPE_BOMB) != 0) return;
+            if ((e.status & Entity.JUMPING) != 0) return;
             e.drift_vx = 0;
             if ((e.status & 143360) != 0) return;
             for (int i = 0; i < static_entity_len; i++)
@@ -133,10 +133,10 @@ namespace AmazingPrincessSarah
         {
             // The knight boss head is pickable whenever its status matches, before any of the
             // general rules below are applied.
-            if (isKnightBossHead( ref coll ) && coll.status == ENTITY_TYPE_FATTY) return true;
+            if (isKnightBossHead( ref coll ) && coll.status == Entity.DYING) return true;
             if (coll.type == 0) return false;
             if ((coll.type & 655363) != 0) return false;
-            if (coll.status != ENTITY_TYPE_FATTY) return false;
+            if (coll.status != Entity.DYING) return false;
             // A nonzero subtype blocks pickup unless it is a throwable whose subtype is above
             // id_mitavan_logo.
             if (coll.subtype != 0 && !(coll.type == ENTITY_TYPE_THROWABLE && coll.subtype > id_mitavan_logo)) return false;
@@ -161,7 +161,7 @@ namespace AmazingPrincessSarah
             son.vx = (e.isLeftFacing ? -1 : 1) * 2;
             SetSafeThrownPosition(ref son, ref e);
             son.father = -1;
-            son.set_status(ENTITY_TYPE_FATTY);
+            son.set_status(Entity.DYING);
             e.son = -1;
 
         }
@@ -251,7 +251,7 @@ namespace AmazingPrincessSarah
             {
                 // While climbing in this status, holding up falls at normal gravity capped at 6.
                 // Otherwise she slides down slowly, capped at 0.5.
-                if (e.status == ENTITY_TYPE_FIRE_ELEMENTAL && isEntityClimbing(ref e)) {
+                if (e.status == Entity.CLIMBING && isEntityClimbing(ref e)) {
                     // EN LLAMAS ELEMENTAL, al subir permite ralentizar la caida
                     if (joy_y < -0.4f) {
                         e.vy += GRAVITY;
@@ -268,7 +268,7 @@ namespace AmazingPrincessSarah
                     e.y += e.vy;
                     // Sets the falling status only when she is off any moving platform and not in
                     // one of the masked statuses.
-                    if (!isEntityOnMovingPlatform(ref e) && (e.status & 538112) == 0) e.set_status(ENTITY_TYPE_BOMB);
+                    if (!isEntityOnMovingPlatform(ref e) && (e.status & 538112) == 0) e.set_status(Entity.JUMPING);
                 }
             }
 
@@ -280,7 +280,7 @@ namespace AmazingPrincessSarah
                 e.vy = 0;
                 e.jump_counter = 0;
                 isActActivated(ACT_JUMP, true);
-                if ((e.status & ENTITY_TYPE_FATTY) == 0) e.set_status(16);
+                if ((e.status & Entity.DYING) == 0) e.set_status(16);
             }
 
 
@@ -291,7 +291,7 @@ namespace AmazingPrincessSarah
                 e.y++;
             }
 
-            if (actual_newgame == 4 && e.status != ENTITY_TYPE_FATTY) {
+            if (actual_newgame == 4 && e.status != Entity.DYING) {
                 if (princess_curse_counter > 0) princess_curse_counter--;
                 if (princess_curse_counter == 0) {
                     // Flicker is cleared first so the area damage on her own position can hurt
@@ -318,7 +318,7 @@ namespace AmazingPrincessSarah
                     GenerateEntityGeneric(ENTITY_TYPE_POINTS, 1, e.x, e.y - 32, (coll.x > e.x ? -1 : 1) * (Cx.Rand(5) + 4f) / 4, -5 + (Cx.Rand(5) + 4f) / 2, 36, 0, coll.damage);
                     // Taking a hit drops whatever she is carrying.
                     if (e.son >= 0) UpdateSarah_DropSon();
-                    e.set_status(ENTITY_TYPE_FLAME);
+                    e.set_status(Entity.HURTING);
                     e.vy = -2;
                     e.isLeftFacing = (e.x > coll.x);
                     e.vx = (e.isLeftFacing ? 1 : -1) * 1;
@@ -336,7 +336,7 @@ namespace AmazingPrincessSarah
                     {
                         e.son = i;
                         e.vx = 0;
-                        e.set_status(ENTITY_TYPE_STALACTITE);
+                        e.set_status(Entity.PICKING);
                     }
                 }
 
@@ -345,26 +345,26 @@ namespace AmazingPrincessSarah
                 {
                     // Healing is capped at max_hp and skipped while dying. The popup and the bonus
                     // removal still happen either way.
-                    if (coll.subtype == 2 && e.status != ENTITY_TYPE_FATTY) e.hp = Math.Min(e.hp + coll.max_hp, e.max_hp);
+                    if (coll.subtype == 2 && e.status != Entity.DYING) e.hp = Math.Min(e.hp + coll.max_hp, e.max_hp);
                     GenerateEntityGeneric(ENTITY_TYPE_POINTS, 2, e.x, e.y - 32, 0, -4, 36, 0, coll.max_hp);
                     sound.PlaySoundFX(id_heart_taken_sound);
                     coll.type = 0;
                 }
 
                 // Colisiones con plataforma movil
-                if ((coll.type & ENTITY_TYPE_MOVING_PLATFORM) != 0 && e.y <= coll.y + map.tile_size && e.vy > 0 && coll.status != ENTITY_TYPE_FATTY)
+                if ((coll.type & ENTITY_TYPE_MOVING_PLATFORM) != 0 && e.y <= coll.y + map.tile_size && e.vy > 0 && coll.status != Entity.DYING)
                 {
                     // Stepping on a platform with subtype bit 4 starts its cycle.
                     // UpdateMovingPlatform moves it to the next status after 30 frames, and back
                     // to 16 after id_enemy_skeleton more frames.
-                    if ((coll.subtype & 4) != 0 && coll.status != ENTITY_TYPE_MAP_EXIT) coll.set_status(ENTITY_TYPE_MAP_EXIT);
+                    if ((coll.subtype & 4) != 0 && coll.status != Entity.SPECIAL_1) coll.set_status(Entity.SPECIAL_1);
                     e.x += coll.vx;
                     e.y += coll.vy;
                     // y is pinned to the platform top, so only vx is carried over from the step
                     // above. vy follows the platform only while end_y is below it.
                     e.y = coll.y;
                     e.vy = (coll.end_y <= coll.y ? 0 : coll.vy);
-                    if ((e.status & ENTITY_TYPE_BOMB) != 0)
+                    if ((e.status & Entity.JUMPING) != 0)
                     {
                         e.set_status(64);
                         e.jump_counter = 0;
@@ -393,31 +393,31 @@ namespace AmazingPrincessSarah
             }
 
             // columpio
-            if (e.status == ENTITY_TYPE_STALACTITE && e.status_counter == id_mitavan_logo)
+            if (e.status == Entity.PICKING && e.status_counter == id_mitavan_logo)
             {
                 e.set_status(16); // base
                 if (e.son >= 0)
                 {
                     Entity son = entity[e.son];
                     son.father = 0;
-                    son.set_status(ENTITY_TYPE_DEMONETTE);
+                    son.set_status(Entity.LIFTED);
                 }
             }
 
             // Salto
-            jump_blocking_status = ((isDoubleJumpAllowed()) ? 0 : 525824) | ENTITY_TYPE_FLAME | ENTITY_TYPE_FATTY | ENTITY_TYPE_STALACTITE | 256 | ENTITY_TYPE_BOMBERBEAST | ENTITY_TYPE_SPIKES;
+            jump_blocking_status = ((isDoubleJumpAllowed()) ? 0 : 525824) | Entity.HURTING | Entity.DYING | Entity.PICKING | Entity.FIRING | Entity.FIRING_AND_JUMPING | Entity.THROWING;
             // When double jump is allowed, the airborne statuses no longer block jumping, and
             // jump_counter sets the limit.
             if ((e.status & jump_blocking_status) == 0 && isActActivated(ACT_JUMP, true))
             {
-                if (e.status == ENTITY_TYPE_FIRE_ELEMENTAL) {
+                if (e.status == Entity.CLIMBING) {
                     // Wall jump from the climbing status: pushing away from the facing wall
                     // launches at 8 px the other way and flips facing.
                     if ((e.isLeftFacing && joy_x > GRAVITY) || (!e.isLeftFacing && joy_x < -0.3f)) {
                         e.vx = 8 * (e.isLeftFacing ? 1 : -1);
                         e.vy = -8;
                         e.isLeftFacing = !e.isLeftFacing;
-                        e.set_status(ENTITY_TYPE_BOMB);
+                        e.set_status(Entity.JUMPING);
                         sound.PlaySoundFX(id_sarah_jump_sound + Cx.Rand(3));
                         GenerateSmokeParticles(e.x, e.y, 100);
                     } else if (joy_y < -0.4f)
@@ -425,7 +425,7 @@ namespace AmazingPrincessSarah
                         e.vx = 2 * (e.isLeftFacing ? 1 : -1);
                         e.vy = -2;
                         e.y += e.vy;
-                        e.set_status(ENTITY_TYPE_BOMB);
+                        e.set_status(Entity.JUMPING);
                     }
                     else isActActivated(ACT_JUMP, true);
                 } else {
@@ -435,7 +435,7 @@ namespace AmazingPrincessSarah
                     if ((e.status & 525824) != 0) e.jump_counter++;
                     // Jumping while carrying is much weaker, -2 against -6.
                     e.vy = ((isCarryingFatty(ref e)) ? -2 : -6);
-                    e.set_status(ENTITY_TYPE_BOMB);
+                    e.set_status(Entity.JUMPING);
                     e.y += e.vy;
                     sound.PlaySoundFX(id_sarah_jump_sound + Cx.Rand(3));
                     e.jump_counter++;
@@ -455,14 +455,14 @@ namespace AmazingPrincessSarah
             }
 
             // Revivir
-            if (e.status == ENTITY_TYPE_FLAME && e.status_counter == id_sarah_jump_sound)
+            if (e.status == Entity.HURTING && e.status_counter == id_sarah_jump_sound)
             {
                 // When the hurt status ends she revives with invulnerability flicker if hp is
                 // left. Otherwise a restart is queued.
                 if (e.hp > 0)
                 {
                     e.flickering_counter = id_zombie_teleport_sound;
-                    e.set_status(ENTITY_TYPE_BOMB); // Sigue cayendo
+                    e.set_status(Entity.JUMPING); // Sigue cayendo
                 }
                 else
                 {
@@ -470,7 +470,7 @@ namespace AmazingPrincessSarah
                 }
             }
 
-            if (e.status != ENTITY_TYPE_FATTY)
+            if (e.status != Entity.DYING)
             {
                 // Falling 128 px below the map bottom kills her.
                 if (e.y > map.HeightPixel() + 128)
@@ -494,14 +494,14 @@ namespace AmazingPrincessSarah
             {
                 // Dying reuses this status with a small upward hop. Her body slides to a stop, and
                 // after 240 frames the game phase switches.
-                e.set_status(ENTITY_TYPE_FATTY);
+                e.set_status(Entity.DYING);
                 e.vy = -4;
                 sound.StopMusic();
                 sound.PlaySoundFX(id_sarah_die_sound);
             }
 
             // Morir
-            if (e.status == ENTITY_TYPE_FATTY)
+            if (e.status == Entity.DYING)
             {
                 // At 0.05 per frame, vx=2 takes about 38 frames to drop below 0.1.
                 e.vx -= Math.Sign(e.vx) * 0.05f;
@@ -513,15 +513,15 @@ namespace AmazingPrincessSarah
             if ((e.status & 930560) == 0 && isActActivated(ACT_FIRE, true))
             {
 
-                if (e.status == ENTITY_TYPE_BOMB)
+                if (e.status == Entity.JUMPING)
                 {
                     // In the air or on the ground, action 7 throws when she is carrying and does
                     // the other action when she is not.
-                    e.set_status(e.son >= 0 ? ENTITY_TYPE_BOSS : ENTITY_TYPE_BOMBERBEAST);
+                    e.set_status(e.son >= 0 ? Entity.THROWING_AND_JUMPING : Entity.FIRING_AND_JUMPING);
                 }
                 else
                 {
-                    e.set_status(e.son >= 0 ? ENTITY_TYPE_SPIKES : 256);
+                    e.set_status(e.son >= 0 ? Entity.THROWING : 256);
                     e.vx = 0;
                 }
             }
@@ -534,7 +534,7 @@ namespace AmazingPrincessSarah
                 {
 
                     Entity son = entity[e.son];
-                    son.set_status(ENTITY_TYPE_PHANTOM_ARMOUR);
+                    son.set_status(Entity.THROWN);
                     son.vy = -3;
                     if ((son.type & 1536) != 0) son.vx = 3;
                     else if (son.type == 256) son.vx = 8;
@@ -739,7 +739,7 @@ namespace AmazingPrincessSarah
             sparkle.x = sparkle.start_x + (float)Math.Cos(angle) * 32;
             sparkle.y = sparkle.start_y + (float)Math.Sin(angle) * 16;
             Entity owner = entity[sparkle.father];
-            if (owner.status == ENTITY_TYPE_MAP_EXIT)
+            if (owner.status == Entity.SPECIAL_1)
             {
                 // The pull toward Sarah grows by 5 per frame and reaches 100 after 20 frames.
                 float pull = Math.Min(100, owner.status_counter * 5);
@@ -796,15 +796,15 @@ namespace AmazingPrincessSarah
             }
 
             // During these two statuses vertical motion stops but horizontal motion carries on.
-            if (e.status == ENTITY_TYPE_MAP_EXIT)
+            if (e.status == Entity.SPECIAL_1)
             {
                 if (e.status_counter > 30)
                 {
-                    e.set_status(ENTITY_TYPE_FATTY);
+                    e.set_status(Entity.DYING);
                     return;
                 }
             }
-            else if (e.status == ENTITY_TYPE_FATTY)
+            else if (e.status == Entity.DYING)
             {
                 if (e.status_counter > id_enemy_skeleton)
                 {

@@ -42,7 +42,7 @@ namespace AmazingPrincessSarah {
             // frame.
             if (be.subtype == 2)
             { // head piece
-                if (be.status == ENTITY_TYPE_MAP_EXIT && be.status_counter > 61)
+                if (be.status == Entity.SPECIAL_1 && be.status_counter > 61)
                 { // head jumping
                     Spine.Bone picker = bossSkeleton.FindBone("head picker");
                     be.x = picker.WorldX;
@@ -54,25 +54,25 @@ namespace AmazingPrincessSarah {
                         // Leaves the hand 8 tiles above the player's x, falling at 10 per frame.
                         be.y -= ts * 8;
                         be.vy = 5.0f * 2;
-                        be.set_status(ENTITY_TYPE_BOMB);
+                        be.set_status(Entity.JUMPING);
                         sound.PlaySoundFX(id_arrow_thrown_sound, false);
                     }
 
                 }
-                if (be.status == ENTITY_TYPE_BOMB && be.y > 200 * ts)
+                if (be.status == Entity.JUMPING && be.y > 200 * ts)
                 {
-                    be.set_status(ENTITY_TYPE_FATTY);
+                    be.set_status(Entity.DYING);
                 }
-                if (be.status == ENTITY_TYPE_DEMONETTE)
+                if (be.status == Entity.LIFTED)
                 {
                     UpdateLiftedEntity(ref be);
                 }
-                if (be.status == ENTITY_TYPE_FATTY && be.status_counter == id_zombie_teleport_sound)
+                if (be.status == Entity.DYING && be.status_counter == id_zombie_teleport_sound)
                 {
-                    be.set_status(ENTITY_TYPE_TRIGGER);
+                    be.set_status(Entity.SPECIAL_2);
                     be.damage = 0;
                 }
-                if (be.status == ENTITY_TYPE_TRIGGER)
+                if (be.status == Entity.SPECIAL_2)
                 { // twitching
                     Spine.Bone head = bossSkeleton.FindBone("head");
                     // Eases toward the head bone by a blend of 10 per frame until removed.
@@ -101,7 +101,7 @@ namespace AmazingPrincessSarah {
                 roll = Cx.Rand(4);
                 if (roll == 0)
                 {
-                    be.set_status(ENTITY_TYPE_MAP_EXIT);
+                    be.set_status(Entity.SPECIAL_1);
                     bossAnimState.SetAnimation("sword", false);
                 }
                 else if (roll == 1)
@@ -112,7 +112,7 @@ namespace AmazingPrincessSarah {
                 }
                 else if (roll == 2)
                 {
-                    be.set_status(ENTITY_TYPE_TRIGGER);
+                    be.set_status(Entity.SPECIAL_2);
                     bossAnimState.SetAnimation("headthrow", false);
                     be.extra = 0;
                 }
@@ -131,7 +131,7 @@ namespace AmazingPrincessSarah {
                     ActivateTrigger_GenerateAppearingEntity(ENTITY_TYPE_PHANTOM_ARMOUR, sh.x - (ts * 12 * Math.Sign(sh.x - (163 * ts))), be.y, 1);
                 }
             };
-            if ((be.status & ENTITY_TYPE_MAP_EXIT) != 0)
+            if ((be.status & Entity.SPECIAL_1) != 0)
             { // attacking sword
                 if (be.status_counter == id_throwable)
                 { // damage
@@ -153,13 +153,13 @@ namespace AmazingPrincessSarah {
                     end_animation = true;
                 }
             }
-            if ((be.status & ENTITY_TYPE_TRIGGER) != 0)
+            if ((be.status & Entity.SPECIAL_2) != 0)
             { // start shooting head
                 if (be.status_counter == 0)
                 {
                     head_id = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_knight_boss_head, 0, 0, 200, id_sarah_jump_sound, 0, 1);
                     thrown_head = entity[head_id];
-                    thrown_head.set_status(ENTITY_TYPE_MAP_EXIT);
+                    thrown_head.set_status(Entity.SPECIAL_1);
                     thrown_head.subtype = 2;
                     // This copies 0, because it only runs on counter 0. The head's 61 and 135
                     // frame thresholds therefore count from the start of the throw.
@@ -232,7 +232,7 @@ namespace AmazingPrincessSarah {
                     UpdateBoss_5_ResetCollisionBox(ref be, (int)dw);
                 }
             }
-            if ((be.status & ENTITY_TYPE_FATTY) != 0)
+            if ((be.status & Entity.DYING) != 0)
             {  // boss dying
                 if (be.status_counter == 1)
                 {
@@ -511,7 +511,7 @@ namespace AmazingPrincessSarah {
             if (i >= 0)
             {
                 Entity e = entity[i];
-                e.set_status(ENTITY_TYPE_FATTY);
+                e.set_status(Entity.DYING);
                 e.isLeftFacing = isLeftFacing;
                 e.set_cbox(-8, NO_MENU, 8, 0);
             }
@@ -577,7 +577,7 @@ namespace AmazingPrincessSarah {
             if (i >= 0)
             {
                 Entity e = entity[i];
-                e.set_status(ENTITY_TYPE_FATTY);
+                e.set_status(Entity.DYING);
                 e.set_cbox(-cbox_x / 2, -14, cbox_x / 2, 0);
                 e.subtype = entity_subtype;
             }
@@ -742,7 +742,7 @@ namespace AmazingPrincessSarah {
         {
             Entity e = entity[entity_id];
             // The lantern only moves and expires while in FATTY status.
-            if (e.status != ENTITY_TYPE_FATTY)
+            if (e.status != Entity.DYING)
             {
                 return;
             }
@@ -912,7 +912,7 @@ namespace AmazingPrincessSarah {
 
             e = entity[entity_id];
             sh = entity[0];
-            if (e.status == ENTITY_TYPE_MAP_EXIT)
+            if (e.status == Entity.SPECIAL_1)
             {
                 if (e.status_counter == id_sarah_jump_sound)
                 {
@@ -938,7 +938,7 @@ namespace AmazingPrincessSarah {
                     }
                     // The TRIGGER status makes later frames return early, so the heal and save run
                     // once per statue.
-                    e.set_status(ENTITY_TYPE_TRIGGER);
+                    e.set_status(Entity.SPECIAL_2);
                     SetSavedIntAtPos(exp_level, SAVE_OFFSET_EXP_LEVEL); // permanent save
                     SetSavedIntAtPos(exp_points, SAVE_OFFSET_EXP_POINTS); // permanent save
                     // instant save
@@ -957,13 +957,13 @@ namespace AmazingPrincessSarah {
             }
             else
             {
-                if (e.status == ENTITY_TYPE_TRIGGER)
+                if (e.status == Entity.SPECIAL_2)
                 {
                     return;
                 }
                 if (Entity.areColliding(ref e, ref sh))
                 {
-                    e.set_status(ENTITY_TYPE_MAP_EXIT);
+                    e.set_status(Entity.SPECIAL_1);
                 }
             }
         }
@@ -980,7 +980,7 @@ namespace AmazingPrincessSarah {
                 return true;
             }
             // A phantom armour status counts as a weapon only while it is moving.
-            if (weapon.status == ENTITY_TYPE_PHANTOM_ARMOUR && (weapon.vx != 0 || weapon.vy != 0))
+            if (weapon.status == Entity.THROWN && (weapon.vx != 0 || weapon.vy != 0))
             {
                 return true;
             }

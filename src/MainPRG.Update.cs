@@ -435,7 +435,7 @@ namespace AmazingPrincessSarah
                 sarah.vx = 0;
             }
             if (k == 3 * 60) {
-                sarah.set_status(ENTITY_TYPE_STALACTITE);
+                sarah.set_status(Entity.PICKING);
             }
             if (k == id_castle_large_rtt_base) {
                 sarah.son = 1;
@@ -451,7 +451,7 @@ namespace AmazingPrincessSarah
             k -= 300;
             if (k == 0) {
                 sarah.vx = 0;
-                sarah.set_status(ENTITY_TYPE_SPIKES);
+                sarah.set_status(Entity.THROWING);
                 sound.PlaySoundFX(id_menu_bk, false);
             }
             if (k == 6) {
