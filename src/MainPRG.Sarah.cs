@@ -25,15 +25,15 @@ namespace AmazingPrincessSarah
             // through to -1.
             if (tr.subtype == 1)
             {
-                if (getZoom) return ProcessLeverTrigger_ReturnZoomToTile(id_enemy_skeleton, 10);
-                ActivateTrigger_DestroyWall(id_enemy_skeleton, 9, 1, 4);
+                if (getZoom) return ProcessLeverTrigger_ReturnZoomToTile(120, 10);
+                ActivateTrigger_DestroyWall(120, 9, 1, 4);
             }
             else if (tr.subtype == 2)
             {
                 if (getZoom) return ProcessLeverTrigger_ReturnZoomToTile(12, 72);
-                ActivateTrigger_DestroyWall(id_sarah_wound_sound, id_map_tile, 1, 4);
-                ActivateTrigger_DestroyWall(id_trial_overlay, id_map_tile, 1, 4);
-                ActivateTrigger_DestroyWall(36, id_map_tile, 1, 4);
+                ActivateTrigger_DestroyWall(14, 70, 1, 4);
+                ActivateTrigger_DestroyWall(22, 70, 1, 4);
+                ActivateTrigger_DestroyWall(36, 70, 1, 4);
             }
             else if (tr.subtype == 3)
             {
@@ -42,7 +42,7 @@ namespace AmazingPrincessSarah
             }
             else if (tr.subtype == 4)
             {
-                if (getZoom) return ProcessLeverTrigger_ReturnZoomToTile(id_enemy_skeleton, 110);
+                if (getZoom) return ProcessLeverTrigger_ReturnZoomToTile(120, 110);
                 ActivateTrigger_DestroyWall(119, 110, 3, 1);
             }
             return -1;
