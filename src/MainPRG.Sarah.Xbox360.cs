@@ -498,23 +498,23 @@ namespace AmazingPrincessSarah
                     // The collision box is reshaped for flight based on type and castle, since a
                     // carried entity's box differs from a thrown one.
                     if ((son.type & 19056) != 0)
-                        son.set_cbox(NO_MENU, -10, 16, 0);
+                        son.set_cbox(-16, -10, 16, 0);
                     else if ((son.type & 256) != 0)
                         son.set_cbox(-12, -10, 12, 0);
                     else if ((son.type & ENTITY_TYPE_GHOST) != 0)
-                        son.set_cbox(NO_MENU, -24, 16, 0);
+                        son.set_cbox(-16, -24, 16, 0);
                     else if (son.type == ENTITY_TYPE_FATTY)
-                        son.set_cbox(-26, -24, id_heart_generated_sound, 0);
+                        son.set_cbox(-26, -24, 26, 0);
                     else if (son.type == ENTITY_TYPE_PHANTOM_ARMOUR)
-                        son.set_cbox(-22, -20, id_trial_overlay, 0);
+                        son.set_cbox(-22, -20, 22, 0);
                     else if (isKnightBossHead(ref son))
-                        son.set_cbox(NO_MENU, -24, 16, 0);
+                        son.set_cbox(-16, -24, 16, 0);
                     else if (son.type == ENTITY_TYPE_THROWABLE)
                     {
                         if ((son.subtype & id_trigger_activated_sound) != 0)
                         {
                             if (actual_castle == 1)
-                                son.set_cbox(-12, NO_MENU, 12, 0);
+                                son.set_cbox(-12, -16, 12, 0);
                             else if (actual_castle == 2)
                                 son.set_cbox(-10, -14, 10, 0);
                             else if (actual_castle == 3)
@@ -527,18 +527,18 @@ namespace AmazingPrincessSarah
                             if (actual_castle == 1)
                                 son.set_cbox(-24, -20, 24, 0);
                             else if (actual_castle == 2)
-                                son.set_cbox(-14, -20, id_sarah_wound_sound, 0);
+                                son.set_cbox(-14, -20, 14, 0);
                             else if (actual_castle == 3)
-                                son.set_cbox(-20, -24, id_sarah_jump_sound, 0);
+                                son.set_cbox(-20, -24, 20, 0);
                             else
-                                son.set_cbox(NO_MENU, -36, 16, 0);
+                                son.set_cbox(-16, -36, 16, 0);
                         }
                         else if (son.subtype == 128)
                         {
                             if (actual_castle == 1)
                                 son.set_cbox(-28, -12, 28, 0);
                             else if (actual_castle == 2)
-                                son.set_cbox(NO_MENU, -22, 16, 0);
+                                son.set_cbox(-16, -22, 16, 0);
                             else if (actual_castle == 3)
                                 son.set_cbox(-24, -30, 24, 0);
                             else
@@ -549,11 +549,11 @@ namespace AmazingPrincessSarah
                             if (actual_castle == 1)
                                 son.set_cbox(-28, -56, 28, 0);
                             else if (actual_castle == 2)
-                                son.set_cbox(-20, -36, id_sarah_jump_sound, 0);
+                                son.set_cbox(-20, -36, 20, 0);
                             else if (actual_castle == 3)
                                 son.set_cbox(-30, -60, 30, 0);
                             else
-                                son.set_cbox(-26, -58, id_heart_generated_sound, 0);
+                                son.set_cbox(-26, -58, 26, 0);
                         }
                     }
 
