@@ -618,10 +618,10 @@ namespace AmazingPrincessSarah
 
             // The sword follows its owner each frame, offset ahead of the way it faces; its box
             // reaches 32 pixels that way.
-            entity.x = owner.x + (owner.isLeftFacing ? NO_MENU : 16);
-            entity.y = owner.y - MAX_GRAVITY;
+            entity.x = owner.x + (owner.isLeftFacing ? -16 : 16);
+            entity.y = owner.y - 12f;
             entity.isLeftFacing = owner.isLeftFacing;
-            entity.set_cbox(entity.isLeftFacing ? -32 : 0, NO_MENU, entity.isLeftFacing ? 0 : 32, 0);
+            entity.set_cbox(entity.isLeftFacing ? -32 : 0, -16, entity.isLeftFacing ? 0 : 32, 0);
 
             // check if hitted map
             if (isEntityAgainstWall(ref entity, entity.isLeftFacing, ref tx, ref ty))

@@ -633,10 +633,10 @@ namespace AmazingPrincessSarah
             Entity son = entity[id];
             Entity e = entity[son.father];
             // Follows its owner every frame, so it must be updated after the owner moves.
-            son.x = e.x + (e.isLeftFacing ? NO_MENU : 16);
-            son.y = e.y - MAX_GRAVITY;
+            son.x = e.x + (e.isLeftFacing ? -16 : 16);
+            son.y = e.y - 12f;
             son.isLeftFacing = e.isLeftFacing;
-            son.set_cbox((son.isLeftFacing) ? -32 : 0, NO_MENU, son.isLeftFacing ? 0 : 32, 0);
+            son.set_cbox((son.isLeftFacing) ? -32 : 0, -16, son.isLeftFacing ? 0 : 32, 0);
             
             if (isEntityAgainstWall(ref son, son.isLeftFacing, ref tx, ref ty)) {
                 int t = (map.GetTileAtPosition(tx, ty, 0));
