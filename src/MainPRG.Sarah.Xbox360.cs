@@ -326,9 +326,9 @@ namespace AmazingPrincessSarah
             }
             #endregion
 
-            // After the pick-up animation has run id_haruneko_logo frames, the carried entity is
+            // After the pick-up animation has run 15 frames, the carried entity is
             // bound to slot 0 with father 0.
-            if (sarah.status == Entity.PICKING && sarah.status_counter == id_haruneko_logo)
+            if (sarah.status == Entity.PICKING && sarah.status_counter == 15)
             {
                 sarah.set_status(16);
 
@@ -398,12 +398,12 @@ namespace AmazingPrincessSarah
             }
 
             // when sarah die, she dies and falls into the dead end
-            if (sarah.status == Entity.HURTING && sarah.status_counter == id_sarah_jump_sound)
+            if (sarah.status == Entity.HURTING && sarah.status_counter == 20)
             {
                 // With hp left, the hurt state ends with invulnerability frames instead of death.
                 if (sarah.hp > 0) // she can also "die" colliding with enemy different than a dangerous gap, but she should keep her hp
                 {
-                    sarah.flickering_counter = id_zombie_teleport_sound;
+                    sarah.flickering_counter = 60;
                     sarah.set_status(Entity.JUMPING);
                 }
                 else
@@ -586,7 +586,7 @@ namespace AmazingPrincessSarah
                         entity[son_id].father = 0;
                 }
 
-                if (sarah.status_counter == id_heart_generated_sound)
+                if (sarah.status_counter == 26)
                 {
                     sarah.set_status(16);
                 }
@@ -695,7 +695,7 @@ namespace AmazingPrincessSarah
             }
 
             // if the entity get outside the screen, it has to be removed
-            if (!isOnscreen(e.x, e.y, 320) || isEntityAgainstWall(ref e, e.isLeftFacing) || e.age_counter > id_sarah_jump_sound)
+            if (!isOnscreen(e.x, e.y, 320) || isEntityAgainstWall(ref e, e.isLeftFacing) || e.age_counter > 20)
                 e.type = 0;
         }
 

@@ -356,7 +356,7 @@ namespace AmazingPrincessSarah
                 {
                     // Stepping on a platform with subtype bit 4 starts its cycle.
                     // UpdateMovingPlatform moves it to the next status after 30 frames, and back
-                    // to 16 after id_enemy_skeleton more frames.
+                    // to 16 after 120 more frames.
                     if ((coll.subtype & 4) != 0 && coll.status != Entity.SPECIAL_1) coll.set_status(Entity.SPECIAL_1);
                     e.x += coll.vx;
                     e.y += coll.vy;
@@ -393,7 +393,7 @@ namespace AmazingPrincessSarah
             }
 
             // columpio
-            if (e.status == Entity.PICKING && e.status_counter == id_mitavan_logo)
+            if (e.status == Entity.PICKING && e.status_counter == 15)
             {
                 e.set_status(16); // base
                 if (e.son >= 0)
@@ -455,13 +455,13 @@ namespace AmazingPrincessSarah
             }
 
             // Revivir
-            if (e.status == Entity.HURTING && e.status_counter == id_sarah_jump_sound)
+            if (e.status == Entity.HURTING && e.status_counter == 20)
             {
                 // When the hurt status ends she revives with invulnerability flicker if hp is
                 // left. Otherwise a restart is queued.
                 if (e.hp > 0)
                 {
-                    e.flickering_counter = id_zombie_teleport_sound;
+                    e.flickering_counter = 60;
                     e.set_status(Entity.JUMPING); // Sigue cayendo
                 }
                 else
@@ -612,7 +612,7 @@ namespace AmazingPrincessSarah
                     if (k >= 0)
                         entity[k].father = 0;
                 }
-                if (e.status_counter == id_heart_generated_sound)
+                if (e.status_counter == 26)
                 {
                     e.set_status(16);
                 }
@@ -681,7 +681,7 @@ namespace AmazingPrincessSarah
                 int next_flame_id = GenerateFlame(e.x + Math.Sign(e.vx) * 8, e.y + e.vy * 2, e.vx, 0, e.level);
                 if (next_flame_id >= 0) entity[next_flame_id].set_status( e.status );
             }
-            if (!isOnscreen(e.x, e.y, 320) || isEntityAgainstWall(ref e, e.isLeftFacing) || e.age_counter > id_sarah_jump_sound)
+            if (!isOnscreen(e.x, e.y, 320) || isEntityAgainstWall(ref e, e.isLeftFacing) || e.age_counter > 20)
             {
                 e.type = 0;
             }
@@ -806,7 +806,7 @@ namespace AmazingPrincessSarah
             }
             else if (e.status == Entity.DYING)
             {
-                if (e.status_counter > id_enemy_skeleton)
+                if (e.status_counter > 120)
                 {
                     e.set_status(16);
                     return;
