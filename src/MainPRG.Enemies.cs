@@ -29,7 +29,7 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < n; i++)
             {
                 //Choose the angle
-                float angle = MathHelper.ToRadians(Cx.Rand(id_throwable) + base_angle);
+                float angle = MathHelper.ToRadians(Cx.Rand(90) + base_angle);
                 //Get the speed components related to the angle
                 float vx_mult = (float)Math.Cos(angle), vy_mult = (float)Math.Sin(angle);
                 //Add a little randomization to speed

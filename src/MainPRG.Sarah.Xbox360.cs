@@ -705,7 +705,7 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < 100; i++)
             {
                 float cos, sin, v, angle;
-                angle = MathHelper.ToRadians(Cx.Rand(SHOW_TROPHY_DELAY_FRAMES));
+                angle = MathHelper.ToRadians(Cx.Rand(360));
                 cos = (float)System.Math.Cos(angle);
                 sin = (float)System.Math.Sin(angle);
                 // Speeds range from 0.05 to 0.5, so the fire spreads slowly.
@@ -933,7 +933,7 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < 10; i++)
             {
                 float cos, sin, v, angle;
-                angle = MathHelper.ToRadians(Cx.Rand(SHOW_TROPHY_DELAY_FRAMES));
+                angle = MathHelper.ToRadians(Cx.Rand(360));
                 cos = (float)System.Math.Cos(angle);
                 sin = (float)System.Math.Sin(angle);
                 v = (Cx.Rand(4) + 1);
@@ -952,7 +952,7 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < lim; i++)
             {
                 float cos, sin, v, angle;
-                angle = MathHelper.ToRadians(Cx.Rand(id_throwable) + 225);
+                angle = MathHelper.ToRadians(Cx.Rand(90) + 225);
                 cos = (float)System.Math.Cos(angle);
                 sin = (float)System.Math.Sin(angle);
                 v = (Cx.Rand(10) / 10f + 1);
@@ -987,7 +987,7 @@ namespace AmazingPrincessSarah
             {
                 int fx_id;
                 float angle, cos, sin, v;
-                angle = MathHelper.ToRadians(Cx.Rand(id_throwable) + base_angle);
+                angle = MathHelper.ToRadians(Cx.Rand(90) + base_angle);
                 cos = (float)System.Math.Cos(angle);
                 sin = (float)System.Math.Sin(angle);
                 v = (Cx.Rand(10) / 5f + 1) * speed;

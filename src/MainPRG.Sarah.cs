@@ -694,7 +694,7 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < 100; i++)
             {
                 int pid;
-                float angle = MathHelper.ToRadians(Cx.Rand(SHOW_TROPHY_DELAY_FRAMES));
+                float angle = MathHelper.ToRadians(Cx.Rand(360));
                 float vx = (float)Math.Cos(angle);
                 float vy = (float)Math.Sin(angle);
                 float m = (Cx.Rand(10) + 1) * 0.05f;
@@ -735,7 +735,7 @@ namespace AmazingPrincessSarah
             float sway_speed = (entity_id % 4 + 4) * 0.003f;
             // The angle swings ±20° around 270°, so the sparks hover over an ellipse 32 px wide
             // and 16 px tall above the start point. At 270° that is start_y - 16.
-            float angle = MathHelper.ToRadians((float)Math.Cos(sway_speed * sparkle.age_counter + entity_id * MENU_SHOW_CREDITS) * 20.0f + 270.0f);
+            float angle = MathHelper.ToRadians((float)Math.Cos(sway_speed * sparkle.age_counter + entity_id * 13) * 20.0f + 270.0f);
             sparkle.x = sparkle.start_x + (float)Math.Cos(angle) * 32;
             sparkle.y = sparkle.start_y + (float)Math.Sin(angle) * 16;
             Entity owner = entity[sparkle.father];
@@ -902,7 +902,7 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < 10; i++)
             {
                 int pid;
-                float angle = MathHelper.ToRadians(Cx.Rand(SHOW_TROPHY_DELAY_FRAMES));
+                float angle = MathHelper.ToRadians(Cx.Rand(360));
                 float vx = (float)Math.Cos(angle);
                 float vy = (float)Math.Sin(angle);
                 float m = Cx.Rand(4) + 1;
@@ -921,7 +921,7 @@ namespace AmazingPrincessSarah
             for (int i = 0; i < (int)intensity; i++)
             {
                 int pid;
-                float angle = MathHelper.ToRadians(Cx.Rand(id_throwable) + 225);
+                float angle = MathHelper.ToRadians(Cx.Rand(90) + 225);
                 float vx = (float)Math.Cos(angle);
                 float vy = (float)Math.Sin(angle);
                 float m = Cx.Rand(10) / 10f + 1;
