@@ -328,7 +328,7 @@ namespace AmazingPrincessSarah
                     sound.PlaySoundFX(id_sarah_wound_sound + Cx.Rand(3));
                 }
 
-                if (isPickableEntity(ref coll) && ((e.status & SAVE_OFFSET_JOYSTICK_CONTROLS) != 0) && e.son == -1)
+                if (isPickableEntity(ref coll) && ((e.status & 80) != 0) && e.son == -1)
                 {
                     // Grabbing needs either up plus action 7 or action 8, and only works when she
                     // holds nothing.
@@ -372,7 +372,7 @@ namespace AmazingPrincessSarah
                 }
 
                 // pasar fase al pescar
-                if ((coll.type & ENTITY_TYPE_MAP_EXIT) != 0 && ((e.status & SAVE_OFFSET_JOYSTICK_CONTROLS) != 0))
+                if ((coll.type & ENTITY_TYPE_MAP_EXIT) != 0 && ((e.status & 80) != 0))
                 {
                     e.set_status(64);
                     e.vx = 5;
@@ -382,7 +382,7 @@ namespace AmazingPrincessSarah
                 }
 
                 // Hidden triggers
-                if ((coll.type & ENTITY_TYPE_TRIGGER) != 0 && isHiddenTrigger(coll.subtype) && ((e.status & SAVE_OFFSET_JOYSTICK_CONTROLS) != 0))
+                if ((coll.type & ENTITY_TYPE_TRIGGER) != 0 && isHiddenTrigger(coll.subtype) && ((e.status & 80) != 0))
                 {
                     ActivateHiddenTrigger(ref coll);
                     // Zeroing the type means a hidden trigger fires only once. The map exit above
