@@ -67,9 +67,9 @@ namespace AmazingPrincessSarah
                     float speedFactor = isCarryingFatty(ref sarah) ? 1 : 3;
                     // Accelerate only while vx is still below the stick target of joy_x times the
                     // speed factor; carrying a fatty caps the target at 1 instead of 3. From rest
-                    // the step is 0.5, after that it is GRAVITY per frame.
+                    // the step is 0.5, after that it is 0.3 per frame.
                     if ((sarah.vx >= 0 && sarah.vx < (joy_x * speedFactor)) || (sarah.vx <= 0 && sarah.vx > (joy_x * speedFactor)))
-                        sarah.vx += System.Math.Sign(joy_x) * (System.Math.Abs(sarah.vx) < 1 ? 0.5f : GRAVITY);
+                        sarah.vx += System.Math.Sign(joy_x) * (System.Math.Abs(sarah.vx) < 1 ? 0.5f : 0.3f);
 
                     sarah.isLeftFacing = joy_x < 0;
                 }
@@ -347,7 +347,7 @@ namespace AmazingPrincessSarah
                 if (sarah.status == Entity.CLIMBING)
                 {
                     // test if it's a jump to get out of a wall
-                    if (sarah.isLeftFacing && joy_x > GRAVITY || !sarah.isLeftFacing && joy_x < -0.3f)
+                    if (sarah.isLeftFacing && joy_x > 0.3f || !sarah.isLeftFacing && joy_x < -0.3f)
                     {
                         // Wall jump: a push of 8 away from the wall, a flip of facing, and the
                         // airborne status.

@@ -179,7 +179,7 @@ namespace AmazingPrincessSarah
             if (actual_castle == 2) {
                 int tile = map.GetTileAtPositionPixel((int)e.x, (int)e.y);
                 if (tile == 17) { // Neve
-                    if (Math.Abs(e.vx) > 0.8f) GenerateSnowParticles(e.x + (e.isLeftFacing ? MAX_GRAVITY : -12), e.y, e.vx, 2);
+                    if (Math.Abs(e.vx) > 0.8f) GenerateSnowParticles(e.x + (e.isLeftFacing ? 12f : -12), e.y, e.vx, 2);
                     // Snow in castle 2 uses far less friction. At vx=3 and 0.03 per frame it takes
                     // about 94 frames to drop below 0.2 and snap to zero.
                     return 0.03f;
@@ -413,7 +413,7 @@ namespace AmazingPrincessSarah
                 if (e.status == Entity.CLIMBING) {
                     // Wall jump from the climbing status: pushing away from the facing wall
                     // launches at 8 px the other way and flips facing.
-                    if ((e.isLeftFacing && joy_x > GRAVITY) || (!e.isLeftFacing && joy_x < -0.3f)) {
+                    if ((e.isLeftFacing && joy_x > 0.3f) || (!e.isLeftFacing && joy_x < -0.3f)) {
                         e.vx = 8 * (e.isLeftFacing ? 1 : -1);
                         e.vy = -8;
                         e.isLeftFacing = !e.isLeftFacing;
