@@ -479,7 +479,7 @@ namespace AmazingPrincessSarah
                     }
                     else if (son.type == ENTITY_TYPE_THROWABLE)
                     {
-                        if ((son.subtype & id_trigger_activated_sound) != 0)
+                        if ((son.subtype & 48) != 0)
                             son.vx = 5;
                         else
                             son.vx = 3;
@@ -511,7 +511,7 @@ namespace AmazingPrincessSarah
                         son.set_cbox(-16, -24, 16, 0);
                     else if (son.type == ENTITY_TYPE_THROWABLE)
                     {
-                        if ((son.subtype & id_trigger_activated_sound) != 0)
+                        if ((son.subtype & 48) != 0)
                         {
                             if (actual_castle == 1)
                                 son.set_cbox(-12, -16, 12, 0);

@@ -138,8 +138,8 @@ namespace AmazingPrincessSarah
             if ((coll.type & 655363) != 0) return false;
             if (coll.status != Entity.DYING) return false;
             // A nonzero subtype blocks pickup unless it is a throwable whose subtype is above
-            // id_mitavan_logo.
-            if (coll.subtype != 0 && !(coll.type == ENTITY_TYPE_THROWABLE && coll.subtype > id_mitavan_logo)) return false;
+            // 15.
+            if (coll.subtype != 0 && !(coll.type == ENTITY_TYPE_THROWABLE && coll.subtype > 15)) return false;
             if (coll.type == ENTITY_TYPE_PARTICLE || coll.vx != 0 || coll.vy != 0) return false;
             return true;
         }
