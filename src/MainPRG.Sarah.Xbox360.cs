@@ -727,7 +727,7 @@ namespace AmazingPrincessSarah
             GenerateBombAoeDamage(ref e);
 
             if (e.extra == 1)
-                DestroyTilesOnBombExplosion(ref e, 140, id_enemy_lilith, 187, 203);
+                DestroyTilesOnBombExplosion(ref e, 140, 201, 187, 203);
 
             if (isOnscreen(e.x, e.y, 128))
                 sound.PlaySoundFX(id_bomb_explosion_sound, false);

@@ -715,7 +715,7 @@ namespace AmazingPrincessSarah
             // Only acid bombs (extra 1) destroy tiles.
             if (e.extra == 1) // Acido
             {
-                DestroyTilesOnBombExplosion(ref e, id_enemy_bomberbeast, id_enemy_lilith, 187, 203);
+                DestroyTilesOnBombExplosion(ref e, 140, 201, 187, 203);
             }
 
             // Sonido de la bomba, pero solo si está en pantalla
