@@ -172,7 +172,7 @@ namespace AmazingPrincessSarah
 
         private float GetLiftedHeight(ref Entity e)
         {
-            int height_object = id_object_background;
+            int height_object = 40;
 
             if ((e.status &  16) != 0)
             {

@@ -1103,7 +1103,7 @@ namespace AmazingPrincessSarah
 
         private float GetLiftedHeight(ref Entity e)
         {
-            int offset_y = id_object_background;
+            int offset_y = 40;
             if ((e.status & 16) != 0)
             {
                 // The idle bob cycles every 40 frames through 0, 1, 2, 1, lifting the carried
