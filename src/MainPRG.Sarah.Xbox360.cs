@@ -1018,7 +1018,7 @@ namespace AmazingPrincessSarah
                 sound.PlaySoundFX(e.vy > 4f ? id_enemy_bounce_A_sound : id_enemy_bounce_B_sound, false);
                 if (e.status == Entity.DYING && e.type == ENTITY_TYPE_FATTY)
                 {
-                    GenerateBloodParticles(e.x, e.y, (e.vx > 0) ? id_zombie_teleport_sound : 120, 50);
+                    GenerateBloodParticles(e.x, e.y, (e.vx > 0) ? 60 : 120, 50);
                 }
                 else
                 {
