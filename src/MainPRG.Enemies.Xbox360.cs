@@ -23,7 +23,7 @@ public partial class MainPRG : Game
     {
         for (int i = 1; i <= 3; i++)
         {
-            int entityIndex = GenerateEntityGeneric(e.type, i, e.x - 32 + 16 * i, e.y - e.vy, e.vx * GRAVITY * i, -i, e.bob_id, 0, 0);
+            int entityIndex = GenerateEntityGeneric(e.type, i, e.x - 32 + 16 * i, e.y - e.vy, e.vx * 0.3f * i, -i, e.bob_id, 0, 0);
             if (entityIndex >= 0) {
                 int half_width;
                 Entity bone = this.entity[entityIndex];
@@ -66,7 +66,7 @@ public partial class MainPRG : Game
         // isFragmentOfThrowableObject relies on to route them to free-fall updates.
         for (int i = 1; i <= 4; i++)
         {
-            int entity_index = GenerateEntityGeneric(e.type, i, e.x, e.y, e.vx * GRAVITY * i, -i, e.bob_id, 0, 0);
+            int entity_index = GenerateEntityGeneric(e.type, i, e.x, e.y, e.vx * 0.3f * i, -i, e.bob_id, 0, 0);
             if (entity_index >= 0)
             {
                 Entity fragment = this.entity[entity_index];

@@ -330,7 +330,7 @@ namespace AmazingPrincessSarah
             {
                 // Three bones are made, at x offsets -16, 0 and +16. Each gets subtype i and a
                 // faster vx and upward speed as i grows.
-                int n = GenerateEntityGeneric(e.type, i, e.x - 32 + (16 * i), e.y - e.vy, e.vx * GRAVITY * i, -i, e.bob_id, 0, 0);
+                int n = GenerateEntityGeneric(e.type, i, e.x - 32 + (16 * i), e.y - e.vy, e.vx * 0.3f * i, -i, e.bob_id, 0, 0);
                 if (n >= 0)
                 {
                     //Get easier name
@@ -379,7 +379,7 @@ namespace AmazingPrincessSarah
             for (int i = 1; i <= 4; ++i)
             {
                 //Emit the fatty pieces with related forces to fat thrown speed
-                int n = GenerateEntityGeneric(e.type, i, e.x, e.y, e.vx * GRAVITY * i, -i, e.bob_id, 0, 0);
+                int n = GenerateEntityGeneric(e.type, i, e.x, e.y, e.vx * 0.3f * i, -i, e.bob_id, 0, 0);
                 if (n >= 0)
                 {
                     //Get easier name
