@@ -401,7 +401,7 @@ namespace AmazingPrincessSarah
             const int particle_count = 3;
 
             //Get the basic parameters of size and rotation
-            for (float oy = 4; oy <= MAX_GRAVITY; oy+=4)
+            for (float oy = 4; oy <= 12; oy+=4)
             {
                 float y = e.y + oy;
                 float ox;
