@@ -517,7 +517,7 @@ public partial class MainPRG : Game
                 if (e.type == ENTITY_TYPE_ARCHER && e.status_counter > (30 - 2 * Math.Pow(2, (e.level - 1))) && isOnscreen(e.x, e.y, 0)
                     && Math.Abs(e.y - player0.y) < 10 * map_tile_size)
                 {
-                    if (willArrowHitEntity(e.x + (e.isLeftFacing ? NO_MENU : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, ref player0)) {
+                    if (willArrowHitEntity(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, ref player0)) {
                         e.set_status(0x100);
                     }
                 }
@@ -577,7 +577,7 @@ public partial class MainPRG : Game
                 if (e.type == ENTITY_TYPE_FATTY && isEnemySeeingSarah(ref e)) {
                     e.vx = Math.Abs(e.default_vx) * 4 * (e.isLeftFacing ? -1 : 1);
                     if (e.status_counter % 2 == 0) {
-                        GenerateSmokeParticles(e.x + (e.isLeftFacing ? 16 : NO_MENU), e.y, 1);
+                        GenerateSmokeParticles(e.x + (e.isLeftFacing ? 16 : -16), e.y, 1);
                     }
                 }
                 if (isEntityAgainstWall(ref e, e.isLeftFacing) && !isEntityFalling(ref e)) {
@@ -638,7 +638,7 @@ public partial class MainPRG : Game
         if (e.status == 0x100) {
             if (e.type == ENTITY_TYPE_ARCHER) {
                 if (e.status_counter == id_object_background) {
-                    GenerateArrow(e.x + (e.isLeftFacing ? NO_MENU : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
+                    GenerateArrow(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
                     this.sound.PlaySoundFX(id_arrow_thrown_sound);
                 }
                 if (e.status_counter == id_zombie_teleport_sound) {

@@ -1010,7 +1010,7 @@ namespace AmazingPrincessSarah
                     if (Math.Abs(e.y - s.y) < (tile_size * 10))
                     {
                         //Choose the gun position
-                        if (willArrowHitEntity(e.x + (e.isLeftFacing ? NO_MENU : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, ref s))
+                        if (willArrowHitEntity(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, ref s))
                         {
                             //The wait period has come to its end, start the fire!
                             e.set_status(256);
@@ -1113,7 +1113,7 @@ namespace AmazingPrincessSarah
                     e.vx = (float)Math.Abs(((double)e.default_vx)) * 4 * (e.isLeftFacing ? -1 : 1);
                     if (e.status_counter % 2 == 0)
                     {
-                        GenerateSmokeParticles(e.x + (e.isLeftFacing ? 16 : NO_MENU), e.y, 1);
+                        GenerateSmokeParticles(e.x + (e.isLeftFacing ? 16 : -16), e.y, 1);
                     }
                 }
 
@@ -1200,7 +1200,7 @@ namespace AmazingPrincessSarah
                     if (e.status_counter == 40)
                     {
                         //Fire one arrow
-                        GenerateArrow(e.x + (e.isLeftFacing ? NO_MENU : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
+                        GenerateArrow(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
                         sound.PlaySoundFX(id_arrow_thrown_sound, false);
                     }
 
