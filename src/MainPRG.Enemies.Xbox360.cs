@@ -459,7 +459,7 @@ public partial class MainPRG : Game
         bool must_turn;
         int teleport_target_y;
         int map_tile_size = this.map.tile_size;
-        if (e.status == 0x20 && e.status_counter == id_zombie_teleport_sound) {
+        if (e.status == 0x20 && e.status_counter == 60) {
             e.set_status(0x40);
         }
 
@@ -528,7 +528,7 @@ public partial class MainPRG : Game
                     e.set_status(0x100);
                 }
 
-                if (e.type == ENTITY_TYPE_ZOMBIE && e.status_counter % id_zombie_teleport_sound == id_king_voice_sound)
+                if (e.type == ENTITY_TYPE_ZOMBIE && e.status_counter % 60 == 59)
                 {
                     int r = Cx.Rand(4);
                     if (r < 2 && e.seeder >= 0) {
@@ -620,7 +620,7 @@ public partial class MainPRG : Game
                     // Cancels this frame's horizontal step while the enemy sees Sarah in newgame
                     // mode 6.
                     e.x -= e.vx;
-                    if (e.status_counter % id_zombie_teleport_sound == 0) {
+                    if (e.status_counter % 60 == 0) {
                         GenerateFloatingHearts(e.x, e.y + e.cbox_y1);
                     }
                 }
@@ -637,11 +637,11 @@ public partial class MainPRG : Game
         }
         if (e.status == 0x100) {
             if (e.type == ENTITY_TYPE_ARCHER) {
-                if (e.status_counter == id_object_background) {
+                if (e.status_counter == 40) {
                     GenerateArrow(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
                     this.sound.PlaySoundFX(id_arrow_thrown_sound);
                 }
-                if (e.status_counter == id_zombie_teleport_sound) {
+                if (e.status_counter == 60) {
                     e.set_status(0x40);
                 }
             }
@@ -653,11 +653,11 @@ public partial class MainPRG : Game
                         this.sound.PlaySoundFX(id_flames_sound);
                     }
                 }
-                if (e.status_counter == id_map_tile) {
+                if (e.status_counter == 70) {
                     e.set_status(0x40);
                 }
             }
-            if (e.type == ENTITY_TYPE_BOMBERBEAST && e.status_counter == id_zombie_teleport_sound) {
+            if (e.type == ENTITY_TYPE_BOMBERBEAST && e.status_counter == 60) {
                 GenerateBomb(e.x + ((e.isLeftFacing) ? 11 : -11), e.y, e.isLeftFacing, e.level);
                 e.set_status(0x40);
             }
@@ -680,7 +680,7 @@ public partial class MainPRG : Game
                     e.vx = Cx.Clamp(e.vx, -10, 10);
                     e.vy = Cx.Clamp(e.vy, -10, 10);
                 }
-                if (e.status_counter == target_status_counter*2 + id_sarah_jump_sound) {
+                if (e.status_counter == target_status_counter*2 + 20) {
                     e.set_status(0x40);
                     e.vx = 0;
                     e.vy = 0;
@@ -702,7 +702,7 @@ public partial class MainPRG : Game
             }
         }
         if (isDemonetteLifted(ref e)) {
-            if (e.age_counter % id_zombie_teleport_sound == 0) {
+            if (e.age_counter % 60 == 0) {
                 this.sound.PlaySoundFX(id_demonette_help_sound + Cx.Rand(3));
             }
             if (e.status_counter % 180 == 1) {
@@ -710,7 +710,7 @@ public partial class MainPRG : Game
             }
         }
 
-        if (e.status == 0x10 && (e.type & ENTITY_TYPE_SKELETON) != 0 && this.game_phase != 3 && e.status_counter == id_sarah_jump_sound) {            
+        if (e.status == 0x10 && (e.type & ENTITY_TYPE_SKELETON) != 0 && this.game_phase != 3 && e.status_counter == 20) {            
             e.vy = -4;
             e.vx = 1.6f * (e.isLeftFacing ? -1 : 1);
             e.set_status(0x40);
@@ -771,7 +771,7 @@ public partial class MainPRG : Game
                     // A stunned zombie's counter is advanced on the first frame by an amount that
                     // doubles per level, so higher-level zombies reach the 300-frame recovery
                     // sooner.
-                    e.status_counter += id_sarah_jump_sound * (int)Math.Pow(2, (e.level-1));
+                    e.status_counter += 20 * (int)Math.Pow(2, (e.level-1));
                 }
                 if (e.status_counter > 300) {
                     e.set_status(0x40);
@@ -789,7 +789,7 @@ public partial class MainPRG : Game
                 }
                 // A stunned entity is removed after the trophy delay, but not while the player's
                 // status equals the stalactite value.
-                if (e.status_counter > SHOW_TROPHY_DELAY_FRAMES && player0.status != Entity.PICKING)
+                if (e.status_counter > 360 && player0.status != Entity.PICKING)
                 {
                     RemoveEntityAndResetSeeder(ref e);
                 }

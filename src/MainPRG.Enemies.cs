@@ -1454,7 +1454,7 @@ namespace AmazingPrincessSarah
                     }
 
                     //Remove the enemy after some time, unless Sarah is in the stalactite status
-                    if (e.status_counter > SHOW_TROPHY_DELAY_FRAMES && s.status != Entity.PICKING)
+                    if (e.status_counter > 360 && s.status != Entity.PICKING)
                     {
                         RemoveEntityAndResetSeeder(ref e);
                     }
