@@ -48,15 +48,15 @@ public partial class MainPRG : Game
         {
             // The vertical speed keeps 70% of the impact speed plus a random term, then is negated
             // when the particle is spawned, so a downward hit sprays particles upward.
-            float vy = e.vy * 0.7f + Cx.Rand(id_object_background) / 20f - 1;
+            float vy = e.vy * 0.7f + Cx.Rand(40) / 20f - 1;
             // The horizontal factor ranges around zero, so fragments scatter both ways relative to
             // the impact direction instead of only following it.
-            float vx = e.vx * (Cx.Rand(id_king) / 100f - 0.5f);
+            float vx = e.vx * (Cx.Rand(200) / 100f - 0.5f);
             int indexOfIcicle = GenerateEntityGeneric(ENTITY_TYPE_PARTICLE, 0x10, e.x, e.y - 4, vx, -vy, id_particle_snow, 0, 0);
             if (indexOfIcicle >= 0){
                 // The lifetime is randomised between one and two times the same base value, so the
                 // 50 particles do not all vanish on the same frame.
-                entity[indexOfIcicle].duration = id_zombie_teleport_sound + Cx.Rand(id_zombie_teleport_sound);
+                entity[indexOfIcicle].duration = 60 + Cx.Rand(60);
             }
         }
     }
@@ -396,7 +396,7 @@ public partial class MainPRG : Game
     void GenerateBombAoeDamage(ref Entity e) 
     {
         bool isSmallExplosion = e.status != Entity.THROWN;
-        GenerateAoeDamage(e.x, e.y, isSmallExplosion ? 0x18 : 0x40, isSmallExplosion ? 10 : id_object_background, isSmallExplosion, e.level);
+        GenerateAoeDamage(e.x, e.y, isSmallExplosion ? 0x18 : 0x40, isSmallExplosion ? 10 : 40, isSmallExplosion, e.level);
     }
     void DestroyTilesOnBombExplosion(ref Entity e, int min_tile_x, int min_tile_y, int max_tile_x, int max_tile_y) 
     {
