@@ -1347,7 +1347,7 @@ namespace AmazingPrincessSarah
                 if (isFragmentOfThrowableObject(ref e))
                 {
                     // Fragments return here, so the later ghost, status 65536 and status
-                    // ENTITY_TYPE_FATTY checks never run for them.
+                    // Entity.DYING checks never run for them.
                     UpdateFreeFallingEntity(entity_id);
                     return;
                 }
