@@ -62,7 +62,7 @@ namespace AmazingPrincessSarah
                 if ((sarah.status & 407808) == 0)
                 {
                     if ((sarah.status & 525824) == 0)
-                        sarah.set_status(64);
+                        sarah.set_status(Entity.WALKING);
 
                     float speedFactor = isCarryingFatty(ref sarah) ? 1 : 3;
                     // Accelerate only while vx is still below the stick target of joy_x times the
@@ -108,9 +108,9 @@ namespace AmazingPrincessSarah
                     if (System.Math.Sign(sarah.vx + sarah.drift_vx) == System.Math.Sign(joy_x))
                         sarah.vx = 0;
 
-                    if ((sarah.status & 64) != 0)
+                    if ((sarah.status & Entity.WALKING) != 0)
                     {
-                        sarah.set_status(16);
+                        sarah.set_status(Entity.IDLING);
                     }
 
                 }
@@ -121,8 +121,8 @@ namespace AmazingPrincessSarah
             if (sarah.vx == 0 && System.Math.Abs(joy_x) < 0.1f && ((sarah.status & 8272) != 0))
             {
                 sarah.start_x = sarah.x;// setting this value is important
-                if ((sarah.status & 64) != 0)
-                    sarah.set_status(16);
+                if ((sarah.status & Entity.WALKING) != 0)
+                    sarah.set_status(Entity.IDLING);
             }
 
 
@@ -182,7 +182,7 @@ namespace AmazingPrincessSarah
                 // so a press held in the air does not fire a jump on touchdown.
                 isActActivated(ACT_JUMP, true);
                 if ((sarah.status & Entity.DYING) == 0)
-                    sarah.set_status(16);
+                    sarah.set_status(Entity.IDLING);
             }
 
             if ((sarah.status & 540160) == 0)
@@ -299,7 +299,7 @@ namespace AmazingPrincessSarah
                                 sarah.vy = other.end_y <= other.y ? 0 : other.vy;
                                 if ((sarah.status & Entity.JUMPING) != 0)
                                 {
-                                    sarah.set_status(64);
+                                    sarah.set_status(Entity.WALKING);
                                     sarah.jump_counter = 0;
                                 }
                             }
@@ -308,7 +308,7 @@ namespace AmazingPrincessSarah
                     {
                         if ((sarah.status & 80) != 0)
                         {
-                            sarah.set_status(64);
+                            sarah.set_status(Entity.WALKING);
                             sarah.vx = 5;
                             SetGamePhase(5);
                             sound.SetVolumeMusicTarget(0);
@@ -330,7 +330,7 @@ namespace AmazingPrincessSarah
             // bound to slot 0 with father 0.
             if (sarah.status == Entity.PICKING && sarah.status_counter == 15)
             {
-                sarah.set_status(16);
+                sarah.set_status(Entity.IDLING);
 
                 if (sarah.son >= 0)
                 {
@@ -453,7 +453,7 @@ namespace AmazingPrincessSarah
                 }
                 else
                 {
-                    sarah.set_status(sarah.son >= 0 ? Entity.THROWING : 256);
+                    sarah.set_status(sarah.son >= 0 ? Entity.THROWING : Entity.FIRING);
                     sarah.vx = 0;
                 }
 
@@ -571,7 +571,7 @@ namespace AmazingPrincessSarah
 
                 if (sarah.status_counter == 37)
                 {
-                    sarah.set_status(16);
+                    sarah.set_status(Entity.IDLING);
                 }
 
             }
@@ -588,7 +588,7 @@ namespace AmazingPrincessSarah
 
                 if (sarah.status_counter == 26)
                 {
-                    sarah.set_status(16);
+                    sarah.set_status(Entity.IDLING);
                 }
             }
 
@@ -830,7 +830,7 @@ namespace AmazingPrincessSarah
                 // stucked platform - wait for some frames to bring the platform back to start position
                 if (entity.status_counter > 120)
                 {
-                    entity.set_status(16);
+                    entity.set_status(Entity.IDLING);
                     return;
                 }
             }

@@ -206,7 +206,7 @@ namespace AmazingPrincessSarah
 
             if (Math.Abs(joy_x) > 0.1f && ((e.status & 407808) == 0))
             {
-                if ((e.status & 525824) == 0) e.set_status(64);
+                if ((e.status & 525824) == 0) e.set_status(Entity.WALKING);
                 float speedFactor = isCarryingFatty(ref e) ? 1f : 3f;
                 // Adds 1 while |vx| < 1 and 0.5 after that, stopping once vx reaches joy_x times
                 // the cap (3, or 1 when carrying). With joy_x=1: 0, 1, 1.5, 2, 2.5, 3, with
@@ -236,14 +236,14 @@ namespace AmazingPrincessSarah
                     // vx is cleared only when the stick pushes into the wall. Contact caused by
                     // drift alone keeps vx.
                     if (Math.Sign(e.vx + e.drift_vx) == Math.Sign(joy_x)) e.vx = 0;
-                    if ((e.status & 64) != 0) e.set_status(16); // base
+                    if ((e.status & Entity.WALKING) != 0) e.set_status(Entity.IDLING); // base
                 }
             }
 
             if (e.vx == 0 && Math.Abs(joy_x) < 0.1f && ((e.status & 8272) != 0))
             {
                 e.start_x = e.x;
-                if ((e.status & 64) != 0) e.set_status(16); // base
+                if ((e.status & Entity.WALKING) != 0) e.set_status(Entity.IDLING); // base
             }
 
             // Gravedad
@@ -280,7 +280,7 @@ namespace AmazingPrincessSarah
                 e.vy = 0;
                 e.jump_counter = 0;
                 isActActivated(ACT_JUMP, true);
-                if ((e.status & Entity.DYING) == 0) e.set_status(16);
+                if ((e.status & Entity.DYING) == 0) e.set_status(Entity.IDLING);
             }
 
 
@@ -366,7 +366,7 @@ namespace AmazingPrincessSarah
                     e.vy = (coll.end_y <= coll.y ? 0 : coll.vy);
                     if ((e.status & Entity.JUMPING) != 0)
                     {
-                        e.set_status(64);
+                        e.set_status(Entity.WALKING);
                         e.jump_counter = 0;
                     }
                 }
@@ -374,7 +374,7 @@ namespace AmazingPrincessSarah
                 // pasar fase al pescar
                 if ((coll.type & ENTITY_TYPE_MAP_EXIT) != 0 && ((e.status & 80) != 0))
                 {
-                    e.set_status(64);
+                    e.set_status(Entity.WALKING);
                     e.vx = 5;
                     SetGamePhase(5);
                     sound.SetVolumeMusicTarget(0);
@@ -395,7 +395,7 @@ namespace AmazingPrincessSarah
             // columpio
             if (e.status == Entity.PICKING && e.status_counter == 15)
             {
-                e.set_status(16); // base
+                e.set_status(Entity.IDLING); // base
                 if (e.son >= 0)
                 {
                     Entity son = entity[e.son];
@@ -521,7 +521,7 @@ namespace AmazingPrincessSarah
                 }
                 else
                 {
-                    e.set_status(e.son >= 0 ? Entity.THROWING : 256);
+                    e.set_status(e.son >= 0 ? Entity.THROWING : Entity.FIRING);
                     e.vx = 0;
                 }
             }
@@ -598,7 +598,7 @@ namespace AmazingPrincessSarah
 
                 if (e.status_counter == 37)
                 {
-                    e.set_status(16);
+                    e.set_status(Entity.IDLING);
                 }
             }
 
@@ -614,7 +614,7 @@ namespace AmazingPrincessSarah
                 }
                 if (e.status_counter == 26)
                 {
-                    e.set_status(16);
+                    e.set_status(Entity.IDLING);
                 }
             }
 
@@ -808,7 +808,7 @@ namespace AmazingPrincessSarah
             {
                 if (e.status_counter > 120)
                 {
-                    e.set_status(16);
+                    e.set_status(Entity.IDLING);
                     return;
                 }
             }
