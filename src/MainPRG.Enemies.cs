@@ -63,7 +63,7 @@ namespace AmazingPrincessSarah
         {
             //If falls from a large height produces smoke upon landing
             float intensity = e.vy * Math.Max(1, (e.cbox_x2 - e.cbox_x1) / 8f);
-            if (e.status != 64 && e.vy > 0.5f)
+            if (e.status != Entity.WALKING && e.vy > 0.5f)
             {
                 // Sound 11 is for landings faster than 4 pixels per frame, and sound 12 is for
                 // softer ones.
@@ -103,14 +103,14 @@ namespace AmazingPrincessSarah
             // The position moves with the speed from before gravity is added this frame.
             e.y += e.vy;
             //Increase gravity effect (bird slower upwards)
-            e.vy += GRAVITY * ((e.status == 64 && e.vy < 0) ? 0.5f : 1f);
+            e.vy += GRAVITY * ((e.status == Entity.WALKING && e.vy < 0) ? 0.5f : 1f);
             if (e.vy > MAX_GRAVITY)
             {
                 e.vy = MAX_GRAVITY;
             }
 
             //If is not in the air
-            if (e.status != 64)
+            if (e.status != Entity.WALKING)
             {
                 // Speeds under 0.05 are snapped to zero, because subtracting 0.02 from a speed
                 // smaller than 0.02 would flip the direction.
@@ -141,7 +141,7 @@ namespace AmazingPrincessSarah
                 UpdateEntityFalling_UpdateSmoke(ref e);
 
                 //Use this opportunity to rebound (heavier objects don't rebound as much)
-                if (Math.Abs(e.vy) > 4f && e.status != 64)
+                if (Math.Abs(e.vy) > 4f && e.status != Entity.WALKING)
                 {
                     // The rebound only happens above 4 pixels per frame. For example, vy = 6
                     // rebounds at -3, or at -1.2 for a phantom armour type. Slower landings stop
@@ -174,7 +174,7 @@ namespace AmazingPrincessSarah
         {
             int height_object = 40;
 
-            if ((e.status &  16) != 0)
+            if ((e.status &  Entity.IDLING) != 0)
             {
                 // The bob cycle lasts 40 frames. The frame index runs 0, 1, 2, 3 and is folded to
                 // 0, 1, 2, 1, which gives offsets of -2, -1, 0 and -1. For example, a
@@ -498,7 +498,7 @@ namespace AmazingPrincessSarah
                 int n = GenerateFlame(e.x - 16 + tx * 16, e.y, isLeftFacing ? -1f : 1f, vy, e.level);
                 if (n >= 0)
                 {
-                    entity[n].set_status(32768);
+                    entity[n].set_status(Entity.THROWN);
                 }
             }
 
@@ -652,7 +652,7 @@ namespace AmazingPrincessSarah
 
         private bool isEnemyFlying(ref Entity e)
         {
-            return (hasWings(ref e) && (e.status & 64) != 0);
+            return (hasWings(ref e) && (e.status & Entity.WALKING) != 0);
         }
 
         private bool isEnemySeeingSarah(ref Entity e)
@@ -927,13 +927,13 @@ namespace AmazingPrincessSarah
             int tile_size = map.tile_size;
 
             //When teleport comes to its end, the enemy leaves the insect mode
-            if (e.status == 32 && e.status_counter == 60)
+            if (e.status == Entity.APPEARING && e.status_counter == 60)
             {
-                e.set_status(64);
+                e.set_status(Entity.WALKING);
             }
 
             //Baby bat
-            if (e.status == 64 && e.type == ENTITY_TYPE_BAT)
+            if (e.status == Entity.WALKING && e.type == ENTITY_TYPE_BAT)
             {
                 //Move straight away
                 e.x += e.vx;
@@ -949,7 +949,7 @@ namespace AmazingPrincessSarah
                 }
             }
             //Demonette
-            else if (e.status == 64 && e.type == ENTITY_TYPE_DEMONETTE)
+            else if (e.status == Entity.WALKING && e.type == ENTITY_TYPE_DEMONETTE)
             {
                 //Ignore this right in the last trigger
                 if (game_phase != 3)
@@ -965,7 +965,7 @@ namespace AmazingPrincessSarah
                         if (Cx.isWithinRange(height_ratio, 0.9f, 1.1f) && e.y < s.y)
                         {
                             //Make it throw a bomb!
-                            e.set_status(256);
+                            e.set_status(Entity.FIRING);
 
                             //Horizontal speed directed to Sarah, constant speed
                             e.vx = e.isLeftFacing ? 5 : -5;
@@ -978,7 +978,7 @@ namespace AmazingPrincessSarah
                 }
             }
             //Ghost of Friend
-            else if (e.status == 64 && e.type == ENTITY_TYPE_GHOST)
+            else if (e.status == Entity.WALKING && e.type == ENTITY_TYPE_GHOST)
             {
                 //The direction is the same as Sarah
                 e.isLeftFacing = s.x < e.x;
@@ -997,7 +997,7 @@ namespace AmazingPrincessSarah
                 }
             }
             //Any other walking enemy
-            else if (e.status == 64)
+            else if (e.status == Entity.WALKING)
             {
                 // Only types with bit 16 may jump at walls or edges. Any other type always turns,
                 // which matches the jump start check further down.
@@ -1013,7 +1013,7 @@ namespace AmazingPrincessSarah
                         if (willArrowHitEntity(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, ref s))
                         {
                             //The wait period has come to its end, start the fire!
-                            e.set_status(256);
+                            e.set_status(Entity.FIRING);
                         }
                     }
                 }
@@ -1022,14 +1022,14 @@ namespace AmazingPrincessSarah
                 if (e.type == ENTITY_TYPE_FIRE_ELEMENTAL && e.status_counter > 120 && isEnemySeeingSarah(ref e))
                 {
                     //The wait period has come to its end, start the fire!
-                    e.set_status(256);
+                    e.set_status(Entity.FIRING);
                 }
 
                 //Bomb beast launched on start period
                 if (e.type == ENTITY_TYPE_BOMBERBEAST && e.status_counter > 180)
                 {
                     //The wait period has come to its end, start the fire!
-                    e.set_status(256);
+                    e.set_status(Entity.FIRING);
                 }
 
                 //Check if zombies must teleport a little
@@ -1052,7 +1052,7 @@ namespace AmazingPrincessSarah
                         if (r == 0 && dy > -dtmax && isTeleportTargetAllowed(ref e, true, out target_y) && Math.Abs(target_y - e.y) < dtmax)
                         {
                             //Go up by elevator :D
-                            e.set_status(16777216);
+                            e.set_status(Entity.SPECIAL_1);
                             e.vx = 0;
 
                             //Check if Sarah can listen to the sounds, so if this zombie is not faraway
@@ -1065,7 +1065,7 @@ namespace AmazingPrincessSarah
                         if (r == 1 && dy < dtmax && isTeleportTargetAllowed(ref e, false, out target_y) && Math.Abs(target_y - e.y) < dtmax)
                         {
                             //Go down by elevator :D
-                            e.set_status(33554432);
+                            e.set_status(Entity.SPECIAL_2);
                             e.vx = 0;
 
                             //Check if Sarah can listen to the sounds, so if this zombie is not faraway
@@ -1133,7 +1133,7 @@ namespace AmazingPrincessSarah
                     }
                     else
                     {
-                        e.set_status(16);
+                        e.set_status(Entity.IDLING);
                         e.vx = 0;
                     }
                 }
@@ -1154,7 +1154,7 @@ namespace AmazingPrincessSarah
                     //Check if jumps instead
                     else if (jump < 4)
                     {
-                        e.set_status(16);
+                        e.set_status(Entity.IDLING);
                         e.vx = 0;
                     }
                     //Otherwise it walks down :D
@@ -1191,7 +1191,7 @@ namespace AmazingPrincessSarah
             }
 
             //Check the special stats for the airborne enemies!
-            if (e.status == 256)
+            if (e.status == Entity.FIRING)
             {
                 //Archer
                 if (e.type == ENTITY_TYPE_ARCHER)
@@ -1207,7 +1207,7 @@ namespace AmazingPrincessSarah
                     //When animation reaches the 60th frame counter, the enemy goes walking again
                     if (e.status_counter == 60)
                     {
-                        e.set_status(64);
+                        e.set_status(Entity.WALKING);
                     }
                 }
 
@@ -1230,7 +1230,7 @@ namespace AmazingPrincessSarah
                     //After the attack has ended, resume walking
                     if (e.status_counter == 70)
                     {
-                        e.set_status(64);
+                        e.set_status(Entity.WALKING);
                     }
                 }
 
@@ -1239,7 +1239,7 @@ namespace AmazingPrincessSarah
                 {
                     //Generate the bomb
                     GenerateBomb(e.x + (e.isLeftFacing ? 11 : -11), e.y, e.isLeftFacing, e.level);
-                    e.set_status(64);
+                    e.set_status(Entity.WALKING);
                 }
 
                 //Demonette behaviour
@@ -1273,7 +1273,7 @@ namespace AmazingPrincessSarah
                     //Restore the flying so it doesn't fall too
                     if (e.status_counter == timer * 2 + 20)
                     {
-                        e.set_status(64);
+                        e.set_status(Entity.WALKING);
                         e.vx = 0;
                         e.vy = 0;
                     }
@@ -1303,7 +1303,7 @@ namespace AmazingPrincessSarah
                 //Make it walk again after the period is over
                 if (e.status_counter == 128)
                 {
-                    e.set_status(64);
+                    e.set_status(Entity.WALKING);
                 }
             }
 
@@ -1324,12 +1324,12 @@ namespace AmazingPrincessSarah
             }
 
             //Start the jump after the preparation period
-            if (e.status == 16 && (e.type & ENTITY_TYPE_SKELETON) != 0 && game_phase != 3 && e.status_counter == 20)
+            if (e.status == Entity.IDLING && (e.type & ENTITY_TYPE_SKELETON) != 0 && game_phase != 3 && e.status_counter == 20)
             {
                 // The jump starts after 20 frames of preparation. It is skipped in game_phase 3.
                 e.vy = -4;
                 e.vx = 1.6f * (e.isLeftFacing ? -1.0f : 1.0f);
-                e.set_status(64);
+                e.set_status(Entity.WALKING);
             }
 
             //Check lifted item
@@ -1381,9 +1381,9 @@ namespace AmazingPrincessSarah
                 //Teleporting, thrown and lifted statuses keep their own movement
                 if (resume_walking && (e.status & (Entity.SPECIAL_1 | Entity.SPECIAL_2 | Entity.PARRYING | Entity.THROWN | Entity.DYING)) == 0)
                 {
-                    if (e.status != 64)
+                    if (e.status != Entity.WALKING)
                     {
-                        e.set_status(64);
+                        e.set_status(Entity.WALKING);
                         // start_y is only reset on the change of status, so an enemy already
                         // walking keeps its patrol origin.
                         e.start_y = e.y;
@@ -1409,10 +1409,10 @@ namespace AmazingPrincessSarah
                 }
             }
             //Check Sarah's projected body
-            if (e.status == 65536 && e.status_counter > 30)
+            if (e.status == Entity.PARRYING && e.status_counter > 30)
             {
                 //Make if fall to the ground
-                e.set_status(64);
+                e.set_status(Entity.WALKING);
             }
 
             //Check if it is a throwable baddie
@@ -1432,7 +1432,7 @@ namespace AmazingPrincessSarah
                     if (e.status_counter > 300)
                     {
                         //Restore the zombie to normal before HE automatically removes itself later
-                        e.set_status(64);
+                        e.set_status(Entity.WALKING);
                         e.hp = e.max_hp;
                     }
                 }
