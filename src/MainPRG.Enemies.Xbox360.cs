@@ -244,14 +244,14 @@ public partial class MainPRG : Game
     }
 
     bool isBombExploding(ref Entity e){
-        return (e.type == ENTITY_TYPE_BOMB) && (e.status == 0x1000000);
+        return (e.type == ENTITY_TYPE_BOMB) && (e.status == Entity.SPECIAL_1);
     }
     
     bool hasWings(ref Entity e) {
         return ((e.type & (0x10000|0x4000|0x100)) != 0);
     }
     bool isEnemyFlying(ref Entity e) {
-        return hasWings(ref e) && ((e.status & 0x40) != 0);
+        return hasWings(ref e) && ((e.status & Entity.WALKING) != 0);
     }
 
     bool isEnemySeeingSarah(ref Entity e) {
@@ -459,11 +459,11 @@ public partial class MainPRG : Game
         bool must_turn;
         int teleport_target_y;
         int map_tile_size = this.map.tile_size;
-        if (e.status == 0x20 && e.status_counter == 60) {
-            e.set_status(0x40);
+        if (e.status == Entity.APPEARING && e.status_counter == 60) {
+            e.set_status(Entity.WALKING);
         }
 
-        if (e.status == 0x40)
+        if (e.status == Entity.WALKING)
         {
             if (e.type == ENTITY_TYPE_BAT)
             {
@@ -487,7 +487,7 @@ public partial class MainPRG : Game
                         float x_div_y = Math.Abs(player0.x - e.x) / Math.Abs(player0.y - e.y);
                         if (Cx.isWithinRange(x_div_y, 0.9f, 1.1f) && e.y < player0.y)
                         {
-                            e.set_status(0x100);
+                            e.set_status(Entity.FIRING);
                             // The dive velocity points away from the facing direction. It is
                             // reversed later, at the target counter.
                             e.vx = e.isLeftFacing ? 5 : -5;
@@ -518,14 +518,14 @@ public partial class MainPRG : Game
                     && Math.Abs(e.y - player0.y) < 10 * map_tile_size)
                 {
                     if (willArrowHitEntity(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, ref player0)) {
-                        e.set_status(0x100);
+                        e.set_status(Entity.FIRING);
                     }
                 }
                 if (e.type == ENTITY_TYPE_FIRE_ELEMENTAL && e.status_counter > 120 && isEnemySeeingSarah(ref e)) {
-                    e.set_status(0x100);
+                    e.set_status(Entity.FIRING);
                 }
                 if (e.type == ENTITY_TYPE_BOMBERBEAST && e.status_counter > 180) {
-                    e.set_status(0x100);
+                    e.set_status(Entity.FIRING);
                 }
 
                 if (e.type == ENTITY_TYPE_ZOMBIE && e.status_counter % 60 == 59)
@@ -593,7 +593,7 @@ public partial class MainPRG : Game
                     }
                     else
                     {
-                        e.set_status(0x10);
+                        e.set_status(Entity.IDLING);
                         e.vx = 0;
                     }
                 }
@@ -612,7 +612,7 @@ public partial class MainPRG : Game
                     }
                     else if (r < 4)
                     {
-                        e.set_status(0x10);
+                        e.set_status(Entity.IDLING);
                         e.vx = 0;
                     }
                 }
@@ -635,14 +635,14 @@ public partial class MainPRG : Game
                 }
             }
         }
-        if (e.status == 0x100) {
+        if (e.status == Entity.FIRING) {
             if (e.type == ENTITY_TYPE_ARCHER) {
                 if (e.status_counter == 40) {
                     GenerateArrow(e.x + (e.isLeftFacing ? -16 : 16), e.y - 40, e.isLeftFacing ? -4 : 4, -4, e.level);
                     this.sound.PlaySoundFX(id_arrow_thrown_sound);
                 }
                 if (e.status_counter == 60) {
-                    e.set_status(0x40);
+                    e.set_status(Entity.WALKING);
                 }
             }
             if (e.type == ENTITY_TYPE_FIRE_ELEMENTAL)
@@ -654,12 +654,12 @@ public partial class MainPRG : Game
                     }
                 }
                 if (e.status_counter == 70) {
-                    e.set_status(0x40);
+                    e.set_status(Entity.WALKING);
                 }
             }
             if (e.type == ENTITY_TYPE_BOMBERBEAST && e.status_counter == 60) {
                 GenerateBomb(e.x + ((e.isLeftFacing) ? 11 : -11), e.y, e.isLeftFacing, e.level);
-                e.set_status(0x40);
+                e.set_status(Entity.WALKING);
             }
             if (e.type == ENTITY_TYPE_DEMONETTE)
             {
@@ -681,7 +681,7 @@ public partial class MainPRG : Game
                     e.vy = Cx.Clamp(e.vy, -10, 10);
                 }
                 if (e.status_counter == target_status_counter*2 + 20) {
-                    e.set_status(0x40);
+                    e.set_status(Entity.WALKING);
                     e.vx = 0;
                     e.vy = 0;
                 }
@@ -698,7 +698,7 @@ public partial class MainPRG : Game
                 }
             }
             if (e.status_counter == 128) {
-                e.set_status(0x40);
+                e.set_status(Entity.WALKING);
             }
         }
         if (isDemonetteLifted(ref e)) {
@@ -710,10 +710,10 @@ public partial class MainPRG : Game
             }
         }
 
-        if (e.status == 0x10 && (e.type & ENTITY_TYPE_SKELETON) != 0 && this.game_phase != 3 && e.status_counter == 20) {            
+        if (e.status == Entity.IDLING && (e.type & ENTITY_TYPE_SKELETON) != 0 && this.game_phase != 3 && e.status_counter == 20) {            
             e.vy = -4;
             e.vx = 1.6f * (e.isLeftFacing ? -1 : 1);
-            e.set_status(0x40);
+            e.set_status(Entity.WALKING);
         }
         
         if (e.status == Entity.LIFTED) {
@@ -746,8 +746,8 @@ public partial class MainPRG : Game
             // After landing the enemy walks again, unless it is stunned, lifted, thrown or
             // teleporting.
             if (resume_walking && (e.status & (Entity.DYING|Entity.THROWN|Entity.PARRYING|Entity.SPECIAL_1|Entity.SPECIAL_2)) == 0) {
-                if (e.status != 0x40) {
-                    e.set_status(0x40);
+                if (e.status != Entity.WALKING) {
+                    e.set_status(Entity.WALKING);
                     e.start_y = e.y;
                 }
                 e.vx = Math.Abs(e.default_vx) * (e.isLeftFacing ? -1 : 1);
@@ -762,7 +762,7 @@ public partial class MainPRG : Game
             }
         }
         if (e.status == Entity.PARRYING && e.status_counter > 30) {
-            e.set_status(0x40);
+            e.set_status(Entity.WALKING);
         }
         if (e.status == Entity.DYING)
         {
@@ -774,7 +774,7 @@ public partial class MainPRG : Game
                     e.status_counter += 20 * (int)Math.Pow(2, (e.level-1));
                 }
                 if (e.status_counter > 300) {
-                    e.set_status(0x40);
+                    e.set_status(Entity.WALKING);
                     e.hp = e.max_hp;
                 }
             }
@@ -854,7 +854,7 @@ public partial class MainPRG : Game
         Entity e = entity[entity_id];
         Entity player0 = entity[0];
         e.y += e.vy;
-        if ((e.status & 0x10) != 0 && e.subtype != 1) {
+        if ((e.status & Entity.IDLING) != 0 && e.subtype != 1) {
             old_y = e.y;
             // Probes downward one tile at a time along the stalactite's fall path. If the player
             // is anywhere under it, it starts falling. The real y is then restored.
@@ -875,7 +875,7 @@ public partial class MainPRG : Game
                 this.sound.PlaySoundFX(id_stalactite_breaks_sound);
             }
         }
-        if ((e.status & 0x2000) != 0 && e.status_counter > 30) {
+        if ((e.status & Entity.DYING) != 0 && e.status_counter > 30) {
             RemoveEntityAndResetSeeder(ref e);
         }
     }
