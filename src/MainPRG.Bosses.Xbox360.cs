@@ -146,7 +146,7 @@ namespace AmazingPrincessSarah
                         }
                         sound.PlaySoundFX(id_arrow_thrown_sound, false);
                     }
-                    if (boss.status_counter > id_sarah_jump_sound && fr_counter == 0)
+                    if (boss.status_counter > 20 && fr_counter == 0)
                         bossAnimState.Update(-80 * delta_time);
                 }
                 if (isBossAnimEndReached(ref bossAnimState)) anim_end_flag = true;

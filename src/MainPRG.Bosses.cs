@@ -144,16 +144,16 @@ namespace AmazingPrincessSarah {
             }
             else {
                 // Each floor shifts the second argument by 24.
-                ActivateTrigger_DestroyWall(175, id_level_result_tick_sound+floor*24, 33, 3, isRecalcShadowNeeded);
+                ActivateTrigger_DestroyWall(175, 31+floor*24, 33, 3, isRecalcShadowNeeded);
             }
         }
 
         int UpdateBoss_1_GetSpitAnimCounter(int boss_id) {
             Entity boss = this.entity[boss_id];
             // This is the phase inside the spit cycle, used by the checks for 8, 75 and 0. C#
-            // remainder keeps the sign, so counters below id_sarah_jump_sound give values of zero
+            // remainder keeps the sign, so counters below 20 give values of zero
             // or below.
-            return (boss.status_counter-id_sarah_jump_sound)%SAVE_OFFSET_JOYSTICK_CONTROLS;
+            return (boss.status_counter-20)%80;
         }
 
         /// <summary>
@@ -272,9 +272,9 @@ namespace AmazingPrincessSarah {
                         // gap2=12 leaves holes at columns 4-6 and 12-15.
                         mask = 0xFFFFFFu & ~(14u << gap1 | 15u << gap2);
                         for (i = 0; i < 24; i++) { // walk from right to left to create a wall of sharp stones
-                            // Bit 0 is the rightmost stone. Each bit moves MENU_SHOW_CREDITS
+                            // Bit 0 is the rightmost stone. Each bit moves 13
                             // pixels further left, starting 6 tiles left of the boss.
-                            spit_x = boss.x - i*MENU_SHOW_CREDITS - 6*map_ts;
+                            spit_x = boss.x - i*13 - 6*map_ts;
                             if ((mask & 1) != 0) {
                                 GenerateArrow(spit_x, boss.y - map_ts*20, 0, -6, 1);
                             }
@@ -286,11 +286,11 @@ namespace AmazingPrincessSarah {
                             // This gives 10 stones from 70 to 106 degrees, 4 degrees apart, at
                             // speed 10. The sine is negated because screen y grows downward.
                             spit_angle = 70 + i/10f*40f;
-                            GenerateArrow(boss.x + map_ts*8, boss.y - map_ts*MAX_GRAVITY, Cx.CosDeg(spit_angle)*10, -Cx.SinDeg(spit_angle)*10, 1);
+                            GenerateArrow(boss.x + map_ts*8, boss.y - map_ts*12f, Cx.CosDeg(spit_angle)*10, -Cx.SinDeg(spit_angle)*10, 1);
                         }
                         sound.PlaySoundFX(id_arrow_thrown_sound);
                     }
-                    if (boss.status_counter > id_sarah_jump_sound && ctr == 0) {
+                    if (boss.status_counter > 20 && ctr == 0) {
                         // After the first cycle, each wrap to 0 rewinds the animation by 80
                         // updates so it restarts in step with the counter.
                         bossAnimState.Update(-80*dur); // synchronize restart of anim with start of counter
@@ -328,14 +328,14 @@ namespace AmazingPrincessSarah {
                 }
                 boss.vy += GRAVITY;
                 bossAnimState.Update(dur);
-                if (boss.status_counter == id_enemy_skeleton) { // destroy all remaining floors
+                if (boss.status_counter == 120) { // destroy all remaining floors
                     // This destroys every floor not yet broken (extra below 5), so the level ends
                     // the same however many jumps happened.
                     while (boss.extra < 5) {
                         UpdateBoss_1_DestroyFloor(boss.extra, true);
                         boss.extra++;
                     }
-                    ActivateTrigger_DestroyWall(SAVE_OFFSET_INSTANT_SAVE_ELAPSED_TIME, 155, 3, 4, true);
+                    ActivateTrigger_DestroyWall(208, 155, 3, 4, true);
                 }
                 if (boss.status_counter == 180) { // remove boss
                     boss.type = ENTITY_TYPE_NULL;
