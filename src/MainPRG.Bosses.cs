@@ -375,7 +375,7 @@ namespace AmazingPrincessSarah {
             // Halving makes each sampled value last two updates. A check like == 35 fires at
             // status_counter 70 and 71, so each burst is generated twice.
             anim_sampler_counter = e.status_counter / 2; // slow down sampling
-            if (anim_sampler_counter == 35 || anim_sampler_counter == SAVE_OFFSET_JOYSTICK_CONTROLS) {
+            if (anim_sampler_counter == 35 || anim_sampler_counter == 80) {
                 // The left wall fragments fly at 315 degrees and the right ones at 135, in
                 // opposite directions.
                 UpdateBoss_2_GeneratePincerWallFragments_SingleWall(top_arm_left_wall_point_bone.WorldX, top_arm_left_wall_point_bone.WorldY, 50, 315);
@@ -439,8 +439,8 @@ namespace AmazingPrincessSarah {
             if (is_action_end_reached) {
                 boss.start_y = boss.y;
                 // extra counts idles. The boss climbs after more than 5 idles, or when more than
-                // 16 tiles below Sarah, but only while its y exceeds id_sarah_jump_sound tiles.
-                if ((boss.extra > 5 || boss.y - sarah.y > 16*map_ts) && boss.y > id_sarah_jump_sound*map_ts) {
+                // 16 tiles below Sarah, but only while its y exceeds 20 tiles.
+                if ((boss.extra > 5 || boss.y - sarah.y > 16*map_ts) && boss.y > 20*map_ts) {
                      boss.extra = 0;
                      boss.set_status(64);
                      bossAnimState.SetAnimation("walk", false);
