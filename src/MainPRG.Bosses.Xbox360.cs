@@ -315,8 +315,8 @@ namespace AmazingPrincessSarah
         private void UpdateBoss_3_ResetCollisionBox(ref Entity boss)
         {
             int tile_size = map.tile_size;
-            if (boss.subtype == 0) boss.set_cbox(-20 * tile_size, NO_MENU * tile_size, 4 * tile_size);
-            else if (boss.subtype == 1) boss.set_cbox(-4 * tile_size, NO_MENU * tile_size, 20 * tile_size);
+            if (boss.subtype == 0) boss.set_cbox(-20 * tile_size, -16 * tile_size, 4 * tile_size);
+            else if (boss.subtype == 1) boss.set_cbox(-4 * tile_size, -16 * tile_size, 20 * tile_size);
             else boss.set_cbox(-1 * tile_size, -1 * tile_size, tile_size, tile_size);
         }
 
@@ -351,7 +351,7 @@ namespace AmazingPrincessSarah
                     (boss.subtype == 2 ? bossSkeleton : bossSkeleton2).SetAttachment("eb3_calf_back", "eb3_calf_back_broken");
                     // A negative hp means the part has just broken. The sound plays once, because
                     // hp is then clamped to 0.
-                    if (boss.hp < 0) sound.PlaySoundFX(id_boss_step_heavy_sound-20, false);
+                    if (boss.hp < 0) sound.PlaySoundFX(34, false);
                     boss.hp = 0;
                 }
                 return false;
@@ -392,7 +392,7 @@ namespace AmazingPrincessSarah
                 else random = Cx.Rand(7);
                 // A kick is refused while the other boss is in the early part of its own kick, so
                 // the kicks don't overlap.
-                if (random == 0 && (alt_entity.status != Entity.SPECIAL_1 || alt_entity.status_counter > id_throwable))
+                if (random == 0 && (alt_entity.status != Entity.SPECIAL_1 || alt_entity.status_counter > 90))
                 {
                     boss.set_status(Entity.SPECIAL_1);
                     animState.SetAnimation("kick", true);
@@ -412,14 +412,14 @@ namespace AmazingPrincessSarah
 
             if ((boss.status & Entity.SPECIAL_1) != 0)
             {
-                if (boss.status_counter == id_throwable)
+                if (boss.status_counter == 90)
                 {
-                    if (boss.subtype == 0) boss.set_cbox(-20 * tile_size, NO_MENU * tile_size, 13 * tile_size);
-                    else if (boss.subtype == 1) boss.set_cbox(-13 * tile_size, NO_MENU * tile_size, id_sarah_jump_sound * tile_size);
+                    if (boss.subtype == 0) boss.set_cbox(-20 * tile_size, -16 * tile_size, 13 * tile_size);
+                    else if (boss.subtype == 1) boss.set_cbox(-13 * tile_size, -16 * tile_size, 20 * tile_size);
                 }
                 if (boss.status_counter == 104)
                 {
-                    ActivateScreenShake(id_sarah_jump_sound);
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_light_sound, false);
                 }
                 if (boss.status_counter == 110) UpdateBoss_3_ResetCollisionBox(ref boss);
@@ -428,9 +428,9 @@ namespace AmazingPrincessSarah
 
             if ((boss.status & Entity.SPECIAL_2) != 0)
             {
-                if (boss.status_counter == id_zombie_teleport_sound)
+                if (boss.status_counter == 60)
                 {
-                    ActivateScreenShake(id_sarah_jump_sound);
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_heavy_sound, false);
                     UpdateBoss_3_GenerateZombieOnStomp(ref boss);
                 }
@@ -439,9 +439,9 @@ namespace AmazingPrincessSarah
 
             if ((boss.status & Entity.SPECIAL_3) != 0)
             {
-                if (boss.status_counter == id_map_tile)
+                if (boss.status_counter == 70)
                 {
-                    ActivateScreenShake(id_sarah_jump_sound);
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_heavy_sound, false);
                     // The first punch drops stalactites of subtype 1 over columns 169..177, each
                     // with a one-in-three chance. Later punches release the ones still hanging by
@@ -480,9 +480,9 @@ namespace AmazingPrincessSarah
                 skeleton.R = random;
                 skeleton.G = random;
                 skeleton.B = random;
-                random = Cx.Clamp((id_castle_large_rtt_base - boss.status_counter) / 30.0f, 0, 1);
+                random = Cx.Clamp((210 - boss.status_counter) / 30.0f, 0, 1);
                 skeleton.A = random;
-                if (boss.status_counter == id_castle_large_rtt_base)
+                if (boss.status_counter == 210)
                 {
                     boss.type = 0;
                     if (boss.subtype == 0) ActivateTrigger_DestroyWall(193, 20, 1, 4, true);

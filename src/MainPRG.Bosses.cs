@@ -459,10 +459,10 @@ namespace AmazingPrincessSarah {
             int map_ts = map.tile_size;
 
             if (boss.subtype == 0) {
-                boss.set_cbox( -20*map_ts, NO_MENU*map_ts, 4*map_ts, 0);
+                boss.set_cbox( -20*map_ts, -16*map_ts, 4*map_ts, 0);
             }
             else if (boss.subtype == 1) {
-                boss.set_cbox( -4*map_ts, NO_MENU*map_ts, id_sarah_jump_sound*map_ts, 0);
+                boss.set_cbox( -4*map_ts, -16*map_ts, 20*map_ts, 0);
             }
             else {
                 // Legs get a 2x2 tile box centred on the origin.
@@ -542,9 +542,9 @@ namespace AmazingPrincessSarah {
                     // branch.
                     rand = Cx.Rand(7); // [0..6]
                 }
-                // A kick is refused while the partner's kick is still at or before id_throwable,
+                // A kick is refused while the partner's kick is still at or before 90,
                 // so the two kicks never start together.
-                if (rand == 0 && (boss_2.status != Entity.SPECIAL_1 || boss_2.status_counter > id_throwable)) { // kick
+                if (rand == 0 && (boss_2.status != Entity.SPECIAL_1 || boss_2.status_counter > 90)) { // kick
                     boss.set_status(Entity.SPECIAL_1);
                     bossMyAnimState.SetAnimation("kick", true);
                 }
@@ -561,17 +561,17 @@ namespace AmazingPrincessSarah {
                 }
             }
             if ((boss.status & Entity.SPECIAL_1) != 0) { // kicked
-                // The kick widens the collision box at id_throwable and restores it at 110.
-                if (boss.status_counter == id_throwable) {
+                // The kick widens the collision box at 90 and restores it at 110.
+                if (boss.status_counter == 90) {
                     if (boss.subtype == 0) {
-                        boss.set_cbox( -20*map_ts, NO_MENU*map_ts, MENU_SHOW_CREDITS*map_ts, 0);
+                        boss.set_cbox( -20*map_ts, -16*map_ts, 13*map_ts, 0);
                     }
                     else if (boss.subtype == 1) {
-                        boss.set_cbox( -13*map_ts, NO_MENU*map_ts, id_sarah_jump_sound*map_ts, 0);
+                        boss.set_cbox( -13*map_ts, -16*map_ts, 20*map_ts, 0);
                     }
                 }
                 if (boss.status_counter == 104) {
-                    ActivateScreenShake(id_sarah_jump_sound);
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_light_sound);
                 }
                 if (boss.status_counter == 110) {
@@ -582,8 +582,8 @@ namespace AmazingPrincessSarah {
                 }
             }
             if ((boss.status & Entity.SPECIAL_2) != 0) { // stomped
-                if (boss.status_counter == id_zombie_teleport_sound) {
-                    ActivateScreenShake(id_sarah_jump_sound);
+                if (boss.status_counter == 60) {
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_heavy_sound);
                     UpdateBoss_3_GenerateZombieOnStomp(ref boss);
                 }
@@ -592,8 +592,8 @@ namespace AmazingPrincessSarah {
                 }
             }
             if ((boss.status & Entity.SPECIAL_3) != 0) { // punched and dropping scythes
-                if (boss.status_counter == id_map_tile) {
-                    ActivateScreenShake(id_sarah_jump_sound);
+                if (boss.status_counter == 70) {
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_heavy_sound);
                     // The first punch places hidden scythes at columns 169..177, each with a
                     // 1-in-3 chance (about 3 of 9). A later punch releases only those still at
@@ -635,21 +635,21 @@ namespace AmazingPrincessSarah {
                      }
                      sound.StopMusic();
                 }
-                // RGB fades from 1 to 0 over the 30 updates ending at id_enemy_skeleton, alpha
-                // over the 30 ending at id_castle_large_rtt_base. Example: 15 updates before
+                // RGB fades from 1 to 0 over the 30 updates ending at 120, alpha
+                // over the 30 ending at 210. Example: 15 updates before
                 // either end gives 0.5.
-                rand = Cx.Clamp((id_enemy_skeleton-boss.status_counter)/30f, 0, 1);
+                rand = Cx.Clamp((120-boss.status_counter)/30f, 0, 1);
                 bossMySkeleton.R = rand;
                 bossMySkeleton.G = rand;
                 bossMySkeleton.B = rand;
-                rand = Cx.Clamp((id_castle_large_rtt_base-boss.status_counter)/30f, 0, 1);
+                rand = Cx.Clamp((210-boss.status_counter)/30f, 0, 1);
                 bossMySkeleton.A = rand;
 
-                if (boss.status_counter == id_castle_large_rtt_base) {
+                if (boss.status_counter == 210) {
                      boss.type = ENTITY_TYPE_NULL;
                      // Only subtype 0 opens the wall, so the pair triggers it once.
                      if (boss.subtype == 0) {
-                        ActivateTrigger_DestroyWall(193, id_sarah_jump_sound, 1, 4, true);
+                        ActivateTrigger_DestroyWall(193, 20, 1, 4, true);
                      }
                 }
             }
