@@ -548,25 +548,25 @@ namespace AmazingPrincessSarah
 
                 if (j < 10) boss.y = blend(boss.y, tile_size * 10, 2);
 
-                // j is shifted by id_map_tile, and then by id_zombie_teleport_sound for the second
+                // j is shifted by 70, and then by 60 for the second
                 // pillar. This staggers the two flame pillars, one at each side.
-                j -= id_map_tile;
+                j -= 70;
                 y = tile_size * 32;
                 x = tile_size * 8;
                 for (i = 0; i < 2; i++)
                 {
                     if (j == 0) ActivateScreenShake(10);
-                    if (j >= 0 && j < id_zombie_teleport_sound)
+                    if (j >= 0 && j < 60)
                     {
                         GenerateEarthParticles(boss.x + x + Cx.Rand(8) - 3, y, 225, 4, 2, true);
                         if (j % 5 == 0) sound.PlaySoundFX(id_sarah_jump_sound + i);
                     }
-                    if (j == id_throwable)
+                    if (j == 90)
                     {
                         GenerateFlame(boss.x + x, y, x > 0 ? -2 : 2, 0, 4);
                         sound.PlaySoundFX(id_flames_sound);
                     }
-                    j -= id_zombie_teleport_sound;
+                    j -= 60;
                     // The second pillar mirrors the first across the boss: x = +8 tiles, then -8.
                     x *= -1;
                 }
@@ -635,7 +635,7 @@ namespace AmazingPrincessSarah
                     w = 11 * tile_size;
                     GenerateAoeDamage(x + w / 2, y, (int)w / 2, (int)r, true, 1);
                 }
-                if (boss.status_counter == SHOW_TROPHY_DELAY_FRAMES) boss.set_status(0x40);
+                if (boss.status_counter == 360) boss.set_status(0x40);
             }
 
             if ((boss.status & Entity.DYING) != 0)
@@ -651,7 +651,7 @@ namespace AmazingPrincessSarah
                 boss.x += boss.vx;
                 boss.y += boss.vy;
                 boss.vy += GRAVITY * 1.5f;
-                if (boss.status_counter == id_zombie_teleport_sound)
+                if (boss.status_counter == 60)
                 {
                     boss.type = 0;
                     SetCutScene(2);

@@ -693,7 +693,7 @@ namespace AmazingPrincessSarah {
                         GenerateDemonette(sarah.x + 16*40*((i+app_counter)%2 == 0 ? 1 : -1), sarah.y - map_ts*4, 2+i);
                     }
                 }
-                if (boss.status_counter == id_enemy_skeleton) { // switch to one of the attacks
+                if (boss.status_counter == 120) { // switch to one of the attacks
                     // j is 0..5: attacks MAP_EXIT (1/3) and TRIGGER (1/3). OBJECT needs j == 4 and
                     // hp below 80%. Otherwise the wait state is set again.
                     j = Cx.Rand(6);
@@ -717,10 +717,10 @@ namespace AmazingPrincessSarah {
                 if (status_counter < 10) { // approach
                     boss.y = blend(boss.y, map_ts*10, 2);
                 }
-                // The local counter is shifted so the first battery starts id_map_tile updates in.
-                // After each pass it is shifted again by id_zombie_teleport_sound and battery_dx is
+                // The local counter is shifted so the first battery starts 70 updates in.
+                // After each pass it is shifted again by 60 and battery_dx is
                 // mirrored, so the second side runs one period later.
-                status_counter -= id_map_tile; // account for initial approach delay
+                status_counter -= 70; // account for initial approach delay
                 battery_y = 32*map_ts;
                 battery_dx = map_ts*8;
 
@@ -728,18 +728,18 @@ namespace AmazingPrincessSarah {
                         if (status_counter == 0) {
                             ActivateScreenShake(10);
                         }
-                        if (status_counter >= 0 && status_counter < id_zombie_teleport_sound) {
+                        if (status_counter >= 0 && status_counter < 60) {
                             GenerateEarthParticles(boss.x + battery_dx + Cx.Rand(8) - 3, battery_y, 225, 4, 2f, true);
                             if (status_counter%5 == 0) {
                                 sound.PlaySoundFX(id_sarah_jump_sound + i);
                             }
                         }
-                        if (status_counter == id_throwable) {
+                        if (status_counter == 90) {
                             // The flame heads inward: the right battery (battery_dx > 0) fires left.
                             GenerateFlame(boss.x + battery_dx, battery_y, battery_dx > 0 ? -2 : 2, 0, 4);
                             sound.PlaySoundFX(57);
                         }
-                        status_counter -= id_zombie_teleport_sound; // account for mirror battery cycle
+                        status_counter -= 60; // account for mirror battery cycle
                         battery_dx = -battery_dx; // mirror
                 } // for
                 if (boss.status_counter == 280) { // return to wait transition
@@ -756,7 +756,7 @@ namespace AmazingPrincessSarah {
                 else if (boss.status_counter < 50) { // approach
                     boss.y = blend(boss.y, sarah.y + map_ts*2, 10);
                 }
-                if (boss.status_counter == id_enemy_skeleton) { // impulse
+                if (boss.status_counter == 120) { // impulse
                     boss.vx = 0;
                     for (i = 0; i < 3; i++) {
                         sound.PlaySoundFX(50);
@@ -764,7 +764,7 @@ namespace AmazingPrincessSarah {
                 }
                 // Facing is fixed during the charge. It speeds up by 0.2 per update until more
                 // than 6 tiles past Sarah, then decays by 10% per update.
-                if (boss.status_counter > id_enemy_skeleton) {
+                if (boss.status_counter > 120) {
                     boss.x += boss.vx;
                     if (boss.vx > 0 && boss.x > sarah.x + map_ts*6 || boss.vx < 0 && boss.x < sarah.x - map_ts*6) { // slowdown if exceed distance
                         boss.vx *= 0.9f;
@@ -778,7 +778,7 @@ namespace AmazingPrincessSarah {
                 }
             }
             if ((boss.status & Entity.SPECIAL_3) != 0) { // area damage attack
-                if (boss.status_counter < id_enemy_skeleton) { // pull up to center
+                if (boss.status_counter < 120) { // pull up to center
                     boss.x = blend(boss.x, map_ts*204, 1);
                     boss.y = blend(boss.y, map_ts*23, 1);
                 }
@@ -812,7 +812,7 @@ namespace AmazingPrincessSarah {
                     ddx = 11*map_ts;
                     GenerateAoeDamage(x + ddx/2f, 26*map_ts, (int)ddx/2, 30, true, 1);
                 }
-                if (boss.status_counter == SHOW_TROPHY_DELAY_FRAMES) { // return to wait transition
+                if (boss.status_counter == 360) { // return to wait transition
                     boss.set_status(64);
                 }
             }
@@ -829,7 +829,7 @@ namespace AmazingPrincessSarah {
                 boss.y += boss.vy;
                 boss.vy += 0.45000002f;
 
-                if (boss.status_counter == id_zombie_teleport_sound) {
+                if (boss.status_counter == 60) {
                     boss.type = ENTITY_TYPE_NULL;
                     SetCutScene(2);
                 }
