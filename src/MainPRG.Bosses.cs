@@ -855,25 +855,25 @@ namespace AmazingPrincessSarah {
                 e.start_y = e.y;
             }
             // up
-            if (e.status_counter < id_object_background) {
+            if (e.status_counter < 40) {
                 bend = e.status_counter*100f/40f;
                 e.x = blend(e.start_x, 186*map_ts, bend);
-                e.y = blend(e.start_y, SAVE_OFFSET_INSTANT_SAVE_STATUS*map_ts, bend);
+                e.y = blend(e.start_y, 192*map_ts, bend);
             }
             else {
                 if (e.status_counter < 440 && e.status != 64) { // hover up and down
                     // The bob is one tile high with a period of 80 updates (4.5 degrees each). The
                     // hover state (64) skips it.
-                    e.y = e.start_y + map_ts*Cx.SinDeg((e.status_counter-id_object_background)*4.5f);
+                    e.y = e.start_y + map_ts*Cx.SinDeg((e.status_counter-40)*4.5f);
                 }
-                if (e.status_counter == id_object_background) {
+                if (e.status_counter == 40) {
                     e.start_x = e.x;
                 }
                 else {
                 // left
                     if (e.status_counter < 240) {
                         // bend grows by 0.5 per update. Example: 100 updates in gives 50.
-                        bend = (e.status_counter-id_object_background)*100f/200f;
+                        bend = (e.status_counter-40)*100f/200f;
                         e.x = blend(e.start_x, 141*map_ts, bend);
                         e.isLeftFacing = true;
                         GenerateGreaterLilith_ResetCollisionBox(ref e);
@@ -937,9 +937,9 @@ namespace AmazingPrincessSarah {
 
             if ((boss.status & Entity.SPECIAL_1) != 0) { // bomb drop
                 UpdateBoss_6_GreaterLilith_ProcessLeftRightWalk(ref boss);
-                // There is a 1-in-id_zombie_teleport_sound chance of a bomb per update. The sound
+                // There is a 1-in-60 chance of a bomb per update. The sound
                 // plays even when no bomb is created.
-                if (Cx.isWithinRange(boss.status_counter, 40, 440) && Cx.Rand(id_zombie_teleport_sound) == 0) {
+                if (Cx.isWithinRange(boss.status_counter, 40, 440) && Cx.Rand(60) == 0) {
                    Bone bone = bossSkeleton2.FindBone("bomb_start_point");
                    i = GenerateBomb(bone.WorldX, bone.WorldY, boss.isLeftFacing, 4);
                    sound.PlaySoundFX(id_arrow_thrown_sound);
@@ -979,8 +979,8 @@ namespace AmazingPrincessSarah {
                    sound.PlaySoundFX(50);
                 }
                 if (boss.extra == 0) {
-                    // Bites come every 20 updates, starting at SAVE_OFFSET_JOYSTICK_CONTROLS.
-                    bite_time = boss.status_counter - SAVE_OFFSET_JOYSTICK_CONTROLS;
+                    // Bites come every 20 updates, starting at 80.
+                    bite_time = boss.status_counter - 80;
                     if (bite_time >= 0 && bite_time%20 == 0) { // bite splashes
                        Bone bone = bossSkeleton2.FindBone("biting_point");
                        for (i = 0; i < 4; i++) {
@@ -991,16 +991,16 @@ namespace AmazingPrincessSarah {
                     if (bossMyAnimState.Time >= 39*dur*2) {
                         bossMyAnimState.Time = 30*dur*2; // attack eternally
                     }
-                    if (boss.status_counter > id_object_background) {
-                        // The fall starts after id_object_background updates, with much weaker
+                    if (boss.status_counter > 40) {
+                        // The fall starts after 40 updates, with much weaker
                         // gravity (0.07) in phase 3.
                         boss.vy += game_phase == 3 ? 0.07f : GRAVITY;
                     }
                     boss.y += boss.vy;
                     // After landing, extra counts the return updates, and the action ends when it
-                    // reaches SAVE_OFFSET_JOYSTICK_CONTROLS.
+                    // reaches 80.
                     if (boss.y >= 220*map_ts) { // landed, return when attack completed
-                        boss.y = id_enemy_demonette*map_ts;
+                        boss.y = 160*map_ts;
                         boss.extra++;
                         bossMyAnimState.SetAnimation("idle", true);
                         GenerateGreaterLilith_ResetCollisionBox(ref boss);
@@ -1009,7 +1009,7 @@ namespace AmazingPrincessSarah {
                 if (boss.extra > 0) {
                     boss.y = blend(boss.y, boss.start_y, 10); // return quickly to start
                     boss.extra++;
-                    if (boss.extra == SAVE_OFFSET_JOYSTICK_CONTROLS) {
+                    if (boss.extra == 80) {
                        is_action_end_reached = true;
                     }
                 }
@@ -1021,14 +1021,14 @@ namespace AmazingPrincessSarah {
                     boss.start_x = boss.x;
                     boss.start_y = boss.y;
                     // The boss drifts 1.5 px per update away from Sarah. It starts falling after
-                    // id_zombie_teleport_sound updates and is removed 10 tiles below the map.
+                    // 60 updates and is removed 10 tiles below the map.
                     boss.vx = (boss.isLeftFacing ? 1 : -1)*1.5f;
                     boss.vy = -3-1;
                     bossMyAnimState.SetAnimation("die", false);
                     RemoveEntitiesOfType(ENTITY_TYPE_BOMB);
                     SetCutScene(3);
                 }
-                if (boss.status_counter > id_zombie_teleport_sound) {
+                if (boss.status_counter > 60) {
                     boss.vy += GRAVITY;
                     boss.y += boss.vy;
                     boss.x += boss.vx;
