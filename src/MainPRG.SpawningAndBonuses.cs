@@ -67,7 +67,7 @@ namespace AmazingPrincessSarah {
                 {
                     UpdateLiftedEntity(ref be);
                 }
-                if (be.status == Entity.DYING && be.status_counter == id_zombie_teleport_sound)
+                if (be.status == Entity.DYING && be.status_counter == 60)
                 {
                     be.set_status(Entity.SPECIAL_2);
                     be.damage = 0;
@@ -78,7 +78,7 @@ namespace AmazingPrincessSarah {
                     // Eases toward the head bone by a blend of 10 per frame until removed.
                     be.x = blend(be.x, head.WorldX, 10);
                     be.y = blend(be.y, head.WorldY, 10);
-                    if (be.status_counter == id_object_background)
+                    if (be.status_counter == 40)
                     {
                         be.type = ENTITY_TYPE_NULL;
                     }
@@ -133,18 +133,18 @@ namespace AmazingPrincessSarah {
             };
             if ((be.status & Entity.SPECIAL_1) != 0)
             { // attacking sword
-                if (be.status_counter == id_throwable)
+                if (be.status_counter == 90)
                 { // damage
                     UpdateBoss_5_SetHorizCollisionBox(ref be, -13 * ts, 3 * ts);
                     for (i = 10; i <= 16; i++)
                     {
                         GenerateSmokeParticles(be.x + (i * ts * (be.isLeftFacing ? -1 : 1)), be.y, 2.0f * 15.0f);
                     }
-                    ActivateScreenShake(id_sarah_jump_sound);
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_heavy_sound, false);
                     sound.PlaySoundFX(id_boss_step_light_sound, false);
                 }
-                if (be.status_counter == id_enemy_skeleton)
+                if (be.status_counter == 120)
                 { // remove damage frame
                     UpdateBoss_5_ResetCollisionBox(ref be);
                 }
@@ -157,7 +157,7 @@ namespace AmazingPrincessSarah {
             { // start shooting head
                 if (be.status_counter == 0)
                 {
-                    head_id = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_knight_boss_head, 0, 0, 200, id_sarah_jump_sound, 0, 1);
+                    head_id = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_knight_boss_head, 0, 0, 200, 20, 0, 1);
                     thrown_head = entity[head_id];
                     thrown_head.set_status(Entity.SPECIAL_1);
                     thrown_head.subtype = 2;
@@ -219,7 +219,7 @@ namespace AmazingPrincessSarah {
                 }
                 if (Cx.isWithinRange(be.status_counter, 14, 44))
                 { // advance in first half of walking animation
-                    UpdateBoss_5_SetHorizCollisionBox(ref be, -2.5f * ts, (be.status_counter > id_menu_bk ? -1 : 0) * ts);
+                    UpdateBoss_5_SetHorizCollisionBox(ref be, -2.5f * ts, (be.status_counter > 18 ? -1 : 0) * ts);
                 }
                 // Frames 36 to 56 on even counters only, so the stomp hit box is present every
                 // other frame.
@@ -254,11 +254,11 @@ namespace AmazingPrincessSarah {
 
                 if (be.status_counter == 48 * 2)
                 { // rip in pieces
-                    ActivateScreenShake(id_sarah_jump_sound);
+                    ActivateScreenShake(20);
                     sound.PlaySoundFX(id_boss_step_heavy_sound, false);
                     sound.PlaySoundFX(id_boss_step_light_sound, false);
                 }
-                if (be.status_counter == id_enemy_bat)
+                if (be.status_counter == 136)
                 { // rip in pieces
                     ActivateScreenShake(10);
                     sound.PlaySoundFX(id_boss_step_heavy_sound, false);
@@ -267,7 +267,7 @@ namespace AmazingPrincessSarah {
 
                 // The body is removed at this frame. Cut scene 2 is skipped in the last
                 // new-game-plus.
-                if (be.status_counter == SHOW_TROPHY_DELAY_FRAMES)
+                if (be.status_counter == 360)
                 {
                     be.type = ENTITY_TYPE_NULL;
                     if (!isLastNewGamePlus())
