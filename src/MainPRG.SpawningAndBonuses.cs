@@ -416,7 +416,7 @@ namespace AmazingPrincessSarah {
         }
         private int GenerateFireElemental(float x, float y, int level)
         {
-            return GenerateEnemyGeneric(ENTITY_TYPE_FIRE_ELEMENTAL, id_enemy_fire_elemental, x, y, id_mitavan_logo, 5, 0.9f, level);
+            return GenerateEnemyGeneric(ENTITY_TYPE_FIRE_ELEMENTAL, id_enemy_fire_elemental, x, y, 15, 5, 0.9f, level);
         }
         private int GenerateDemonette(float x, float y, int level)
         {
@@ -424,17 +424,17 @@ namespace AmazingPrincessSarah {
         }
         private int GenerateGhost(float x, float y, int level)
         {
-            int entity_id = GenerateEnemyGeneric(ENTITY_TYPE_GHOST, id_enemy_ghost, x, y, id_sarah_jump_sound, 10, 1, level);
+            int entity_id = GenerateEnemyGeneric(ENTITY_TYPE_GHOST, id_enemy_ghost, x, y, 20, 10, 1, level);
             if (entity_id >= 0)
             {
                 Entity e = entity[entity_id];
-                e.set_cbox(-14, -32, id_sarah_wound_sound, -12);
+                e.set_cbox(-14, -32, 14, -12);
                 // Level 5 is the ghost of Sarah, the same test as isGhostOfSarah.
                 if (level == 5)
                 { // ghost of Sarah
                     e.hp = 50000;
                     e.max_hp = e.hp;
-                    e.damage = id_mitavan_logo;
+                    e.damage = 15;
                     e.set_cbox(-8, -32, 8, -12);
                     e.bob_id = 172;
                 }
@@ -446,16 +446,16 @@ namespace AmazingPrincessSarah {
             int entity_id = GenerateEnemyGeneric(ENTITY_TYPE_FATTY, id_enemy_fatty, x, y, 50, 16, 0.7f, level);
             if (entity_id >= 0)
             {
-                entity[entity_id].set_cbox(NO_MENU, -48, 16, 0);
+                entity[entity_id].set_cbox(-16, -48, 16, 0);
             }
             return entity_id;
         }
         private int GeneratePhantomArmour(float x, float y, int level)
         {
-            int entity_id = GenerateEnemyGeneric(ENTITY_TYPE_PHANTOM_ARMOUR, id_enemy_phantom_armour, x, y, id_object_background, id_mitavan_logo, 0.7f, level);
+            int entity_id = GenerateEnemyGeneric(ENTITY_TYPE_PHANTOM_ARMOUR, id_enemy_phantom_armour, x, y, 40, 15, 0.7f, level);
             if (entity_id >= 0)
             {
-                entity[entity_id].set_cbox(NO_MENU, -36, 16, 0);
+                entity[entity_id].set_cbox(-16, -36, 16, 0);
             }
             return entity_id;
         }
@@ -513,7 +513,7 @@ namespace AmazingPrincessSarah {
                 Entity e = entity[i];
                 e.set_status(Entity.DYING);
                 e.isLeftFacing = isLeftFacing;
-                e.set_cbox(-8, NO_MENU, 8, 0);
+                e.set_cbox(-8, -16, 8, 0);
             }
             return i;
         }
@@ -523,7 +523,7 @@ namespace AmazingPrincessSarah {
             if (i >= 0)
             {
                 entity[i].set_status(16);
-                entity[i].set_cbox(-4, NO_MENU, 4, 0);
+                entity[i].set_cbox(-4, -16, 4, 0);
             }
             return i;
         }
@@ -592,7 +592,7 @@ namespace AmazingPrincessSarah {
             {
                 return ENTITY_TYPE_NULL;
             }
-            k = k & id_mitavan_logo;
+            k = k & 15;
             if (k == 0)
             {
                 return 16;
