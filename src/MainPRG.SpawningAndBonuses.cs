@@ -711,7 +711,7 @@ namespace AmazingPrincessSarah {
         private void UpdateBonus_UpdateEntityFloatingHearts(ref Entity e)
         {
             // Sways 16 px around start_x, with the counter times 4 used as degrees.
-            e.x = e.start_x + (16 * (float)Math.Sin(MathHelper.ToRadians((e.status_counter * 4) % SHOW_TROPHY_DELAY_FRAMES)));
+            e.x = e.start_x + (16 * (float)Math.Sin(MathHelper.ToRadians((e.status_counter * 4) % 360)));
             e.y = e.y + e.vy;
 
             if (!isOnscreen(e.x, e.y, 128))
@@ -771,7 +771,7 @@ namespace AmazingPrincessSarah {
                 // frame.
                 e.x = sh.x - (12 * 2);
                 e.y = sh.y - (48 * 2) + (e.vy * e.status_counter);
-                if (e.status_counter > id_throwable)
+                if (e.status_counter > 90)
                 {
                     e.type = ENTITY_TYPE_NULL;
                 }
@@ -790,7 +790,7 @@ namespace AmazingPrincessSarah {
                     e.vy = MAX_GRAVITY;
                 }
             }
-            if (e.status_counter > id_zombie_teleport_sound)
+            if (e.status_counter > 60)
             {
                 e.type = ENTITY_TYPE_NULL;
             }
@@ -821,7 +821,7 @@ namespace AmazingPrincessSarah {
                 float dx, dy;
                 // Spray starts at 225 degrees plus a random spread. Types 5 and 7 tilt by half a
                 // radian each way, and types below 4 start 6 px above instead of 1 px below.
-                ang_rad = MathHelper.ToRadians(Cx.Rand(id_throwable) + 225);
+                ang_rad = MathHelper.ToRadians(Cx.Rand(90) + 225);
                 if (liquid_type == 5)
                 {
                     ang_rad -= 0.5f;
@@ -868,7 +868,7 @@ namespace AmazingPrincessSarah {
                 int entity_id;
                 float ang_rad;
                 float dx, dy;
-                ang_rad = MathHelper.ToRadians(Cx.Rand(id_object_background) - id_sarah_jump_sound - angle_deg);
+                ang_rad = MathHelper.ToRadians(Cx.Rand(40) - 20 - angle_deg);
                 dx = (float)Math.Cos(ang_rad);
                 dy = (float)Math.Sin(ang_rad);
                 // Speed is 3 plus a random fraction below 1.
@@ -914,7 +914,7 @@ namespace AmazingPrincessSarah {
             sh = entity[0];
             if (e.status == Entity.SPECIAL_1)
             {
-                if (e.status_counter == id_sarah_jump_sound)
+                if (e.status_counter == 20)
                 {
                     // Trophies are checked before healing, so they see the hp the player arrived
                     // with: full hp at a later statue, or exactly 1 hp.
