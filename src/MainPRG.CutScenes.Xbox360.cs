@@ -204,7 +204,7 @@ namespace AmazingPrincessSarah
 									if( (e.type & 32 )!= 0 )
 									{
 										// blood
-										GenerateBloodParticles( (xx + e.x) / 2, (yy + e.y + (e.cbox_y1 + e.cbox_y2)/2f)/2, t.isLeftFacing ? 120 : 60 , id_sarah_jump_sound );
+										GenerateBloodParticles( (xx + e.x) / 2, (yy + e.y + (e.cbox_y1 + e.cbox_y2)/2f)/2, t.isLeftFacing ? 120 : 60 , 20 );
 									}
 									else
 									{

@@ -130,7 +130,7 @@ namespace AmazingPrincessSarah
                                 // centre, for types with bit 0x20. All others get plain hit
                                 // particles.
                                 if ((e.type & (0x20)) != 0)
-                                    GenerateBloodParticles((xx + e.x) / 2f, (yy + e.y + (e.cbox_y2 + e.cbox_y1) / 2f) / 2f, (h.isLeftFacing ? id_enemy_skeleton : id_zombie_teleport_sound), id_sarah_jump_sound);
+                                    GenerateBloodParticles((xx + e.x) / 2f, (yy + e.y + (e.cbox_y2 + e.cbox_y1) / 2f) / 2f, (h.isLeftFacing ? 120 : 60), 20);
                                 else
                                     GenerateHitParticles(xx, yy);
                                 if (h.type == 2)
@@ -182,11 +182,11 @@ namespace AmazingPrincessSarah
         {
             Entity e;
             // While a combo is active, combo_delay counts frames. The combo lapses when the count
-            // equals id_throwable.
+            // equals 90.
             if (combo_counter > 0)
             {
                 combo_delay++;
-                if (combo_delay == id_throwable)
+                if (combo_delay == 90)
                     { combo_counter = 0; combo_delay = 0; }
             }
             // Spawning runs before the loop, so anything it places in entity[] at or after
