@@ -630,9 +630,9 @@ namespace AmazingPrincessSarah
 			
 			if(isUpdatingCamera)
 			{
-				if(game_phase_counter > SHOW_TROPHY_DELAY_FRAMES)
+				if(game_phase_counter > 360)
 				{
-					// The boss exists only from SHOW_TROPHY_DELAY_FRAMES - 50, so this camera
+					// The boss exists only from 310, so this camera
 					// branch relies on the later start to avoid a null boss.
 					UpdateCamera_CutScene_vector.X = (b.x + k.x) / 2;
 					UpdateCamera_CutScene_vector.Y = k.y - (9 * map_tile_size);
@@ -661,9 +661,9 @@ namespace AmazingPrincessSarah
 				k.vx = 0;
 			}
 			
-			if(game_phase_counter == SHOW_TROPHY_DELAY_FRAMES - 50)
+			if(game_phase_counter == 310)
 			{
-				n = GenerateEnemyGeneric(ENTITY_TYPE_BOSS , id_enemy_boss, id_king * map_tile_size, k.y - 6 * 60, id_king, 5, 0, 1);
+				n = GenerateEnemyGeneric(ENTITY_TYPE_BOSS , id_enemy_boss, 200 * map_tile_size, k.y - 6 * 60, 200, 5, 0, 1);
 				
 				b = entity[n];
 				ModifyBossStatsAccordingToNewGamePlus( ref b );
@@ -682,7 +682,7 @@ namespace AmazingPrincessSarah
 			
 			// n comes from the lookup at the top on later frames; it must still find the boss
 			// spawned earlier.
-			if(game_phase_counter > SHOW_TROPHY_DELAY_FRAMES - 50)
+			if(game_phase_counter > 310)
 			{
 				b.status_counter++;
 				UpdateBoss_1(n);

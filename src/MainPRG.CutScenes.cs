@@ -394,7 +394,7 @@ namespace AmazingPrincessSarah
             // and returns true, so the script steps run only in the other pass.
             if (isUpdatingCamera)
             {
-                if (game_phase_counter > id_enemy_skeleton)
+                if (game_phase_counter > 120)
                 {
                     int lever_coords = ProcessLeverTrigger(true);
                     if (lever_coords != -1)
@@ -407,7 +407,7 @@ namespace AmazingPrincessSarah
                 }
                 return true;
             }
-            if (game_phase_counter == id_enemy_skeleton)
+            if (game_phase_counter == 120)
                 sound.PlaySoundFX(48, false);
             // The lever is resolved at frame 180, and returning false at 240 starts the fade-out.
             if (game_phase_counter == 180)
@@ -433,7 +433,7 @@ namespace AmazingPrincessSarah
             {
                 // The camera reads boss.x here, so the boss must exist by then; it is spawned at
                 // frame 310.
-                if (game_phase_counter > SHOW_TROPHY_DELAY_FRAMES)
+                if (game_phase_counter > 360)
                 {
                     UpdateCamera_CutScene_vector.X = (boss.x + player.x) / 2;
                     UpdateCamera_CutScene_vector.Y = player.y - 9 * TILE_SIZE;
@@ -457,7 +457,7 @@ namespace AmazingPrincessSarah
                 j = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, 200 * TILE_SIZE, player.y - 1 * 360f, 200, 5, 0, 1);
                 boss = entity[j];
                 ModifyBossStatsAccordingToNewGamePlus(ref boss);
-                boss.set_cbox(-80, -256, id_enemy_skeleton, 0);
+                boss.set_cbox(-80, -256, 120, 0);
                 boss.vx = 0; boss.vy = 0; boss.subtype = 1;
                 boss.set_status(Entity.SPECIAL_3);
                 bossAnimState.SetAnimation("jump", true);
