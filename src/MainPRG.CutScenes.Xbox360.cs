@@ -1029,7 +1029,7 @@ namespace AmazingPrincessSarah
 				xx = player.x - 4 * map_tile_size;
 				yy = player.y - 8 * map_tile_size;
 				
-				i = GenerateEnemyGeneric( ENTITY_TYPE_BOSS , id_enemy_boss, xx, yy, 300 , id_mitavan_logo, 0, 1);
+				i = GenerateEnemyGeneric( ENTITY_TYPE_BOSS , id_enemy_boss, xx, yy, 300 , 15, 0, 1);
 				
 				boss = entity[i];
 				boss.vx = 0;

@@ -666,7 +666,7 @@ namespace AmazingPrincessSarah
                 }
                 if (game_phase_counter == 2300)
                 {
-                    player.x = SAVE_OFFSET_JOYSTICK_CONTROLS * TILE_SIZE; player.y = 35 * TILE_SIZE;
+                    player.x = 80 * TILE_SIZE; player.y = 35 * TILE_SIZE;
                     player.set_status(16);
                     player.isLeftFacing = false;
                 }
@@ -703,7 +703,7 @@ namespace AmazingPrincessSarah
                 {
                     xx = player.x - 4 * TILE_SIZE;
                     yy = player.y - 8 * TILE_SIZE;
-                    i = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, xx, yy, 300, id_mitavan_logo, 0, 1);
+                    i = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, xx, yy, 300, 15, 0, 1);
                     boss = entity[i];
                     boss.vx = 0; boss.vy = 0;
                     boss.set_status(16);
@@ -731,7 +731,7 @@ namespace AmazingPrincessSarah
                 if (game_phase_counter == 3360)
                     { boss.x = 112 * TILE_SIZE; boss.y = 50 * TILE_SIZE; }
                 if (Cx.isWithinRange(game_phase_counter, 3360, 3500))
-                    boss.y = blend(boss.y, id_save_statue * TILE_SIZE, 5);
+                    boss.y = blend(boss.y, 29 * TILE_SIZE, 5);
                 if (game_phase_counter == 3500)
                 { boss.isLeftFacing = true; player.isLeftFacing = true; }
                 if (game_phase_counter > 3500)
@@ -743,12 +743,12 @@ namespace AmazingPrincessSarah
                     // every frame through it.
                     game_phase_counter = 7000;
                 }
-                // The flash falls by 1/120 per frame until the counter reaches id_enemy_skeleton.
-                if (game_phase_counter < id_enemy_skeleton)
-                    flash_request = (id_enemy_skeleton - game_phase_counter) / 120.0f;
+                // The flash falls by 1/120 per frame until the counter reaches 120.
+                if (game_phase_counter < 120)
+                    flash_request = (120 - game_phase_counter) / 120.0f;
                 // The negative-counter guard makes the fade start only once, whichever condition
                 // fires first.
-                if (game_phase_counter == 7000 || (game_phase_counter > id_enemy_skeleton && isActActivated(5, true)))
+                if (game_phase_counter == 7000 || (game_phase_counter > 120 && isActActivated(5, true)))
                     if (UpdateCutScene_0_1_start_quitting_counter < 0)
                         UpdateCutScene_0_1_start_quitting_counter = 0;
                 if (UpdateCutScene_0_1_start_quitting_counter >= 0)
