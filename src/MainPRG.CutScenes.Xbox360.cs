@@ -1349,7 +1349,7 @@ namespace AmazingPrincessSarah
 						ypos -= 5 * map_tile_size;
 					}
 					
-					i = GenerateEnemyGeneric( ENTITY_TYPE_BOSS , id_enemy_boss, xpos, ypos, 700 , id_mitavan_logo, 0, 1);
+					i = GenerateEnemyGeneric( ENTITY_TYPE_BOSS , id_enemy_boss, xpos, ypos, 700 , 15, 0, 1);
 					Entity d = entity[i];
 					ModifyBossStatsAccordingToNewGamePlus( ref d );
 					
@@ -1390,7 +1390,7 @@ namespace AmazingPrincessSarah
 				}
 				
 				// Apply fade effect at the boss (RGB)
-				xpos = Cx.Clamp( (game_phase_counter - SHOW_TROPHY_DELAY_FRAMES)/100f ,0,1);
+				xpos = Cx.Clamp( (game_phase_counter - 360)/100f ,0,1);
 				bossSkeleton.R = xpos;
 				bossSkeleton2.R = xpos;
 				bossSkeleton.G = xpos;
@@ -1474,7 +1474,7 @@ namespace AmazingPrincessSarah
 				float xpos = b.x + map_tile_size * 3;
 				float ypos = b.y - map_tile_size;
 				
-				n = GenerateEnemyGeneric(ENTITY_TYPE_BOSS , id_enemy_boss, xpos, ypos, 300,  id_mitavan_logo, 0,  1);
+				n = GenerateEnemyGeneric(ENTITY_TYPE_BOSS , id_enemy_boss, xpos, ypos, 300,  15, 0,  1);
 				
 				k = entity[n];
 				ModifyBossStatsAccordingToNewGamePlus( ref k );
@@ -1498,7 +1498,7 @@ namespace AmazingPrincessSarah
 				UpdateBoss_4(n);
 			}
 			
-			if(game_phase_counter == SHOW_TROPHY_DELAY_FRAMES)
+			if(game_phase_counter == 360)
 			{
 				k.set_status( 64 );
 				return false;

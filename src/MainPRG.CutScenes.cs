@@ -920,8 +920,8 @@ namespace AmazingPrincessSarah
                     UpdateBoss_3(i);
                 }
                 // Brightness ramps from black to full over 100 frames starting at
-                // SHOW_TROPHY_DELAY_FRAMES.
-                float fade_alpha = Cx.Clamp((game_phase_counter - SHOW_TROPHY_DELAY_FRAMES) / 100f, 0, 1);
+                // 360.
+                float fade_alpha = Cx.Clamp((game_phase_counter - 360) / 100f, 0, 1);
                 bossSkeleton.R = fade_alpha; bossSkeleton2.R = fade_alpha;
                 bossSkeleton.G = fade_alpha; bossSkeleton2.G = fade_alpha;
                 bossSkeleton.B = fade_alpha; bossSkeleton2.B = fade_alpha;
@@ -972,7 +972,7 @@ namespace AmazingPrincessSarah
             {
                 float xx = player.x + TILE_SIZE * 3;
                 float yy = player.y - TILE_SIZE * 1;
-                i = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, xx, yy, 300, id_mitavan_logo, 0, 1);
+                i = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, xx, yy, 300, 15, 0, 1);
                 boss = entity[i];
                 ModifyBossStatsAccordingToNewGamePlus(ref boss);
                 boss.vx = 0; boss.vy = 0;
@@ -988,7 +988,7 @@ namespace AmazingPrincessSarah
                 boss.age_counter++;
                 UpdateBoss_4(i);
             }
-            if (game_phase_counter == SHOW_TROPHY_DELAY_FRAMES)
+            if (game_phase_counter == 360)
             {
                 boss.set_status(64);
                 return false;
