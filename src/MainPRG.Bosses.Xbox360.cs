@@ -445,7 +445,7 @@ namespace AmazingPrincessSarah
                     sound.PlaySoundFX(id_boss_step_heavy_sound, false);
                     // The first punch drops stalactites of subtype 1 over columns 169..177, each
                     // with a one-in-three chance. Later punches release the ones still hanging by
-                    // setting them to bomb state.
+                    // setting them to JUMPING.
                     if (GetUniqueEntityIdWithSubtype(ENTITY_TYPE_STALACTITE, 1) < 0)
                     {
                         for (i = 169; i <= 177; i++) if (Cx.Rand(3) == 0)

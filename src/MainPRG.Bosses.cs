@@ -157,8 +157,8 @@ namespace AmazingPrincessSarah {
         }
 
         /// <summary>
-        /// A status-bit state machine: 16 idle, 64 step, 256 spit, MAP_EXIT jump, TRIGGER falling,
-        /// OBJECT landing, FATTY dying. Returns false on every path.
+        /// A status-bit state machine: 16 idle, 64 step, 256 spit, SPECIAL_1 jump, SPECIAL_2 falling,
+        /// SPECIAL_3 landing, DYING dying. Returns false on every path.
         /// </summary>
         bool UpdateBoss_1(int boss_id) {
             uint mask;
@@ -694,7 +694,7 @@ namespace AmazingPrincessSarah {
                     }
                 }
                 if (boss.status_counter == 120) { // switch to one of the attacks
-                    // j is 0..5: attacks MAP_EXIT (1/3) and TRIGGER (1/3). OBJECT needs j == 4 and
+                    // j is 0..5: attacks SPECIAL_1 (1/3) and SPECIAL_2 (1/3). SPECIAL_3 needs j == 4 and
                     // hp below 80%. Otherwise the wait state is set again.
                     j = Cx.Rand(6);
                     if (j < 2) {
