@@ -741,7 +741,7 @@ namespace AmazingPrincessSarah {
         private void UpdateLantern(int entity_id)
         {
             Entity e = entity[entity_id];
-            // The lantern only moves and expires while in FATTY status.
+            // The lantern only moves and expires while in DYING status.
             if (e.status != Entity.DYING)
             {
                 return;
@@ -936,7 +936,7 @@ namespace AmazingPrincessSarah {
                     {
                         princess_curse_counter = MAX_PRINCESS_CURSE_COUNTER;
                     }
-                    // The TRIGGER status makes later frames return early, so the heal and save run
+                    // The SPECIAL_2 status makes later frames return early, so the heal and save run
                     // once per statue.
                     e.set_status(Entity.SPECIAL_2);
                     SetSavedIntAtPos(exp_level, SAVE_OFFSET_EXP_LEVEL); // permanent save
@@ -979,7 +979,7 @@ namespace AmazingPrincessSarah {
             {
                 return true;
             }
-            // A phantom armour status counts as a weapon only while it is moving.
+            // A THROWN status counts as a weapon only while it is moving.
             if (weapon.status == Entity.THROWN && (weapon.vx != 0 || weapon.vy != 0))
             {
                 return true;
