@@ -72,7 +72,7 @@ namespace AmazingPrincessSarah {
             // stalactite would stop falling or leaves the map. The do loop always tests the first
             // tile below. y is restored afterwards, so the probe never moves it. Subtype 1 is
             // excluded because boss 3 releases those scythes itself.
-            if ((entity.status & 16) != 0 && entity.subtype != 1) { // falls down immediately when Sarah is just under it
+            if ((entity.status & Entity.IDLING) != 0 && entity.subtype != 1) { // falls down immediately when Sarah is just under it
                 float y_backup = entity.y;
                 do {
                     entity.y += tile_size;
@@ -226,7 +226,7 @@ namespace AmazingPrincessSarah {
                     boss.vy += GRAVITY;
                 }
             }
-            if ((boss.status & 16) != 0) { // transition to one of actions
+            if ((boss.status & Entity.IDLING) != 0) { // transition to one of actions
                 bossAnimState.Update(dur);
                 if (isBossAnimEndReached(ref bossAnimState) && game_phase != 3) {
                     // extra2 counts actions since the last landing and is reset there. Actions 1-3
@@ -238,20 +238,20 @@ namespace AmazingPrincessSarah {
                     else {
                         boss.extra2++;
                         if (Cx.Rand(2) == 0) { // step action
-                                boss.set_status(64);
+                                boss.set_status(Entity.WALKING);
                                 bossAnimState.SetAnimation("walk", false);
                                 // vx = -1 makes the step animation play forward (see the Update
                                 // below).
                                 boss.vx = -1;
                         }
                         else { // spit action
-                                boss.set_status(256);
+                                boss.set_status(Entity.FIRING);
                                 bossAnimState.SetAnimation("spit", false);
                         }
                     }
                 }
             }
-            if ((boss.status & 256) != 0) { // spit action
+            if ((boss.status & Entity.FIRING) != 0) { // spit action
                 bossAnimState.Update(dur);
                 // Projectiles come only during the first 320 updates. After that the state just
                 // waits for the animation end.
@@ -300,7 +300,7 @@ namespace AmazingPrincessSarah {
                     is_action_end_reached = true;
                 }
             }
-            if ((boss.status & 64) != 0) { // step horizontally along base
+            if ((boss.status & Entity.WALKING) != 0) { // step horizontally along base
                 // vx sets the playback direction: -1 plays forward and +1 plays back. The step
                 // goes out and returns, and ends once time is back at zero.
                 bossAnimState.Update(-boss.vx*dur);
@@ -344,7 +344,7 @@ namespace AmazingPrincessSarah {
             // Every finished action returns to idle at start_x, undoing the waist-driven offset.
             if (is_action_end_reached) {
                 boss.x = boss.start_x;
-                boss.set_status(16);
+                boss.set_status(Entity.IDLING);
                 bossAnimState.SetAnimation("idle", true);
             }
 
@@ -403,10 +403,10 @@ namespace AmazingPrincessSarah {
             // This advances the animation once per update for every state.
             bossAnimState.Update(dur);
 
-            if ((boss.status & 16) != 0 && isBossAnimEndReached(ref bossAnimState) && game_phase != 3) {
+            if ((boss.status & Entity.IDLING) != 0 && isBossAnimEndReached(ref bossAnimState) && game_phase != 3) {
                 is_action_end_reached = true;
             }
-            if ((boss.status & 64) != 0) { // move vertically following the head bone
+            if ((boss.status & Entity.WALKING) != 0) { // move vertically following the head bone
                 boss.y = boss.start_y - (bossSkeleton.FindBone("head").Y-20)*bossSkeleton.RootBone.ScaleY;
                 UpdateBoss_2_GeneratePincerWallFragments(ref boss);
                 if (isBossAnimEndReached(ref bossAnimState)) {
@@ -442,12 +442,12 @@ namespace AmazingPrincessSarah {
                 // 16 tiles below Sarah, but only while its y exceeds 20 tiles.
                 if ((boss.extra > 5 || boss.y - sarah.y > 16*map_ts) && boss.y > 20*map_ts) {
                      boss.extra = 0;
-                     boss.set_status(64);
+                     boss.set_status(Entity.WALKING);
                      bossAnimState.SetAnimation("walk", false);
                 }
                 else {
                      boss.extra++;
-                     boss.set_status(16);
+                     boss.set_status(Entity.IDLING);
                      bossAnimState.SetAnimation("idle", true);
                 }
             }
@@ -531,7 +531,7 @@ namespace AmazingPrincessSarah {
                     AddExpPointsToSarah(ref boss);
                 }
             }
-            if ((boss.status & 16) != 0 && isBossAnimEndReached(ref bossMyAnimState) && game_phase != 3) {
+            if ((boss.status & Entity.IDLING) != 0 && isBossAnimEndReached(ref bossMyAnimState) && game_phase != 3) {
                 // While the partner is kicking, this side picks a kick 2 times in 3.
                 if (boss_2.status == Entity.SPECIAL_1 && Cx.Rand(3) != 0) { // if other boss kicks - then with higher probability we do a kick too
                     rand = 0;
@@ -614,7 +614,7 @@ namespace AmazingPrincessSarah {
                         for (i = 0; i < MAX_ENTITIES; i++) {
                             enemy = entity[i];
                             if (enemy.type == ENTITY_TYPE_STALACTITE && enemy.subtype == 1 &&
-                                    enemy.status == 16) { // scythes from boss
+                                    enemy.status == Entity.IDLING) { // scythes from boss
                                 enemy.set_status(Entity.JUMPING);
                             }
                         }
@@ -654,7 +654,7 @@ namespace AmazingPrincessSarah {
                 }
             }
             if (is_action_end_reached) {
-                boss.set_status(16);
+                boss.set_status(Entity.IDLING);
                 // The kick changes the box, so each return to idle resets it.
                 UpdateBoss_3_ResetCollisionBox(ref boss);
                 bossMyAnimState.SetAnimation("idle", true);
@@ -672,7 +672,7 @@ namespace AmazingPrincessSarah {
             float x, ddx;
             bool is_entity_delete_required = false;
 
-            if ((boss.status & 64) != 0) { // move with Sarah
+            if ((boss.status & Entity.WALKING) != 0) { // move with Sarah
                 boss.isLeftFacing = sarah.x < boss.x;
                 float BOSS4_BLEND_SPEED = 1.2f;
                 int BOSS4_DIST_MAX = 4;
@@ -707,7 +707,7 @@ namespace AmazingPrincessSarah {
                          boss.set_status(Entity.SPECIAL_3);
                     }
                     else {
-                         boss.set_status(64);
+                         boss.set_status(Entity.WALKING);
                     }
                 }
             }
@@ -743,7 +743,7 @@ namespace AmazingPrincessSarah {
                         battery_dx = -battery_dx; // mirror
                 } // for
                 if (boss.status_counter == 280) { // return to wait transition
-                    boss.set_status(64);
+                    boss.set_status(Entity.WALKING);
                 }
             }
 
@@ -774,7 +774,7 @@ namespace AmazingPrincessSarah {
                     }
                 }
                 if (boss.status_counter == 220) { // return to wait transition
-                    boss.set_status(64);
+                    boss.set_status(Entity.WALKING);
                 }
             }
             if ((boss.status & Entity.SPECIAL_3) != 0) { // area damage attack
@@ -813,7 +813,7 @@ namespace AmazingPrincessSarah {
                     GenerateAoeDamage(x + ddx/2f, 26*map_ts, (int)ddx/2, 30, true, 1);
                 }
                 if (boss.status_counter == 360) { // return to wait transition
-                    boss.set_status(64);
+                    boss.set_status(Entity.WALKING);
                 }
             }
             if ((boss.status & Entity.DYING) != 0) { // dying, fly away from Sarah
@@ -840,7 +840,7 @@ namespace AmazingPrincessSarah {
                 RemoveEntitiesOfType(20736);
                 sarah.son = -1;
                 if ((sarah.status & 917504) != 0) { // set Sarah free
-                    sarah.set_status(16);
+                    sarah.set_status(Entity.IDLING);
                 }
             }
             return false;
@@ -861,7 +861,7 @@ namespace AmazingPrincessSarah {
                 e.y = blend(e.start_y, 192*map_ts, bend);
             }
             else {
-                if (e.status_counter < 440 && e.status != 64) { // hover up and down
+                if (e.status_counter < 440 && e.status != Entity.WALKING) { // hover up and down
                     // The bob is one tile high with a period of 80 updates (4.5 degrees each). The
                     // hover state (64) skips it.
                     e.y = e.start_y + map_ts*Cx.SinDeg((e.status_counter-40)*4.5f);
@@ -920,14 +920,14 @@ namespace AmazingPrincessSarah {
             // Spine rotation is in degrees, so each unit of vx tilts the boss 4 degrees.
             bossMySkeleton.RootBone.Rotation = boss.vx*4;
 
-            if ((boss.status & 16) != 0 && isBossAnimEndReached(ref bossMyAnimState) && game_phase != 3) {
+            if ((boss.status & Entity.IDLING) != 0 && isBossAnimEndReached(ref bossMyAnimState) && game_phase != 3) {
                 rand = Cx.Rand(2);
                 if (rand == 0) { // bomb drop
                     boss.set_status(Entity.SPECIAL_1);
                     bossMyAnimState.SetAnimation("bombdrop", false);
                 }
                 else if (rand == 1) { // hover
-                    boss.set_status(64);
+                    boss.set_status(Entity.WALKING);
                     bossMyAnimState.SetAnimation("idle", true);
                 }
                 else { // wait
@@ -955,7 +955,7 @@ namespace AmazingPrincessSarah {
                     is_action_end_reached = true;
                 }
             }
-            if ((boss.status & 64) != 0) { // hover, attack when Sarah is below
+            if ((boss.status & Entity.WALKING) != 0) { // hover, attack when Sarah is below
                 UpdateBoss_6_GreaterLilith_ProcessLeftRightWalk(ref boss);
                 if (Cx.isWithinRange(boss.status_counter, 40, 440) && Math.Abs(boss.x-sarah.x) < map_ts*3) {
                    boss.set_status(Entity.SPECIAL_2);
@@ -1041,7 +1041,7 @@ namespace AmazingPrincessSarah {
                 // Snaps back to the position stored by the walk or the maw.
                 boss.x = boss.start_x;
                 boss.y = boss.start_y;
-                boss.set_status(16);
+                boss.set_status(Entity.IDLING);
                 bossMyAnimState.SetAnimation("idle", true);
             }
             return false;
