@@ -366,7 +366,7 @@ namespace AmazingPrincessSarah {
         /// </summary>
         private int GenerateSeedingBlock(float x, float y, int generated_type, int level)
         {
-            int entity_id = GenerateEnemyGeneric(4, 8, x, y, 1, 0, 0, level);
+            int entity_id = GenerateEnemyGeneric(ENTITY_TYPE_SEEDER_BLOCK, 8, x, y, 1, 0, 0, level);
             if (entity_id >= 0)
             {
                 entity[entity_id].subtype = generated_type;
@@ -390,7 +390,7 @@ namespace AmazingPrincessSarah {
                 step *= -1;
             }
 
-            entity_id = GenerateEnemyGeneric(256, id_enemy_bat, x + step, y, 3, 2, 1.6f, level);
+            entity_id = GenerateEnemyGeneric(ENTITY_TYPE_BAT, id_enemy_bat, x + step, y, 3, 2, 1.6f, level);
             if (entity_id >= 0)
             {
                 e = entity[entity_id];
@@ -400,15 +400,15 @@ namespace AmazingPrincessSarah {
         }
         private int GenerateSkeleton(float x, float y, int level)
         {
-            return GenerateEnemyGeneric(16, id_enemy_skeleton, x, y, 5, 3, 0.8f, level);
+            return GenerateEnemyGeneric(ENTITY_TYPE_SKELETON, id_enemy_skeleton, x, y, 5, 3, 0.8f, level);
         }
         private int GenerateZombie(float x, float y, int level)
         {
-            return GenerateEnemyGeneric(32, id_enemy_zombie, x, y, 5, 5, 0.4f, level);
+            return GenerateEnemyGeneric(ENTITY_TYPE_ZOMBIE, id_enemy_zombie, x, y, 5, 5, 0.4f, level);
         }
         private int GenerateArcher(float x, float y, int level)
         {
-            return GenerateEnemyGeneric(64, 128, x, y, 5, 2, 0.6f, level);
+            return GenerateEnemyGeneric(ENTITY_TYPE_ARCHER, id_enemy_archer, x, y, 5, 2, 0.6f, level);
         }
         private int GenerateBomberbeast(float x, float y, int level)
         {
