@@ -96,7 +96,7 @@ namespace AmazingPrincessSarah {
             // Actions are only picked once the idle animation (status bit 16) has finished, and
             // never in game_phase 3. A roll of 0, 1 or 2 picks sword, walk or head throw; any
             // other roll goes straight back to idle.
-            if ((be.status & 16) != 0 && isBossAnimEndReached(ref bossAnimState) && game_phase != 3)
+            if ((be.status & Entity.IDLING) != 0 && isBossAnimEndReached(ref bossAnimState) && game_phase != 3)
             {
                 roll = Cx.Rand(4);
                 if (roll == 0)
@@ -106,7 +106,7 @@ namespace AmazingPrincessSarah {
                 }
                 else if (roll == 1)
                 {
-                    be.set_status(64);
+                    be.set_status(Entity.WALKING);
                     bossAnimState.SetAnimation("walk", false);
                     be.extra = 0;
                 }
@@ -186,7 +186,7 @@ namespace AmazingPrincessSarah {
                     end_animation = true;
                 }
             }
-            if ((be.status & 64) != 0)
+            if ((be.status & Entity.WALKING) != 0)
             {  // walking
                 // The waist offset is read before the cycle end below uses it.
                 dw = bossSkeleton.FindBone("waist").X * bossSkeleton.RootBone.ScaleX;
@@ -211,7 +211,7 @@ namespace AmazingPrincessSarah {
                     }
                     else
                     {
-                        be.set_status(64);
+                        be.set_status(Entity.WALKING);
                         bossAnimState.SetAnimation("walk", false);
                         UpdateBoss_5_ResetCollisionBox(ref be);
                     }
@@ -282,7 +282,7 @@ namespace AmazingPrincessSarah {
             if (end_animation)
             {
                 be.x = be.start_x;
-                be.set_status(16);
+                be.set_status(Entity.IDLING);
                 UpdateBoss_5_ResetCollisionBox(ref be);
                 bossAnimState.SetAnimation("idle", true);
             }
@@ -522,7 +522,7 @@ namespace AmazingPrincessSarah {
             int i = GenerateEnemyGeneric(ENTITY_TYPE_STALACTITE, id_enemy_stalactite, x, y + 16, 1, 10, 0, 1);
             if (i >= 0)
             {
-                entity[i].set_status(16);
+                entity[i].set_status(Entity.IDLING);
                 entity[i].set_cbox(-4, -16, 4, 0);
             }
             return i;
@@ -533,7 +533,7 @@ namespace AmazingPrincessSarah {
             if (i >= 0)
             {
                 Entity e = entity[i];
-                e.set_status(16);
+                e.set_status(Entity.IDLING);
                 e.set_cbox(-4, -14, 4, 0);
                 e.subtype = subtype;
             }
