@@ -15,7 +15,7 @@ namespace AmazingPrincessSarah
 	{
 		/// <summary>
 		/// Scripted by game_phase_counter. The actors are looked up every call because they only
-		/// exist after being generated at frame 1 and SHOW_LOGO_DELAY_FRAMES. Until then the
+		/// exist after being generated at frames 1 and 660. Until then the
 		/// lookups leave them null.
 		/// </summary>
 		bool UpdateCutScene_5_1(bool isUpdatingCamera)
@@ -49,11 +49,11 @@ namespace AmazingPrincessSarah
 			}
 
 			if (isUpdatingCamera) {
-				if (game_phase_counter > 220 && game_phase_counter <= SHOW_LOGO_DELAY_FRAMES) {
+				if (game_phase_counter > 220 && game_phase_counter <= 660) {
 					UpdateCamera_CutScene_vector.X = (actor_king_swing.x + actor_lilith.x) * 0.5f;
 					UpdateCamera_CutScene_vector.Y = actor_king_swing.y;
 				}
-				if (game_phase_counter > SHOW_LOGO_DELAY_FRAMES && game_phase_counter < 860) {
+				if (game_phase_counter > 660 && game_phase_counter < 860) {
 					UpdateCamera_CutScene_vector.X = boss.x;
 					UpdateCamera_CutScene_vector.Y = boss.y - tile_size * 10;
 				}
@@ -121,7 +121,7 @@ namespace AmazingPrincessSarah
 			if (game_phase_counter > 450)
 				UpdateEnemyGeneric(actor_king_swing_index);
 
-			if (game_phase_counter == SHOW_LOGO_DELAY_FRAMES) {
+			if (game_phase_counter == 660) {
 				RemoveEntitiesOfType(ENTITY_TYPE_PHANTOM_ARMOUR);
 				// The boss appears 10 tiles ahead of the player. Its index is looked up again
 				// below on every later frame.
@@ -138,7 +138,7 @@ namespace AmazingPrincessSarah
 				bossAnimState.Time = bossAnimState.Animation.Duration;
 				sound.PlaySoundFX(58, false);
 			}
-			if (game_phase_counter >= SHOW_LOGO_DELAY_FRAMES) {
+			if (game_phase_counter >= 660) {
 				boss_index = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 1);
 				if (boss_index >= 0) {
 					entity[boss_index].status_counter++;
@@ -153,7 +153,7 @@ namespace AmazingPrincessSarah
 						bossSkeleton.G = fade;
 						bossSkeleton.B = fade;
 
-						fade = Cx.Clamp((game_phase_counter - SHOW_LOGO_DELAY_FRAMES) / 30.0f, 0.0f, 1.0f);
+						fade = Cx.Clamp((game_phase_counter - 660) / 30.0f, 0.0f, 1.0f);
 
 						bossSkeleton.A = fade;
 					}
@@ -161,7 +161,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (!isLastNewGamePlus()) {
-				if (game_phase_counter == LEVEL_COMPLETED_DELAY_FRAMES)
+				if (game_phase_counter == 960)
 					return false;
 			}
 			else {

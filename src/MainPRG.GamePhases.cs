@@ -44,12 +44,12 @@ namespace AmazingPrincessSarah
 
             if (isUpdatingCamera) // update cutscene camera
             {
-                if (game_phase_counter > 220 && game_phase_counter <= MainPRG.SHOW_LOGO_DELAY_FRAMES)
+                if (game_phase_counter > 220 && game_phase_counter <= 660)
                 {
                     UpdateCamera_CutScene_vector.X = (e_adam.x + e_lilith.x) * 0.5f;
                     UpdateCamera_CutScene_vector.Y = e_adam.y;
                 }
-                if (game_phase_counter > MainPRG.SHOW_LOGO_DELAY_FRAMES && game_phase_counter < 860)
+                if (game_phase_counter > 660 && game_phase_counter < 860)
                 {
                     UpdateCamera_CutScene_vector.X = e_boss1.x;
                     UpdateCamera_CutScene_vector.Y = e_boss1.y - tile * 10;
@@ -135,7 +135,7 @@ namespace AmazingPrincessSarah
                 }
 
 
-                if (game_phase_counter == MainPRG.SHOW_LOGO_DELAY_FRAMES)
+                if (game_phase_counter == 660)
                 {
                     RemoveEntitiesOfType(MainPRG.ENTITY_TYPE_PHANTOM_ARMOUR);
                     id = GenerateEnemyGeneric(MainPRG.ENTITY_TYPE_BOSS, id_enemy_boss, e_sarah.x + tile * 10, e_sarah.y, 4000, 10, 0.0f, 1);
@@ -151,7 +151,7 @@ namespace AmazingPrincessSarah
                     bossAnimState.Time = bossAnimState.Animation.Duration;
                     sound.PlaySoundFX(58, false);
                 }
-                if (game_phase_counter >= MainPRG.SHOW_LOGO_DELAY_FRAMES)
+                if (game_phase_counter >= 660)
                 {
                     id = GetUniqueEntityIdWithSubtype(MainPRG.ENTITY_TYPE_BOSS, 1);
                     if (id >= 0)
@@ -165,7 +165,7 @@ namespace AmazingPrincessSarah
                             bossSkeleton.R = fade;
                             bossSkeleton.G = fade;
                             bossSkeleton.B = fade;
-                            fade = Cx.Clamp((game_phase_counter - MainPRG.SHOW_LOGO_DELAY_FRAMES) / 30.0f, 0.0f, 1.0f);
+                            fade = Cx.Clamp((game_phase_counter - 660) / 30.0f, 0.0f, 1.0f);
                             bossSkeleton.A = fade;
                         }
                     }
@@ -174,7 +174,7 @@ namespace AmazingPrincessSarah
 
                 if (!isLastNewGamePlus())
                 {
-                    if (game_phase_counter == MainPRG.LEVEL_COMPLETED_DELAY_FRAMES) return false;                    
+                    if (game_phase_counter == 960) return false;                    
                     return true;
                 }
 
