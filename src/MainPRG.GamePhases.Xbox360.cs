@@ -170,7 +170,7 @@ namespace AmazingPrincessSarah
 					// pair swap between mirrored positions until frame 1020.
 					after_lilith_escapes_boss_index = GenerateGreaterLilith(-actor_lilith.x,
 						actor_lilith.y - tile_size * 4,
-						true, 20000, id_mitavan_logo);
+						true, 20000, 15);
 					after_lilith_escapes_boss = entity[after_lilith_escapes_boss_index];
 					ModifyBossStatsAccordingToNewGamePlus(ref after_lilith_escapes_boss);
 					actor_king_swing.default_vx *= 2;

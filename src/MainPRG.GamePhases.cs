@@ -181,7 +181,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 900)
                 {
-                    id_boss3 = GenerateGreaterLilith(-e_lilith.x, e_lilith.y - tile * 4, true, 20000,MainPRG.id_mitavan_logo);
+                    id_boss3 = GenerateGreaterLilith(-e_lilith.x, e_lilith.y - tile * 4, true, 20000,15);
                     e_boss3 = entity[id_boss3];
                     ModifyBossStatsAccordingToNewGamePlus(ref e_boss3);
 
