@@ -222,7 +222,7 @@ namespace AmazingPrincessSarah
 			float tile_size = map.tile_size;
 
 			if (isUpdatingCamera) {
-				if (game_phase_counter > id_zombie_teleport_sound && game_phase_counter < 240) {
+				if (game_phase_counter > 60 && game_phase_counter < 240) {
 					UpdateCamera_CutScene_vector.X = tile_size * 240;
 					UpdateCamera_CutScene_vector.Y = tile_size * 29;
 				}
@@ -272,7 +272,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (isUpdatingCamera) {
-				if (game_phase_counter > id_zombie_teleport_sound && game_phase_counter < 140) {
+				if (game_phase_counter > 60 && game_phase_counter < 140) {
 					UpdateCamera_CutScene_vector.X = tile_size * 188;
 					UpdateCamera_CutScene_vector.Y = tile_size * 200;
 				}
@@ -291,7 +291,7 @@ namespace AmazingPrincessSarah
 			if (game_phase_counter == 1)
 				RemoveEntitiesOfType(ENTITY_TYPE_POINTS);
 
-			if (game_phase_counter == id_throwable) {
+			if (game_phase_counter == 90) {
 				ActivateTrigger_DestroyWall(188, 197, 1, 4, true);
 			}
 			if (game_phase_counter == 160) {

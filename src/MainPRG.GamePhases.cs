@@ -444,7 +444,7 @@ namespace AmazingPrincessSarah
                
                 if (game_phase_counter == 1120) sound.PlaySoundFX(50, false);
 
-                if (game_phase_counter < MAX_ENTITIES)
+                if (game_phase_counter < 1300)
                 {
 
                     e_adam.status_counter++;
@@ -457,7 +457,7 @@ namespace AmazingPrincessSarah
 
                   
                 }
-                if (game_phase_counter == MAX_ENTITIES)
+                if (game_phase_counter == 1300)
                 {
                     SetTrophyWin(1);
                     SetCastleCompleted();
