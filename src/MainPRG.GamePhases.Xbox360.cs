@@ -928,7 +928,7 @@ namespace AmazingPrincessSarah
 		/// <summary>
 		/// Casts 12 rays, 30 degrees apart, each taking 6 steps of 8 pixels, which reaches 48
 		/// pixels. The first solid hit on a ray subtracts 0.15 * 0.8^step and ends that ray. The
-		/// result never drops below GRAVITY.
+		/// result never drops below 0.3.
 		/// </summary>
 		float CalcCastleShadows_GetAOForPixel(int x_base, int y_base)
 		{
@@ -956,8 +956,8 @@ namespace AmazingPrincessSarah
 					tile = map.GetTileAtPositionPixel((int)x, (int)y);
 					if (map.isSolidTile(tile)) {
 						ao -= distance_mul;
-						if (ao < GRAVITY)
-							return GRAVITY;
+						if (ao < 0.3f)
+							return 0.3f;
 						if (j < 2 && !isCloseHit)
 							isCloseHit = true;
 						// Forcing j to the limit ends this ray after its first hit.
@@ -1005,14 +1005,14 @@ namespace AmazingPrincessSarah
 					if (map.isSolidTile(tile)) {
 						float from = 0.1f;
 						tile_below = map.GetTileAtPosition(x, y + 1, 0);
-						// Second pass: below each solid tile, shade deepens by GRAVITY per tile,
+						// Second pass: below each solid tile, shade deepens by 0.3 per tile,
 						// starting at 0.1. It stops at a fully lit value, a solid tile, or tile 0.
 						while (tile_below != 0 && !map.isSolidTile(tile_below) && from < 1.0f) {
 							// Advancing y skips the tiles just shaded, so the next solid tile
 							// above them does not restart the gradient.
 							y++;
 
-							float to = from + GRAVITY;
+							float to = from + 0.3f;
 							CalcCastleShadows_SetGradientForTile(shadow_values, x, y, from, to);
 
 							from = to;

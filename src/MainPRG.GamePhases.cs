@@ -1085,9 +1085,9 @@ namespace AmazingPrincessSarah
                     if (map.isSolidTile(tile))
                     {
                         ret -= scale;
-                        if (ret<GRAVITY)
+                        if (ret<0.3f)
                         {
-                            return GRAVITY;
+                            return 0.3f;
                         }
                         
                         break;
@@ -1146,7 +1146,7 @@ namespace AmazingPrincessSarah
                         while(tile!=0 && map.isSolidTile(tile)==false && from < 1.0f)
                         {
                             y++;
-                            float to = from + GRAVITY;
+                            float to = from + 0.3f;
                             CalcCastleShadows_SetGradientForTile(shadow_values, x, y, from, to);
                             from = to;
                             
