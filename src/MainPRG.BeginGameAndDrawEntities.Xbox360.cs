@@ -605,7 +605,7 @@ namespace AmazingPrincessSarah
                 return;
             }
             count = 0;
-            menu_item[count] = language.Item(id_trigger);
+            menu_item[count] = language.Item(27);
             count++;
             menu_item[count] = language.Item(5);
             count++;
@@ -616,13 +616,13 @@ namespace AmazingPrincessSarah
             menu_n_item = count;
 
 
-            y = id_throwable;
-            DrawTextWithBlackBorder(2, language.Item(id_sarah_wound_sound), 48, y, (uint)(0xFFFFFF00 | byte_alpha), 0);
-            y += id_zombie_teleport_sound;
+            y = 90;
+            DrawTextWithBlackBorder(2, language.Item(14), 48, y, (uint)(0xFFFFFF00 | byte_alpha), 0);
+            y += 60;
             for (count = 0; count < menu_n_item; count++)
             {
                 DrawTextWithBlackBorder(2, menu_item[count], 48, y, (uint)((((int)(menu_item_selected) == count) ? 0xFC6E0600 : 0xC0C0C000) | byte_alpha), 0);
-                y += id_object_background;
+                y += 40;
             }
 
             if (actual_castle > 0)

@@ -1041,19 +1041,19 @@ namespace AmazingPrincessSarah
             byte text_alpha = (byte)Math.Max(0, ((int)alpha - 100) * 2);
             int i = 0;
             // Pausing overwrites the shared menu_item and menu_n_item.
-            menu_item[i] = language.Item(id_trigger);
+            menu_item[i] = language.Item(27);
             ++i;
             menu_item[i] = language.Item(7);
             ++i;
             menu_n_item = i;
-            int y = id_throwable;
-            DrawTextWithBlackBorder(2, language.Item(id_sarah_wound_sound), 48, y,
+            int y = 90;
+            DrawTextWithBlackBorder(2, language.Item(14), 48, y,
                                     0xFFFFFF00 | text_alpha, 0);
-            y += id_zombie_teleport_sound;
+            y += 60;
             for (i = 0; i < menu_n_item; i++) {
                 DrawTextWithBlackBorder(2, menu_item[i], 48, y,
                                         (menu_item_selected == i ? 0xFC6E0600 : 0xC0C0C000) | text_alpha, 0);
-                y += id_object_background;
+                y += 40;
             }
             // The castle map and level banner appear only after castle 0. The banner sprite is
             // chosen by castle number, counting from id_level_intro.
