@@ -649,7 +649,7 @@ namespace AmazingPrincessSarah
             // elapsed is the time since the last FPS sample. The FPS is recomputed every n_frames frames as
             // frames×1000/ms, with 0 when no time has passed.
             elapsed = (int)(Cx.CurrentTime() - fps_last_frame_time);
-            n_frames = id_zombie_teleport_sound;
+            n_frames = 60;
 
             n_frame_processed++;
             if (n_frame_processed == n_frames)

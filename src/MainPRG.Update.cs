@@ -1094,7 +1094,7 @@ namespace AmazingPrincessSarah
             // Treats CurrentTime as milliseconds and averages over n_frames frames: 30 frames in
             // 500 ms give 60.
             int elapsed = (int)(Cx.CurrentTime() - fps_last_frame_time);
-            int n_frames = id_zombie_teleport_sound;
+            int n_frames = 60;
             n_frame_processed++;
             if (n_frame_processed == n_frames) {
                 n_frame_processed = 0;
