@@ -421,7 +421,7 @@ namespace AmazingPrincessSarah
             // New-game mode 6 halves the level before HP is computed, using integer division, so 7
             // becomes 3.
             if (actual_newgame == 6) level /= 2;
-            return id_sarah_jump_sound + 2 * level;
+            return 20 + 2 * level;
         }
 
         private void MenuMain_ProcessCommand()

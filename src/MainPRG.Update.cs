@@ -913,7 +913,7 @@ namespace AmazingPrincessSarah
             if (actual_newgame == NEWGAMEPLUS_NATURIST) {
                 level /= 2;
             }
-            return id_sarah_jump_sound + 2 * level;
+            return 20 + 2 * level;
         }
         /// <summary>
         /// Continue resumes at the castle after the saved one, with the newgame number from the
