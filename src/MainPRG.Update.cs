@@ -739,11 +739,11 @@ namespace AmazingPrincessSarah
                         p1.x = i * ts;
                         p1.y = (j + 1) * ts;
                     }
-                    if (tile >= SAVE_OFFSET_JOYSTICK_CONTROLS &&
+                    if (tile >= 80 &&
                         tile < MAP_EXIT_LEFT_X) {
                         // The first trigger tile maps to subtype 1, not 0. Hidden triggers get
                         // twice the size.
-                        subtype = tile - SAVE_OFFSET_JOYSTICK_CONTROLS + 1;
+                        subtype = tile - 80 + 1;
                         GenerateEntityGeneric(ENTITY_TYPE_TRIGGER, subtype,
                                               (i + 0.5f) * ts, j * ts, 0, 0,
                                               id_trigger, ts *
@@ -783,7 +783,7 @@ namespace AmazingPrincessSarah
                         }
                     }
                     if (tile >= MAP_WATER_FIXED_BY_GRAVITY_GRID_BEGINNING_X &&
-                        tile < id_enemy_skeleton) {
+                        tile < 120) {
                         p = tile - MAP_WATER_FIXED_BY_GRAVITY_GRID_BEGINNING_X;
                         id = GenerateEntityStatic(ENTITY_TYPE_WATER, p,
                                                   (i + 0.5f) * ts, (j + 0.5f) * ts, 0, 0, id_water +
