@@ -1067,7 +1067,7 @@ namespace AmazingPrincessSarah
 			if (sarah.status == 64 && menu_phase_counter % (36f / System.Math.Abs(sarah.vx)) == 0)
 				sound.PlaySoundFX(23, false);
 			
-			if (frame == id_particle_save_statue_spark)
+			if (frame == 88)
 			{
 				sarah.set_status(16);
 				sarah.vx = 0;
@@ -1076,7 +1076,7 @@ namespace AmazingPrincessSarah
 			if (frame == 180)
 				sarah.set_status(Entity.PICKING);
 
-			if (frame == id_castle_large_rtt_base)
+			if (frame == 210)
 			{
 				sarah.son = 1;
 				sarah.set_status(16);

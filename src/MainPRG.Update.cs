@@ -430,14 +430,14 @@ namespace AmazingPrincessSarah
                 menu_phase_counter % (36 / Math.Abs(sarah.vx)) == 0) {
                 sound.PlaySoundFX(id_sarah_step_sound, false);
             }
-            if (k == id_particle_save_statue_spark) {
+            if (k == 88) {
                 sarah.set_status(Entity.IDLING);
                 sarah.vx = 0;
             }
             if (k == 3 * 60) {
                 sarah.set_status(Entity.PICKING);
             }
-            if (k == id_castle_large_rtt_base) {
+            if (k == 210) {
                 sarah.son = 1;
                 sarah.set_status(Entity.IDLING);
                 sound.PlaySoundFX(id_sarah_jump_sound, false);
