@@ -1100,7 +1100,7 @@ namespace AmazingPrincessSarah
 				sarah.vx = 0;
 				sarah.set_status(Entity.THROWING);
 
-				sound.PlaySoundFX(id_menu_bk, false);
+				sound.PlaySoundFX(18, false);
 			}
 
 			if (frame == 6)

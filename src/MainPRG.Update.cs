@@ -452,7 +452,7 @@ namespace AmazingPrincessSarah
             if (k == 0) {
                 sarah.vx = 0;
                 sarah.set_status(Entity.THROWING);
-                sound.PlaySoundFX(id_menu_bk, false);
+                sound.PlaySoundFX(18, false);
             }
             if (k == 6) {
                 // son = -1 releases the logo from Sarah. It then flies with vx -4 and vy -6 under
