@@ -345,7 +345,7 @@ namespace AmazingPrincessSarah
             }
             ApplyScreenSettingsFromSave();
             if (Cx.storage_device == null) {
-                SetInfoText(language.Item(MENU_SHOW_CREDITS), id_enemy_skeleton, true);
+                SetInfoText(language.Item(13), 120, true);
             }
             SetMenuPhase(MENU_SHOW_LOGO);
         }
