@@ -698,10 +698,10 @@ namespace AmazingPrincessSarah {
 								if (MenuControls_Update_AreControlsValid()) {
 									CopyControlsFromTo(ref temp_control_map_joystick, ref temp_control_map_keyboard, ref control_map_joystick, ref control_map_keyboard);
 									SaveControls(true);
-                  SetInfoText(language.Item(MENU_HINT_DATA_SAVED), id_enemy_skeleton, false);
+                  SetInfoText(language.Item(MENU_HINT_DATA_SAVED), 120, false);
 								}
                 else {
-                  SetInfoText(language.Item(MENU_HINT_SOME_CONTROLS_NOT_VALID), id_enemy_skeleton, false);
+                  SetInfoText(language.Item(MENU_HINT_SOME_CONTROLS_NOT_VALID), 120, false);
                 }
 							}
               else {
