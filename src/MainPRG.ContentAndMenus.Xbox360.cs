@@ -369,7 +369,7 @@ namespace AmazingPrincessSarah
 					int index = language.Index(menu_item[menu_item_selected]);
 					if (index == 5) // help: show pause help
 						DrawPause_ShowHelp = true;
-					if (index == id_trigger) // Resume
+					if (index == 27) // Resume
 					{
 						Cx.DeActivatePause();
 						sound.ResumeMusic();

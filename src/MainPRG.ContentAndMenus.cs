@@ -374,7 +374,7 @@ namespace AmazingPrincessSarah {
 				}
         else {
 					int indexItem = language.Index(menu_item[menu_item_selected]);
-					if (indexItem == id_trigger) {
+					if (indexItem == 27) {
 						Cx.DeActivatePause();
 						sound.ResumeMusic();
 					}
