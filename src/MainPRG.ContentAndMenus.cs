@@ -145,26 +145,26 @@ namespace AmazingPrincessSarah {
 			Cx.LoadTexture(id_object_background, "image/lantern");
 			//
 			if (actual_castle <= 1) {
-				Cx.LoadTexture(id_knight_parries_sound, "image/door_inside");
+				Cx.LoadTexture(41, "image/door_inside");
 			}
       else if (actual_castle == 2) {
-				Cx.LoadTexture(id_knight_parries_sound, "image/glowing_crystals");
+				Cx.LoadTexture(41, "image/glowing_crystals");
 			}
       else if (actual_castle == 3) {
-				Cx.LoadTexture(id_knight_parries_sound, "image/wall_grass");
+				Cx.LoadTexture(41, "image/wall_grass");
 			}
       else if (actual_castle == 4) {
-				Cx.LoadTexture(id_knight_parries_sound, "image/wall_lava");
+				Cx.LoadTexture(41, "image/wall_lava");
 			}
       else {
-				Cx.LoadTexture(id_knight_parries_sound, "image/wall_skull");
+				Cx.LoadTexture(41, "image/wall_skull");
 			}
 			//
 			if (actual_castle <= 1) {
-				Cx.LoadTexture(id_combo_sound, "image/pictures");
+				Cx.LoadTexture(42, "image/pictures");
 			}
       else if (actual_castle == 2) {
-				Cx.LoadTexture(id_combo_sound, "image/crab_walls");
+				Cx.LoadTexture(42, "image/crab_walls");
 			}
 			//
 			LoadMapBackground();
