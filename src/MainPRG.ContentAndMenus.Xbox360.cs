@@ -322,7 +322,7 @@ namespace AmazingPrincessSarah
 			Cx.LoadTexture(11, "image/button_A");
 			Cx.LoadTexture(12, "image/button_B");
 			Cx.LoadTexture(13, "image/button_X");
-			Cx.LoadTexture(id_sarah_wound_sound, "image/button_Y");
+			Cx.LoadTexture(14, "image/button_Y");
 			
 			// trial promo
 			Cx.LoadTexture(id_trial_overlay, "image/trial_promo_overlay");

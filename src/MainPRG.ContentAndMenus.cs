@@ -328,7 +328,7 @@ namespace AmazingPrincessSarah {
       Cx.LoadTexture(id_button, "image/button_A");
       Cx.LoadTexture(ID_BOB_BUTTON_B, "image/button_B");
       Cx.LoadTexture(ID_BOB_BUTTON_X, "image/button_X");
-      Cx.LoadTexture(id_sarah_wound_sound, "image/button_Y");
+      Cx.LoadTexture(14, "image/button_Y");
       //
       Cx.LoadTexture(id_trial_overlay, "image/trial_promo_overlay");
       for (int k = 0; k < 4; k++) {
