@@ -607,7 +607,7 @@ namespace AmazingPrincessSarah {
 		JoystickButtons GetFirstInputFromJoystick() {
 			JoystickButtons jb;
 			GamePadState state = nuclex_input.GetGamePad(UpdateActs_main_pad).GetState();
-			for (jb = JoystickButtons.DPadLeft; (int) jb <= MENU_SHOW_CREDITS; ++jb) {
+			for (jb = JoystickButtons.DPadLeft; jb <= JoystickButtons.Start; ++jb) {
 				if (Cx.isJoystickButtonPressed(jb, ref state)) {
 					return jb;
 				}
