@@ -90,7 +90,7 @@ namespace AmazingPrincessSarah
 					194 * tile_size,
 					192 * tile_size);
 				GenerateActor(ACTOR_SUBTYPE_LILITH, id_enemy_lilith,
-					id_enemy_stalactite * tile_size,
+					191 * tile_size,
 					192 * tile_size);
 			}
 
