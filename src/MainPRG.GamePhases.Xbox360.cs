@@ -673,7 +673,7 @@ namespace AmazingPrincessSarah
 
 		void UpdateGamePhases_UpdateBloodParticlesForLevelFailed()
 		{
-			if (game_phase_counter == id_object_background) {
+			if (game_phase_counter == 40) {
 				for (int i = 0; i < MAX_ENTITIES; i++) {
 					Entity entity = this.entity[i];
 
@@ -683,12 +683,12 @@ namespace AmazingPrincessSarah
 						entity.type = 0;
 				}
 
-				int n = id_king;
+				int n = 200;
 
 				for (int i = 0; i < n; i++) {
 					float x = ((Cx.Rand(2000) / 1000.0f) - 1) * 170;
 					float y = Cx.Rand(50);
-					float angle = ((Cx.Rand(id_king) / 100.0f) - 1) * 40;
+					float angle = ((Cx.Rand(200) / 100.0f) - 1) * 40;
 					GenerateBloodParticles(320 + x, 140 + y, 90 + angle, 1);
 				}
 
@@ -699,7 +699,7 @@ namespace AmazingPrincessSarah
 					sound.PlaySoundFX(id_knight_parries_sound, false);
 			}
 
-			if (game_phase_counter >= id_object_background) {
+			if (game_phase_counter >= 40) {
 				for (int i = 0; i < MAX_ENTITIES; i++) {
 					Entity entity = this.entity[i];
 
@@ -710,7 +710,7 @@ namespace AmazingPrincessSarah
 						entity.vy += GRAVITY;
 						entity.x += entity.vx;
 						entity.y += entity.vy;
-						if (entity.status_counter > id_zombie_teleport_sound)
+						if (entity.status_counter > 60)
 							entity.type = 0;
 					}
 				}
