@@ -1192,7 +1192,7 @@ namespace AmazingPrincessSarah
 			}
 			
 			// fade out
-			menu_blend = Math.Max(0f, MAX_MENU_BLEND - menu_exit_counter * id_king);
+			menu_blend = Math.Max(0f, MAX_MENU_BLEND - menu_exit_counter * 200);
 		}
 
 		bool MenuMain_ProcessInput()
