@@ -553,7 +553,7 @@ namespace AmazingPrincessSarah
             uint text_color;
             // k runs from 0 to 1000 over the text's lifetime. Above 800 the alpha falls as 1000-k,
             // so it fades out over the last fifth.
-            uint color = (uint)(k > 800 ? (1000 - k) : id_king);
+            uint color = (uint)(k > 800 ? (1000 - k) : 200);
             w = Cx.TextWidth(2, text, 0);
             // The text alpha is (banner alpha - 100) × 2, floored at 0. The text therefore shows
             // only once the banner passes 100, then fades faster than the banner. The byte cast
