@@ -732,8 +732,8 @@ namespace AmazingPrincessSarah
             }
             else if ((e.status & Entity.JUMPING) != 0)
             {
-                k = e.vy > 0 ? 19 : id_menu_bk;
-                if (sonstatus) k += id_sarah_wound_sound;
+                k = e.vy > 0 ? 19 : 18;
+                if (sonstatus) k += 14;
             }
             else if ((e.status & Entity.PICKING) != 0)
             {
@@ -741,11 +741,11 @@ namespace AmazingPrincessSarah
             }
             else if ((e.status & Entity.HURTING) != 0)
             {
-                k = id_sarah_jump_sound;
+                k = 20;
             }
             else if ((e.status & Entity.DYING) != 0)
             {
-                k = e.vy != 0 ? 21 : id_trial_overlay;
+                k = e.vy != 0 ? 21 : 22;
             }
             // The sprite leans only once |vx| goes past 2; slower movement stays upright.
             cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / MAX_GRAVITY);
