@@ -715,7 +715,7 @@ namespace AmazingPrincessSarah
             {
                 // The walk frame comes from the distance travelled since start_x, so the animation
                 // follows movement rather than time.
-                k = ((int)(Math.Abs(e.start_x - e.x) / MAX_GRAVITY) + 2) % 8;
+                k = ((int)(Math.Abs(e.start_x - e.x) / 12.0f) + 2) % 8;
                 if (k > 4) k = 8 - k;
                 k += 3;
                 if (sonstatus) k += 24;
@@ -748,7 +748,7 @@ namespace AmazingPrincessSarah
                 k = e.vy != 0 ? 21 : 22;
             }
             // The sprite leans only once |vx| goes past 2; slower movement stays upright.
-            cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / MAX_GRAVITY);
+            cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / 12.0f);
             Vector2 center = isWideFrame ? DrawSarah_widecenter : DrawSarah_center;
             // The sheet is 8 frames wide at 64 px, so frame k is at column k%8 and row k/8. The +1
             // row offset and the 63-pixel height skip one line of each cell.
@@ -1010,7 +1010,7 @@ namespace AmazingPrincessSarah
                 k = 11;
             }
 
-            cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / MAX_GRAVITY);
+            cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / 12.0f);
             if ((e.status & 24576) != 0)
             {
                 k = e.vy != 0 ? 6 : 7;
@@ -1142,7 +1142,7 @@ namespace AmazingPrincessSarah
             {
                 k = 1;
             }
-            cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / MAX_GRAVITY);
+            cos_wind = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2) / 12.0f);
             DrawEnemyGeneric_DrawFrame(e.bob_id, e.x, e.y, k, 1, color, cos_wind, e.isLeftFacing);
         }
 
