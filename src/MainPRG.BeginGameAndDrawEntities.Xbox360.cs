@@ -777,11 +777,11 @@ namespace AmazingPrincessSarah
             {
                 // Alpha rises with the counter, capped, then falls linearly over the last 10
                 // frames up to 180.
-                alpha = (uint)((180 - game_phase_counter) * id_sarah_jump_sound);
+                alpha = (uint)((180 - game_phase_counter) * 20);
             }
             else
             {
-                alpha = (uint)Math.Min(game_phase_counter * id_sarah_jump_sound, id_king);
+                alpha = (uint)Math.Min(game_phase_counter * 20, 200);
             }
             DrawBar(x - sx / 2, y - sx / 2, sx, sx, alpha);
             DrawSarah(ref entity[0]);
