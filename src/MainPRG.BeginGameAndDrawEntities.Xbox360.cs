@@ -846,9 +846,9 @@ namespace AmazingPrincessSarah
                     x_min *= -1;
                     x_max = x_min - 30;
                 }
-                y = k == 6 ? NO_MENU : -8;
+                y = k == 6 ? -16 : -8;
             }
-            else if (k < id_mitavan_logo)
+            else if (k < 15)
             {
                 x_min = (e.isLeftFacing ? 1 : -1) * (k == 12 ? -3 : -4);
                 y = -35;
@@ -860,14 +860,14 @@ namespace AmazingPrincessSarah
             // of upward.
             if (e.isLeftFacing)
             {
-                for (i = x_min; i <= x_max; i += id_mitavan_logo)
+                for (i = x_min; i <= x_max; i += 15)
                 {
                     DrawEnemyGeneric_DrawFrame(e.bob_id, e.x + i, e.y + y, k, 1, color, angle, e.isLeftFacing);
                 }
             }
             else
             {
-                for (i = x_min; i >= x_max; i -= id_mitavan_logo)
+                for (i = x_min; i >= x_max; i -= 15)
                 {
                     DrawEnemyGeneric_DrawFrame(e.bob_id, e.x + i, e.y + y, k, 1, color, angle, e.isLeftFacing);
                 }
