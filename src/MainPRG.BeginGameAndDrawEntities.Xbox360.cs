@@ -914,7 +914,7 @@ namespace AmazingPrincessSarah
 
         /// <summary>
         /// The blink and the king's voice both come from status_counter. The voice replays every
-        /// id_level_intro ticks or every id_throwable ticks, and never in castle 0.
+        /// 45 ticks or every 90 ticks, and never in castle 0.
         /// </summary>
         private void DrawEnemyGeneric_DrawKingQuestionMarks(ref Entity e, uint color, float angle)
         {
@@ -925,13 +925,13 @@ namespace AmazingPrincessSarah
             {
                 k = 8;
                 blink = e.status_counter * 8;
-                if (e.status_counter % id_level_intro == 0 && actual_castle > 0) sound.PlaySoundFX(id_king_voice_sound, false);
+                if (e.status_counter % 45 == 0 && actual_castle > 0) sound.PlaySoundFX(id_king_voice_sound, false);
             }
             if (e.status == Entity.SPECIAL_2)
             {
                 k = 9;
                 blink = e.status_counter * 4;
-                if (e.status_counter % id_throwable == 0 && actual_castle > 0) sound.PlaySoundFX(id_king_voice_sound, false);
+                if (e.status_counter % 90 == 0 && actual_castle > 0) sound.PlaySoundFX(id_king_voice_sound, false);
             }
             if (k < 0) return;
             // The bounce stops once the blink passes 8 full turns.
