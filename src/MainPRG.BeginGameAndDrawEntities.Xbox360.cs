@@ -987,7 +987,7 @@ namespace AmazingPrincessSarah
             {
                 if (e.type == ENTITY_TYPE_FIRE_ELEMENTAL)
                 {
-                    k = e.status_counter < id_sarah_jump_sound ? 0 : (int)Math.Min(id_sarah_wound_sound, (e.status_counter - id_sarah_jump_sound) / 5 + 12);
+                    k = e.status_counter < 20 ? 0 : (int)Math.Min(14, (e.status_counter - 20) / 5 + 12);
                 }
                 else if (e.type == ENTITY_TYPE_DEMONETTE)
                 {
@@ -995,7 +995,7 @@ namespace AmazingPrincessSarah
                 }
                 else
                 {
-                    k = (int)Math.Min(id_sarah_wound_sound, e.status_counter / id_sarah_jump_sound + 12);
+                    k = (int)Math.Min(14, e.status_counter / 20 + 12);
                 }
             }
             if ((e.status & Entity.HURTING) != 0)
