@@ -1036,7 +1036,7 @@ namespace AmazingPrincessSarah
                 }
                 else if (e.status_counter > 300)
                 {
-                    color = (uint)(0xFFFFFF00 | ((SHOW_TROPHY_DELAY_FRAMES - e.status_counter) * 4));
+                    color = (uint)(0xFFFFFF00 | ((360 - e.status_counter) * 4));
                 }
             }
             // d is the number of top rows trimmed. While teleporting it rises to 64 and falls
