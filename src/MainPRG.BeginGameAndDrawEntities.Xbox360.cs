@@ -1101,12 +1101,12 @@ namespace AmazingPrincessSarah
             uint color = uint.MaxValue;
             if (e.subtype > 1)
             {
-                x = e.status_counter % 240 - (e.subtype == 2 ? 140 : id_sarah_jump_sound);
+                x = e.status_counter % 240 - (e.subtype == 2 ? 140 : 20);
                 if (Cx.isWithinRange(x, 0, 80))
                 {
                     // Within the 80-tick window, the spikes rise through frames 10 down to 0, stay
                     // up, then retract. Outside the window, frame 11 is drawn.
-                    k = x < 10 ? 10 - x : x < id_map_tile ? 0 : x - id_map_tile;
+                    k = x < 10 ? 10 - x : x < 70 ? 0 : x - 70;
                 }
                 else
                 {
