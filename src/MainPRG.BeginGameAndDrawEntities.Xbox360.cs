@@ -1191,13 +1191,13 @@ namespace AmazingPrincessSarah
             y_offset = 0.0f;
             if (e.type == ENTITY_TYPE_THROWABLE)
             {
-                if ((e.subtype & id_trigger_activated_sound) != 0)
+                if ((e.subtype & 48) != 0)
                 {
-                    y_offset = actual_castle == 1 ? NO_MENU : actual_castle == 4 ? -20 : -4;
+                    y_offset = actual_castle == 1 ? -16 : actual_castle == 4 ? -20 : -4;
                 }
                 else if (e.subtype == 64)
                 {
-                    y_offset = actual_castle == 1 ? -40 : actual_castle == 4 ? -26 : NO_MENU;
+                    y_offset = actual_castle == 1 ? -40 : actual_castle == 4 ? -26 : -16;
                 }
                 else if (e.subtype == 128)
                 {
