@@ -1232,7 +1232,7 @@ namespace AmazingPrincessSarah
             // The warning stripes show only during spit-animation ticks 8–74. They fade in over
             // ticks 8–28, then fade out.
             if (!(intro_counter >= 8 && intro_counter < 75)) return;
-            sqr_alpha = Cx.Clamp(intro_counter < 28 ? (intro_counter - 8) / 10.0f : (id_map_tile - intro_counter) / 20.0f, 0.0f, 1.0f);
+            sqr_alpha = Cx.Clamp(intro_counter < 28 ? (intro_counter - 8) / 10.0f : (70 - intro_counter) / 20.0f, 0.0f, 1.0f);
             for (i = 0; i < MAX_ENTITIES; i++)
             {
                 Entity curr = entity[i];
