@@ -82,7 +82,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 1) {
-				e_sarah.set_status(64);
+				e_sarah.set_status(Entity.WALKING);
 				e_sarah.vx = 3;
 				e_sarah.vy = 0;
 
@@ -108,13 +108,13 @@ namespace AmazingPrincessSarah
 				UpdateCutScene_SarahFallAndWalking();
 
 			if (game_phase_counter == 190) {
-				e_sarah.set_status(16);
+				e_sarah.set_status(Entity.IDLING);
 				e_sarah.vx = 0;
 			}
 			if (game_phase_counter == 300)
 				actor_king_swing.set_status(Entity.SPECIAL_1);
 			if (game_phase_counter == 450) {
-				actor_king_swing.set_status(64);
+				actor_king_swing.set_status(Entity.WALKING);
 				actor_king_swing.vx = 1;
 				actor_king_swing.isLeftFacing = false;
 			}
@@ -133,7 +133,7 @@ namespace AmazingPrincessSarah
 				boss.vx = 0;
 				boss.vy = 0;
 				boss.subtype = 1;
-				boss.set_status(16);
+				boss.set_status(Entity.IDLING);
 				bossAnimState.SetAnimation("idle", true);
 				bossAnimState.Time = bossAnimState.Animation.Duration;
 				sound.PlaySoundFX(58, false);
@@ -191,7 +191,7 @@ namespace AmazingPrincessSarah
 					after_lilith_escapes_boss.set_status(Entity.SPECIAL_2);
 					bossAnimState2.SetAnimation("charge", true);
 				}
-				if (game_phase_counter > 1200 && after_lilith_escapes_boss.status == 16) {
+				if (game_phase_counter > 1200 && after_lilith_escapes_boss.status == Entity.IDLING) {
 					after_lilith_escapes_boss.x = blend(after_lilith_escapes_boss.x, e_sarah.x + tile_size * 4, 4);
 					after_lilith_escapes_boss.y = blend(after_lilith_escapes_boss.y, e_sarah.y - tile_size * 8, 4);
 				}
@@ -295,7 +295,7 @@ namespace AmazingPrincessSarah
 				ActivateTrigger_DestroyWall(188, 197, 1, 4, true);
 			}
 			if (game_phase_counter == 160) {
-				e_sarah.set_status(64);
+				e_sarah.set_status(Entity.WALKING);
 				e_sarah.vx = 4;
 				e_sarah.vy = 0;
 				e_sarah.isLeftFacing = false;
@@ -311,7 +311,7 @@ namespace AmazingPrincessSarah
 
 				if (Math.Abs(e_sarah.x - 194 * tile_size) < tile_size / 4) {
 					e_sarah.vx = 0;
-					e_sarah.set_status(16);
+					e_sarah.set_status(Entity.IDLING);
 					// Jumping the counter skips the rest of the walk as soon as the player reaches
 					// the target column.
 					game_phase_counter = 500;
@@ -349,7 +349,7 @@ namespace AmazingPrincessSarah
 				sound.PlaySoundFX(58, false);
 
 			if (game_phase_counter == 910) {
-				e_sarah.set_status(64);
+				e_sarah.set_status(Entity.WALKING);
 				e_sarah.vx = 1;
 				e_sarah.vy = 0;
 				e_sarah.isLeftFacing = false;
@@ -359,7 +359,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 920) {
-				e_sarah.set_status(16);
+				e_sarah.set_status(Entity.IDLING);
 				e_sarah.vx = 0;
 			}
 
@@ -368,7 +368,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 1000) {
-				e_sarah.set_status(16);
+				e_sarah.set_status(Entity.IDLING);
 				e_sarah.vx = 0;
 				e_sarah.son = king_id;
 				king.father = 0;
@@ -379,7 +379,7 @@ namespace AmazingPrincessSarah
 			}
 
 			if (game_phase_counter == 1030) {
-				e_sarah.set_status(64);
+				e_sarah.set_status(Entity.WALKING);
 				e_sarah.vx = 4;
 				e_boss3.vx = 0;
 			}
@@ -494,7 +494,7 @@ namespace AmazingPrincessSarah
 			}
 			if (Cx.isWithinRange(game_phase_counter, 500, 800)) {
 				if (e_sarah.vy == 0 && game_phase_counter > 510) {
-					e_sarah.set_status(16);
+					e_sarah.set_status(Entity.IDLING);
 				}
 				else {
 					UpdateCutScene_SarahFallAndWalking();

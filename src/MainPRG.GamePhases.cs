@@ -87,7 +87,7 @@ namespace AmazingPrincessSarah
             {
                 if (game_phase_counter == 1)
                 {
-                    e_sarah.set_status(64);
+                    e_sarah.set_status(Entity.WALKING);
                     e_sarah.vx = 3.0f;
                     e_sarah.vy = 0.0f;
 
@@ -114,7 +114,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 190)
                 {
-                    e_sarah.set_status(16);
+                    e_sarah.set_status(Entity.IDLING);
                     e_sarah.vx = 0;
                 }
 
@@ -125,7 +125,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 450)
                 {
-                    e_adam.set_status(64);
+                    e_adam.set_status(Entity.WALKING);
                     e_adam.vx = 1.0f;
                     e_adam.isLeftFacing = false;
                 }
@@ -146,7 +146,7 @@ namespace AmazingPrincessSarah
                     e_boss1.vx = 0.0f;
                     e_boss1.vy = 0.0f;
                     e_boss1.subtype = 1;
-                    e_boss1.set_status(16);
+                    e_boss1.set_status(Entity.IDLING);
                     bossAnimState.SetAnimation("idle", true);
                     bossAnimState.Time = bossAnimState.Animation.Duration;
                     sound.PlaySoundFX(58, false);
@@ -212,7 +212,7 @@ namespace AmazingPrincessSarah
                     bossAnimState2.SetAnimation("charge", true);
                 }
 
-                if (game_phase_counter > 1200 && e_boss3.status == 16)
+                if (game_phase_counter > 1200 && e_boss3.status == Entity.IDLING)
                 {
                     e_boss3.x = blend(e_boss3.x, e_sarah.x + 4 * tile, 4);
                     e_boss3.y = blend(e_boss3.y, e_sarah.y - 8 * tile, 4);
@@ -334,7 +334,7 @@ namespace AmazingPrincessSarah
                
                 if (game_phase_counter == 300)
                 {
-                    e_sarah.set_status(64);
+                    e_sarah.set_status(Entity.WALKING);
                     e_sarah.vx = 4.0f;
                     e_sarah.vy = 0.0f;
                     e_sarah.isLeftFacing = false;
@@ -352,7 +352,7 @@ namespace AmazingPrincessSarah
                     if (Math.Abs(e_sarah.x - 194 * tile) < tile / 4)
                     {
                         e_sarah.vx = 0.0f;
-                        e_sarah.set_status(16);
+                        e_sarah.set_status(Entity.IDLING);
                         game_phase_counter = 500;
                     }
                 }
@@ -392,7 +392,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 910)
                 {
-                    e_sarah.set_status(64);
+                    e_sarah.set_status(Entity.WALKING);
                     e_sarah.vx = 1.0f;
                     e_sarah.vy = 0.0f;
                     e_sarah.isLeftFacing = false;
@@ -403,7 +403,7 @@ namespace AmazingPrincessSarah
                 }
                 if (game_phase_counter == 920)
                 {
-                    e_sarah.set_status(16);
+                    e_sarah.set_status(Entity.IDLING);
                     e_sarah.vx = 0;
                 }
 
@@ -414,7 +414,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 1000)
                 {
-                    e_sarah.set_status(16);
+                    e_sarah.set_status(Entity.IDLING);
                     e_sarah.vx = 0;
                     e_sarah.son = id_adam;
                     e_adam.father = 0;
@@ -427,7 +427,7 @@ namespace AmazingPrincessSarah
 
                 if (game_phase_counter == 1030)
                 {
-                    e_sarah.set_status(64);
+                    e_sarah.set_status(Entity.WALKING);
                     e_sarah.vx = 4.0f;
                     e_boss3.vx = 0;
                 }
@@ -548,7 +548,7 @@ namespace AmazingPrincessSarah
                 if (Cx.isWithinRange(game_phase_counter, 500, 800))
                 {
                     if (e_sarah.vy == 0 && game_phase_counter > 510)
-                        e_sarah.set_status(16);
+                        e_sarah.set_status(Entity.IDLING);
                     else
                         UpdateCutScene_SarahFallAndWalking();
                     if (Math.Abs(e_adam.x - 191 * tile) > tile / 8)
