@@ -1059,17 +1059,17 @@ namespace AmazingPrincessSarah
 			        , 0, -1
 				 );
 				
-				sarah.set_status(64);
+				sarah.set_status(Entity.WALKING);
 			}
 			sarah.x += sarah.vx;
 			// The step sound spacing scales with speed. At vx 4 a step plays every 9 ticks; the
 			// modulo is taken on floats.
-			if (sarah.status == 64 && menu_phase_counter % (36f / System.Math.Abs(sarah.vx)) == 0)
+			if (sarah.status == Entity.WALKING && menu_phase_counter % (36f / System.Math.Abs(sarah.vx)) == 0)
 				sound.PlaySoundFX(23, false);
 			
 			if (frame == 88)
 			{
-				sarah.set_status(16);
+				sarah.set_status(Entity.IDLING);
 				sarah.vx = 0;
 			}
 
@@ -1079,7 +1079,7 @@ namespace AmazingPrincessSarah
 			if (frame == 210)
 			{
 				sarah.son = 1;
-				sarah.set_status(16);
+				sarah.set_status(Entity.IDLING);
 
 				sound.PlaySoundFX(id_sarah_jump_sound, false);
 				sound.PlaySoundFX(21, false);
@@ -1089,7 +1089,7 @@ namespace AmazingPrincessSarah
 			{
 				sarah.vx = -1;
 				sarah.isLeftFacing = true;
-				sarah.set_status(64);
+				sarah.set_status(Entity.WALKING);
 			}
 			
 			// Frame is rebased again, so these checks count from tick 520.
@@ -1125,7 +1125,7 @@ namespace AmazingPrincessSarah
 			{
 				sarah.isLeftFacing = false;
 				sarah.vx = 6;
-				sarah.set_status(64);
+				sarah.set_status(Entity.WALKING);
 			}
 			
 			// enter castle!
