@@ -96,7 +96,7 @@ namespace AmazingPrincessSarah
             Entity sarah = entity[0];
             sarah.init(1, 0f, 0f, 0f, 0f, 30, 1, 0, -1);
             sarah.set_cbox(-6, -32, 6, 0);
-            sarah.set_status(16);
+            sarah.set_status(Entity.IDLING);
         }
 
         private void GenerateEntitySaveStatueSparksParticles(int id_statue)
@@ -703,7 +703,7 @@ namespace AmazingPrincessSarah
             // 2, which draws her over the level-up overlay.
             if (e.flickering_counter / 2 % 2 == 1 && game_phase != 2) return;
             k = 0;
-            if ((e.status & 16) != 0)
+            if ((e.status & Entity.IDLING) != 0)
             {
                 // The idle frames cycle 0,1,2,1 every 10 ticks. The offset of 24 switches to the
                 // sheet row where she carries something, when she holds a son.
@@ -711,7 +711,7 @@ namespace AmazingPrincessSarah
                 if (k > 2) k = 4 - k;
                 if (sonstatus) k += 24;
             }
-            else if ((e.status & 64) != 0)
+            else if ((e.status & Entity.WALKING) != 0)
             {
                 // The walk frame comes from the distance travelled since start_x, so the animation
                 // follows movement rather than time.
