@@ -1019,7 +1019,7 @@ namespace AmazingPrincessSarah
                     k = e.status_counter / 10 % 2 + 8 + (e.isLeftFacing ? 0 : 2);
                 }
             }
-            if (e.type == 32 && e.status == Entity.DYING && e.status_counter > 270)
+            if (e.type == ENTITY_TYPE_ZOMBIE && e.status == Entity.DYING && e.status_counter > 270)
             {
                 k = 11;
             }
@@ -1238,7 +1238,7 @@ namespace AmazingPrincessSarah
                 Entity curr = entity[i];
                 // Type 128 entities are the falling arrows; each gets a tall translucent stripe
                 // over its column.
-                if (curr.type != 128) continue;
+                if (curr.type != ENTITY_TYPE_ARROW) continue;
                 DrawBar(curr.x - 2,
                         curr.y,
                         4,
