@@ -59,7 +59,7 @@ namespace AmazingPrincessSarah
         {
             // Frame follows distance walked, not time. Values 0..7 fold to 0,1,2,3,4,3,2,1, and
             // the +3 puts them on frames 3 to 7.
-            k = ((int)(Math.Abs(e.start_x - e.x) / MAX_GRAVITY) + 2) % 8;
+            k = ((int)(Math.Abs(e.start_x - e.x) / 12f) + 2) % 8;
             if (k > 4)
                 k = 8 - k;
             k += 3;
@@ -94,9 +94,9 @@ namespace AmazingPrincessSarah
         if ((e.status & Entity.DYING) != 0)
             k = e.vy != 0 ? 21 : id_trial_overlay;
            
-        // No tilt until |vx| passes 2, then (|vx| - 2) / MAX_GRAVITY radians, signed by direction;
-        // vx -5 gives -3 / MAX_GRAVITY.
-        float DrawAngle = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
+        // No tilt until |vx| passes 2, then (|vx| - 2) / 12 radians, signed by direction;
+        // vx -5 gives -3 / 12.
+        float DrawAngle = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2f) / 12f);
 
         Vector2 sarah_DrawRectangle = isSarahFacingRight ? DrawSarah_widecenter : DrawSarah_center;
         // Source cells start one pixel below each 64-pixel row and are 63 tall; the destination is
@@ -351,7 +351,7 @@ namespace AmazingPrincessSarah
 
             float DrawAngle = Math.Sign(e.vx) *
                                 (Math.Max(0, Math.Abs(e.vx) - 2f) /
-                                            MAX_GRAVITY);
+                                            12f);
 
             uint color = 0xFFFFFFFF;
 
@@ -588,7 +588,7 @@ namespace AmazingPrincessSarah
             uint color = 0xFFFFFFFF;
                         
             float DrawAngle = Math.Sign(e.vx) *
-                                (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
+                                (Math.Max(0, Math.Abs(e.vx) - 2f) / 12f);
             
             // Animation according to status
             if (e.subtype <= 4)            
@@ -754,7 +754,7 @@ namespace AmazingPrincessSarah
 
         int sprite_size = 128;
         DrawAngle = Math.Sign(e.vx) *
-                        (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
+                        (Math.Max(0, Math.Abs(e.vx) - 2f) / 12f);
 
         // Spins further with time, in the direction of vx.
         if (e.status == Entity.DYING)
