@@ -80,19 +80,19 @@ namespace AmazingPrincessSarah
         else
         if ((e.status & Entity.JUMPING) != 0)
         {
-            k = e.vy > 0 ? 19 : id_menu_bk;
+            k = e.vy > 0 ? 19 : 18;
             if (e.son >= 0)
-                k += id_sarah_wound_sound;
+                k += 14;
         }
         else
         if ((e.status & Entity.PICKING) != 0)
             k = 23;
         else
         if ((e.status & Entity.HURTING) != 0)
-            k = id_sarah_jump_sound;
+            k = 20;
         else
         if ((e.status & Entity.DYING) != 0)
-            k = e.vy != 0 ? 21 : id_trial_overlay;
+            k = e.vy != 0 ? 21 : 22;
            
         // No tilt until |vx| passes 2, then (|vx| - 2) / 12 radians, signed by direction;
         // vx -5 gives -3 / 12.
@@ -233,7 +233,7 @@ namespace AmazingPrincessSarah
             iy = k == 6 ? NO_MENU : -8;
         }
         else
-        if (k < id_mitavan_logo)
+        if (k < 15)
         {
             ix0 = (e.isLeftFacing ? 1 : -1) * (k == 12 ? -3 : -4);
             iy = -35;
@@ -399,16 +399,16 @@ namespace AmazingPrincessSarah
             {
                 if (e.type == ENTITY_TYPE_FIRE_ELEMENTAL)
                 {
-                    if (e.status_counter < id_sarah_jump_sound)
+                    if (e.status_counter < 20)
                         k = 0;
                     else
-                        k = Math.Min(id_sarah_wound_sound, (e.status_counter - id_sarah_jump_sound) / 5 + 12);
+                        k = Math.Min(14, (e.status_counter - 20) / 5 + 12);
                 }
                 else
                 if (e.type == ENTITY_TYPE_DEMONETTE)
-                    k = e.vy < 0 ? 12 : MENU_SHOW_CREDITS;
+                    k = e.vy < 0 ? 12 : 13;
                 else
-                    k = Math.Min(id_sarah_wound_sound, e.status_counter / id_sarah_jump_sound + 12);
+                    k = Math.Min(14, e.status_counter / 20 + 12);
             }
 
             // The checks below override k set above, so their order decides which pose wins.
