@@ -132,11 +132,11 @@ namespace AmazingPrincessSarah
         float light_width = 1280f;
         uint explevelup_color;
         // Only the low byte is set. It grows with game_phase_counter up to 200, and after 170 it
-        // is (180 - counter) times id_sarah_jump_sound.
+        // is (180 - counter) times 20.
         if (game_phase_counter > 170)
-            explevelup_color = (uint)((180 - game_phase_counter) * id_sarah_jump_sound);
+            explevelup_color = (uint)((180 - game_phase_counter) * 20);
         else
-            explevelup_color = (uint)Math.Min(game_phase_counter * id_sarah_jump_sound, 200);
+            explevelup_color = (uint)Math.Min(game_phase_counter * 20, 200);
 
         DrawBar(sarah_cx - light_width / 2,
                     sarah_top - light_width / 2,
@@ -315,7 +315,7 @@ namespace AmazingPrincessSarah
             k = 8;
             eff_counter = e.status_counter * 8f;
             
-            if((e.status_counter % id_level_intro) == 0 &&
+            if((e.status_counter % 45) == 0 &&
                     actual_castle > 0)
                 sound.PlaySoundFX(id_king_voice_sound, false);
             
@@ -326,7 +326,7 @@ namespace AmazingPrincessSarah
             k = 9;
             eff_counter = e.status_counter * 4;
             
-            if((e.status_counter % id_throwable) == 0 &&
+            if((e.status_counter % 90) == 0 &&
                     actual_castle > 0)
                 sound.PlaySoundFX(id_king_voice_sound, false);
         }
@@ -456,7 +456,7 @@ namespace AmazingPrincessSarah
                 else
                 {
                     if (e.status_counter > 300)                    
-                        color = (uint)(0xFFFFFF00 | ((SHOW_TROPHY_DELAY_FRAMES - e.status_counter) * 4));                    
+                        color = (uint)(0xFFFFFF00 | ((360 - e.status_counter) * 4));                    
                 }               
             }
 
@@ -553,20 +553,20 @@ namespace AmazingPrincessSarah
         {
             // Careful, casted to int, remember % on negatives leaves a negative value.
             status_counter_offset = e.status_counter % 240 - 
-                    ( (e.subtype == 2) ? (id_enemy_bomberbeast) : (id_sarah_jump_sound) );
+                    ( (e.subtype == 2) ? (140) : (20) );
 
             if ( Cx.isWithinRange(status_counter_offset, 0, 80) )
             {
                 // Inside the 0..80 window: the first 10 ticks count frames 10 down to 1, frame 0
-                // holds until id_map_tile, then frames rise again. Outside it frame 11 is shown;
+                // holds until 70, then frames rise again. Outside it frame 11 is shown;
                 // subtypes 0 and 1 always use frame 0.
                 if (status_counter_offset < 10)
                     k = 10 - status_counter_offset;
                 else
-                if (status_counter_offset < id_map_tile)
+                if (status_counter_offset < 70)
                     k = 0;
                 else
-                    k = status_counter_offset - id_map_tile;
+                    k = status_counter_offset - 70;
                
             }
             else
@@ -669,7 +669,7 @@ namespace AmazingPrincessSarah
         if (e.type == ENTITY_TYPE_THROWABLE)
         {
             // Throwables show the sign only within 64 pixels of Sarah, summing x and y distance;
-            // other entities show it only while status_counter is at most id_enemy_skeleton.
+            // other entities show it only while status_counter is at most 120.
             if (    (
                         Math.Abs(e.x - sarah.x) +
                         Math.Abs(e.y - sarah.y)
@@ -678,7 +678,7 @@ namespace AmazingPrincessSarah
                 return;
         }
         else
-        if (e.status_counter > id_enemy_skeleton)
+        if (e.status_counter > 120)
             return;
 
         // Bobs up to 8 pixels; |cos| repeats about every 63 ticks.
@@ -705,7 +705,7 @@ namespace AmazingPrincessSarah
             float alpha = Cx.Clamp( 
                             (spit_anim_counter < 28 ) ? 
                                 (spit_anim_counter - 8) / 10f :
-                                (id_map_tile - spit_anim_counter) / 20f,
+                                (70 - spit_anim_counter) / 20f,
                             0, 1);
 
             for (int k = 0; k < MAX_ENTITIES; k++)
@@ -1020,16 +1020,16 @@ namespace AmazingPrincessSarah
         float py = e.y;
 
         float scale = 1.0f;
-        // Subtype 6 pulses with a sine over a counter capped at MENU_SHOW_CREDITS; others grow
+        // Subtype 6 pulses with a sine over a counter capped at 13; others grow
         // linearly, so after 20 ticks subtype 5 is at 1.2 and the rest at 2.0.
         if (e.subtype == 6)
-            scale += Cx.SinDeg((int)Math.Min(e.status_counter, MENU_SHOW_CREDITS) * 10) * 3f;
+            scale += Cx.SinDeg((int)Math.Min(e.status_counter, 13) * 10) * 3f;
         else
             scale += e.status_counter * (e.subtype == 5 ? 0.01f : 0.05f);
 
         // Opaque until the last 10 ticks before the limit, then fades: 5 ticks left gives alpha
         // 127.
-        color = 0xFFFFFF00 | (uint)(Math.Min(1f, ((e.subtype == 6 ? id_throwable : id_zombie_teleport_sound) - e.status_counter) / 10.0f) * 255);
+        color = 0xFFFFFF00 | (uint)(Math.Min(1f, ((e.subtype == 6 ? 90 : 60) - e.status_counter) / 10.0f) * 255);
 
         // DrawNumMedium and the single glyph return the next x, plus 4 pixels of spacing. Subtype
         // 5 is framed by glyphs 10 and 11.
@@ -1254,7 +1254,7 @@ namespace AmazingPrincessSarah
 
                 // Trail effect
                 color = 0xFFFFFF00 | (uint)(255f - Cx.Clamp((e.status_counter * 1000) / 
-                                                        id_zombie_teleport_sound, 0, 0xFF*3) / 3);
+                                                        60, 0, 0xFF*3) / 3);
 
                 Cx.DrawSpriteCropped(e.bob_id,
                                         e.x,
@@ -1413,7 +1413,7 @@ namespace AmazingPrincessSarah
 
                 // Same fade as the trail, but clamped at 255 without the divide, so it ends
                 // sooner.
-                color = 0xFFFFFF00 | (uint)(255f - Cx.Clamp((e.status_counter * 1000) / id_zombie_teleport_sound, 0, 0xFF));
+                color = 0xFFFFFF00 | (uint)(255f - Cx.Clamp((e.status_counter * 1000) / 60, 0, 0xFF));
 
                 Cx.DrawSpriteCropped(e.bob_id,
                                         e.x,
