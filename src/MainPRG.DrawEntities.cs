@@ -230,7 +230,7 @@ namespace AmazingPrincessSarah
                 ix0 *= -1;
                 ix1 = ix0 - 30;
             }
-            iy = k == 6 ? NO_MENU : -8;
+            iy = k == 6 ? -16 : -8;
         }
         else
         if (k < 15)
@@ -245,7 +245,7 @@ namespace AmazingPrincessSarah
         // to -16), so each direction needs its own loop test.
         if (e.isLeftFacing)
         {
-            for (int ix = ix0; ix <= ix1; ix += id_mitavan_logo)
+            for (int ix = ix0; ix <= ix1; ix += 15)
                 DrawEnemyGeneric_DrawFrame(e.bob_id,
                             e.x + ix, e.y + iy, k,
                             1,
@@ -253,7 +253,7 @@ namespace AmazingPrincessSarah
         }
         else
         {
-            for (int ix = ix0; ix >= ix1; ix -= id_mitavan_logo)
+            for (int ix = ix0; ix >= ix1; ix -= 15)
                 DrawEnemyGeneric_DrawFrame(e.bob_id,
                             e.x + ix, e.y + iy, k,
                             1,
@@ -655,9 +655,9 @@ namespace AmazingPrincessSarah
         if (e.type == ENTITY_TYPE_THROWABLE)
         {
             if ((e.subtype & 48) != 0)
-                pick_cy = (actual_castle == 1) ? NO_MENU : ((actual_castle == 4)? -20 : -4);
+                pick_cy = (actual_castle == 1) ? -16 : ((actual_castle == 4)? -20 : -4);
             else if (e.subtype == 64)
-                pick_cy = (actual_castle == 1) ? -40 : ((actual_castle == 4)? -26 : NO_MENU);
+                pick_cy = (actual_castle == 1) ? -40 : ((actual_castle == 4)? -26 : -16);
             else if (e.subtype == 128)
                 pick_cy = (actual_castle == 1) ? -10 : (actual_castle == 4 ?  -36 : -20);
             else if (e.subtype == 256)
@@ -1202,7 +1202,7 @@ namespace AmazingPrincessSarah
                 }
                 else
                 {
-                    int multiplier = game_phase == 4 ? 8 : id_mitavan_logo;
+                    int multiplier = game_phase == 4 ? 8 : 15;
                     // Shrinks from 96 to 0. With multiplier 8 the clamp at 480 is reached at
                     // counter 60.
                     max_size = (int)(96f - (Cx.Clamp(e.status_counter * multiplier, 0, 480)/5));
@@ -1339,8 +1339,8 @@ namespace AmazingPrincessSarah
                                      e.y,
                                      max_size,
                                      size,
-                                     (extra % 16) * id_menu_bk + 1 + (subindex < 2 ? 0 : 8),
-                                     (extra / 16) * id_menu_bk + 1 + (subindex % 2 == 0 ? 0 : 8),
+                                     (extra % 16) * 18 + 1 + (subindex < 2 ? 0 : 8),
+                                     (extra / 16) * 18 + 1 + (subindex % 2 == 0 ? 0 : 8),
                                      max_size,
                                      size,
                                      0xFFFFFFFF,
