@@ -45,7 +45,7 @@ namespace AmazingPrincessSarah
             else
             {
                 float y;
-                int w = ENTITY_TYPE_BOMB;
+                int w = 1024;
                 y = (1 - k) * map.HeightPixel();
                 // Layer 0 scrolls at a third of the camera speed and layer 1 at half, for
                 // parallax.
@@ -114,7 +114,7 @@ namespace AmazingPrincessSarah
             H = w - 320;
             // The start lies one H (400 px) left of the wrapped position and the loop runs to 640
             // + H. This way the wave offsets below never expose a screen edge.
-            x = -(x_base * GRAVITY % w) - H;
+            x = -(x_base * 0.3f % w) - H;
             while (x < 640 + H)
             {
                 h = 2;
