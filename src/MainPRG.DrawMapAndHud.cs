@@ -452,7 +452,7 @@ namespace AmazingPrincessSarah
             }
             // Each type uses its own 16 px row. One pixel less than the advance is drawn, which
             // leaves a 1 px gap.
-            Cx.DrawSpriteCropped(36, x, y, (w - 1) * scale, 15 * scale, source_x, type * 16, w - 1, id_mitavan_logo, color);
+            Cx.DrawSpriteCropped(36, x, y, (w - 1) * scale, 15 * scale, source_x, type * 16, w - 1, 15, color);
             return x + w * scale;
         }
 
@@ -577,10 +577,10 @@ namespace AmazingPrincessSarah
             Cx.DrawSpriteCropped(38, x, y, f, f, 0, 0, 32, 32, color);
             if (player.hp > 0)
             {
-                hp_height = id_menu_bk * player.hp / player.max_hp;
+                hp_height = 18 * player.hp / player.max_hp;
                 // The icon fills upward: its bottom edge stays fixed and the height grows with hp
                 // / max_hp.
-                Cx.DrawSpriteCropped(38, x, y + 29 - hp_height, f, hp_height, 32, id_save_statue - hp_height, 32, hp_height, color);
+                Cx.DrawSpriteCropped(38, x, y + 29 - hp_height, f, hp_height, 32, 29 - hp_height, 32, hp_height, color);
             }
             y += 26;
             x = DrawNumMedium(player.hp, x + 16, y, color, 0, 1);
@@ -608,7 +608,7 @@ namespace AmazingPrincessSarah
                 y = 36;
                 // ANDing with the HUD colour keeps each bar's RGB but takes the HUD alpha, so the
                 // boss bar fades with the rest.
-                DrawBar(x, y, f + 4, MAX_GRAVITY, 255 & color);
+                DrawBar(x, y, f + 4, 12, 255 & color);
                 x += 2;
                 y += 2;
                 DrawBar(x, y, f, 8, 0xd04050ff & color);
@@ -639,7 +639,7 @@ namespace AmazingPrincessSarah
             // down.
             float x, dx, dy, h, shake_y = UpdateCamera_shake_counter * (UpdateCamera_shake_counter % 2 == 0 ? -1 : 1);
             int t = game_phase_counter;
-            h = Math.Min(SHOW_TROPHY_DELAY_FRAMES, t * 30);
+            h = Math.Min(360, t * 30);
             Cx.DrawFlatSquare(0, 180 - h / 2, 640, h, 0xb0);
             // Each step subtracts its delay from t and returns early. Later elements therefore
             // appear one after another.
@@ -757,10 +757,10 @@ namespace AmazingPrincessSarah
             y = shake_y + 180 - h / 2;
             // The two halves of the banner slide in from opposite sides and meet at the centre.
             x = blend(-640, 0, Math.Min(100f, t * 10));
-            w = SAVE_OFFSET_BEST_NEWGAME_COMPLETED;
+            w = 176;
             Cx.DrawSpriteCropped(id_game_over, 320 - w + x, y, w, h, 0, 0, w, h, uint.MaxValue);
-            w = id_enemy_phantom_armour;
-            Cx.DrawSpriteCropped(id_game_over, 320 - x, y, w, h, SAVE_OFFSET_BEST_NEWGAME_COMPLETED, 0, w, h, uint.MaxValue);
+            w = 164;
+            Cx.DrawSpriteCropped(id_game_over, 320 - x, y, w, h, 176, 0, w, h, uint.MaxValue);
             DrawEnemyShotsAndParticles_DrawWaterParticles();
             t = game_phase_counter - 180;
             if (t < 0)
