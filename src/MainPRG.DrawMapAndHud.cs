@@ -310,7 +310,7 @@ namespace AmazingPrincessSarah
             boss_id = GetUniqueEntityIdWithSubtype(ENTITY_TYPE_BOSS, 1);
             if (game_phase == 0)
             {
-                new_s = blend(2, 1, Cx.Clamp((game_phase_counter - id_zombie_teleport_sound) * 100f / 240, 0, 100));
+                new_s = blend(2, 1, Cx.Clamp((game_phase_counter - 60) * 100f / 240, 0, 100));
             }
             else if (game_phase == 3)
             {
@@ -588,7 +588,7 @@ namespace AmazingPrincessSarah
             x = DrawNumMedium(player.max_hp, x, y, color, 0, 1);
             if (actual_newgame == 4)
             {
-                x = DrawNumMedium(princess_curse_counter / id_zombie_teleport_sound, 96, 36, 0xff900000 | alpha, 0, 1);
+                x = DrawNumMedium(princess_curse_counter / 60, 96, 36, 0xff900000 | alpha, 0, 1);
             }
             x = 496;
             y = 36;
@@ -643,14 +643,14 @@ namespace AmazingPrincessSarah
             Cx.DrawFlatSquare(0, 180 - h / 2, 640, h, 0xb0);
             // Each step subtracts its delay from t and returns early. Later elements therefore
             // appear one after another.
-            t -= id_throwable;
+            t -= 90;
             if (t < 0)
             {
                 return;
             }
             dx = 384;
             h = 96;
-            dy = shake_y + Math.Min(0f, t * id_sarah_jump_sound - h);
+            dy = shake_y + Math.Min(0f, t * 20 - h);
             Cx.DrawSprite(id_level_intro + actual_castle - 1, 640 - dx, dy, dx, h, uint.MaxValue);
             t -= 30;
             if (t < 0)
@@ -659,7 +659,7 @@ namespace AmazingPrincessSarah
             }
             dy = shake_y + 110;
             h = 52;
-            if (t < id_enemy_demonette && t % 2 == 0)
+            if (t < 160 && t % 2 == 0)
             {
                 sound.PlaySoundFX(id_level_result_tick_sound, false);
             }
@@ -685,11 +685,11 @@ namespace AmazingPrincessSarah
                 }
                 // The value counts up linearly from 0 and reaches its final amount once t reaches
                 // the limit.
-                final_value = final_value * Math.Min(t, id_enemy_skeleton) / id_enemy_skeleton;
+                final_value = final_value * Math.Min(t, 120) / 120;
                 string value_as_string;
                 if (i == 0)
                 {
-                    int seconds = final_value / id_zombie_teleport_sound % id_zombie_teleport_sound;
+                    int seconds = final_value / 60 % 60;
                     // Seconds below 10 get a leading zero, so 5 is shown as ":05".
                     value_as_string = (final_value / 3600) + (seconds < 10 ? ":0" : ":") + seconds;
                 }
@@ -703,7 +703,7 @@ namespace AmazingPrincessSarah
                 dy += h;
                 // Rows share t, so each row starts sliding and counting only after the previous
                 // one's delay.
-                t -= id_sarah_jump_sound;
+                t -= 20;
                 if (t < 0)
                 {
                     return;
@@ -721,14 +721,14 @@ namespace AmazingPrincessSarah
             dy = 290 * scale;
             float rotation = blend(-6.2831855f, -0.5235988f, Math.Min(100, t * 5));
             Cx.DrawSpriteCropped(id_level_completed, 320, 180, dx, dy, 0, 0, 570, 290, uint.MaxValue, rotation, 0, ref DrawLevelCompleted_center);
-            if (t == id_sarah_jump_sound)
+            if (t == 20)
             {
                 ActivateScreenShake(30);
                 sound.PlaySoundFX(32, false);
             }
             // t is measured again from the phase start. The white fade begins that many frames
             // before the completion delay ends and reaches full white 60 frames later.
-            t = game_phase_counter - (actual_castle == 5 ? GAME_COMPLETED_DELAY_FRAMES : LEVEL_COMPLETED_DELAY_FRAMES) + id_throwable;
+            t = game_phase_counter - (actual_castle == 5 ? GAME_COMPLETED_DELAY_FRAMES : LEVEL_COMPLETED_DELAY_FRAMES) + 90;
             if (t < 0)
             {
                 return;
@@ -780,7 +780,7 @@ namespace AmazingPrincessSarah
             int t = game_phase_counter;
             // The fade goes from full white to none between frames 30 and 60.
             DrawWhiteFade(1 - Cx.Clamp((t - 30) / 30f, 0, 1));
-            t -= id_zombie_teleport_sound;
+            t -= 60;
             if (t < 0)
             {
                 return;
@@ -830,11 +830,11 @@ namespace AmazingPrincessSarah
         {
             float light_factor;
             Entity player = entity[0];
-            if (player.status == Entity.DYING && player.status_counter > id_enemy_skeleton)
+            if (player.status == Entity.DYING && player.status_counter > 120)
             {
                 // The scene darkens linearly to black over 16000 counter steps past the threshold.
                 // Nothing here resets the factor afterwards.
-                light_factor = Math.Max(0, 1 - (player.status_counter - id_enemy_skeleton) / 16000.0f);
+                light_factor = Math.Max(0, 1 - (player.status_counter - 120) / 16000.0f);
                 Cx.SetSpriteDrawFactor(light_factor, light_factor, light_factor, 1);
             }
         }
