@@ -667,7 +667,7 @@ namespace AmazingPrincessSarah
             int type = 3;
             for (i = 0; i < 3; i++)
             {
-                string str = language.Item(id_level_result_tick_sound + i);
+                string str = language.Item(31 + i);
                 x = blend(-640, 64, Math.Min(100, t * 12));
                 DrawTextWithBlackBorder(type, str, x, dy, uint.MaxValue);
                 int final_value;
