@@ -171,7 +171,7 @@ int scaling = 64;
 for(int i=0; i<4; i++) {
 Cx.DrawSpriteCropped(33,
 (i%2)*(Canv.MaxX-scaling),
-(i/2)*(SHOW_TROPHY_DELAY_FRAMES-scaling),
+(i/2)*(Canv.MaxY-scaling),
 scaling, scaling,
 (i%2)*128,
 (i/2)*128,
@@ -357,7 +357,7 @@ Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
 x = 0;
 y = height;
 w = width;
-h = SHOW_TROPHY_DELAY_FRAMES-height*2;
+h = Canv.MaxY-height*2;
 Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
 x = Canv.MaxX-width;
 Cx.DrawFlatSquare(x, y, w, h, 0xFFFFFF50);
