@@ -26,7 +26,7 @@ scale = map.tile_size;
 float x, y, w;
 uint fire_color = 0xFFFFFFF0;
 // Maps counter 200..360 onto 0..100.
-y = blend(-4000, id_knight_parries_sound * scale, (boss.status_counter-200)*100/160f);
+y = blend(-4000, 41 * scale, (boss.status_counter-200)*100/160f);
 
 // Columns are laid edge to edge from x=0. Each x is the sum of the previous widths, so changing
 // one width shifts all later columns.
@@ -39,7 +39,7 @@ w = 3*scale;
 DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, true);
 
 x += w;
-w = id_sarah_jump_sound*scale;
+w = 20*scale;
 DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, false);
 
 x += w;
@@ -47,7 +47,7 @@ w = 3*scale;
 DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, true);
 
 x += w;
-w = id_sarah_jump_sound*scale;
+w = 20*scale;
 DrawObjectsInFrontOfEverything_DrawBoss4FlameAttack_DrawColumn(x, w, y, fire_color, false);
 
 x += w;
@@ -197,7 +197,7 @@ Cx.DrawSprite(id_particle_fire, x-r/2, y-r/2, r, r, color, 0);
 r -= 4;
 }
 
-x = SAVE_OFFSET_INSTANT_SAVE_STATUS + game_phase_counter/4%256;
+x = 192 + game_phase_counter/4%256;
 r = 128;
 color = 0x804020FF;
 Cx.DrawSprite(id_particle_fire, x-r/2, y-r/2, r, r, color, 0);
@@ -383,7 +383,7 @@ tilt = 0.005f*(e.start_x-e.x);
 }
 
 Cx.DrawSpriteCropped(id_mitavan_logo, e.x, e.y, width, height,
-0, 0, 384, ENTITY_TYPE_BOMBERBEAST,
+0, 0, 384, 512,
 0xFFFFFF00 | (uint)alpha, tilt, 0, ref DrawLogoIntro_DrawMitavanLogo_centre);
 }
 
@@ -675,7 +675,7 @@ y = title_left_padding+80;
 
 const float right_margin = 160;
 
-int y_base = id_object_background;
+int y_base = 40;
 
 float x_right = x+right_margin;
 
