@@ -221,14 +221,14 @@ scaling = 32;
 // fading out as the alpha byte drops. The clamp stops that byte from wrapping.
 if(e.status_counter < 2) {
 color = 0xFFA080FF;
-} else if(e.status_counter < id_mitavan_logo) {
-float scale_fact = 1+(id_mitavan_logo-e.status_counter)/(13f)*4;
+} else if(e.status_counter < 15) {
+float scale_fact = 1+(15-e.status_counter)/(13f)*4;
 color = 0xFF0000FF |
 ((uint)(scale_fact * 0x20))<<16 |
 ((uint)(scale_fact * 0x10))<<8;
 } else {
 color = 0xFF201000 |
-(uint)(0xFF-Cx.Clamp((e.status_counter-id_mitavan_logo)*id_menu_bk, 0, 0xFF));
+(uint)(0xFF-Cx.Clamp((e.status_counter-15)*18, 0, 0xFF));
 }
 
 Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, scaling, scaling,
@@ -458,7 +458,7 @@ float alpha;
 int first_menu_frame_count = menu_phase == 1 ? menu_phase_counter : 1730;
 int counter = first_menu_frame_count;
 
-float intro_speed = counter < 380 ? 1.5f : GRAVITY;
+float intro_speed = counter < 380 ? 1.5f : 0.3f;
 
 y = -26;
 DrawMenuBackground_background_counter++;
@@ -478,12 +478,12 @@ y += 36;
 DrawIntro_DrawFog(DrawMenuBackground_background_counter*2.00f*intro_speed, y, 0xD0FFFF9F);
 
 int fadeout_alpha, fadeout_color;
-if(counter < id_object_background) {
+if(counter < 40) {
 fadeout_alpha = System.Math.Max(0, 255-counter*8);
 fadeout_color = 0xFF;
 } else {
 fadeout_alpha = 0;
-fadeout_color = System.Math.Max(0, 255-(counter-id_object_background));
+fadeout_color = System.Math.Max(0, 255-(counter-40));
 }
 
 if(fadeout_color > 0) {
@@ -492,7 +492,7 @@ if(fadeout_color > 0) {
 Cx.DrawFlatSquare(0, 0, Canv.MaxX, Canv.MaxY, (uint)((fadeout_alpha<<24)|(fadeout_alpha<<16)|(fadeout_alpha<<8)|fadeout_color));
 }
 
-counter -= SHOW_TROPHY_DELAY_FRAMES;
+counter -= 360;
 if(counter<0) return;
 
 // Percentage 0..100 that reaches 100 ten frames after INTRO_DELAY_MAX_FRAMES.
@@ -560,7 +560,7 @@ if(Cx.isWithinRange(menu_phase_counter, 520, 1720)) {
 float x = Canv.MaxX-150;
 float y = Canv.MaxY-110;
 
-if(menu_phase_counter/id_zombie_teleport_sound%2 == 0) {
+if(menu_phase_counter/60%2 == 0) {
 for(int i=0; i<3; i++) {
 DrawTextWithBlackBorder(id_font_menu, language.Item(24+i), x, y+28*i, 0xFFFFFFFF, 0);
 }
@@ -640,7 +640,7 @@ if(i < menu_n_item-2) {
 bool isItemBlinking;
 // Binding maps are read one slot past the menu index.
 binding_i = i+1;
-isItemBlinking = (MenuControls_Update_isChangingBindingcounter/id_mitavan_logo)%2 == 0 || i!=menu_item_selected;
+isItemBlinking = (MenuControls_Update_isChangingBindingcounter/15)%2 == 0 || i!=menu_item_selected;
 // The column being edited blinks. The other column is always drawn.
 if(!MenuControls_Update_isSelectingKeyboard || isItemBlinking) {
 string key_name = Cx.Key2String(temp_control_map_keyboard[binding_i]);
@@ -750,9 +750,9 @@ DrawMenuTitle(language.Item(134));
 float x = 64;
 float y = title_left_padding+y_offset*3;
 
-// Counts down from 10 to 0, one step every id_zombie_teleport_sound frames, and is clamped at both
+// Counts down from 10 to 0, one step every 60 frames, and is clamped at both
 // ends.
-int message_counter = (int) Cx.Clamp(10-menu_phase_counter/id_zombie_teleport_sound, 0, 10);
+int message_counter = (int) Cx.Clamp(10-menu_phase_counter/60, 0, 10);
 DrawTextWithBlackBorder(id_font_menu, language.Item(135)+message_counter, x, y, 0xFFE40000 | GetMenuAlphaFade(), 0);
 }
 
