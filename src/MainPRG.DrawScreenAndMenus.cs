@@ -471,7 +471,7 @@ y += 16;
 DrawIntro_DrawFog(DrawMenuBackground_background_counter*0.80f*intro_speed, y, 0x90FFFF9F);
 
 y += 24;
-DrawMenuBackground_DrawZoomingLayer(id_sarah_jump_sound, 1.1f);
+DrawMenuBackground_DrawZoomingLayer(20, 1.1f);
 DrawIntro_DrawFog(DrawMenuBackground_background_counter*1.20f*intro_speed, y, 0xB0FFFF9F);
 
 y += 36;
