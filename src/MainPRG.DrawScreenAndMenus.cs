@@ -722,7 +722,7 @@ x = 64;
 y = title_left_padding+y_offset;
 
 uint c = 0xFFFFFF00 | GetMenuAlphaFade();
-DrawTextWithBlackBorder(font_id, language.Item(id_throwable), x, y, c, 0);
+DrawTextWithBlackBorder(font_id, language.Item(90), x, y, c, 0);
 y += y_offset;
 
 DrawTextWithBlackBorder(font_id, language.Item(91), x, y, c, 0);
@@ -822,7 +822,7 @@ y = title_left_padding+y_offset*2;
 int font_id;
 font_id = id_font_menu_small;
 for(i=0; i<3; i++) {
-DrawTextWithBlackBorder(font_id, language.Item(id_sarah_jump_sound+i), x, y, 0xFFFFFF00 | GetMenuAlphaFade(), 0);
+DrawTextWithBlackBorder(font_id, language.Item(20+i), x, y, 0xFFFFFF00 | GetMenuAlphaFade(), 0);
 y += y_offset;
 // The third line switches to font 4.
 if(i == 1) font_id = 4;
@@ -987,7 +987,7 @@ y = DrawDescMultiLine(language.Item(110+menu_item_selected), x, y, 16, 0xB0B0B00
 // 1-based index of the selected item, used for the extra lines below.
 item_number = menu_item_selected+1;
 
-if(item_number >= 4) DrawTextWithBlackBorder(font_id, language.Item(id_enemy_skeleton), x, y, 0x60FF6000 | overlay_color, 0);
+if(item_number >= 4) DrawTextWithBlackBorder(font_id, language.Item(120), x, y, 0x60FF6000 | overlay_color, 0);
 x += description_width/2;
 
 if(item_number > 2) {
