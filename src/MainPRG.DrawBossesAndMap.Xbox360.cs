@@ -35,9 +35,9 @@ namespace AmazingPrincessSarah
         {
             const int size = 128;
             float DrawAngle, lean_ticks;
-            // Tilt grows only with the part of the speed above 2, scaled by MAX_GRAVITY. A speed
+            // Tilt grows only with the part of the speed above 2, divided by 12. A speed
             // of 2 or less gives no tilt.
-            DrawAngle = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2f) / MAX_GRAVITY);
+            DrawAngle = Math.Sign(e.vx) * (Math.Max(0, Math.Abs(e.vx) - 2f) / 12f);
             if (e.status == Entity.DYING)
             {
                 DrawAngle += e.status_counter * 0.03f * Math.Sign(e.vx);
