@@ -290,7 +290,7 @@ namespace AmazingPrincessSarah
             {
                 s += e.status_counter * (e.subtype == 5 ? 0.01f : 0.05f);
             }
-            color = 0xffffff00 | (uint)(Math.Min(1f, ((e.subtype == 6 ? id_throwable : id_zombie_teleport_sound) - e.status_counter) / 10f) * 255);
+            color = 0xffffff00 | (uint)(Math.Min(1f, ((e.subtype == 6 ? 90 : 60) - e.status_counter) / 10f) * 255);
             if (e.subtype == 4)
             {
                 // sign
@@ -454,7 +454,7 @@ namespace AmazingPrincessSarah
                     h = id_trigger_activated_sound;
                     // Alpha drops from 255 toward 0 as status_counter grows. The clamp stops it at
                     // 0 instead of letting it wrap negative.
-                    color = 0xFFFFFF00 | (uint)(255 - Cx.Clamp(e.status_counter * 1000 / id_zombie_teleport_sound, 0f, 255f * 3) / 3f);
+                    color = 0xFFFFFF00 | (uint)(255 - Cx.Clamp(e.status_counter * 1000 / 60, 0f, 255f * 3) / 3f);
 
                     Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, w / 4, h / 4, 0, 0, w, h, color, 0, 0, ref DrawEnemyShotsAndParticles_center_enemy);
                 }
@@ -550,7 +550,7 @@ namespace AmazingPrincessSarah
                     w = id_trigger_activated_sound;
                     h = id_trigger_activated_sound;
                     angle = MathHelper.ToRadians(Cx.aTan((int)(e.vx * 1000), (int)(e.vy * 1000)));
-                    color = 0xFFFFFF00 | (uint)(255 - Cx.Clamp(e.status_counter * 1000 / id_zombie_teleport_sound, 0, 255));
+                    color = 0xFFFFFF00 | (uint)(255 - Cx.Clamp(e.status_counter * 1000 / 60, 0, 255));
                     Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, w / 2, h / 2, 0, 0, w, h, color, angle, 0, ref DrawEnemyShotsAndParticles_center_enemy);
                 }
             }
@@ -898,7 +898,7 @@ namespace AmazingPrincessSarah
             if (game_phase == 0)
             {
                 // At the start of phase 0 the zoom eases from 2 down to 1 over 240 ticks.
-                s = blend(2, 1, Cx.Clamp((game_phase_counter - id_zombie_teleport_sound) * 100f / 240, 0, 100));
+                s = blend(2, 1, Cx.Clamp((game_phase_counter - 60) * 100f / 240, 0, 100));
             }
             else if (game_phase == 3)
             {
