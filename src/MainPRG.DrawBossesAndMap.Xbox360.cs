@@ -424,7 +424,7 @@ namespace AmazingPrincessSarah
                     }
                     else
                     {
-                        multiplier = game_phase == 4 ? 8 : id_mitavan_logo;
+                        multiplier = game_phase == 4 ? 8 : 15;
                         w = (int)(96 - Cx.Clamp(e.status_counter * multiplier, 0f, 480f) / 5f);
                     }
                     h = w;
@@ -432,7 +432,7 @@ namespace AmazingPrincessSarah
                     // The sprite is rotated to face its direction of motion. Velocity is scaled by
                     // 1000 because aTan takes integers.
                     angle = MathHelper.ToRadians(Cx.aTan((int)(e.vx * 1000), (int)(e.vy * 1000)));
-                    Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, w / 4, h / 4, 0, 0, id_trigger_activated_sound, id_trigger_activated_sound, color, angle, 0, ref DrawEnemyShotsAndParticles_center_enemy);
+                    Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, w / 4, h / 4, 0, 0, 48, 48, color, angle, 0, ref DrawEnemyShotsAndParticles_center_enemy);
                 }
 
             }
@@ -450,8 +450,8 @@ namespace AmazingPrincessSarah
 
                 if (e.type == ENTITY_TYPE_PARTICLE && e.subtype == 2)
                 {
-                    w = id_trigger_activated_sound;
-                    h = id_trigger_activated_sound;
+                    w = 48;
+                    h = 48;
                     // Alpha drops from 255 toward 0 as status_counter grows. The clamp stops it at
                     // 0 instead of letting it wrap negative.
                     color = 0xFFFFFF00 | (uint)(255 - Cx.Clamp(e.status_counter * 1000 / 60, 0f, 255f * 3) / 3f);
@@ -512,7 +512,7 @@ namespace AmazingPrincessSarah
                     // lower half.
                     k = (int)(e.extra & 0xffffff);
                     s = (int)((e.extra & 0xff000000) >> 24);
-                    Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, w, h, (k % 16) * id_menu_bk + 1 + ((s < 2) ? 0 : 8), (k / 16) * id_menu_bk + 1 + ((s % 2 == 0) ? 0 : 8), w, h, 0xFFFFFFFF, 0, 0);
+                    Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, w, h, (k % 16) * 18 + 1 + ((s < 2) ? 0 : 8), (k / 16) * 18 + 1 + ((s % 2 == 0) ? 0 : 8), w, h, 0xFFFFFFFF, 0, 0);
                 }
             }
 
@@ -547,8 +547,8 @@ namespace AmazingPrincessSarah
                 Entity e = entity[i];
                 if (e.type == ENTITY_TYPE_PARTICLE && e.subtype == 1)
                 {
-                    w = id_trigger_activated_sound;
-                    h = id_trigger_activated_sound;
+                    w = 48;
+                    h = 48;
                     angle = MathHelper.ToRadians(Cx.aTan((int)(e.vx * 1000), (int)(e.vy * 1000)));
                     color = 0xFFFFFF00 | (uint)(255 - Cx.Clamp(e.status_counter * 1000 / 60, 0, 255));
                     Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, w / 2, h / 2, 0, 0, w, h, color, angle, 0, ref DrawEnemyShotsAndParticles_center_enemy);
@@ -1043,7 +1043,7 @@ namespace AmazingPrincessSarah
                 source_x += DrawNumMedium_coord[a];
             }
             // Each pop-up type uses its own 16-px row of the strip.
-            Cx.DrawSpriteCropped(36, x, y, (w-1) * scale, 15 * scale, source_x, type * 16, w-1, id_mitavan_logo, color, 0, 0);
+            Cx.DrawSpriteCropped(36, x, y, (w-1) * scale, 15 * scale, source_x, type * 16, w-1, 15, color, 0, 0);
             return x + w * scale;
         }
 
