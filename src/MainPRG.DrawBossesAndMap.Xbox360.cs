@@ -464,7 +464,7 @@ namespace AmazingPrincessSarah
             {
                 Entity e = entity[i];
 
-                if (e.type == ENTITY_TYPE_PARTICLE && (e.subtype & id_trigger_activated_sound) != 0)
+                if (e.type == ENTITY_TYPE_PARTICLE && (e.subtype & 48) != 0)
                 {
                     w = 16;
                     h = 16;
