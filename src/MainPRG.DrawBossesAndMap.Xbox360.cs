@@ -617,7 +617,7 @@ namespace AmazingPrincessSarah
                 return;
             }
 
-            float y1, w = ENTITY_TYPE_BOMB;
+            float y1, w = 1024;
             y1 = (1 - k) * map.HeightPixel();
             // The two back layers scroll at 1/3 and 1/2 of camera speed for parallax, both
             // horizontally and vertically.
@@ -683,7 +683,7 @@ namespace AmazingPrincessSarah
             // Lava is drawn in 2-px rows, each shifted sideways by two cosine waves to make it
             // ripple. The span starts u px before the screen so the shifted rows still reach the
             // left edge.
-            for (x_pos = -(x_base * GRAVITY % h) - u; x_pos < 640 + u; x_pos += h)
+            for (x_pos = -(x_base * 0.3f % h) - u; x_pos < 640 + u; x_pos += h)
             {
                 k1 = 2;
                 for (y_pos = 0; y_pos < h; y_pos += k1)
