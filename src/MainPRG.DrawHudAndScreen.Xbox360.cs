@@ -113,8 +113,8 @@ namespace AmazingPrincessSarah
       this.Cx.DrawSpriteCropped(38, x, y, w, h, 0, 0, 32, 32, color, 0.0F, 0);
       if (p.hp > 0)
       {
-        hp_height = (id_menu_bk * p.hp / p.max_hp);
-        this.Cx.DrawSpriteCropped(38, x, y + 29 - hp_height, w, (float)hp_height, 32, id_save_statue - hp_height, 32, hp_height, color, 0.0F, 0);
+        hp_height = (18 * p.hp / p.max_hp);
+        this.Cx.DrawSpriteCropped(38, x, y + 29 - hp_height, w, (float)hp_height, 32, 29 - hp_height, 32, hp_height, color, 0.0F, 0);
       }
 
       // Life number
@@ -150,7 +150,7 @@ namespace AmazingPrincessSarah
         w = 213; x = 320 - w / 2 - 2; y = 36;
         // Masking with 0xFF keeps only the HUD alpha, giving a black frame that fades with the
         // rest of the HUD.
-        this.DrawBar(x, y, w + 4, MAX_GRAVITY, 0xFF & color);
+        this.DrawBar(x, y, w + 4, 12, 0xFF & color);
         x += 2; y += 2;
         this.DrawBar(x, y, w, 8, 0xD04050FF & color);
         // The red fill is scaled by hp/max_hp over the full 213-pixel width.
@@ -187,7 +187,7 @@ namespace AmazingPrincessSarah
         int timer = this.game_phase_counter;
 
         // The dark band opens 30 pixels per frame up to its cap, centred on y = 180.
-        h = Math.Min(SHOW_TROPHY_DELAY_FRAMES, timer * 30);
+        h = Math.Min(360, timer * 30);
         this.Cx.DrawFlatSquare(0, 180 - h / 2, 640, h, 0xB0);
 
         // Each stage subtracts its delay from timer and returns while timer is negative, so later
@@ -285,7 +285,7 @@ namespace AmazingPrincessSarah
         h = 64; y = shake_val + 180 - h / 2; x = blend(-640, 0, Math.Min(100, timer * 10));
         int w = 176;
         this.Cx.DrawSpriteCropped(id_game_over, 320 - w + x, y, w, h, 0, 0, w, h, UInt32.MaxValue, 0.0F, 0);
-        w = id_enemy_phantom_armour;
+        w = 164;
         this.Cx.DrawSpriteCropped(id_game_over, 320 - x, y, w, h, 176, 0, w, h, UInt32.MaxValue, 0.0F, 0);
 
         DrawEnemyShotsAndParticles_DrawWaterParticles();
