@@ -127,7 +127,7 @@ namespace AmazingPrincessSarah
 
       if (this.actual_newgame == 4)
       {
-        x = DrawNumMedium(this.princess_curse_counter / id_zombie_teleport_sound, 96, 36, 0xFF900000 | alpha, 0, 1.0F);
+        x = DrawNumMedium(this.princess_curse_counter / 60, 96, 36, 0xFF900000 | alpha, 0, 1.0F);
       }
 
       // Exper points
@@ -225,7 +225,7 @@ namespace AmazingPrincessSarah
           // before dividing keeps integer precision.
           tot = tot * Math.Min(timer, 120) / 60 / 2; // slow down
 
-          if (i == 0) { s = (tot / 3600) + ((tot / id_zombie_teleport_sound % id_zombie_teleport_sound) < 10 ? ":0" : ":") + (tot / id_zombie_teleport_sound % id_zombie_teleport_sound); }
+          if (i == 0) { s = (tot / 3600) + ((tot / 60 % 60) < 10 ? ":0" : ":") + (tot / 60 % 60); }
           else { s = tot + ""; }
 
           w = this.Cx.TextWidth(font, s, 0);
