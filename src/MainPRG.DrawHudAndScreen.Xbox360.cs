@@ -563,7 +563,7 @@ namespace AmazingPrincessSarah
 
           // The flame curtain drops from y = -4000 as status_counter advances, within the 200..360
           // window checked above.
-          bar_y = blend(-4000, id_knight_parries_sound * tile, (e.status_counter - id_king) * 100 / 160.0F);
+          bar_y = blend(-4000, 41 * tile, (e.status_counter - 200) * 100 / 160.0F);
 
           // The column widths 7+3+20+3+20+3+11 sum to 67 tiles, matching the divisor in
           // DrawColumn; the 3-tile columns are cropped at the platform row.
