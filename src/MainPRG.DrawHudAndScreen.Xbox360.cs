@@ -211,7 +211,7 @@ namespace AmazingPrincessSarah
         const int font = 3; int i, tot; string s;
         for (i = 0; i < 3; i++)
         {
-          s = this.language.Item(id_level_result_tick_sound + i);
+          s = this.language.Item(31 + i);
           // The third argument of blend is a 0..100 percentage here; timer*12 reaches 100 after 9
           // frames, sliding the label in from x = -640 to 64.
           x = blend(-640, 64, Math.Min(100, timer * 12));
