@@ -35,8 +35,8 @@ namespace AmazingPrincessSarah
 			int first_menu_frame_count = menu_phase == MenuPhase.INTRODUCTION ? menu_phase_counter : INTRO_DELAY_MAX_FRAMES + 10;
 
 			counter = first_menu_frame_count;
-			// The fog moves faster during the first 380 frames, then falls to the GRAVITY speed.
-			float fog_speed = counter < 380 ? 1.5f : GRAVITY;
+			// The fog moves faster during the first 380 frames, then falls to 0.3 speed.
+			float fog_speed = counter < 380 ? 1.5f : 0.3f;
 			y = -26.0f;
 			DrawMenuBackground_background_counter++;
 			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 0.5f * fog_speed, y, 1186319263);
@@ -59,7 +59,7 @@ namespace AmazingPrincessSarah
 
 			// Before the threshold the screen goes from white to black at 8 per frame; after it,
 			// the black overlay fades by 1 per frame.
-			if (counter < id_object_background)
+			if (counter < 40)
 			{
 				lighten_alpha = Math.Max(0, 0 + 255 - counter * 8);
 				darken_alpha = 255;
@@ -67,7 +67,7 @@ namespace AmazingPrincessSarah
 			else
 			{
 				lighten_alpha = 0;
-				darken_alpha = Math.Max(0, 0 + 255 - (counter - id_object_background));
+				darken_alpha = Math.Max(0, 0 + 255 - (counter - 40));
 			}
 			if (darken_alpha > 0)
 			{
@@ -77,8 +77,8 @@ namespace AmazingPrincessSarah
 					(uint)(lighten_alpha << 24 | lighten_alpha << 16 | lighten_alpha << 8 | darken_alpha));
 			}
 
-			// Nothing below is drawn until SHOW_TROPHY_DELAY_FRAMES have gone by in the counter.
-			counter -= SHOW_TROPHY_DELAY_FRAMES;
+			// Nothing below is drawn until 360 frames have gone by in the counter.
+			counter -= 360;
 			if (counter < 0)
 			{
 				return;
@@ -181,9 +181,9 @@ namespace AmazingPrincessSarah
 
 				float x = 490f;
 				float y = 244f;
-				// The intro text blinks, visible in every other period of id_zombie_teleport_sound
+				// The intro text blinks, visible in every other period of 60
 				// frames, between frames 520 and 1720.
-				if ((menu_phase_counter / id_zombie_teleport_sound) % 2 == 0)
+				if ((menu_phase_counter / 60) % 2 == 0)
 				{
 					for (int j = 0; j < 2; j++)
 					{
