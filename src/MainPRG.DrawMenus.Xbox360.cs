@@ -48,7 +48,7 @@ namespace AmazingPrincessSarah
 			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 0.8f * fog_speed, y, 2432696223);
 
 			y += 24.0f;
-			DrawMenuBackground_DrawZoomingLayer(id_sarah_jump_sound, 1.1f);
+			DrawMenuBackground_DrawZoomingLayer(20, 1.1f);
 			DrawIntro_DrawFog(DrawMenuBackground_background_counter * 1.2f * fog_speed, y, 2969567135);
 
 			y += 36.0f;
@@ -255,7 +255,7 @@ namespace AmazingPrincessSarah
 			Cx.DrawSprite(13, x, y, icon_size, icon_size, color, 0);
 
 			y += y_next;
-			Cx.DrawSprite(id_sarah_wound_sound, x, y, icon_size, icon_size, color, 0);
+			Cx.DrawSprite(14, x, y, icon_size, icon_size, color, 0);
 
 			y += y_next;
 			x += 2;
