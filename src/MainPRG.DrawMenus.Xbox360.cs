@@ -271,9 +271,9 @@ namespace AmazingPrincessSarah
 			x = x_base + icon_size * 3;
 			for (i = 0; i < 5; i++)
 			{
-				// Rows 3 and 4 both use the text id_object_background + 3.
+				// Rows 3 and 4 both use text 43.
 				DrawTextWithBlackBorder(2,
-					language.Item(id_object_background + Math.Min(3, i)),
+					language.Item(40 + Math.Min(3, i)),
 					x, y, color, 0);
 
 				y += y_next;
@@ -367,7 +367,7 @@ namespace AmazingPrincessSarah
 			uint color = 0xffffff00 | GetMenuAlphaFade();
 			DrawTextWithBlackBorder(
 				font_id,
-				language.Item(id_throwable),
+				language.Item(90),
 				x, y, color,
 				0);
 			y += y_next;
