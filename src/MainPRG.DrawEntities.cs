@@ -44,7 +44,7 @@ namespace AmazingPrincessSarah
         // Sarah movement flags
         bool isSarahFacingRight=false;
 
-        if ((e.status & 16) != 0)
+        if ((e.status & Entity.IDLING) != 0)
         {
             // Ping-pong 0, 1, 2, 1 with each frame held 10 ticks. Adding 24 moves three rows down
             // the 8-column sheet.
@@ -55,7 +55,7 @@ namespace AmazingPrincessSarah
                 k += 24;
         }
         else
-        if ((e.status & 64) != 0)
+        if ((e.status & Entity.WALKING) != 0)
         {
             // Frame follows distance walked, not time. Values 0..7 fold to 0,1,2,3,4,3,2,1, and
             // the +3 puts them on frames 3 to 7.
@@ -874,7 +874,7 @@ namespace AmazingPrincessSarah
                 Entity boss = entity[i];
 
                 // Boss 1 immediately before disapearing
-                float boss_x = (boss.status == 64 && actual_castle == 1) ? boss.start_x : boss.x;
+                float boss_x = (boss.status == Entity.WALKING && actual_castle == 1) ? boss.start_x : boss.x;
                 float boss_y = (actual_castle == 2) ? boss.start_y : boss.y;
                 bool boss5_left_facing = false;
                 if(actual_castle == 5)
@@ -910,7 +910,7 @@ namespace AmazingPrincessSarah
         if(actual_castle == 1)
         {
             // For castle 1, i still holds the boss found at the start.
-            if(entity[i].status == 256)
+            if(entity[i].status == Entity.FIRING)
                 DrawBoss_1_FallingArrows(i);
         }
 
