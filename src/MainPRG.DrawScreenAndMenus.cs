@@ -237,7 +237,7 @@ Cx.DrawSpriteCropped(e.bob_id, e.x, e.y, scaling, scaling,
 
 if(e.type == ENTITY_TYPE_PARTICLE && e.subtype == 128 && isRoughlyOnscreen(ref e)) {
 father = entity[e.father];
-if(father.status == 64) {
+if(father.status == Entity.WALKING) {
 // Alpha follows the father's counter but is capped at 160.
 color = System.Math.Min((uint)father.status_counter, 160u);
 } else if(father.status == Entity.SPECIAL_2) {
