@@ -290,10 +290,10 @@ namespace AmazingPrincessSarah
         if ((e.type & 10240) != 0)
             y -= 68;
         else
-        if ((e.type & 256) != 0)
+        if ((e.type & ENTITY_TYPE_BAT) != 0)
             y -= 8;
         else
-        if ((e.type & 64) != 0)
+        if ((e.type & ENTITY_TYPE_ARCHER) != 0)
             y -= 52;    
         else
             y -= 46;
@@ -434,7 +434,7 @@ namespace AmazingPrincessSarah
                           (e.isLeftFacing ? 0 : 2);
             }
 
-            if ((e.type == 32) && 
+            if ((e.type == ENTITY_TYPE_ZOMBIE) && 
                 (e.status == Entity.DYING) && 
                 (e.status_counter > 270))
             {
@@ -711,7 +711,7 @@ namespace AmazingPrincessSarah
             for (int k = 0; k < MAX_ENTITIES; k++)
             {
                 Entity arrow = entity[k];
-                if (arrow.type != 128)
+                if (arrow.type != ENTITY_TYPE_ARROW)
                     continue;
 
                 // A 4-pixel, 720-pixel-tall red bar below each type 128 entity, alpha at most 200.
@@ -920,7 +920,7 @@ namespace AmazingPrincessSarah
             for(int n = 0; n < MAX_ENTITIES; n++)
             {
                 Entity e = entity[n];
-                if((e.type & 32) != 0)
+                if((e.type & ENTITY_TYPE_ZOMBIE) != 0)
                 {                        
                     if(isRoughlyOnscreen(ref e))
                         DrawEnemyGeneric(ref e);
@@ -1354,7 +1354,7 @@ namespace AmazingPrincessSarah
         {
             Entity e = entity[k];
 
-            if (e.type == 128)
+            if (e.type == ENTITY_TYPE_ARROW)
             {
                 max_size = 32;
                 size = 32;
