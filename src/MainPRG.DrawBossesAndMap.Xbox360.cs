@@ -154,7 +154,7 @@ namespace AmazingPrincessSarah
                         e = entity[id];
                         // In status 64 the castle 1 boss is drawn at its start position instead of
                         // its current one. In castle 2 it is always drawn at its start height.
-                        float x = (e.status == 64 && actual_castle == 1) ? e.start_x : e.x;
+                        float x = (e.status == Entity.WALKING && actual_castle == 1) ? e.start_x : e.x;
                         float y = (actual_castle == 2) ? e.start_y : e.y;
 
                         bool isLeftNeeded = false;
@@ -182,7 +182,7 @@ namespace AmazingPrincessSarah
                 Cx.SpriteDrawBegin(ref DrawScreen_camera_matrix, 1, true);
                 // For castle 1, id still holds the boss found by GetUniqueEntityId at the top of
                 // this method.
-                if (actual_castle == 1 && entity[id].status == 256)
+                if (actual_castle == 1 && entity[id].status == Entity.FIRING)
                 {
                     DrawBoss_1_FallingArrows(id);
                 }
