@@ -794,7 +794,7 @@ namespace AmazingPrincessSarah
         {
           father = this.entity[e.father];
 
-          if (father.status == 64)
+          if (father.status == Entity.WALKING)
           {
             // The light brightness is capped at 160 in status 64 and hidden in the trigger status.
             alpha = Math.Min((UInt32)father.status_counter, 160u);
