@@ -191,7 +191,7 @@ namespace AmazingPrincessSarah
                     for (i = 0; i < MAX_ENTITIES; i++)
                     {
                         e = entity[i];
-                        if ((e.type & 32) != 0 && isRoughlyOnscreen(ref e))
+                        if ((e.type & ENTITY_TYPE_ZOMBIE) != 0 && isRoughlyOnscreen(ref e))
                         {
                             DrawEnemyGeneric(ref e);
                         }
@@ -519,7 +519,7 @@ namespace AmazingPrincessSarah
             for (i = 0; i < MAX_ENTITIES; i++)
             {
                 Entity e = entity[i];
-                if (e.type == 128)
+                if (e.type == ENTITY_TYPE_ARROW)
                 {
                     w = 32;
                     h = 32;
