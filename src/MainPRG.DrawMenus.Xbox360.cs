@@ -436,9 +436,9 @@ namespace AmazingPrincessSarah
 				// Slides the whole batch in from 1920 to the left as menu_blend rises.
 				x = blend(-1920, 0, menu_blend * 100.0f / MAX_MENU_BLEND);
 				Matrix.CreateTranslation(x, 0, 0f,
-					out DrawMenuBegin_a);
-				Matrix.Multiply(ref Cx.spriteBatch_scalingmatrix, ref DrawMenuBegin_a, out DrawMenuBegin_b);
-				Cx.SpriteDrawBegin(ref DrawMenuBegin_b, 1, false);
+					out DrawMenuBegin_translation);
+				Matrix.Multiply(ref Cx.spriteBatch_scalingmatrix, ref DrawMenuBegin_translation, out DrawMenuBegin_matrix);
+				Cx.SpriteDrawBegin(ref DrawMenuBegin_matrix, 1, false);
 			}
 
 		}

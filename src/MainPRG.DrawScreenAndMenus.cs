@@ -839,9 +839,9 @@ float x = blend(-1920, 0, menu_blend*100/MAX_MENU_BLEND);
 
 // XNA multiplies row vectors, so this translation is applied after the base matrix and the -1920
 // offset is in output units.
-Matrix.CreateTranslation(x, 0, 0, out DrawMenuBegin_a);
-Matrix.Multiply(ref Cx.spriteBatch_matrix, ref DrawMenuBegin_a, out DrawMenuBegin_b);
-Cx.SpriteDrawBegin(ref DrawMenuBegin_b, 1, false);
+Matrix.CreateTranslation(x, 0, 0, out DrawMenuBegin_translation);
+Matrix.Multiply(ref Cx.spriteBatch_matrix, ref DrawMenuBegin_translation, out DrawMenuBegin_matrix);
+Cx.SpriteDrawBegin(ref DrawMenuBegin_matrix, 1, false);
 }
 
 private void DrawMenuEnd() {

@@ -534,8 +534,8 @@ namespace AmazingPrincessSarah
 
 		private int DrawMenuBackground_background_counter;
 
-		private Matrix DrawMenuBegin_a;
-		private Matrix DrawMenuBegin_b;
+		private Matrix DrawMenuBegin_translation;
+		private Matrix DrawMenuBegin_matrix;
 
 		private int DrawTrophyIcon_SIZE = 16;
 		private int DrawTrophy_counter;

@@ -612,8 +612,8 @@ namespace AmazingPrincessSarah
         float DrawCurtain_value;
         Matrix DrawScreen_camera_matrix;
         int DrawMenuBackground_background_counter = 0;
-        Matrix DrawMenuBegin_a;
-        Matrix DrawMenuBegin_b;
+        Matrix DrawMenuBegin_translation;
+        Matrix DrawMenuBegin_matrix;
         int DrawTrophy_counter = 0;
         string DrawDebugMessages_extra_message = "";
         protected override void OnExiting(Object sender, EventArgs args)
