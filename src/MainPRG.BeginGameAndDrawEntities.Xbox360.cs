@@ -657,11 +657,11 @@ namespace AmazingPrincessSarah
                 n_frame_processed = 0;
                 if (elapsed != 0)
                 {
-                    fps_per_frame = (int)(1000 * n_frames / elapsed);
+                    fps = (int)(1000 * n_frames / elapsed);
                 }
                 else
                 {
-                    fps_per_frame = 0;
+                    fps = 0;
                 }
                 fps_last_frame_time = Cx.CurrentTime();
             }

@@ -724,7 +724,7 @@ namespace AmazingPrincessSarah
 		{
 			int i = 0;
 
-			DrawDebugMessages_DrawSingleMessage("FPS: " + fps_per_frame, i); i++;
+			DrawDebugMessages_DrawSingleMessage("FPS: " + fps, i); i++;
 
 			DrawDebugMessages_DrawSingleMessage("entity count: " + GetEntityCount(uint.MaxValue), i); i++;
 

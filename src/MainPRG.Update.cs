@@ -1099,9 +1099,9 @@ namespace AmazingPrincessSarah
             if (n_frame_processed == n_frames) {
                 n_frame_processed = 0;
                 if (elapsed != 0) {
-                    fps_per_frame = 1000 * n_frames / elapsed;
+                    fps = 1000 * n_frames / elapsed;
                 } else {
-                    fps_per_frame = 0;
+                    fps = 0;
                 }
                 fps_last_frame_time = Cx.CurrentTime();
             }

@@ -355,7 +355,7 @@ namespace AmazingPrincessSarah
 		#region Static Variables
 		public GameMap map;
 		private long fps_last_frame_time;
-		private int fps_per_frame;
+		private int fps;
 		private int n_frame_processed;
 		private bool isDemoMode;
 		private int demo_quit_counter;

@@ -393,7 +393,7 @@ namespace AmazingPrincessSarah
         public SteamWrapper steamwrapper;
         Nuclex.Input.InputManager nuclex_input;
         long fps_last_frame_time;
-        int fps_per_frame;
+        int fps;
         int n_frame_processed;
         bool isDemoMode;
         int demo_quit_counter;
