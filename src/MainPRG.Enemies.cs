@@ -242,7 +242,7 @@ namespace AmazingPrincessSarah
             }
         }
 
-        private bool GetFirstValidTeleportTarget_isValidTarget(int x, int y)
+        private bool isTeleportTargetAllowed_isValidTarget(int x, int y)
         {
             const int h = 2;
             // A target is valid when the tile at the point and the tile below are not solid, and
@@ -290,7 +290,7 @@ namespace AmazingPrincessSarah
                     current_y -= tile_size;
 
                     //Check if this is a valid target
-                    if (GetFirstValidTeleportTarget_isValidTarget(current_x, current_y))
+                    if (isTeleportTargetAllowed_isValidTarget(current_x, current_y))
                     {
                         // Adding 2 tiles moves the result onto the walkable row that was checked.
                         // On failure res_y is 0, so only the return value tells success.
@@ -309,7 +309,7 @@ namespace AmazingPrincessSarah
                     current_y += tile_size;
 
                     //Check if this is a valid target
-                    if (GetFirstValidTeleportTarget_isValidTarget(current_x, current_y))
+                    if (isTeleportTargetAllowed_isValidTarget(current_x, current_y))
                     {
                         res_y = current_y + (2 * tile_size);
                         return true;

@@ -1140,7 +1140,7 @@ namespace AmazingPrincessSarah
                 son.vx = 0;
         }
 
-        private bool GetFirstValidTeleportTarget_isValidTarget(int x, int y)
+        private bool isTeleportTargetAllowed_isValidTarget(int x, int y)
         {
             int ts = map.tile_size;
             // A valid target has two free tiles for the body and walkable ground a further tile
@@ -1166,7 +1166,7 @@ namespace AmazingPrincessSarah
                 while (y >= top)
                 {
                     y -= ts;
-                    if (GetFirstValidTeleportTarget_isValidTarget(x, y))
+                    if (isTeleportTargetAllowed_isValidTarget(x, y))
                     {
                         // The result is two tiles below the free cell found, where the feet rest.
                         res_y = y + 2 * ts;
@@ -1179,7 +1179,7 @@ namespace AmazingPrincessSarah
                 while (y <= bottom)
                 {
                     y += ts;
-                    if (GetFirstValidTeleportTarget_isValidTarget(x, y))
+                    if (isTeleportTargetAllowed_isValidTarget(x, y))
                     {
                         res_y = y + 2 * ts;
                         return true;
