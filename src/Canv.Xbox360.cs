@@ -230,7 +230,7 @@ namespace AmazingPrincessSarah
                 else
                 {
                     BMChar bc = bmfont[id_font].letter[c];
-                    DrawSpriteCropped(texture_id, x + bc.xoffset, y + bc.yoffset, bc.width, bc.height, bc.x, bc.y, bc.width, bc.height, color_rgba, ToRadiants(angle_deg), 0);
+                    DrawSpriteCropped(texture_id, x + bc.xoffset, y + bc.yoffset, bc.width, bc.height, bc.x, bc.y, bc.width, bc.height, color_rgba, ToRadians(angle_deg), 0);
                     x += bc.xadvance;
                 }
             }
@@ -304,7 +304,7 @@ namespace AmazingPrincessSarah
             return rad * 57.2958f;
         }
 
-        public float ToRadiants(float degrees)
+        public float ToRadians(float degrees)
         {
             return degrees / 57.2958f;
         }

@@ -578,7 +578,7 @@ namespace AmazingPrincessSarah
 			} else {
 				chr = bmfont[id_font].letter[ch];
 				DrawSpriteCropped(id_texture, x + chr.xoffset, y + chr.yoffset, chr.width, chr.height,
-					chr.x, chr.y, chr.width, chr.height, color_rgba, ToRadiants(angle_deg), 0);
+					chr.x, chr.y, chr.width, chr.height, color_rgba, ToRadians(angle_deg), 0);
 				x += chr.xadvance;
 			}
 		}
@@ -757,7 +757,7 @@ namespace AmazingPrincessSarah
 		return rad * 57.2958f;
 	}
 
-	public float ToRadiants(float degrees) {
+	public float ToRadians(float degrees) {
 		return degrees / 57.2958f;
 	}
 	
