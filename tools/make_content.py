@@ -3,7 +3,7 @@
 
 usage: python3 tools/make_content.py OUT_DIR
 
-Every texture, sound effect and song the PC files load becomes an .xnb file: a one-pixel white
+Every texture, sound effect and song the game loads becomes an .xnb file: a one-pixel white
 texture, a short silent sound, a song that points at the one silent .ogg. The five font sheets
 font_wendy_1..5 are drawn from the pixel font below, with their .fnt text layouts. The castle maps
 map/map_00..05 are made from their plain sources, Content/map/map_0N.txt.
@@ -20,7 +20,7 @@ SILENCE_OGG = os.path.join(HERE, "..", "Content", "sound", "music", "silence.ogg
 MAP_SOURCE = os.path.join(HERE, "..", "Content", "map", "map_0%d.txt")
 
 # ---------------------------------------------------------------------------------------------
-# Names, as the PC files build them. Castles 0..5, new game modes 1..7.
+# Names, as the game builds them. Castles 0..5, new game modes 1..7.
 
 CASTLES = range(0, 6)
 NEWGAMES = range(1, 8)
