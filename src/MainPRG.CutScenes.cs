@@ -375,7 +375,7 @@ namespace AmazingPrincessSarah
             }
             else
             {
-                player.set_status(64);
+                player.set_status(Entity.WALKING);
                 player.vy = 0;
                 // Standing: the player is raised one pixel at a time until isEntityFalling reports
                 // free space.
@@ -442,7 +442,7 @@ namespace AmazingPrincessSarah
             }
             if (game_phase_counter == 1)
             {
-                player.set_status(64);
+                player.set_status(Entity.WALKING);
                 player.vx = 3;
                 player.vy = 0;
             }
@@ -450,7 +450,7 @@ namespace AmazingPrincessSarah
                 UpdateCutScene_SarahFallAndWalking();
             if (game_phase_counter == 230)
             {
-                player.set_status(16); player.vx = 0;
+                player.set_status(Entity.IDLING); player.vx = 0;
             }
             if (game_phase_counter == 310)
             {
@@ -472,7 +472,7 @@ namespace AmazingPrincessSarah
             }
             if (game_phase_counter == 780)
             {
-                boss.set_status(16);
+                boss.set_status(Entity.IDLING);
                 bossAnimState.SetAnimation("idle", true);
                 return false;
             }
@@ -578,9 +578,9 @@ namespace AmazingPrincessSarah
                     UpdateCutScene_0_1_start_quitting_counter = -1;
                     i = GenerateActor(16, 200, 139 * TILE_SIZE, 30 * TILE_SIZE);
                     actor1 = entity[i];
-                    actor1.set_status(16); actor1.isLeftFacing = true;
+                    actor1.set_status(Entity.IDLING); actor1.isLeftFacing = true;
                     actor1.default_vx = 1f; actor1.vx = 0;
-                    player.set_status(16); player.y = 0;
+                    player.set_status(Entity.IDLING); player.y = 0;
                 }
                 if (game_phase_counter == 240)
                 {
@@ -607,22 +607,22 @@ namespace AmazingPrincessSarah
                         // This finds the first entity of each type, so the entries in type must be
                         // distinct and all still alive, or entity[-1] is indexed.
                         i = GetUniqueEntityId(type[j]);
-                        entity[i].set_status(16);
+                        entity[i].set_status(Entity.IDLING);
                     }
                 }
                 if (game_phase_counter == 800) actor1.set_status(Entity.SPECIAL_1);
-                if (game_phase_counter == 940) actor1.set_status(64);
+                if (game_phase_counter == 940) actor1.set_status(Entity.WALKING);
 
                 if (game_phase_counter == 1070)
                 {
                     i = GenerateActor(32, id_enemy_lilith, 110 * TILE_SIZE, 35 * TILE_SIZE);
                     actor2 = entity[i];
-                    actor2.set_status(64);
+                    actor2.set_status(Entity.WALKING);
                     actor2.vx = actor2.default_vx = 1.5f; actor2.isLeftFacing = false;
                 }
                 if (game_phase_counter == 1310)
                 {
-                    actor2.set_status(16); actor2.vx = 0;
+                    actor2.set_status(Entity.IDLING); actor2.vx = 0;
                 }
                 if (game_phase_counter == 1420)
                 {
@@ -631,7 +631,7 @@ namespace AmazingPrincessSarah
                 }
                 if (game_phase_counter == 1640)
                 {
-                    actor1.set_status(16);
+                    actor1.set_status(Entity.IDLING);
                     for (j = 0; j < 2; j++)
                         GenerateEnemyGeneric(ENTITY_TYPE_DEMONETTE, id_enemy_demonette + j, actor1.x + TILE_SIZE * (j == 0 ? -5 : 5), actor1.y - TILE_SIZE * 8, 1, 1, 1f, 1);
                 }
@@ -667,7 +667,7 @@ namespace AmazingPrincessSarah
                 if (game_phase_counter == 2300)
                 {
                     player.x = 80 * TILE_SIZE; player.y = 35 * TILE_SIZE;
-                    player.set_status(16);
+                    player.set_status(Entity.IDLING);
                     player.isLeftFacing = false;
                 }
                 // Slot 0 is left out of the entity update here, so the player is only moved by
@@ -675,18 +675,18 @@ namespace AmazingPrincessSarah
                 if (game_phase_counter > 2300)
                 {
                     player.status_counter++;
-                    if (player.status == 64)
+                    if (player.status == Entity.WALKING)
                         player.x += player.vx;
                 }
                 if (game_phase_counter == 2420)
                 {
                     player.vx = 2;
-                    player.set_status(64);
+                    player.set_status(Entity.WALKING);
                 }
                 if (game_phase_counter == 2670)
                 {
                     player.vx = 0;
-                    player.set_status(16);
+                    player.set_status(Entity.IDLING);
                 }
                 if (game_phase_counter == 2730)
                 {
@@ -706,7 +706,7 @@ namespace AmazingPrincessSarah
                     i = GenerateEnemyGeneric(ENTITY_TYPE_BOSS, id_enemy_boss, xx, yy, 300, 15, 0, 1);
                     boss = entity[i];
                     boss.vx = 0; boss.vy = 0;
-                    boss.set_status(16);
+                    boss.set_status(Entity.IDLING);
                 }
                 // The boss is moved by hand here instead of through UpdateBoss, and it must exist
                 // every frame after 2960.
@@ -721,7 +721,7 @@ namespace AmazingPrincessSarah
                 if (Cx.isWithinRange(game_phase_counter, 3180, 3220))
                     { boss.vx += .2f; boss.vy += .2f; }
                 if (game_phase_counter == 3200)
-                    player.set_status(4096);
+                    player.set_status(Entity.HURTING);
                 // From frame 3201 the player is pinned to the boss position.
                 if (game_phase_counter > 3200)
                     { player.x = boss.x; player.y = boss.y; }
@@ -789,13 +789,13 @@ namespace AmazingPrincessSarah
             }
             if (game_phase_counter == 1)
             {
-                player.set_status(64); player.vx = 3; player.vy = 0;
+                player.set_status(Entity.WALKING); player.vx = 3; player.vy = 0;
             }
             if (game_phase_counter < 10)
                 UpdateCutScene_SarahFallAndWalking();
             if (game_phase_counter == 10)
             {
-                player.set_status(16); player.vx = 0;
+                player.set_status(Entity.IDLING); player.vx = 0;
             }
             if (game_phase_counter == 310)
             {
@@ -804,7 +804,7 @@ namespace AmazingPrincessSarah
                 ModifyBossStatsAccordingToNewGamePlus(ref boss);
                 boss.set_cbox(-20 * TILE_SIZE, -3 * TILE_SIZE, 20 * TILE_SIZE, 12 * TILE_SIZE);
                 boss.vx = 0; boss.vy = 0; boss.subtype = 1;
-                boss.set_status(64);
+                boss.set_status(Entity.WALKING);
                 bossAnimState.SetAnimation("walk", true);
                 bossAnimState.Time = bossAnimState.Animation.Duration;
             }
@@ -815,7 +815,7 @@ namespace AmazingPrincessSarah
             }
             if (game_phase_counter == 780)
             {
-                boss.set_status(16);
+                boss.set_status(Entity.IDLING);
                 bossAnimState.SetAnimation("idle", true);
                 return false;
             }
@@ -870,7 +870,7 @@ namespace AmazingPrincessSarah
             }
             if (game_phase_counter == 1)
             {
-                player.set_status(64); player.vx = 3; player.vy = 0;
+                player.set_status(Entity.WALKING); player.vx = 3; player.vy = 0;
             }
             // Walking stops at 137, but the idle status is only set at 150, so she stands still in
             // walking status until then.
@@ -878,7 +878,7 @@ namespace AmazingPrincessSarah
                 UpdateCutScene_SarahFallAndWalking();
             if (game_phase_counter == 150)
             {
-                player.set_status(16); player.vx = 0;
+                player.set_status(Entity.IDLING); player.vx = 0;
             }
             if (game_phase_counter == 200)
             {
@@ -901,7 +901,7 @@ namespace AmazingPrincessSarah
                     if (i >= 2)
                     { boss_piece.max_hp /= 2; boss_piece.hp = boss_piece.max_hp; }
                     boss_piece.subtype = i;
-                    boss_piece.vx = 0; boss_piece.vy = 0; boss_piece.set_status(16);
+                    boss_piece.vx = 0; boss_piece.vy = 0; boss_piece.set_status(Entity.IDLING);
                     UpdateBoss_3_ResetCollisionBox(ref boss_piece);
                 }
                 bossAnimState.SetAnimation("idle", true);
@@ -954,7 +954,7 @@ namespace AmazingPrincessSarah
             }
             if (game_phase_counter == 1)
             {
-                player.set_status(64);
+                player.set_status(Entity.WALKING);
                 player.vx = 3;
                 player.vy = 0;
             }
@@ -966,7 +966,7 @@ namespace AmazingPrincessSarah
                 UpdateCutScene_SarahFallAndWalking();
             if (game_phase_counter == 140)
             {
-                player.set_status(16); player.vx = 0;
+                player.set_status(Entity.IDLING); player.vx = 0;
             }
             if (game_phase_counter == 200)
             {
@@ -976,7 +976,7 @@ namespace AmazingPrincessSarah
                 boss = entity[i];
                 ModifyBossStatsAccordingToNewGamePlus(ref boss);
                 boss.vx = 0; boss.vy = 0;
-                boss.set_status(16);
+                boss.set_status(Entity.IDLING);
                 boss.set_cbox(-10, -70, 10, -30);
             }
             if (game_phase_counter >= 200)
@@ -990,7 +990,7 @@ namespace AmazingPrincessSarah
             }
             if (game_phase_counter == 360)
             {
-                boss.set_status(64);
+                boss.set_status(Entity.WALKING);
                 return false;
             }
             return true;
@@ -1021,7 +1021,7 @@ namespace AmazingPrincessSarah
             // Subtype 3 sets this boss apart from the subtype 0..2 pieces, and it uses
             // bossAnimState2.
             boss.vx = 0; boss.vy = 0; boss.subtype = 3;
-            boss.set_status(16);
+            boss.set_status(Entity.IDLING);
             anim2.SetAnimation("idle", true);
             anim2.Time = anim2.Animation.Duration;
             return i;
